@@ -1,0 +1,1 @@
+namespace Licensing {public sealed class ConditionInfo {public string Label;public string Status;public string Detail;public int Sign;public int Direction;public double Strength;public bool Inactive;public ConditionInfo(){}}}

@@ -1,0 +1,539 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using NinjaTrader.Gui;
+using NinjaTrader.Gui.Tools;
+using NinjaTrader.NinjaScript;
+using NinjaTrader.NinjaScript.DrawingTools;
+using Licensing;
+using Resources;
+using VelneFenLib;
+using Trading3;
+using Legacy = VelneFenLib.Legacy;
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
+    public partial class VelneFenMCEPro : Indicator
+    {
+        private void Ana_OnBarUpdate()
+        {
+            if (engine == null) return;
+            if (layersDirty) ApplyLayers();
+            int bip = BarsInProgress;
+
+            if (bip == 0)                       // instrumento mercado
+            {
+                if (MostrarVwapNq && lastLicensed && Activar && vwapNq != null && vwapNq.Valid)
+                    Values[0][0] = vwapNq.Vwap;        // overlay en el gráfico propio
+                return;
+            }
+            // Series without a market mapping, or with a negative mapping, are ignored. Market 0
+            // drives the preview and the time map, and market 1 also feeds the ES hook.
+            if (bip >= bipToMarket.Length) return;
+            int m = bipToMarket[bip];
+            if (m < 0 || CurrentBars[bip] < 1) return;
+
+            int offset = 0;
+            // With intrabar calculation, bar [0] is still forming. Only the first tick of a new
+            // bar feeds the engine, using the just-closed bar at offset 1. Other ticks go only to
+            // the provisional preview.
+            if (State == State.Realtime && Calculate != Calculate.OnBarClose)
+            {
+                if (!IsFirstTickOfBar)
+                { if (m == 0) Preview(bip); return; }
+                // Offset 1 needs a closed bar before the forming one, so at least two bars must
+                // exist.
+                if (CurrentBars[bip] < 2) return;
+                offset = 1;
+                // A new bar clears the provisional train text, because the closed bar is now
+                // evaluated for real.
+                if (m == 0) { provisional = ""; provTrain = null; }
+            }
+
+            DateTime tLocal = Times[bip][offset];
+            TimeSample b = new TimeSample
+            {
+                Timestamp = ToEt(tLocal), Primary = Opens[bip][offset], Secondary = Highs[bip][offset],
+                Tertiary = Lows[bip][offset], Quaternary = Closes[bip][offset], Quinary = Volumes[bip][offset]
+            };
+            // This keeps the local chart time for each ET bar stamp so events can be drawn at the
+            // chart's own time. It is cleared in bulk past 6,000 entries. After that, lookups in
+            // Process fall back to the bar's own local time.
+            if (m == 0) { nqLocalByEt[b.Timestamp] = tLocal; if (nqLocalByEt.Count > 6000) nqLocalByEt.Clear(); }
+            if (m == 1) Mce23EsBar(b);
+
+            engine.Replay = (State == State.Historical);
+            lgExec.ExtendedLogging = (State == State.Historical);
+            // The mark flags are handed to the engine and then emptied, so each one is consumed by
+            // exactly one bar.
+            List<SignalState> events = engine.OnBar(m, b, finishedMc);
+            finishedMc.Clear();
+
+            license = SuiteLicStatus();
+            // Drawing and alerts are enabled only when the license is valid and lists this
+            // product. The engine still runs every bar regardless.
+            bool Llicensed = license.State == ScLicenseState.Valid && license.AllowedProducts.Contains("VelneFenMCEPro");
+            bool on = Activar && Llicensed;
+            lastLicensed = Llicensed;
+            if (LicenseManager.IsLicenseValid(license))
+            {
+                // The update notice is printed once per distinct version, not on every bar.
+                if (updVersion != license.LatestVersion) { updVersion = license.LatestVersion; Print("[Suite] Actualización disponible → v" + license.LatestVersion + "."); }
+            }
+            else updVersion = "";
+            foreach (SignalState ev in events)
+                Process(ev, tLocal, on);
+
+            if (finished.Count > 0) WriteCsv();
+            if (MostrarPanel)
+                if (State == State.Realtime || (m == 0 && CurrentBars[bip] >= BarsArray[bip].Count - 3))
+                    ForceRefresh();
+        }
+
+        private void Process(SignalState ev, DateTime tFallback, bool on)
+        {
+            DateTime t;
+            if (!nqLocalByEt.TryGetValue(ev.EntryDate, out t)) t = tFallback;
+
+            MarketSnapshot mf = ev.Snapshots[0];
+            SlopeWindow cur = new SlopeWindow
+            {
+                Index = ++idx1, StartStamp = t, EndStamp = ev.EntryDate,
+                Primary = ev.ExitPrice, Secondary = ev.StopPrice, Tertiary = ev.TargetPrice,
+                Quaternary = ev.EntryPrice, Quinary = ev.PositionSize
+            };
+            vwapNq.Update(cur, ev.EntryDate);
+            mf.IsTrendActive = vwapNq.Valid; mf.SmoothedMean = vwapNq.Vwap; mf.StdDev = vwapNq.SessionVolume;
+            // The tick unit is the snapshot ATR when positive. Otherwise it is the stop-to-target
+            // distance, floored at TickSize, so the divisions below never use zero or a negative
+            // value.
+            double tickPx = mf.Atr > 0 ? mf.Atr : Math.Max(TickSize, ev.StopPrice - ev.TargetPrice);
+            mf.SlopeChange = vwapNq.Valid ? vwapNq.PriceMinusVwapInTicks(tickPx) : 0;
+            if (vwapNq.Valid)
+            {
+                mf.DeviationFromMean = (ev.EntryPrice - mf.SmoothedMean) / tickPx;
+                // A band of a quarter unit around VWAP counts as side 0. For example, +0.3 gives
+                // 1, and -0.2 gives 0.
+                mf.VwapSide = mf.DeviationFromMean >= 0.25 ? 1 : mf.DeviationFromMean <= -0.25 ? -1 : 0;
+            }
+            // Slope within ±0.1 unit is treated as flat.
+            ScSlope slopeSide = mf.SlopeChange >= 0.1 ? ScSlope.Up :
+                                mf.SlopeChange <= -0.1 ? ScSlope.Down : ScSlope.Flat;
+            cur.IsActive = mf.IsTrendActive; cur.Weight = mf.SmoothedMean; cur.Slope = slopeSide;
+
+            tf1.OnPrimaryBar(cur);
+            bool anyHigher = false;
+            foreach (SlopeWindow c3 in agg3.OnPrimaryBar(cur, ev.EntryDate))
+            {
+                tf3.OnPrimaryBar(c3);
+                if (DetectorRango) rangeInfo = range.OnBar(c3, tf3.Analysis);
+                anyHigher = true;
+            }
+            foreach (SlopeWindow c15 in agg15.OnPrimaryBar(cur, ev.EntryDate)) tf15.OnPrimaryBar(c15);
+            // When no 3-minute bar completed, the range detector still advances on the 1-minute
+            // bar, using the current 3-minute ATR.
+            if (DetectorRango && !anyHigher) rangeInfo = range.OnBar(cur, tf3.Atr.Value);
+            structInfo = struct3.OnBar(cur, ev.EntryDate, tf3.Atr.Value);
+            if (!DetectorRango) rangeInfo = null;
+
+            // Trenes en vivo sobre swings de M3
+            var sw3 = tf3.TrendEngine.Swings;
+            // Trains are refreshed from two minutes before the last 3-minute swing, so the swing
+            // bar itself is re-read.
+            if (sw3.Count > 0) train.Refresh(sw3[sw3.Count - 1].Time.AddMinutes(-2));
+
+            double flowDelta = 0; bool hasFlow = false; double[] bv;
+            lock (flowLock)
+                if (flowBars.TryGetValue(t, out bv) && cur.Quinary > 0 && bv[1] >= 0.95 * cur.Quinary)
+                { flowDelta = bv[0]; hasFlow = true; }
+            pressure.Update(cur, flowDelta, hasFlow, mf.VolumeRatio, tf1.Atr.Value);
+            // The flow sign counts only when the delta is at least 20% of bar volume. For example,
+            // a delta of 250 on 1,000 gives +1, and 150 gives 0.
+            int fsign = hasFlow && cur.Quinary > 0 && Math.Abs(flowDelta / cur.Quinary) >= 0.2 ? Math.Sign(flowDelta) : 0;
+            trainInfo = train.Refresh(cur, tf1.Atr.Value, mf.VolumeRatio, fsign);
+
+            vwapWatch.Update(cur, mf.SmoothedMean, mf.IsTrendActive, tf3.Atr.Value, mf.SlopeChange, pressure.Value);
+            vprofile.Update(cur, ev.EntryDate, new TimeSpan(9, 30, 0));
+            poc.Update(cur, ev.EntryDate);
+            if (poc2 != null) poc2.Update(cur, ev.EntryDate);
+            openRefs.Update(cur, ev.EntryDate);
+            openInfo = MostrarApertura ? opening.Evaluate(cur, ev.EntryDate, tf1.Atr.Value) : null;
+            open2Info = MostrarApertura ? opening2.Evaluate(cur, ev.EntryDate, tf1.Atr.Value) : null;
+            oscInfo = osc.Evaluate(tf3, tf1, cur.Quaternary, cur.Secondary, cur.Tertiary, anyHigher);
+
+            Dictionary<string, double> levels = new Dictionary<string, double>();
+            if (mf.IsTrendActive) levels["VWAP"] = mf.SmoothedMean;
+            if (rangeInfo != null && (rangeInfo.InRange || rangeInfo.Broken))
+            { levels["RangoSup"] = rangeInfo.High; levels["RangoInf"] = rangeInfo.Low; }
+            zoneEngine.Extra = levels;
+            zoneInfo = zoneEngine.Evaluate(cur);
+            if (MostrarPatrones)
+            {
+                PriceBar pctx = new PriceBar();
+                pctx.Timestamp = ev.EntryDate; pctx.Bar = cur;
+                pctx.Level = mf.SmoothedMean; pctx.HasData = mf.IsTrendActive;
+                pctx.Price = openRefs.M3.Valid ? openRefs.M3.Value : double.NaN;
+                pctx.IsValid = openRefs.M3.Valid;
+                pctx.High = tf1.Atr.Value; pctx.Low = pressure.Value;
+                pctx.IsConfirmed = pressure.SlopeDir; pctx.Sequence = oscInfo.Slope;
+                pctx.Direction = oscInfo.Acc; pctx.Phase = zoneInfo;
+                // Structure in first break or break-forming gives no direction. Only settled
+                // states pass their direction to the patterns.
+                pctx.Index = structInfo == null ? 0 : (structInfo.State == MpStructState.PrimeraRuptura
+                    || structInfo.State == MpStructState.RupturaEnFormacion) ? 0 : structInfo.Direction;
+                foreach (ZoneTouch q in tf1.TrendEngine.Swings) pctx.Swings.Add(q);
+                patterns.Evaluate(pctx);
+                if (patterns.JustConfirmed.Count > 0)
+                {
+                    foreach (string pn in patterns.JustConfirmed)
+                        Print("[Suite] Patrón confirmado: " + pn);
+                    patterns.JustConfirmed.Clear();
+                }
+            }
+            bool pocValid = poc.Valid && !double.IsNaN(poc.POC);
+            // A train in break, retest or confirmed retest takes priority. Otherwise a confirmed
+            // structure change gives the sign. Otherwise it is 0.
+            int trainSign = trainInfo != null && trainInfo.Direction != 0
+                && (trainInfo.State == MpTrainState.Ruptura || trainInfo.State == MpTrainState.Retesteo
+                    || trainInfo.State == MpTrainState.RetestConfirmado) ? trainInfo.Direction
+                : structInfo != null && structInfo.State == MpStructState.CambioConfirmado ? structInfo.Direction : 0;
+            pocWatch.Update(cur, poc.ETS, poc.Valid, mf.SmoothedMean, mf.IsTrendActive,
+                tf3.Atr.Value, poc.NearestVolMove(30), trainSign, pressure.Value);
+
+            int missing = MissingCount();
+            // Confidence drops 0.2 per missing layer and is floored at 0.4. For example, 1 missing
+            // gives 0.8, and 3 or more give 0.4.
+            double mpConf = missing == 0 ? 1.0 : missing == 1 ? 0.8 : missing == 2 ? 0.6 : 0.4;
+
+            mtfInfo = ConfluenceEvaluator.Evaluate(
+                LecturaMultitemporal ? tf15.Analysis : new BarAnalysis { BarId = 15 },
+                LecturaMultitemporal ? tf3.Analysis : tf3.Analysis,
+                tf1.Analysis,
+                LecturaMultitemporal ? Peso15 : 0,
+                Peso3, Peso1, mpConf);
+
+            // The previous bar falls back to the current one on the first call, so consumers never
+            // see an empty previous bar.
+            PocketState mctx = new PocketState {
+                Execution = ev, Current = cur, PreviousBar = hasPrev ? prevBar : cur,
+                EntryTime = ev.EntryDate, Range = mtfInfo, Breakout = oscInfo, Snapshot = rangeInfo,
+                Quote = zoneInfo, StopLoss = tf1.Atr.Value, TakeProfit = tf3.Atr.Value,
+                OpenPrice = tf3.Ema.Update(cur.Quaternary),
+                Signals = tf3.TrendEngine.Swings,
+                PendingSignals = tf15.TrendEngine.Swings,
+                PositionSize = mpConf, MissingLayers = missing,
+                Flow = MostrarTrenLogica ? trainInfo : null,
+                IsOpen = vwapWatch.Role,
+                Note = vwapWatch.PocRole,
+                BarsHeld = vwapWatch.PocSlope,
+                MaxPrice = pocValid ? poc.POC : double.NaN,
+                MinPrice = pocValid ? poc.SecondaryPoc : double.NaN,
+                LastSignalBar = poc.PocBullet,
+                HasStop = vwapWatch.PocState,
+                Attempts = vwapWatch.Distance,
+                EventText = vwapWatch.PocTrigger,
+                Context = structInfo,
+                AverageVolume = poc.ETS, IsFilled = poc.Valid,
+                IsClosed = pocWatch.Closed, IsReversed = pocWatch.Reversed,
+                PocInfo = pocWatch.Info, HeaderText = pocWatch.Case,
+                TimeText = poc.Describe(CultureInfo.InvariantCulture),
+                PocState = pocWatch.State, Revision = pocWatch.Distance,
+                IsPaused = pocWatch.Paused,
+                Score = pressure.Value, IsLong = pressure.SlopeDir,
+                PressureZone = pressure.PressureZone,
+                FooterText = pressure.Zone
+            };
+
+            {
+            execInfo = decision.Evaluate(mctx);
+
+            OnMceProDecision(ev, execInfo, cur);
+            Mce23Bar(ev, t, cur, execInfo);
+
+            // This must follow the decision and the ES hook so they still see the bar before this
+            // one.
+            prevBar = cur; hasPrev = true;
+
+            SlopeRecord cin = new SlopeRecord
+            {
+                Index = idx1, Stamp = t, Primary = ev.ExitPrice, Secondary = ev.StopPrice,
+                Tertiary = ev.TargetPrice, Quaternary = ev.EntryPrice, Quinary = ev.PositionSize,
+                IsActive = mf.IsTrendActive, Weight = mf.SmoothedMean
+            };
+            cin.Slope = slopeSide == ScSlope.Down ? Legacy.ScSlope.Down :
+                        slopeSide == ScSlope.Up ? Legacy.ScSlope.Up : Legacy.ScSlope.Flat;
+            EngineState trend = lgTrend.Evaluate(cin);
+            ZoneSet2 zones = lgZones.Evaluate(cin);
+            lgInfo = lgExec.Evaluate(ev, trend, zones, lgFinished);
+            // Like finishedMc, the legacy finished list is consumed by one evaluation.
+            lgFinished.Clear();
+
+            int lgConfirmed = lgInfo.ConfirmedSignal && lgInfo.State == Legacy.McExec.LongConfirmado ? 1
+                            : lgInfo.ConfirmedSignal && lgInfo.State == Legacy.McExec.ShortConfirmado ? -1 : 0;
+            log.Evaluate(cur, ev.EntryDate, execInfo.State, execInfo.Direction, lgConfirmed, finished);
+
+            // Diagnostics are stopped only while executing in a state other than NoOperar.
+            bool suppressStop = execInfo.IsExecuting && execInfo.State != MpExec.NoOperar;
+
+            // Silencio de diagnóstico: solo se emite info cuando hay operativa que contar.
+            // Mientras no hay acumulación real (NoOperar y sin rango lateral activo) el
+            // motor queda mudo pero calcula internamente en cada barra.
+            if (suppressStop || (execInfo.Phrase.Length > 0 && execInfo.Phrase != execInfo.Plan
+                                 && !execInfo.IsExecuting)
+                || (rangeInfo != null && rangeInfo.Phrase.Length > 0))
+            {
+                TradeRecord mev = new TradeRecord();
+                mev.OpenTime = ev.EntryDate;
+                mev.Symbol = seriesName[0] ?? "";
+                mev.Description = execInfo.Plan;
+                mev.Sector = execInfo.Phrase.Length > 0 ? execInfo.Phrase
+                           : (rangeInfo != null ? rangeInfo.Phrase : "");
+                mev.Industry = execInfo.Score + (execInfo.Reason.Length > 0 ? " · " + execInfo.Reason : "");
+                mev.Direction = execInfo.Direction;
+                mev.EntryPrice = cur.Quaternary;
+                mev.IsSignalled = execInfo.State == MpExec.PosibleCambio || execInfo.State == MpExec.PrepararLong
+                       || execInfo.State == MpExec.PrepararShort
+                       || execInfo.State == MpExec.EsperarReaccion;
+                mev.Country = "MTF " + mtfInfo.Long15 + "/" + mtfInfo.Long3 + "/" + mtfInfo.Long1 + " · " + mtfInfo.Alignment;
+                mev.Currency = rangeInfo != null ? rangeInfo.Label + (rangeInfo.Phrase.Length > 0 ? " — " + rangeInfo.Phrase + "" : "") : "";
+                mev.Broker = "OSC " + oscInfo.Value.ToString("+0.0;-0.0", CultureInfo.InvariantCulture) + " · " + oscInfo.AccLabel;
+                mev.Account = oscInfo.Label + " · V " + oscInfo.Ratio.ToString(StringResources.RatioFormat(), CultureInfo.InvariantCulture) + StringResources.RatioSuffix();
+                mev.Source = execInfo.Context;
+                mev.Reference = execInfo.Trigger;
+                mev.Zone = execInfo.Zone != null ? execInfo.Zone.ToRecord() : null;
+                mev.Multiplier = pointValue;
+                mev.Quantity = Contratos;
+                mev.Comment = ZoneSignalEngine.StateText(lgInfo.State);
+                mev.IsLive = State == State.Historical;
+                mev.Note = trainInfo != null ? trainInfo.Description + (trainInfo.Note.Length > 0 ? " — " + trainInfo.Note + "" : "") : "";
+                mev.Headline = execInfo.Risk + " · V " + execInfo.ValidationPct + "%";
+                mev.Footnote = execInfo.Memory;
+                mev.Remark = structInfo != null ? structInfo.Label : "";
+                mev.Annotation = poc.Describe(CultureInfo.InvariantCulture) + (pocWatch.Info.Length > 0 ? " · " + pocWatch.Info : "");
+
+                // When a provisional train in the same direction preceded a prepare or confirm
+                // state, the record gets the minutes since the preview began. The preview is then
+                // reset so it is counted once.
+                if (previewSinceEt != DateTime.MinValue && previewDir != 0 && previewDir == execInfo.Direction
+                    && (execInfo.State == MpExec.PrepararLong || execInfo.State == MpExec.PrepararShort
+                        || execInfo.State == MpExec.LongConfirmado || execInfo.State == MpExec.ShortConfirmado))
+                {
+                    mev.Score = Math.Max(0, (ev.EntryDate - previewSinceEt).TotalMinutes);
+                    previewSinceEt = DateTime.MinValue; previewDir = 0;
+                }
+                // A range phrase overrides the record only when nothing is executing and the
+                // decision gave no phrase of its own.
+                if (rangeInfo != null && rangeInfo.Phrase.Length > 0 && !suppressStop && execInfo.Phrase.Length == 0)
+                {
+                    mev.Sector = "Plan MCE Pro v3.0.54 lateral — " + rangeInfo.Phrase;
+                    mev.Direction = rangeInfo.Direction; mev.IsSignalled = rangeInfo.State == MpRangeState.PosibleRuptura;
+                }
+                log.Evaluate(mev);
+            }
+
+            SignalReport lin = SignalReport.Create(ev, execInfo, mtfInfo, oscInfo,
+                rangeInfo, zoneInfo, lgInfo, TickSize, pointValue, Contratos,
+                false, ChartTfText(), MissingText(), tf1, tf3, tf15);
+            lin.Train = trainInfo != null ? trainInfo.Status() : null;
+            lin.Price = mctx.MaxPrice;
+            lin.PriceAlt = mctx.MinPrice;
+            lin.Offset = poc.PocBullet;
+            lin.Level1 = pocValid ? poc.UpperLevel : double.NaN;
+            lin.Level2 = pocValid ? poc.LowerLevel : double.NaN;
+            lin.FlagCode = poc.Flag;
+            lin.Spread = poc.Spread;
+            lin.Metric1 = pocWatch.PreviousPrice;
+            lin.Subtitle = pocWatch.Registered;
+            lin.Heading = pocWatch.DayShift;
+            lin.PocState = pocWatch.State;
+            lin.Epilogue = (int)PerfilAmbito == 0 ? "Principal BMPO" : "Parcial intradía";
+            lin.Metric2 = poc.RangeHigh;
+            lin.Metric3 = poc.RangeLow;
+            lin.IsAlert = poc.Alert;
+            lin.Preface = poc.Format(CultureInfo.InvariantCulture);
+            lin.Metric4 = cur.Quaternary;
+            lin.Metric5 = poc2 != null && poc2.Valid ? poc2.ETS : double.NaN;
+            lin.Lede = poc2 == null ? "" : (int)PerfilAmbito == 0 ? StringResources.ChartProfileMain() : StringResources.ChartProfilePartial();
+            lin.Checklist = new List<string>(execInfo.PathWarnings);
+            lin.OpenTrade = openInfo != null && openInfo.Active ? openInfo.ToReport() : null;
+            lin.Outcome = openRefs.Describe(CultureInfo.InvariantCulture);
+            lin.Score = mf.SmoothedMean;
+            lin.HasNote = mf.IsTrendActive;
+            lin.Refresh();
+            SetupView(lin, cur.Quaternary, mf.VolumeRatio);
+            lin.Levels = poc.Gate(cur.Quaternary, 480);
+            lin.IsReady = poc.Ready;
+            lin.Structure = structInfo != null ? structInfo.ToReport() : null;
+            lin.Coefficient = poc.ETS;
+            lin.HasPoc = poc.Valid;
+            lin.IsUp = poc.IsUp;
+            lin.Verdict = poc.Describe(CultureInfo.InvariantCulture);
+            lin.Alert = pocWatch.Info;
+            lin.Remarks = pocWatch.Case;
+            lin.Gauge = pressure.Value;
+            lin.Kind = pressure.PressureZone;
+            lin.IsPending = pressure.SlopeDir;
+            lin.Legend = vwapNq.Valid ? vwapNq.VwapText : "";
+            lin.IsMarked = vwapWatch.PocState;
+            lin.Alias = vwapWatch.PocTrigger;
+            if (lin.OpenTrade != null)
+            {
+                // Notes use Insert(0), so the line inserted last shows first. The final order is
+                // pressure, VWAP, profile, then opening.
+                lin.Notes.Insert(0, "Apertura 13:30 · " + lin.OpenTrade.High.ToString("0.##", CultureInfo.InvariantCulture) + " / " + lin.OpenTrade.Low.ToString("0.##", CultureInfo.InvariantCulture) + (lin.OpenTrade.Confirmed ? " · rec " + lin.OpenTrade.MidRecovered.ToString("0.##", CultureInfo.InvariantCulture) + " / " + lin.OpenTrade.BestClose.ToString("0.##", CultureInfo.InvariantCulture) : "") + " · " + lin.OpenTrade.Phase + " · " + lin.Outcome);
+            }
+            lin.Notes.Insert(0, "Perfil NQ" + ((int)PerfilAmbito == 0 ? "BMPO" : "Parcial") + " · " + poc.Describe(CultureInfo.InvariantCulture) + " vía " + poc.Method);
+            if (vwapNq.Valid) lin.Notes.Insert(0, "Vwap " + (vwapNq.SignalSessionOk ? "07-22" : vwapNq.SignalManual ? "Manual" : "18-22") + " vía " + vwapNq.VwapText);
+            lin.Notes.Insert(0, vprofile.EntryAllowed ? "Presión: " + vprofile.POC.ToString("0.##", CultureInfo.InvariantCulture) + " - " + pressure.PressureZone : "Presión " + pressure.PressureZone);
+            // This goes in at index 1 so the pressure zone sits right under the pressure line.
+            if (pressure.Zone.Length > 0) lin.Notes.Insert(1, pressure.Zone);
+            view = lin;
+
+            // Annotations and alerts run only when active and licensed. Everything above is
+            // computed either way, so the panel stays filled.
+            if (on)
+            {
+                DrawScenario(ev, execInfo, t);
+                DrawRange(t);
+                DrawZones(t);
+                DrawTrainLabels(t, ev);
+                DrawStructure(t);
+                DrawOpening(t);
+                DrawPattern(t);
+                DoAlerts(ev, execInfo);
+            }
+            }
+        }
+
+        // --------------------------------------------------------------- market data
+        private void Ana_OnMarketData(NinjaTrader.Data.MarketDataEventArgs e)
+        {
+            // Only trade ticks on the primary series feed flow and profiles. Before setup has
+            // built the profile nothing runs, and the side state is left untouched.
+            if (BarsInProgress != 0 || e.MarketDataType != NinjaTrader.Data.MarketDataType.Last) return;
+            if (vprofile == null) return;
+            Mce23Tick(e);
+            Mce2NqTick(e);
+            int dir;
+            // Trade side comes first from the quote: at or above the ask is a buy, at or below the
+            // bid is a sell. Without a usable quote it falls back to a tick test against the last
+            // trade. An unchanged price keeps the previous side.
+            if (e.Ask > 0 && e.Price >= e.Ask) dir = 1;
+            else if (e.Bid > 0 && e.Price <= e.Bid) dir = -1;
+            else if (e.Price > lastTradePrice) dir = 1;
+            else if (e.Price < lastTradePrice) dir = -1;
+            else dir = lastTradeSide;
+            lastTradePrice = e.Price; lastTradeSide = dir;
+
+            DateTime bt = e.Time;
+            DateTime key = new DateTime(bt.Year, bt.Month, bt.Day, bt.Hour, bt.Minute, 0);
+            // The tick's time is rounded up to the next whole minute. 09:31:00 stays 09:31, while
+            // 09:31:00.2 becomes 09:32. This matches the key to the bar whose close-stamp ends
+            // that minute, and Process looks it up by the same bar time.
+            if (bt > key) key = key.AddMinutes(1);
+            lock (flowLock)
+            {
+                double[] bv;
+                if (!flowBars.TryGetValue(key, out bv)) { bv = new double[2]; flowBars[key] = bv; }
+                bv[0] += dir * e.Volume; bv[1] += e.Volume;
+                // The whole map is dropped once it passes 3,000 minutes, which bounds memory. The
+                // next bar may then find no flow for its minute, and hasFlow stays false.
+                if (flowBars.Count > 3000) flowBars.Clear();
+            }
+            DateTime et = ToEt(bt);
+            // Profiles receive ET time, while the flow map is keyed by the tick's own time to
+            // match bar stamps.
+            vprofile.Update(et, e.Price, (double)e.Volume, dir);
+            if (vwapNq != null) vwapNq.Update(et, e.Price, (double)e.Volume);
+            if (poc != null) poc.Update(et, e.Price, (double)e.Volume, dir);
+            if (poc2 != null) poc2.Update(et, e.Price, (double)e.Volume, dir);
+            if (openRefs != null) openRefs.Update(et, e.Price, (double)e.Volume, dir);
+        }
+
+        // --------------------------------------------------------------- preview
+        private void Preview(int bip)
+        {
+            // The provisional read runs on forming-bar ticks and does not touch the engine.
+            if (train == null || tf1 == null || !AvisoProvisional) return;
+            int pr = train.Refresh(Opens[bip][0], Highs[bip][0], Lows[bip][0], Closes[bip][0], tf1.Atr.Value);
+            if (MostrarTren)
+                try { provTrain = train.Refresh(Times[bip][0], Opens[bip][0], Highs[bip][0], Lows[bip][0], Closes[bip][0], tf1.Atr.Value); }
+                catch { provTrain = null; }
+            string now = "";
+            if (pr != 0 && MostrarTrenLogica)
+            {
+                now = "T" + (pr > 0 ? "▲" : "▼") + "" + (pr > 0 ? "long" : "short") + "·prov";
+                // The start time is set only when the provisional direction changes. It is
+                // backdated one minute to the forming bar's opening minute.
+                if (previewDir != pr)
+                {
+                    previewDir = pr;
+                    previewSinceEt = ToEt(Times[bip][0]).AddMinutes(-1);
+                }
+            }
+            // The repaint happens only when the text changes. Errors from the refresh are
+            // swallowed because this runs on every tick.
+            if (now != provisional) { provisional = now; try { ForceRefresh(); } catch { } }
+        }
+
+        // ------------------------------------------------- capas y visibilidad
+        private bool TagVisible(string tag, bool text)
+        {
+            // The analysis layer gates everything, and the labels layer additionally gates text.
+            if (!capaAnalisis) return false;
+            if (text && !capaEtiquetas) return false;
+            // Tag prefixes and exact tags map to their own display switches. Any other tag is
+            // visible by default.
+            if (tag.StartsWith("cnfM", StringComparison.Ordinal)) return MostrarConfirmacion;
+            if (tag.StartsWith("ovrR", StringComparison.Ordinal)) return MostrarSobreextension;
+            if (tag.StartsWith("prpZ", StringComparison.Ordinal)) return MostrarZonaPreparacion;
+            if (tag == "Vw") return MostrarRutaVwap;
+            if (tag == "VwL") return MostrarEtiquetaVwap;
+            if (tag == "TrL" || tag == "TrW" || tag == "TrS") return MostrarEtiquetasTren;
+            return true;
+        }
+
+        /// <summary>
+        /// Each draw action is cached by tag even when hidden, so it can be replayed when layers
+        /// change. A hidden tag also has its existing object removed.
+        /// </summary>
+        private void DPut(string tag, bool text, Action a)
+        {
+            bool vis = TagVisible(tag, text);
+            lock (drawLock) { drawCache[tag] = a; if (text) drawIsText.Add(tag); else drawIsText.Remove(tag); }
+            if (vis) a();
+            else RemoveDrawObject(tag);
+        }
+
+        private void RemoveD(string tag)
+        {
+            // This removes the tag from the cache as well, so a later layer change cannot redraw
+            // it.
+            lock (drawLock) { drawCache.Remove(tag); drawIsText.Remove(tag); }
+            RemoveDrawObject(tag);
+        }
+
+        private void DText(string tag, bool isAuto, string text, DateTime t, double y, int off, Brush b,
+            SimpleFont f, TextAlignment al, Brush ob, Brush ab, int op)
+        { DPut(tag, true, () => Draw.Text(this, tag, isAuto, text, t, y, off, b, f, al, ob, ab, op)); }
+
+        private void DLine(string tag, bool isAuto, DateTime t0, double y0, DateTime t1, double y1, Brush b, DashStyleHelper ds, int w)
+        { DPut(tag, false, () => Draw.Line(this, tag, isAuto, t0, y0, t1, y1, b, ds, w)); }
+
+        private void DRect(string tag, bool isAuto, DateTime t0, double y0, DateTime t1, double y1, Brush b, Brush area, int op)
+        { DPut(tag, false, () => Draw.Rectangle(this, tag, isAuto, t0, y0, t1, y1, b, area, op)); }
+
+        private void DHLine(string tag, double y, Brush b, DashStyleHelper ds, int w)
+        { DPut(tag, false, () => Draw.HorizontalLine(this, tag, y, b, ds, w)); }
+
+        private void DArrowUp(string tag, bool isAuto, DateTime t, double y, Brush b)
+        { DPut(tag, false, () => Draw.ArrowUp(this, tag, isAuto, t, y, b)); }
+
+        private void DArrowDown(string tag, bool isAuto, DateTime t, double y, Brush b)
+        { DPut(tag, false, () => Draw.ArrowDown(this, tag, isAuto, t, y, b)); }
+    }
+}

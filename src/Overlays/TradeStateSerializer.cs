@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
+using VelneFenLib.MCEPro;
+using Trading;
+
+namespace Overlays
+{
+    /// <summary>
+    /// Serializa/deserializa el estado del panel de órdenes a texto plano,
+    /// una entrada por línea con campos separados por tabuladores.
+    /// </summary>
+    public static class TradeStateSerializer
+    {
+        /// <summary>
+        /// Invariant culture on both write and parse keeps the decimal separator stable across
+        /// machine locales, so a file saved under one culture restores under another.
+        /// </summary>
+        private static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
+
+        /// <summary>
+        /// NaN is written as a fixed resource token, which ParseNumber does not read back as a
+        /// number, so a NaN field restores as NaN again.
+        /// </summary>
+        private static string FormatNumber(double value) { return double.IsNaN(value) ? Resources.StringResources.Bfo() : value.ToString(Resources.StringResources.Ll(), Culture); }
+
+        private static double ParseNumber(string text)
+        {
+            double result;
+            // Unparseable text becomes NaN, not zero, so a damaged balance field differs from the
+            // live balance and produces a mismatch note instead of a silent zero.
+            return double.TryParse(text, NumberStyles.Float, Culture, out result) ? result : double.NaN;
+        }
+
+        private static int ParseInt(string text)
+        {
+            int result;
+            // Unparseable text becomes 0; the tick fields below raise that to at least 1.
+            return int.TryParse(text, NumberStyles.Integer, Culture, out result) ? result : 0;
+        }
+
+        public static string Serialize(OrderPanel panel)
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.Append(Resources.StringResources.BYB()).Append(Resources.StringResources.BYb()).Append('\n');
+            sb.Append(Resources.StringResources.BYC()).Append((int)panel.AutoTrade.lpk).Append('\t').Append((int)panel.AutoTrade.lpm).Append('\n');
+            sb.Append(Resources.StringResources.BYc()).Append(panel.Context.lls ? 1 : 0).Append('\n');
+            sb.Append(Resources.StringResources.BYD()).Append(FormatNumber(panel.RiskGuard.mcv)).Append('\t').Append(FormatNumber(panel.RiskGuard.mcw)).Append('\n');
+            sb.Append(Resources.StringResources.BYd()).Append(panel.RiskGuard.B).Append('\t').Append(FormatNumber(panel.RiskGuard.mcz)).Append('\t').Append(panel.RiskGuard.mda ? 1 : 0).Append('\t').Append(FormatNumber(panel.RiskGuard.C)).Append('\n');
+            sb.Append(Resources.StringResources.BYE()).Append(panel.ScaleSettings.UseFixedTarget ? 1 : 0).Append('\t').Append(panel.ScaleSettings.FixedTargetTicks).Append('\t').Append(panel.ScaleSettings.UseLadderTarget ? 1 : 0).Append('\t').Append(panel.ScaleSettings.LadderStepTicks).Append('\t').Append(panel.ScaleSettings.LadderSizeTicks).Append('\n');
+            // The instrument line is written only when candidates exist; on restore it is applied
+            // only while no instrument is selected yet.
+            if (panel.Candidates.Count > 0)
+                sb.Append(Resources.StringResources.BYe()).Append(panel.Settings.A).Append('\n');
+            // Extra auto-trade entries go last; lines with unknown keys are handed back to the
+            // same object on restore.
+            panel.AutoTrade.A(sb);
+            return sb.ToString();
+        }
+
+        public static List<string> ApplyLines(string text, OrderPanel panel)
+        {
+            List<string> messages = new List<string>();
+            if (string.IsNullOrEmpty(text)) return messages;
+
+            // Lines are split on '\n' and a trailing '\r' is trimmed, so text with either line
+            // ending parses the same way.
+            foreach (string rawLine in text.Split('\n'))
+            {
+                string line = rawLine.Trim('\r', '\n');
+                // Lines without the prefix are skipped, as are prefixed lines with fewer than two
+                // fields.
+                if (!line.StartsWith(Resources.StringResources.BYF(), StringComparison.Ordinal)) continue;
+                string[] fields = line.Split('\t');
+                if (fields.Length < 2) continue;
+
+                string key = fields[1];
+                if (key == Resources.StringResources.BYf())
+                {
+                    if (fields.Length >= 3)
+                    {
+                        MpTradeMode mode = (MpTradeMode)ParseInt(fields[2]);
+                        // The saved mode is applied only when it is below the current mode, so
+                        // restoring never raises the trade mode.
+                        if (mode < panel.AutoTrade.lpk)
+                        {
+                            panel.AutoTrade.A(mode, Resources.StringResources.BYI());
+                            messages.Add(Resources.StringResources.BYi() + mode);
+                        }
+                    }
+                }
+                else if (key == Resources.StringResources.BYG())
+                {
+                    if (fields.Length >= 3 && fields[2] == Resources.StringResources.Br())
+                    {
+                        panel.Context.lls = true;
+                        messages.Add(Resources.StringResources.BYG());
+                    }
+                }
+                else if (key == Resources.StringResources.BYg())
+                {
+                    if (fields.Length >= 4)
+                    {
+                        double savedStart = ParseNumber(fields[2]), savedCurrent = ParseNumber(fields[3]);
+                        // Balances are not overwritten; a difference above 1e-9 in either value
+                        // only adds a note with saved and current figures. A NaN saved value
+                        // always makes this comparison true.
+                        if (Math.Abs(savedStart - panel.RiskGuard.mcv) > 1e-9 || Math.Abs(savedCurrent - panel.RiskGuard.mcw) > 1e-9)
+                        {
+                            messages.Add(Resources.StringResources.BYJ() + fields[2] + Resources.StringResources.bi() + fields[3] + Resources.StringResources.bV() + NumberFormat.FormatDecimal(panel.RiskGuard.mcv) + Resources.StringResources.bi() + NumberFormat.FormatDecimal(panel.RiskGuard.mcw));
+                        }
+                    }
+                }
+                else if (key == Resources.StringResources.BLD())
+                {
+                    if (fields.Length >= 5)
+                    {
+                        double price = ParseNumber(fields[3]);
+                        // Any direction token other than the resource value counts as the opposite
+                        // direction (-1).
+                        int direction = fields[4] == Resources.StringResources.Br() ? 1 : -1;
+                        int count = panel.Context.lku.Count;
+                        // The fill price field is optional; older five-field lines pass NaN.
+                        double filledPrice = fields.Length >= 6 ? ParseNumber(fields[5]) : double.NaN;
+                        panel.RiskGuard.A(fields[2], price, direction > 0, count, filledPrice);
+                        messages.Add(Resources.StringResources.BYj() + fields[2] + Resources.StringResources.Bs() + fields[3]);
+                    }
+                }
+                else if (key == Resources.StringResources.BYH())
+                {
+                    if (fields.Length >= 3 && panel.Context.lkt == null)
+                    {
+                        string candidate = fields[2].Trim();
+                        if (panel.SelectCandidate(candidate))
+                            messages.Add(Resources.StringResources.BYK() + candidate);
+                    }
+                }
+                else if (key == Resources.StringResources.BYh())
+                {
+                    if (fields.Length >= 7)
+                    {
+                        panel.ScaleSettings.UseFixedTarget = (fields[2] == Resources.StringResources.Br());
+                        // Tick counts are clamped to at least 1, so 0, negatives or bad text
+                        // restore as 1.
+                        panel.ScaleSettings.FixedTargetTicks = Math.Max(1, ParseInt(fields[3]));
+                        panel.ScaleSettings.UseLadderTarget = (fields[4] == Resources.StringResources.Br());
+                        panel.ScaleSettings.LadderStepTicks = Math.Max(1, ParseInt(fields[5]));
+                        panel.ScaleSettings.LadderSizeTicks = Math.Max(1, ParseInt(fields[6]));
+                    }
+                }
+                else
+                {
+                    panel.AutoTrade.A(fields);
+                }
+            }
+            // Runs once after all lines are applied, including when no line matched.
+            panel.AutoTrade.C();
+            return messages;
+        }
+    }
+}
