@@ -1,0 +1,100 @@
+using System;
+using System.Threading;
+using App.Protection;
+using Licensing;
+using Resources;
+using VelneFenLib;
+
+namespace Trading
+{
+    /// <summary>
+    /// Licence expiry as the order panel, the strategy and the update banner read it, taken from
+    /// the active licence result of Licensing2.LicenseManager.
+    /// </summary>
+    public static class ExpiryCalculator
+    {
+        /// <summary>Null while the licence has not expired; otherwise the text that blocks the action.</summary>
+        public static string GetExpiredMessage()
+        {
+            LicenseRecord record = Licensing2.LicenseManager.GetStatus();
+            if (LicenseReporter.GetLicenseKind(record) != ScLicenseKind.Expired) { return null; }
+            return LicenseReporter.DescribeLicenseNow(record);
+        }
+
+        /// <summary>The trial countdown or the expired notice; the empty text for a full or missing licence.</summary>
+        public static string GetStatusText()
+        {
+            LicenseRecord record = Licensing2.LicenseManager.GetStatus();
+            ScLicenseKind kind = LicenseReporter.GetLicenseKind(record);
+            if (kind == ScLicenseKind.Expired || kind == ScLicenseKind.Trial) { return LicenseReporter.DescribeLicenseNow(record); }
+            return StringResources.B();
+        }
+    }
+
+    /// <summary>
+    /// The add-on's background tick while the Control Center is open: it lets the update manager
+    /// start its automatic check when one is due (the manager's own delays decide when).
+    /// </summary>
+    public static class ExpiryTimer
+    {
+        private static readonly object sync = new object();
+        private static Timer timer;
+
+        public static void Start()
+        {
+            lock (sync)
+            {
+                if (timer != null) { return; }
+                timer = new Timer(Tick, null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
+            }
+        }
+
+        public static void Stop()
+        {
+            lock (sync)
+            {
+                if (timer == null) { return; }
+                timer.Dispose();
+                timer = null;
+            }
+        }
+
+        private static void Tick(object state)
+        {
+            try { UpdateManager.Instance.RunCheckIfDue(DateTime.UtcNow); }
+            catch { }
+        }
+    }
+
+    /// <summary>Refreshes the chart buttons' captions once a second while the add-on runs.</summary>
+    public static class ChartRefreshTimer
+    {
+        private static readonly object sync = new object();
+        private static Timer timer;
+
+        public static void Start()
+        {
+            lock (sync)
+            {
+                if (timer != null) { return; }
+                timer = new Timer(Tick, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+            }
+        }
+
+        public static void Stop()
+        {
+            lock (sync)
+            {
+                if (timer == null) { return; }
+                timer.Dispose();
+                timer = null;
+            }
+        }
+
+        private static void Tick(object state)
+        {
+            try { Analytics.ChartButtons.RefreshButtons(); }
+            catch { }
+        }
+    }
+}

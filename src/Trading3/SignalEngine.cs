@@ -1,0 +1,1 @@
+namespace Trading3 { public sealed class SignalEngine { } }
