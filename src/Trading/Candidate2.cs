@@ -57,7 +57,7 @@ namespace Trading
         /// time.
         /// </summary>
         public bool Inval15MWouldDiffer =>
-            Inval15MTime != DateTime.MinValue && Inval15MClose != ZoneEngine.QuarterHourBucket(Inval15MTime);
+            Inval15MTime != DateTime.MinValue && Inval15MClose != App.Trading.Zones.ZoneEngine.QuarterHourBucket(Inval15MTime);
         /// <summary>
         /// Minutes between invalidation and its recorded close; NaN unless both are set, e.g. 10:07
         /// to 10:15 gives 8.

@@ -291,7 +291,7 @@ namespace Trading
             List<Order2> live = new List<Order2>();
             foreach (Order2 order in Orders)
             {
-                if (order.IsTracked && order.Live)
+                if (order.Enabled && order.Live)
                 {
                     if (route == null || order.Route == route)
                     {
@@ -433,7 +433,7 @@ namespace Trading
 
         public bool Cancel(Order2 order)
         {
-            if (order == null || !order.Live || !order.IsTracked || broker == null)
+            if (order == null || !order.Live || !order.Enabled || broker == null)
             {
                 return false;
             }

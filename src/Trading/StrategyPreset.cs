@@ -158,7 +158,7 @@ namespace Trading
         /// Returns key/value rows for display or logging; doubles use one fixed format and
         /// everything else uses invariant culture, so output does not vary with machine locale.
         /// </summary>
-        public List<string[]> BuildParameterRows(ZoneEngine engine)
+        public List<string[]> BuildParameterRows(App.Trading.Zones.ZoneEngine engine)
         {
             var culture = CultureInfo.InvariantCulture;
             var result = new List<string[]>();
@@ -189,7 +189,7 @@ namespace Trading
             add(StringResources.aJM(), 480);
             // With no engine, the fallback values 2, 0.25 and 500.0 are shown in place of the live
             // engine settings.
-            add(StringResources.aJm(), engine != null ? engine.touchLimit : 2);
+            add(StringResources.aJm(), engine != null ? engine.MaxRetests : 2);
             add(StringResources.aJN(), 0.2);
             add(StringResources.aJn(), 5);
             add(StringResources.aJO(), 30);
@@ -200,8 +200,8 @@ namespace Trading
             add(StringResources.aJq(), 0.3);
             add(StringResources.aJR(), 2.0);
             add(StringResources.aJr(), 2);
-            add(StringResources.ym(), engine != null ? engine.zoneFactor : 0.25);
-            add(StringResources.aJS(), engine != null ? engine.targetDistance : 500.0);
+            add(StringResources.ym(), engine != null ? engine.StopBufferRatio : 0.25);
+            add(StringResources.aJS(), engine != null ? engine.RiskThreshold : 500.0);
             add(StringResources.aJs(), 20.0);
             add(StringResources.aJT(), 2.0);
             add(StringResources.aJu(), 3);

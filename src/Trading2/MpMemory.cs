@@ -45,7 +45,7 @@ namespace Trading2
 
 	/// <summary>Informe de la zona más cercana al precio a partir del motor de zonas.</summary>
 	public sealed class ZoneReporter {
-		public readonly ZoneEngine Engine = new ZoneEngine();
+		public readonly App.Trading.Zones.ZoneEngine Engine = new App.Trading.Zones.ZoneEngine();
 		public ZoneReport Report = new ZoneReport();
 		public int updateCount = 0,  // barras procesadas
 		zoneEventCount = 0;           // eventos de zona contados
@@ -56,23 +56,23 @@ namespace Trading2
 		private string lastPulseId = StringResources.B();
 		private DateTime lastPulseTime = DateTime.MinValue;
 		private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
-		public double Tick { get { return Engine.zoneFactor; } set { Engine.zoneFactor = value; } }
+		public double Tick { get { return Engine.StopBufferRatio; } set { Engine.StopBufferRatio = value; } }
 
 		public void Update(DateTime time, double open, double high, double low, double close, double volume) {
-			List<ZoneRecord> records;
+			List<App.Trading.Zones.ZoneRecord> records;
 			// An engine exception is swallowed as an empty record list. The bar is still counted
 			// and the report is still rebuilt.
-			try { records = Engine.OnBar(time, open, high, low, close, volume); } catch { records = new List<ZoneRecord>(); }
+			try { records = Engine.ProcessBar(time, open, high, low, close, volume); } catch { records = new List<App.Trading.Zones.ZoneRecord>(); }
 			updateCount++;
-			foreach (ZoneRecord record in records) {
+			foreach (App.Trading.Zones.ZoneRecord record in records) {
 				// Records without a zone id cannot be keyed and are skipped.
 				if (string.IsNullOrEmpty(record.InstitutionalZoneId)) continue;
-				typeById[record.InstitutionalZoneId] = record.RecordType; timeById[record.InstitutionalZoneId] = record.Time;
+				typeById[record.InstitutionalZoneId] = record.Type; timeById[record.InstitutionalZoneId] = record.Time;
 				if (!string.IsNullOrEmpty(record.Step)) stepById[record.InstitutionalZoneId] = record.Step;
 				if (!string.IsNullOrEmpty(record.IZBlockedReason)) blockedById[record.InstitutionalZoneId] = record.IZBlockedReason;
-				if (record.RecordType == StringResources.ajv()) zoneEventCount++;
+				if (record.Type == StringResources.ajv()) zoneEventCount++;
 				// último pulso: zona y hora del evento
-				if (record.RecordType == StringResources.akT() || record.RecordType == StringResources.aKd() || record.RecordType == StringResources.aKj()) { lastPulseId = record.InstitutionalZoneId; lastPulseTime = record.Time; }
+				if (record.Type == StringResources.akT() || record.Type == StringResources.aKd() || record.Type == StringResources.aKj()) { lastPulseId = record.InstitutionalZoneId; lastPulseTime = record.Time; }
 			}
 			Report = BuildReport(time, close);
 		}
@@ -101,60 +101,60 @@ namespace Trading2
 		}
 
 		private ZoneReport BuildReport(DateTime time, double price) {
-			ZoneReport report = new ZoneReport { HasZone = !double.IsNaN(Engine.Atr15) };
+			ZoneReport report = new ZoneReport { HasZone = !double.IsNaN(Engine.BarAtr) };
 			if (!report.HasZone) { report.WarningText = StringResources.amr(); report.FooterText = StringResources.bNL(); return report; }
-			Candidate2 nearest = null;
+			App.Trading.Zones.ZoneSnapshot nearest = null;
 			double bestScore = double.MaxValue;
-			foreach (Candidate2 zone in Engine.Zones) if (!zone.Dead) {
+			foreach (App.Trading.Zones.ZoneSnapshot zone in Engine.Zones) if (!zone.Dead) {
 				// Stages 2 to 6 and stage 10 count as amp zones, the same test used for isAmp.
-				bool amp = (zone.StageIndex >= 2 && zone.StageIndex <= 6) || zone.StageIndex == 10;
+				bool amp = (zone.Grade >= 2 && zone.Grade <= 6) || zone.Grade == 10;
 				// Distance is zero when price sits between stop and entry. With entry 100 and stop
 				// 95, a price of 103 gives 3 and a price of 93 gives 2.
-				double distance = price > zone.EntryPrice2 ? price - zone.EntryPrice2 : (price < zone.StopPrice2 ? zone.StopPrice2 - price : 0.0);
+				double distance = price > zone.Upper ? price - zone.Upper : (price < zone.Lower ? zone.Lower - price : 0.0);
 				// Amp zones score near -1e9, so any amp zone beats every non-amp zone. Among amp
 				// zones the most recent EntryTime gives the smallest score.
-				double score = amp ? (-1e9 + (time - zone.EntryTime).TotalMinutes) : distance;
+				double score = amp ? (-1e9 + (time - zone.Anchor).TotalMinutes) : distance;
 				// On a tie the first zone in Engine.Zones is kept.
 				if (nearest == null || score < bestScore) { nearest = zone; bestScore = score; }
 			}
 			if (nearest == null) {
 				report.WarningText = StringResources.amr();
-				Candidate2 pulse = null;
+				App.Trading.Zones.ZoneSnapshot pulse = null;
 				// If several zones share the pulse id, the last one wins.
-				foreach (Candidate2 zone in Engine.Zones) if (zone.Label2 == lastPulseId) pulse = zone;
+				foreach (App.Trading.Zones.ZoneSnapshot zone in Engine.Zones) if (zone.Note == lastPulseId) pulse = zone;
 				// The pulse text is shown only within 60 minutes of the pulse.
-				report.FooterText = (pulse != null && (time - lastPulseTime).TotalMinutes <= 60.0) ? StringResources.bNM() + (pulse.Side > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.bNm() + FormatTime(lastPulseTime) + StringResources.iv() + FormatReason(pulse.DetailText) : StringResources.bNl();
+				report.FooterText = (pulse != null && (time - lastPulseTime).TotalMinutes <= 60.0) ? StringResources.bNM() + (pulse.Touches > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.bNm() + FormatTime(lastPulseTime) + StringResources.iv() + FormatReason(pulse.Summary) : StringResources.bNl();
 				report.Headline = StringResources.It(); report.Status = StringResources.It(); report.Detail = StringResources.It(); report.Advice = StringResources.It(); report.Note = StringResources.It(); report.Alert = StringResources.It();
 				return report;
 			}
 			report.IsActive = true;
-			report.ZoneKind = nearest.Side;
-			report.UpperBound = nearest.EntryPrice2;
-			report.LowerBound = nearest.StopPrice2;
+			report.ZoneKind = nearest.Touches;
+			report.UpperBound = nearest.Upper;
+			report.LowerBound = nearest.Lower;
 			report.Quality = nearest.Quality;
-			report.Headline = nearest.Key + StringResources.Bs() + (nearest.Side > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.Bs() + FormatPrice(nearest.StopPrice2) + StringResources.dr() + FormatPrice(nearest.EntryPrice2) + StringResources.bNN() + nearest.Quality + StringResources.a() + ZoneEngine.SideLabel(nearest.StageIndex);
-			report.Status = nearest.HasFvg ? (nearest.HasLargeFvg ? StringResources.bNn() : StringResources.aVK()) : StringResources.dQ();
-			report.Detail = nearest.StageNo == 0 ? StringResources.bNo() : (nearest.StageNo == 1 ? StringResources.bHQ() + FormatTime(nearest.ConfirmTime) : StringResources.aoB() + nearest.StageNo.ToString(Invariant) + StringResources.bNO() + FormatTime(nearest.EntryTime) + StringResources.aN());
-			string step = GetStep(nearest.Label2);
+			report.Headline = nearest.Code + StringResources.Bs() + (nearest.Touches > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.Bs() + FormatPrice(nearest.Lower) + StringResources.dr() + FormatPrice(nearest.Upper) + StringResources.bNN() + nearest.Quality + StringResources.a() + App.Trading.Zones.ZoneEngine.SideLabel(nearest.Grade);
+			report.Status = nearest.HasFvg ? (nearest.HasStrongFvg ? StringResources.bNn() : StringResources.aVK()) : StringResources.dQ();
+			report.Detail = nearest.Phase == 0 ? StringResources.bNo() : (nearest.Phase == 1 ? StringResources.bHQ() + FormatTime(nearest.ConfirmedAt) : StringResources.aoB() + nearest.Phase.ToString(Invariant) + StringResources.bNO() + FormatTime(nearest.Anchor) + StringResources.aN());
+			string step = GetStep(nearest.Note);
 			int priority = ActionPriority(step);
-			bool isAmp = (nearest.StageIndex >= 2 && nearest.StageIndex <= 6) || nearest.StageIndex == 10;
+			bool isAmp = (nearest.Grade >= 2 && nearest.Grade <= 6) || nearest.Grade == 10;
 			// Advice changes once the last step's priority reaches 4; unknown steps have priority
 			// 0.
 			report.Advice = isAmp ? (priority >= 4 ? StringResources.aVK() : StringResources.bNP()) : StringResources.It();
-			report.Note = (nearest.CommentText.Length > 0 ? nearest.CommentText + StringResources.bNp() : StringResources.B()) + (isAmp ? (nearest.CommentText.Length > 0 ? StringResources.a() : StringResources.B()) + (priority >= 6 ? StringResources.bNq() : StringResources.bNQ()) : StringResources.B());
+			report.Note = (nearest.Comment.Length > 0 ? nearest.Comment + StringResources.bNp() : StringResources.B()) + (isAmp ? (nearest.Comment.Length > 0 ? StringResources.a() : StringResources.B()) + (priority >= 6 ? StringResources.bNq() : StringResources.bNQ()) : StringResources.B());
 			if (report.Note.Length == 0) report.Note = StringResources.It();
 			string recordType;
-			typeById.TryGetValue(nearest.Label2, out recordType);
+			typeById.TryGetValue(nearest.Note, out recordType);
 			string blockedReason;
-			blockedById.TryGetValue(nearest.Label2, out blockedReason);
+			blockedById.TryGetValue(nearest.Note, out blockedReason);
 			DateTime eventTime;
-			timeById.TryGetValue(nearest.Label2, out eventTime);
+			timeById.TryGetValue(nearest.Note, out eventTime);
 			// Events count as recent for 15 minutes. A zone with no record reads as MinValue and
 			// is never recent.
 			bool recent = eventTime != DateTime.MinValue && (time - eventTime).TotalMinutes <= 15.0;
 			if (recordType == StringResources.ajv() && recent) {
 				report.Alert = StringResources.bNR() + FormatTime(eventTime);
-				report.WarningText = (nearest.Side > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.bNr();
+				report.WarningText = (nearest.Touches > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.bNr();
 				report.FooterText = StringResources.B();
 			} else if (recordType != null && recordType.StartsWith(StringResources.mz(), StringComparison.Ordinal) && recent) {
 				report.Alert = StringResources.bNS() + FormatTime(eventTime);
@@ -169,7 +169,7 @@ namespace Trading2
 				report.WarningText = StringResources.amr();
 				// The footer is chosen in order: stage index 0, then stage number 0, then non-amp,
 				// then priority below 4, below 6, or 6 and up.
-				report.FooterText = nearest.StageIndex == 0 ? StringResources.bNv() : (nearest.StageNo == 0 ? StringResources.bNV() : (!isAmp ? StringResources.bNu() : (priority < 4 ? StringResources.bNU() : (priority < 6 ? StringResources.bNt() : StringResources.bNT()))));
+				report.FooterText = nearest.Grade == 0 ? StringResources.bNv() : (nearest.Phase == 0 ? StringResources.bNV() : (!isAmp ? StringResources.bNu() : (priority < 4 ? StringResources.bNU() : (priority < 6 ? StringResources.bNt() : StringResources.bNT()))));
 			}
 			return report;
 		}

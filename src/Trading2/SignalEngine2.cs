@@ -137,7 +137,7 @@ namespace Trading2
         {
             EntryPolicy rule = GetRule(code, capa);
             DecisionRecord result = RunDecision(rule, setup, CurrentTime, 0, null);
-            string detail = result.Codes + (result.A().Length > 0 ? StringResources.aM() + result.A() + StringResources.aN() : StringResources.B()) + (result.Obstacle.Length > 0 ? StringResources.bSo() + result.Obstacle : StringResources.B());
+            string detail = result.Codes + (result.TopReasons().Length > 0 ? StringResources.aM() + result.TopReasons() + StringResources.aN() : StringResources.B()) + (result.Obstacle.Length > 0 ? StringResources.bSo() + result.Obstacle : StringResources.B());
             if (result.Decision == ScCtx2Dec.ENTRAR)
             {
                 EnterCount++;

@@ -48,7 +48,7 @@ namespace Trading3
 			// Only starts when the signal or a valid momentum direction opposes Side, and the
 			// market is stretched or structurally extended.
 			bool opposing = signalSide == -Side
-				|| (context.Momentum != null && context.Momentum.SecondaryAnalysis.IsValid && context.Momentum.SecondaryAnalysis.Direction == -Side);
+				|| (context.Momentum != null && context.Momentum.SecondaryAnalysis.IsReady && context.Momentum.SecondaryAnalysis.Bias == -Side);
 
 			// The stretch from Poc is measured in slip units. It only counts while the context is
 			// active.

@@ -21,7 +21,7 @@ namespace Trading3
         public MpPerfilAmbito ProfileScope;
         public MpAnclajeVwap AnchorMode;
         public OpeningRangeTracker SecondaryAnchor;
-        public SetupDetector OutcomeModel = new SetupDetector();
+        public global::App.Protection.SetupDetector OutcomeModel = new global::App.Protection.SetupDetector();
 
         private MarketStateEngine oneMinuteEngine;
         private MarketStateEngine threeMinuteEngine;
@@ -191,7 +191,7 @@ namespace Trading3
             {
                 snapshot.DeviationFromMean = (state.EntryPrice - snapshot.SmoothedMean) / atr;
                 // Deviation within a quarter ATR of VWAP counts as neutral.
-                snapshot.DeviationSign = snapshot.DeviationFromMean >= 0.25 ? 1 : snapshot.DeviationFromMean <= -0.25 ? -1 : 0;
+                snapshot.MeanState = snapshot.DeviationFromMean >= 0.25 ? 1 : snapshot.DeviationFromMean <= -0.25 ? -1 : 0;
             }
             window.IsActive = snapshot.IsTrendActive;
             window.Weight = snapshot.SmoothedMean;
@@ -326,7 +326,7 @@ namespace Trading3
             PocketState pocket = new PocketState
             {
                 Execution = state,
-                Bar = window,
+                CurrentBar = window,
                 PreviousBar = hasPreviousWindow ? previousWindow : window,
                 EntryTime = state.EntryDate,
                 Range = confluence,
@@ -335,11 +335,11 @@ namespace Trading3
                 Quote = zones,
                 StopLoss = oneMinuteEngine.Atr.Value,
                 TakeProfit = threeMinuteEngine.Atr.Value,
-                OpenPrice = threeMinuteEngine.Ema.DistanceFrom(window.Quaternary),
+                OpenPrice = threeMinuteEngine.Ema.Update(window.Quaternary),
                 Signals = threeMinuteEngine.TrendEngine.Swings,
                 PendingSignals = fifteenMinuteEngine.TrendEngine.Swings,
                 PositionSize = sessionWeight,
-                SessionPhase = sessionPhase,
+                ZoneCount = sessionPhase,
                 Flow = train,
                 IsOpen = pressureTracker.IsTouchingZone,
                 Note = pressureTracker.StatusText,
@@ -355,7 +355,7 @@ namespace Trading3
                 IsFilled = volumeProfile.hasPoc,
                 IsClosed = pocDetector.IsInZone,
                 IsReversed = pocDetector.HasMajority,
-                Headline = pocDetector.Headline,
+                TitleText = pocDetector.Headline,
                 HeaderText = pocDetector.Summary,
                 TimeText = volumeProfile.FormatRange(CultureInfo.InvariantCulture),
                 PocState = pocDetector.State,
@@ -363,7 +363,7 @@ namespace Trading3
                 IsPaused = pocDetector.HasMomentum,
                 Score = trendMeter.Value,
                 IsLong = trendMeter.IsAligned,
-                TrendText = trendMeter.TrendText,
+                BodyText = trendMeter.TrendText,
                 FooterText = trendMeter.SignalText
             };
             ExecutionInfo signal = signalEngine.Evaluate(pocket);

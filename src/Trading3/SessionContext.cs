@@ -31,7 +31,7 @@ namespace Trading3
         public TrainInfo Sessions;
         public SessionState Signal;
         public SessionState PreviousSignal;
-        public SetupDetector Calendar;
+        public global::App.Protection.SetupDetector Calendar;
 
         public string Note = Resources.StringResources.B();
         public string Tag = Resources.StringResources.B();

@@ -97,10 +97,10 @@ namespace Trading3 {
                 && ohlcContext.Context.State != VelneFenLib.MpStructState.PrimeraRuptura
                 && ohlcContext.Context.State != VelneFenLib.MpStructState.RupturaEnFormacion)
                 bias = ohlcContext.Context.Direction;
-            else if (ohlcContext.Momentum != null && ohlcContext.Momentum.SecondaryAnalysis.IsConfirmed && ohlcContext.Momentum.SecondaryAnalysis.Probability >= 0.5)
-                bias = ohlcContext.Momentum.SecondaryAnalysis.Direction;
+            else if (ohlcContext.Momentum != null && ohlcContext.Momentum.SecondaryAnalysis.IsReady && ohlcContext.Momentum.SecondaryAnalysis.Strength >= 0.5)
+                bias = ohlcContext.Momentum.SecondaryAnalysis.Bias;
             // Se anula si el analisis principal confirma la direccion contraria
-            if (bias != 0 && ohlcContext.Momentum != null && ohlcContext.Momentum.PrimaryAnalysis.IsConfirmed && ohlcContext.Momentum.PrimaryAnalysis.Direction == -bias && ohlcContext.Momentum.PrimaryAnalysis.Probability >= 0.6)
+            if (bias != 0 && ohlcContext.Momentum != null && ohlcContext.Momentum.PrimaryAnalysis.IsReady && ohlcContext.Momentum.PrimaryAnalysis.Bias == -bias && ohlcContext.Momentum.PrimaryAnalysis.Strength >= 0.6)
                 bias = 0;
             return bias;
         }
@@ -120,7 +120,7 @@ namespace Trading3 {
                 return StringResources.Mm() + ohlcContext.Context.Summary.ToLowerInvariant() + StringResources.aN();
             // A confirmed opposing primary analysis with probability 0.6 or higher vetoes the
             // event. This matches the bias cancel rule in GetBiasDirection.
-            if (ohlcContext.Momentum != null && ohlcContext.Momentum.PrimaryAnalysis.IsConfirmed && ohlcContext.Momentum.PrimaryAnalysis.Direction == -direction && ohlcContext.Momentum.PrimaryAnalysis.Probability >= 0.6)
+            if (ohlcContext.Momentum != null && ohlcContext.Momentum.PrimaryAnalysis.IsReady && ohlcContext.Momentum.PrimaryAnalysis.Bias == -direction && ohlcContext.Momentum.PrimaryAnalysis.Strength >= 0.6)
                 return StringResources.MN();
             // A NaN level skips the distance check.
             if (!double.IsNaN(level) && Math.Abs(ohlcContext.Ceiling - level) > this.ToleranceMultiplier * slippage)

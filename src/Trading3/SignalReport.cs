@@ -394,7 +394,7 @@ namespace Trading3
             report.Window = exec.Sequence;
             report.LegendNames = new[] { StringResources.Iz(), StringResources.iA(), StringResources.ia(), StringResources.iB() };
             report.LegendValues = new[] { exec.ClientId, exec.Venue, exec.Route, exec.Reference };
-            report.LegendCounts = new[] { exec.Priority, exec.Quantity, exec.dpi, exec.ErrorCode };
+            report.LegendCounts = new[] { exec.Priority, exec.Quantity, exec.Counter, exec.ErrorCode };
             report.ExecState = exec.Mode;
             report.ExecDepth = exec.OrderCount;
             report.Caption = exec.Account;
@@ -554,7 +554,7 @@ namespace Trading3
 
                     if (secondaryEngine.LastAnalysis.TrendSnapshot != null)
                     {
-                        notes.Add(StringResources.iy() + secondaryEngine.LastAnalysis.TrendSnapshot.dfk);
+                        notes.Add(StringResources.iy() + secondaryEngine.LastAnalysis.TrendSnapshot.Text);
                     }
 
                     if (position != null)

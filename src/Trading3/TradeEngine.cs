@@ -271,16 +271,16 @@ namespace Trading3
             System.Action<double, string> addReason = (points, reason) => { score += points; setup.Notes.Add((points >= 0 ? StringResources.HK() : StringResources.B()) + points.ToString(StringResources.BR(), System.Globalization.CultureInfo.InvariantCulture) + StringResources.Bs() + reason); };
             // A zero structure direction means no opinion and adds nothing. An opposite structure
             // is penalised only when it is not in one of the two breakout-forming states.
-            if (context.Context != null && context.Context.dyg != 0)
+            if (context.Context != null && context.Context.Direction != 0)
             {
-                if (context.Context.dyg == direction) { addReason(15, StringResources.NI()); }
-                else if (context.Context.dyf != MpStructState.PrimeraRuptura && context.Context.dyf != MpStructState.RupturaEnFormacion)
+                if (context.Context.Direction == direction) { addReason(15, StringResources.NI()); }
+                else if (context.Context.State != MpStructState.PrimeraRuptura && context.Context.State != MpStructState.RupturaEnFormacion)
                 { addReason(-20, StringResources.Ni()); }
             }
-            if (context.Momentum != null && context.Momentum.A != null && context.Momentum.A.dka && context.Momentum.A.B != 0)
+            if (context.Momentum != null && context.Momentum.PrimaryAnalysis != null && context.Momentum.PrimaryAnalysis.IsReady && context.Momentum.PrimaryAnalysis.Bias != 0)
             {
-                if (context.Momentum.A.B == direction) { addReason(10, StringResources.NJ()); }
-                else if (context.Momentum.A.dkc >= 0.5) { addReason(-15, StringResources.Nj()); }
+                if (context.Momentum.PrimaryAnalysis.Bias == direction) { addReason(10, StringResources.NJ()); }
+                else if (context.Momentum.PrimaryAnalysis.Strength >= 0.5) { addReason(-15, StringResources.Nj()); }
             }
             if (context.IsActive && !double.IsNaN(context.Poc))
             {
@@ -461,7 +461,7 @@ namespace Trading3
             // risk distance above the stop.
             if (ScaleMode == MpScaleMode.PromediacionControlada)
             {
-                if (context.Context != null && context.Context.dyg == -trade.Side && context.Context.dyf == MpStructState.CambioConfirmado)
+                if (context.Context != null && context.Context.Direction == -trade.Side && context.Context.State == MpStructState.CambioConfirmado)
                 {
                     return StringResources.ne();
                 }
@@ -598,7 +598,7 @@ namespace Trading3
             System.Collections.Generic.List<string> parts = new System.Collections.Generic.List<string>();
             for (int index = 0; index < 4; index++)
             {
-                MarketSnapshot snapshot = context.Instrument.cvi[index];
+                MarketSnapshot snapshot = context.Instrument.Snapshots[index];
                 if (snapshot != null)
                 {
                     if (!snapshot.HasEnoughHistory) { parts.Add(snapshot.SeriesName + StringResources.OB()); }
@@ -1495,12 +1495,12 @@ namespace Trading3
                 string structures = SummarizeStructures(context);
                 // The bypass is allowed only when the primary series has enough history and is not
                 // flagged, or when it is absent.
-                bool bypassable = context.Instrument == null || context.Instrument.cvi[0] == null || context.Instrument.cvi[0].HasEnoughHistory && !context.Instrument.cvi[0].IsFlagged;
+                bool bypassable = context.Instrument == null || context.Instrument.Snapshots[0] == null || context.Instrument.Snapshots[0].HasEnoughHistory && !context.Instrument.Snapshots[0].IsFlagged;
                 if (!AllowUnconfirmedBypass || !bypassable)
                 {
                     return StringResources.PO() + (structures.Length > 0 ? structures : StringResources.Po());
                 }
-                StructureNote = StringResources.PP() + (context.Instrument != null && context.Instrument.cvi[0] != null ? context.Instrument.cvi[0].SeriesName : StringResources.CF()) + StringResources.Pp() + structures;
+                StructureNote = StringResources.PP() + (context.Instrument != null && context.Instrument.Snapshots[0] != null ? context.Instrument.Snapshots[0].SeriesName : StringResources.CF()) + StringResources.Pp() + structures;
             }
             // News checks run only when both the news mode and the volatility mode are enabled.
             bool newsActive = NewsMode != MpNewsModo.Desactivado && VolatilityMode != MpVolMode.Off;
@@ -1543,7 +1543,7 @@ namespace Trading3
                 // are on.
                 if (newsActive)
                 {
-                    bool freshSwing = context.Context != null && context.Context.dyn.Exists(IsFreshSwing);
+                    bool freshSwing = context.Context != null && context.Context.Points.Exists(IsFreshSwing);
                     if (!freshSwing)
                     {
                         return StringResources.Pr();
@@ -1570,7 +1570,7 @@ namespace Trading3
             double price = context.Ceiling;
             // "Early" means within 30 minutes of the signal time, or, without one, before
             // ExpiresAt's time of day plus 30 minutes.
-            bool early = context.Signal != null && context.Signal.ebw != DateTime.MinValue ? (context.CurrentTime - context.Signal.ebw).TotalMinutes < 30 : context.CurrentTime.TimeOfDay < context.ExpiresAt.TimeOfDay.Add(TimeSpan.FromMinutes(30));
+            bool early = context.Signal != null && context.Signal.CloseTime != DateTime.MinValue ? (context.CurrentTime - context.Signal.CloseTime).TotalMinutes < 30 : context.CurrentTime.TimeOfDay < context.ExpiresAt.TimeOfDay.Add(TimeSpan.FromMinutes(30));
             double reference = early && context.IsHalted ? context.Bid : context.Poc;
             bool hasReference = early ? context.IsHalted || context.IsActive : context.IsActive;
             if (!hasReference)
@@ -1612,11 +1612,11 @@ namespace Trading3
                     return StringResources.PU() + (context.PocState == MpPocState.Perdido ? StringResources.PV() : StringResources.Pu()) + StringResources.id();
                 }
             }
-            if (Setups.RequireStructureCheck && context.Context != null && !context.Context.A(direction))
+            if (Setups.RequireStructureCheck && context.Context != null && !context.Context.IsActiveFor(direction))
             {
-                return StringResources.Mm() + context.Context.dyo.ToLowerInvariant() + StringResources.aN();
+                return StringResources.Mm() + context.Context.Summary.ToLowerInvariant() + StringResources.aN();
             }
-            if (context.Momentum != null && context.Momentum.A.dka && context.Momentum.A.B == -direction && context.Momentum.A.dkc >= 0.6)
+            if (context.Momentum != null && context.Momentum.PrimaryAnalysis.IsReady && context.Momentum.PrimaryAnalysis.Bias == -direction && context.Momentum.PrimaryAnalysis.Strength >= 0.6)
             {
                 return StringResources.MN();
             }
@@ -1625,7 +1625,7 @@ namespace Trading3
             {
                 return StringResources.Pv() + (direction > 0 ? StringResources.jO() : StringResources.jn());
             }
-            if (context.Signal != null && !double.IsNaN(context.Signal.C) && Math.Abs(price - context.Signal.C) > 1.2 * range)
+            if (context.Signal != null && !double.IsNaN(context.Signal.OpenPrice) && Math.Abs(price - context.Signal.OpenPrice) > 1.2 * range)
             {
                 return StringResources.Mn();
             }
@@ -1662,8 +1662,8 @@ namespace Trading3
                 SessionOptions excursion = ActiveExcursions[index];
                 // Excursions are measured in R using the bar extremes. Example: entry 100, risk 5,
                 // bar high 110 gives 2 R favourable for a long.
-                double favorable = (excursion.RetryCount > 0 ? context.CurrentBar.dcp - excursion.Speed : excursion.Speed - context.CurrentBar.B) / excursion.Drag;
-                double adverse = (excursion.RetryCount > 0 ? excursion.Speed - context.CurrentBar.B : context.CurrentBar.dcp - excursion.Speed) / excursion.Drag;
+                double favorable = (excursion.RetryCount > 0 ? context.CurrentBar.Secondary - excursion.Speed : excursion.Speed - context.CurrentBar.Tertiary) / excursion.Drag;
+                double adverse = (excursion.RetryCount > 0 ? excursion.Speed - context.CurrentBar.Tertiary : context.CurrentBar.Secondary - excursion.Speed) / excursion.Drag;
                 // The threshold is just under 1 so rounding does not hide a stop touch at exactly
                 // 1 R.
                 bool stopped = adverse >= 0.999999999;
