@@ -1,0 +1,111 @@
+// Stand-in for the host platform (NinjaTrader 8): only what the suite calls, no trading venue: orders are handed to the account, never filled here.
+using System;
+using System.Collections.Generic;
+using NinjaTrader.Cbi;
+using NinjaTrader.Data;
+
+namespace NinjaTrader.NinjaScript
+{
+	public enum EntryHandling { AllEntries, UniqueEntries }
+	public enum StartBehavior { AdoptAccountPosition, ImmediatelySubmit, WaitUntilFlat, WaitUntilFlatSynchronizeAccount }
+	public enum RealtimeErrorHandling { IgnoreAllErrors, StopCancelClose, StopCancelCloseIgnoreRejects }
+	public enum StopTargetHandling { ByStrategyPosition, PerEntryExecution }
+	public enum OrderFillResolution { Standard, High }
+}
+
+namespace NinjaTrader.NinjaScript.Strategies
+{
+	/// <summary>The base of the strategies. Order methods build the order and hand it to the strategy's account.</summary>
+	public class Strategy : NinjaScriptBase
+	{
+		public Account Account { get; set; }
+		public Position Position { get { return Positions.Length > 0 ? Positions[0] : null; } }
+		public Position[] Positions
+		{
+			get
+			{
+				Bars[] bars = BarsArray;
+				while (positions.Count < bars.Length) positions.Add(new Position { MarketPosition = MarketPosition.Flat });
+				for (int i = 0; i < bars.Length; i++) positions[i].Instrument = bars[i].Instrument;
+				return positions.ToArray();
+			}
+		}
+		private readonly List<Position> positions = new List<Position>();
+
+		public EntryHandling EntryHandling { get; set; }
+		public int EntriesPerDirection { get; set; } = 1;
+		public bool IsExitOnSessionCloseStrategy { get; set; }
+		public int ExitOnSessionCloseSeconds { get; set; }
+		public bool IsFillLimitOnTouch { get; set; }
+		public OrderFillResolution OrderFillResolution { get; set; }
+		public int Slippage { get; set; }
+		public StartBehavior StartBehavior { get; set; }
+		public TimeInForce TimeInForce { get; set; }
+		public bool TraceOrders { get; set; }
+		public RealtimeErrorHandling RealtimeErrorHandling { get; set; }
+		public StopTargetHandling StopTargetHandling { get; set; }
+		public int BarsRequiredToTrade { get; set; }
+		public bool IsInstantiatedOnEachOptimizationIteration { get; set; }
+
+		/// <summary>Stop-loss and profit-target prices set per entry signal.</summary>
+		public Dictionary<string, double> StopLosses { get; } = new Dictionary<string, double>();
+		public Dictionary<string, double> ProfitTargets { get; } = new Dictionary<string, double>();
+
+		protected virtual void OnOrderUpdate(Order order, double limitPrice, double stopPrice, int quantity, int filled, double averageFillPrice,
+			OrderState orderState, DateTime time, ErrorCode error, string nativeError) { }
+		protected virtual void OnExecutionUpdate(Execution execution, string executionId, double price, int quantity, MarketPosition marketPosition,
+			string orderId, DateTime time) { }
+		protected virtual void OnPositionUpdate(Position position, double averagePrice, int quantity, MarketPosition marketPosition) { }
+
+		private Order Place(int bip, OrderAction action, OrderType type, int quantity, double limitPrice, string signalName, string fromEntrySignal)
+		{
+			Bars[] bars = BarsArray;
+			Instrument instrument = bip >= 0 && bip < bars.Length ? bars[bip].Instrument : Instrument;
+			Order order = new Order
+			{
+				Account = Account, Instrument = instrument, OrderAction = action, OrderType = type, OrderEntry = OrderEntry.Automated,
+				TimeInForce = TimeInForce, Quantity = quantity, LimitPrice = limitPrice, Name = signalName ?? string.Empty,
+				FromEntrySignal = fromEntrySignal ?? string.Empty, OrderState = OrderState.Initialized, Time = DateTime.Now, Id = Order.NextId()
+			};
+			if (Account != null) Account.Submit(new[] { order });
+			else order.OrderState = OrderState.Submitted;
+			OnOrderUpdate(order, order.LimitPrice, order.StopPrice, order.Quantity, order.Filled, order.AverageFillPrice, order.OrderState, order.Time, ErrorCode.NoError, string.Empty);
+			return order;
+		}
+
+		public Order EnterLong(int barsInProgressIndex, int quantity, string signalName)
+		{ return Place(barsInProgressIndex, OrderAction.Buy, OrderType.Market, quantity, 0, signalName, null); }
+
+		public Order EnterShort(int barsInProgressIndex, int quantity, string signalName)
+		{ return Place(barsInProgressIndex, OrderAction.SellShort, OrderType.Market, quantity, 0, signalName, null); }
+
+		public Order EnterLongLimit(int barsInProgressIndex, bool isLiveUntilCancelled, int quantity, double limitPrice, string signalName)
+		{ return Place(barsInProgressIndex, OrderAction.Buy, OrderType.Limit, quantity, limitPrice, signalName, null); }
+
+		public Order EnterShortLimit(int barsInProgressIndex, bool isLiveUntilCancelled, int quantity, double limitPrice, string signalName)
+		{ return Place(barsInProgressIndex, OrderAction.SellShort, OrderType.Limit, quantity, limitPrice, signalName, null); }
+
+		public Order ExitLong(int barsInProgressIndex, int quantity, string signalName, string fromEntrySignal)
+		{ return Place(barsInProgressIndex, OrderAction.Sell, OrderType.Market, quantity, 0, signalName, fromEntrySignal); }
+
+		public Order ExitShort(int barsInProgressIndex, int quantity, string signalName, string fromEntrySignal)
+		{ return Place(barsInProgressIndex, OrderAction.BuyToCover, OrderType.Market, quantity, 0, signalName, fromEntrySignal); }
+
+		public void CancelOrder(Order order)
+		{
+			if (order == null) return;
+			if (order.Account != null) order.Account.Cancel(new[] { order });
+			else order.OrderState = OrderState.Cancelled;
+		}
+
+		public void SetStopLoss(string fromEntrySignal, CalculationMode mode, double value, bool isSimulatedStop)
+		{
+			StopLosses[fromEntrySignal ?? string.Empty] = value;
+		}
+
+		public void SetProfitTarget(string fromEntrySignal, CalculationMode mode, double value)
+		{
+			ProfitTargets[fromEntrySignal ?? string.Empty] = value;
+		}
+	}
+}
