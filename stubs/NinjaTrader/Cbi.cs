@@ -14,6 +14,7 @@ namespace NinjaTrader.Cbi
 	public enum ConnectionStatus { Connected, Connecting, ConnectionLost, Disconnected, Disconnecting }
 	public enum Currency { UsDollar }
 	public enum CalculationMode { Currency, Percent, Price, Ticks }
+	public enum PerformanceUnit { Currency, Percent, Pips, Points, Ticks }
 	public enum InstrumentType { Future }
 	public enum AccountItem { AMExcessIntradayMargin, BuyingPower, CashValue, ExcessIntradayMargin, GrossRealizedProfitLoss, NetLiquidation, RealizedProfitLoss, TotalCashBalance, UnrealizedProfitLoss }
 
@@ -176,6 +177,21 @@ namespace NinjaTrader.Cbi
 		public MarketPosition MarketPosition { get; set; }
 		public int Quantity { get; set; }
 		public double AveragePrice { get; set; }
+
+		/// <summary>The open profit at the given price, from the position's own average price and quantity.</summary>
+		public double GetUnrealizedProfitLoss(PerformanceUnit unit, double price)
+		{
+			if (MarketPosition == MarketPosition.Flat || Quantity == 0) return 0;
+			double points = (price - AveragePrice) * (MarketPosition == MarketPosition.Long ? 1 : -1);
+			MasterInstrument m = Instrument != null ? Instrument.MasterInstrument : null;
+			switch (unit)
+			{
+				case PerformanceUnit.Currency: return points * Quantity * (m != null ? m.PointValue : 1);
+				case PerformanceUnit.Percent: return AveragePrice == 0 ? 0 : points / AveragePrice;
+				case PerformanceUnit.Ticks: return m != null && m.TickSize > 0 ? points / m.TickSize : points;
+				default: return points;
+			}
+		}
 	}
 
 	public class Execution
@@ -195,12 +211,16 @@ namespace NinjaTrader.Cbi
 
 	public class MasterInstrument
 	{
+		/// <summary>The master instruments handed to the stand-in; lock Sync while reading.</summary>
+		public static List<MasterInstrument> All { get; } = new List<MasterInstrument>();
+		public static object Sync { get; } = new object();
+
 		public string Name { get; set; } = string.Empty;
 		public string Description { get; set; } = string.Empty;
 		public double TickSize { get; set; }
 		public double PointValue { get; set; }
 		public InstrumentType InstrumentType { get; set; }
-		public Exchange Exchange { get; set; }
+		public List<Exchange> Exchanges { get; } = new List<Exchange>();
 		public List<Rollover> RolloverCollection { get; } = new List<Rollover>();
 
 		public double RoundToTickSize(double price)
@@ -227,7 +247,7 @@ namespace NinjaTrader.Cbi
 		public DateTime Expiry { get; set; }
 
 		/// <summary>The instrument handed to the stand-in under this name, or null.</summary>
-		public static Instrument GetInstrument(string name)
+		public static Instrument GetInstrument(string name, bool createIfNotExists = false)
 		{
 			if (name == null) return null;
 			lock (known) { Instrument i; return known.TryGetValue(name, out i) ? i : null; }

@@ -82,14 +82,14 @@ namespace NinjaTrader.Gui.Chart
 
 	public static class ChartingExtensions
 	{
-		public static double ConvertToHorizontalPixels(this double wpfUnits, PresentationSource target)
+		public static int ConvertToHorizontalPixels(this double wpfUnits, PresentationSource target)
 		{
-			return target == null || target.CompositionTarget == null ? wpfUnits : wpfUnits * target.CompositionTarget.TransformToDevice.M11;
+			return (int)Math.Round(target == null || target.CompositionTarget == null ? wpfUnits : wpfUnits * target.CompositionTarget.TransformToDevice.M11);
 		}
 
-		public static double ConvertToVerticalPixels(this double wpfUnits, PresentationSource target)
+		public static int ConvertToVerticalPixels(this double wpfUnits, PresentationSource target)
 		{
-			return target == null || target.CompositionTarget == null ? wpfUnits : wpfUnits * target.CompositionTarget.TransformToDevice.M22;
+			return (int)Math.Round(target == null || target.CompositionTarget == null ? wpfUnits : wpfUnits * target.CompositionTarget.TransformToDevice.M22);
 		}
 	}
 }

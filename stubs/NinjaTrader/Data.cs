@@ -44,6 +44,11 @@ namespace NinjaTrader.Data
 		}
 
 		public DateTime GetTime(int index) { return Times[index]; }
+		public double GetOpen(int index) { return Opens[index]; }
+		public double GetHigh(int index) { return Highs[index]; }
+		public double GetLow(int index) { return Lows[index]; }
+		public double GetClose(int index) { return Closes[index]; }
+		public long GetVolume(int index) { return (long)Volumes[index]; }
 		public bool IsFirstBarOfSessionByIndex(int index) { return index >= 0 && index < SessionStarts.Count && SessionStarts[index]; }
 	}
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace NinjaTrader.NinjaScript.Indicators
 {
 	/// <summary>The base of the indicators.</summary>
-	public class Indicator : NinjaScriptBase, ISeries<double>
+	public class Indicator : NinjaTrader.Gui.NinjaScript.IndicatorRenderBase, ISeries<double>
 	{
 		public double this[int barsAgo] { get { return Value[barsAgo]; } }
 		public int Count { get { return Value == null ? 0 : Value.Count; } }

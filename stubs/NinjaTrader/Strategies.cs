@@ -16,7 +16,7 @@ namespace NinjaTrader.NinjaScript
 namespace NinjaTrader.NinjaScript.Strategies
 {
 	/// <summary>The base of the strategies. Order methods build the order and hand it to the strategy's account.</summary>
-	public class Strategy : NinjaScriptBase
+	public class Strategy : NinjaTrader.Gui.NinjaScript.StrategyRenderBase
 	{
 		public Account Account { get; set; }
 		public Position Position { get { return Positions.Length > 0 ? Positions[0] : null; } }
