@@ -4,17 +4,17 @@ using System.Collections.Generic;
 
 namespace NinjaTrader.Cbi
 {
-	public enum OrderState { Initialized, Submitted, Accepted, TriggerPending, Working, ChangePending, ChangeSubmitted, CancelPending, CancelSubmitted, Cancelled, Rejected, PartFilled, Filled, Unknown }
+	public enum OrderState { Initialized, Submitted, Accepted, TriggerPending, Working, ChangePending, ChangeSubmitted, CancelPending, CancelSubmitted, Cancelled, Rejected, PartFilled, Filled }
 	public enum OrderAction { Buy, BuyToCover, Sell, SellShort }
-	public enum OrderType { Limit, Market, MIT, StopMarket, StopLimit }
-	public enum TimeInForce { Day, Gtc, Gtd, Ioc, Opg }
+	public enum OrderType { Limit, Market, StopMarket, StopLimit }
+	public enum TimeInForce { Day, Gtc }
 	public enum MarketPosition { Flat, Long, Short }
 	public enum ErrorCode { NoError, OrderRejected, UnableToChangeOrder }
 	public enum OrderEntry { Automated, Manual }
-	public enum ConnectionStatus { Connected, Connecting, ConnectionLost, Disconnected, Disconnecting }
+	public enum ConnectionStatus { Connected, ConnectionLost, Disconnected }
 	public enum Currency { UsDollar }
-	public enum CalculationMode { Currency, Percent, Price, Ticks }
-	public enum PerformanceUnit { Currency, Percent, Pips, Points, Ticks }
+	public enum CalculationMode { Price }
+	public enum PerformanceUnit { Currency }
 	public enum InstrumentType { Future }
 	public enum AccountItem { AMExcessIntradayMargin, BuyingPower, CashValue, ExcessIntradayMargin, GrossRealizedProfitLoss, NetLiquidation, RealizedProfitLoss, TotalCashBalance, UnrealizedProfitLoss }
 
@@ -59,7 +59,7 @@ namespace NinjaTrader.Cbi
 			{
 				Account = this, Instrument = instrument, OrderAction = action, OrderType = orderType, OrderEntry = orderEntry, TimeInForce = timeInForce,
 				Quantity = quantity, LimitPrice = limitPrice, StopPrice = stopPrice, Oco = oco ?? string.Empty, Name = name ?? string.Empty,
-				Gtd = gtd, OrderState = OrderState.Initialized, Time = DateTime.Now, Id = Order.NextId()
+				OrderState = OrderState.Initialized, Time = DateTime.Now, Id = Order.NextId()
 			};
 		}
 
@@ -91,17 +91,7 @@ namespace NinjaTrader.Cbi
 		public void Cancel(IEnumerable<Order> orders)
 		{
 			foreach (Order o in orders)
-				if (o != null && !Order.IsTerminalState(o.OrderState)) SetState(o, OrderState.Cancelled);
-		}
-
-		/// <summary>Cancels the working orders of the instruments; nothing is bought or sold here.</summary>
-		public void Flatten(IEnumerable<Instrument> instruments)
-		{
-			List<Order> live;
-			lock (Orders) live = new List<Order>(Orders);
-			List<Instrument> list = new List<Instrument>(instruments);
-			foreach (Order o in live)
-				if (list.Contains(o.Instrument) && !Order.IsTerminalState(o.OrderState)) SetState(o, OrderState.Cancelled);
+				if (o != null && o.OrderState != OrderState.Cancelled && o.OrderState != OrderState.Filled && o.OrderState != OrderState.Rejected) SetState(o, OrderState.Cancelled);
 		}
 
 		/// <summary>Sets an order's state and raises OrderUpdate.</summary>
@@ -158,14 +148,8 @@ namespace NinjaTrader.Cbi
 		public int QuantityChanged { get; set; }
 		public double LimitPriceChanged { get; set; }
 		public double StopPriceChanged { get; set; }
-		public DateTime Gtd { get; set; }
 		public DateTime Time { get; set; }
 		public string FromEntrySignal { get; set; } = string.Empty;
-
-		public static bool IsTerminalState(OrderState state)
-		{
-			return state == OrderState.Cancelled || state == OrderState.Filled || state == OrderState.Rejected || state == OrderState.Unknown;
-		}
 
 		public override string ToString() { return Name + " " + OrderAction + " " + Quantity + " " + OrderType + " " + OrderState; }
 	}
@@ -184,13 +168,7 @@ namespace NinjaTrader.Cbi
 			if (MarketPosition == MarketPosition.Flat || Quantity == 0) return 0;
 			double points = (price - AveragePrice) * (MarketPosition == MarketPosition.Long ? 1 : -1);
 			MasterInstrument m = Instrument != null ? Instrument.MasterInstrument : null;
-			switch (unit)
-			{
-				case PerformanceUnit.Currency: return points * Quantity * (m != null ? m.PointValue : 1);
-				case PerformanceUnit.Percent: return AveragePrice == 0 ? 0 : points / AveragePrice;
-				case PerformanceUnit.Ticks: return m != null && m.TickSize > 0 ? points / m.TickSize : points;
-				default: return points;
-			}
+			return points * Quantity * (m != null ? m.PointValue : 1);
 		}
 	}
 
@@ -229,13 +207,12 @@ namespace NinjaTrader.Cbi
 		}
 	}
 
-	public enum Exchange { Default, Cme, Globex, Nybot, Cbot, Nymex, Comex }
+	public enum Exchange { Default }
 
 	public class Rollover
 	{
 		public DateTime ContractMonth { get; set; }
 		public DateTime Date { get; set; }
-		public double Offset { get; set; }
 	}
 
 	public class Instrument

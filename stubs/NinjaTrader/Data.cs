@@ -5,9 +5,9 @@ using NinjaTrader.Cbi;
 
 namespace NinjaTrader.Data
 {
-	public enum BarsPeriodType { Tick, Volume, Range, Second, Minute, Day, Week, Month, Year }
-	public enum MarketDataType { Ask, Bid, Last, DailyHigh, DailyLow, DailyVolume, LastClose, Opening, Settlement }
-	public enum Operation { Add, Update, Remove }
+	public enum BarsPeriodType { Minute }
+	public enum MarketDataType { Ask, Bid, Last }
+	public enum Operation { Add, Update }
 
 	public class BarsPeriod
 	{
@@ -96,7 +96,6 @@ namespace NinjaTrader.Data
 
 	public class SessionIterator
 	{
-		private readonly Bars bars;
-		public SessionIterator(Bars bars) { this.bars = bars; }
+		public SessionIterator(Bars bars) { }
 	}
 }

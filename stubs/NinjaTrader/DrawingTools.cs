@@ -9,7 +9,7 @@ using NinjaTrader.Gui.Tools;
 
 namespace NinjaTrader.NinjaScript.DrawingTools
 {
-	public enum TextPosition { BottomLeft, BottomRight, Center, TopLeft, TopRight }
+	public enum TextPosition { BottomLeft, BottomRight, TopRight }
 
 	public interface IDrawingTool
 	{

@@ -7,7 +7,7 @@ using System.Windows.Media;
 namespace NinjaTrader.Gui
 {
 	public enum DashStyleHelper { Dash, DashDot, DashDotDot, Dot, Solid }
-	public enum PlotStyle { Bar, Block, Cross, Dot, Hash, HLine, Line, Square, TriangleDown, TriangleUp }
+	public enum PlotStyle { Hash, Line }
 
 	/// <summary>A pen: brush, dash style and width.</summary>
 	public class Stroke
@@ -19,14 +19,6 @@ namespace NinjaTrader.Gui
 		public Brush Brush { get; set; }
 		public DashStyleHelper DashStyleHelper { get; set; }
 		public float Width { get; set; }
-	}
-
-	public class Plot
-	{
-		public Plot(Stroke stroke, PlotStyle plotStyle, string name) { Stroke = stroke; PlotStyle = plotStyle; Name = name; }
-		public Stroke Stroke { get; set; }
-		public PlotStyle PlotStyle { get; set; }
-		public string Name { get; set; }
 	}
 
 	public class Line
@@ -63,7 +55,6 @@ namespace NinjaTrader.Gui.Tools
 		public FontFamily Family { get; set; }
 		public double Size { get; set; }
 		public bool Bold { get; set; }
-		public bool Italic { get; set; }
 	}
 
 	/// <summary>The host's window base.</summary>

@@ -11,11 +11,11 @@ using Line = NinjaTrader.Gui.Line;
 
 namespace NinjaTrader.NinjaScript
 {
-	public enum State { SetDefaults, Configure, Active, DataLoaded, Historical, Transition, Realtime, Terminated, Finalized }
-	public enum Calculate { OnBarClose, OnEachTick, OnPriceChange }
-	public enum MaximumBarsLookBack { TwoHundredFiftySix, Infinite }
-	public enum PrintTo { OutputTab1, OutputTab2 }
-	public enum Priority { High, Medium, Low }
+	public enum State { SetDefaults, Configure, DataLoaded, Historical, Transition, Realtime, Terminated, Finalized }
+	public enum Calculate { OnBarClose, OnPriceChange }
+	public enum MaximumBarsLookBack { Infinite }
+	public enum PrintTo { OutputTab1 }
+	public enum Priority { High, Medium }
 
 	/// <summary>A series read by "bars ago": [0] is the bar being processed.</summary>
 	public interface ISeries<T>
@@ -93,7 +93,6 @@ namespace NinjaTrader.NinjaScript
 		public bool DrawOnPricePanel { get; set; }
 		public bool PaintPriceMarkers { get; set; }
 		public bool IsSuspendedWhileInactive { get; set; }
-		public int BarsRequiredToPlot { get; set; }
 
 		// ---- bar series -------------------------------------------------------------------
 		public Bars[] BarsArray { get { return barsList.ToArray(); } }
@@ -209,17 +208,15 @@ namespace NinjaTrader.NinjaScript
 
 		// ---- plots and lines ------------------------------------------------------------
 		private readonly List<Series<double>> values = new List<Series<double>>();
-		private readonly List<Plot> plots = new List<Plot>();
 		private readonly List<Line> lines = new List<Line>();
 
 		public Series<double>[] Values { get { return values.ToArray(); } }
 		public Series<double> Value { get { return values.Count > 0 ? values[0] : null; } }
-		public Plot[] Plots { get { return plots.ToArray(); } }
 		public Line[] Lines { get { return lines.ToArray(); } }
 
+		/// <summary>Adds a plot: its values are the next series of Values (nothing is drawn here).</summary>
 		protected void AddPlot(Stroke stroke, PlotStyle plotStyle, string name)
 		{
-			plots.Add(new Plot(stroke, plotStyle, name));
 			values.Add(new Series<double>(this));
 		}
 

@@ -7,10 +7,10 @@ using NinjaTrader.Data;
 namespace NinjaTrader.NinjaScript
 {
 	public enum EntryHandling { AllEntries, UniqueEntries }
-	public enum StartBehavior { AdoptAccountPosition, ImmediatelySubmit, WaitUntilFlat, WaitUntilFlatSynchronizeAccount }
-	public enum RealtimeErrorHandling { IgnoreAllErrors, StopCancelClose, StopCancelCloseIgnoreRejects }
-	public enum StopTargetHandling { ByStrategyPosition, PerEntryExecution }
-	public enum OrderFillResolution { Standard, High }
+	public enum StartBehavior { WaitUntilFlat }
+	public enum RealtimeErrorHandling { StopCancelClose }
+	public enum StopTargetHandling { ByStrategyPosition }
+	public enum OrderFillResolution { High }
 }
 
 namespace NinjaTrader.NinjaScript.Strategies
@@ -46,10 +46,6 @@ namespace NinjaTrader.NinjaScript.Strategies
 		public StopTargetHandling StopTargetHandling { get; set; }
 		public int BarsRequiredToTrade { get; set; }
 		public bool IsInstantiatedOnEachOptimizationIteration { get; set; }
-
-		/// <summary>Stop-loss and profit-target prices set per entry signal.</summary>
-		public Dictionary<string, double> StopLosses { get; } = new Dictionary<string, double>();
-		public Dictionary<string, double> ProfitTargets { get; } = new Dictionary<string, double>();
 
 		protected virtual void OnOrderUpdate(Order order, double limitPrice, double stopPrice, int quantity, int filled, double averageFillPrice,
 			OrderState orderState, DateTime time, ErrorCode error, string nativeError) { }
@@ -98,14 +94,10 @@ namespace NinjaTrader.NinjaScript.Strategies
 			else order.OrderState = OrderState.Cancelled;
 		}
 
-		public void SetStopLoss(string fromEntrySignal, CalculationMode mode, double value, bool isSimulatedStop)
-		{
-			StopLosses[fromEntrySignal ?? string.Empty] = value;
-		}
+		/// <summary>The host submits the stop when the entry fills; nothing fills here, so nothing is submitted.</summary>
+		public void SetStopLoss(string fromEntrySignal, CalculationMode mode, double value, bool isSimulatedStop) { }
 
-		public void SetProfitTarget(string fromEntrySignal, CalculationMode mode, double value)
-		{
-			ProfitTargets[fromEntrySignal ?? string.Empty] = value;
-		}
+		/// <summary>The host submits the target when the entry fills; nothing fills here, so nothing is submitted.</summary>
+		public void SetProfitTarget(string fromEntrySignal, CalculationMode mode, double value) { }
 	}
 }
