@@ -509,7 +509,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 		/// The panel offsets are stored as integers separated by a comma, using invariant culture.
 		/// A write failure is ignored.
 		/// </summary>
-		private void SavePanelPos() { try { Directory.CreateDirectory(Path.GetDirectoryName(PanelPosFile())); File.WriteAllText(PanelPosFile(), ((int)panOffX).ToString(CultureInfo.InvariantCulture) + "," + ((int)panOffY).ToString(CultureInfo.InvariantCulture)); } catch { } }
+		private void SavePanelPos() { try { Directory.CreateDirectory(Path.GetDirectoryName(PanelPosFile())); File.WriteAllText(PanelPosFile(), ((int)panOffX).ToString(CultureInfo.InvariantCulture) + ";" + ((int)panOffY).ToString(CultureInfo.InvariantCulture)); } catch { } }
 
 	}
 }
