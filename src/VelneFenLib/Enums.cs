@@ -134,10 +134,10 @@ namespace VelneFenLib
 
     public enum MpFvgState
     {
+        Fresh,
         Relleno,
         Mitigado,
         Touch1,
-        Fresh,
         Invalidado
     }
 
@@ -330,10 +330,10 @@ namespace VelneFenLib
 
     public enum MpTradePhase
     {
+        Inicial,
         Trailing,
         ProfitLock,
-        Protegida,
-        Inicial
+        Protegida
     }
 
     public enum MpTrailModo
@@ -361,17 +361,17 @@ namespace VelneFenLib
 
     public enum MpVolMode
     {
-        StrategyFilter,
         Off,
+        StrategyFilter,
         NewsOnly,
         External
     }
 
     public enum MpZoneState
     {
-        Invalidada,
+        Tocada = 1,
         Mitigada,
-        Tocada
+        Invalidada
     }
 
     public enum ScCloseStepKind
@@ -384,18 +384,18 @@ namespace VelneFenLib
 
     public enum ScCommandStatus
     {
+        Pending,
         Queued,
         Executed,
         Rejected,
         Expired,
-        Pending,
         Duplicate,
         Ok
     }
 
     public enum ScConfirmMode
     {
-        CierreSostenido,
+        CierreSostenido = 1,
         RetestOSostenido
     }
 
@@ -478,28 +478,28 @@ namespace VelneFenLib
 
     public enum ScSkinState
     {
+        Neutral,
         Senal,
         PosibleCompra,
         PosibleVenta,
         Esperar,
         Long,
         Short,
-        Activo,
-        Neutral
+        Activo
     }
 
     public enum ScSlope
     {
+        Flat,
         Up,
-        Down,
-        Flat
+        Down
     }
 
     public enum ScSoundEvent
     {
+        Entry,
         DailyLimit,
         Stop,
-        Entry,
         Disconnect
     }
 

@@ -93,17 +93,17 @@ namespace VelneFenLib.Auto
 
     public enum MpIzeSweepDef
     {
-        SESSION,
         SWING15_V1,
+        SESSION,
         SWING15_OR_SESSION
     }
 
     public enum MpIzeZoneGeom
     {
+        V1_ORIGIN_PLUS_LEG1,
         ORIGIN_CANDLE,
         ORIGIN_BODY_FARWICK,
-        BODY_PLUS_DISTAL_WICK,
-        V1_ORIGIN_PLUS_LEG1
+        BODY_PLUS_DISTAL_WICK
     }
 
     public enum MpLr1Modo
@@ -155,10 +155,10 @@ namespace VelneFenLib.Auto
 
     public enum MpP5Modo
     {
+        OFF,
         SOLO_SALIDAS,
         SOLO_FILTRO,
         VWAP_EMA9,
-        OFF,
         ORIGINAL
     }
 
@@ -187,7 +187,7 @@ namespace VelneFenLib.Auto
 
     public enum ScAdopt
     {
-        Wait,
+        Wait = 1,
         Adopt
     }
 
@@ -198,8 +198,8 @@ namespace VelneFenLib.Auto
 
     public enum ScCtx2Dec
     {
-        ESPERAR_DATOS,
         ENTRAR,
+        ESPERAR_DATOS,
         ESPERAR,
         DESCARTAR
     }
@@ -248,8 +248,8 @@ namespace VelneFenLib.Auto
 
     public enum ScCtxDec
     {
-        ENTRAR,
         SIN_DATOS,
+        ENTRAR,
         DESCARTAR,
         ESPERAR
     }
@@ -263,8 +263,8 @@ namespace VelneFenLib.Auto
 
     public enum ScCtxModo
     {
-        DISPLAY_AND_RECORD,
         OFF,
+        DISPLAY_AND_RECORD,
         FILTER
     }
 
@@ -286,10 +286,10 @@ namespace VelneFenLib.Auto
 
     public enum ScModoSetup
     {
-        REAL,
-        REGISTRO,
         OFF,
-        SIM
+        REGISTRO,
+        SIM,
+        REAL
     }
 
     public enum ScRpcDdCalculo
@@ -314,11 +314,11 @@ namespace VelneFenLib.Auto
 
     public enum ScSrcState
     {
+        NO_DISPONIBLE,
         OK,
         PARCIAL,
         CADUCADO,
-        NO_CONFIGURADO,
-        NO_DISPONIBLE
+        NO_CONFIGURADO
     }
 
     public enum ScUsEstado
@@ -343,11 +343,11 @@ namespace VelneFenLib.Auto
 
     public enum ScZ2State
     {
+        NUEVO,
         RECHAZO,
         BARRIDA_RECUPERADA,
         CADUCADA,
         ACEPTACION_FUERA,
-        NUEVO,
         CONTACTO,
         INVALIDADA
     }

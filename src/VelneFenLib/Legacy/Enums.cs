@@ -2,20 +2,20 @@ namespace VelneFenLib.Legacy
 {
     public enum McExec
     {
+        NoOperar,
         PrepararLong,
         PrepararShort,
         EsperarRetroceso,
         EsperarConfirmacion,
         LongConfirmado,
-        ShortConfirmado,
-        NoOperar
+        ShortConfirmado
     }
 
     public enum ScSlope
     {
+        Flat,
         Up,
-        Down,
-        Flat
+        Down
     }
 
     public enum ScTrendPhase

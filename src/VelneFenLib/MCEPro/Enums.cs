@@ -111,17 +111,17 @@ namespace VelneFenLib.MCEPro
 
     public enum MpIzeSweepDef
     {
+        BREAK_2_SWINGS_15M,
         SESSION,
-        SWING15_OR_SESSION,
-        BREAK_2_SWINGS_15M
+        SWING15_OR_SESSION
     }
 
     public enum MpIzeZoneGeom
     {
+        UPSTREAM_CANDLE_BODY_EXCLUSIVE,
         ORIGIN_CANDLE,
         ORIGIN_BODY_FARWICK,
-        BODY_PLUS_DISTAL_WICK,
-        UPSTREAM_CANDLE_BODY_EXCLUSIVE
+        BODY_PLUS_DISTAL_WICK
     }
 
     public enum MpLicCode
@@ -291,8 +291,8 @@ namespace VelneFenLib.MCEPro
 
     public enum MpZonaCalienteForma
     {
-        Franja,
-        Perfil
+        Perfil,
+        Franja
     }
 
     public enum MpZonaNota

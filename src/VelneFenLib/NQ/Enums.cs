@@ -47,18 +47,18 @@ namespace VelneFenLib.NQ
 
     public enum ScTrend
     {
+        Range,
         Bear,
-        Bull,
-        Range
+        Bull
     }
 
     public enum ScVolClass
     {
+        Unknown,
         Low,
         Normal,
         High,
-        VeryHigh,
-        Unknown
+        VeryHigh
     }
 
     public enum ScVwapEvent
