@@ -31,6 +31,9 @@ namespace VelneFenLib
         Baja
     }
 
+    /// <summary>
+    /// Cast from 1 (rising) and 2 (falling); 0 is neither.
+    /// </summary>
     public enum McMom
     {
         Alcista = 1,
@@ -83,6 +86,9 @@ namespace VelneFenLib
         Candidata
     }
 
+    /// <summary>
+    /// Enter is 0: callers test (int)Kind == 0 for an entry command. Entry names the same kind.
+    /// </summary>
     public enum MpCmdKind
     {
         Enter,
@@ -132,6 +138,9 @@ namespace VelneFenLib
         RupturaFalsa
     }
 
+    /// <summary>
+    /// Fresh is 0, the default state of a new gap.
+    /// </summary>
     public enum MpFvgState
     {
         Fresh,
@@ -263,6 +272,9 @@ namespace VelneFenLib
         SoloEnBeneficio
     }
 
+    /// <summary>
+    /// P1 to P15 are 2 to 16 (slot + 1).
+    /// </summary>
     public enum MpSetupKind
     {
         Apertura,
@@ -367,6 +379,9 @@ namespace VelneFenLib
         External
     }
 
+    /// <summary>
+    /// 0 is an untouched zone, the default.
+    /// </summary>
     public enum MpZoneState
     {
         Tocada = 1,
@@ -393,12 +408,18 @@ namespace VelneFenLib
         Ok
     }
 
+    /// <summary>
+    /// 0 is the default mode, which needs a retest.
+    /// </summary>
     public enum ScConfirmMode
     {
         CierreSostenido = 1,
         RetestOSostenido
     }
 
+    /// <summary>
+    /// Cast to and from the combo box index.
+    /// </summary>
     public enum ScDrawdownMode
     {
         Trailing = 0
@@ -468,6 +489,9 @@ namespace VelneFenLib
         Completo
     }
 
+    /// <summary>
+    /// Ordered: Warning and above are highlighted.
+    /// </summary>
     public enum ScSev
     {
         Info,
@@ -495,6 +519,9 @@ namespace VelneFenLib
         Down
     }
 
+    /// <summary>
+    /// Entry is 0, the default event.
+    /// </summary>
     public enum ScSoundEvent
     {
         Entry,

@@ -14,6 +14,9 @@ namespace VelneFenLib.Auto
         LosOchoCandidatos
     }
 
+    /// <summary>
+    /// Three-value mode. Off, Registro and Opera are the same values as OFF, REGISTRO and OPERA.
+    /// </summary>
     public enum MpIzeRegModo
     {
         OFF = 0,
@@ -69,6 +72,10 @@ namespace VelneFenLib.Auto
         ZONE_PD_MISALIGNED
     }
 
+    /// <summary>
+    /// Setup stages are 1 to 7 and the post-touch chain 8 to 15; DISPLACEMENT_1M, WAIT_NEW_PULLBACK
+    /// and RISK_OK come after them and are ranked in between.
+    /// </summary>
     public enum MpIzeStage
     {
         LIQUIDITY = 1,
@@ -106,6 +113,9 @@ namespace VelneFenLib.Auto
         BODY_PLUS_DISTAL_WICK
     }
 
+    /// <summary>
+    /// Three-value mode. Off, Registro and Opera are the same values as OFF, REGISTRO and OPERA.
+    /// </summary>
     public enum MpLr1Modo
     {
         OFF = 0,
@@ -116,6 +126,10 @@ namespace VelneFenLib.Auto
         Opera = OPERA
     }
 
+    /// <summary>
+    /// Pipeline order: SWEPT to RISK_CHECK is in progress, and CONFIRMED (11) and later show the
+    /// side.
+    /// </summary>
     public enum MpLr1State
     {
         IDLE,
@@ -185,17 +199,26 @@ namespace VelneFenLib.Auto
         RectZone
     }
 
+    /// <summary>
+    /// 0 is the default mode, which refuses activation while the master is open.
+    /// </summary>
     public enum ScAdopt
     {
         Wait = 1,
         Adopt
     }
 
+    /// <summary>
+    /// INVALIDO is 9, the value the direction readings give when data is missing.
+    /// </summary>
     public enum ScCtx2Bias
     {
         INVALIDO = 9
     }
 
+    /// <summary>
+    /// ENTRAR is 0: a non-zero decision is shown as the status.
+    /// </summary>
     public enum ScCtx2Dec
     {
         ENTRAR,
@@ -273,6 +296,10 @@ namespace VelneFenLib.Auto
         ENTRAR
     }
 
+    /// <summary>
+    /// Add, ADD, UPDATE and REMOVE name the same operations as Insert, Update and Remove, which the
+    /// depth book applies.
+    /// </summary>
     public enum ScDepthOp
     {
         Insert = 0,
@@ -292,12 +319,18 @@ namespace VelneFenLib.Auto
         REAL
     }
 
+    /// <summary>
+    /// Guardian rules are cast from 0 and 1.
+    /// </summary>
     public enum ScRpcDdCalculo
     {
         INTRADIA = 0,
         FIN_DIA = 1
     }
 
+    /// <summary>
+    /// Guardian rules are cast from 0, 1 and 2.
+    /// </summary>
     public enum ScRpcDdModo
     {
         FIJO = 0,

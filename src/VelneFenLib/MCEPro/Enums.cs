@@ -9,6 +9,9 @@ namespace VelneFenLib.MCEPro
         Sim
     }
 
+    /// <summary>
+    /// Stored as 0 to 2; a box with no stored state is open.
+    /// </summary>
     public enum MpBoxState
     {
         Abierto = 0,
@@ -87,6 +90,10 @@ namespace VelneFenLib.MCEPro
         WNP_REACTION_LOST
     }
 
+    /// <summary>
+    /// Setup stages are 1 to 7 and the post-touch chain 8 to 15; DISPLACEMENT_1M, WAIT_NEW_PULLBACK
+    /// and RISK_OK come after them and are ranked in between.
+    /// </summary>
     public enum MpIzeStage
     {
         LIQUIDITY = 1,
@@ -289,6 +296,9 @@ namespace VelneFenLib.MCEPro
         Flatten
     }
 
+    /// <summary>
+    /// Perfil is 0: the profile rows carry the zone colour.
+    /// </summary>
     public enum MpZonaCalienteForma
     {
         Perfil,
