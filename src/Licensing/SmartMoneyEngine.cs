@@ -90,8 +90,8 @@ namespace Licensing
             // CutoffTime. The bar that closes the range is evaluated in this same call.
             if (IsArmed && day == SessionDate && tod < CutoffTime)
             {
-                if (LongLeg.Evaluate(ai, hi, lo, cl) != LevelBreakDetector.Signal.None) ec.Add(LongLeg.Message);
-                if (ShortLeg.Evaluate(ai, hi, lo, cl) != LevelBreakDetector.Signal.None) ec.Add(ShortLeg.Message);
+                if (LongLeg.Evaluate(ai, hi, lo, cl) != ScLevelEvent.Ninguno) ec.Add(LongLeg.Message);
+                if (ShortLeg.Evaluate(ai, hi, lo, cl) != ScLevelEvent.Ninguno) ec.Add(ShortLeg.Message);
             }
         }
 

@@ -68,14 +68,14 @@ public sealed class TrendEngine
 		double breakBuffer = _settings.BreakoutMultiple * tick;
 		double touchBuffer = _settings.VolumeSpikeMultiple * tick;
 		double trueRange = Math.Max(bar.Secondary - bar.Tertiary, Math.Max(Math.Abs(bar.Secondary - prevClose), Math.Abs(bar.Tertiary - prevClose)));
-		// Wilder-style smoothing over del bars, seeded with the first true range. Example: with
-		// del 14, ATR 2.0 and true range 4.0, the new ATR is (2.0*13+4.0)/14 ≈ 2.14.
-		_atr = double.IsNaN(_atr) ? trueRange : (_atr * (_settings.del - 1) + trueRange) / _settings.del;
+		// Wilder-style smoothing over AtrPeriod bars, seeded with the first true range. Example: with
+		// AtrPeriod 14, ATR 2.0 and true range 4.0, the new ATR is (2.0*13+4.0)/14 ≈ 2.14.
+		_atr = double.IsNaN(_atr) ? trueRange : (_atr * (_settings.AtrPeriod - 1) + trueRange) / _settings.AtrPeriod;
 		// Dynamic noise filter: high-volatility sessions require a larger move.
 		double minSwing = _settings.ZoneWidthLimit * tick;
-		// The ATR-based floor applies only after more than del bars, once the smoothed value has
+		// The ATR-based floor applies only after more than AtrPeriod bars, once the smoothed value has
 		// settled; before that only the fixed tick-based minimum is used.
-		if (_settings.UseTrendFilter && this._barCount > _settings.del)
+		if (_settings.UseTrendFilter && this._barCount > _settings.AtrPeriod)
 			minSwing = Math.Max(minSwing, _settings.RetraceRatio * _atr);
 		TrendState result = new TrendState { Momentum = minSwing };
 		LastNewSwing = null;
@@ -286,7 +286,7 @@ public sealed class TrendEngine
 		// assignment from 0.
 		result.IsBreakout = _phase != phaseBefore || _state != stateBefore;
 		if (result.IsBreakout)
-			result.dev = DescribeChange(result);
+			result.Message = DescribeChange(result);
 		result.Text = this.SwingSequence(4);
 		this.BuildNotes(result, bar);
 		LastSignal = result;

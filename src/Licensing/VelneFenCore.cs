@@ -475,8 +475,8 @@ namespace Licensing
                 double vNumber2 = item.LowestLow(_settings.RsiPeriod, 1);
                 bool vFlag = vCuk.CompositeScore >= 1 && vCuk.ChangeOneBar > 0 && vCuk.ChangeThreeBars > 0;
                 bool vFlag1 = vCuk.CompositeScore <= -1 && vCuk.ChangeOneBar < 0 && vCuk.ChangeThreeBars < 0;
-                bool vFlag2 = vCuk.TrendDirection > 0;
-                bool vFlag3 = vCuk.TrendDirection < 0;
+                bool vFlag2 = vCuk.MeanState > 0;
+                bool vFlag3 = vCuk.MeanState < 0;
                 if (vFlag && vFlag2)
                 {
                     // A cross counts only on the bar where the close first moves past the level,
@@ -569,7 +569,7 @@ namespace Licensing
             int vJ = 0;
             for (int vI = 0; vI < 4; vI++)
             {
-                if (state.Snapshots[vI].IsTrendActive && state.Snapshots[vI].TrendDirection == direction)
+                if (state.Snapshots[vI].IsTrendActive && state.Snapshots[vI].MeanState == direction)
                 {
                     vJ++;
                 }
@@ -681,7 +681,7 @@ namespace Licensing
         private void ApplyAlignment(SignalState state, int direction)
         {
             // Without a trade direction the primary trend direction is used.
-            int vCux = (direction != 0 ? direction : state.Snapshots[0].TrendDirection);
+            int vCux = (direction != 0 ? direction : state.Snapshots[0].MeanState);
             int vJ = 0;
             int vI = 0;
             for (int vK = 0; vK < 4; vK++)
@@ -689,7 +689,7 @@ namespace Licensing
                 if (state.Snapshots[vK].IsTrendActive)
                 {
                     vI++;
-                    if (vCux != 0 && state.Snapshots[vK].TrendDirection == vCux)
+                    if (vCux != 0 && state.Snapshots[vK].MeanState == vCux)
                     {
                         vJ++;
                     }
@@ -912,11 +912,11 @@ namespace Licensing
             {
                 return StringResources.Ba();
             }
-            if (snapshot.TrendDirection > 0)
+            if (snapshot.MeanState > 0)
             {
                 return StringResources.Cd();
             }
-            if (snapshot.TrendDirection >= 0)
+            if (snapshot.MeanState >= 0)
             {
                 return StringResources.bP();
             }

@@ -135,19 +135,19 @@ namespace Licensing2
             {
                 ChartIdMatcher au = new ChartIdMatcher();
                 // Skips sessions already attached to a setup module.
-                if (ae.Contains(ao.Target.fkb)) continue;   // ya atada a un setup arriba
+                if (ae.Contains(ao.Target.Id)) continue;   // ya atada a un setup arriba
                 string ap = NormalizeLabel(ao.Target.b);
                 // The synthetic id joins the canonical instrument and the timeframe with nothing
                 // between them. Setups use their Title as Id, so they are matched here only if a
                 // Title has this same form.
-                au.chartId = "meta:" + NormalizeCode(ao.Target.B) + "" + ap;
+                au.chartId = "meta:" + NormalizeCode(ao.Target.Product) + "" + ap;
                 AccountGroup aq = ac.Find(au.Matches);
                 if (aq == null)
                 {
                     AccountGroup ar = new AccountGroup();
                     ar.Id = au.chartId;
-                    ar.DisplayName = ao.Target.B;
-                    ar.Notes = FamilyCatalog.ResolveKnownFamily(ao.Target.B);
+                    ar.DisplayName = ao.Target.Product;
+                    ar.Notes = FamilyCatalog.ResolveKnownFamily(ao.Target.Product);
                     ar.Subtitle = ap;
                     // Groups built only from the inbox are disabled, so FindMatchingCharts never
                     // offers them as launch targets.
@@ -156,7 +156,7 @@ namespace Licensing2
                     ac.Add(aq);
                 }
                 ModuleState at = new ModuleState();
-                at.Module = ao.Target.fkc;
+                at.Module = ao.Target.Module;
                 at.IsRegistered = true;
                 ModuleState @as = at;
                 ApplySession(@as, ao);
@@ -182,10 +182,10 @@ namespace Licensing2
         static void ApplySession(ModuleState aa, ScanSession ab)
         {
             aa.IsActive = true;
-            aa.Key = ab.Target.fkb;
-            if (aa.Account.Length == 0) aa.Account = (ab.Target.a ?? "");
+            aa.Key = ab.Target.Id;
+            if (aa.Account.Length == 0) aa.Account = (ab.Target.Account ?? "");
             aa.HasAlert = ab.IsCancelled;
-            if (aa.Notes.Length == 0) aa.Notes = (ab.Target.B ?? "");
+            if (aa.Notes.Length == 0) aa.Notes = (ab.Target.Product ?? "");
             // Without a report, IsTrial and HasExpiry keep their previous values.
             if (ab.Report != null)
             {
@@ -205,19 +205,19 @@ namespace Licensing2
             if (ab.Key.Length > 0)
             {
                 foreach (ScanSession ae in aa)
-                    if (ae.Target.fkb == ab.Key) { ad.Add(ae.Target.fkb); return ae; }
+                    if (ae.Target.Id == ab.Key) { ad.Add(ae.Target.Id); return ae; }
                 // A keyed module that finds no session gets none; it does not fall back to fuzzy
                 // matching.
                 return null;
             }
             foreach (ScanSession af in aa)
             {
-                if (ad.Contains(af.Target.fkb)) continue;
-                if (af.Target.fkc != ab.Module) continue;
-                if (!SameChart(af.Target.B, ac.Label)) continue;
+                if (ad.Contains(af.Target.Id)) continue;
+                if (af.Target.Module != ab.Module) continue;
+                if (!SameChart(af.Target.Product, ac.Label)) continue;
                 if (ab.Account.Length > 0 && ab.Module == ScSuiteModule.Auto &&
-                    !string.Equals(af.Target.a, ab.Account, StringComparison.OrdinalIgnoreCase)) continue;
-                ad.Add(af.Target.fkb);
+                    !string.Equals(af.Target.Account, ab.Account, StringComparison.OrdinalIgnoreCase)) continue;
+                ad.Add(af.Target.Id);
                 return af;
             }
             return null;

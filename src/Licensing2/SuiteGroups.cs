@@ -46,7 +46,7 @@ namespace Licensing2
                 foreach (ScanSession session in sessions)
                 {
                     if (session == null || session.Target == null) continue;
-                    string name = CleanName(session.Target.B);
+                    string name = CleanName(session.Target.Product);
                     SuiteGroup group;
                     if (!groups.TryGetValue(name, out group))
                     {
@@ -55,7 +55,7 @@ namespace Licensing2
                         // that differ only in case fall into the same group.
                         groups[name] = group;
                     }
-                    group.ModulesFor(session.Target.fkc).Add(session);
+                    group.ModulesFor(session.Target.Module).Add(session);
                 }
             }
             return new List<SuiteGroup>(groups.Values);
@@ -90,7 +90,7 @@ namespace Licensing2
             {
                 foreach (ScanSession session in sessions)
                 {
-                    if (session != null && session.Target != null && session.Target.fkc == module && FamilyCatalog.MatchesFamily(family, session.Target.B))
+                    if (session != null && session.Target != null && session.Target.Module == module && FamilyCatalog.MatchesFamily(family, session.Target.Product))
                         result.Add(session);
                 }
             }
@@ -99,7 +99,7 @@ namespace Licensing2
                 string known = FamilyCatalog.ResolveKnownFamily(family);
                 foreach (ScanSession session in sessions)
                 {
-                    if (session != null && session.Target != null && session.Target.fkc == module && FamilyCatalog.ResolveKnownFamily(session.Target.B) == known)
+                    if (session != null && session.Target != null && session.Target.Module == module && FamilyCatalog.ResolveKnownFamily(session.Target.Product) == known)
                         result.Add(session);
                 }
             }

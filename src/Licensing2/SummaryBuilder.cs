@@ -22,8 +22,8 @@ namespace Licensing2
                     // Counts only Auto inbox sessions for this setup's account; a null setup gives
                     // an empty list.
                     if (ag == null || ag.Target == null) continue;
-                    if (ag.Target.fkc != ScSuiteModule.Auto) continue;
-                    if (!AccountClassifier.SameAccount(ag.Target.a, aa.Code)) continue;
+                    if (ag.Target.Module != ScSuiteModule.Auto) continue;
+                    if (!AccountClassifier.SameAccount(ag.Target.Account, aa.Code)) continue;
                     ae++;
                     // The operational count includes only sessions whose report explicitly has fjl
                     // set to true.
