@@ -105,7 +105,7 @@ namespace App.Guard
         {
             // The licence manager directory must be set before the engine is built and its state
             // loaded.
-            global::Licensing.LicenseManager.css = BaseDir;
+            global::Licensing.LicenseManager.CacheDirectory = BaseDir;
             if (global::Licensing.LicenseManager.ProductVersion == StringResources.BD())
                 global::Licensing.LicenseManager.ProductVersion = StringResources.UR();
             TradeMirror engine = new TradeMirror();

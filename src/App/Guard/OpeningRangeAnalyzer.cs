@@ -850,7 +850,7 @@ namespace App.Guard {
 		void ComputeDecision(Snapshot snapshot, bool standAside) {
 			// Warm-up or missing efficiency forces stand-aside at the fixed 100 value.
 			if (!snapshot.IsUpdated || double.IsNaN(snapshot.LowValue)) {
-				snapshot.Decision = Str.StandAsideDecision();
+				snapshot.Label = Str.StandAsideDecision();
 				snapshot.Code = Str.StringAt6177();
 				snapshot.Open = 100d;
 				return;
@@ -887,14 +887,14 @@ namespace App.Guard {
 			snapshot.High = Math.Round(bearScore, 1);
 			snapshot.HighValue = Math.Round(rangeScore, 1);
 			if (standAside) {
-				snapshot.Decision = Str.StandAsideDecision();
+				snapshot.Label = Str.StandAsideDecision();
 				snapshot.Code = Str.StringAt6238();
 				snapshot.Open = 100d;
 				return;
 			}
 			// Two strong opposing scores are contradictory, so the result is stand-aside.
 			if (bullScore >= 60d && bearScore >= 60d) {
-				snapshot.Decision = Str.StandAsideDecision();
+				snapshot.Label = Str.StandAsideDecision();
 				snapshot.Code = Str.StringAt6239();
 				snapshot.Open = 100d;
 				return;
@@ -909,7 +909,7 @@ namespace App.Guard {
 			int side = bullScore >= bearScore ? 1 : -1;
 			bool counterSignal = midSignal != null && midSignal.Label == Str.CounterSignalLabel() && midSignal.Direction == -side && (snapshot.Time - midSignal.Time).TotalMinutes <= 30d;
 			if (best < 35d) {
-				snapshot.Decision = Str.WaitDecision();
+				snapshot.Label = Str.WaitDecision();
 				snapshot.Code = Str.StringAt6240();
 				snapshot.Open = Math.Round(Math.Max(0d, 100d - 2d * best));
 				return;
@@ -917,18 +917,18 @@ namespace App.Guard {
 			// When trend and range are within 10 points the outcome is ambiguous. The value drops
 			// 5 per point of gap, so a gap of 4 gives 80.
 			if (Math.Abs(trendScore - rangeScore) <= 10d) {
-				snapshot.Decision = Str.WaitDecision();
+				snapshot.Label = Str.WaitDecision();
 				snapshot.Code = Str.StringAt6241();
 				snapshot.Open = Math.Round(Math.Max(0d, 100d - 5d * Math.Abs(trendScore - rangeScore)));
 				return;
 			}
 			if (trendScore > rangeScore && counterSignal) {
-				snapshot.Decision = Str.WaitDecision();
+				snapshot.Label = Str.WaitDecision();
 				snapshot.Code = Str.StringAt6242();
 				snapshot.Open = 60d;
 				return;
 			}
-			snapshot.Decision = trendScore > rangeScore ? trendDecision : Str.RangeDecision();
+			snapshot.Label = trendScore > rangeScore ? trendDecision : Str.RangeDecision();
 			snapshot.Code = Str.ScoredCode();
 			// Confidence combines level and margin. With best 70 and second 50 it is 49 + 12 = 61,
 			// clamped to 0–100.
@@ -969,7 +969,7 @@ namespace App.Guard {
 
 		void ScoreLevels(Snapshot snapshot, double range) {
 			double price = snapshot.Mid;
-			int trend = TrendStates.ToDirection(snapshot.Decision);
+			int trend = TrendStates.ToDirection(snapshot.Label);
 			List<PriceZone> candidates = levels.Values.Where(IsCandidate).OrderBy(level => level.Mid).ToList();
 			// Cluster proximity is at least 4×MinZoneWidth. With a range of 20 and a ratio of 0.15
 			// it is 3.0.
@@ -978,7 +978,7 @@ namespace App.Guard {
 				int neighbors = candidates.Count(other => !ReferenceEquals(other, level)
 					&& Math.Abs(other.Mid - level.Mid) <= proximity + (other.highPrice - other.lowPrice) / 2d + (level.highPrice - level.lowPrice) / 2d);
 				level.troughExcursion = BaseScore(level);
-				level.stateScore = StateScore(level);
+				level.meanExcursion = StateScore(level);
 				level.zoneStrength = Math.Min(20, 7 * neighbors);
 				double distance = Math.Abs(level.DistanceFromZone(price)) / range;
 				// The proximity score falls linearly from 15 at the price to 0 at ProximityScale
@@ -990,7 +990,7 @@ namespace App.Guard {
 				// score 2.
 				level.volumeWeight = trend == 0 ? 5 : above == (trend > 0) ? 10 : 2;
 				level.peakExcursion = LevelStates.IsOpenStatus(level.Kind)
-					? Math.Round(level.troughExcursion + level.stateScore + level.zoneStrength + level.ageMinutes + level.strengthScore + level.volumeWeight, 1)
+					? Math.Round(level.troughExcursion + level.meanExcursion + level.zoneStrength + level.ageMinutes + level.strengthScore + level.volumeWeight, 1)
 					: 0d;
 			}
 
@@ -1098,8 +1098,8 @@ namespace App.Guard {
 				summary.confidence = Math.Round(100d * total / maximum, 1);
 				summary.sideLabel = Grade(summary.confidence);
 				double distance = Math.Abs(DistanceOutside(price, zone)) / range;
-				bool againstTrend = zone.Direction > 0 && snapshot.Source == Str.BearishText() && snapshot.Decision == Str.ShortDecision()
-					|| zone.Direction < 0 && snapshot.Source == Str.BullishText() && snapshot.Decision == Str.LongDecision();
+				bool againstTrend = zone.Direction > 0 && snapshot.Source == Str.BearishText() && snapshot.Label == Str.ShortDecision()
+					|| zone.Direction < 0 && snapshot.Source == Str.BullishText() && snapshot.Label == Str.LongDecision();
 				summary.isFlagged = false;
 				summary.stateLabel = Str.DefaultText();
 				if (summary.sideLabel == Str.GradeD()) summary.stateLabel = summary.entryLevel < 10d ? Str.StringAt6245() : Str.StringAt6244();

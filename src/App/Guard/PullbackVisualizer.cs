@@ -47,7 +47,7 @@ namespace App.Guard
         {
             if (scResult == null)
                 return;
-            string scRecOutputName = StringResources.BLO() + (scResult.Config.ium ? scResult.GetSummary() : StringResources.MM());
+            string scRecOutputName = StringResources.BLO() + (scResult.Config.UseDisplacement ? scResult.GetSummary() : StringResources.MM());
             List<TradeSetup> catCandidate = scResult.activeTrades;
             TradeSetup run;
             {
@@ -63,7 +63,7 @@ namespace App.Guard
                     Text = run == null ? StringResources.amt() : (int)run.State >= 11 ? run.Direction > 0 ? StringResources.bD() : StringResources.bc() : StringResources.amT(),
                 });
             }
-            if (!showOnlyLatest || !scResult.Config.ium)
+            if (!showOnlyLatest || !scResult.Config.UseDisplacement)
                 return;
             // The last price is preferred; when it is NaN the engine's last close is used for
             // distance sorting.
@@ -74,9 +74,9 @@ namespace App.Guard
                 // historicalVisibleCount, with negatives clamped to 0, so a negative count draws
                 // none.
                 foreach (TradeSetup setup in activeFvgs.Where(delegate (TradeSetup r) { return r.State == MpLr1State.LIQUIDITY_ARMED; }).OrderBy(
-                    delegate (TradeSetup r) { return Math.Abs(r.Level.ivk - referencePrice); }).Take(Math.Max(0, historicalVisibleCount)))
+                    delegate (TradeSetup r) { return Math.Abs(r.Level.Price - referencePrice); }).Take(Math.Max(0, historicalVisibleCount)))
                 {
-                    result.Trades.Add(CreateItem(MpVisKind.Line, StringResources.atF(), setup.Level.ivl, DateTime.MaxValue, setup.Level.ivk, double.NaN, StringResources.BLo() + setup.Level.Label, setup.Direction, true, 1));
+                    result.Trades.Add(CreateItem(MpVisKind.Line, StringResources.atF(), setup.Level.EntryTime, DateTime.MaxValue, setup.Level.Price, double.NaN, StringResources.BLo() + setup.Level.Label, setup.Direction, true, 1));
                 }
             }
             {
@@ -102,7 +102,7 @@ namespace App.Guard
             // A finished setup with a recorded state time ends its lines there; otherwise they
             // extend to DateTime.MaxValue.
             DateTime endTime = run.Finished && run.StateTime != DateTime.MinValue ? run.StateTime : DateTime.MaxValue;
-            result.Trades.Add(CreateItem(MpVisKind.Line, invalidated ? StringResources.QF() : StringResources.atF(), run.Level.ivl, endTime, run.Level.ivk, double.NaN, StringResources.BLo() + run.Level.Label, dir, true, 1));
+            result.Trades.Add(CreateItem(MpVisKind.Line, invalidated ? StringResources.QF() : StringResources.atF(), run.Level.EntryTime, endTime, run.Level.Price, double.NaN, StringResources.BLo() + run.Level.Label, dir, true, 1));
             result.Trades.Add(CreateItem(MpVisKind.Marker, StringResources.amT(), run.SweepTime, run.SweepTime, run.InitialExtreme, double.NaN, StringResources.BLP() + run.RelativeDepth.ToString(StringResources.BR(), Inv) + StringResources.BLp(), dir, false, 2));
             if (run.ReclaimBarIndex >= 0)
                 result.Trades.Add(CreateItem(MpVisKind.Marker, StringResources.amT(), run.ReclaimTime, run.ReclaimTime, run.ReclaimClose, double.NaN, StringResources.BLQ(), dir, false, 2));
@@ -118,7 +118,7 @@ namespace App.Guard
             if (run.ReactionBarIndex >= 0)
                 result.Trades.Add(CreateItem(MpVisKind.Marker, StringResources.amT(), run.ReactionTime, run.ReactionTime, dir > 0 ? run.ReactionLow : run.ReactionHigh, double.NaN, StringResources.aKN(), dir, false, 2));
             string text = invalidated ? StringResources.BLT() + run.LastEvent : run.State == MpLr1State.WAITING_FIRST_PULLBACK ? StringResources.BLs() : run.State == MpLr1State.FIRST_PULLBACK_ACTIVE ? StringResources.BLr() : run.State == MpLr1State.REACTION ? StringResources.BLS() + FormatPrice(dir > 0 ? run.ReactionHigh : run.ReactionLow) + StringResources.aN() : (int)run.State >= 11 ? StringResources.BKV() + (dir > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.asG() : run.State.ToString();
-            result.Trades.Add(CreateItem(MpVisKind.Label, color, run.SweepTime, run.SweepTime, run.Level.ivk, double.NaN, StringResources.BLt() + text, dir, false, 2));
+            result.Trades.Add(CreateItem(MpVisKind.Label, color, run.SweepTime, run.SweepTime, run.Level.Price, double.NaN, StringResources.BLt() + text, dir, false, 2));
             // Entry, stop and target lines need both a confirm bar and a stop price. The target
             // line is also skipped when the forecast is NaN.
             if (run.ConfirmBarIndex >= 0 && !double.IsNaN(run.StopPrice))
@@ -142,7 +142,7 @@ namespace App.Guard
             int dir = run.Direction;
             DetailBag item;
             DetailBag newItem = new DetailBag();
-            newItem.has = StringResources.Un();
+            newItem.Caption = StringResources.Un();
             newItem.Footer = footerText;
             newItem.RowCount = dir;
             // Column count grows by one for every two states past 2; for example state 7 gives 3 +
@@ -151,9 +151,9 @@ namespace App.Guard
             item = newItem;
             item.AddDetail(StringResources.Od(), StringResources.BLw());
             item.AddDetail(StringResources.aaT(), dir > 0 ? StringResources.bD() : StringResources.bc());
-            item.AddDetail(StringResources.BLX(), run.Level.Label + StringResources.a() + run.Level.B);
+            item.AddDetail(StringResources.BLX(), run.Level.Label + StringResources.a() + run.Level.Timeframe);
             item.AddDetail(StringResources.BLx(), double.IsNaN(run.RelativeDepth) ? StringResources.It() : run.RelativeDepth.ToString(StringResources.BR(), Inv) + StringResources.aM() + FormatPrice(run.InitialExtreme) + StringResources.aN());
-            item.AddDetail(StringResources.BLY(), run.ReclaimBarIndex >= 0 ? StringResources.yi() + FormatPrice(run.ReclaimClose) + StringResources.a() + run.BarsToReclaim + StringResources.BLZ() : StringResources.BLy() + ctx.Config.iup + StringResources.bB());
+            item.AddDetail(StringResources.BLY(), run.ReclaimBarIndex >= 0 ? StringResources.yi() + FormatPrice(run.ReclaimClose) + StringResources.a() + run.BarsToReclaim + StringResources.BLZ() : StringResources.BLy() + ctx.Config.MaxPullbackBars + StringResources.bB());
             item.AddDetail(StringResources.BLz(), double.IsNaN(run.ExcursionRatio) ? StringResources.It() : run.ExcursionRatio.ToString(StringResources.Bq(), Inv) + StringResources.aM() + FormatPrice(run.MaxExcursion) + StringResources.BlA() + (double.IsNaN(run.ExtensionRatio) ? StringResources.It() : (run.ExtensionRatio * 100d).ToString(StringResources.BR(), Inv) + StringResources.aWJ()) + StringResources.aN());
             item.AddDetail(StringResources.Qy(), run.SecondaryLevelHit ? run.SetupTag + StringResources.BLq() + FormatPrice(run.RetestLevel) : double.IsNaN(run.RetestLevel) ? StringResources.It() : StringResources.Bla() + FormatPrice(run.RetestLevel));
             item.AddDetail(StringResources.BlB(), double.IsNaN(run.ZoneHigh) ? StringResources.It() : FormatPrice(Math.Min(run.ZoneHigh, run.ZoneLow)) + StringResources.iw() + FormatPrice(Math.Max(run.ZoneHigh, run.ZoneLow)) + StringResources.aM() + run.ZoneSummary + StringResources.aN());
@@ -168,7 +168,7 @@ namespace App.Guard
             // Distance from the signal close to the stop, with a formatted distance added only
             // when a report builder is supplied.
             item.AddDetail(StringResources.Ble(), double.IsNaN(run.StopPrice) ? StringResources.It() : FormatPrice(Math.Abs(run.SignalClose - run.StopPrice)) + (reportBuilder != null ? StringResources.a() + reportBuilder.FormatDistance(Math.Abs(run.SignalClose - run.StopPrice)) : StringResources.B()));
-            item.AddDetail(StringResources.BlF(), double.IsNaN(run.RiskRatio) ? StringResources.It() : StringResources.IY() + run.RiskRatio.ToString(StringResources.Bq(), Inv) + StringResources.Blf() + ctx.Config.D.ToString(StringResources.BX(), Inv) + StringResources.aN());
+            item.AddDetail(StringResources.BlF(), double.IsNaN(run.RiskRatio) ? StringResources.It() : StringResources.IY() + run.RiskRatio.ToString(StringResources.Bq(), Inv) + StringResources.Blf() + ctx.Config.RiskRewardMin.ToString(StringResources.BX(), Inv) + StringResources.aN());
             item.AddDetail(StringResources.BlG(), run.State.ToString() + (run.LastEvent.Length > 0 ? StringResources.a() + run.LastEvent : StringResources.B()));
             return item;
         }

@@ -28,6 +28,8 @@ namespace App.Guard
         /// This is shared by every window of the suite, because it is static.
         /// </summary>
         internal static bool IsMuted;
+        // Clave del desplegable de instrumento que no filtra por ninguno.
+        internal static readonly string AllInstruments = Resources.StringResources.Yd();
 
         public string LastError = Loc.General_PendingData;
         public int ErrorCount;
@@ -236,7 +238,7 @@ namespace App.Guard
                         case 11: return new UpdateStatusView(this);
                     }
             }
-            ScSuiteModule? mod = ModuleCatalog.ToSuiteModule(clave);
+            ScSuiteModule? mod = SuiteGuard.ParseModule(clave);
             // The original key, not the canonical one, is passed on so the tab can open the
             // specific section that was asked for.
             if (mod.HasValue) return new TabView(this, mod.Value, clave);

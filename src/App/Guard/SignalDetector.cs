@@ -129,12 +129,12 @@ namespace App.Guard
 
         public List<TradeSignal> ScanForSignals(OpeningRangeAnalyzer analyzer)
         {
-            List<TradeSignal> signals = new List<TradeSignal>(); Snapshot snapshot = analyzer.currentSnapshot; SwingAnalyzer bars = analyzer.Context.ikn;
+            List<TradeSignal> signals = new List<TradeSignal>(); Snapshot snapshot = analyzer.currentSnapshot; SwingAnalyzer bars = analyzer.Context.fastAverage;
             // Needs 12 bars because stage 1 reads the ten bars before the last one.
             if (bars.Bars.Count < 12 || double.IsNaN(snapshot.MidValue)) return signals;
             // Both series register zones before scanning, so a zone made on this bar is scanned
             // right away.
-            RegisterZone(analyzer, analyzer.Context.ikp, ref lastSlowSignalId); RegisterZone(analyzer, analyzer.Context.iko, ref lastFastSignalId);
+            RegisterZone(analyzer, analyzer.Context.slowAverage, ref lastSlowSignalId); RegisterZone(analyzer, analyzer.Context.midAverage, ref lastFastSignalId);
             Bar last = bars.Bars[bars.Bars.Count - 1]; double unit = snapshot.MidValue, tolerance = ToleranceFactor * TickSize;
             DateTime barTime = last.Time;
             // Iterates over a copy because zones are removed inside the loop, and the Contains
@@ -152,7 +152,7 @@ namespace App.Guard
                 }
                 // The range comes from the series whose period matches StartBar, and a NaN range
                 // falls back to three units.
-                double range = zone.StartBar == 15 ? analyzer.Context.ikp.AverageRange : analyzer.Context.iko.AverageRange;
+                double range = zone.StartBar == 15 ? analyzer.Context.slowAverage.AverageRange : analyzer.Context.midAverage.AverageRange;
                 if (double.IsNaN(range)) range = 3.0 * unit;
                 // A close more than a tenth of a range beyond the far edge of the zone invalidates
                 // it.

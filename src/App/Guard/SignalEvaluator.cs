@@ -145,8 +145,8 @@ namespace App.Guard
                               : (!double.IsNaN(snap.MidValue) ? 4.0 * snap.MidValue : double.NaN);
 
             sb.Category   = ClassifySymbol(input.RawTrend);
-            sb.Instrument = snap.MarketState;
-            sb.Decision   = ResolveAction(sb.Category, snap.MarketState, side);
+            sb.Instrument = snap.Label;
+            sb.Decision   = ResolveAction(sb.Category, snap.Label, side);
             sb.StructureOk = sb.Decision != StringResources.StringAt3153();
 
             PriceZone zone = double.IsNaN(input.Level) ? null : analyzer.FindNearestLevel(input.Level, side, targetDist);
@@ -203,7 +203,7 @@ namespace App.Guard
 
             sb.LevelPoints = double.IsNaN(sb.Proximity) ? 0.0 : settings.SecondaryWeight * Clamp01(sb.Proximity / 100.0);
 
-            double strength = analyzer.Context.DirectionalStrength(side);
+            double strength = analyzer.Context.ComputeStrengthScore(side);
             // Two thirds of the weight comes from strength and one third from a recent signal,
             // e.g. strength 60 with a signal gives 15 * (0.4 + 0.333) = 11.
             sb.MomentumPoints = settings.TertiaryWeight
@@ -244,7 +244,7 @@ namespace App.Guard
             double penalty = 0.0;
             if (foreignRisk) penalty += 10.0;
             if (!double.IsNaN(snap.CloseValue) && snap.CloseValue >= settings.FitThreshold) penalty += 5.0;
-            if (snap.MarketState == StringResources.StringAt5071()) penalty += 5.0;
+            if (snap.Label == StringResources.StringAt5071()) penalty += 5.0;
             // Stored as a negative number so the components can simply be summed.
             sb.PenaltyPoints = -Math.Min(settings.MaxPenalty, penalty);
 
@@ -270,7 +270,7 @@ namespace App.Guard
 
             var reasons = new List<string>();
             if (!sb.StructureOk)
-                reasons.Add(StringResources.StringAt6278() + snap.MarketState + StringResources.StringAt6279() + sb.Category);
+                reasons.Add(StringResources.StringAt6278() + snap.Label + StringResources.StringAt6279() + sb.Category);
             if (!sb.TrendOk)
                 reasons.Add(StringResources.StringAt6280());
             if (!sb.VolumeOk)
@@ -351,7 +351,7 @@ namespace App.Guard
 
             // Market snapshot
             row.Add(StringResources.StringAt6291());
-            row.Add(snap.MarketState);
+            row.Add(snap.Label);
             row.Add(Format(snap.Open, StringResources.StringAt138()));
             row.Add(snap.Code);
             row.Add(Format(snap.OpenValue, twoPlaces));
@@ -410,10 +410,10 @@ namespace App.Guard
             row.Add(empty);
 
             // Swing context
-            double strength = analyzer.Context.DirectionalStrength(side);
+            double strength = analyzer.Context.ComputeStrengthScore(side);
             row.Add(Format(strength, StringResources.StringAt138()));
-            Signal shortSignal = analyzer.Context.ShortSwing.LastSignal;
-            Signal midSignal = analyzer.Context.MidSwing.LastSignal;
+            Signal shortSignal = analyzer.Context.fastAverage.LastSignal;
+            Signal midSignal = analyzer.Context.midAverage.LastSignal;
             string midText = midSignal != null
                 ? StringResources.StringAt6295() + midSignal.Label
                   + (midSignal.Direction == side ? StringResources.StringAt6297() : StringResources.StringAt6296())
@@ -503,7 +503,7 @@ namespace App.Guard
                     return StringResources.StringAt6300();
             }
 
-            SwingAnalyzer[] swings = { analyzer.Context.MidSwing, analyzer.Context.LongSwing };
+            SwingAnalyzer[] swings = { analyzer.Context.midAverage, analyzer.Context.slowAverage };
             foreach (SwingAnalyzer swing in swings)
             {
                 foreach (Zone2 zone in swing.Zones)
@@ -517,9 +517,9 @@ namespace App.Guard
                 }
             }
 
-            if (matchesRecentBars(analyzer.Context.ShortSwing))
+            if (matchesRecentBars(analyzer.Context.fastAverage))
                 return StringResources.StringAt6302();
-            if (matchesRecentBars(analyzer.Context.MidSwing))
+            if (matchesRecentBars(analyzer.Context.midAverage))
                 return StringResources.StringAt6303();
             return StringResources.StringAt4758();
         }

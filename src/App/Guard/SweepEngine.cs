@@ -10,6 +10,8 @@ using Resources;
 using VelneFenLib;
 using VelneFenLib.Auto;
 using Trading3;
+using AverageTrueRange = App.Protection.AverageTrueRange;
+using SwingPoint = App.Protection.SwingPoint;
 
 namespace App.Guard
 {
@@ -402,13 +404,13 @@ namespace App.Guard
                 AddLevel(StringResources.Bkq(), StringResources.BkR(), 'B', 1, 6, tracker.PreMarketHigh, now.AddSeconds(-1d));
                 AddLevel(StringResources.Bkr(), StringResources.BkR(), 'B', -1, 6, tracker.PreMarketLow, now.AddSeconds(-1d));
             }
-            StructureTracker majorTracker = tracker.Engine.GetTracker(15);
+            StructureTracker majorTracker = tracker.Engine.GetSwingTracker(15);
             if (majorTracker != null)
             {
                 List<SwingPoint> swings = majorTracker.swingPoints
                     .Where(s => !s.IsMitigated && s.Time >= now.AddDays(-Config.SwingStrength))
                     .ToList();
-                double majorAtr = tracker.Engine.GetAtr(15);
+                double majorAtr = tracker.Engine.GetRangeAverage(15);
                 // Equal-swing tolerance is the larger of a tick-based floor and a fraction of the
                 // 15-minute ATR. If the ATR is NaN, only the tick floor applies.
                 double tolerance = Math.Max(Config.ConfirmBars * TickSize, double.IsNaN(majorAtr) ? 0d : Config.TolerancePct * majorAtr);
@@ -444,7 +446,7 @@ namespace App.Guard
                     AddLevel(swing.Direction > 0 ? StringResources.aMA() : StringResources.alz(), StringResources.BkV(), 'A', swing.Direction, 4, swing.Price, now);
                 }
             }
-            StructureTracker minorTracker = tracker.Engine.GetTracker(5);
+            StructureTracker minorTracker = tracker.Engine.GetSwingTracker(5);
             if (minorTracker != null)
             {
                 foreach (SwingPoint swing in minorTracker.swingPoints)
@@ -796,18 +798,18 @@ namespace App.Guard
                 reason = busy ? StringResources.Bjh() : StringResources.BjG();
                 detail = StringResources.BLB() + (trader != null ? trader.StatusText : StringResources.B());
             }
-            else if (candidate.Status == StringResources.aPt())
+            else if (candidate.State == StringResources.aPt())
             {
                 reason = StringResources.BjI();
                 detail = StringResources.aPY();
             }
-            else if (candidate.Status == StringResources.amq())
+            else if (candidate.State == StringResources.amq())
             {
                 reason = StringResources.oA();
                 overridden = true;
-                overrideText = candidate.OverrideText;
+                overrideText = candidate.OpportunityKey;
                 AutoTrader.SetupCandidate chosen = trader.CandidateBuffer.Find(c => c.Rank == 1);
-                chosenName = chosen != null ? chosen.Name : StringResources.B();
+                chosenName = chosen != null ? chosen.DisplayName : StringResources.B();
                 detail = StringResources.BLb() + chosenName + StringResources.aM() + trader.ChoiceReason + StringResources.aN();
             }
             else
@@ -822,7 +824,7 @@ namespace App.Guard
                 {
                     reason = StringResources.oA();
                     overridden = true;
-                    overrideText = candidate.OverrideText;
+                    overrideText = candidate.OpportunityKey;
                 }
                 else if (candidateReason.StartsWith(StringResources.BLC(), StringComparison.Ordinal))
                 {

@@ -194,13 +194,13 @@ namespace App.Guard
             foreach (ScanSession session in sessions)
             {
                 // Only sessions whose target family matches the window's instrument get a section.
-                if (!FamilyCatalog.MatchesFamily(instrument, session.Target.B)) continue;
+                if (!FamilyCatalog.MatchesFamily(instrument, session.Target.Region)) continue;
                 ScanReport report = session.Report;
                 var lines = new List<ReportLine>();
-                lines.Add(new ReportLine(Strings.BGK(), SuiteLabels.ModuleName(session.Target.fkc), 0));
+                lines.Add(new ReportLine(Strings.BGK(), SuiteLabels.ModuleName(session.Target.Module), 0));
                 lines.Add(new ReportLine(Strings.tA(), report != null ? report.Header : Strings.UR(), 0));
-                lines.Add(new ReportLine(Strings.tC(), OrDash(session.Target.a), 0));
-                lines.Add(new ReportLine(Strings.tD(), OrDash(session.Target.B) + (session.Target.b.Length > 0 ? Strings.a() + session.Target.b : Strings.B()) + Strings.StringAt6053() + LicenseAliases.AliasGroup(LicenseAliases.ResolveAlias(session.Target.B)), 0));
+                lines.Add(new ReportLine(Strings.tC(), OrDash(session.Target.Name), 0));
+                lines.Add(new ReportLine(Strings.tD(), OrDash(session.Target.Region) + (session.Target.Variant.Length > 0 ? Strings.a() + session.Target.Variant : Strings.B()) + Strings.StringAt6053() + LicenseAliases.AliasGroup(LicenseAliases.ResolveAlias(session.Target.Region)), 0));
                 // Severity: 1 when the tag has the given prefix, 2 for any other non-empty tag, 0
                 // when there is no report or tag.
                 lines.Add(new ReportLine(Strings.tP(), report != null ? OrDash(report.Tag) : Strings.It(), report != null && report.Tag.StartsWith(Strings.acn(), StringComparison.Ordinal) ? 1 : report != null && report.Tag.Length > 0 ? 2 : 0));
@@ -212,11 +212,11 @@ namespace App.Guard
                     DataFreshness.GetRefreshMinutes(DataFreshness.GetFreshness(session.MinScore, report != null))));
                 lines.Add(new ReportLine(Strings.StringAt6058(), session.Retries.ToString(CultureInfo.InvariantCulture), session.Retries > 0 ? 2 : 0));
                 lines.Add(new ReportLine(Strings.Ut(), string.Concat(
-                    session.Target.fkb,
+                    session.Target.Id,
                     Strings.a(),
-                    OrDash(session.Target.C),
+                    OrDash(session.Target.Qualifier),
                     Strings.StringAt6059(),
-                    session.Target.fkd.ToLocalTime().ToString(Strings.uH(), CultureInfo.InvariantCulture)), 0));
+                    session.Target.Timestamp.ToLocalTime().ToString(Strings.uH(), CultureInfo.InvariantCulture)), 0));
                 sections.Add(new ReportSection(session.Target.Label + Strings.StringAt6060() + session.Target.ShortId, lines));
             }
             // Chart tools not covered by any session get a warning-level section, again limited to

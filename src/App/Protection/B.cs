@@ -5,6 +5,7 @@ using Licensing;
 using Licensing2;
 using Resources;
 using VelneFenLib;
+using LicenseManager = Licensing2.LicenseManager;
 
 namespace App.Protection
 {

@@ -59,7 +59,7 @@ namespace App.Protection
         public readonly FibonacciEntryTracker BearishTracker = new FibonacciEntryTracker { Direction = -1 };
         public TimeSpan ExtendedSessionStart = new TimeSpan(15, 30, 0);
         public readonly HashSet<int> FailedSlots = new HashSet<int>();
-        public readonly List<TradeSetup> Alerts = new List<TradeSetup>();
+        public readonly List<global::Trading3.TradeSetup> Alerts = new List<global::Trading3.TradeSetup>();
 
         private DateTime sessionDate = DateTime.MinValue;
         private double openingHigh = double.NaN;
@@ -156,7 +156,7 @@ namespace App.Protection
         /// Returns the shared Alerts list. It is cleared at the start of every call, so a caller
         /// that wants to keep a bar's setups must copy them before the next call.
         /// </summary>
-        public List<TradeSetup> Evaluate(PriceBar context)
+        public List<global::Trading3.TradeSetup> Evaluate(PriceBar context)
         {
             Alerts.Clear();
 
@@ -1148,7 +1148,7 @@ namespace App.Protection
             report.Notes = detail;
             report.Ratio = stopLoss;
 
-            TradeSetup setup = new TradeSetup();
+            global::Trading3.TradeSetup setup = new global::Trading3.TradeSetup();
             setup.SetupKind = ToSetupKind(slot);
             setup.Rank = side;
             setup.Entry = bar.Quaternary;

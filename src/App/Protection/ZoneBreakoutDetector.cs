@@ -259,7 +259,7 @@ namespace App.Protection
             // Does nothing until a five-bar aggregate closes. All tests below use closed
             // aggregates only.
             if (!aggregator.TryAggregate(bar, out closed)) return 0;
-            List<SlopeWindow> history = aggregator.exp;
+            List<SlopeWindow> history = aggregator.Completed;
             double atr = aggregator.AverageTrueRange(14);
             // Requires LookbackBars + 5 closed bars, which is 17 by default, so the window and the
             // lookback slice never run past the start of the history.

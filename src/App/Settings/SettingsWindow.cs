@@ -28,6 +28,7 @@ using Thickness = System.Windows.Thickness;
 using UserControl = System.Windows.Controls.UserControl;
 using Visibility = System.Windows.Visibility;
 using StringResources = Resources.StringResources;
+using LicenseManager = Licensing2.LicenseManager;
 
 namespace App.Settings {
     /// <summary>
@@ -213,7 +214,7 @@ namespace App.Settings {
         internal static int CountActiveLicenses() {
             int count = 0;
             try {
-                foreach (ScanSession session in CommandTracker.GetSnapshots(ScSuiteModule.Auto)) if (session != null && session.Report != null && session.Report.IsRunning == true) count++;
+                foreach (ScanSession session in CommandTracker.GetSnapshots(ScSuiteModule.Auto)) if (session != null && session.Report != null && session.Report.IsApproved == true) count++;
             } catch { }
             return count;
         }
@@ -446,7 +447,7 @@ namespace App.Settings {
                 return;
             }
             // An unavailable engine is treated as off, so the close still runs for the sessions.
-            bool engineOn = false; try { engineOn = MarketDataCache.Engine.On; } catch { }
+            bool engineOn = false; try { engineOn = MarketDataCache.Engine.Active; } catch { }
             var steps = EmergencyCloser.BuildCloseSteps(CommandTracker.GetSnapshots(null), engineOn);
             if (EmergencyCloser.CountActions(steps) == 0) {
                 closeAllText = StringResources.CCa() + EmergencyCloser.DescribeSteps(steps);
@@ -466,7 +467,7 @@ namespace App.Settings {
                 SetBusyState(true);
                 return;
             }
-            var result = EmergencyCloser.ExecuteCloseSteps(steps, (id, kind) => CommandTracker.Submit(id, kind, null, StringResources.CCg()), () => MarketDataCache.Engine.Flatten());
+            var result = EmergencyCloser.ExecuteCloseSteps(steps, (id, kind) => CommandTracker.Submit(id, kind, null, StringResources.CCg()), () => MarketDataCache.Engine.FlattenAndStopAsync());
             // The submitted order ids are recorded so that a later call sees them as pending and
             // refuses to repeat the close.
             ActivationTracker.RecordActivation(DateTime.UtcNow, result.orderIds);
@@ -537,7 +538,7 @@ namespace App.Settings {
                 if (sessionId != null) {
                     ScanSession session = CommandTracker.GetSnapshot(sessionId);
                     if (session != null) {
-                        if (!FamilyCatalog.MatchesFamily(mainFilter, session.Target.Instrument)) ResolveView(FamilyCatalog.ToFamilyKey(FamilyCatalog.ResolveKnownFamily(session.Target.Instrument)));
+                        if (!FamilyCatalog.MatchesFamily(mainFilter, session.Target.Region)) ResolveView(FamilyCatalog.ToFamilyKey(FamilyCatalog.ResolveKnownFamily(session.Target.Region)));
                         var view = session.Target.Module == ScSuiteModule.Auto ? autoView : session.Target.Module == ScSuiteModule.MCEPro ? mceView : nqView;
                         view.SelectCard(sessionId);
                         if (index < 0) index = tabKeys.IndexOf(view.TabName);
