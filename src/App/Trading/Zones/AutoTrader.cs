@@ -10,6 +10,9 @@ using Resources;
 using VelneFenLib;
 using Trading2;
 using Trading3;
+using TradeSetup = Trading3.TradeSetup;
+using MarketSnapshot = Licensing.MarketSnapshot;
+using SignalScore = App.Guard.SignalScore;
 namespace App.Trading.Zones
 {
 	public sealed class AutoTrader
@@ -361,24 +364,24 @@ namespace App.Trading.Zones
 				score += points;
 				setup.Notes.Add(((points >= 0.0) ? StringResources.HK() : StringResources.B()) + points.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.Bs() + reason);
 			};
-			if (context.Context != null && context.Context.dyg != 0)
+			if (context.Context != null && context.Context.Direction != 0)
 			{
-				if (context.Context.dyg == side)
+				if (context.Context.Direction == side)
 				{
 					add(15.0, StringResources.NI());
 				}
-				else if (context.Context.dyf != MpStructState.PrimeraRuptura && context.Context.dyf != MpStructState.RupturaEnFormacion)
+				else if (context.Context.State != MpStructState.PrimeraRuptura && context.Context.State != MpStructState.RupturaEnFormacion)
 				{
 					add(-20.0, StringResources.Ni());
 				}
 			}
-			if (context.Momentum != null && context.Momentum.A != null && context.Momentum.A.dka && context.Momentum.A.B != 0)
+			if (context.Momentum != null && context.Momentum.PrimaryAnalysis != null && context.Momentum.PrimaryAnalysis.IsReady && context.Momentum.PrimaryAnalysis.Bias != 0)
 			{
-				if (context.Momentum.A.B == side)
+				if (context.Momentum.PrimaryAnalysis.Bias == side)
 				{
 					add(10.0, StringResources.NJ());
 				}
-				else if (context.Momentum.A.dkc >= 0.5)
+				else if (context.Momentum.PrimaryAnalysis.Strength >= 0.5)
 				{
 					add(-15.0, StringResources.Nj());
 				}
@@ -417,9 +420,9 @@ namespace App.Trading.Zones
 					add(-10.0, StringResources.Nn());
 				}
 			}
-			if (context.Trend != null && context.Trend.dpb != 0 && context.Trend.dpd + context.Trend.dpe > 0)
+			if (context.Trend != null && context.Trend.FillCount != 0 && context.Trend.RetryCount + context.Trend.MaxRetries > 0)
 			{
-				int balance = ((context.Trend.dpb == side) ? (context.Trend.dpd - context.Trend.dpe) : (context.Trend.dpe - context.Trend.dpd));
+				int balance = ((context.Trend.FillCount == side) ? (context.Trend.RetryCount - context.Trend.MaxRetries) : (context.Trend.MaxRetries - context.Trend.RetryCount));
 				if (balance > 0)
 				{
 					add(10.0, StringResources.NO());
@@ -592,7 +595,7 @@ namespace App.Trading.Zones
 			}
 			if (ScaleMode == MpScaleMode.PromediacionControlada)
 			{
-				if (context.Context != null && context.Context.dyg == -trade.Side && context.Context.dyf == MpStructState.CambioConfirmado)
+				if (context.Context != null && context.Context.Direction == -trade.Side && context.Context.State == MpStructState.CambioConfirmado)
 				{
 					return StringResources.ne();
 				}
@@ -753,7 +756,7 @@ namespace App.Trading.Zones
 			List<string> issues = new List<string>();
 			for (int index = 0; index < 4; index++)
 			{
-				MarketSnapshot snapshot = context.Instrument.cvi[index];
+				MarketSnapshot snapshot = context.Instrument.Snapshots[index];
 				if (snapshot != null)
 				{
 					if (!snapshot.HasEnoughHistory)
@@ -2283,7 +2286,7 @@ namespace App.Trading.Zones
 			double newStop = trade.EntryPrice + trade.Side * ((lockR <= 1E-09) ? (trade.ProtectAtrMultiple * this.TickSize) : (lockR * trade.RiskPerUnit));
 			newStop = Math.Round(newStop / this.TickSize) * this.TickSize;
 			double currentStop = (command != null && command.Kind == MpCmdKind.MoveStop) ? command.MovedStop : trade.StopPrice;
-			double price = context.CurrentBar.b;
+			double price = context.CurrentBar.Quaternary;
 			// Skip the move unless it tightens the current stop, including a stop already moved
 			// this bar. Also skip it unless the close is more than one tick beyond the new stop,
 			// so the stop is never placed at or through the market.
@@ -2855,12 +2858,12 @@ namespace App.Trading.Zones
 			if (context.IsDirty || context.Ordinal > 0)
 			{
 				string quality = DescribeDataQuality(context);
-				bool primaryOk = context.Instrument == null || context.Instrument.cvi[0] == null || (context.Instrument.cvi[0].HasEnoughHistory && !context.Instrument.cvi[0].IsFlagged);
+				bool primaryOk = context.Instrument == null || context.Instrument.Snapshots[0] == null || (context.Instrument.Snapshots[0].HasEnoughHistory && !context.Instrument.Snapshots[0].IsFlagged);
 				if (!this.AllowWithOpenCount || !primaryOk)
 				{
 					return StringResources.PO() + ((quality.Length > 0) ? quality : StringResources.Po());
 				}
-				this.InfoNote = StringResources.PP() + ((context.Instrument != null && context.Instrument.cvi[0] != null) ? context.Instrument.cvi[0].SeriesName : StringResources.CF()) + StringResources.Pp() + quality;
+				this.InfoNote = StringResources.PP() + ((context.Instrument != null && context.Instrument.Snapshots[0] != null) ? context.Instrument.Snapshots[0].SeriesName : StringResources.CF()) + StringResources.Pp() + quality;
 			}
 			// News checks are active only when news mode is on and volatility mode is not off.
 			bool newsActive = this.NewsMode != MpNewsModo.Desactivado && !(this.VolatilityMode == MpVolMode.Off);
@@ -2900,7 +2903,7 @@ namespace App.Trading.Zones
 			{
 				if (newsActive)
 				{
-					bool swingFormed = context.Context != null && context.Context.dyn.Exists(point => !point.IsProvisional && point.Time > this.NewsSwingAfter);
+					bool swingFormed = context.Context != null && context.Context.Points.Exists(point => !point.IsProvisional && point.Time > this.NewsSwingAfter);
 					if (!swingFormed)
 					{
 						return StringResources.Pr();
@@ -2928,7 +2931,7 @@ namespace App.Trading.Zones
 			// The early phase is the first 30 minutes after the signal time, or after session
 			// start when no signal time is known. Early phases may anchor to the bid instead of
 			// the point of control.
-			bool early = ((context.Signal != null && context.Signal.ebw != DateTime.MinValue) ? ((context.CurrentTime - context.Signal.ebw).TotalMinutes < 30.0) : context.CurrentTime.TimeOfDay < context.ExpiresAt.TimeOfDay.Add(TimeSpan.FromMinutes(30.0)));
+			bool early = ((context.Signal != null && context.Signal.CloseTime != DateTime.MinValue) ? ((context.CurrentTime - context.Signal.CloseTime).TotalMinutes < 30.0) : context.CurrentTime.TimeOfDay < context.ExpiresAt.TimeOfDay.Add(TimeSpan.FromMinutes(30.0)));
 			double anchor = (early && context.IsHalted) ? context.Bid : context.Poc;
 			bool anchorReady = early ? (context.IsHalted || context.IsActive) : context.IsActive;
 			if (!anchorReady)
@@ -2970,11 +2973,11 @@ namespace App.Trading.Zones
 					return StringResources.PU() + ((context.PocState == MpPocState.Perdido) ? StringResources.PV() : StringResources.Pu()) + StringResources.id();
 				}
 			}
-			if (this.SetupBook.RequireStructureCheck && context.Context != null && !context.Context.A(direction))
+			if (this.SetupBook.RequireStructureCheck && context.Context != null && !context.Context.IsActiveFor(direction))
 			{
-				return StringResources.Mm() + context.Context.dyo.ToLowerInvariant() + StringResources.aN();
+				return StringResources.Mm() + context.Context.Summary.ToLowerInvariant() + StringResources.aN();
 			}
-			if (context.Momentum != null && context.Momentum.A.dka && context.Momentum.A.B == -direction && context.Momentum.A.dkc >= 0.6)
+			if (context.Momentum != null && context.Momentum.PrimaryAnalysis.IsReady && context.Momentum.PrimaryAnalysis.Bias == -direction && context.Momentum.PrimaryAnalysis.Strength >= 0.6)
 			{
 				return StringResources.MN();
 			}
@@ -2982,7 +2985,7 @@ namespace App.Trading.Zones
 			{
 				return StringResources.Pv() + ((direction > 0) ? StringResources.jO() : StringResources.jn());
 			}
-			if (context.Signal != null && !double.IsNaN(context.Signal.C) && Math.Abs(price - context.Signal.C) > 1.2 * range)
+			if (context.Signal != null && !double.IsNaN(context.Signal.OpenPrice) && Math.Abs(price - context.Signal.OpenPrice) > 1.2 * range)
 			{
 				return StringResources.Mn();
 			}
@@ -3018,8 +3021,8 @@ namespace App.Trading.Zones
 				SessionOptions record = this.ExcursionRecords[index];
 				// Excursion is measured in R of the setup's own risk. For example, a long at 100
 				// with a stop at 98 and a bar high of 104 shows 2R favourable.
-				double favorable = (record.RetryCount > 0) ? ((context.CurrentBar.dcp - record.Speed) / record.Drag) : ((record.Speed - context.CurrentBar.B) / record.Drag);
-				double adverse = (record.RetryCount > 0) ? ((record.Speed - context.CurrentBar.B) / record.Drag) : ((context.CurrentBar.dcp - record.Speed) / record.Drag);
+				double favorable = (record.RetryCount > 0) ? ((context.CurrentBar.Secondary - record.Speed) / record.Drag) : ((record.Speed - context.CurrentBar.Tertiary) / record.Drag);
+				double adverse = (record.RetryCount > 0) ? ((record.Speed - context.CurrentBar.Tertiary) / record.Drag) : ((context.CurrentBar.Secondary - record.Speed) / record.Drag);
 				bool stopped = adverse >= 1 - 1e-09;
 				if (!record.IsLocked)
 				{

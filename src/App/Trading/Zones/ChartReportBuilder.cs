@@ -6,6 +6,7 @@ using Resources;
 using VelneFenLib;
 using VelneFenLib.Auto;
 using Trading3;
+using SetupDetector = App.Protection.SetupDetector;
 
 namespace App.Trading.Zones
 {
@@ -466,7 +467,7 @@ namespace App.Trading.Zones
 			{
 				var details = new DetailBag
 				{
-					Source = StringResources.Nz(),
+					Caption = StringResources.Nz(),
 					Footer = color,
 					ColumnCount = 2
 				};
@@ -541,7 +542,7 @@ namespace App.Trading.Zones
 				var reward = DescribeReward(candidate.Direction, entry, stop, levels, out var target, out var targetName);
 				var details = new DetailBag
 				{
-					Source = StringResources.sN(),
+					Caption = StringResources.sN(),
 					Footer = color,
 					RowCount = candidate.Direction,
 					ColumnCount = candidate.Touched ? 3 : 1
@@ -569,7 +570,7 @@ namespace App.Trading.Zones
 
 			// Scans the range detector's log for the two setup prefixes. The text after the marker
 			// is kept, skipping 11 characters past its start, and stamped with the report time.
-			foreach (var line in evaluator.RangeScanner.LogLines)
+			foreach (var line in evaluator.RangeScanner.Log)
 			{
 				var code = line.StartsWith(StringResources.aNx()) ? StringResources.aNY() : line.StartsWith(StringResources.aNy()) ? StringResources.aNZ() : null;
 				if (code != null)
@@ -667,7 +668,7 @@ namespace App.Trading.Zones
 					var reward = DescribeReward(direction, entry, stop, levels, out var target, out var targetName);
 					var details = new DetailBag
 					{
-						Source = code,
+						Caption = code,
 						Footer = color,
 						RowCount = direction,
 						ColumnCount = 2 + stage
@@ -791,7 +792,7 @@ namespace App.Trading.Zones
 			var reward = DescribeReward(-1, context.Ceiling, stop, levels, out var target, out var targetName);
 			var details = new DetailBag
 			{
-				Source = StringResources.anA(),
+				Caption = StringResources.anA(),
 				Footer = color,
 				RowCount = -1,
 				ColumnCount = triggered ? 3 : 2
@@ -924,7 +925,7 @@ namespace App.Trading.Zones
 
 				var details = new DetailBag
 				{
-					Source = StringResources.Um(),
+					Caption = StringResources.Um(),
 					Footer = StringResources.amT(),
 					RowCount = direction,
 					ColumnCount = 3 + breakout.State
@@ -972,7 +973,7 @@ namespace App.Trading.Zones
 
 				// Keeps live gaps plus gaps that ended within the last 30 minutes, then takes the
 				// FastPeriod nearest to the reference price.
-				gaps = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderBy(levels.Engine.FairValueGaps.Where(gap => gap.BarIndex == timeframe && (gap.Alive || gap.EndTime != System.DateTime.MinValue && (time - gap.EndTime).TotalMinutes <= 30)), gap => System.Math.Abs(gap.Mid - referencePrice)), Options.FastPeriod));
+				gaps = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderBy(levels.Engine.Gaps.Where(gap => gap.BarIndex == timeframe && (gap.Alive || gap.EndTime != System.DateTime.MinValue && (time - gap.EndTime).TotalMinutes <= 30)), gap => System.Math.Abs(gap.Mid - referencePrice)), Options.FastPeriod));
 				foreach (var gap in gaps)
 				{
 					var color = gap.Alive ? gap.Direction > 0 ? StringResources.amu() : StringResources.amV() : gap.State == MpFvgState.Invalidado ? StringResources.QF() : StringResources.alJ();
@@ -992,7 +993,7 @@ namespace App.Trading.Zones
 
 			// Only live A, B and C blocks are included. They are ordered by grade first, so all A
 			// blocks come before any B, then by distance from price.
-			var blocks = System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(levels.Engine.OrderBlocks.Where(block => block.Alive && (block.Grade == 'A' || block.Grade == 'B' || block.Grade == 'C')), block => block.Grade), block => System.Math.Abs(block.Mid - referencePrice));
+			var blocks = System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(levels.Engine.Zones.Where(block => block.Alive && (block.Grade == 'A' || block.Grade == 'B' || block.Grade == 'C')), block => block.Grade), block => System.Math.Abs(block.Mid - referencePrice));
 			foreach (var block in System.Linq.Enumerable.Take(blocks, Options.SlowPeriod))
 			{
 				var color = block.Grade == 'A' ? StringResources.amv() : block.Grade == 'B' ? StringResources.amW() : StringResources.amw();

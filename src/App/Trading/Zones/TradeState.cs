@@ -279,7 +279,7 @@ namespace App.Trading.Zones
                     FormatPrice(signal.EntryPrice),
                     FormatPrice(signal.StopPrice),
                     FormatPrice(signal.TargetPrice),
-                    FormatPrice(signal.RoomToTarget),
+                    FormatPrice(signal.RoomToTargetR),
                     FormatPrice(signal.RiskPoints),
                     signal.Instrument,
                     signal.Type == Resources.StringResources.ajv() ? InstrumentLabel(signal.Instrument) : Resources.StringResources.B(),
@@ -450,7 +450,7 @@ namespace App.Trading.Zones
                     FormatPrice(trade.ExitPrice),
                     reason,
                     trade.FinalR.ToString(Resources.StringResources.alV(), Invariant),
-                    trade.Signal.Zone != null ? trade.Signal.Zone.OriginType : Resources.StringResources.B(),
+                    trade.Signal.Zone != null ? trade.Signal.Zone.Tag : Resources.StringResources.B(),
                 })
             );
             LastLine = Resources.StringResources.alv() + trade.Signal.PositionId + Resources.StringResources.alW() + reason + Resources.StringResources.Bs() + trade.FinalR.ToString(Resources.StringResources.ahS(), Invariant) + Resources.StringResources.alw();
@@ -480,8 +480,8 @@ namespace App.Trading.Zones
             public string Description;
 
             public ContractInfo(ZoneRecord signal) {
-                Name = signal.Zone != null ? signal.Zone.OriginType : Resources.StringResources.B();
-                Description = signal.Zone != null ? signal.Zone.LiquidityQuality : Resources.StringResources.B();
+                Name = signal.Zone != null ? signal.Zone.Tag : Resources.StringResources.B();
+                Description = signal.Zone != null ? signal.Zone.Marker : Resources.StringResources.B();
             }
         }
     }

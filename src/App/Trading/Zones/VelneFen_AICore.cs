@@ -3,6 +3,7 @@ namespace App.Trading.Zones
     using App.Protection;
     using Resources;
     using Trading3;
+    using SetupDetector = App.Protection.SetupDetector;
 
     public sealed class DetailBag
     {

@@ -463,7 +463,7 @@ namespace App.Trading.Zones {
                     ? StringResources.ajx()
                     : scaleIn && reject == MpIzeReject.NONE ? StringResources.ajX() : StringResources.B();
                 string values = BuildLogLine(
-                    StringResources.aaY(), ev.gtk, StringResources.aaZ(), ev.gtl, StringResources.ajY(), ev.gtm,
+                    StringResources.aaY(), ev.EntryPrice, StringResources.aaZ(), ev.StopPrice, StringResources.ajY(), ev.RiskPoints,
                     StringResources.ajy(), ev.Instrument, StringResources.aaJ(), ev.RiskFullUSD,
                     StringResources.ajZ(), ev.IZEventType, StringResources.ajz(), ev.RiskCategory,
                     StringResources.aKA(), ev.LegId);
@@ -1039,13 +1039,13 @@ namespace App.Trading.Zones {
                     record = AddEvent(events, zone, bar.StartTime, StringResources.akK(), StringResources.akj(), atr);
                 }
                 record.ConfirmationTime = bar.StartTime;
-                record.gtk = entry;
-                record.gtl = stop;
-                record.gtm = risk;
-                record.gtn = target;
+                record.EntryPrice = entry;
+                record.StopPrice = stop;
+                record.RiskPoints = risk;
+                record.TargetPrice = target;
                 record.OpportunityId = targetSource;
-                record.gto = roomR;
-                record.gtp = extension;
+                record.RoomToTargetR = roomR;
+                record.ChaseDistanceAtr = extension;
                 record.Instrument = riskTier;
                 record.PositionId = ZoneKey(zone);
                 record.ResultIndex = bar.Rank - zone.ZoneIndex;
@@ -1096,15 +1096,15 @@ namespace App.Trading.Zones {
             entryEvent.Step = type == StringResources.ajv() ? ReasonLabel(8) : ReasonLabel(7);
             entryEvent.IZEventType = eventType;
             entryEvent.ConfirmationTime = bar.StartTime;
-            entryEvent.gtk = entry;
-            entryEvent.gtl = stop;
-            entryEvent.gtm = risk;
-            entryEvent.gtn = target;
+            entryEvent.EntryPrice = entry;
+            entryEvent.StopPrice = stop;
+            entryEvent.RiskPoints = risk;
+            entryEvent.TargetPrice = target;
             entryEvent.OpportunityId = targetSource;
-            entryEvent.gto = roomR;
-            entryEvent.gtp = extension;
+            entryEvent.RoomToTargetR = roomR;
+            entryEvent.ChaseDistanceAtr = extension;
             entryEvent.ZoneFresh = !double.IsNaN(fvgGap);
-            entryEvent.gtr = double.IsNaN(fvgGap) || !(atr > 0d) ? double.NaN : fvgGap / atr;
+            entryEvent.MicroFvgSizeAtr1M = double.IsNaN(fvgGap) || !(atr > 0d) ? double.NaN : fvgGap / atr;
             entryEvent.Instrument = riskTier;
             if (riskTier == StringResources.wr()) {
                 entryEvent.RiskFullUSD = StringResources.aII();
@@ -1220,7 +1220,7 @@ namespace App.Trading.Zones {
             record.Direction = zone.Touches;
             record.ZoneState = StageLabel(zone.Grade);
             record.IZBlockedReason = reason;
-            record.gtw = atr;
+            record.Atr1M = atr;
             record.Zone = zone.Snapshot();
             bool touched = zone.Phase != 0;
             record.Step = touched ? ReasonLabel(zone.Phase) : StringResources.B();
@@ -1232,12 +1232,12 @@ namespace App.Trading.Zones {
             if (touched) {
                 record.CandidateTime = zone.Anchor;
                 record.HasLiquiditySweep = zone.Mode >= 0;
-                record.gtt = zone.OpenPrice;
-                record.gtu = zone.ClosePrice;
-                record.gtv = zone.BasePrice;
-                record.gts = zone.FloorPrice;
+                record.SweepLevel1M = zone.OpenPrice;
+                record.SweepExt1M = zone.ClosePrice;
+                record.ReactionExt1M = zone.BasePrice;
+                record.Displacement1MAtr = zone.FloorPrice;
                 record.HasBOS = zone.Limit >= 0;
-                record.gtq = zone.PeakPrice;
+                record.MssLevel1M = zone.PeakPrice;
                 record.PositionId = ZoneKey(zone);
             }
             events.Add(record);
@@ -1556,7 +1556,7 @@ namespace App.Trading.Zones {
                 if (level.Phase != -direction || level.BarIndex > lastBar || level.BarIndex < originBar - lookback) continue;
                 // Levels taken before the origin bar are counted as already taken and are skipped.
                 if (level.LastIndex >= 0 && level.LastIndex < originBar) {
-                    outcome.gpu++;
+                    outcome.BarCount++;
                     continue;
                 }
                 outcome.Attempts++;
@@ -1586,15 +1586,15 @@ namespace App.Trading.Zones {
             // The reject reason follows priority: confirmed sweep, then taken without close back,
             // then not reached, then already taken, then no level.
             if (outcome.IsRejected) {
-                outcome.gps = MpIzeReject.NONE;
+                outcome.Reject = MpIzeReject.NONE;
             } else if (outcome.IsArmed) {
-                outcome.gps = MpIzeReject.SWEEP_NO_CLOSE_BACK;
+                outcome.Reject = MpIzeReject.SWEEP_NO_CLOSE_BACK;
             } else if (outcome.Attempts > 0) {
-                outcome.gps = MpIzeReject.SWEEP_NOT_REACHED;
-            } else if (outcome.gpu > 0) {
-                outcome.gps = MpIzeReject.SWEEP_ALREADY_TAKEN;
+                outcome.Reject = MpIzeReject.SWEEP_NOT_REACHED;
+            } else if (outcome.BarCount > 0) {
+                outcome.Reject = MpIzeReject.SWEEP_ALREADY_TAKEN;
             } else {
-                outcome.gps = MpIzeReject.SWEEP_NO_LEVEL;
+                outcome.Reject = MpIzeReject.SWEEP_NO_LEVEL;
             }
             return outcome;
         }
@@ -1880,19 +1880,19 @@ namespace App.Trading.Zones {
             switch (sweepDef) {
                 case MpIzeSweepDef.SESSION:
                     hasLiquidity = eval.LastCheck.Attempts > 0;
-                    sweepReject = eval.LastCheck.gps;
+                    sweepReject = eval.LastCheck.Reject;
                     break;
                 case MpIzeSweepDef.SWING15_V1:
                     hasLiquidity = eval.FirstCheck.Attempts > 0;
-                    sweepReject = eval.FirstCheck.gps;
+                    sweepReject = eval.FirstCheck.Reject;
                     break;
                 default:
                     hasLiquidity = eval.FirstCheck.Attempts > 0 || eval.LastCheck.Attempts > 0;
                     // In the combined mode, the reject from whichever scan got further is
                     // reported. Ties go to the swing scan.
-                    sweepReject = SweepRejectRank(eval.FirstCheck.gps) < SweepRejectRank(eval.LastCheck.gps)
-                        ? eval.LastCheck.gps
-                        : eval.FirstCheck.gps;
+                    sweepReject = SweepRejectRank(eval.FirstCheck.Reject) < SweepRejectRank(eval.LastCheck.Reject)
+                        ? eval.LastCheck.Reject
+                        : eval.FirstCheck.Reject;
                     break;
             }
 
@@ -1926,7 +1926,7 @@ namespace App.Trading.Zones {
                 if (eval.IsFresh) {
                     notes[1] = eval.QualityLabel;
                 } else if (eval.QualityLabel == StringResources.ajR()) {
-                    notes[1] = StringResources.aLh() + eval.FirstCheck.gps;
+                    notes[1] = StringResources.aLh() + eval.FirstCheck.Reject;
                 } else if (eval.QualityLabel == StringResources.aLf()) {
                     notes[1] = StringResources.aLH();
                 } else {
@@ -1936,12 +1936,12 @@ namespace App.Trading.Zones {
 
             string[] values = new string[5];
             values[0] = BuildLogLine(StringResources.aLI(), sweepDef, StringResources.aLi(), eval.FirstCheck.Attempts,
-                StringResources.aLJ(), eval.FirstCheck.gpu, StringResources.aLj(), eval.LastCheck.Attempts,
-                StringResources.aLK(), eval.LastCheck.gpu);
+                StringResources.aLJ(), eval.FirstCheck.BarCount, StringResources.aLj(), eval.LastCheck.Attempts,
+                StringResources.aLK(), eval.LastCheck.BarCount);
             string sweepValues = BuildLogLine(StringResources.aLI(), sweepDef,
-                StringResources.aLk(), eval.FirstCheck.IsRejected, StringResources.aLL(), eval.FirstCheck.gps,
+                StringResources.aLk(), eval.FirstCheck.IsRejected, StringResources.aLL(), eval.FirstCheck.Reject,
                 StringResources.aLl(), eval.FirstCheck.EntryPrice, StringResources.aLM(), eval.FirstCheck.StopPrice,
-                StringResources.aLm(), eval.LastCheck.IsRejected, StringResources.aLN(), eval.LastCheck.gps,
+                StringResources.aLm(), eval.LastCheck.IsRejected, StringResources.aLN(), eval.LastCheck.Reject,
                 StringResources.aLn(), eval.LastCheck.Note, StringResources.aLO(), eval.LastCheck.EntryPrice,
                 StringResources.aLo(), eval.LastCheck.StopPrice);
             string htfValues = htfMode
