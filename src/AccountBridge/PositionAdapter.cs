@@ -19,10 +19,10 @@ namespace AccountBridge
         {
             // An empty tag falls back to the primary symbol. Symbols other than primary and hedge
             // get quantity 0.
-            string symbol = string.IsNullOrEmpty(request.Tag) ? request.Book.Primary.Symbol : request.Tag;
-            int quantity = symbol == request.Book.Primary.Symbol
+            string symbol = string.IsNullOrEmpty(request.Tag) ? request.Book.PrimaryLeg.Symbol : request.Tag;
+            int quantity = symbol == request.Book.PrimaryLeg.Symbol
                 ? request.PrimaryQty
-                : symbol == request.Book.Hedge.Symbol ? request.HedgeQty : 0;
+                : symbol == request.Book.HedgeLeg.Symbol ? request.HedgeQty : 0;
             var result = new Trading.SizingResult();
             result.Symbol = symbol;
             result.Quantity = quantity;

@@ -142,7 +142,7 @@ namespace Overlays
             if (p == null) { return null; }
             ScaleState g = Context.ScaleIns.Find(p.Strategy);
             if (g == null) { return null; }
-            Order2 order = Context.Orders.GetById(g.OrderId);
+            Order2 order = Context.Orders.FindById(g.OrderId);
             // The order qualifies only if it is live, not confirmed, has quantity remaining, and
             // is a Limit or StopMarket order. A confirmed or fully filled order is treated as not
             // movable.
@@ -153,7 +153,7 @@ namespace Overlays
         private double SnapToTick(double price)
         {
             Position2 p = Context.Position;
-            double tick = p != null ? p.TickSize : Context.Orders.PrimaryContract.TickSize;
+            double tick = p != null ? p.TickSize : Context.Orders.PrimaryLeg.TickSize;
             // A tick that is zero, negative or NaN falls back to 0.25 so the division below never
             // yields Infinity or NaN. Example: with a tick of 0.25, 4512.37 becomes 4512.25. A NaN
             // price stays NaN.
@@ -674,7 +674,7 @@ namespace Overlays
                 // uncovered position takes priority over a confirmed stop.
                 LineSettings last = lines[lines.Count - 1];
                 bool confirmed = false;
-                foreach (Order2 order in ctx.Orders.ForStrategy(p.Strategy))
+                foreach (Order2 order in ctx.Orders.GetLive(p.Strategy))
                 {
                     if (order.Role == MpOrderRole.Stop && order.IsConfirmed) { confirmed = true; }
                 }
@@ -775,7 +775,7 @@ namespace Overlays
             OrderRequest plan = CurrentPlan;
             Rejection preview = CurrentPreview;
             if (plan == null || preview == null) { return; }
-            double tick = Context.Orders.PrimaryContract.TickSize;
+            double tick = Context.Orders.PrimaryLeg.TickSize;
             ScenarioOutcome outcome = preview.Rule;
             RiskLimits limits = preview.Order;
             string size = limits.Contract != null && limits.MaxContracts > 0
@@ -1027,7 +1027,7 @@ namespace Overlays
             ScenarioOutcome outcome = pending ? ctx.Exposure.Evaluate(ctx.BuildExposureLots(p), p.Sign, p.LastPrice, p.StopPrice, p) : ctx.Snapshot;
             if (pending)
             {
-                foreach (Order2 order in ctx.Orders.ForStrategy(p.Strategy))
+                foreach (Order2 order in ctx.Orders.GetLive(p.Strategy))
                 {
                     if (order.Role == MpOrderRole.Entry)
                     {
@@ -1172,7 +1172,7 @@ namespace Overlays
                         OverlayItem stop = StopMarker(outcome, p.LastPrice, tick, phase);
                         stop.IsHidden = CanEditLine(MpLineKind.Stop);
                         bool confirmed = false;
-                        foreach (Order2 order in ctx.Orders.ForStrategy(p.Strategy))
+                        foreach (Order2 order in ctx.Orders.GetLive(p.Strategy))
                         {
                             if (order.Role == MpOrderRole.Stop && order.IsConfirmed) { confirmed = true; }
                         }
@@ -1345,12 +1345,12 @@ namespace Overlays
             if (p == null || double.IsNaN(price)) { return null; }
             ScaleState state = Context.ScaleIns.Find(p.Strategy);
             if (state == null) { return null; }
-            Order2 order = Context.Orders.GetById(state.OrderId);
+            Order2 order = Context.Orders.FindById(state.OrderId);
             // Without the order, the remaining quantity is quantity minus filled, floored at 0.
             // Example: 5 ordered with 2 filled leaves 3. Nothing left means no exit scenario.
             int remaining = order != null ? order.Remaining : Math.Max(0, state.Quantity - state.FilledQty);
             if (remaining <= 0) { return null; }
-            ContractSpec contract = Context.Orders.FindContract(state.OrderSymbol) ?? Context.Orders.FallbackContract;
+            ContractSpec contract = Context.Orders.ResolveLeg(state.OrderSymbol) ?? Context.Orders.PrimaryLeg;
             return Context.Exposure.EvaluateExit(p, contract, remaining, price, Context.Exposure.Capital);
         }
 
@@ -1425,7 +1425,7 @@ namespace Overlays
             OrderRequest plan = GetDisplayPlan();
             Rejection preview = GetDisplayPreview();
             if (plan == null || preview == null) { return; }
-            double tick = Context.Orders.PrimaryContract.TickSize;
+            double tick = Context.Orders.PrimaryLeg.TickSize;
             ScenarioOutcome outcome = preview.Rule;
             RiskLimits limits = preview.Order;
             string size = limits.Contract != null && limits.MaxContracts > 0
@@ -1500,7 +1500,7 @@ namespace Overlays
                 group.Phase = MpPhase.Preview;
                 group.Summary = (EntryNote.Length > 0 ? StringResources.BwY() + EntryNote : StringResources.Bty())
                     + (StopNote.Length > 0 ? StringResources.a() + StopNote : StringResources.B());
-                double planTick = ctx.Orders.PrimaryContract.TickSize;
+                double planTick = ctx.Orders.PrimaryLeg.TickSize;
                 ScenarioOutcome planned = preview.Rule;
                 RiskLimits limits = preview.Order;
                 string size = limits.Contract != null && limits.MaxContracts > 0
@@ -1562,7 +1562,7 @@ namespace Overlays
                 int working = 0;
                 double price = double.NaN;
                 string symbol = StringResources.B();
-                foreach (Order2 order in ctx.Orders.ForStrategy(p.Strategy))
+                foreach (Order2 order in ctx.Orders.GetLive(p.Strategy))
                 {
                     if (order.Role == MpOrderRole.Entry)
                     {

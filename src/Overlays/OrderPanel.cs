@@ -46,28 +46,28 @@ namespace Overlays
         {
             // The panel counts as busy when it has a position or any working order; only a busy
             // panel is subject to the throttle below.
-            bool busy = Context.Position != null || Context.Orders.b(null).Count > 0;
-            if (signal != null && signal.A)
+            bool busy = Context.Position != null || Context.Orders.GetLive(null).Count > 0;
+            if (signal != null && signal.HasChanges)
             {
                 // SignalSince marks the first update that saw an active signal; it is cleared in
                 // the else branch so that each new signal starts a fresh wait.
                 if (SignalSince == DateTime.MinValue) SignalSince = LastUpdate;
                 // A signal held by a busy panel only becomes pending once it has lasted
-                // ThrottleSeconds; with no position and no orders, or when signal.a is set, it is
+                // ThrottleSeconds; with no position and no orders, or when signal.HasWarning is set, it is
                 // held at once. The 1e-9 slack keeps a float difference of exactly 1.5 from
                 // missing the threshold.
-                bool hold = !busy || signal.a || (LastUpdate - SignalSince).TotalSeconds >= ThrottleSeconds - 1e-9;
+                bool hold = !busy || signal.HasWarning || (LastUpdate - SignalSince).TotalSeconds >= ThrottleSeconds - 1e-9;
                 if (!hold) return;
                 PendingSignal = signal; SendStatus = StringResources.BVU();
                 // The journal entry and message are written once per signal key, so repeated
                 // updates carrying the same signal do not flood the log.
-                if (LastSignalKey != signal.mha)
+                if (LastSignalKey != signal.Details)
                 {
-                    LastSignalKey = signal.mha;
+                    LastSignalKey = signal.Details;
                     JournalSignal(StringResources.BVU(), signal);
-                    Context.Messages.Add(signal.B.Length > 0
-                        ? StringResources.baT() + signal.B + StringResources.bat() + signal.mha
-                        : StringResources.bas() + signal.mha);
+                    Context.Messages.Add(signal.Note.Length > 0
+                        ? StringResources.baT() + signal.Note + StringResources.bat() + signal.Details
+                        : StringResources.bas() + signal.Details);
                 }
             }
             else
@@ -77,7 +77,7 @@ namespace Overlays
                 SignalSince = DateTime.MinValue;
                 if (SendStatus != null)
                 {
-                    bool hadSource = PendingSignal != null && PendingSignal.B.Length > 0;
+                    bool hadSource = PendingSignal != null && PendingSignal.Note.Length > 0;
                     // LastSignalKey is reset so that the same key, if it arrives again later, is
                     // logged again.
                     SendStatus = null; PendingSignal = null; LastSignalKey = StringResources.B();
@@ -99,14 +99,14 @@ namespace Overlays
             {
                 // Before the first Update, LastUpdate is still MinValue, so the wall clock in UTC
                 // is used for the timestamp instead.
-                Dictionary<string, string> entry = Context.Journal.A(eventName, LastUpdate == DateTime.MinValue ? DateTime.UtcNow : LastUpdate);
+                Dictionary<string, string> entry = Context.Journal.CreateEntry(eventName, LastUpdate == DateTime.MinValue ? DateTime.UtcNow : LastUpdate);
                 entry[StringResources.aau()] = StringResources.Ng();
                 entry[StringResources.aav()] = reason ?? StringResources.B();
                 entry[StringResources.BVc()] = reason ?? StringResources.B();
                 entry[StringResources.BuJ()] = instrument ?? StringResources.B();
                 entry[StringResources.aBA()] = quantity.ToString(CultureInfo.InvariantCulture);
                 entry[StringResources.aai()] = StringResources.baU();
-                Context.Journal.A(entry);
+                Context.Journal.Record(entry);
             }
             catch { }
         }
@@ -117,12 +117,12 @@ namespace Overlays
         /// </summary>
         void JournalSignal(string eventName, ChangeSummary signal)
         {
-            Dictionary<string, string> entry = Context.Journal.A(eventName, LastUpdate == DateTime.MinValue ? DateTime.UtcNow : LastUpdate);
+            Dictionary<string, string> entry = Context.Journal.CreateEntry(eventName, LastUpdate == DateTime.MinValue ? DateTime.UtcNow : LastUpdate);
             entry[StringResources.aav()] = eventName == StringResources.BVU() ? StringResources.BVU() : StringResources.B();
-            entry[StringResources.BVc()] = signal != null ? signal.mha : StringResources.B();
+            entry[StringResources.BVc()] = signal != null ? signal.Details : StringResources.B();
             entry[StringResources.aau()] = StringResources.Ng();
             entry[StringResources.aai()] = StringResources.bau();
-            Context.Journal.A(entry);
+            Context.Journal.Record(entry);
         }
 
         /// <summary>
@@ -136,7 +136,7 @@ namespace Overlays
             Controller.ScaleRule = new AccountBridge.HedgeOnlySizer();
             // Until a symbol is chosen, orders are tagged with the context's default symbol, at a
             // multiplier of 1.
-            Controller.OrderTag = Context.Orders.lfn.Symbol; Controller.Multiplier = 1; Controller.ManualOverride = true;
+            Controller.OrderTag = Context.Orders.HedgeLeg.Symbol; Controller.Multiplier = 1; Controller.ManualOverride = true;
             Context.UnprotectedPolicy = MpUnprotectedPolicy.Flatten; Context.MaxRetries = 2;
             Context.ProtectionTimeout = TimeSpan.FromSeconds(5); Context.ExposureTimeout = TimeSpan.FromSeconds(5); Context.StaleOrderTimeout = TimeSpan.FromSeconds(10);
             Context.PauseOnDisconnect = Context.RequireProtection = true;
@@ -154,7 +154,7 @@ namespace Overlays
         /// Falls back to the default contract's tick size when no spec is found for the current
         /// symbol.
         /// </summary>
-        private double Tick { get { global::Trading.ContractSpec spec = Context.Orders.A(Settings.Note); return spec == null ? Context.Orders.lfm.TickSize : spec.TickSize; } }
+        private double Tick { get { global::Trading.ContractSpec spec = Context.Orders.ResolveLeg(Settings.Note); return spec == null ? Context.Orders.PrimaryLeg.TickSize : spec.TickSize; } }
         /// <summary>
         /// A position that is closing, or has zero quantity, is treated as not open. Scale-in,
         /// break-even and the target plan all depend on this.
@@ -170,8 +170,8 @@ namespace Overlays
         string DescribeSendBlock()
         {
             if (BlockReason != null) return BlockReason;
-            if (SendStatus != null) return PendingSignal != null && PendingSignal.B.Length > 0
-                ? StringResources.baw() + PendingSignal.B + StringResources.baX()
+            if (SendStatus != null) return PendingSignal != null && PendingSignal.Note.Length > 0
+                ? StringResources.baw() + PendingSignal.Note + StringResources.baX()
                 : StringResources.baW();
             if (!TradingEnabled) return StringResources.aDA();
             if (!IsActive) return StringResources.bav();
@@ -186,7 +186,7 @@ namespace Overlays
         public string ResolveInstrument()
         {
             global::Trading.Position2 position = Context.Position;
-            if (!ScaleActive) return Context.Orders.lfn.Symbol;
+            if (!ScaleActive) return Context.Orders.HedgeLeg.Symbol;
             if (position != null)
             {
                 string symbol = null; int largest = -1;
@@ -211,7 +211,7 @@ namespace Overlays
         public string TrySetSymbol(string symbol)
         {
             symbol = (symbol ?? StringResources.B()).Trim();
-            string refusal = SymbolAliases.BuildMessage(Settings.Note, symbol, SymbolLabel, Context.Position != null, Context.Orders.b(null).Count, Candidates);
+            string refusal = SymbolAliases.BuildMessage(Settings.Note, symbol, SymbolLabel, Context.Position != null, Context.Orders.GetLive(null).Count, Candidates);
             // A pending auto entry is tied to the current symbol, so switching to a different one
             // is refused while it waits.
             if (refusal == null && symbol != Settings.Note && AutoTrade.HasPendingEntry)
@@ -223,7 +223,7 @@ namespace Overlays
             string previous = SymbolLabel;
             ApplySymbol(symbol);
             JournalSymbol(StringResources.bay(), symbol, previous + StringResources.Ee() + SymbolLabel);
-            global::Trading.ContractSpec spec = Context.Orders.A(symbol);
+            global::Trading.ContractSpec spec = Context.Orders.ResolveLeg(symbol);
             SetStatus(StringResources.baZ() + SymbolLabel + (spec != null ? StringResources.baz() + global::Trading.NumberFormat.FormatDecimal(spec.PointValue) + StringResources.Lc() : StringResources.B()) + StringResources.bBA() + symbol, MpOverlayColor.Allowed);
             return null;
         }
@@ -284,7 +284,7 @@ namespace Overlays
         {
             try
             {
-                Dictionary<string, string> entry = Context.Journal.A(eventName, LastUpdate == DateTime.MinValue ? DateTime.UtcNow : LastUpdate);
+                Dictionary<string, string> entry = Context.Journal.CreateEntry(eventName, LastUpdate == DateTime.MinValue ? DateTime.UtcNow : LastUpdate);
                 entry[StringResources.BuJ()] = symbol ?? StringResources.B();
                 entry[StringResources.BVc()] = detail ?? StringResources.B();
                 entry[StringResources.aau()] = StringResources.Ng();
@@ -293,7 +293,7 @@ namespace Overlays
                 // symbol events do not.
                 if (eventName.EndsWith(StringResources.bBa(), StringComparison.Ordinal))
                     entry[StringResources.aav()] = StringResources.bBB();
-                Context.Journal.A(entry);
+                Context.Journal.Record(entry);
             }
             catch { }
         }
@@ -441,7 +441,7 @@ namespace Overlays
                 }
             }
             // For PlaceOrder, priceMode 0 uses the market quote, 1 the same-side limit and 2 an
-            // offset of Settings.C ticks.
+            // offset of Settings.BannerLines ticks.
             if (command == StringResources.BZK()) { PlaceOrder(1, MpOrderType.Market, 0); return; }
             if (command == StringResources.BZk()) { PlaceOrder(1, MpOrderType.Limit, 1); return; }
             if (command == StringResources.BZL()) { PlaceOrder(1, MpOrderType.Limit, 2); return; }
@@ -631,9 +631,9 @@ namespace Overlays
             else if (priceMode == 1)
                 price = direction > 0 ? (double.IsNaN(LongLimit) ? LastPrice : LongLimit) : (double.IsNaN(ShortLimit) ? LastPrice : ShortLimit);
             else if (orderType == MpOrderType.Limit)
-                price = (direction > 0 ? (double.IsNaN(LongLimit) ? LastPrice : LongLimit) : (double.IsNaN(ShortLimit) ? LastPrice : ShortLimit)) - direction * Settings.C * tick;
+                price = (direction > 0 ? (double.IsNaN(LongLimit) ? LastPrice : LongLimit) : (double.IsNaN(ShortLimit) ? LastPrice : ShortLimit)) - direction * Settings.BannerLines * tick;
             else
-                price = QuotePrice(direction) + direction * Settings.C * tick;
+                price = QuotePrice(direction) + direction * Settings.BannerLines * tick;
             if (double.IsNaN(price)) { SetStatus(StringResources.bbb(), MpOverlayColor.NearLimit); return null; }
             // Rounded to the nearest tick, e.g. 100.13 with a tick of 0.25 becomes 100.25.
             price = Math.Round(price / tick) * tick;
@@ -641,10 +641,10 @@ namespace Overlays
             request.Priority = direction;
             request.OrderType = orderType;
             request.LimitPrice = price;
-            // The stop sits Settings.B ticks against the direction. The target is Settings.b ticks
+            // The stop sits Settings.SecondLevel ticks against the direction. The target is Settings.ThirdLevel ticks
             // in favour, and is NaN while the target banner is off.
-            request.StopPrice = price - direction * Settings.B * tick;
-            request.TriggerPrice = Settings.ShowBanner ? price + direction * Settings.b * tick : double.NaN;
+            request.StopPrice = price - direction * Settings.SecondLevel * tick;
+            request.TriggerPrice = Settings.ShowBanner ? price + direction * Settings.ThirdLevel * tick : double.NaN;
             // A plan is enabled only when the setting is on and manual confirmation is given.
             request.IsEnabled = Settings.Enabled && ManualConfirmed;
             request.Label = Settings.Note;
@@ -895,13 +895,13 @@ namespace Overlays
 
         void JournalSignalBlocked(string eventName, string instrument, int quantity)
         {
-            Dictionary<string, string> entry = Context.Journal.A(eventName, LastUpdate == DateTime.MinValue ? DateTime.UtcNow : LastUpdate);
+            Dictionary<string, string> entry = Context.Journal.CreateEntry(eventName, LastUpdate == DateTime.MinValue ? DateTime.UtcNow : LastUpdate);
             entry[StringResources.aau()] = StringResources.Ng();
             entry[StringResources.aav()] = StringResources.BVU();
             entry[StringResources.BuJ()] = instrument ?? StringResources.B();
             entry[StringResources.aBA()] = quantity.ToString(Invariant);
-            entry[StringResources.BVc()] = PendingSignal != null ? PendingSignal.mha : StringResources.B();
-            Context.Journal.A(entry);
+            entry[StringResources.BVc()] = PendingSignal != null ? PendingSignal.Details : StringResources.B();
+            Context.Journal.Record(entry);
         }
 
         public int CancelPendingOrders()
@@ -934,7 +934,7 @@ namespace Overlays
             // Asking for a different action replaces the armed one, so only one confirmation can
             // be armed at a time.
             ConfirmAction = action;
-            ConfirmUntil = LastUpdate.AddSeconds(Math.Max(1, Settings.c));
+            ConfirmUntil = LastUpdate.AddSeconds(Math.Max(1, Settings.AlertRepeats));
             SetStatus(prompt, MpOverlayColor.NearLimit);
             return false;
         }
@@ -974,9 +974,9 @@ namespace Overlays
 
         void SetQuantity(int quantity)
         {
-            // Clamped to the range 1 through Settings.a; for example, with a = 10, an input of 0
+            // Clamped to the range 1 through Settings.FirstLevel; for example, with a = 10, an input of 0
             // gives 1 and 25 gives 10.
-            Settings.Threshold = Math.Max(1, Math.Min(Settings.a, quantity));
+            Settings.Threshold = Math.Max(1, Math.Min(Settings.FirstLevel, quantity));
             if (Controller.CurrentPlan != null && !Controller.CurrentPlan.IsUrgent)
             {
                 OrderRequest plan = Controller.CurrentPlan.Clone();
@@ -1039,7 +1039,7 @@ namespace Overlays
                 if (Controller.CurrentPlan != null && !Controller.CurrentPlan.IsUrgent)
                 {
                     OrderRequest plan = Controller.CurrentPlan.Clone();
-                    plan.TriggerPrice = enabled ? plan.LimitPrice + plan.Priority * Settings.b * Tick : double.NaN;
+                    plan.TriggerPrice = enabled ? plan.LimitPrice + plan.Priority * Settings.ThirdLevel * Tick : double.NaN;
                     Controller.ApplyPlan(plan);
                 }
                 return;
@@ -1048,7 +1048,7 @@ namespace Overlays
             // default one when no target exists yet.
             if (!enabled) { MoveTarget(double.NaN); return; }
             if (double.IsNaN(position.StopPrice))
-                MoveTarget(position.SyntheticAvg + position.Sign * Settings.b * position.TickSize);
+                MoveTarget(position.SyntheticAvg + position.Sign * Settings.ThirdLevel * position.TickSize);
         }
 
         private void ReportLastAction()
@@ -1078,13 +1078,13 @@ namespace Overlays
             view.C = SymbolLabel;
             view.c = SymbolRules.Normalize(PendingText);
             view.D = SymbolDisplay;
-            view.h = context.Orders.lfn.Symbol;
+            view.h = context.Orders.HedgeLeg.Symbol;
             view.aF = Settings.Note;
             view.aG = ResolveInstrument();
             view.mfz = ManualConfirmed;
             foreach (string candidate in Candidates) { view.mfw.Add(candidate); view.mfx.Add(ResolveAlias(candidate)); }
             view.mfy = Candidates.Count > 1;
-            view.af = Candidates.Count > 1 ? SymbolAliases.BuildMessage(Settings.Note, Candidates.Find(IsOtherSymbol), SymbolLabel, position != null, context.Orders.b(null).Count, Candidates) ?? StringResources.B() : StringResources.B();
+            view.af = Candidates.Count > 1 ? SymbolAliases.BuildMessage(Settings.Note, Candidates.Find(IsOtherSymbol), SymbolLabel, position != null, context.Orders.GetLive(null).Count, Candidates) ?? StringResources.B() : StringResources.B();
             // Header priority: trading disabled, then paused, panel block, signal hold, context
             // block, stopping, inactive, and finally ready.
             if (!TradingEnabled)
@@ -1094,7 +1094,7 @@ namespace Overlays
             else if (BlockReason != null)
             { view.B = StringResources.bCC(); view.b = BlockReason; view.mdn = MpOverlayColor.NearLimit; }
             else if (SendStatus != null)
-            { view.B = StringResources.Oe(); view.b = PendingSignal != null ? PendingSignal.mgz + StringResources.a() + PendingSignal.mha : StringResources.BVU(); view.mdn = MpOverlayColor.Blocked; }
+            { view.B = StringResources.Oe(); view.b = PendingSignal != null ? PendingSignal.Title + StringResources.a() + PendingSignal.Details : StringResources.BVU(); view.mdn = MpOverlayColor.Blocked; }
             else if (context.BlockReason != null)
             { view.B = StringResources.bCc(); view.b = context.BlockReason; view.mdn = MpOverlayColor.Blocked; }
             else if (context.IsStopping)
@@ -1130,7 +1130,7 @@ namespace Overlays
                     view.P = ready
                         ? StringResources.HF() + ValueFormatter.FormatValue(Controller.CurrentPreview.Threshold) + StringResources.Ee() + ValueFormatter.FormatValue(Controller.CurrentPreview.StopLevel) + StringResources.a() +
                           Controller.CurrentPreview.Qty + StringResources.Bs() + Controller.CurrentPreview.Instrument + StringResources.MQ() +
-                          global::Trading.NumberFormat.FormatToTick(Controller.CurrentPreview.Price, context.Orders.lfm.TickSize)
+                          global::Trading.NumberFormat.FormatToTick(Controller.CurrentPreview.Price, context.Orders.PrimaryLeg.TickSize)
                         : ValueFormatter.CanonicalName(Controller.CurrentPreview.Reason);
                 else if (Controller.ScaleOrder != null)
                     view.P = ready
@@ -1212,7 +1212,7 @@ namespace Overlays
             view.mdx = PosOpen;
             view.mdy = ScaleQuantity;
             if (PosOpen && Controller.ScaleOrder != null && !Controller.ScaleOrder.Locked)
-                view.H = StringResources.bCS() + Controller.ScaleOrder.HedgeQty + StringResources.Bs() + context.Orders.lfn.Symbol +
+                view.H = StringResources.bCS() + Controller.ScaleOrder.HedgeQty + StringResources.Bs() + context.Orders.HedgeLeg.Symbol +
                     (Controller.ScaleOrder.Preview != null ? StringResources.aqg() + ValueFormatter.FormatValue(Controller.ScaleOrder.Preview.BaseShortfall) + StringResources.Ee() + ValueFormatter.FormatValue(Controller.ScaleOrder.Preview.ExitShortfall) : StringResources.B());
             if (PosOpen && context.RiskMessage != null)
                 view.H = StringResources.bCs() + context.RiskMessage;
@@ -1245,7 +1245,7 @@ namespace Overlays
             view.meh = ScaleSettings.LadderSizeTicks;
             view.mev = PosOpen && !context.IsPaused;
 
-            string quantityText = ScaleQuantity > 0 ? StringResources.HK() + ScaleQuantity + StringResources.Bs() + context.Orders.lfn.Symbol : StringResources.BZS();
+            string quantityText = ScaleQuantity > 0 ? StringResources.HK() + ScaleQuantity + StringResources.Bs() + context.Orders.HedgeLeg.Symbol : StringResources.BZS();
             if (Controller.ScaleOrder != null && !Controller.ScaleOrder.Locked && Controller.ScaleOrder.Quantity > 0 && !double.IsNaN(Controller.ScaleInPrice))
                 quantityText = StringResources.HK() + Controller.ScaleOrder.Quantity + StringResources.Bs() + Controller.ScaleOrder.OrderSymbol;
             if (ScaleActive && ScaleQuantity > 0 && (Controller.ScaleOrder == null || Controller.ScaleOrder.Locked || double.IsNaN(Controller.ScaleInPrice)))
@@ -1259,7 +1259,7 @@ namespace Overlays
             FillScalePreview(view);
             bool addsExposure = false;
             if (position != null)
-                foreach (global::Trading.Order2 order in context.Orders.b(position.Strategy))
+                foreach (global::Trading.Order2 order in context.Orders.GetLive(position.Strategy))
                     if (order.IncreasesExposure) addsExposure = true;
             view.mej = addsExposure || Controller.CurrentPlan != null || !double.IsNaN(Controller.ScaleInPrice);
             view.mek = position != null && position.TotalQty > 0 && position.Status != MpPositionStatus.Closing;
@@ -1405,11 +1405,11 @@ namespace Overlays
             }
             // The signal banner appears only for holds that have no source name; a named source is
             // shown in the send-block text instead.
-            if (SendStatus != null && (PendingSignal == null || PendingSignal.B.Length == 0))
+            if (SendStatus != null && (PendingSignal == null || PendingSignal.Note.Length == 0))
             {
                 view.mfl = true;
                 view.w = PendingSignal != null
-                    ? PendingSignal.mgz + StringResources.BL() + PendingSignal.mha
+                    ? PendingSignal.Title + StringResources.BL() + PendingSignal.Details
                     : StringResources.BVU();
             }
         }
@@ -1430,7 +1430,7 @@ namespace Overlays
 
         void ApplyTargetPlan()
         {
-            ScaleSettings.a(Context, LastPrice);
+            ScaleSettings.ApplyTarget(Context, LastPrice);
         }
 
         bool IsOtherSymbol(string symbol) { return symbol != Settings.Note; }

@@ -13,12 +13,12 @@ namespace Overlays
     public sealed class ScaleManager
     {
         public readonly PositionMath calculator;
-        public readonly OrderBook book;
+        public readonly Trading.OrderBook book;
         public readonly Dictionary<string, TradeProfile> profiles = new Dictionary<string, TradeProfile>();
         public TradeProfile defaultProfile = TradeProfile.Default();
         public readonly List<ScaleState> states = new List<ScaleState>();
 
-        public ScaleManager(PositionMath calculator, OrderBook book)
+        public ScaleManager(PositionMath calculator, Trading.OrderBook book)
         {
             this.calculator = calculator;
             this.book = book;

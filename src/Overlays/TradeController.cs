@@ -29,11 +29,11 @@ namespace Overlays
 		public bool ValidationEnabled;
 		public Func<DateTime, DateTime> EtConverter;
 
-		public OrderRecord PendingOpp;
+		public Trading.OrderRecord PendingOpp;
 		public IBarFeed PendingSource;
 		public string StatusText;
 
-		public readonly Dictionary<string, OrderRecord> PendingOrders;
+		public readonly Dictionary<string, Trading.OrderRecord> PendingOrders;
 		public readonly Dictionary<string, string> PendingSourceIds;
 		private readonly HashSet<string> seenKeys;
 		private readonly List<string> seenKeyOrder;
@@ -55,7 +55,7 @@ namespace Overlays
 				return time;
 			};
 			StatusText = string.Empty;
-			PendingOrders = new Dictionary<string, OrderRecord>();
+			PendingOrders = new Dictionary<string, Trading.OrderRecord>();
 			PendingSourceIds = new Dictionary<string, string>();
 			seenKeys = new HashSet<string>();
 			seenKeyOrder = new List<string>();
@@ -188,7 +188,7 @@ namespace Overlays
 				// candidates in the same pass can be presented.
 				if (now > PendingOpp.ExpiresAt || !valid)
 				{
-					OrderRecord pending = PendingOpp;
+					Trading.OrderRecord pending = PendingOpp;
 					IBarFeed pendingSource = PendingSource;
 					ClearPending();
 					// Expiry is tested before validity for the label, so a pending arm that is
@@ -198,7 +198,7 @@ namespace Overlays
 			}
 			foreach (IBarFeed source in Entries)
 			{
-				List<OrderRecord> candidates = null;
+				List<Trading.OrderRecord> candidates = null;
 				try
 				{
 					candidates = source.GetBarsSince(now);
@@ -211,7 +211,7 @@ namespace Overlays
 				{
 					continue;
 				}
-				foreach (OrderRecord candidate in candidates)
+				foreach (Trading.OrderRecord candidate in candidates)
 				{
 					ScanCandidate(source, candidate, now);
 				}
@@ -242,7 +242,7 @@ namespace Overlays
 			// its outcome.
 			if (PendingOpp != null && mode != MpTradeMode.Assisted)
 			{
-				OrderRecord pending = PendingOpp;
+				Trading.OrderRecord pending = PendingOpp;
 				IBarFeed pendingSource = PendingSource;
 				ClearPending();
 				RecordOutcome(pendingSource, pending, "SWITCHED MODE", "", "", "Arbitration mode is now " + mode.ToString().ToUpperInvariant());
@@ -250,14 +250,14 @@ namespace Overlays
 			Dictionary<string, string> record = Core.CreateRecord("MODE_SWITCH", Core.Snapshot);
 			record["mode"] = mode.ToString().ToUpperInvariant();
 			record["reason"] = previous.ToString().ToUpperInvariant() + " -> " + mode.ToString().ToUpperInvariant() + " " + (reason ?? string.Empty);
-			Core.Journal.A(record);
+			Core.Journal.Record(record);
 		}
 
 		/// <summary>
 		/// The single scan path: identity and duplicate check first, then monitor/mode
 		/// gates, expiry and price validity; Assisted presents, Auto executes.
 		/// </summary>
-		private void ScanCandidate(IBarFeed source, OrderRecord opp, DateTime now)
+		private void ScanCandidate(IBarFeed source, Trading.OrderRecord opp, DateTime now)
 		{
 			if (opp == null)
 			{
@@ -340,7 +340,7 @@ namespace Overlays
 			ExecuteAuto(source, opp);
 		}
 
-		private void PresentCandidate(IBarFeed source, OrderRecord opp)
+		private void PresentCandidate(IBarFeed source, Trading.OrderRecord opp)
 		{
 			// Only one arm is presented at a time; later candidates are logged and dropped, not
 			// queued, and their key is already marked seen.
@@ -418,7 +418,7 @@ namespace Overlays
 		/// </summary>
 		public string SendPendingOrder()
 		{
-			OrderRecord pending;
+			Trading.OrderRecord pending;
 			IBarFeed source;
 			DateTime now;
 			if (PendingOpp == null)
@@ -516,7 +516,7 @@ namespace Overlays
 			{
 				return "NO PENDING OPPORTUNITY";
 			}
-			OrderRecord pending = PendingOpp;
+			Trading.OrderRecord pending = PendingOpp;
 			IBarFeed source = PendingSource;
 			ClearPending();
 			RecordOutcome(source, pending, "REPLACED", "", "", (note ?? string.Empty));
@@ -532,7 +532,7 @@ namespace Overlays
 		/// <param name="closeCard">true = also close the card this arbiter opened.</param>
 		private void ClosePending(bool closeCard)
 		{
-			OrderRecord pending = PendingOpp;
+			Trading.OrderRecord pending = PendingOpp;
 			PendingOpp = null;
 			PendingSource = null;
 			StatusText = string.Empty;
@@ -556,7 +556,7 @@ namespace Overlays
 			}
 		}
 
-		private void ExecuteAuto(IBarFeed source, OrderRecord opp)
+		private void ExecuteAuto(IBarFeed source, Trading.OrderRecord opp)
 		{
 			if (!Host.CanSend)
 			{
@@ -670,7 +670,7 @@ namespace Overlays
 				record["scaleReason"] = "SCALE WINDOW EXPIRED";
 				record["reason"] = result.BlockDetail;
 				record["sourceId"] = source.SourceId;
-				Core.Journal.A(record);
+				Core.Journal.Record(record);
 				Core.Messages.Add("P2B_SCALE_" + result.BlockDetail);
 			}
 			RecordOutcome(source, opp, text3, position.Strategy, "", result.BlockDetail);
@@ -701,7 +701,7 @@ namespace Overlays
 		/// Null when a scale-in candidate matches the currently held position (key,
 		/// instrument, direction and round); otherwise the reason why not.
 		/// </summary>
-		private string CheckScaleTarget(OrderRecord opp)
+		private string CheckScaleTarget(Trading.OrderRecord opp)
 		{
 			Position2 position = Core.Position;
 			// Any missing, closed, closing or empty position fails with the same code.
@@ -766,7 +766,7 @@ namespace Overlays
 		/// Build the order for a candidate: its own price if valid, else the opposite
 		/// side's limit, else the last price. Null when no valid reference exists.
 		/// </summary>
-		public OrderRequest BuildOrder(IBarFeed source, OrderRecord opp, MpTradeMode mode)
+		public OrderRequest BuildOrder(IBarFeed source, Trading.OrderRecord opp, MpTradeMode mode)
 		{
 			string kind = (opp.Tag == null) ? "MARKET" : opp.Tag.ToUpperInvariant();
 			MpOrderType orderType = ((kind == "LIMIT") ? MpOrderType.Limit : ((kind == "STOP_MARKET") ? MpOrderType.Stop : MpOrderType.Market));
@@ -792,9 +792,9 @@ namespace Overlays
 				LimitPrice = price,
 				StopPrice = opp.AskPrice,
 				TriggerPrice = opp.LastPrice,
-				IsEnabled = (ready ? (Host.Settings.mdm && Host.ManualConfirmed) : true),
-				Label = (ready ? Host.Settings.A : Core.Orders.lfm.lbq),
-				Quantity = (ready ? Math.Max(1, Host.Settings.mdj) : 1),
+				IsEnabled = (ready ? (Host.Settings.Enabled && Host.ManualConfirmed) : true),
+				Label = (ready ? Host.Settings.Note : Core.Orders.PrimaryLeg.Symbol),
+				Quantity = (ready ? Math.Max(1, Host.Settings.Threshold) : 1),
 				Account = ((opp.Currency.Length > 0) ? opp.Currency : source.SourceId + "\t" + opp.Description),
 				Venue = opp.Name,
 				Symbol = ((opp.Exchange.Length > 0) ? opp.Exchange : "DEFAULT"),
@@ -810,7 +810,7 @@ namespace Overlays
 		}
 
 		/// <summary>Structured decision evidence for a candidate.</summary>
-		public static RiskProfile BuildSignal(OrderRecord opp)
+		public static RiskProfile BuildSignal(Trading.OrderRecord opp)
 		{
 			return new RiskProfile
 			{
@@ -827,7 +827,7 @@ namespace Overlays
 			};
 		}
 
-		private static string ShortLabel(OrderRecord opp)
+		private static string ShortLabel(Trading.OrderRecord opp)
 		{
 			if (opp.Exchange.Length <= 0)
 			{
@@ -841,7 +841,7 @@ namespace Overlays
 		}
 
 		/// <summary>Source callback, journal record and history line for a proposal's lifecycle.</summary>
-		private void RecordOutcome(IBarFeed source, OrderRecord opp, string status, string orderId, string scaleId, string detail)
+		private void RecordOutcome(IBarFeed source, Trading.OrderRecord opp, string status, string orderId, string scaleId, string detail)
 		{
 			LastReason = status;
 			if (source != null)
@@ -881,7 +881,7 @@ namespace Overlays
 			}
 			record["oms"] = ((status == "ORDER SUBMITTED") ? "NOT DONE - DIRECT ENGINE" : "NOT DONE - DIRECT ENGINE (ORDER NOT SENT)");
 			record["reason"] = opp.Kind + "\t" + ((opp.Region.Length > 0) ? (opp.Region + "\t") : "") + ((detail ?? string.Empty)) + ((opp.Reference.Length > 0) ? ("\t" + opp.Reference) : "");
-			Core.Journal.A(record);
+			Core.Journal.Record(record);
 			History.Add(new RequestContext
 			{
 				primaryLabel = ((source != null) ? source.SourceId : opp.Symbol),
@@ -903,18 +903,18 @@ namespace Overlays
 		{
 			Dictionary<string, string> record = Core.CreateRecord(eventName, Core.Snapshot);
 			record["reason"] = detail;
-			Core.Journal.A(record);
+			Core.Journal.Record(record);
 		}
 
 		/// <summary>Pending-arm summary: source, key, side or scale, reference, exit, target.</summary>
 		public string DescribeState()
 		{
-			OrderRecord pending = PendingOpp;
+			Trading.OrderRecord pending = PendingOpp;
 			if (pending == null)
 			{
 				return string.Empty;
 			}
-			double tick = Core.Orders.lfm.lbs;
+			double tick = Core.Orders.PrimaryLeg.lbs;
 			string text = ((pending.Kind == MpOppKind.Entry) ? (((pending.Revision > 0) ? "BUY " : "SELL ") + (pending.Tag ?? "MARKET") + (double.IsNaN(pending.BidPrice) ? string.Empty : (" @ " + NumberFormat.FormatToTick(pending.BidPrice, tick)))) : ("BUY SCALE @ " + NumberFormat.FormatToTick(pending.BidPrice, tick) + " (current " + pending.Region + ")"));
 			return ((PendingSource != null) ? PendingSource.SourceId : pending.Symbol) + " / " + ShortLabel(pending) + " / " + text + " / Exit " + NumberFormat.FormatToTick(pending.AskPrice, tick) + ((double.IsNaN(pending.LastPrice) ? string.Empty : (" Target " + NumberFormat.FormatToTick(pending.LastPrice, tick))));
 		}
@@ -961,7 +961,7 @@ namespace Overlays
 		}
 
 		/// <summary>One opportunity line for the journal (fields joined by 0x1F).</summary>
-		public static string Serialize(OrderRecord opp)
+		public static string Serialize(Trading.OrderRecord opp)
 		{
 			// Fields may not contain the 0x1F separator; SaveState Base64-wraps the whole line so
 			// tabs and newlines survive.
@@ -972,7 +972,7 @@ namespace Overlays
 			});
 		}
 
-		public static OrderRecord Deserialize(string line)
+		public static Trading.OrderRecord Deserialize(string line)
 		{
 			string[] fields = (line ?? string.Empty).Split(new char[]
 			{
@@ -993,7 +993,7 @@ namespace Overlays
 			int.TryParse(fields[5], NumberStyles.Integer, Invariant, out kind);
 			int revision;
 			int.TryParse(fields[6], NumberStyles.Integer, Invariant, out revision);
-			return new OrderRecord
+			return new Trading.OrderRecord
 			{
 				Symbol = fields[0],
 				Name = fields[1],
@@ -1023,7 +1023,7 @@ namespace Overlays
 				builder.Append("P2S\t").Append(EncodeBase64(key)).Append('\n');
 			}
 			string sourceId;
-			foreach (KeyValuePair<string, OrderRecord> keyValuePair in PendingOrders)
+			foreach (KeyValuePair<string, Trading.OrderRecord> keyValuePair in PendingOrders)
 			{
 				PendingSourceIds.TryGetValue(keyValuePair.Key, out sourceId);
 				builder.Append("P2O\t").Append(EncodeBase64(keyValuePair.Key)).Append('\t').Append(EncodeBase64((sourceId ?? string.Empty))).Append('\t').Append(EncodeBase64(Serialize(keyValuePair.Value)))
@@ -1063,7 +1063,7 @@ namespace Overlays
 			}
 			else if (parts.Length >= 5 && parts[1] == "O")
 			{
-				OrderRecord opp = Deserialize(DecodeBase64(parts[4]));
+				Trading.OrderRecord opp = Deserialize(DecodeBase64(parts[4]));
 				key = DecodeBase64(parts[2]);
 				if (opp != null && key.Length > 0)
 				{
@@ -1110,7 +1110,7 @@ namespace Overlays
 				{
 					continue;
 				}
-				OrderRecord opp = PendingOrders[key];
+				Trading.OrderRecord opp = PendingOrders[key];
 				string sourceId;
 				PendingSourceIds.TryGetValue(key, out sourceId);
 				IBarFeed source = FindEntry(sourceId ?? string.Empty);

@@ -46,13 +46,13 @@ namespace Overlays
             sb.Append(Resources.StringResources.BYB()).Append(Resources.StringResources.BYb()).Append('\n');
             sb.Append(Resources.StringResources.BYC()).Append((int)panel.AutoTrade.lpk).Append('\t').Append((int)panel.AutoTrade.lpm).Append('\n');
             sb.Append(Resources.StringResources.BYc()).Append(panel.Context.lls ? 1 : 0).Append('\n');
-            sb.Append(Resources.StringResources.BYD()).Append(FormatNumber(panel.RiskGuard.mcv)).Append('\t').Append(FormatNumber(panel.RiskGuard.mcw)).Append('\n');
-            sb.Append(Resources.StringResources.BYd()).Append(panel.RiskGuard.B).Append('\t').Append(FormatNumber(panel.RiskGuard.mcz)).Append('\t').Append(panel.RiskGuard.mda ? 1 : 0).Append('\t').Append(FormatNumber(panel.RiskGuard.C)).Append('\n');
+            sb.Append(Resources.StringResources.BYD()).Append(FormatNumber(panel.RiskGuard.MaxDailyLoss)).Append('\t').Append(FormatNumber(panel.RiskGuard.MaxPositionLoss)).Append('\n');
+            sb.Append(Resources.StringResources.BYd()).Append(panel.RiskGuard.Symbol).Append('\t').Append(FormatNumber(panel.RiskGuard.Realized)).Append('\t').Append(panel.RiskGuard.LimitReached ? 1 : 0).Append('\t').Append(FormatNumber(panel.RiskGuard.PeakPnl)).Append('\n');
             sb.Append(Resources.StringResources.BYE()).Append(panel.ScaleSettings.UseFixedTarget ? 1 : 0).Append('\t').Append(panel.ScaleSettings.FixedTargetTicks).Append('\t').Append(panel.ScaleSettings.UseLadderTarget ? 1 : 0).Append('\t').Append(panel.ScaleSettings.LadderStepTicks).Append('\t').Append(panel.ScaleSettings.LadderSizeTicks).Append('\n');
             // The instrument line is written only when candidates exist; on restore it is applied
             // only while no instrument is selected yet.
             if (panel.Candidates.Count > 0)
-                sb.Append(Resources.StringResources.BYe()).Append(panel.Settings.A).Append('\n');
+                sb.Append(Resources.StringResources.BYe()).Append(panel.Settings.Note).Append('\n');
             // Extra auto-trade entries go last; lines with unknown keys are handed back to the
             // same object on restore.
             panel.AutoTrade.A(sb);
@@ -106,9 +106,9 @@ namespace Overlays
                         // Balances are not overwritten; a difference above 1e-9 in either value
                         // only adds a note with saved and current figures. A NaN saved value
                         // always makes this comparison true.
-                        if (Math.Abs(savedStart - panel.RiskGuard.mcv) > 1e-9 || Math.Abs(savedCurrent - panel.RiskGuard.mcw) > 1e-9)
+                        if (Math.Abs(savedStart - panel.RiskGuard.MaxDailyLoss) > 1e-9 || Math.Abs(savedCurrent - panel.RiskGuard.MaxPositionLoss) > 1e-9)
                         {
-                            messages.Add(Resources.StringResources.BYJ() + fields[2] + Resources.StringResources.bi() + fields[3] + Resources.StringResources.bV() + NumberFormat.FormatDecimal(panel.RiskGuard.mcv) + Resources.StringResources.bi() + NumberFormat.FormatDecimal(panel.RiskGuard.mcw));
+                            messages.Add(Resources.StringResources.BYJ() + fields[2] + Resources.StringResources.bi() + fields[3] + Resources.StringResources.bV() + NumberFormat.FormatDecimal(panel.RiskGuard.MaxDailyLoss) + Resources.StringResources.bi() + NumberFormat.FormatDecimal(panel.RiskGuard.MaxPositionLoss));
                         }
                     }
                 }
@@ -120,10 +120,10 @@ namespace Overlays
                         // Any direction token other than the resource value counts as the opposite
                         // direction (-1).
                         int direction = fields[4] == Resources.StringResources.Br() ? 1 : -1;
-                        int count = panel.Context.lku.Count;
+                        int count = panel.Context.ClosedPositions.Count;
                         // The fill price field is optional; older five-field lines pass NaN.
                         double filledPrice = fields.Length >= 6 ? ParseNumber(fields[5]) : double.NaN;
-                        panel.RiskGuard.A(fields[2], price, direction > 0, count, filledPrice);
+                        panel.RiskGuard.Update(fields[2], price, direction > 0, count, filledPrice);
                         messages.Add(Resources.StringResources.BYj() + fields[2] + Resources.StringResources.Bs() + fields[3]);
                     }
                 }
