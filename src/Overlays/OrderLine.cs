@@ -140,7 +140,7 @@ namespace Overlays
         {
             Position2 p = Context.Position;
             if (p == null) { return null; }
-            ScaleState g = Context.ScaleIns.Find(p.Strategy);
+            ScaleState g = Context.ScaleIns.FindActiveState(p.Strategy);
             if (g == null) { return null; }
             Order2 order = Context.Orders.FindById(g.OrderId);
             // The order qualifies only if it is live, not confirmed, has quantity remaining, and
@@ -197,7 +197,7 @@ namespace Overlays
             }
             else if (kind == MpLineKind.PendingAdd)
             {
-                ScaleState state = Context.ScaleIns.Find(p.Strategy);
+                ScaleState state = Context.ScaleIns.FindActiveState(p.Strategy);
                 DragOrigin = state != null ? state.MinPrice : double.NaN;
             }
             else if (kind == MpLineKind.Entry)
@@ -330,7 +330,7 @@ namespace Overlays
             if (change.ChangeKind == MpChangeKind.MoveAdd)
             {
                 Position2 p = Context.Position;
-                ScaleState state = p != null ? Context.ScaleIns.Find(p.Strategy) : null;
+                ScaleState state = p != null ? Context.ScaleIns.FindActiveState(p.Strategy) : null;
                 // The pending add can vanish between the commit and this call. In that case a
                 // message is returned and no order call is made.
                 if (state == null) { return StringResources.BWg(); }
@@ -678,7 +678,7 @@ namespace Overlays
                 {
                     if (order.Role == MpOrderRole.Stop && order.IsConfirmed) { confirmed = true; }
                 }
-                if (p.TotalQty > 0 && !ctx.Ledger.IsCovered(p))
+                if (p.TotalQty > 0 && !ctx.Ledger.HasStopCoverage(p))
                 {
                     last.Tooltip = StringResources.BWj();
                     last.BorderColor = MpOverlayColor.Blocked;
@@ -747,7 +747,7 @@ namespace Overlays
                     : state.BlockReason + (state.BlockDetail.Length > 0 ? StringResources.a() + state.BlockDetail : StringResources.B());
                 lines.Add(scale);
             }
-            ScaleState pending = ctx.ScaleIns.Find(p.Strategy);
+            ScaleState pending = ctx.ScaleIns.FindActiveState(p.Strategy);
             if (pending != null)
             {
                 LineSettings add = new LineSettings();
@@ -994,7 +994,7 @@ namespace Overlays
 
         private void AddWarningRows(List<ColorLabel> rows, Position2 p)
         {
-            if (p != null && p.TotalQty > 0 && !Context.Ledger.IsCovered(p))
+            if (p != null && p.TotalQty > 0 && !Context.Ledger.HasStopCoverage(p))
             {
                 rows.Add(Row(StringResources.Bwi(), Context.UnprotectedPolicy == MpUnprotectedPolicy.Flatten ? StringResources.Bwj() : StringResources.BwJ(), MpOverlayColor.Blocked));
             }
@@ -1176,7 +1176,7 @@ namespace Overlays
                         {
                             if (order.Role == MpOrderRole.Stop && order.IsConfirmed) { confirmed = true; }
                         }
-                        if (p.TotalQty > 0 && !ctx.Ledger.IsCovered(p))
+                        if (p.TotalQty > 0 && !ctx.Ledger.HasStopCoverage(p))
                         {
                             stop.Line6 = StringResources.BWj();
                             stop.BlockedColor = MpOverlayColor.Blocked;
@@ -1288,7 +1288,7 @@ namespace Overlays
                     : state.BlockReason + (state.BlockDetail.Length > 0 ? StringResources.a() + state.BlockDetail : StringResources.B());
                 items.Add(scale);
             }
-            ScaleState add = ctx.ScaleIns.Find(p.Strategy);
+            ScaleState add = ctx.ScaleIns.FindActiveState(p.Strategy);
             if (add != null)
             {
                 bool draggingAdd = IsDragging && DragKind == MpLineKind.PendingAdd;
@@ -1343,7 +1343,7 @@ namespace Overlays
         {
             Position2 p = Context.Position;
             if (p == null || double.IsNaN(price)) { return null; }
-            ScaleState state = Context.ScaleIns.Find(p.Strategy);
+            ScaleState state = Context.ScaleIns.FindActiveState(p.Strategy);
             if (state == null) { return null; }
             Order2 order = Context.Orders.FindById(state.OrderId);
             // Without the order, the remaining quantity is quantity minus filled, floored at 0.
@@ -1473,7 +1473,7 @@ namespace Overlays
             OverlayGroup group = new OverlayGroup();
             PositionManager ctx = Context;
             Position2 p = ctx.Position;
-            if (p != null && p.TotalQty > 0 && !ctx.Ledger.IsCovered(p))
+            if (p != null && p.TotalQty > 0 && !ctx.Ledger.HasStopCoverage(p))
             {
                 group.Archive.Add(Section(StringResources.Bwi(), ctx.UnprotectedPolicy == MpUnprotectedPolicy.Flatten ? StringResources.Bwj() : StringResources.BwJ(),
                     MpOverlayColor.Blocked, MpOverlayColor.Blocked));
@@ -1613,7 +1613,7 @@ namespace Overlays
             }
             else
             {
-                ScaleState add = ctx.ScaleIns.Find(p.Strategy);
+                ScaleState add = ctx.ScaleIns.FindActiveState(p.Strategy);
                 if (add != null)
                 {
                     exit = GetScaleDetailAt(IsDragging && DragKind == MpLineKind.PendingAdd ? DragPrice : add.MinPrice);
@@ -1625,7 +1625,7 @@ namespace Overlays
                 group.Items.Add(new OverlaySection { IsActive = true });
                 OverlaySection header = new OverlaySection();
                 header.Name = heading;
-                header.IsHeader = true;
+                header.IsMarked = true;
                 header.HeaderColor = MpOverlayColor.ScaleIn;
                 group.Items.Add(header);
                 group.Items.Add(Section(StringResources.BXA(), NumberFormat.FormatToTick(exit.ExitAverage, tick), MpOverlayColor.Muted, MpOverlayColor.ScaleIn));

@@ -143,7 +143,7 @@ namespace Overlays
             AutoTrade = new TradeController(this);
         }
 
-        public void SetBands(double longMargin, double shortMargin) { Context.Exposure.lea = global::Trading.CostModel.CreateWithMargins(longMargin, shortMargin); }
+        public void SetBands(double longMargin, double shortMargin) { Context.Exposure.Costs = global::Trading.CostModel.CreateWithMargins(longMargin, shortMargin); }
         /// <summary>
         /// A long entry is priced at ShortLimit and a short entry at LongLimit, so each side takes
         /// the opposite quote. LastPrice is used when that quote is unknown.
@@ -533,7 +533,7 @@ namespace Overlays
             if (command == StringResources.bAG()) { SetStatus(AutoTrade.CancelPending(StringResources.bBr()), MpOverlayColor.Muted); return; }
             if (command == StringResources.bAn())
             {
-                string planRefusal = TakeProfitPlanner.A(Context, LastPrice);
+                string planRefusal = TakeProfitPlanner.MoveToBreakEven(Context, LastPrice);
                 // This dereferences Context.Position on the success path, so it assumes
                 // TakeProfitPlanner.A refuses whenever there is no position.
                 SetStatus(planRefusal == null ? StringResources.bBS() + global::Trading.NumberFormat.FormatToTick(Context.Position.LastPrice, Context.Position.TickSize) + StringResources.bBs() : ValueFormatter.CanonicalName(planRefusal), planRefusal == null ? MpOverlayColor.Entry : MpOverlayColor.NearLimit);
@@ -542,7 +542,7 @@ namespace Overlays
             if (command == StringResources.bAp() || command == StringResources.bAQ())
             {
                 Controller.ClearPendingStopPrices();
-                SetStatus(StringResources.bBT() + ValueFormatter.FormatValue(Context.Exposure.ldy) + StringResources.bBt(), MpOverlayColor.Blocked);
+                SetStatus(StringResources.bBT() + ValueFormatter.FormatValue(Context.Exposure.Capital) + StringResources.bBt(), MpOverlayColor.Blocked);
                 return;
             }
             if (command == StringResources.BMX()) { SetQuantity(ParseInt(argument, Settings.Threshold)); return; }
@@ -772,12 +772,12 @@ namespace Overlays
                 // it is kept, so the user can retry.
                 Controller.ClearPlan(); Controller.EntryNote = StringResources.B(); EntryArmed = false;
                 SetStatus(StringResources.auR() + (plan.Priority > 0 ? StringResources.BwX() : StringResources.Bww()) +
-                    ValueFormatter.OrderTypeLabel(plan.OrderType) + StringResources.Bs() + result.Report.lfi + StringResources.Bs() + result.Report.lfh.Symbol,
+                    ValueFormatter.OrderTypeLabel(plan.OrderType) + StringResources.Bs() + result.Report.MaxContracts + StringResources.Bs() + result.Report.Contract.Symbol,
                     MpOverlayColor.Allowed);
             }
             else
                 SetStatus(StringResources.bbG() + (result.Message.Length > 0 ? ValueFormatter.CanonicalName(result.Message) : StringResources.bbg()) +
-                    (result.Order != null && result.Order.d.Length > 0 ? StringResources.a() + result.Order.d : StringResources.B()),
+                    (result.Order != null && result.Order.Comment.Length > 0 ? StringResources.a() + result.Order.Comment : StringResources.B()),
                     MpOverlayColor.Blocked);
             return result;
         }
@@ -806,9 +806,9 @@ namespace Overlays
             if (state.State == MpScaleState.Allowed)
                 SetStatus(StringResources.bbh() + state.Quantity + StringResources.Bs() + state.OrderSymbol + (Controller.IsScaleInArmed ? StringResources.arb() : StringResources.B()) + StringResources.aqg() + ValueFormatter.FormatValue(state.Preview.BaseShortfall) + StringResources.Ee() + ValueFormatter.FormatValue(state.Preview.ExitShortfall) + (ScaleActive ? StringResources.bbi() : StringResources.bbI()), MpOverlayColor.ScaleIn);
             else if (ScaleActive && CompensationInfo.IsKnownLabel(state.BlockReason))
-                SetStatus(StringResources.bbJ() + (state.Quantity > 0 ? state.Quantity : Controller.Multiplier) + StringResources.Bs() + Controller.OrderTag + StringResources.bbj() + (state.Preview != null && state.Preview.ExitOutcome != null && state.Preview.ExitOutcome.IsValid ? StringResources.ark() + ValueFormatter.FormatValue(state.Preview.ExitShortfall) : StringResources.B()) + StringResources.BVX() + ValueFormatter.FormatValue(Context.Exposure.ldy) + StringResources.bbK(), MpOverlayColor.Blocked);
+                SetStatus(StringResources.bbJ() + (state.Quantity > 0 ? state.Quantity : Controller.Multiplier) + StringResources.Bs() + Controller.OrderTag + StringResources.bbj() + (state.Preview != null && state.Preview.ExitOutcome != null && state.Preview.ExitOutcome.IsValid ? StringResources.ark() + ValueFormatter.FormatValue(state.Preview.ExitShortfall) : StringResources.B()) + StringResources.BVX() + ValueFormatter.FormatValue(Context.Exposure.Capital) + StringResources.bbK(), MpOverlayColor.Blocked);
             else
-                SetStatus(StringResources.bbk() + ValueFormatter.CanonicalName(state.BlockReason) + (state.BlockDetail.Length > 0 && ScaleActive ? StringResources.a() + state.BlockDetail : StringResources.B()) + StringResources.bbL() + ValueFormatter.FormatValue(Context.Exposure.ldy) + StringResources.aN(), MpOverlayColor.Blocked);
+                SetStatus(StringResources.bbk() + ValueFormatter.CanonicalName(state.BlockReason) + (state.BlockDetail.Length > 0 && ScaleActive ? StringResources.a() + state.BlockDetail : StringResources.B()) + StringResources.bbL() + ValueFormatter.FormatValue(Context.Exposure.Capital) + StringResources.aN(), MpOverlayColor.Blocked);
             return state;
         }
 
@@ -1009,7 +1009,7 @@ namespace Overlays
             });
             RefreshScaleInOrder();
             if (refusal == null) SetStatus(StringResources.bbX() + global::Trading.NumberFormat.FormatToTick(Context.Position.LastPrice, Context.Position.TickSize), MpOverlayColor.Muted);
-            else SetStatus(StringResources.bbx() + ValueFormatter.CanonicalName(refusal) + (refusal == StringResources.Bvg() ? StringResources.bbY() + ValueFormatter.FormatValue(Context.Exposure.ldy) + StringResources.aN() : StringResources.B()), MpOverlayColor.Blocked);
+            else SetStatus(StringResources.bbx() + ValueFormatter.CanonicalName(refusal) + (refusal == StringResources.Bvg() ? StringResources.bbY() + ValueFormatter.FormatValue(Context.Exposure.Capital) + StringResources.aN() : StringResources.B()), MpOverlayColor.Blocked);
             return refusal;
         }
 
@@ -1178,7 +1178,7 @@ namespace Overlays
             view.mdr = openPnl > 0 ? MpOverlayColor.Entry : openPnl < 0 ? MpOverlayColor.Exit : MpOverlayColor.Muted;
             view.F = FormatPnl(RiskGuard.DayPnl);
             view.mds = RiskGuard.DayPnl > 0 ? MpOverlayColor.Entry : RiskGuard.DayPnl < 0 ? MpOverlayColor.Exit : MpOverlayColor.Muted;
-            view.f = StringResources.bCO() + ValueFormatter.FormatValue(RiskGuard.MaxDailyLoss) + StringResources.acQ() + ValueFormatter.FormatValue(RiskGuard.RemainingRealized) + StringResources.bCo() + ValueFormatter.FormatValue(context.Exposure.ldy);
+            view.f = StringResources.bCO() + ValueFormatter.FormatValue(RiskGuard.MaxDailyLoss) + StringResources.acQ() + ValueFormatter.FormatValue(RiskGuard.RemainingRealized) + StringResources.bCo() + ValueFormatter.FormatValue(context.Exposure.Capital);
             if (RiskGuard.Blocking && RiskGuard.LimitReached)
             {
                 view.f = StringResources.bCP() + view.f;
@@ -1221,7 +1221,7 @@ namespace Overlays
                 (position != null && position.TotalQty > 0
                     ? StringResources.BwF() + position.QtyText + StringResources.aN()
                     : (view.mdv
-                        ? StringResources.BwF() + (preview.Order.lfi > 0 ? preview.Order.lfi + StringResources.Bs() + (preview.Order.lfh != null ? preview.Order.lfh.Symbol : plan.Label) : plan.Quantity + StringResources.Bs() + plan.Label) + StringResources.bCT()
+                        ? StringResources.BwF() + (preview.Order.MaxContracts > 0 ? preview.Order.MaxContracts + StringResources.Bs() + (preview.Order.Contract != null ? preview.Order.Contract.Symbol : plan.Label) : plan.Quantity + StringResources.Bs() + plan.Label) + StringResources.bCT()
                         : StringResources.B()));
             double tick = position != null ? position.TickSize : Tick;
             double stopPrice = position != null ? position.LastPrice : plan != null
@@ -1327,7 +1327,7 @@ namespace Overlays
         {
             AccountBridge.PositionManager context = Context;
             global::Trading.Position2 position = context.Position;
-            double budget = context.Exposure.ldy;
+            double budget = context.Exposure.Capital;
             view.T = AutoTrade.TradeMode == MpTradeMode.Assisted ? StringResources.Byv()
                 : AutoTrade.TradeMode == MpTradeMode.Auto ? StringResources.TL() : StringResources.Zw();
             bool hasExposure = position != null && position.TotalQty > 0;
@@ -1360,7 +1360,7 @@ namespace Overlays
             view.u = StringResources.bcE() + Money(used) + StringResources.bce() + Money(Math.Max(0, remaining)) + StringResources.bcd() + Money(budget);
             // Blocked when over budget; near-limit once remaining falls below (1 - ldz) of the
             // budget. For example, with ldz 0.8 and a budget of 1000, below 200.
-            view.mfd = remaining < -1e-9 ? MpOverlayColor.Blocked : remaining < (1 - context.Exposure.ldz) * budget ? MpOverlayColor.NearLimit : MpOverlayColor.Entry;
+            view.mfd = remaining < -1e-9 ? MpOverlayColor.Blocked : remaining < (1 - context.Exposure.ProfitThreshold) * budget ? MpOverlayColor.NearLimit : MpOverlayColor.Entry;
 
             double projected = double.NaN; string projectedLabel = StringResources.B();
             // Projected risk comes from, in order: an active stop or scale-in drag, the idle

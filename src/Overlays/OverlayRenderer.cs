@@ -359,21 +359,21 @@ namespace Overlays
                     if (!double.IsNaN(item.Limit))
                     {
                         PreviewLayout w = this.GetStyle(item.LineKind);
-                        // A kind is drawn only when its style's A flag is set. Preview items also
-                        // need mhf.
-                        if (w.A && (!item.IsPreview || w.mhf))
+                        // A kind is drawn only when its style's Enabled flag is set. Preview items also
+                        // need AutoSize.
+                        if (w.Enabled && (!item.IsPreview || w.AutoSize))
                         {
                             float yByValue = chartScale.GetYByValue(item.Limit);
                             if (yByValue >= y - 2f && yByValue <= num3 + 2f)
                             {
                                 SolidColorBrush solidColorBrush = this.GetBrush(renderTarget, list, item.Color, item.Alpha);
-                                // Real items use the mhd width; every other phase uses
+                                // Real items use the BaseWidth width; every other phase uses
                                 // PreviewWidth.
-                                float strokeWidth = ((item.Phase == MpPhase.Real) ? w.mhd : w.PreviewWidth) * num;
+                                float strokeWidth = ((item.Phase == MpPhase.Real) ? w.BaseWidth : w.PreviewWidth) * num;
                                 // Dash index: 0 is solid, 1 is dash, 2 is dot, and any other value
                                 // is dash-dot. Dash-dot uses a stroke style created and disposed
                                 // just for that one line.
-                                int num4 = (item.IsPreview || item.IsFaded) ? w.mhg : w.mhe;
+                                int num4 = (item.IsPreview || item.IsFaded) ? w.Spacing : w.Columns;
                                 if (num4 == 0)
                                 {
                                     renderTarget.DrawLine(new Vector2(x, yByValue), new Vector2(num2, yByValue), solidColorBrush, strokeWidth);
@@ -425,7 +425,7 @@ namespace Overlays
                 foreach (KeyValuePair<OverlayItem, float> bp in list4)
                 {
                     OverlayItem bq = bp.Key;
-                    float a = this.GetStyle(bq.LineKind).a;
+                    float a = this.GetStyle(bq.LineKind).ZoomFactor;
                     // Label height scales with the kind's style value times PreviewAlphaScale, but
                     // never below 0.6 of the base. For example, 0.5 gives 26 × 0.6 = 15.6 times
                     // scale.
@@ -798,7 +798,7 @@ namespace Overlays
             {
                 if (!section.IsActive)
                 {
-                    OverlayRenderer.Measure(section.Name, section.lng ? semibold : compact, 600f * scale, out num6, out num7);
+                    OverlayRenderer.Measure(section.Name, section.IsMarked ? semibold : compact, 600f * scale, out num6, out num7);
                     num4 = Math.Max(num4, num6);
                     OverlayRenderer.Measure(section.Description, semibold, 600f * scale, out num6, out num7);
                     num5 = Math.Max(num5, num6);
@@ -898,7 +898,7 @@ namespace Overlays
                 }
                 else
                 {
-                    TextFormat textFormat = section3.lng ? semibold : compact;
+                    TextFormat textFormat = section3.IsMarked ? semibold : compact;
                     textFormat.TextAlignment = SharpDX.DirectWrite.TextAlignment.Leading;
                     textFormat.ParagraphAlignment = SharpDX.DirectWrite.ParagraphAlignment.Center;
                     renderTarget.DrawText(section3.Name ?? StringResources.B(), textFormat, new RectangleF(num13 + num, num15, num11 - 2f * num, num3), this.GetBrush(renderTarget, list, section3.HeaderColor, 1f));

@@ -469,8 +469,8 @@ namespace Overlays
 					ClosePending(false);
 					PendingOrders[submitted.Position.Strategy] = pending;
 					PendingSourceIds[submitted.Position.Strategy] = source.SourceId;
-					RecordOutcome(source, pending, "ORDER SUBMITTED", submitted.Position.Strategy, "", submitted.Report.lfi + "x" + submitted.Report.lfh.lbq);
-					return "ORDER SUBMITTED: " + submitted.Report.lfi + "x" + submitted.Report.lfh.lbq;
+					RecordOutcome(source, pending, "ORDER SUBMITTED", submitted.Position.Strategy, "", submitted.Report.MaxContracts + "x" + submitted.Report.Contract.Symbol);
+					return "ORDER SUBMITTED: " + submitted.Report.MaxContracts + "x" + submitted.Report.Contract.Symbol;
 				}
 				// A null result means the presenter refused; a non-pending result carries the
 				// submitter's message, or a default when that message is empty.
@@ -591,7 +591,7 @@ namespace Overlays
 				{
 					PendingOrders[submitted.Position.Strategy] = opp;
 					PendingSourceIds[submitted.Position.Strategy] = source.SourceId;
-					RecordOutcome(source, opp, "ORDER SUBMITTED", submitted.Position.Strategy, "", submitted.Report.lfi + "x" + submitted.Report.lfh.lbq + " via " + submitted.Report.lfg);
+					RecordOutcome(source, opp, "ORDER SUBMITTED", submitted.Position.Strategy, "", submitted.Report.MaxContracts + "x" + submitted.Report.Contract.Symbol + " via " + submitted.Report.Name);
 				}
 				else
 				{
@@ -621,10 +621,10 @@ namespace Overlays
 			// Positions without a symbol share one profile under the fallback round key.
 			string roundKey = (string.IsNullOrEmpty(position.Symbol) ? "P2B_UNKNOWN" : position.Symbol);
 			TradeProfile profile;
-			if (!Core.ScaleIns.lhv.TryGetValue(roundKey, out profile))
+			if (!Core.ScaleIns.profiles.TryGetValue(roundKey, out profile))
 			{
 				profile = new TradeProfile { Label = roundKey };
-				Core.ScaleIns.lhv[roundKey] = profile;
+				Core.ScaleIns.profiles[roundKey] = profile;
 			}
 			// The profile is overwritten on every auto scale-in, so MaxAttempts changes take
 			// effect on the next attempt.
@@ -914,7 +914,7 @@ namespace Overlays
 			{
 				return string.Empty;
 			}
-			double tick = Core.Orders.PrimaryLeg.lbs;
+			double tick = Core.Orders.PrimaryLeg.TickSize;
 			string text = ((pending.Kind == MpOppKind.Entry) ? (((pending.Revision > 0) ? "BUY " : "SELL ") + (pending.Tag ?? "MARKET") + (double.IsNaN(pending.BidPrice) ? string.Empty : (" @ " + NumberFormat.FormatToTick(pending.BidPrice, tick)))) : ("BUY SCALE @ " + NumberFormat.FormatToTick(pending.BidPrice, tick) + " (current " + pending.Region + ")"));
 			return ((PendingSource != null) ? PendingSource.SourceId : pending.Symbol) + " / " + ShortLabel(pending) + " / " + text + " / Exit " + NumberFormat.FormatToTick(pending.AskPrice, tick) + ((double.IsNaN(pending.LastPrice) ? string.Empty : (" Target " + NumberFormat.FormatToTick(pending.LastPrice, tick))));
 		}
