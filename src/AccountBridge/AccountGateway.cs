@@ -535,7 +535,7 @@ namespace AccountBridge
                         if (order == null || order.Instrument == null || order.Instrument.MasterInstrument == null || !IsActive(order.OrderState)) continue;
                         string registered = order.Instrument.MasterInstrument.Name;
                         if (mappedSymbols != null && !mappedSymbols.Contains(registered)) continue;
-                        working.Add(new Overlays.Notice { OrderName = order.Name ?? Resources.StringResources.Empty(), Symbol = registered, Active = true });
+                        working.Add(new Overlays.Notice { Text = order.Name ?? Resources.StringResources.Empty(), Symbol = registered, IsActive = true });
                     }
                 }
             } catch (Exception ex) {

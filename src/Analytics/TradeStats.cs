@@ -414,7 +414,7 @@ namespace Analytics
                     loaded.Code = UniquePath(loaded.Code);
                     loaded.Label += StringResources.bZu();
                 }
-                loaded.nop = VelneFenLib.Auto.ScUsEstado.REGISTRO;
+                loaded.Status = VelneFenLib.Auto.ScUsEstado.REGISTRO;
                 loaded.Reference = StringResources.bZV() + DateTime.Now.ToString(StringResources.am(), CultureInfo.InvariantCulture);
                 string saveError = Save(loaded, false);
                 if (saveError != null)

@@ -319,7 +319,7 @@ namespace Indicators
             {
                 report.Levels.Add(item);
             }
-            report.ZonesReady = (this.Journal.ConfigFor(Resources.StringResources.bLw()).nht && this.Journal.ConfigFor(Resources.StringResources.bLX()).nht);
+            report.ZonesReady = (this.Journal.ConfigFor(Resources.StringResources.bLw()).IsRearmed && this.Journal.ConfigFor(Resources.StringResources.bLX()).IsRearmed);
             this.LastReportTime = cutoff;
             this.LastSnapshot = report;
             return report;

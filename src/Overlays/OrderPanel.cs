@@ -604,7 +604,7 @@ namespace Overlays
             AutoTrade.SetTradeMode(tradeMode, StringResources.bBO());
             SetStatus(StringResources.bBY() + tradeMode.ToString().ToUpperInvariant() +
                 (tradeMode == MpTradeMode.Auto
-                    ? (AutoTrade.EntryValidator.Count == 0 ? StringResources.bbA() : StringResources.bBz() + AutoTrade.EntryValidator.lpf)
+                    ? (AutoTrade.EntryValidator.Count == 0 ? StringResources.bbA() : StringResources.bBz() + AutoTrade.EntryValidator.Source)
                     : tradeMode == MpTradeMode.Assisted ? StringResources.bBZ() : StringResources.bBy()),
                 MpOverlayColor.Muted);
         }
@@ -1106,7 +1106,7 @@ namespace Overlays
             view.m = AutoTrade.TradeMode.ToString().ToUpperInvariant();
             view.meo = AutoTrade.autoTradeEnabled;
             view.N = AutoTrade.TradeMode == MpTradeMode.Auto
-                ? (AutoTrade.EntryValidator.Count == 0 ? StringResources.bCG() : StringResources.bCf() + AutoTrade.EntryValidator.lpf)
+                ? (AutoTrade.EntryValidator.Count == 0 ? StringResources.bCG() : StringResources.bCf() + AutoTrade.EntryValidator.Source)
                 : AutoTrade.TradeMode == MpTradeMode.Assisted ? StringResources.bCF() : StringResources.Zw();
             foreach (global::Trading.IBarFeed feed in AutoTrade.Entries)
                 view.q += (view.q.Length > 0 ? StringResources.a() : StringResources.B()) +

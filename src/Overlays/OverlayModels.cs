@@ -247,11 +247,11 @@ namespace Overlays {
             // IsKnownLabel. It is also taken when an unfilled preview has a usable outcome whose
             // shortfall is above the exit price by more than 1e-09, so tiny rounding differences
             // do not trigger it.
-            if (IsKnownLabel(state.BlockReason) || (scenario != null && !scenario.IsFilled && scenario.ExitOutcome != null && scenario.ExitOutcome.A && scenario.ExitShortfall > scenario.ExitPrice + 1e-09)) {
+            if (IsKnownLabel(state.BlockReason) || (scenario != null && !scenario.IsFilled && scenario.ExitOutcome != null && scenario.ExitOutcome.IsValid && scenario.ExitShortfall > scenario.ExitPrice + 1e-09)) {
                info.Status = StringResources.BVV();
-               // The shortfall and price figures are only shown when an outcome with A set exists.
+               // The shortfall and price figures are only shown when an outcome with IsValid set exists.
                // Otherwise a fixed text is used, because those values may be NaN or missing.
-               info.Detail = (scenario != null && scenario.ExitOutcome != null && scenario.ExitOutcome.A) ? (StringResources.BVw() + ValueFormatter.FormatValue(scenario.ExitShortfall) + StringResources.BVX() + ValueFormatter.FormatValue(scenario.ExitPrice)) : StringResources.BVW();
+               info.Detail = (scenario != null && scenario.ExitOutcome != null && scenario.ExitOutcome.IsValid) ? (StringResources.BVw() + ValueFormatter.FormatValue(scenario.ExitShortfall) + StringResources.BVX() + ValueFormatter.FormatValue(scenario.ExitPrice)) : StringResources.BVW();
                info.Summary = StringResources.BVx() + info.Detail + StringResources.BVY();
             } else {
                // An empty or null block reason is replaced by a default status, so CanonicalName
@@ -264,7 +264,7 @@ namespace Overlays {
             }
             return info;
          }
-         if (scenario == null || scenario.ExitOutcome == null || !scenario.ExitOutcome.A) {
+         if (scenario == null || scenario.ExitOutcome == null || !scenario.ExitOutcome.IsValid) {
             info.Compensation = 0;
             info.Status = StringResources.BVy();
             info.Detail = StringResources.BVZ();
@@ -272,9 +272,9 @@ namespace Overlays {
             info.Color = MpOverlayColor.NearLimit;
             return info;
          }
-         // The outcome can be usable (A set) while its value B is still NaN. That case is reported
+         // The outcome can be usable (IsValid set) while its StopPrice is still NaN. That case is reported
          // apart from the other cases and does not allow compensation.
-         if (double.IsNaN(scenario.ExitOutcome.B)) {
+         if (double.IsNaN(scenario.ExitOutcome.StopPrice)) {
             info.Compensation = 0;
             info.Status = StringResources.BvA();
             info.Detail = StringResources.Bva();

@@ -390,7 +390,7 @@ namespace Overlays
 				RecordOutcome(source, opp, blocked, "", "", "Buy Scale is focused for a different opportunity or a locked position.");
 				return;
 			}
-			if (!double.IsNaN(Model.ScaleInPrice) && Model.lon == null)
+			if (!double.IsNaN(Model.ScaleInPrice) && Model.ScaleProfile == null)
 			{
 				RecordOutcome(source, opp, "EMERGENCY STOP ACTIVE", "", "", "An emergency-stop page is still open - resolve it before arming another proposal.");
 				return;
@@ -409,7 +409,7 @@ namespace Overlays
 			StatusText = ((state.State == MpScaleState.Allowed) ? string.Empty : ValueFormatter.CanonicalName(state.BlockReason));
 			// This reads Core.Position.Strategy; CheckScaleTarget above already returned non-null
 			// when no open position exists.
-			RecordOutcome(source, opp, "SCALE ARMED", Core.Position.Strategy, "", ((state.State == MpScaleState.Allowed) ? ("Next offer " + state.Quantity + "x" + state.OrderSymbol + " at " + ValueFormatter.FormatValue((state.Preview != null) ? state.Preview.D : double.NaN)) : ("Scale window closed before review: " + state.BlockReason)) + " / " + opp.Reference);
+			RecordOutcome(source, opp, "SCALE ARMED", Core.Position.Strategy, "", ((state.State == MpScaleState.Allowed) ? ("Next offer " + state.Quantity + "x" + state.OrderSymbol + " at " + ValueFormatter.FormatValue((state.Preview != null) ? state.Preview.ExitShortfall : double.NaN)) : ("Scale window closed before review: " + state.BlockReason)) + " / " + opp.Reference);
 		}
 
 		/// <summary>
@@ -550,7 +550,7 @@ namespace Overlays
 				}
 				Model.EntryNote = string.Empty;
 			}
-			else if (closeCard && Model.lon != null && Model.Comment == "P2B-SCALE:" + pending.Description && (Model.ScaleOrder == null || !Model.ScaleOrder.Locked))
+			else if (closeCard && Model.ScaleProfile != null && Model.Comment == "P2B-SCALE:" + pending.Description && (Model.ScaleOrder == null || !Model.ScaleOrder.Locked))
 			{
 				Model.ResetScaleIn();
 			}
@@ -659,7 +659,7 @@ namespace Overlays
 			});
 			if (result.Locked && result.State != MpScaleState.Rejected && result.State != MpScaleState.Cancelled)
 			{
-				RecordOutcome(source, opp, "ORDER SUBMITTED", position.Strategy, result.Detail, "Next offer " + result.Quantity + "x" + result.OrderSymbol + " at " + result.Key + " / " + ValueFormatter.FormatValue((result.Preview != null) ? result.Preview.D : double.NaN));
+				RecordOutcome(source, opp, "ORDER SUBMITTED", position.Strategy, result.Detail, "Next offer " + result.Quantity + "x" + result.OrderSymbol + " at " + result.Key + " / " + ValueFormatter.FormatValue((result.Preview != null) ? result.Preview.ExitShortfall : double.NaN));
 				return;
 			}
 			string text3 = MapScaleReason(result.BlockReason);

@@ -44,8 +44,8 @@ namespace Overlays
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(Resources.StringResources.BYB()).Append(Resources.StringResources.BYb()).Append('\n');
-            sb.Append(Resources.StringResources.BYC()).Append((int)panel.AutoTrade.lpk).Append('\t').Append((int)panel.AutoTrade.lpm).Append('\n');
-            sb.Append(Resources.StringResources.BYc()).Append(panel.Context.lls ? 1 : 0).Append('\n');
+            sb.Append(Resources.StringResources.BYC()).Append((int)panel.AutoTrade.TradeMode).Append('\t').Append((int)panel.AutoTrade.ScalingMode).Append('\n');
+            sb.Append(Resources.StringResources.BYc()).Append(panel.Context.IsStopping ? 1 : 0).Append('\n');
             sb.Append(Resources.StringResources.BYD()).Append(FormatNumber(panel.RiskGuard.MaxDailyLoss)).Append('\t').Append(FormatNumber(panel.RiskGuard.MaxPositionLoss)).Append('\n');
             sb.Append(Resources.StringResources.BYd()).Append(panel.RiskGuard.Symbol).Append('\t').Append(FormatNumber(panel.RiskGuard.Realized)).Append('\t').Append(panel.RiskGuard.LimitReached ? 1 : 0).Append('\t').Append(FormatNumber(panel.RiskGuard.PeakPnl)).Append('\n');
             sb.Append(Resources.StringResources.BYE()).Append(panel.ScaleSettings.UseFixedTarget ? 1 : 0).Append('\t').Append(panel.ScaleSettings.FixedTargetTicks).Append('\t').Append(panel.ScaleSettings.UseLadderTarget ? 1 : 0).Append('\t').Append(panel.ScaleSettings.LadderStepTicks).Append('\t').Append(panel.ScaleSettings.LadderSizeTicks).Append('\n');
@@ -55,7 +55,7 @@ namespace Overlays
                 sb.Append(Resources.StringResources.BYe()).Append(panel.Settings.Note).Append('\n');
             // Extra auto-trade entries go last; lines with unknown keys are handed back to the
             // same object on restore.
-            panel.AutoTrade.A(sb);
+            panel.AutoTrade.SaveState(sb);
             return sb.ToString();
         }
 
@@ -83,9 +83,9 @@ namespace Overlays
                         MpTradeMode mode = (MpTradeMode)ParseInt(fields[2]);
                         // The saved mode is applied only when it is below the current mode, so
                         // restoring never raises the trade mode.
-                        if (mode < panel.AutoTrade.lpk)
+                        if (mode < panel.AutoTrade.TradeMode)
                         {
-                            panel.AutoTrade.A(mode, Resources.StringResources.BYI());
+                            panel.AutoTrade.SetTradeMode(mode, Resources.StringResources.BYI());
                             messages.Add(Resources.StringResources.BYi() + mode);
                         }
                     }
@@ -94,7 +94,7 @@ namespace Overlays
                 {
                     if (fields.Length >= 3 && fields[2] == Resources.StringResources.Br())
                     {
-                        panel.Context.lls = true;
+                        panel.Context.IsStopping = true;
                         messages.Add(Resources.StringResources.BYG());
                     }
                 }
@@ -129,7 +129,7 @@ namespace Overlays
                 }
                 else if (key == Resources.StringResources.BYH())
                 {
-                    if (fields.Length >= 3 && panel.Context.lkt == null)
+                    if (fields.Length >= 3 && panel.Context.Position == null)
                     {
                         string candidate = fields[2].Trim();
                         if (panel.SelectCandidate(candidate))
@@ -151,11 +151,11 @@ namespace Overlays
                 }
                 else
                 {
-                    panel.AutoTrade.A(fields);
+                    panel.AutoTrade.LoadRecord(fields);
                 }
             }
             // Runs once after all lines are applied, including when no line matched.
-            panel.AutoTrade.C();
+            panel.AutoTrade.Refresh();
             return messages;
         }
     }
