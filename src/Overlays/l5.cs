@@ -67,11 +67,11 @@ namespace Overlays
         public bool mga;
         public bool mgb;
         public bool mgl;
-        public bool Flag30;
+        public bool IsLicensed;
         public bool HasPosition;
-        public bool Flag31;
+        public bool IsUnlicensed;
 
-        public string A = Resources.StringResources.NZ();
+        public string Title = Resources.StringResources.NZ();
         public string a = Resources.StringResources.B();
         public string B = Resources.StringResources.B();
         public string b = Resources.StringResources.B();
@@ -100,18 +100,18 @@ namespace Overlays
         public string J = Resources.StringResources.Ba();
         public string j = Resources.StringResources.Ba();
         public string K = Resources.StringResources.Ba();
-        public VelneFenLib.MCEPro.MpOverlayColor Color06 = VelneFenLib.MCEPro.MpOverlayColor.Target;
-        public bool Flag32 = true;
-        public bool Flag33 = true;
+        public VelneFenLib.MCEPro.MpOverlayColor CaptionColor = VelneFenLib.MCEPro.MpOverlayColor.Target;
+        public bool ShowAnalysis = true;
+        public bool ShowPanel = true;
         public string k = Resources.StringResources.Bzb();
         public string L = Resources.StringResources.B();
 
         public string l = Resources.StringResources.Bzd();
-        public string M = Resources.StringResources.B();
+        public string Caption = Resources.StringResources.B();
         public string m = Resources.StringResources.Zw();
         public string N = Resources.StringResources.B();
-        public bool Flag34 = true;
-        public bool Flag35 = true;
+        public bool ShowModel = true;
+        public bool ShowReference = true;
         public string n = Resources.StringResources.B();
         public string O = Resources.StringResources.B();
         public string o = Resources.StringResources.B();
@@ -146,35 +146,35 @@ namespace Overlays
         public string W = Resources.StringResources.B();
         public VelneFenLib.MCEPro.MpOverlayColor mfk = VelneFenLib.MCEPro.MpOverlayColor.Muted;
         public string w = Resources.StringResources.B();
-        public bool Flag36 = true;
-        public bool Flag37 = true;
-        public bool Flag38 = true;
-        public string X = Resources.StringResources.B();
-        public string x = Resources.StringResources.B();
+        public bool AccountsListed = true;
+        public bool AppendAccount = true;
+        public bool TipVisible = true;
+        public string TipText = Resources.StringResources.B();
+        public string LicenseText = Resources.StringResources.B();
 
-        public string Y = Resources.StringResources.B();
+        public string LicenseDetail = Resources.StringResources.B();
         public readonly System.Collections.Generic.List<string> mfw = new System.Collections.Generic.List<string>();
-        public string y = Resources.StringResources.B();
-        public string Z = Resources.StringResources.B();
-        public bool Flag39 = true;
-        public string z = Resources.StringResources.B();
-        public string aA = Resources.StringResources.atD();
-        public string aa = Resources.StringResources.B();
-        public string aB = Resources.StringResources.B();
-        public string ab = Resources.StringResources.B();
-        public string aC = Resources.StringResources.B();
-        public string ac = Resources.StringResources.B();
-        public string aD = Resources.StringResources.B();
-        public string ad = Resources.StringResources.B();
+        public string UpdateNotice = Resources.StringResources.B();
+        public string AccountLabel = Resources.StringResources.B();
+        public bool TipPinned = true;
+        public string AccountClass = Resources.StringResources.B();
+        public string DefaultStatus = Resources.StringResources.atD();
+        public string AccountStatusTag = Resources.StringResources.B();
+        public string AccountTitle = Resources.StringResources.B();
+        public string SourceText = Resources.StringResources.B();
+        public string TotalsText = Resources.StringResources.B();
+        public string ModeText = Resources.StringResources.B();
+        public string TipLabel = Resources.StringResources.B();
+        public string TipDescription = Resources.StringResources.B();
         public VelneFenLib.MCEPro.MpOverlayColor mfb = VelneFenLib.MCEPro.MpOverlayColor.Blocked;
-        public string aE = Resources.StringResources.B();
-        public string ae = Resources.StringResources.B();
+        public string TipNote = Resources.StringResources.B();
+        public string TipFooter = Resources.StringResources.B();
         public string aF = Resources.StringResources.B();
         public string af = Resources.StringResources.B();
         public string aG = Resources.StringResources.B();
 
         public readonly System.Collections.Generic.List<string> mfx = new System.Collections.Generic.List<string>();
-        public readonly System.Collections.Generic.List<string> List04 = new System.Collections.Generic.List<string>();
+        public readonly System.Collections.Generic.List<string> AccountList = new System.Collections.Generic.List<string>();
 
         public bool Flag40 = true;
         public string ag = Resources.StringResources.B();
@@ -209,6 +209,28 @@ namespace Overlays
         public readonly System.Collections.Generic.List<string> mgn = new System.Collections.Generic.List<string>();
 
         public string aP = Resources.StringResources.B();
+        public string HeaderLine = Resources.StringResources.B(), DetailLine = Resources.StringResources.B(), DetailSuffix = Resources.StringResources.B(), TotalsNote = Resources.StringResources.B(), SignatureText = Resources.StringResources.B(), WarningText = Resources.StringResources.B(), HintText = Resources.StringResources.B(), TipHeading = Resources.StringResources.B(), TipSummary = Resources.StringResources.B(), TipCategoryLine = Resources.StringResources.B(), ManagerText = Resources.StringResources.B(), PreviousManagerText = Resources.StringResources.B(), SignalText = Resources.StringResources.B(), PanelCaption = Resources.StringResources.B(), Message = Resources.StringResources.B(), Code = Resources.StringResources.Ba();
+        public VelneFenLib.MCEPro.MpOverlayColor TipBlockedColor = VelneFenLib.MCEPro.MpOverlayColor.Muted;
+        public System.Collections.Generic.List<string> SignalList { get { return mez; } }
+        // The panel and the indicator name some of the same fields differently; these join them.
+        public string VersionText { get { return a; } set { a = value; } }
+        public string StatusText { get { return B; } set { B = value; } }
+        public string StatusDetail { get { return b; } set { b = value; } }
+        public VelneFenLib.MCEPro.MpOverlayColor StatusColor { get { return mdn; } set { mdn = value; } }
+        public string OwnerText { get { return E; } set { E = value; } }
+        public string OwnerDetail { get { return e; } set { e = value; } }
+        public string OtherName { get { return i; } set { i = value; } }
+        public bool HasOtherDetail { get { return mec; } set { mec = value; } }
+        public string OtherDetail { get { return j; } set { j = value; } }
+        public bool OtherFlagA { get { return med; } set { med = value; } }
+        public bool OtherFlagB { get { return mee; } set { mee = value; } }
+        public bool WarningFlag { get { return mdp; } set { mdp = value; } }
+        public bool HasHeader { get { return mep; } set { mep = value; } }
+        public string HeaderText { get { return n; } set { n = value; } }
+        public string ModeKey { get { return m; } set { m = value; } }
+        public bool StepActive { get { return mdw; } set { mdw = value; } }
+        public double PrimaryTotal { get { return mff; } set { mff = value; } }
+        public double SecondaryTotal { get { return mfg; } set { mfg = value; } }
     }
 
     /// <summary>
