@@ -140,9 +140,9 @@ namespace Overlays
         {
             Position2 p = Context.Position;
             if (p == null) { return null; }
-            ScaleState g = Context.ScaleIns.Find(p.Strategy);
+            ScaleState g = Context.ScaleIns.FindActiveState(p.Strategy);
             if (g == null) { return null; }
-            Order2 order = Context.Orders.GetById(g.OrderId);
+            Order2 order = Context.Orders.FindById(g.OrderId);
             // The order qualifies only if it is live, not confirmed, has quantity remaining, and
             // is a Limit or StopMarket order. A confirmed or fully filled order is treated as not
             // movable.
@@ -153,7 +153,7 @@ namespace Overlays
         private double SnapToTick(double price)
         {
             Position2 p = Context.Position;
-            double tick = p != null ? p.TickSize : Context.Orders.PrimaryContract.TickSize;
+            double tick = p != null ? p.TickSize : Context.Orders.PrimaryLeg.TickSize;
             // A tick that is zero, negative or NaN falls back to 0.25 so the division below never
             // yields Infinity or NaN. Example: with a tick of 0.25, 4512.37 becomes 4512.25. A NaN
             // price stays NaN.
@@ -197,7 +197,7 @@ namespace Overlays
             }
             else if (kind == MpLineKind.PendingAdd)
             {
-                ScaleState state = Context.ScaleIns.Find(p.Strategy);
+                ScaleState state = Context.ScaleIns.FindActiveState(p.Strategy);
                 DragOrigin = state != null ? state.MinPrice : double.NaN;
             }
             else if (kind == MpLineKind.Entry)
@@ -330,7 +330,7 @@ namespace Overlays
             if (change.ChangeKind == MpChangeKind.MoveAdd)
             {
                 Position2 p = Context.Position;
-                ScaleState state = p != null ? Context.ScaleIns.Find(p.Strategy) : null;
+                ScaleState state = p != null ? Context.ScaleIns.FindActiveState(p.Strategy) : null;
                 // The pending add can vanish between the commit and this call. In that case a
                 // message is returned and no order call is made.
                 if (state == null) { return StringResources.BWg(); }
@@ -674,11 +674,11 @@ namespace Overlays
                 // uncovered position takes priority over a confirmed stop.
                 LineSettings last = lines[lines.Count - 1];
                 bool confirmed = false;
-                foreach (Order2 order in ctx.Orders.ForStrategy(p.Strategy))
+                foreach (Order2 order in ctx.Orders.GetLive(p.Strategy))
                 {
                     if (order.Role == MpOrderRole.Stop && order.IsConfirmed) { confirmed = true; }
                 }
-                if (p.TotalQty > 0 && !ctx.Ledger.IsCovered(p))
+                if (p.TotalQty > 0 && !ctx.Ledger.HasStopCoverage(p))
                 {
                     last.Tooltip = StringResources.BWj();
                     last.BorderColor = MpOverlayColor.Blocked;
@@ -747,7 +747,7 @@ namespace Overlays
                     : state.BlockReason + (state.BlockDetail.Length > 0 ? StringResources.a() + state.BlockDetail : StringResources.B());
                 lines.Add(scale);
             }
-            ScaleState pending = ctx.ScaleIns.Find(p.Strategy);
+            ScaleState pending = ctx.ScaleIns.FindActiveState(p.Strategy);
             if (pending != null)
             {
                 LineSettings add = new LineSettings();
@@ -775,7 +775,7 @@ namespace Overlays
             OrderRequest plan = CurrentPlan;
             Rejection preview = CurrentPreview;
             if (plan == null || preview == null) { return; }
-            double tick = Context.Orders.PrimaryContract.TickSize;
+            double tick = Context.Orders.PrimaryLeg.TickSize;
             ScenarioOutcome outcome = preview.Rule;
             RiskLimits limits = preview.Order;
             string size = limits.Contract != null && limits.MaxContracts > 0
@@ -994,7 +994,7 @@ namespace Overlays
 
         private void AddWarningRows(List<ColorLabel> rows, Position2 p)
         {
-            if (p != null && p.TotalQty > 0 && !Context.Ledger.IsCovered(p))
+            if (p != null && p.TotalQty > 0 && !Context.Ledger.HasStopCoverage(p))
             {
                 rows.Add(Row(StringResources.Bwi(), Context.UnprotectedPolicy == MpUnprotectedPolicy.Flatten ? StringResources.Bwj() : StringResources.BwJ(), MpOverlayColor.Blocked));
             }
@@ -1027,7 +1027,7 @@ namespace Overlays
             ScenarioOutcome outcome = pending ? ctx.Exposure.Evaluate(ctx.BuildExposureLots(p), p.Sign, p.LastPrice, p.StopPrice, p) : ctx.Snapshot;
             if (pending)
             {
-                foreach (Order2 order in ctx.Orders.ForStrategy(p.Strategy))
+                foreach (Order2 order in ctx.Orders.GetLive(p.Strategy))
                 {
                     if (order.Role == MpOrderRole.Entry)
                     {
@@ -1172,11 +1172,11 @@ namespace Overlays
                         OverlayItem stop = StopMarker(outcome, p.LastPrice, tick, phase);
                         stop.IsHidden = CanEditLine(MpLineKind.Stop);
                         bool confirmed = false;
-                        foreach (Order2 order in ctx.Orders.ForStrategy(p.Strategy))
+                        foreach (Order2 order in ctx.Orders.GetLive(p.Strategy))
                         {
                             if (order.Role == MpOrderRole.Stop && order.IsConfirmed) { confirmed = true; }
                         }
-                        if (p.TotalQty > 0 && !ctx.Ledger.IsCovered(p))
+                        if (p.TotalQty > 0 && !ctx.Ledger.HasStopCoverage(p))
                         {
                             stop.Line6 = StringResources.BWj();
                             stop.BlockedColor = MpOverlayColor.Blocked;
@@ -1288,7 +1288,7 @@ namespace Overlays
                     : state.BlockReason + (state.BlockDetail.Length > 0 ? StringResources.a() + state.BlockDetail : StringResources.B());
                 items.Add(scale);
             }
-            ScaleState add = ctx.ScaleIns.Find(p.Strategy);
+            ScaleState add = ctx.ScaleIns.FindActiveState(p.Strategy);
             if (add != null)
             {
                 bool draggingAdd = IsDragging && DragKind == MpLineKind.PendingAdd;
@@ -1343,14 +1343,14 @@ namespace Overlays
         {
             Position2 p = Context.Position;
             if (p == null || double.IsNaN(price)) { return null; }
-            ScaleState state = Context.ScaleIns.Find(p.Strategy);
+            ScaleState state = Context.ScaleIns.FindActiveState(p.Strategy);
             if (state == null) { return null; }
-            Order2 order = Context.Orders.GetById(state.OrderId);
+            Order2 order = Context.Orders.FindById(state.OrderId);
             // Without the order, the remaining quantity is quantity minus filled, floored at 0.
             // Example: 5 ordered with 2 filled leaves 3. Nothing left means no exit scenario.
             int remaining = order != null ? order.Remaining : Math.Max(0, state.Quantity - state.FilledQty);
             if (remaining <= 0) { return null; }
-            ContractSpec contract = Context.Orders.FindContract(state.OrderSymbol) ?? Context.Orders.FallbackContract;
+            ContractSpec contract = Context.Orders.ResolveLeg(state.OrderSymbol) ?? Context.Orders.PrimaryLeg;
             return Context.Exposure.EvaluateExit(p, contract, remaining, price, Context.Exposure.Capital);
         }
 
@@ -1425,7 +1425,7 @@ namespace Overlays
             OrderRequest plan = GetDisplayPlan();
             Rejection preview = GetDisplayPreview();
             if (plan == null || preview == null) { return; }
-            double tick = Context.Orders.PrimaryContract.TickSize;
+            double tick = Context.Orders.PrimaryLeg.TickSize;
             ScenarioOutcome outcome = preview.Rule;
             RiskLimits limits = preview.Order;
             string size = limits.Contract != null && limits.MaxContracts > 0
@@ -1473,7 +1473,7 @@ namespace Overlays
             OverlayGroup group = new OverlayGroup();
             PositionManager ctx = Context;
             Position2 p = ctx.Position;
-            if (p != null && p.TotalQty > 0 && !ctx.Ledger.IsCovered(p))
+            if (p != null && p.TotalQty > 0 && !ctx.Ledger.HasStopCoverage(p))
             {
                 group.Archive.Add(Section(StringResources.Bwi(), ctx.UnprotectedPolicy == MpUnprotectedPolicy.Flatten ? StringResources.Bwj() : StringResources.BwJ(),
                     MpOverlayColor.Blocked, MpOverlayColor.Blocked));
@@ -1500,7 +1500,7 @@ namespace Overlays
                 group.Phase = MpPhase.Preview;
                 group.Summary = (EntryNote.Length > 0 ? StringResources.BwY() + EntryNote : StringResources.Bty())
                     + (StopNote.Length > 0 ? StringResources.a() + StopNote : StringResources.B());
-                double planTick = ctx.Orders.PrimaryContract.TickSize;
+                double planTick = ctx.Orders.PrimaryLeg.TickSize;
                 ScenarioOutcome planned = preview.Rule;
                 RiskLimits limits = preview.Order;
                 string size = limits.Contract != null && limits.MaxContracts > 0
@@ -1562,7 +1562,7 @@ namespace Overlays
                 int working = 0;
                 double price = double.NaN;
                 string symbol = StringResources.B();
-                foreach (Order2 order in ctx.Orders.ForStrategy(p.Strategy))
+                foreach (Order2 order in ctx.Orders.GetLive(p.Strategy))
                 {
                     if (order.Role == MpOrderRole.Entry)
                     {
@@ -1613,7 +1613,7 @@ namespace Overlays
             }
             else
             {
-                ScaleState add = ctx.ScaleIns.Find(p.Strategy);
+                ScaleState add = ctx.ScaleIns.FindActiveState(p.Strategy);
                 if (add != null)
                 {
                     exit = GetScaleDetailAt(IsDragging && DragKind == MpLineKind.PendingAdd ? DragPrice : add.MinPrice);
@@ -1625,7 +1625,7 @@ namespace Overlays
                 group.Items.Add(new OverlaySection { IsActive = true });
                 OverlaySection header = new OverlaySection();
                 header.Name = heading;
-                header.IsHeader = true;
+                header.IsMarked = true;
                 header.HeaderColor = MpOverlayColor.ScaleIn;
                 group.Items.Add(header);
                 group.Items.Add(Section(StringResources.BXA(), NumberFormat.FormatToTick(exit.ExitAverage, tick), MpOverlayColor.Muted, MpOverlayColor.ScaleIn));
