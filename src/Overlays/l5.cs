@@ -29,159 +29,159 @@ namespace Overlays
     /// </summary>
     public sealed class OverlayLabels
     {
-        public bool Flag01;
-        public int Count01;
-        public bool Flag02;
-        public bool Flag03;
-        public bool Flag04;
-        public bool Flag05;
-        public bool Flag06;
-        public bool Flag07;
-        public bool Flag08;
-        public int Count02;
-        public int Count03;
-        public int Count04;
-        public bool Flag09;
-        public bool Flag10;
-        public bool Flag11;
-        public bool Flag12;
-        public bool Flag13;
-        public bool Flag14;
-        public bool Flag15;
-        public bool Flag16;
-        public bool Flag17;
-        public bool Flag18;
-        public bool Flag19;
-        public bool Flag20;
-        public bool Flag21;
-        public bool Flag22;
+        public bool mdp;
+        public int mdt;
+        public bool mdu;
+        public bool mdv;
+        public bool mdw;
+        public bool mdx;
+        public bool mec;
+        public bool med;
+        public bool mee;
+        public int mef;
+        public int meg;
+        public int meh;
+        public bool mei;
+        public bool mej;
+        public bool mek;
+        public bool mel;
+        public bool mem;
+        public bool meo;
+        public bool mep;
+        public bool meq;
+        public bool mer;
+        public bool mes;
+        public bool met;
+        public bool meu;
+        public bool mev;
+        public bool mew;
 
-        public double Value01;
-        public double Value02;
-        public double Value03;
+        public double mff;
+        public double mfg;
+        public double mfh;
 
-        public bool Flag23;
-        public bool Flag24;
-        public bool Flag25;
-        public bool Flag26;
-        public bool Flag27;
-        public bool Flag28;
-        public bool Flag29;
-        public bool Flag30;
+        public bool mex;
+        public bool mfl;
+        public bool mfy;
+        public bool mfz;
+        public bool mga;
+        public bool mgb;
+        public bool mgl;
+        public bool IsLicensed;
         public bool HasPosition;
-        public bool Flag31;
+        public bool IsUnlicensed;
 
-        public string Text01 = Resources.StringResources.NZ();
-        public string Text02 = Resources.StringResources.B();
-        public string Text03 = Resources.StringResources.B();
-        public string Text04 = Resources.StringResources.B();
-        public string Text05 = Resources.StringResources.B();
-        public string Text06 = Resources.StringResources.B();
-        public string Text07 = Resources.StringResources.B();
-        public VelneFenLib.MCEPro.MpOverlayColor Color01 = VelneFenLib.MCEPro.MpOverlayColor.Muted;
-        public string Text08 = Resources.StringResources.Ba();
+        public string Title = Resources.StringResources.NZ();
+        public string a = Resources.StringResources.B();
+        public string B = Resources.StringResources.B();
+        public string b = Resources.StringResources.B();
+        public string C = Resources.StringResources.B();
+        public string c = Resources.StringResources.B();
+        public string D = Resources.StringResources.B();
+        public VelneFenLib.MCEPro.MpOverlayColor mdn = VelneFenLib.MCEPro.MpOverlayColor.Muted;
+        public string d = Resources.StringResources.Ba();
 
-        public string Text09 = Resources.StringResources.bac();
-        public string Text10 = Resources.StringResources.Ba();
-        public string Text11 = Resources.StringResources.Ba();
-        public string Text12 = Resources.StringResources.B();
-        public VelneFenLib.MCEPro.MpOverlayColor Color02 = VelneFenLib.MCEPro.MpOverlayColor.Muted;
-        public VelneFenLib.MCEPro.MpOverlayColor Color03 = VelneFenLib.MCEPro.MpOverlayColor.Muted;
-        public VelneFenLib.MCEPro.MpOverlayColor Color04 = VelneFenLib.MCEPro.MpOverlayColor.Muted;
-        public VelneFenLib.MCEPro.MpOverlayColor Color05 = VelneFenLib.MCEPro.MpOverlayColor.Muted;
-        public string Text13 = Resources.StringResources.B();
-        public string Text14 = Resources.StringResources.BZp();
-        public int Count05 = 1;
-        public string Text15 = Resources.StringResources.B();
+        public string E = Resources.StringResources.bac();
+        public string e = Resources.StringResources.Ba();
+        public string F = Resources.StringResources.Ba();
+        public string f = Resources.StringResources.B();
+        public VelneFenLib.MCEPro.MpOverlayColor mdq = VelneFenLib.MCEPro.MpOverlayColor.Muted;
+        public VelneFenLib.MCEPro.MpOverlayColor mdr = VelneFenLib.MCEPro.MpOverlayColor.Muted;
+        public VelneFenLib.MCEPro.MpOverlayColor mds = VelneFenLib.MCEPro.MpOverlayColor.Muted;
+        public VelneFenLib.MCEPro.MpOverlayColor mdz = VelneFenLib.MCEPro.MpOverlayColor.Muted;
+        public string G = Resources.StringResources.B();
+        public string g = Resources.StringResources.BZp();
+        public int mdy = 1;
+        public string H = Resources.StringResources.B();
 
-        public string Text16 = Resources.StringResources.PY();
-        public string Text17 = Resources.StringResources.BzB();
-        public string Text18 = Resources.StringResources.Ba();
-        public string Text19 = Resources.StringResources.Ba();
-        public string Text20 = Resources.StringResources.Ba();
-        public string Text21 = Resources.StringResources.Ba();
-        public VelneFenLib.MCEPro.MpOverlayColor Color06 = VelneFenLib.MCEPro.MpOverlayColor.Target;
-        public bool Flag32 = true;
-        public bool Flag33 = true;
-        public string Text22 = Resources.StringResources.Bzb();
-        public string Text23 = Resources.StringResources.B();
+        public string h = Resources.StringResources.PY();
+        public string I = Resources.StringResources.BzB();
+        public string i = Resources.StringResources.Ba();
+        public string J = Resources.StringResources.Ba();
+        public string j = Resources.StringResources.Ba();
+        public string K = Resources.StringResources.Ba();
+        public VelneFenLib.MCEPro.MpOverlayColor CaptionColor = VelneFenLib.MCEPro.MpOverlayColor.Target;
+        public bool ShowAnalysis = true;
+        public bool ShowPanel = true;
+        public string k = Resources.StringResources.Bzb();
+        public string L = Resources.StringResources.B();
 
-        public string Text24 = Resources.StringResources.Bzd();
-        public string Text25 = Resources.StringResources.B();
-        public string Text26 = Resources.StringResources.Zw();
-        public string Text27 = Resources.StringResources.B();
-        public bool Flag34 = true;
-        public bool Flag35 = true;
-        public string Text28 = Resources.StringResources.B();
-        public string Text29 = Resources.StringResources.B();
-        public string Text30 = Resources.StringResources.B();
-        public string Text31 = Resources.StringResources.B();
-        public string Text32 = Resources.StringResources.B();
-        public string Text33 = Resources.StringResources.Bze();
-        public string Text34 = Resources.StringResources.B();
-        public string Text35 = Resources.StringResources.B();
-        public string Text36 = Resources.StringResources.B();
-        public VelneFenLib.MCEPro.MpOverlayColor Color07 = VelneFenLib.MCEPro.MpOverlayColor.Muted;
+        public string l = Resources.StringResources.Bzd();
+        public string Caption = Resources.StringResources.B();
+        public string m = Resources.StringResources.Zw();
+        public string N = Resources.StringResources.B();
+        public bool ShowModel = true;
+        public bool ShowReference = true;
+        public string n = Resources.StringResources.B();
+        public string O = Resources.StringResources.B();
+        public string o = Resources.StringResources.B();
+        public string P = Resources.StringResources.B();
+        public string p = Resources.StringResources.B();
+        public string Q = Resources.StringResources.Bze();
+        public string q = Resources.StringResources.B();
+        public string R = Resources.StringResources.B();
+        public string r = Resources.StringResources.B();
+        public VelneFenLib.MCEPro.MpOverlayColor mdo = VelneFenLib.MCEPro.MpOverlayColor.Muted;
         /// <summary>
         /// The lists are readonly, so their contents are cleared and refilled rather than the lists
         /// being replaced.
         /// </summary>
-        public readonly System.Collections.Generic.List<string> List01 = new System.Collections.Generic.List<string>();
-        public string Text37 = Resources.StringResources.avS();
+        public readonly System.Collections.Generic.List<string> mez = new System.Collections.Generic.List<string>();
+        public string S = Resources.StringResources.avS();
 
-        public string Text38 = Resources.StringResources.B();
-        public string Text39 = Resources.StringResources.B();
-        public VelneFenLib.MCEPro.MpOverlayColor Color08 = VelneFenLib.MCEPro.MpOverlayColor.Muted;
-        public VelneFenLib.MCEPro.MpOverlayColor Color09 = VelneFenLib.MCEPro.MpOverlayColor.NearLimit;
-        public string Text40 = Resources.StringResources.Ba();
-        public string Text41 = Resources.StringResources.Ba();
-        public string Text42 = Resources.StringResources.B();
-        public string Text43 = Resources.StringResources.B();
+        public string mfa = Resources.StringResources.B();
+        public string T = Resources.StringResources.B();
+        public VelneFenLib.MCEPro.MpOverlayColor mey = VelneFenLib.MCEPro.MpOverlayColor.Muted;
+        public VelneFenLib.MCEPro.MpOverlayColor mfc = VelneFenLib.MCEPro.MpOverlayColor.NearLimit;
+        public string t = Resources.StringResources.Ba();
+        public string U = Resources.StringResources.Ba();
+        public string u = Resources.StringResources.B();
+        public string V = Resources.StringResources.B();
 
-        public VelneFenLib.MCEPro.MpOverlayColor Color10 = VelneFenLib.MCEPro.MpOverlayColor.Allowed;
-        public VelneFenLib.MCEPro.MpOverlayColor Color11 = VelneFenLib.MCEPro.MpOverlayColor.NearLimit;
-        public double Value04 = double.NaN;
-        public double Value05 = double.NaN;
-        public string Text44 = Resources.StringResources.B();
-        public string Text45 = Resources.StringResources.B();
-        public VelneFenLib.MCEPro.MpOverlayColor Color12 = VelneFenLib.MCEPro.MpOverlayColor.Muted;
-        public string Text46 = Resources.StringResources.B();
-        public bool Flag36 = true;
-        public bool Flag37 = true;
-        public bool Flag38 = true;
-        public string Text47 = Resources.StringResources.B();
-        public string Text48 = Resources.StringResources.B();
+        public VelneFenLib.MCEPro.MpOverlayColor mfd = VelneFenLib.MCEPro.MpOverlayColor.Allowed;
+        public VelneFenLib.MCEPro.MpOverlayColor mfe = VelneFenLib.MCEPro.MpOverlayColor.NearLimit;
+        public double mfi = double.NaN;
+        public double mfj = double.NaN;
+        public string v = Resources.StringResources.B();
+        public string W = Resources.StringResources.B();
+        public VelneFenLib.MCEPro.MpOverlayColor mfk = VelneFenLib.MCEPro.MpOverlayColor.Muted;
+        public string w = Resources.StringResources.B();
+        public bool AccountsListed = true;
+        public bool AppendAccount = true;
+        public bool TipVisible = true;
+        public string TipText = Resources.StringResources.B();
+        public string LicenseText = Resources.StringResources.B();
 
-        public string Text49 = Resources.StringResources.B();
-        public readonly System.Collections.Generic.List<string> List02 = new System.Collections.Generic.List<string>();
-        public string Text50 = Resources.StringResources.B();
-        public string Text51 = Resources.StringResources.B();
-        public bool Flag39 = true;
-        public string Text52 = Resources.StringResources.B();
-        public string Text53 = Resources.StringResources.atD();
-        public string Text54 = Resources.StringResources.B();
-        public string Text55 = Resources.StringResources.B();
-        public string Text56 = Resources.StringResources.B();
-        public string Text57 = Resources.StringResources.B();
-        public string Text58 = Resources.StringResources.B();
-        public string Text59 = Resources.StringResources.B();
-        public string Text60 = Resources.StringResources.B();
-        public VelneFenLib.MCEPro.MpOverlayColor Color13 = VelneFenLib.MCEPro.MpOverlayColor.Blocked;
-        public string Text61 = Resources.StringResources.B();
-        public string Text62 = Resources.StringResources.B();
-        public string Text63 = Resources.StringResources.B();
-        public string Text64 = Resources.StringResources.B();
-        public string Text65 = Resources.StringResources.B();
+        public string LicenseDetail = Resources.StringResources.B();
+        public readonly System.Collections.Generic.List<string> mfw = new System.Collections.Generic.List<string>();
+        public string UpdateNotice = Resources.StringResources.B();
+        public string AccountLabel = Resources.StringResources.B();
+        public bool TipPinned = true;
+        public string AccountClass = Resources.StringResources.B();
+        public string DefaultStatus = Resources.StringResources.atD();
+        public string AccountStatusTag = Resources.StringResources.B();
+        public string AccountTitle = Resources.StringResources.B();
+        public string SourceText = Resources.StringResources.B();
+        public string TotalsText = Resources.StringResources.B();
+        public string ModeText = Resources.StringResources.B();
+        public string TipLabel = Resources.StringResources.B();
+        public string TipDescription = Resources.StringResources.B();
+        public VelneFenLib.MCEPro.MpOverlayColor mfb = VelneFenLib.MCEPro.MpOverlayColor.Blocked;
+        public string TipNote = Resources.StringResources.B();
+        public string TipFooter = Resources.StringResources.B();
+        public string aF = Resources.StringResources.B();
+        public string af = Resources.StringResources.B();
+        public string aG = Resources.StringResources.B();
 
-        public readonly System.Collections.Generic.List<string> List03 = new System.Collections.Generic.List<string>();
-        public readonly System.Collections.Generic.List<string> List04 = new System.Collections.Generic.List<string>();
+        public readonly System.Collections.Generic.List<string> mfx = new System.Collections.Generic.List<string>();
+        public readonly System.Collections.Generic.List<string> AccountList = new System.Collections.Generic.List<string>();
 
         public bool Flag40 = true;
-        public string Text66 = Resources.StringResources.B();
-        public string Text67 = Resources.StringResources.B();
-        public string Text68 = Resources.StringResources.B();
-        public string Text69 = Resources.StringResources.BYM();
-        public VelneFenLib.MCEPro.MpOverlayColor Color14 = VelneFenLib.MCEPro.MpOverlayColor.ScaleIn;
+        public string ag = Resources.StringResources.B();
+        public string aH = Resources.StringResources.B();
+        public string ah = Resources.StringResources.B();
+        public string aI = Resources.StringResources.BYM();
+        public VelneFenLib.MCEPro.MpOverlayColor mgc = VelneFenLib.MCEPro.MpOverlayColor.ScaleIn;
         public string PositionText = Resources.StringResources.B();
 
         public string PriceText = Resources.StringResources.B();
@@ -191,24 +191,46 @@ namespace Overlays
         public string IdleText = Resources.StringResources.B();
         public VelneFenLib.MCEPro.MpOverlayColor PositionColor = VelneFenLib.MCEPro.MpOverlayColor.Muted;
         public VelneFenLib.MCEPro.MpOverlayColor PnlColor = VelneFenLib.MCEPro.MpOverlayColor.Text;
-        public readonly System.Collections.Generic.List<string> List05 = new System.Collections.Generic.List<string>();
-        public readonly System.Collections.Generic.List<string> List06 = new System.Collections.Generic.List<string>();
-        public readonly System.Collections.Generic.List<string> List07 = new System.Collections.Generic.List<string>();
-        public readonly System.Collections.Generic.List<string> List08 = new System.Collections.Generic.List<string>();
-        public readonly System.Collections.Generic.List<bool> FlagList = new System.Collections.Generic.List<bool>();
-        public string Text70 = Resources.StringResources.B();
-        public string Text71 = Resources.StringResources.B();
-        public string Text72 = Resources.StringResources.B();
-        public string Text73 = Resources.StringResources.B();
-        public string Text74 = Resources.StringResources.B();
-        public string Text75 = Resources.StringResources.Bpt();
-        public string Text76 = Resources.StringResources.B();
+        public readonly System.Collections.Generic.List<string> mgg = new System.Collections.Generic.List<string>();
+        public readonly System.Collections.Generic.List<string> mgh = new System.Collections.Generic.List<string>();
+        public readonly System.Collections.Generic.List<string> mgi = new System.Collections.Generic.List<string>();
+        public readonly System.Collections.Generic.List<string> mgj = new System.Collections.Generic.List<string>();
+        public readonly System.Collections.Generic.List<bool> mgk = new System.Collections.Generic.List<bool>();
+        public string al = Resources.StringResources.B();
+        public string aM = Resources.StringResources.B();
+        public string am = Resources.StringResources.B();
+        public string aN = Resources.StringResources.B();
+        public string an = Resources.StringResources.B();
+        public string aO = Resources.StringResources.Bpt();
+        public string ao = Resources.StringResources.B();
 
-        public readonly System.Collections.Generic.List<string> List09 = new System.Collections.Generic.List<string>();
+        public readonly System.Collections.Generic.List<string> mgm = new System.Collections.Generic.List<string>();
 
-        public readonly System.Collections.Generic.List<string> List10 = new System.Collections.Generic.List<string>();
+        public readonly System.Collections.Generic.List<string> mgn = new System.Collections.Generic.List<string>();
 
-        public string Text77 = Resources.StringResources.B();
+        public string aP = Resources.StringResources.B();
+        public string HeaderLine = Resources.StringResources.B(), DetailLine = Resources.StringResources.B(), DetailSuffix = Resources.StringResources.B(), TotalsNote = Resources.StringResources.B(), SignatureText = Resources.StringResources.B(), WarningText = Resources.StringResources.B(), HintText = Resources.StringResources.B(), TipHeading = Resources.StringResources.B(), TipSummary = Resources.StringResources.B(), TipCategoryLine = Resources.StringResources.B(), ManagerText = Resources.StringResources.B(), PreviousManagerText = Resources.StringResources.B(), SignalText = Resources.StringResources.B(), PanelCaption = Resources.StringResources.B(), Message = Resources.StringResources.B(), Code = Resources.StringResources.Ba();
+        public VelneFenLib.MCEPro.MpOverlayColor TipBlockedColor = VelneFenLib.MCEPro.MpOverlayColor.Muted;
+        public System.Collections.Generic.List<string> SignalList { get { return mez; } }
+        // The panel and the indicator name some of the same fields differently; these join them.
+        public string VersionText { get { return a; } set { a = value; } }
+        public string StatusText { get { return B; } set { B = value; } }
+        public string StatusDetail { get { return b; } set { b = value; } }
+        public VelneFenLib.MCEPro.MpOverlayColor StatusColor { get { return mdn; } set { mdn = value; } }
+        public string OwnerText { get { return E; } set { E = value; } }
+        public string OwnerDetail { get { return e; } set { e = value; } }
+        public string OtherName { get { return i; } set { i = value; } }
+        public bool HasOtherDetail { get { return mec; } set { mec = value; } }
+        public string OtherDetail { get { return j; } set { j = value; } }
+        public bool OtherFlagA { get { return med; } set { med = value; } }
+        public bool OtherFlagB { get { return mee; } set { mee = value; } }
+        public bool WarningFlag { get { return mdp; } set { mdp = value; } }
+        public bool HasHeader { get { return mep; } set { mep = value; } }
+        public string HeaderText { get { return n; } set { n = value; } }
+        public string ModeKey { get { return m; } set { m = value; } }
+        public bool StepActive { get { return mdw; } set { mdw = value; } }
+        public double PrimaryTotal { get { return mff; } set { mff = value; } }
+        public double SecondaryTotal { get { return mfg; } set { mfg = value; } }
     }
 
     /// <summary>
