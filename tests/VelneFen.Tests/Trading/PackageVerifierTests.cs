@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Reflection;
+using System.Reflection.Emit;
+using Licensing;
+using Runtime;
+using Trading;
+using Xunit;
+
+namespace VelneFen.Tests.Trading
+{
+    public class PackageVerifierTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "vf-pkg-" + Guid.NewGuid().ToString("N"));
+
+        public PackageVerifierTests() { Directory.CreateDirectory(dir); }
+
+        public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
+
+        // The module is a real assembly carrying the name and version the verifier expects.
+        private byte[] Module(string version)
+        {
+            string name = Res.S("U");
+            var asmName = new AssemblyName(name) { Version = VersionParser.ToSystemVersion(version) };
+            string outDir = Path.Combine(dir, "emit" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(outDir);
+            AssemblyBuilder builder = AppDomain.CurrentDomain.DefineDynamicAssembly(asmName, AssemblyBuilderAccess.Save, outDir);
+            ModuleBuilder module = builder.DefineDynamicModule(name, "m.dll");
+            module.DefineType("Filler").CreateType();
+            builder.Save("m.dll");
+            byte[] bytes = File.ReadAllBytes(Path.Combine(outDir, "m.dll"));
+            Assert.True(bytes.Length >= 1024);
+            return bytes;
+        }
+
+        private string Package(params Tuple<string, byte[]>[] entries)
+        {
+            string path = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".zip");
+            using (var archive = ZipFile.Open(path, ZipArchiveMode.Create))
+                foreach (var e in entries)
+                    using (Stream s = archive.CreateEntry(e.Item1).Open()) s.Write(e.Item2, 0, e.Item2.Length);
+            return path;
+        }
+
+        private static ChangeNote NoteFor(string path, string version)
+        {
+            return new ChangeNote { Version = version, SortKey = new FileInfo(path).Length, Category = PackageVerifier.ComputeFileHash(path) };
+        }
+
+        [Fact]
+        public void AcceptsAPackageWhoseSizeHashEntriesAndModuleVersionMatch()
+        {
+            string path = Package(Tuple.Create(Res.S("BSX"), Module("2.1.0")), Tuple.Create(Res.S("Bsa"), new byte[] { 1 }));
+            string assembly;
+            Assert.Null(PackageVerifier.VerifyPackage(path, NoteFor(path, "2.1.0"), Path.Combine(dir, "stage"), out assembly));
+            Assert.Equal(Path.Combine(dir, "stage", Res.S("BSX")), assembly);
+            Assert.True(File.Exists(assembly));
+        }
+
+        [Fact]
+        public void RejectsWrongSizeOrHashBeforeOpeningTheArchive()
+        {
+            string path = Package(Tuple.Create(Res.S("BSX"), Module("2.1.0")));
+            string assembly;
+            ChangeNote size = NoteFor(path, "2.1.0"); size.SortKey += 1;
+            Assert.StartsWith(Res.S("BSt"), PackageVerifier.VerifyPackage(path, size, dir, out assembly));
+            ChangeNote noSize = NoteFor(path, "2.1.0"); noSize.SortKey = 0;
+            Assert.StartsWith(Res.S("BSt"), PackageVerifier.VerifyPackage(path, noSize, dir, out assembly));
+            ChangeNote hash = NoteFor(path, "2.1.0"); hash.Category = PackageVerifier.ComputeBytesHash(new byte[] { 9 });
+            Assert.Equal(Res.S("BSu"), PackageVerifier.VerifyPackage(path, hash, dir, out assembly));
+            Assert.Equal(Res.S("BSs"), PackageVerifier.VerifyPackage(path, new ChangeNote { Version = "x" }, dir, out assembly));
+            Assert.Null(assembly);
+        }
+
+        [Fact]
+        public void RejectsForeignDuplicateOrDirectoryEntriesAndASmallModule()
+        {
+            byte[] module = Module("2.1.0");
+            string assembly;
+            string foreign = Package(Tuple.Create(Res.S("BSX"), module), Tuple.Create("../evil.dll", new byte[] { 1 }));
+            Assert.Equal(Res.S("BSW") + "../evil.dll", PackageVerifier.VerifyPackage(foreign, NoteFor(foreign, "2.1.0"), dir, out assembly));
+            string twice = Package(Tuple.Create(Res.S("BSX"), module), Tuple.Create(Res.S("BSX"), module));
+            Assert.Equal(Res.S("BSw") + Res.S("BSX"), PackageVerifier.VerifyPackage(twice, NoteFor(twice, "2.1.0"), dir, out assembly));
+            string folder = Package(Tuple.Create(Res.S("BSX") + Res.S("bi"), new byte[0]));
+            Assert.Equal(Res.S("BSv"), PackageVerifier.VerifyPackage(folder, NoteFor(folder, "2.1.0"), dir, out assembly));
+            string small = Package(Tuple.Create(Res.S("BSX"), new byte[100]));
+            Assert.Equal(Res.S("BSx"), PackageVerifier.VerifyPackage(small, NoteFor(small, "2.1.0"), dir, out assembly));
+            Assert.Null(assembly);
+        }
+
+        [Fact]
+        public void RejectsAModuleOfAnotherVersionOrName()
+        {
+            string path = Package(Tuple.Create(Res.S("BSX"), Module("2.1.0")));
+            string assembly;
+            Assert.StartsWith(Res.S("BSZ"), PackageVerifier.VerifyPackage(path, NoteFor(path, "2.1.1"), Path.Combine(dir, "a"), out assembly));
+            string other = Package(Tuple.Create(Res.S("BSX"), File.ReadAllBytes(typeof(PackageVerifier).Assembly.Location)));
+            Assert.StartsWith(Res.S("BSy"), PackageVerifier.VerifyPackage(other, NoteFor(other, "2.1.0"), Path.Combine(dir, "b"), out assembly));
+            Assert.Null(assembly);
+        }
+    }
+}
