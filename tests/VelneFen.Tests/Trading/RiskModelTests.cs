@@ -1,0 +1,44 @@
+using Trading;
+using Xunit;
+
+namespace VelneFen.Tests.Trading
+{
+    public class RiskModelTests
+    {
+        [Fact]
+        public void ShortfallOfANewLotCountsPointValueCommissionAndSlippage()
+        {
+            ContractSpec nq = ContractSpec.CreateStandard(), mnq = ContractSpec.CreateMini();
+            var math = new PositionMath { Capital = 500 };
+            math.Costs.Commissions[nq.Symbol] = 2;
+            math.Costs.MarketSlippageTicks = 1;
+
+            // Long 1 NQ at 100, price 98: -2 points x 20 = -40, 1 tick of slippage (5), and the
+            // commission twice, entry and protective exit (4).
+            ScenarioOutcome nqOutcome = math.EvaluateNewLots(nq, 1, 100, 98, 97, 1);
+            Assert.True(nqOutcome.IsValid);
+            Assert.Equal(49, nqOutcome.Shortfall, 6);
+            Assert.Equal(451, nqOutcome.RemainingBudget, 6);
+            Assert.Equal(-8, nqOutcome.ScenarioRatio, 6);
+            Assert.Equal(-64, nqOutcome.NetPnlAtStop, 6);
+
+            // The micro contract moves 2 per point and has no commission configured here.
+            Assert.Equal(4 + 0.5, math.ShortfallIfAdded(mnq, 1, 100, 98, 1), 6);
+            Assert.Equal(double.PositiveInfinity, math.ShortfallIfAdded(mnq, 0, 100, 98, 1));
+        }
+
+        [Fact]
+        public void AConfiguredMarginReplacesTheCommissionAndAnEmptyScenarioIsInvalid()
+        {
+            var math = new PositionMath { Capital = 500, Costs = CostModel.CreateWithMargins(10, 1) };
+            math.Costs.Commissions[ContractSpec.CreateStandard().Symbol] = 2;
+            ScenarioOutcome outcome = math.EvaluateNewLots(ContractSpec.CreateStandard(), 2, 100, 101, double.NaN, 1);
+            // +1 point x 20 x 2 = 40 gain, cost 2 x 10 margin.
+            Assert.Equal(20, outcome.NetOutcome, 6);
+            Assert.Equal(0, outcome.Shortfall);
+            ScenarioOutcome empty = math.EvaluateNewLots(ContractSpec.CreateStandard(), 0, 100, 101, double.NaN, 1);
+            Assert.False(empty.IsValid);
+            Assert.Equal(500, empty.RemainingBudget);
+        }
+    }
+}
