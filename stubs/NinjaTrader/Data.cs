@@ -79,18 +79,34 @@ namespace NinjaTrader.Data
 		public DateTime Time { get; set; }
 	}
 
-	/// <summary>Market data of one instrument: raises Update when the stand-in is handed a price.</summary>
+	/// <summary>Market data of one instrument: raises Update when the stand-in is handed a price for it (there is no feed).</summary>
 	public class MarketData
 	{
-		public MarketData(Instrument instrument) { Instrument = instrument; }
+		private static readonly List<WeakReference> live = new List<WeakReference>();
+
+		public MarketData(Instrument instrument)
+		{
+			Instrument = instrument;
+			lock (live) live.Add(new WeakReference(this));
+		}
+
 		public Instrument Instrument { get; }
 		public event EventHandler<MarketDataEventArgs> Update;
 
-		/// <summary>Hands a price event to the subscribers.</summary>
-		public void Raise(MarketDataEventArgs e)
+		/// <summary>Hands a price event to the subscribers of every MarketData of that instrument.</summary>
+		public static void Publish(MarketDataEventArgs e)
 		{
-			if (e.Instrument == null) e.Instrument = Instrument;
-			Update?.Invoke(this, e);
+			List<MarketData> targets = new List<MarketData>();
+			lock (live)
+			{
+				live.RemoveAll(w => !w.IsAlive);
+				foreach (WeakReference w in live)
+				{
+					MarketData md = w.Target as MarketData;
+					if (md != null && md.Instrument == e.Instrument) targets.Add(md);
+				}
+			}
+			foreach (MarketData md in targets) md.Update?.Invoke(md, e);
 		}
 	}
 

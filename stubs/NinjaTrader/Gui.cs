@@ -60,7 +60,8 @@ namespace NinjaTrader.Gui.Tools
 	/// <summary>The host's window base.</summary>
 	public class NTWindow : Window
 	{
-		public string Caption { get; set; }
+		/// <summary>The window's caption (its title).</summary>
+		public string Caption { get { return Title; } set { Title = value; } }
 
 		/// <summary>The first element of the window's logical tree with this name, or null.</summary>
 		public object FindFirst(string name)

@@ -36,7 +36,7 @@ namespace NinjaTrader.NinjaScript
 
 		private int IndexOf(int barsAgo)
 		{
-			int idx = (owner != null ? owner.CurrentBar : values.Count - 1) - barsAgo;
+			int idx = (owner != null ? owner.CurrentBarOf(0) : values.Count - 1) - barsAgo;
 			if (idx < 0) throw new ArgumentOutOfRangeException(nameof(barsAgo));
 			return idx;
 		}
@@ -57,14 +57,14 @@ namespace NinjaTrader.NinjaScript
 
 		internal BarsField(NinjaScriptBase owner, int bip, Func<Bars, List<T>> field) { this.owner = owner; this.bip = bip; this.field = field; }
 
-		public int Count { get { Bars b = owner.BarsArray[bip]; return b == null ? 0 : b.Count; } }
+		public int Count { get { return owner.BarsArray[bip].Count; } }
 
 		public T this[int barsAgo]
 		{
 			get
 			{
 				List<T> list = field(owner.BarsArray[bip]);
-				int idx = owner.CurrentBars[bip] - barsAgo;
+				int idx = owner.CurrentBarOf(bip) - barsAgo;
 				if (idx < 0 || idx >= list.Count) throw new ArgumentOutOfRangeException(nameof(barsAgo));
 				return list[idx];
 			}
@@ -99,6 +99,7 @@ namespace NinjaTrader.NinjaScript
 		public Bars Bars { get { return barsList[0]; } }
 		public int[] CurrentBars { get { return currentBars.ToArray(); } }
 		public int CurrentBar { get { return currentBars[BarsInProgress]; } }
+		internal int CurrentBarOf(int barsInProgress) { return currentBars[barsInProgress]; }
 		public int BarsInProgress { get; private set; }
 		public bool IsFirstTickOfBar { get; protected set; } = true;
 		public Instrument Instrument { get { return Bars.Instrument; } }
