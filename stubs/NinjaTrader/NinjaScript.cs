@@ -134,7 +134,7 @@ namespace NinjaTrader.NinjaScript
 			currentBars.Add(-1);
 		}
 
-		/// <summary>Hands the primary bars to the script (the host loads them from its feed).</summary>
+		/// <summary>Hands a series of bars to the script (the host loads them from its feed).</summary>
 		public void SetBars(int barsInProgress, Bars bars)
 		{
 			while (barsList.Count <= barsInProgress) AddBars(new Bars());
