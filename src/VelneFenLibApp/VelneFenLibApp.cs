@@ -3,9 +3,11 @@ using Resources;
 namespace VelneFenLibApp
 {
     /// <summary>
-    /// Texts of the strategy's recovery code: log kinds, messages and formats. The texts are hidden: each member reads
-    /// its own StringResources slot (11900 to 11937, a range no accessor uses) the way the accessors
-    /// in src/Resources do, so no plain text stands here.
+    /// Texts of the strategy's recovery code: log kinds, messages and formats. The texts are
+    /// hidden: each member reads its own StringResources slot (11900 to 11937, a range no
+    /// accessor uses) the way the accessors in src/Resources do, so no plain text stands here.
+    /// GHH, UjH and WLX are texts other code reads through an existing accessor, so they read
+    /// that accessor; MKW starts with HHC, the prefix the code looks for to clear it.
     /// </summary>
     internal static class VelneFenLibApp
     {
@@ -18,7 +20,8 @@ namespace VelneFenLibApp
         public static string GAB { get { return StringResources.Cache[11906] ?? StringResources.oaa(11906, 0, 0); } }
         public static string GAJ { get { return StringResources.Cache[11907] ?? StringResources.oaa(11907, 0, 0); } }
         public static string GAL { get { return StringResources.Cache[11908] ?? StringResources.oaa(11908, 0, 0); } }
-        public static string GHH { get { return StringResources.Cache[11909] ?? StringResources.oaa(11909, 0, 0); } }
+        // A new recovery record starts with the pending status RecordStore accepts.
+        public static string GHH { get { return StringResources.ayL(); } }
         public static string GWA { get { return StringResources.Cache[11910] ?? StringResources.oaa(11910, 0, 0); } }
         public static string HGQ { get { return StringResources.Cache[11911] ?? StringResources.oaa(11911, 0, 0); } }
         public static string HHC { get { return StringResources.Cache[11912] ?? StringResources.oaa(11912, 0, 0); } }
@@ -41,11 +44,14 @@ namespace VelneFenLibApp
         public static string JIJ { get { return StringResources.Cache[11929] ?? StringResources.oaa(11929, 0, 0); } }
         public static string JJE { get { return StringResources.Cache[11930] ?? StringResources.oaa(11930, 0, 0); } }
         public static string JQC { get { return StringResources.Cache[11931] ?? StringResources.oaa(11931, 0, 0); } }
-        public static string MKW { get { return StringResources.Cache[11932] ?? StringResources.oaa(11932, 0, 0); } }
+        // The no-stop critical message; RecAudit clears recCritical when it starts with HHC.
+        public static string MKW { get { return HHC + (StringResources.Cache[11932] ?? StringResources.oaa(11932, 0, 0)); } }
         public static string OGE { get { return StringResources.Cache[11933] ?? StringResources.oaa(11933, 0, 0); } }
         public static string OGS { get { return StringResources.Cache[11934] ?? StringResources.oaa(11934, 0, 0); } }
-        public static string UjH { get { return StringResources.Cache[11935] ?? StringResources.oaa(11935, 0, 0); } }
+        // The entry price format of the trade key, the same key RecClosedDuringOutage books.
+        public static string UjH { get { return StringResources.Ll(); } }
         public static string UsL { get { return StringResources.Cache[11936] ?? StringResources.oaa(11936, 0, 0); } }
-        public static string WLX { get { return StringResources.Cache[11937] ?? StringResources.oaa(11937, 0, 0); } }
+        // A resolved record gets the closed status, so it is not booked again.
+        public static string WLX { get { return StringResources.axk(); } }
     }
 }
