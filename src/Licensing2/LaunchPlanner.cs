@@ -35,19 +35,17 @@ namespace Licensing2
         /// </summary>
         public static string[] ParseCodes(string aa)
         {
-            switch ((aa ?? "").ToUpperInvariant())
-            {
-                case VelneFen.ScSecureCSuite.VariantWatching:
-                    return new string[] { VelneFen.ScSecureCSuite.VariantWatching, VelneFen.ScSecureCSuite.VariantRoll };
-                case VelneFen.ScSecureCSuite.VariantCritical:
-                    return new string[] { VelneFen.ScSecureCSuite.VariantCritical, VelneFen.ScSecureCSuite.VariantCriticalRoll };
-                case VelneFen.ScSecureCSuite.VariantAlert:
-                    return new string[] { VelneFen.ScSecureCSuite.VariantAlert, VelneFen.ScSecureCSuite.VariantAlertRoll };
-                case VelneFen.ScSecureCSuite.VariantCaution:
-                    return new string[] { VelneFen.ScSecureCSuite.VariantCaution, VelneFen.ScSecureCSuite.VariantCautionRoll };
-                default:
-                    return new string[] { (aa ?? "").ToUpperInvariant() };
-            }
+            // The variant codes are hidden texts, not constants, so they are compared in turn.
+            string ab = (aa ?? "").ToUpperInvariant();
+            if (ab == VelneFen.ScSecureCSuite.VariantWatching)
+                return new string[] { VelneFen.ScSecureCSuite.VariantWatching, VelneFen.ScSecureCSuite.VariantRoll };
+            if (ab == VelneFen.ScSecureCSuite.VariantCritical)
+                return new string[] { VelneFen.ScSecureCSuite.VariantCritical, VelneFen.ScSecureCSuite.VariantCriticalRoll };
+            if (ab == VelneFen.ScSecureCSuite.VariantAlert)
+                return new string[] { VelneFen.ScSecureCSuite.VariantAlert, VelneFen.ScSecureCSuite.VariantAlertRoll };
+            if (ab == VelneFen.ScSecureCSuite.VariantCaution)
+                return new string[] { VelneFen.ScSecureCSuite.VariantCaution, VelneFen.ScSecureCSuite.VariantCautionRoll };
+            return new string[] { ab };
         }
 
         static readonly string[] MonthCodes = { "EN", "FB", "MR", "AB", "MY", "JN", "JL", "AG", "ST", "OC", "NV", "DS" };

@@ -23,11 +23,11 @@ namespace Licensing2
                     // an empty list.
                     if (ag == null || ag.Target == null) continue;
                     if (ag.Target.Module != ScSuiteModule.Auto) continue;
-                    if (!AccountClassifier.SameAccount(ag.Target.Account, aa.Code)) continue;
+                    if (!AccountClassifier.SameAccount(ag.Target.Name, aa.Code)) continue;
                     ae++;
-                    // The operational count includes only sessions whose report explicitly has fjl
+                    // The operational count includes only sessions whose report explicitly has IsApproved
                     // set to true.
-                    if (ag.Report != null && ag.Report.fjl == true) af++;
+                    if (ag.Report != null && ag.Report.IsApproved == true) af++;
                 }
             // 1 - sesiones Auto del inbox para la cuenta de este setup
             if (ae > 0)
