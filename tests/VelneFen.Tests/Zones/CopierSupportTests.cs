@@ -6,6 +6,7 @@ using Xunit;
 
 namespace VelneFen.Tests.Zones
 {
+    [Collection("KeyRegistry")]
     public class CopierSupportTests
     {
         [Fact]
