@@ -12,6 +12,7 @@ using Licensing2;
 using Resources;
 using Runtime;
 using Trading;
+using LicenseManager = Licensing2.LicenseManager;
 
 namespace AccountsView
 {

@@ -11,6 +11,7 @@ using Licensing2;
 using Runtime;
 using VelneFenLib;
 using Strings = Resources.StringResources;
+using CatalogItem = Licensing2.CatalogItem;
 
 namespace AccountsView
 {

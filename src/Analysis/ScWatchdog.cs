@@ -47,10 +47,10 @@ namespace Analysis
 							{
 								// A row counts as covered when an Auto session's cleaned name
 								// matches its label, compared without regard to case. If the row
-								// has a Kind, the session's "a" must match it as well.
-								if (session.Target.fkc == ScSuiteModule.Auto && string.Equals(SuiteGroups.CleanName(session.Target.B), SuiteGroups.CleanName(entry.Label), StringComparison.OrdinalIgnoreCase))
+								// has a Kind, the session's Account must match it as well.
+								if (session.Target.Module == ScSuiteModule.Auto && string.Equals(SuiteGroups.CleanName(session.Target.Product), SuiteGroups.CleanName(entry.Label), StringComparison.OrdinalIgnoreCase))
 								{
-									if (entry.Kind.Length == 0 || string.Equals(session.Target.a, entry.Kind, StringComparison.OrdinalIgnoreCase)) covered = true;
+									if (entry.Kind.Length == 0 || string.Equals(session.Target.Account, entry.Kind, StringComparison.OrdinalIgnoreCase)) covered = true;
 								}
 							}
 						}
@@ -86,12 +86,12 @@ namespace Analysis
 						bool covered = false;
 						foreach (ScanSession session in sessionList)
 						{
-							if (session != null && session.Target != null && session.Target.fkc == ScSuiteModule.Auto)
+							if (session != null && session.Target != null && session.Target.Module == ScSuiteModule.Auto)
 							{
 								// When the row carries a Note, only an exact, case-sensitive match
-								// on fkb counts. Otherwise the label and Kind are matched as in
+								// on Id counts. Otherwise the label and Kind are matched as in
 								// SelectUncoveredRows.
-								if (entry.Note.Length > 0 ? session.Target.fkb == entry.Note : string.Equals(SuiteGroups.CleanName(session.Target.B), SuiteGroups.CleanName(entry.Label), StringComparison.OrdinalIgnoreCase) && (entry.Kind.Length == 0 || string.Equals(session.Target.a, entry.Kind, StringComparison.OrdinalIgnoreCase))) covered = true;
+								if (entry.Note.Length > 0 ? session.Target.Id == entry.Note : string.Equals(SuiteGroups.CleanName(session.Target.Product), SuiteGroups.CleanName(entry.Label), StringComparison.OrdinalIgnoreCase) && (entry.Kind.Length == 0 || string.Equals(session.Target.Account, entry.Kind, StringComparison.OrdinalIgnoreCase))) covered = true;
 							}
 						}
 						bool duplicate = false;
@@ -238,11 +238,11 @@ namespace Analysis
 			List<ScanSession> sessionList = sessions != null ? new List<ScanSession>(sessions) : new List<ScanSession>();
 			foreach (ScanSession session in sessionList)
 			{
-				if (session.Target.fkc == ScSuiteModule.Auto) steps.Add(session.IsCommandEnabled(ScSuiteCommandKind.StopAutomation) ? new CloseStep(ScCloseStepKind.AutoStop, session.Target.fkb, session.Target.Label, StringResources.aDt()) : new CloseStep(ScCloseStepKind.Skip, session.Target.fkb, session.Target.Label, StringResources.aDT()));
+				if (session.Target.Module == ScSuiteModule.Auto) steps.Add(session.IsCommandEnabled(ScSuiteCommandKind.StopAutomation) ? new CloseStep(ScCloseStepKind.AutoStop, session.Target.Id, session.Target.Label, StringResources.aDt()) : new CloseStep(ScCloseStepKind.Skip, session.Target.Id, session.Target.Label, StringResources.aDT()));
 			}
 			foreach (ScanSession session in sessionList)
 			{
-				if (session.Target.fkc == ScSuiteModule.MCEPro) steps.Add(session.IsCommandEnabled(ScSuiteCommandKind.CloseAll) ? new CloseStep(ScCloseStepKind.MceProClose, session.Target.fkb, session.Target.Label, StringResources.aDu()) : new CloseStep(ScCloseStepKind.Skip, session.Target.fkb, session.Target.Label, StringResources.aDU()));
+				if (session.Target.Module == ScSuiteModule.MCEPro) steps.Add(session.IsCommandEnabled(ScSuiteCommandKind.CloseAll) ? new CloseStep(ScCloseStepKind.MceProClose, session.Target.Id, session.Target.Label, StringResources.aDu()) : new CloseStep(ScCloseStepKind.Skip, session.Target.Id, session.Target.Label, StringResources.aDU()));
 			}
 			return steps;
 		}

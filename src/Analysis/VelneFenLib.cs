@@ -613,9 +613,9 @@ namespace Analysis
                 row.Status = ValueFormatter.FormatPrecise(product.MinValue);
                 row.Footer = ValueFormatter.FormatPrecise(product.Weight);
                 row.Tag = ValueFormatter.FormatPrecise(product.Rate);
-                row.Value = product.Amount;
-                row.Unit = ValueFormatter.FormatSignedValue(product.Amount);
-                row.Hour = ValueFormatter.GetTrendDirection(product.Amount);
+                row.Value = product.MaxValue;
+                row.Unit = ValueFormatter.FormatSignedValue(product.MaxValue);
+                row.Hour = ValueFormatter.GetTrendDirection(product.MaxValue);
                 row.Source = product.Title + StringResources.p() + product.Description;
 
                 ScSuiteModule? module = null;

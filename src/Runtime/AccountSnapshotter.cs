@@ -210,7 +210,7 @@ namespace Runtime
 						try
 						{
 							double lastPrice = MarketDataCache.GetLastPrice(position.Instrument);
-							if (!double.IsNaN(lastPrice)) record.gap = position.GetUnrealizedProfitLoss(PerformanceUnit.Currency, lastPrice);
+							if (!double.IsNaN(lastPrice)) record.MaxValue = position.GetUnrealizedProfitLoss(PerformanceUnit.Currency, lastPrice);
 						}
 						catch
 						{

@@ -15,6 +15,7 @@ using Resources;
 using VelneFenLib;
 using VelneFenLib.Auto;
 using Trading;
+using LicenseManager = Licensing2.LicenseManager;
 
 namespace Runtime
 {
@@ -468,11 +469,11 @@ namespace Runtime
 			int otherCount = 0;
 			foreach (ScanSession session in snapshots)
 			{
-				if (session.Target.fkc == default(ScSuiteModule))
+				if (session.Target.Module == default(ScSuiteModule))
 				{
 					defaultCount++;
 				}
-				else if (session.Target.fkc == ScSuiteModule.MCEPro)
+				else if (session.Target.Module == ScSuiteModule.MCEPro)
 				{
 					mceCount++;
 				}

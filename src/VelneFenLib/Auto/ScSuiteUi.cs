@@ -423,7 +423,7 @@ namespace VelneFenLib.Auto
         internal static List<string> LoadedInstruments()
         {
             List<string> l = new List<string>();
-            try { foreach (ScanSession session in CommandTracker.GetSnapshots(null)) if (session != null && session.Target != null) l.Add(session.Target.B); } catch { }
+            try { foreach (ScanSession session in CommandTracker.GetSnapshots(null)) if (session != null && session.Target != null) l.Add(session.Target.Product); } catch { }
             try { foreach (SourceEntry t in ScanMonitor.ChartTools) if (t != null && t.Code.IndexOf(StringResources.U(), StringComparison.OrdinalIgnoreCase) >= 0) l.Add(t.Label); } catch { }
             return l;
         }

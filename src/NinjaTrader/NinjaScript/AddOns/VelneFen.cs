@@ -10,6 +10,7 @@ using NinjaTrader.Gui.Tools;
 using Resources;
 using Runtime;
 using Trading;
+using LicenseManager = Licensing2.LicenseManager;
 #endregion
 
 namespace NinjaTrader.NinjaScript.AddOns
