@@ -45,13 +45,13 @@ namespace Analysis
             lock (Sync) return FundingState.Parse(File.ReadAllText(path, Encoding.UTF8));
         }
 
-        /// <summary>Like FindRecord, but never throws: source tells whether the record was stored, missing or unreadable.</summary>
+        /// <summary>Like FindRecord, but never throws: source is Unreadable when a stored record cannot be read, else None.</summary>
         public static FundingState LoadRecord(string account, out ScFundedSource source)
         {
             try
             {
                 FundingState state = FindRecord(account);
-                source = state != null ? ScFundedSource.Stored : ScFundedSource.None;
+                source = ScFundedSource.None;
                 return state;
             }
             catch
