@@ -123,7 +123,7 @@ namespace Overlays
             Position2 p = Context.Position;
             if (p == null) { return CurrentPlan != null && CurrentPreview != null && !CurrentPlan.IsUrgent &&
                     (kind == MpLineKind.Stop || kind == MpLineKind.Target || kind == MpLineKind.Entry); }
-            if (p.Status == MpPositionState.Flat && p.TotalQty == 0)
+            if (p.Status == MpPositionStatus.Opening && p.TotalQty == 0)
             {
                 if (Context.TradeMode == MpTradeMode.Auto && !ManualOverride) { return false; }
                 if (kind == MpLineKind.Entry) { return Context.GetMovableEntry() != null; }
@@ -599,9 +599,9 @@ namespace Overlays
             List<LineSettings> lines = new List<LineSettings>();
             PositionManager ctx = Context;
             Position2 p = ctx.Position;
-            // With no position, or a position that is neither open nor flat, only the plan lines
+            // With no position, or a position that is neither open nor opening, only the plan lines
             // are drawn.
-            if (p == null || !p.IsOpen && p.Status != MpPositionState.Flat)
+            if (p == null || !p.IsOpen && p.Status != MpPositionStatus.Opening)
             {
                 AddPlanLines(lines);
                 return lines;
@@ -1014,7 +1014,7 @@ namespace Overlays
             List<OverlayItem> items = new List<OverlayItem>();
             PositionManager ctx = Context;
             Position2 p = ctx.Position;
-            if (p == null || !p.IsOpen && p.Status != MpPositionState.Flat)
+            if (p == null || !p.IsOpen && p.Status != MpPositionStatus.Opening)
             {
                 AddPlanMarkers(items);
                 return items;
@@ -1487,7 +1487,7 @@ namespace Overlays
             {
                 group.Archive.Add(Section(StringResources.aEQ(), ctx.BlockReason, MpOverlayColor.NearLimit, MpOverlayColor.NearLimit));
             }
-            if (p == null || !p.IsOpen && p.Status != MpPositionState.Flat)
+            if (p == null || !p.IsOpen && p.Status != MpPositionStatus.Opening)
             {
                 OrderRequest plan = GetDisplayPlan();
                 Rejection preview = GetDisplayPreview();
