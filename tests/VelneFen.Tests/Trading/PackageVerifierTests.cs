@@ -1,9 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Reflection;
-using System.Reflection.Emit;
-using Licensing;
 using Runtime;
 using Trading;
 using Xunit;
@@ -18,30 +14,9 @@ namespace VelneFen.Tests.Trading
 
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 
-        // The module is a real assembly carrying the name and version the verifier expects.
-        private byte[] Module(string version)
-        {
-            string name = Res.S("U");
-            var asmName = new AssemblyName(name) { Version = VersionParser.ToSystemVersion(version) };
-            string outDir = Path.Combine(dir, "emit" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(outDir);
-            AssemblyBuilder builder = AppDomain.CurrentDomain.DefineDynamicAssembly(asmName, AssemblyBuilderAccess.Save, outDir);
-            ModuleBuilder module = builder.DefineDynamicModule(name, "m.dll");
-            module.DefineType("Filler").CreateType();
-            builder.Save("m.dll");
-            byte[] bytes = File.ReadAllBytes(Path.Combine(outDir, "m.dll"));
-            Assert.True(bytes.Length >= 1024);
-            return bytes;
-        }
+        private byte[] Module(string version) { byte[] bytes = Packages.Module(dir, version); Assert.True(bytes.Length >= 1024); return bytes; }
 
-        private string Package(params Tuple<string, byte[]>[] entries)
-        {
-            string path = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".zip");
-            using (var archive = ZipFile.Open(path, ZipArchiveMode.Create))
-                foreach (var e in entries)
-                    using (Stream s = archive.CreateEntry(e.Item1).Open()) s.Write(e.Item2, 0, e.Item2.Length);
-            return path;
-        }
+        private string Package(params Tuple<string, byte[]>[] entries) { return Packages.Zip(dir, entries); }
 
         private static ChangeNote NoteFor(string path, string version)
         {
