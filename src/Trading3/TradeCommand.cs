@@ -23,7 +23,8 @@ namespace Trading3
         public string Remark = StringResources.B();
         public string Message = StringResources.B();
         public string Tag = StringResources.B();
-        public string Source = StringResources.B();
+        /// <summary>The trade an add-on joins; null for a fresh entry.</summary>
+        public string Source;
         public string Label = StringResources.B();
         public string Alias = StringResources.B();
         public string Notes = StringResources.B();
