@@ -63,7 +63,7 @@ namespace NinjaTrader.Cbi
 			};
 		}
 
-		/// <summary>Takes the orders in as submitted; no venue accepts or fills them.</summary>
+		/// <summary>Takes the orders in and marks them submitted; no venue accepts, works or fills them (SetState plays its answers).</summary>
 		public void Submit(IEnumerable<Order> orders)
 		{
 			foreach (Order o in orders)
@@ -75,7 +75,7 @@ namespace NinjaTrader.Cbi
 			}
 		}
 
-		/// <summary>Applies the orders' changed quantity and prices.</summary>
+		/// <summary>Applies the orders' changed quantity and prices and marks the change submitted.</summary>
 		public void Change(IEnumerable<Order> orders)
 		{
 			foreach (Order o in orders)
@@ -84,14 +84,16 @@ namespace NinjaTrader.Cbi
 				if (o.QuantityChanged > 0) o.Quantity = o.QuantityChanged;
 				if (o.LimitPriceChanged > 0) o.LimitPrice = o.LimitPriceChanged;
 				if (o.StopPriceChanged > 0) o.StopPrice = o.StopPriceChanged;
-				SetState(o, o.OrderState);
+				SetState(o, OrderState.ChangeSubmitted);
 			}
 		}
 
+		/// <summary>Marks the live orders' cancel submitted; no venue confirms it (SetState plays the answer).</summary>
 		public void Cancel(IEnumerable<Order> orders)
 		{
 			foreach (Order o in orders)
-				if (o != null && o.OrderState != OrderState.Cancelled && o.OrderState != OrderState.Filled && o.OrderState != OrderState.Rejected) SetState(o, OrderState.Cancelled);
+				if (o != null && o.OrderState != OrderState.Cancelled && o.OrderState != OrderState.Filled && o.OrderState != OrderState.Rejected)
+					SetState(o, OrderState.CancelSubmitted);
 		}
 
 		/// <summary>Sets an order's state and raises OrderUpdate.</summary>
