@@ -6,6 +6,7 @@ using Xunit;
 
 namespace VelneFen.Tests.Licensing
 {
+    [Collection("SuiteLicence")]
     public class LicenseTests
     {
         // The hidden-text accessors are internal; the tests call them, never spell their texts.
