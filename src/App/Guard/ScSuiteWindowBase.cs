@@ -29,7 +29,7 @@ namespace App.Guard
         /// </summary>
         internal static bool IsMuted;
         // Clave del desplegable de instrumento que no filtra por ninguno.
-        internal static readonly string AllInstruments = Resources.StringResources.Yd();
+        internal static readonly string AllInstruments = global::Resources.StringResources.Yd();
 
         public string LastError = Loc.General_PendingData;
         public int ErrorCount;

@@ -47,8 +47,8 @@ namespace App.Guard
                 ScanReport report = session.Report;
                 var lines = new List<ReportLine>();
                 lines.Add(new ReportLine(StringResources.BGK(), SuiteLabels.ModuleName(session.Target.Module), 0));
-                lines.Add(new ReportLine(StringResources.tC(), session.Target.Name, 0));
-                lines.Add(new ReportLine(StringResources.tD(), session.Target.Region, 0));
+                lines.Add(new ReportLine(StringResources.tC(), session.Target.Account, 0));
+                lines.Add(new ReportLine(StringResources.tD(), session.Target.Product, 0));
                 lines.Add(new ReportLine(StringResources.Uj(), report != null ? report.Region : StringResources.It(), report != null ? report.Level : 5));
                 lines.Add(new ReportLine(StringResources.StringAt6058(), session.Retries.ToString(CultureInfo.InvariantCulture), session.Retries > 0 ? 2 : 0));
                 sections.Add(new ReportSection(session.Target.Label + StringResources.StringAt6060() + session.Target.ShortId, lines));

@@ -194,13 +194,13 @@ namespace App.Guard
             foreach (ScanSession session in sessions)
             {
                 // Only sessions whose target family matches the window's instrument get a section.
-                if (!FamilyCatalog.MatchesFamily(instrument, session.Target.Region)) continue;
+                if (!FamilyCatalog.MatchesFamily(instrument, session.Target.Product)) continue;
                 ScanReport report = session.Report;
                 var lines = new List<ReportLine>();
                 lines.Add(new ReportLine(Strings.BGK(), SuiteLabels.ModuleName(session.Target.Module), 0));
                 lines.Add(new ReportLine(Strings.tA(), report != null ? report.Header : Strings.UR(), 0));
-                lines.Add(new ReportLine(Strings.tC(), OrDash(session.Target.Name), 0));
-                lines.Add(new ReportLine(Strings.tD(), OrDash(session.Target.Region) + (session.Target.Variant.Length > 0 ? Strings.a() + session.Target.Variant : Strings.B()) + Strings.StringAt6053() + LicenseAliases.AliasGroup(LicenseAliases.ResolveAlias(session.Target.Region)), 0));
+                lines.Add(new ReportLine(Strings.tC(), OrDash(session.Target.Account), 0));
+                lines.Add(new ReportLine(Strings.tD(), OrDash(session.Target.Product) + (session.Target.Variant.Length > 0 ? Strings.a() + session.Target.Variant : Strings.B()) + Strings.StringAt6053() + LicenseAliases.AliasGroup(LicenseAliases.ResolveAlias(session.Target.Product)), 0));
                 // Severity: 1 when the tag has the given prefix, 2 for any other non-empty tag, 0
                 // when there is no report or tag.
                 lines.Add(new ReportLine(Strings.tP(), report != null ? OrDash(report.Tag) : Strings.It(), report != null && report.Tag.StartsWith(Strings.acn(), StringComparison.Ordinal) ? 1 : report != null && report.Tag.Length > 0 ? 2 : 0));
@@ -249,7 +249,7 @@ namespace App.Guard
             // last error text.
             general.Add(new ReportLine(Strings.StringAt6070(), owner.ErrorCount == 0 ? Strings.aID() : string.Concat(owner.ErrorCount, Strings.asA(), owner.LastError), owner.ErrorCount == 0 ? 1 : 2));
             general.Add(new ReportLine(Strings.StringAt6071(), ScanMonitor.ScanText, 0));
-            general.Add(new ReportLine(Strings.StringAt6072(), u.F(), 0));
+            general.Add(new ReportLine(Strings.StringAt6072(), global::Licensing.MachineId.GetMachineId(), 0));
             general.Add(new ReportLine(Strings.BfT(), string.Concat(new object[]
             {
                 Strings.StringAt6073(),

@@ -32,6 +32,15 @@ namespace App.Protection
     public static class ModuleCatalog
     {
         /// <summary>
+        /// Canonical form of a view or module key: trimmed, and the default tab for a missing key.
+        /// </summary>
+        public static string NormalizeModuleName(string name)
+        {
+            string value = (name ?? StringResources.B()).Trim();
+            return value.Length == 0 ? StringResources.acg() : value;
+        }
+
+        /// <summary>
         /// Compares by ordinal string equality, so a null name only matches if the resource value
         /// is itself null.
         /// </summary>

@@ -125,7 +125,7 @@ public static class CommandTracker {
             if (sessionId != null && Entries.TryGetValue(sessionId, out entry)) {
                 // A null argument means "keep the current value", so a null can never clear a
                 // field.
-                if ((region != null && region != entry.Session.Region) || (name != null && name != entry.Session.Name)) {
+                if ((region != null && region != entry.Session.Product) || (name != null && name != entry.Session.Account)) {
                     entry.Session = entry.Session.CloneWith(region, name);
                     changed = true;
                 }

@@ -15,30 +15,30 @@ public sealed class ValidationResult {
 }
 
 /// <summary>
-/// One bridge session as registered by a chart or strategy: module, account name, instrument,
-/// bars label and qualifier, fixed at registration; CloneWith gives a copy with new details.
+/// One bridge session as registered by a chart or strategy: module, account, instrument, bars
+/// label and qualifier, fixed at registration; CloneWith gives a copy with new details.
 /// </summary>
 public sealed class ScanIdentity {
     public readonly string Id;
     public readonly ScSuiteModule Module;
-    public readonly string Name;
-    public readonly string Region;
+    public readonly string Account;
+    public readonly string Product;
     public readonly string Variant;
     public readonly string Qualifier;
     public readonly DateTime Timestamp;
 
-    public ScanIdentity(string id, ScSuiteModule module, string name, string region, string variant, string qualifier, DateTime timestamp) {
-        Id = id ?? ""; Module = module; Name = name ?? ""; Region = region ?? ""; Variant = variant ?? ""; Qualifier = qualifier ?? ""; Timestamp = timestamp;
+    public ScanIdentity(string id, ScSuiteModule module, string account, string product, string variant, string qualifier, DateTime timestamp) {
+        Id = id ?? ""; Module = module; Account = account ?? ""; Product = product ?? ""; Variant = variant ?? ""; Qualifier = qualifier ?? ""; Timestamp = timestamp;
     }
 
     /// <summary>First 8 characters of the id, the form the trace lines show.</summary>
     public string ShortId { get { return Id.Substring(0, Math.Min(8, Id.Length)); } }
 
-    public string Label { get { return SuiteLabels.ModuleName(Module) + (Region.Length > 0 ? " " + Region : ""); } }
+    public string Label { get { return SuiteLabels.ModuleName(Module) + (Product.Length > 0 ? " " + Product : ""); } }
 
     /// <summary>A null argument keeps the current value.</summary>
-    public ScanIdentity CloneWith(string region, string name) {
-        return new ScanIdentity(Id, Module, name ?? Name, region ?? Region, Variant, Qualifier, Timestamp);
+    public ScanIdentity CloneWith(string product, string account) {
+        return new ScanIdentity(Id, Module, account ?? Account, product ?? Product, Variant, Qualifier, Timestamp);
     }
 }
 
@@ -81,12 +81,12 @@ public sealed class ScanReport {
     public bool? IsApproved;
     public readonly List<ReportSection> Sections = new List<ReportSection>();
 
-    /// <summary>Value of the first line with the key in any section, or "" when there is none.</summary>
+    public readonly Dictionary<string, string> Values = new Dictionary<string, string>(StringComparer.Ordinal);
+
+    /// <summary>The value published under the key, or "" when there is none.</summary>
     public string LookupValue(string key) {
-        foreach (ReportSection section in Sections)
-            foreach (ReportLine line in section.Lines)
-                if (line.Key == key) return line.Value;
-        return "";
+        string value;
+        return key != null && Values.TryGetValue(key, out value) && value != null ? value : "";
     }
 }
 
@@ -106,6 +106,7 @@ public sealed class ScanReportBuilder {
     public string Tag = "";
     public string Destination = "";
     public bool IsArchived;
+    public readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.Ordinal);
 
     public ScanReportBuilder(string sessionId, ScSuiteModule module) { this.sessionId = sessionId ?? ""; this.module = module; }
 
@@ -124,6 +125,7 @@ public sealed class ScanReportBuilder {
             Notes = Notes ?? "", Category = Category ?? "", Tag = Tag ?? "", Destination = Destination ?? "", IsArchived = IsArchived
         };
         foreach (ReportSection section in sections) report.Sections.Add(new ReportSection(section.Name, section.Lines));
+        foreach (KeyValuePair<string, string> pair in values) report.Values[pair.Key] = pair.Value;
         return report;
     }
 }

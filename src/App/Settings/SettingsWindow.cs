@@ -538,7 +538,7 @@ namespace App.Settings {
                 if (sessionId != null) {
                     ScanSession session = CommandTracker.GetSnapshot(sessionId);
                     if (session != null) {
-                        if (!FamilyCatalog.MatchesFamily(mainFilter, session.Target.Region)) ResolveView(FamilyCatalog.ToFamilyKey(FamilyCatalog.ResolveKnownFamily(session.Target.Region)));
+                        if (!FamilyCatalog.MatchesFamily(mainFilter, session.Target.Product)) ResolveView(FamilyCatalog.ToFamilyKey(FamilyCatalog.ResolveKnownFamily(session.Target.Product)));
                         var view = session.Target.Module == ScSuiteModule.Auto ? autoView : session.Target.Module == ScSuiteModule.MCEPro ? mceView : nqView;
                         view.SelectCard(sessionId);
                         if (index < 0) index = tabKeys.IndexOf(view.TabName);
