@@ -14,7 +14,7 @@ namespace VelneFen.Tests.App
 
         // Three days of one-minute bars drifting in one direction, fed the way the strategy feeds
         // its analyzer (no market reporter of its own, no external indicator values).
-        private static Snapshot Feed(OpeningRangeAnalyzer radio, int direction, bool standAside)
+        internal static Snapshot Feed(OpeningRangeAnalyzer radio, int direction, bool standAside)
         {
             DateTime t = new DateTime(2026, 3, 2);
             double price = 20000;
