@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using App.Trading.Zones;
 using NinjaTrader.Cbi;
 using VelneFenLib.Auto;
@@ -13,11 +12,7 @@ namespace VelneFen.Tests.Zones
     [Collection("KeyRegistry")]
     public class TradeMirrorTests : IDisposable
     {
-        private static string Res(string name)
-        {
-            return (string)typeof(TradeMirror).Assembly.GetType("Resources.StringResources")
-                .GetMethod(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, null);
-        }
+        private static string Res(string name) { return Hidden.Text(name); }
 
         private readonly string dir = Path.Combine(Path.GetTempPath(), "mirror-" + Guid.NewGuid().ToString("N"));
         private readonly List<Account> accounts = new List<Account>();

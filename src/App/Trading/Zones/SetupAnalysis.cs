@@ -241,14 +241,14 @@ namespace App.Trading.Zones
             setup.Timeframe = StringResources.aoQ();
             setup.Rank = candidate.Direction;
             setup.Entry = candidate.EntryPrice;
-            setup.Risk = candidate.RiskPoints;
+            setup.Risk = candidate.StopPrice;
             setup.TakeProfit = candidate.TargetPrice;
             setup.StopLoss = candidate.StopPrice;
             setup.IsValid = true;
             setup.Headline = StringResources.aQA() + candidate.PositionId + StringResources.p() + candidate.Time.ToString(StringResources.mJ(), CultureInfo.InvariantCulture);
             // A positive Direction picks the first label. Zero and negative values both get the
             // second one.
-            setup.Detail = StringResources.aQa() + ((candidate.Direction > 0) ? StringResources.bD() : StringResources.bc()) + StringResources.a() + candidate.PositionId + StringResources.a() + (candidate.Zone != null ? candidate.Zone.Tag : StringResources.B()) + StringResources.aQB() + GradeOf(candidate) + StringResources.aM() + candidate.ZoneScore.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.aN() + DescribeDetails(candidate) + StringResources.MQ() + candidate.RiskPoints.ToString(StringResources.Bq(), CultureInfo.InvariantCulture) + StringResources.aQb() + candidate.TargetPrice.ToString(StringResources.Bq(), CultureInfo.InvariantCulture);
+            setup.Detail = StringResources.aQa() + ((candidate.Direction > 0) ? StringResources.bD() : StringResources.bc()) + StringResources.a() + candidate.PositionId + StringResources.a() + (candidate.Zone != null ? candidate.Zone.Tag : StringResources.B()) + StringResources.aQB() + GradeOf(candidate) + StringResources.aM() + candidate.ZoneScore.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.aN() + DescribeDetails(candidate) + StringResources.MQ() + candidate.StopPrice.ToString(StringResources.Bq(), CultureInfo.InvariantCulture) + StringResources.aQb() + candidate.TargetPrice.ToString(StringResources.Bq(), CultureInfo.InvariantCulture);
             return setup;
         }
 
