@@ -262,7 +262,7 @@ namespace AccountsView
         {
             List<ReportSection> sections = new List<ReportSection>();
             if (report == null) return sections;
-            foreach (ReportSection section in clientKeyFilter != null ? Licensing2.ModuleCatalog.GetPanelsForModule(report, clientKeyFilter) : new List<ReportSection>(report.Sections))
+            foreach (ReportSection section in clientKeyFilter != null ? ModuleCatalog.GetPanelsForModule(report, clientKeyFilter) : new List<ReportSection>(report.Sections))
             {
                 if (!section.Name.StartsWith(Strings.HiddenSectionPrefix(), StringComparison.Ordinal)) sections.Add(section);
             }
@@ -1198,7 +1198,7 @@ namespace AccountsView
             {
                 bool collapsed = IsSectionCollapsed(section.Name, compact);
                 string sectionName = section.Name;
-                string linkedView = clientKeyFilter == null ? Licensing2.ModuleCatalog.FindGroupForKey(section.Name) : null;
+                string linkedView = clientKeyFilter == null ? ModuleCatalog.FindGroupForKey(section.Name) : null;
                 Border sectionCard = elements.Rebuilding ? new Border { Background = ScSuiteWindowBase.CardBrush, CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 4, 8, 6), Margin = new Thickness(0, 6, 8, 0), VerticalAlignment = VerticalAlignment.Top } : null;
                 StackPanel sectionPanel = elements.Rebuilding ? new StackPanel() : null;
                 if (sectionCard != null) sectionCard.Child = sectionPanel;

@@ -660,6 +660,8 @@ namespace Runtime
 		private void OnEmergencyClick()
 		{
 			settingsWindow.RunLicenseActivation();
+			// The system tab shows the alert history (with the close's log lines) next time.
+			RuntimeFlags.IsStopping = true;
 		}
 
 		private void OnLicenseChipClick(object sender, MouseButtonEventArgs e)
