@@ -1415,13 +1415,13 @@ namespace AccountsView
         }
 
         /// <summary>
-        /// Sessions are sorted by cleaned product name (case-insensitive), then by target order.
+        /// Sessions are sorted by cleaned product name (case-insensitive), then by registration time.
         /// This keeps card positions stable across renders, which the cached tree relies on.
         /// </summary>
         private static int CompareSessions(ScanSession left, ScanSession right)
         {
             int result = string.Compare(SuiteGroups.CleanName(left.Target.Product), SuiteGroups.CleanName(right.Target.Product), StringComparison.OrdinalIgnoreCase);
-            if (result == 0) return left.Target.Order.CompareTo(right.Target.Order);
+            if (result == 0) return left.Target.Timestamp.CompareTo(right.Target.Timestamp);
             return result;
         }
 

@@ -640,7 +640,7 @@ namespace Analysis
                             && AccountClassifier.SameAccount(session.Target.Account, product.Title)
                             && FamilyCatalog.ResolveKnownFamily(session.Target.Product) == FamilyCatalog.ResolveKnownFamily(product.Description))
                         {
-                            row.Reference = session.Target.DisplayName;
+                            row.Reference = session.Target.Label;
                             break;
                         }
                     }
@@ -713,7 +713,7 @@ namespace Analysis
                     // Only the first Auto module is shown; any others appear only as a count in
                     // the Left text.
                     ScanSession auto = group.AutoModules[0];
-                    summary.Header = auto.Target.DisplayName;
+                    summary.Header = auto.Target.Label;
                     ScanReport report = auto.Report;
                     if (report != null)
                     {
@@ -770,7 +770,7 @@ namespace Analysis
                 if (group.ProModules.Count > 0)
                 {
                     ScanSession pro = group.ProModules[0];
-                    summary.Trailer = pro.Target.DisplayName;
+                    summary.Trailer = pro.Target.Label;
                     ScanReport proReport = pro.Report;
                     summary.Right = proReport == null ? StringResources.aDf() : proReport.Region;
                     summary.Passed = proReport == null ? 2 : proReport.Level;
@@ -798,7 +798,7 @@ namespace Analysis
                 if (group.OtherModules.Count > 0)
                 {
                     ScanSession other = group.OtherModules[0];
-                    summary.Notes = other.Target.DisplayName;
+                    summary.Notes = other.Target.Label;
                     ScanReport otherReport = other.Report;
                     summary.Top = otherReport == null ? StringResources.aDf() : otherReport.Region.Replace(StringResources.aDg(), StringResources.B());
                     summary.Failed = otherReport == null ? 2 : otherReport.Level;
