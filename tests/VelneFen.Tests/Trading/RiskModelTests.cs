@@ -40,5 +40,26 @@ namespace VelneFen.Tests.Trading
             Assert.False(empty.IsValid);
             Assert.Equal(500, empty.RemainingBudget);
         }
+
+        [Fact]
+        public void TheBookTakesOneNqWhenItFitsElseTheMnqBundleElseNothing()
+        {
+            var book = new OrderBook();
+            // 4 points: 1 NQ risks 80, 3 MNQ risk 24.
+            RiskLimits nq = book.Evaluate(100, 96, 80);
+            Assert.True(nq.IsEnabled);
+            Assert.Same(book.PrimaryLeg, nq.Contract);
+            Assert.Equal(1, nq.MaxContracts);
+            RiskLimits mnq = book.Evaluate(100, 96, 79);
+            Assert.Same(book.HedgeLeg, mnq.Contract);
+            Assert.Equal(3, mnq.MaxContracts);
+            Assert.Equal(24, mnq.WarnLevel, 6);
+            Assert.False(book.Evaluate(100, 96, 23).IsEnabled);
+            book.HedgeEnabled = false;
+            RiskLimits disabled = book.Evaluate(100, 96, 79);
+            Assert.False(disabled.IsEnabled);
+            Assert.Equal(Res.S("HedgeDisabledText"), disabled.Account);
+            Assert.False(book.Evaluate(100, 100, 500).IsEnabled);
+        }
     }
 }
