@@ -106,5 +106,35 @@ namespace VelneFen.Tests.Trading
             Assert.Null(late.AwaitingConfirmation);
             Assert.Null(late.TakeConfirmedEntry(Open.AddMinutes(5)));
         }
+
+        [Fact]
+        public void ManagedTradesTakeThePartialThenLockProfitWhileFixedTargetTradesWaitForTheFlatTime()
+        {
+            TradeEngine engine = Engine(MpAutoModo.Automatico);
+            engine.TradeTemplate.UseBreakeven = false;
+            engine.TradeTemplate.UsePartialExit = true;
+            engine.TradeTemplate.eiv = true;
+            TradeCommand entry = engine.PrepareEntry(Bar(Open, 100.5, 99.5, 100), LongLevel("h1"));
+            TradePosition trade = engine.CreateTrade(entry, entry.Tag, 100, 2, Open, Open);
+            // 1 R (5 points) reached: half the position is taken off once.
+            TradeCommand partial = trade.Evaluate(Bar(Open.AddMinutes(1), 105, 100, 104), null);
+            Assert.Equal(MpCmdKind.Partial, partial.Kind);
+            Assert.Equal(1, partial.Lots);
+            Assert.Null(trade.Evaluate(Bar(Open.AddMinutes(2), 105, 103, 104), null));
+            // 1.5 R reached: the stop locks 0.5 R.
+            TradeCommand lockStop = trade.Evaluate(Bar(Open.AddMinutes(3), 107.5, 104, 107), null);
+            Assert.Equal(MpCmdKind.MoveStop, lockStop.Kind);
+            Assert.Equal(102.5, lockStop.MovedStop);
+            Assert.Equal(MpTradePhase.ProfitLock, trade.Phase);
+            Assert.Equal(0.5, trade.LockedR);
+            // A pre-close message closes any trade.
+            Assert.Equal(MpCmdKind.Exit, trade.Evaluate(Bar(Open.AddMinutes(4), 107, 106, 106.5), "close").Kind);
+
+            entry.Score = 2;
+            TradePosition fixedTarget = engine.CreateTrade(entry, entry.Tag, 100, 2, Open, Open);
+            Assert.True(fixedTarget.UseSessionWindow);
+            Assert.Null(fixedTarget.Evaluate(Bar(Open.AddMinutes(1), 110, 100, 109), null));
+            Assert.Equal(MpCmdKind.Exit, fixedTarget.Evaluate(Bar(Open.Date.AddHours(16), 110, 100, 109), null).Kind);
+        }
     }
 }
