@@ -22,6 +22,24 @@ namespace Trading3
         private DateTime lastSent = DateTime.MinValue;
         private int sentDirection;
 
+        /// <summary>
+        /// The colour class of a zone on the chart: 1 demand, -1 supply, 2 order block, 3 high
+        /// volume, 4 rejection, 0 any other kind.
+        /// </summary>
+        public static int ZoneRank(ZoneRecord zone)
+        {
+            switch (zone.Kind)
+            {
+                case ScZoneType.Demanda: return 1;
+                case ScZoneType.Oferta: return -1;
+                case ScZoneType.ObAlcista:
+                case ScZoneType.ObBajista: return 2;
+                case ScZoneType.AltoVolumen: return 3;
+                case ScZoneType.Rechazo: return 4;
+            }
+            return 0;
+        }
+
         public SignalEngine(DetectorSettings settings)
         {
             this.settings = settings ?? new DetectorSettings();
