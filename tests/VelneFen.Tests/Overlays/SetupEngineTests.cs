@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Analytics;
 using Indicators;
 using Xunit;
 
@@ -59,6 +60,42 @@ namespace VelneFen.Tests.Overlays
             Assert.Null(SetupProfile.ParseTimeRanges("9-11", out error));
             Assert.NotEqual("", error);
             Assert.Null(SetupProfile.ParseTimeRanges("", out error));
+        }
+
+        static TradeRecord Signal(string code, int side, double stop, double target, DateTime time)
+        {
+            // Zone "fixed" keeps the signal's own target; EntryPrice is the level the tracker
+            // stops on.
+            return new TradeRecord { Instrument = new SetupProfile { Code = code, Zone = "fixed" }, Side = side, EntryPrice = stop, TargetPrice = target, Timestamp = time };
+        }
+
+        [Fact]
+        public void TrackedSignalsCloseAtTargetOrStopAndAreScoredInR()
+        {
+            TradeTracker tracker = new TradeTracker { TickSize = 0.25, Size = 1 };
+            tracker.AddSignal(Signal("long", 1, 99, 102, Open));
+            tracker.AddSignal(Signal("long", 1, 98, 110, Open));
+            tracker.AddSignal(Signal("short", -1, 101, 95, Open));
+            tracker.AddSignal(Signal("late", 1, 100.5, 103, Open));
+            Assert.Equal(3, tracker.OpenTrades.Count);
+
+            // Fills at the next open plus one tick of slippage; "late" would fill below its stop
+            // and is dropped without a result.
+            Assert.Single(tracker.ProcessTrades(Open.AddMinutes(1), 100, 101.25, 99.5, 101));
+            tracker.ProcessTrades(Open.AddMinutes(2), 101, 102.5, 100.5, 102);
+            Assert.Empty(tracker.OpenTrades);
+            Trade won = tracker.ClosedTrades.Find(t => t.Signal.Instrument.Code == "long");
+            Trade lost = tracker.ClosedTrades.Find(t => t.Signal.Instrument.Code == "short");
+            Assert.Equal(1.4, won.ResultR, 6);
+            Assert.Equal(-1.2, lost.ResultR, 6);
+            Assert.Equal(2, tracker.ClosedTrades.Count);
+
+            TradeStats stats = TradeStats.FromTrades(tracker.ClosedTrades);
+            Assert.Equal(2, stats.Count);
+            Assert.Equal(1, stats.Wins);
+            Assert.Equal(1.2, stats.MaxDrawdown, 6);
+            Assert.Equal(1.4 / 1.2, stats.ProfitFactor, 6);
+            Assert.Equal(1, stats.MaxLosingStreak);
         }
     }
 }
