@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using AccountBridge;
+using NinjaTrader.Cbi;
+using Trading;
+using VelneFenLib.MCEPro;
+using Xunit;
+
+namespace VelneFen.Tests.Overlays
+{
+    public class OrderEngineTests
+    {
+        sealed class Sink : ISignalSink
+        {
+            public readonly List<OrderChange> Changes = new List<OrderChange>();
+            public readonly List<Execution2> Fills = new List<Execution2>();
+            public void Handle(OrderChange change) { Changes.Add(change); }
+            public void Process(Execution2 execution) { Fills.Add(execution); }
+            public void SetEnabled(bool enabled) { }
+        }
+
+        readonly Account account = new Account("Sim101");
+        readonly AccountGateway gateway;
+        readonly Sink sink = new Sink();
+
+        public OrderEngineTests()
+        {
+            gateway = new AccountGateway(account) { IsLive = true, TracksPositions = true, Sink = sink };
+            gateway.AccountNameProvider = () => "Sim101";
+            gateway.RegisterInstrument("MNQ", new Instrument { FullName = "MNQ 03-26", MasterInstrument = new MasterInstrument { Name = "MNQ", TickSize = 0.25, PointValue = 2 } });
+            gateway.Hook();
+        }
+
+        static string Tagged(string id)
+        {
+            return (string)typeof(AccountGateway).Assembly.GetType("Resources.StringResources").GetMethod("acJ", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null) + id;
+        }
+
+        static Order2 Request(string id, MpOrderRole role, MpSide side, MpOrderType type, double price)
+        {
+            return new Order2 { ClientOrderId = Tagged(id), Role = role, Side = side, OrderType = type, Quantity = 2, LimitPrice = price, StopPrice = price, Instrument = "MNQ", Strategy = "oco-1" };
+        }
+
+        [Fact]
+        public void GatewaySendsOrdersToTheAccountAndHandsItsUpdatesToTheEngine()
+        {
+            Order2 entry = Request("entry", MpOrderRole.Entry, MpSide.Buy, MpOrderType.Limit, 20000);
+            Assert.NotNull(gateway.GetReasonText(entry));
+            Order placed = account.Orders.Single();
+            Assert.Equal(OrderAction.Buy, placed.OrderAction);
+            Assert.Equal(OrderType.Limit, placed.OrderType);
+            Assert.Equal(20000, placed.LimitPrice);
+            Assert.Equal(0, placed.StopPrice);
+            Assert.Equal(TimeInForce.Day, placed.TimeInForce);
+            Assert.Equal("oco-1", placed.Oco);
+
+            account.SetState(placed, OrderState.Working);
+            account.AddExecution(new Execution { Order = placed, Price = 20000, Quantity = 2, Time = DateTime.UtcNow });
+            account.SetState(placed, OrderState.Filled);
+            // Updates wait in the gateway's queue until the engine's thread drains it.
+            Assert.Empty(sink.Changes);
+            Assert.Equal(2, gateway.DispatchEvents());
+            Assert.Equal(MpOrderState.Working, sink.Changes.Single().NewState);
+            Assert.Equal(2, sink.Fills.Single().Quantity);
+            Assert.Equal(entry.ClientOrderId, sink.Fills.Single().ExecutionId);
+
+            // Orders the gateway did not send are ignored.
+            Order foreign = account.CreateOrder(null, OrderAction.Sell, OrderType.Market, OrderEntry.Manual, TimeInForce.Day, 1, 0, 0, "", "manual", DateTime.MaxValue, null);
+            account.Submit(new[] { foreign });
+            Assert.Equal(0, gateway.DispatchEvents());
+        }
+
+        [Fact]
+        public void ARejectedStopReachesTheEngineAsRejected()
+        {
+            Order2 stop = Request("stop", MpOrderRole.Stop, MpSide.Sell, MpOrderType.StopMarket, 19990);
+            Assert.NotNull(gateway.GetReasonText(stop));
+            Order placed = account.Orders.Single();
+            Assert.Equal(TimeInForce.Gtc, placed.TimeInForce);
+            Assert.Equal(19990, placed.StopPrice);
+            account.SetState(placed, OrderState.Rejected, ErrorCode.OrderRejected, "stop price above market");
+            gateway.DispatchEvents();
+            OrderChange change = sink.Changes.Single();
+            Assert.Equal(MpOrderState.Rejected, change.NewState);
+            Assert.Contains("stop price above market", change.Message);
+        }
+
+        [Fact]
+        public void GatewayRefusesOrdersItMustNotSend()
+        {
+            gateway.ExposureMessage = "foreign position";
+            Order2 entry = Request("e1", MpOrderRole.Entry, MpSide.Buy, MpOrderType.Market, double.NaN);
+            Assert.Null(gateway.GetReasonText(entry));
+            Assert.Equal("foreign position", entry.Comment);
+            // Orders that reduce exposure still pass the exposure block.
+            Assert.NotNull(gateway.GetReasonText(Request("t1", MpOrderRole.Target, MpSide.Sell, MpOrderType.Limit, 20010)));
+
+            Order2 other = Request("x1", MpOrderRole.Target, MpSide.Sell, MpOrderType.Limit, 20010);
+            other.Instrument = "ES";
+            Assert.Null(gateway.GetReasonText(other));
+            gateway.AccountNameProvider = () => "Sim102";
+            Assert.Null(gateway.GetReasonText(Request("t2", MpOrderRole.Target, MpSide.Sell, MpOrderType.Limit, 20010)));
+            gateway.IsLive = false;
+            Assert.Null(gateway.GetReasonText(Request("t3", MpOrderRole.Target, MpSide.Sell, MpOrderType.Limit, 20010)));
+            Assert.Equal(4, gateway.RejectionCount);
+            Assert.Single(account.Orders);
+        }
+    }
+}
