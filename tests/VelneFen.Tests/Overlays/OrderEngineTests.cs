@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using AccountBridge;
+using Overlays;
 using NinjaTrader.Cbi;
 using Trading;
 using VelneFenLib.MCEPro;
@@ -106,6 +107,40 @@ namespace VelneFen.Tests.Overlays
             Assert.Null(gateway.GetReasonText(Request("t3", MpOrderRole.Target, MpSide.Sell, MpOrderType.Limit, 20010)));
             Assert.Equal(4, gateway.RejectionCount);
             Assert.Single(account.Orders);
+        }
+
+        [Fact]
+        public void AfterARestartTheBrokerStopAndHoldingRebuildThePosition()
+        {
+            Order2 stop = Request("|S1|" + Order2.RoleText(MpOrderRole.Stop) + "|3", MpOrderRole.Stop, MpSide.Sell, MpOrderType.StopMarket, 19990);
+            gateway.GetReasonText(stop);
+            account.SetState(account.Orders.Single(), OrderState.Working);
+            Instrument mnq = account.Orders.Single().Instrument;
+            account.SetPosition(new Position { Instrument = mnq, MarketPosition = MarketPosition.Long, Quantity = 3, AveragePrice = 20000 });
+
+            OrderRequestState restored = new PositionEvaluator(new global::Trading.OrderBook()).Evaluate(gateway.GetSnapshot(), null);
+            Assert.Equal(3, restored.Attempts);
+            Assert.Equal(MpOrderRole.Stop, restored.WorkingOrders.Single().Role);
+            Assert.True(restored.IsComplete);
+            // Only the quantity the live stop covers (2 of 3) becomes the rebuilt long.
+            Assert.Equal(1, restored.Request.Sign);
+            Assert.Equal(2, restored.Request.TotalQty);
+            Assert.Equal(20000, restored.Request.Lots.Single().EntryPrice);
+        }
+
+        [Fact]
+        public void OneChartOwnsAnAccountAndInstrumentPair()
+        {
+            string key = KeyRegistry.BuildKey("Sim101", "MNQ-reg");
+            string owner;
+            Assert.True(KeyRegistry.TryRegister(key, "chart-A", out owner));
+            Assert.False(KeyRegistry.TryRegister(key, "chart-B", out owner));
+            Assert.Equal("chart-A", owner);
+            KeyRegistry.Unregister(key, "chart-B");
+            Assert.Equal("chart-A", KeyRegistry.Find(key));
+            KeyRegistry.Unregister(key, "chart-A");
+            Assert.True(KeyRegistry.TryRegister(key, "chart-B", out owner));
+            KeyRegistry.Unregister(key, "chart-B");
         }
     }
 }
