@@ -10,7 +10,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		public double this[int barsAgo] { get { return Value[barsAgo]; } }
 		public int Count { get { return Value == null ? 0 : Value.Count; } }
 
-		/// <summary>The platform's relative strength index of the input, with its smoothing.</summary>
+		/// <summary>The platform's relative strength index of the input (its smoothed average line is not kept here).</summary>
 		public RSI RSI(ISeries<double> input, int period, int smooth)
 		{
 			return new RSI(input, period, smooth);
@@ -22,11 +22,10 @@ namespace NinjaTrader.NinjaScript.Indicators
 	{
 		private readonly ISeries<double> input;
 		private readonly int period;
-		private readonly int smooth;
 
 		public RSI(ISeries<double> input, int period, int smooth)
 		{
-			this.input = input; this.period = Math.Max(1, period); this.smooth = Math.Max(1, smooth);
+			this.input = input; this.period = Math.Max(1, period);
 		}
 
 		public int Count { get { return input.Count; } }
