@@ -42,5 +42,34 @@ namespace VelneFen.Tests.Licensing
                 try { Directory.Delete(dir, true); } catch { }
             }
         }
+
+        [Fact]
+        public void ModuleListToggleIsSavedPerModuleAndInstrument()
+        {
+            string path = null, text = null;
+            ModuleListCache.ClearAll();
+            ModuleListCache.WriteCallback = (file, content) => { path = file; text = content; };
+            try
+            {
+                SymbolFilter before = ModuleListCache.PeekModuleSet(ScSuiteModule.NQ, "NQ MR26");
+                Assert.True(before.IsVisible("row-1"));
+                // The panel passes the current state; each call flips the row.
+                ModuleListCache.SetHiddenItem(ScSuiteModule.NQ, "NQ MR26", "row-1", !before.IsVisible("row-1"));
+                SymbolFilter after = ModuleListCache.PeekModuleSet(ScSuiteModule.NQ, "NQ MR26");
+                Assert.False(after.IsVisible("row-1"));
+                Assert.True(before.IsVisible("row-1"));
+                Assert.True(after.Timestamp > before.Timestamp);
+                Assert.Contains("row-1", text);
+                Assert.Equal(ModuleListCache.GetModuleFilePath(ScSuiteModule.NQ, "NQ MR26"), path);
+                Assert.True(ModuleListCache.PeekModuleSet(ScSuiteModule.MCEPro, "NQ MR26").IsVisible("row-1"));
+                ModuleListCache.SetHiddenItem(ScSuiteModule.NQ, "NQ MR26", "row-1", !after.IsVisible("row-1"));
+                Assert.True(ModuleListCache.PeekModuleSet(ScSuiteModule.NQ, "NQ MR26").IsVisible("row-1"));
+            }
+            finally
+            {
+                ModuleListCache.WriteCallback = null;
+                ModuleListCache.ClearAll();
+            }
+        }
     }
 }
