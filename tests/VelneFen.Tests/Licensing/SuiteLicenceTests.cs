@@ -129,5 +129,28 @@ namespace VelneFen.Tests.Licensing
             LicenseService.Refresh(false);
             Assert.True(LicenseService.GetCachedInfo(out checking).IsDirty);
         }
+
+        [Fact]
+        public void PublishWakesRegisteredModulesOnlyWhenTheLicenceChanges()
+        {
+            object owner = new object();
+            int wakes = 0;
+            ScanIdentity session = CommandTracker.Register(owner, ScSuiteModule.NQ, "", "NQ MR26", "1 Minute", "", null, o => wakes++);
+            try
+            {
+                SuiteLicence.Validator = (id, key) => new LicenseRecord { State = ScLicenseState.Checking };
+                SuiteLicence.Publish();
+                int first = wakes;
+                SuiteLicence.Publish();
+                Assert.Equal(first, wakes);
+                SuiteLicence.Register("user@example.test", "KEY-1");
+                SuiteLicence.Publish();
+                Assert.Equal(first + 1, wakes);
+            }
+            finally
+            {
+                CommandTracker.Unregister(session.Id);
+            }
+        }
     }
 }
