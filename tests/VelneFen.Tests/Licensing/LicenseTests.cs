@@ -36,10 +36,10 @@ namespace VelneFen.Tests.Licensing
         [Fact]
         public void UnsignedAnswerIsRefused()
         {
-            string forged = "{" + JsonReader.QuoteString(Res("Z")) + ":" + JsonReader.QuoteString("{}") + ","
-                          + JsonReader.QuoteString(Res("z")) + ":" + JsonReader.QuoteString("AAAA") + "}";
+            string forged = "{\"" + Res("Z") + "\":\"{}\",\"" + Res("z") + "\":\"AAAA\"}";
+            Assert.Equal("{}", JsonReader.GetStringValue((System.Collections.Generic.Dictionary<string, object>)JsonReader.Parse(forged), Res("Z")));
             Assert.False(LicenseManager.VerifySignature("{}", "AAAA"));
-            Assert.ThrowsAny<Exception>(() => LicenseManager.ParseLicenseResponse(forged, "VFTEST", false, null));
+            Assert.Equal(Res("aA"), Assert.ThrowsAny<Exception>(() => LicenseManager.ParseLicenseResponse(forged, "VFTEST", false, null)).Message);
         }
 
         [Fact]

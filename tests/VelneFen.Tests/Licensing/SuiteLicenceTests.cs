@@ -113,7 +113,7 @@ namespace VelneFen.Tests.Licensing
             SuiteLicence.Register("user@example.test", "KEY-1");
             LicenseService.UseThreadPool = false;
             LicenseService.Reset();
-            string forged = "{" + JsonReader.QuoteString(LicenseTests.Res("Z")) + ":" + JsonReader.QuoteString("{}") + "," + JsonReader.QuoteString(LicenseTests.Res("z")) + ":" + JsonReader.QuoteString("AAAA") + "}";
+            string forged = "{\"" + LicenseTests.Res("Z") + "\":\"{}\",\"" + LicenseTests.Res("z") + "\":\"AAAA\"}";
             LicenseService.HttpOverride = (path, body) => forged;
             LicenseService.Refresh(true);
             bool checking;
@@ -151,6 +151,29 @@ namespace VelneFen.Tests.Licensing
             {
                 CommandTracker.Unregister(session.Id);
             }
+        }
+
+        [Fact]
+        public void ActivationAndCheckoutReportTheServerRefusal()
+        {
+            SuiteLicence.Validator = (id, key) => new LicenseRecord { State = ScLicenseState.Checking };
+            SuiteLicence.Register("user@example.test", "KEY-1");
+            LicenseService.UseThreadPool = false;
+            LicenseService.Reset();
+            string refusal = "{\"" + LicenseTests.Res("Xa") + "\":\"" + LicenseTests.Res("CBk") + "\"}";
+            LicenseService.HttpOverride = (path, body) => refusal;
+            string text;
+            int level;
+            LicenseService.ActivateAsync();
+            LicenseService.GetStatus(out text, out level);
+            Assert.Equal(LicenseTests.Res("CBN"), text);
+            Assert.Equal(3, level);
+            LicenseService.StartPurchase();
+            LicenseService.GetStatus(out text, out level);
+            Assert.Equal(LicenseTests.Res("CBQ"), text);
+            Assert.Equal(3, level);
+            Assert.False(LicenseService.IsSafeLink(LicenseTests.Res("XM") + "x y"));
+            Assert.False(LicenseService.IsSafeLink("file:///x"));
         }
     }
 }
