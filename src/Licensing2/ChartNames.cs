@@ -140,14 +140,14 @@ namespace Licensing2
                 // The synthetic id joins the canonical instrument and the timeframe with nothing
                 // between them. Setups use their Title as Id, so they are matched here only if a
                 // Title has this same form.
-                au.chartId = "meta:" + NormalizeCode(ao.Target.Region) + "" + ap;
+                au.chartId = "meta:" + NormalizeCode(ao.Target.Product) + "" + ap;
                 AccountGroup aq = ac.Find(au.Matches);
                 if (aq == null)
                 {
                     AccountGroup ar = new AccountGroup();
                     ar.Id = au.chartId;
-                    ar.DisplayName = ao.Target.Region;
-                    ar.Notes = FamilyCatalog.ResolveKnownFamily(ao.Target.Region);
+                    ar.DisplayName = ao.Target.Product;
+                    ar.Notes = FamilyCatalog.ResolveKnownFamily(ao.Target.Product);
                     ar.Subtitle = ap;
                     // Groups built only from the inbox are disabled, so FindMatchingCharts never
                     // offers them as launch targets.
@@ -183,9 +183,9 @@ namespace Licensing2
         {
             aa.IsActive = true;
             aa.Key = ab.Target.Id;
-            if (aa.Account.Length == 0) aa.Account = (ab.Target.Name ?? "");
+            if (aa.Account.Length == 0) aa.Account = (ab.Target.Account ?? "");
             aa.HasAlert = ab.IsCancelled;
-            if (aa.Notes.Length == 0) aa.Notes = (ab.Target.Region ?? "");
+            if (aa.Notes.Length == 0) aa.Notes = (ab.Target.Product ?? "");
             // Without a report, IsTrial and HasExpiry keep their previous values.
             if (ab.Report != null)
             {
@@ -214,9 +214,9 @@ namespace Licensing2
             {
                 if (ad.Contains(af.Target.Id)) continue;
                 if (af.Target.Module != ab.Module) continue;
-                if (!SameChart(af.Target.Region, ac.Label)) continue;
+                if (!SameChart(af.Target.Product, ac.Label)) continue;
                 if (ab.Account.Length > 0 && ab.Module == ScSuiteModule.Auto &&
-                    !string.Equals(af.Target.Name, ab.Account, StringComparison.OrdinalIgnoreCase)) continue;
+                    !string.Equals(af.Target.Account, ab.Account, StringComparison.OrdinalIgnoreCase)) continue;
                 ad.Add(af.Target.Id);
                 return af;
             }

@@ -46,7 +46,7 @@ namespace Licensing2
                 foreach (ScanSession session in sessions)
                 {
                     if (session == null || session.Target == null) continue;
-                    string name = CleanName(session.Target.Region);
+                    string name = CleanName(session.Target.Product);
                     SuiteGroup group;
                     if (!groups.TryGetValue(name, out group))
                     {
@@ -90,7 +90,7 @@ namespace Licensing2
             {
                 foreach (ScanSession session in sessions)
                 {
-                    if (session != null && session.Target != null && session.Target.Module == module && FamilyCatalog.MatchesFamily(family, session.Target.Region))
+                    if (session != null && session.Target != null && session.Target.Module == module && FamilyCatalog.MatchesFamily(family, session.Target.Product))
                         result.Add(session);
                 }
             }
@@ -99,7 +99,7 @@ namespace Licensing2
                 string known = FamilyCatalog.ResolveKnownFamily(family);
                 foreach (ScanSession session in sessions)
                 {
-                    if (session != null && session.Target != null && session.Target.Module == module && FamilyCatalog.ResolveKnownFamily(session.Target.Region) == known)
+                    if (session != null && session.Target != null && session.Target.Module == module && FamilyCatalog.ResolveKnownFamily(session.Target.Product) == known)
                         result.Add(session);
                 }
             }

@@ -23,7 +23,7 @@ namespace Licensing2
                     // an empty list.
                     if (ag == null || ag.Target == null) continue;
                     if (ag.Target.Module != ScSuiteModule.Auto) continue;
-                    if (!AccountClassifier.SameAccount(ag.Target.Name, aa.Code)) continue;
+                    if (!AccountClassifier.SameAccount(ag.Target.Account, aa.Code)) continue;
                     ae++;
                     // The operational count includes only sessions whose report explicitly has IsApproved
                     // set to true.
