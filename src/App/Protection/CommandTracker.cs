@@ -382,7 +382,7 @@ public static class CommandTracker {
                 // rejection naming only the exception type.
                 try { result = handler(command) ?? ValidationResult.Success(""); }
                 catch (Exception ex) { result = ValidationResult.Failure("falha " + ex.GetType().Name); }
-                status = result.IsSuccess ? ScCommandStatus.Ok : ScCommandStatus.Rejected;
+                status = result.IsSuccess ? ScCommandStatus.Executed : ScCommandStatus.Rejected;
                 message = result.Message;
                 if (result.IsSuccess) succeeded++;
             }
