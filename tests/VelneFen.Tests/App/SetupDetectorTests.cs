@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using App.Protection;
+using Licensing;
+using Trading3;
+using VelneFenLib;
+using Xunit;
+using static VelneFen.Tests.App.MarketAnalyticsTests;
+using SetupDetector = App.Protection.SetupDetector;
+
+namespace VelneFen.Tests.App
+{
+    public class SetupDetectorTests
+    {
+        private static List<Trading3.TradeSetup> Bar(SetupDetector detector, DateTime stamp, double o, double h, double l, double c)
+        {
+            var bar = new SlopeWindow { StartStamp = stamp, Primary = o, Secondary = h, Tertiary = l, Quaternary = c };
+            return detector.Evaluate(new PriceBar { Timestamp = stamp, Bar = bar, HasData = true, Level = 90, High = 4 });
+        }
+
+        // 9:30-9:45 opening range of 100-102 on one-minute bars.
+        private static SetupDetector Opened(Action<SetupDetector> configure)
+        {
+            var detector = new SetupDetector();
+            configure(detector);
+            DateTime open = new DateTime(2026, 3, 10, 9, 31, 0);
+            for (int i = 0; i < 15; i++) Bar(detector, open.AddMinutes(i), 101, 102, 100, 101);
+            return detector;
+        }
+
+        [Fact]
+        public void FifteenSlotsAndAnOpeningRangeBreakoutConfirmsOnTheRetest()
+        {
+            SetupDetector detector = Opened(d => { });
+            Assert.Null(detector.Slots[0]);
+            for (int slot = 1; slot <= SetupDetector.SlotCount; slot++) Assert.Equal(SetupDetector.SlotNames[slot], detector.Slots[slot].Header);
+            Assert.Equal(MpSetupPhase.Preaviso, detector.Slots[2].SetupPhase);
+
+            Assert.Empty(Bar(detector, new DateTime(2026, 3, 10, 9, 46, 0), 101.5, 104.5, 101.5, 104));   // closes above the range
+            List<Trading3.TradeSetup> alerts = Bar(detector, new DateTime(2026, 3, 10, 9, 47, 0), 104, 104.2, 102.5, 103.5);
+            Trading3.TradeSetup setup = alerts.Find(a => a.StopLoss == 102);
+            Assert.NotNull(setup);
+            Assert.Equal(1, setup.Rank);
+            Assert.Equal(103.5, setup.Entry);
+            Assert.Equal(MpSetupPhase.Confirmado, detector.Slots[2].SetupPhase);
+            // A confirmation lasts one bar.
+            Bar(detector, new DateTime(2026, 3, 10, 9, 48, 0), 103.5, 104, 103, 103.8);
+            Assert.NotEqual(MpSetupPhase.Confirmado, detector.Slots[2].SetupPhase);
+        }
+
+        [Fact]
+        public void DisabledSlotStaysQuietWhileTheOthersRun()
+        {
+            SetupDetector detector = Opened(d => d.SlotEnabled[2] = false);
+            Assert.Equal(MpSetupPhase.NoDetectado, detector.Slots[2].SetupPhase);
+            Assert.Equal(Res("MM"), detector.Slots[2].Footer);
+            Bar(detector, new DateTime(2026, 3, 10, 9, 46, 0), 101.5, 104.5, 101.5, 104);
+            Assert.DoesNotContain(Bar(detector, new DateTime(2026, 3, 10, 9, 47, 0), 104, 104.2, 102.5, 103.5), a => a.StopLoss == 102 && a.Entry == 103.5);
+            Assert.Empty(detector.Errors);
+        }
+    }
+}
