@@ -8,7 +8,7 @@ namespace VelneFen.Tests.Zones
 {
     public class ZoneEngineTests
     {
-        private struct Bar
+        internal struct Bar
         {
             public DateTime Time; public double O, H, L, C;
             public Bar(DateTime t, double o, double h, double l, double c) { Time = t; O = o; H = h; L = l; C = c; }
@@ -37,7 +37,7 @@ namespace VelneFen.Tests.Zones
         // A demand zone 19996-20002 from a displacement that breaks the 20030 swing, confirmed on the
         // next quarter, then touched on 1-minute bars: sweep of the 20006 low, reclaim, and a strong
         // bar that closes over the 20022 swing high. The untaken 20100 swing is the target.
-        private static List<Bar> ZoneToEntry()
+        internal static List<Bar> ZoneToEntry()
         {
             var q = new List<double[]>();
             for (int i = 0; i < 12; i++) q.Add(i % 2 == 0 ? new[] { 20000.0, 20010, 19990, 20005 } : new[] { 20005.0, 20010, 19990, 20000 });
@@ -58,7 +58,7 @@ namespace VelneFen.Tests.Zones
             return list;
         }
 
-        private static List<ZoneRecord> Feed(TradeSimulator sim, List<Bar> bars)
+        internal static List<ZoneRecord> Feed(TradeSimulator sim, List<Bar> bars)
         {
             var events = new List<ZoneRecord>();
             foreach (var b in bars) events.AddRange(sim.ProcessBar(b.Time, b.O, b.H, b.L, b.C, 100));
