@@ -87,6 +87,26 @@ namespace VelneFen.Tests.Zones
         }
 
         [Fact]
+        public void MasterStopIsCopiedAtTheSameDistanceFromTheFollowersFill()
+        {
+            Account master = NewAccount("M"), follower = NewAccount("F1");
+            TradeMirror mirror = NewMirror(master, Follower(follower, 1.5, 10));
+            Assert.Null(mirror.Adopt(ScAdopt.Adopt, false));
+            MasterFill(master, OrderAction.Buy, 2, 20000, "e1");
+            Order entry = Assert.Single(Copies(follower));
+            follower.AddExecution(new Execution { Order = entry, Instrument = nq, ExecutionId = "f1", Price = 20000.5, Quantity = 3, MarketPosition = MarketPosition.Long });
+
+            var stop = new Order { Account = master, Instrument = nq, OrderAction = OrderAction.Sell, OrderType = OrderType.StopMarket, Quantity = 2, StopPrice = 19990, Name = "Stop1", OrderId = "S1" };
+            master.Orders.Add(stop);
+            master.SetState(stop, OrderState.Working);
+
+            Order copy = Assert.Single(Copies(follower), o => o.OrderType == OrderType.StopMarket);
+            Assert.Equal(OrderAction.Sell, copy.OrderAction);
+            Assert.Equal(3, copy.Quantity);
+            Assert.Equal(19990.5, copy.StopPrice);
+        }
+
+        [Fact]
         public void ScaledSizeIsTruncatedAndCappedPerFollower()
         {
             Account master = NewAccount("M"), half = NewAccount("F1"), capped = NewAccount("F2");
