@@ -488,13 +488,13 @@ namespace AccountsView
         }
 
         /// <summary>
-        /// Limits are shown only for target kind 0 with a non-empty limits value in the report. The
+        /// Limits are shown only for Auto sessions with a non-empty limits value in the report. The
         /// latest scan is used when there is one, otherwise a scan is built on demand. The first
         /// setting whose code matches the account (case-insensitive) and whose Mode is set wins.
         /// </summary>
         private static LimitResult FindLimits(ScanSession session)
         {
-            if (session == null || session.Target.Kind != 0 || session.Report == null || session.Report.LookupValue(Strings.LimitsKey()).Length == 0) return null;
+            if (session == null || session.Target.Module != ScSuiteModule.Auto || session.Report == null || session.Report.LookupValue(Strings.ack()).Length == 0) return null;
             AnalysisResult analysis = ScanMonitor.Latest ?? ScanMonitor.BuildScanResult(Strings.LimitsScanKey());
             if (analysis != null)
             {
@@ -1010,7 +1010,7 @@ namespace AccountsView
             CachedElementFactory.AddChild(titles, elements.CreateTextBlock((clientKeyFilter != null ? clientKeyFilter.ToUpperInvariant() : SuiteLabels.ModuleName(Module)) + Strings.Separator() + product, 4, compact ? 14 : 16, true));
             CachedElementFactory.AddChild(titles, elements.CreateSubtleText(string.Concat(
                 session.Target.Account.Length > 0 ? session.Target.Account + Strings.Separator() : Strings.Empty(),
-                session.Target.Name,
+                session.Target.Variant,
                 Strings.StringAt6060(),
                 session.Target.ShortId,
                 report != null && !report.IsArchived ? Strings.InactiveSuffix() : Strings.Empty()), 11));

@@ -128,7 +128,7 @@ namespace VelneFenLib.Auto
         {
             view = Canon(view);
             if (Array.IndexOf(KnownTabs, view) >= 0) return view;
-            ScSuiteModule? m = ModuleCatalog.ToSuiteModule(view);
+            ScSuiteModule? m = SuiteGuard.ParseModule(view);
             if (m == ScSuiteModule.Auto) return StringResources.TL();
             if (m == ScSuiteModule.NQ) return StringResources.CF();
             if (m == ScSuiteModule.MCEPro) return StringResources.NZ();
