@@ -302,7 +302,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 // the log.
                 if (Stage7Profile != null) foreach (TradeSignal r in Stage7Profile.ScanForSignals(radio))
                 {
-                    auto.PendingSignals.Add(AutoTrader.A(r));
+                    auto.PendingSignals.Add(AutoTrader.FromTradeSignal(r));
                     if (State == NinjaTrader.NinjaScript.State.Realtime)
                         Log(StringResources.aPG(), r.Summary + StringResources.a() + (r.Direction > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.Bs() + r.Price.ToString(StringResources.Bq(), CultureInfo.InvariantCulture) + StringResources.aWm() + r.Level.ToString(StringResources.Bq(), CultureInfo.InvariantCulture));
                 }

@@ -254,7 +254,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 {
                     // Each emitted command is matched to its setup through the Reason field, which
                     // carries the setup's headline.
-                    TradeCommand c = cmds.Find(delegate (TradeCommand x) { return x.Kind == ScFNct.ANvar && x.Reason == kv.Key; });
+                    TradeCommand c = cmds.Find(delegate (TradeCommand x) { return x.Kind == VelneFenLib.MpCmdKind.Enter && x.Reason == kv.Key; });
                     var eval = auto.CandidateBuffer.Find(delegate (AutoTrader.SetupCandidate x) { return x.Setup != null && x.Setup.Headline == kv.Key; });
                     string ln = c != null
                         ? "VelneFenAuto · " + c.Lots + " " + (c.IsCancel ? auto.LongLabel : auto.ShortLabel) + " " + FormatPrice(c.MovedStop) + (double.IsNaN(c.LimitPrice) ? "" : " / stop " + FormatPrice(c.LimitPrice)) + (virt ? " · en simulación" : "")

@@ -474,8 +474,8 @@ namespace NinjaTrader.NinjaScript.Strategies
 				// This gives PnL in points per contract. For example, PnL 40, quantity 2 and point
 				// value 2 give 10 points. The exit price is then entry plus direction times that.
 				double tksC = pvC > 0 && qC > 0 ? lv.Pnl / (lv.Dir * qC * pvC) * lv.Dir : 0;
-				AutoWrite("decision-ledger.csv", CandHeader21,
-					AutoTrader.FormatLedgerRow(ToEt(time), TradeShort(tm), tm.StatusNote, tm.Side,
+				AutoWrite("decision-ledger.csv", AutoTrader.ExecutionLogHeader,
+					AutoTrader.BuildExecutionRow(ToEt(time), TradeShort(tm), tm.StatusNote, tm.Side,
 						tm.StatusNote == "PropFm" ? AttemptOfKey(tm.ExitTag) : 0,
 						"Auto", tm.OpeningTag, tm.FirstFillTag, tm.EntryPrice, tm.InitialStop, tm.PendingStop,
 						tm.RiskPerUnit > 0 && !double.IsNaN(tm.PendingStop) ? Math.Abs(tm.PendingStop - tm.EntryPrice) / tm.RiskPerUnit : double.NaN,

@@ -37,7 +37,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 Button a = bClose;
                 Button b = bStop;
                 Button c = bConfirm;
-                Button d = reportButton;
+                Button d = bRep;
                 bool hooked = mouseHooked;
                 // The removal runs on the chart's UI thread, because menu items and mouse handlers
                 // can only be changed there.

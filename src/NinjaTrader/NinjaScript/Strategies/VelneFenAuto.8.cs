@@ -120,8 +120,8 @@ namespace NinjaTrader.NinjaScript.Strategies
 			licSrc = licId.Length > 0 ? StringResources.BN() : StringResources.Bn();
 			// Both capabilities need a Valid state plus their own feature entry; an invalid
 			// licence disables both whatever the feature list holds.
-			licensed = LicenseInfo.A == ScLicenseState.Valid && LicenseInfo.crz.Contains(StringResources.xB());
-			liveFeature = LicenseInfo.A == ScLicenseState.Valid && LicenseInfo.crz.Contains(StringResources.TE());
+			licensed = LicenseInfo.State == ScLicenseState.Valid && LicenseInfo.Features.Contains(StringResources.xB());
+			liveFeature = LicenseInfo.State == ScLicenseState.Valid && LicenseInfo.Features.Contains(StringResources.TE());
 		}
 
 		// Posiciones de la cuenta frente a las de las series del script.
@@ -188,7 +188,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 					{
 						if (State == State.Realtime)
 							Log(StringResources.aNV(), rj.Key.PositionId + StringResources.Bs() + (rj.Key.Direction > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.a() + rj.Value);
-						AutoWrite(StringResources.abu(), StringResources.aqh(), AutoTrader.A(rj.Key.Time, StringResources.UN(), StringResources.aoQ(), rj.Key.Direction, 0,
+						AutoWrite(StringResources.abu(), StringResources.aqh(), AutoTrader.BuildExecutionRow(rj.Key.Time, StringResources.UN(), StringResources.aoQ(), rj.Key.Direction, 0,
 							StringResources.aVQ(), StringResources.B(), StringResources.B(), rj.Key.gtk, rj.Key.gtl, rj.Key.gtn, double.NaN, double.NaN, double.NaN, 0, StringResources.B(), true, false, rj.Value, false, StringResources.B(), StringResources.B(), StringResources.B(), double.NaN, double.NaN, double.NaN, StringResources.B(), double.NaN, double.NaN));
 					}
 				}

@@ -593,11 +593,11 @@ namespace NinjaTrader.NinjaScript.Strategies
 				// them.
 				global::Licensing.LicenseManager.ProductVersion = @"PRODUCT_HASH_PLACEHOLDER";
 				SuiteRoot();
-				global::Licensing.LicenseManager.css = SuiteStorage.SuiteDir;
+				global::Licensing.LicenseManager.CacheDirectory = SuiteStorage.SuiteDir;
 				ResolveLicense();
 				LicenseInfo		= global::Licensing2.LicenseManager.GetStatusWithKey(out licId);
 				FetchCalendar(true);
-				Print(@"VelneFen Auto 3.0.0.35 - " + LicenseInfo.cry
+				Print(@"VelneFen Auto 3.0.0.35 - " + LicenseInfo.Licensee
 						+ (licSrc != StringResources.Bm() && licSrc != StringResources.Bn() ? @" - licencia " + SuiteStorage.DescribeSessionSource(licSrc, licId) + @" " : @"")
 						+ (vaultMsg.Length > 0 ? @" - " + vaultMsg : @"")
 						+ @" - cuenta " + (Account != null ? Account.Name : @"<sin cuenta aun>")

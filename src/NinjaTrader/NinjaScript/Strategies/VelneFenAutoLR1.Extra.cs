@@ -323,7 +323,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 				if (ev.Source == null || ev.Title == StringResources.Lr1SilentTitleA() || ev.Title == StringResources.Lr1SilentTitleB()) continue;
 				App.Guard.TradeSetup s = ev.Source;
 				AutoWrite(StringResources.AutoCsvKind(), StringResources.AutoCsvEvent(),
-					AutoTrader.BuildCsvRow(ev.Time, StringResources.Lr1RowSource(), StringResources.Lr1ModelName(), s.Direction, 0, ev.Title, s.ExecutionNote,
+					AutoTrader.BuildExecutionRow(ev.Time, StringResources.Lr1RowSource(), StringResources.Lr1ModelName(), s.Direction, 0, ev.Title, s.ExecutionNote,
 						s.OrderKey.Length > 0 ? s.OrderKey : s.Title, s.SignalClose, s.StopPrice, s.ExternalForecast, s.RiskRatio, double.NaN, s.ExpectedRatio,
 						s.RiskCode, s.RiskTier, s.Order != null || s.InRiskBand, s.WasExecuted,
 						ev.Symbol.Length > 0 ? ev.Symbol + StringResources.Separator() + ev.Message : ev.Message,

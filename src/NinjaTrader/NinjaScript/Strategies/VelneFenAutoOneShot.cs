@@ -45,7 +45,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			if (LicenseReporter.GetLicenseKind(LicenseInfo) == ScLicenseKind.Expired) add(StringResources.XO(), LicenseReporter.DescribeLicenseNow(LicenseInfo) + StringResources.aSD(), 3);
 			// Takes the version for the update check from the licence only while it is valid, and
 			// prints it a single time per run through the updPrinted latch.
-			if (LicenseManager.IsLicenseValid(LicenseInfo)) { updVersion = LicenseInfo.B; string ntfTxt = LicenseManager.GetRegisteredOwner(LicenseInfo.B); add(StringResources.aSd(), StringResources.aSE() + LicenseInfo.B + StringResources.aSe() + (ntfTxt.Length > 0 ? StringResources.a() + ntfTxt : StringResources.B()), 4); if (!updPrinted) { updPrinted = true; Print(StringResources.aSF() + LicenseInfo.B + StringResources.aSf()); } }
+			if (LicenseManager.IsLicenseValid(LicenseInfo)) { updVersion = LicenseInfo.LatestVersion; string ntfTxt = LicenseManager.GetRegisteredOwner(LicenseInfo.LatestVersion); add(StringResources.aSd(), StringResources.aSE() + LicenseInfo.LatestVersion + StringResources.aSe() + (ntfTxt.Length > 0 ? StringResources.a() + ntfTxt : StringResources.B()), 4); if (!updPrinted) { updPrinted = true; Print(StringResources.aSF() + LicenseInfo.LatestVersion + StringResources.aSf()); } }
 			else { updVersion = StringResources.B(); if (licensed) add(StringResources.aSd(), StringResources.xM(), 1); }
 			if (updMsg.Length > 0) add(StringResources.aSG(), updMsg, 2);
 			// The colour follows AutoShown rather than the text, so the text and the colour can
@@ -228,7 +228,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			// The recovery override applies only when there is no recovery trade and no live
 			// orders and the state is not OK or a critical note exists; it replaces the headline
 			// and result but keeps the motive.
-			if (rb != null && recT == null && live.Count == 0 && (recState != VelneFenLib.Auto.ScRecState.OK || recCritical != null)) { panelHead = recState == VelneFenLib.Auto.ScRecState.EXTERNAL_OR_UNKNOWN ? StringResources.aTy() : StringResources.aTY(); panelColor = -8; panelResult = rb; }
+			if (rb != null && recT == null && live.Count == 0 && (recState != VelneFenLib.Auto.ScRecState.NONE || recCritical != null)) { panelHead = recState == VelneFenLib.Auto.ScRecState.EXTERNAL_OR_UNKNOWN ? StringResources.aTy() : StringResources.aTY(); panelColor = -8; panelResult = rb; }
 			// Runs last, so a foreign position with no trades and no live orders beats the
 			// recovery headline.
 			if (foreignText != null && auto.hfr.Count == 0 && live.Count == 0) { panelHead = StringResources.aTy(); panelColor = -8; panelResult = StringResources.aTZ();
