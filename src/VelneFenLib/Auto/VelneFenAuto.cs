@@ -17,6 +17,7 @@ using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.DrawingTools;
 using Resources;
 using Runtime;
+using LevelInfo = Runtime.LevelInfo;
 
 #region Instrumentos
 namespace VelneFenLib.Auto

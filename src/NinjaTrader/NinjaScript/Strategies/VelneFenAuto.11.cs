@@ -20,6 +20,7 @@ using Licensing2;
 using Analysis;
 using Resources;
 using ValidationResult = App.Protection.ValidationResult;
+using LicenseManager = Licensing2.LicenseManager;
 
 namespace NinjaTrader.NinjaScript.Strategies
 {

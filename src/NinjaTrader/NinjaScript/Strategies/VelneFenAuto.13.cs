@@ -14,6 +14,7 @@ using ScRecState = VelneFenLib.Auto.ScRecState;
 using ScRecStrings = VelneFenLib.Auto.ScRecStrings;
 using MpTradePhase = VelneFenLib.MpTradePhase;
 using MpCmdKind = VelneFenLib.MpCmdKind;
+using LevelInfo = Runtime.LevelInfo;
 namespace NinjaTrader.NinjaScript.Strategies
 {
  public partial class VelneFenAuto : Strategy

@@ -19,20 +19,15 @@ using VelneFenLib;
 using VelneFenLib.Auto;
 using Trading2;
 using Trading3;
+using TradeRecord = Indicators.TradeRecord;
+using TradeSetup = Trading3.TradeSetup;
+using TradeTracker = Indicators.TradeTracker;
 
 namespace NinjaTrader.NinjaScript.Strategies
 {
     public partial class VelneFenAuto : Strategy
     {
         // ---------------- parámetros ----------------
-
-        /// <summary>Horario de operativa.</summary>
-        public MpHorario Horario { get; set; }
-
-        /// <summary>Capa estratégica del contexto de mercado escrito para las estrategias.</summary>
-        public ScCtxCapa CtxGenerica { get; set; }
-
-        public bool UsrSetups { get; set; }
 
         // ---------- setups del catálogo ----------
         private const int UsBufMax = 84000;
@@ -44,14 +39,6 @@ namespace NinjaTrader.NinjaScript.Strategies
         private SessionAnalyzer skinSes;
         private SignalOverlayRenderer skinPainter;
         private NinjaTrader.Gui.Chart.Chart skinWin;
-        private readonly List<Bar> usBuf = new List<Bar>();
-        private long usSeq = -1;
-        private string usErr = "";
-        private readonly Dictionary<string, string> usKeyOf = new Dictionary<string, string>();
-        private readonly Dictionary<string, string> usPending = new Dictionary<string, string>(); // titular -> id
-        private readonly Dictionary<string, string> usLastDec = new Dictionary<string, string>();
-        private DateTime usWriteUtc = DateTime.MinValue;
-        private string usFolderNote = "";
 
         private void UsrSetup(double tick)
         {

@@ -20,6 +20,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using SD = global::SharpDX.Direct2D1;
 using DW = global::SharpDX.DirectWrite;
+using Bar = Indicators.Bar;
+using SignalRecord = Trading2.SignalRecord;
+using TradeSetup = Trading3.TradeSetup;
 
 namespace NinjaTrader.NinjaScript.Strategies
 {
@@ -442,11 +445,6 @@ namespace NinjaTrader.NinjaScript.Strategies
                     Points = double.Parse(p[15], IC)
                 };
             }
-        }
-
-        public sealed partial class RadView
-        {
-            public DateTime Time;
         }
     }
 }

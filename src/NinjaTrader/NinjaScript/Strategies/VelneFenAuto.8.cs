@@ -19,6 +19,9 @@ using Trading2;
 using Trading3;
 using App.Protection;
 using App.Trading.Zones;
+using LicenseManager = Licensing2.LicenseManager;
+using TradeSetup = Trading3.TradeSetup;
+using ZoneRecord = App.Trading.Zones.ZoneRecord;
 
 namespace NinjaTrader.NinjaScript.Strategies
 {

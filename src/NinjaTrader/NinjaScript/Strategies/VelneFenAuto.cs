@@ -17,6 +17,7 @@ using Trading3;
 using App.Protection;
 using App.Trading.Zones;
 using Resources;
+using StrategySettings = Licensing.StrategySettings;
 #endregion
 
 namespace NinjaTrader.NinjaScript.Strategies

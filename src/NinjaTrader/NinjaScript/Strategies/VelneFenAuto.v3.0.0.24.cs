@@ -1,4 +1,5 @@
 namespace NinjaTrader.NinjaScript.Strategies {
+    using TradeSetup = Trading3.TradeSetup;
     using System;
     using System.IO;
     using System.Globalization;

@@ -15,6 +15,7 @@ using App.Protection;
 using App.Trading.Zones;
 using Trading3;
 using Resources;
+using DetectorSettings = App.Guard.DetectorSettings;
 #endregion
 
 // Codigo de NinjaTrader 8 (C#)

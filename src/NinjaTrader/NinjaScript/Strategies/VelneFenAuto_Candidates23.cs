@@ -11,6 +11,8 @@ using Licensing;
 using Trading2;
 using Trading3;
 using Auto = VelneFenLib.Auto;
+using SignalEngine = Trading2.SignalEngine;
+using SignalRecord = Trading2.SignalRecord;
 
 namespace NinjaTrader.NinjaScript.Strategies
 {
