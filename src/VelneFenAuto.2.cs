@@ -67,7 +67,7 @@ log.Alerts.Add(new SetupRecord{Code=Res.BaY(),Category=Res.Bay()+(cx==null?(ctxN
 // bar. A signal time later than the bar gives a negative span and also passes.
 if(cx!=null&&(barTime-cx.SignalTime).TotalMinutes<=30){
 // RowCount is set from the decision direction, not from how many details are added below.
-var bob=new DetailBag{Header=Res.BaY(),Footer=Res.amX(),RowCount=cx.Direction,ColumnCount=2};
+var bob=new DetailBag{Caption=Res.BaY(),Footer=Res.amX(),RowCount=cx.Direction,ColumnCount=2};
 Action<string,string>add=(k,v)=>{bob.AddDetail(k,v);};
 add(Res.BBC(),cx.Setup+Res.a()+(cx.Direction>0?Res.bD():Res.bc())+Res.a()+cx.SignalTime.ToString(Res.IF(),System.Globalization.CultureInfo.InvariantCulture)+Res.aqk()+cx.CvdSource);
 // An empty StateFlag switches to a fixed label, and the CVD anchor is always appended.

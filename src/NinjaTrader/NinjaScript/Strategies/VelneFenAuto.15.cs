@@ -175,23 +175,23 @@ namespace NinjaTrader.NinjaScript.Strategies
 
         private void UsrBar(SessionContext o)
         {
-            if (UsSessionEngine == null || o == null || o.CurrentBar.Close <= 0)
+            if (UsSessionEngine == null || o == null || o.CurrentBar.Quaternary <= 0)
                 return;
             try
             {
                 UsSync(false);
                 DateTime te = o.CurrentTime;
-                usBuf.Add(new Bar { Time = te, Open = o.CurrentBar.Open, High = o.CurrentBar.High, Low = o.CurrentBar.Low, Close = o.CurrentBar.Close, Volume = o.CurrentBar.Volume });
+                usBuf.Add(new Bar { Time = te, Open = o.CurrentBar.Primary, High = o.CurrentBar.Secondary, Low = o.CurrentBar.Tertiary, Close = o.CurrentBar.Quaternary, Volume = o.CurrentBar.Quinary });
                 // When the buffer passes 84000 bars the oldest 1400 are dropped in one block, so
                 // trimming happens once every 1400 bars rather than on every bar.
                 if (usBuf.Count > UsBufMax)
                     usBuf.RemoveRange(0, 1400);
                 // Open trades are advanced with the new bar before this bar's signals are added,
                 // as in replay.
-                if (usTheo.ProcessTrades(te, o.CurrentBar.Open, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close).Count > 0)
+                if (usTheo.ProcessTrades(te, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary).Count > 0)
                     usDirty = true;
                 bool sim = IsSimAccount();
-                foreach (TradeRecord s in UsSessionEngine.GetMatchingSignals(te, o.CurrentBar.Open, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close, o.CurrentBar.Volume))
+                foreach (TradeRecord s in UsSessionEngine.GetMatchingSignals(te, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary, o.CurrentBar.Quinary))
                 {
                     usTheo.AddSignal(s);
                     usDirty = true;
@@ -245,7 +245,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     var eval = auto.CandidateBuffer.Find(delegate (AutoTrader.SetupCandidate x) { return x.Setup != null && x.Setup.Headline == kv.Key; });
                     string ln = c != null
                         ? "VelneFenAuto · " + c.Lots + " " + (c.IsCancel ? auto.LongLabel : auto.ShortLabel) + " " + FormatPrice(c.MovedStop) + (double.IsNaN(c.LimitPrice) ? "" : " / stop " + FormatPrice(c.LimitPrice)) + (virt ? " · en simulación" : "")
-                        : "VelneFenAuto · rechazada " + (eval != null ? eval.Verdict + (eval.Detail.Length > 0 ? " · " + eval.Detail : "") : (auto.LastBlockReason.Length > 0 ? auto.LastBlockReason : auto.StatusText));
+                        : "VelneFenAuto · rechazada " + (eval != null ? eval.State + (eval.Detail.Length > 0 ? " · " + eval.Detail : "") : (auto.LastBlockReason.Length > 0 ? auto.LastBlockReason : auto.StatusText));
                     string lastd;
                     usLastDec.TryGetValue(kv.Value, out lastd);
                     // The translation result is appended to the setup's last decision text,

@@ -117,8 +117,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                     {
                         // Candidates without a gate result are skipped, but they still count
                         // toward the 6 or 2 taken.
-                        if (t.Gate != null)
-                            o.Block.Add(StringResources.CandidateLabel() + t.Label + StringResources.Delimiter() + (t.Setup.Rank > 0 ? StringResources.LongText() : StringResources.ShortText()) + StringResources.ScoreLabel() + t.Gate.Score.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.Delimiter() + t.Gate.Summary + StringResources.Separator() + (t.Gate.PassesAll ? StringResources.PassText() : StringResources.FailLabel() + t.Gate.Reason) + (dbg ? StringResources.Separator() + t.Note : StringResources.DefaultText()));
+                        if (t.Score != null)
+                            o.Block.Add(StringResources.CandidateLabel() + t.DisplayName + StringResources.Delimiter() + (t.Setup.Rank > 0 ? StringResources.LongText() : StringResources.ShortText()) + StringResources.ScoreLabel() + t.Score.Score.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.Delimiter() + t.Score.Grade + StringResources.Separator() + (t.Score.PassesAll ? StringResources.PassText() : StringResources.FailLabel() + t.Score.Reasons) + (dbg ? StringResources.Separator() + t.Reason : StringResources.DefaultText()));
                     }
                 }
                 if (s7 != null)

@@ -158,7 +158,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 bool onA = auto != null && AutoShown();
                 Button(btnAuto, onA ? StringResources.Tl() : StringResources.TM(), onA ? B(0.13f, 0.5f, 0.3f, 1f) : B(0.55f, 0.18f, 0.18f, 1f), tagF, B, sc);
                 Button(btnClose, StringResources.atc(), B(0.3f, 0.2f, 0.2f, 1f), tagF, B, sc);
-                bool onSetup = auto != null && auto.hgg != null;
+                bool onSetup = auto != null && auto.ConfirmationOrder != null;
                 if (Modo == MpAutoModo.ConConfirmacion)
                     Button(btnConfirm, StringResources.atD(), onSetup ? B(0.15f, 0.45f, 0.75f, 1f) : B(0.18f, 0.19f, 0.22f, 1f), tagF, B, sc);
                 else
@@ -328,7 +328,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             float xl = ChartPanel.X, xr = ChartPanel.X + ChartPanel.W;
             float yt = ChartPanel.Y, yb = ChartPanel.Y + ChartPanel.H;
             DateTime t0 = ChartBars.GetTimeByBarIdx(cc, ChartBars.FromIndex), t1 = ChartBars.GetTimeByBarIdx(cc, ChartBars.ToIndex);
-            var lf = DxFont(9f * tp, false), bf = DxFont(9.5f * tp, true);
+            SharpDX.DirectWrite.TextFormat lf = DxFont(9f * tp, false), bf = DxFont(9.5f * tp, true);
             var tagBg = DxBrush(Brushes.Black, 0.62f);
             // Three passes draw Weight 0, then 1, then 2, so heavier items paint over lighter
             // ones.

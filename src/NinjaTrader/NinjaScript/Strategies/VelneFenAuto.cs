@@ -418,15 +418,15 @@ namespace NinjaTrader.NinjaScript.Strategies
 					AutoMode = Modo, AllowReentry = NuevaEstructuraTrasNoticia,
 					TimeZone		= etTimeZone
 				};
-			auto.SetupCooldown.ehz = PerdidaMaxDia;
-			auto.SetupCooldown.ehu = MaxOperacionesDia;
-			auto.SetupCooldown.ehv = MaxPerdidasSeguidas;
-			auto.SetupCooldown.eia = BloqueoReaperturaMin;
-			auto.SetupCooldown.eic = LimitesPorSesion;
-			auto.SetupCooldown.ehw = MaxOperacionesSesion;
-			auto.SetupCooldown.ehx = MaxLargosDia;
-			auto.SetupCooldown.ehy = MaxCortosDia;
-			auto.SetupCooldown.eib = NuevaEntradaTrasCerrar;
+			auto.SetupCooldown.MaxDailyLoss = PerdidaMaxDia;
+			auto.SetupCooldown.MaxTrades = MaxOperacionesDia;
+			auto.SetupCooldown.MaxConsecutiveLosses = MaxPerdidasSeguidas;
+			auto.SetupCooldown.LockoutMinutes = BloqueoReaperturaMin;
+			auto.SetupCooldown.TrackPerSession = LimitesPorSesion;
+			auto.SetupCooldown.MaxTradesPerKey = MaxOperacionesSesion;
+			auto.SetupCooldown.MaxWins = MaxLargosDia;
+			auto.SetupCooldown.MaxLosses = MaxCortosDia;
+			auto.SetupCooldown.AllowRepeatSymbol = NuevaEntradaTrasCerrar;
 			auto.TradePrototype.ProtectFixedR = BeR;
 			auto.TradePrototype.MaxLossR = TrailInicioR;
 			auto.TradePrototype.UsePartialExit = Parcial;
@@ -470,12 +470,12 @@ namespace NinjaTrader.NinjaScript.Strategies
 				auto.Direction = Direccion;
 				// The minimum score is clamped to 0..100, so inputs outside that range still yield
 				// a usable threshold.
-				auto.heq 				= Math.Max(0, Math.Min(100, ScoreMinimo));
+				auto.MinimumScore 				= Math.Max(0, Math.Min(100, ScoreMinimo));
 				auto.AutoOn					= AutoOnAlCargar();
 				// In forward test with sim orders, arming follows the startup automation state.
 				if (ForwardTest2 != null && ForwardOrdenesSim) ftArmed = auto.AutoOn;
 				auto.VolatilityMode = ModoVolatilidad;
-				auto.VolatilityFilter.egy = ModoVolatilidad == MpVolMode.StrategyFilter;
+				auto.VolatilityFilter.Enabled = ModoVolatilidad == MpVolMode.StrategyFilter;
 				auto.StrategyFilterSetups.Clear();
 				// Tokens may be split by comma, semicolon or space and are matched
 				// case-insensitively against the fourth '-' field of each setup's stamp. Unknown
@@ -485,7 +485,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 						if (TradeEngine.FormatSetupStamp(DateTime.MinValue, k, 1).Split('-')[3].Equals(t.Trim(), StringComparison.OrdinalIgnoreCase))
 							auto.StrategyFilterSetups.Add(k);
 				auto.VolatilityFilter.Mult = MultiplicadorVolatilidad;
-				auto.VolatilityFilter.egx = BloqueoVolatilidadMin;
+				auto.VolatilityFilter.BlockMinutes = BloqueoVolatilidadMin;
 				SetupEvaluator map = auto.SetupBook;
 				map.useAperturaSignal		= SetupApertura; map.useApertura5 = SetupApertura5;
 				for (int pi = 1; pi <= 15; pi++) map.slotEnabled[pi] = p[pi];
@@ -511,7 +511,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 				auto.AllowAveraging = Escalado;
 				auto.MaxSameSideOrders = MaxTramos;
 				map.IncludeDetails		 = MotorExigirCasillas;
-				auto.hex	= ConfluenciaAperturaBloquea;
+				auto.UseOpeningFilter	= ConfluenciaAperturaBloquea;
 				auto.UseBracketOrders			= EntradaMercado;
 				// Minimum-size and open-count relaxations apply only on a sim account, even when
 				// the inputs are on.

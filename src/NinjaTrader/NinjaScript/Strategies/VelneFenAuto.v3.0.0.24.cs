@@ -105,7 +105,7 @@ namespace NinjaTrader.NinjaScript.Strategies {
                             gate.CurrentTime = lastCtx2Te;
                             return gate.EvaluateSignal(sg);
                         } catch (Exception ex) {
-                            Ctx2Fail(StringResources.Cbj(), ex);
+                            Ctx2Fail(StringResources.azN(), ex);
                             return true;
                         }
                     };
@@ -342,7 +342,7 @@ namespace NinjaTrader.NinjaScript.Strategies {
         private void Ctx2OnNq(SessionContext o, DateTime tl) {
             // A zero or negative close means the bar carries no usable price, so the cycle is
             // skipped.
-            if (ContextV2 == null || o == null || o.CurrentBar.Close <= 0d) {
+            if (ContextV2 == null || o == null || o.CurrentBar.Quaternary <= 0d) {
                 return;
             }
             try {
@@ -356,7 +356,7 @@ namespace NinjaTrader.NinjaScript.Strategies {
                 // The companion bar is looked up before the snapshot is processed; a missing bar
                 // is still passed on with its reason so the cycle records why it is incomplete.
                 ContextV2.StartCycle(o.CurrentTime, tl, found, open, high, low, close, volume, why);
-                ContextV2.ProcessSnapshot(o.CurrentTime, o.CurrentBar.Open, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close);
+                ContextV2.ProcessSnapshot(o.CurrentTime, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary);
                 SessionRow row = ContextV2.BuildReport(o.CurrentTime, DateTime.UtcNow);
                 if (State == State.Realtime) {
                     C23Write(StringResources.BBW(), StringResources.BBw(), row.ToRow() + StringResources.Bp() + Formatting.Sanitize(GetAccountName()) + StringResources.Bp() + Formatting.Sanitize(GetInstrumentName()));
@@ -403,7 +403,7 @@ namespace NinjaTrader.NinjaScript.Strategies {
                         status = string.Concat(new object[] { StringResources.BAB(), command.Lots, StringResources.Bs(), command.IsCancel ? auto.LongLabel : auto.ShortLabel, virt ? StringResources.BBY() : StringResources.B() });
                     } else {
                         string reason = candidate != null
-                            ? candidate.Label + (candidate.Detail.Length > 0 ? StringResources.Bs() + candidate.Detail : StringResources.B())
+                            ? candidate.DisplayName + (candidate.Detail.Length > 0 ? StringResources.Bs() + candidate.Detail : StringResources.B())
                             : auto.LastBlockReason.Length > 0 ? auto.LastBlockReason : auto.StatusText;
                         // A reason text containing either marker adds an extra reason code to the
                         // record before it is logged.

@@ -293,12 +293,12 @@ namespace NinjaTrader.NinjaScript.Strategies
 		/// </summary>
 		private void Lr1Bar(SessionContext o, DateTime tl)
 		{
-			if (Lr1Engine2 == null || o == null || o.CurrentBar.Close <= 0) return;
+			if (Lr1Engine2 == null || o == null || o.CurrentBar.Quaternary <= 0) return;
 			// AllowScaling is copied again on every bar because the auto trader can change it
 			// after setup. Without this copy the engine would keep the value it had at
 			// construction.
 			Lr1Engine2.AllowScaling = auto.AllowScaling;
-			Trading3.TradeSetup setup = Lr1Engine2.ProcessBar(o.CurrentTime, o.CurrentBar.Open, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close, o.CurrentBar.Volume, o, levels);
+			Trading3.TradeSetup setup = Lr1Engine2.ProcessBar(o.CurrentTime, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary, o.CurrentBar.Quinary, o, levels);
 			// solo en OPERA la señal entra al selector
 			if (setup != null && !Lr1Engine2.IsHalted) auto.PendingSignals.Add(setup);
 		}

@@ -28,7 +28,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 				// The foreign-position text is only computed in realtime and only when this
 				// strategy has no live orders, no open trades and recovery does not own the
 				// family; in any other case it is cleared so later overrides cannot fire.
-				foreignText = (live.Count == 0 && auto.hfr.Count == 0 && !RecOwnsFamily()) ? ForeignNqText() : null;
+				foreignText = (live.Count == 0 && auto.OpenTrades.Count == 0 && !RecOwnsFamily()) ? ForeignNqText() : null;
 				// Logs once per appearance: the flag latches on the first non-null text and resets
 				// only when the text goes back to null, so a persisting condition does not flood
 				// the log every refresh.
@@ -55,9 +55,9 @@ namespace NinjaTrader.NinjaScript.Strategies
 			add(StringResources.aSj(), o.CurrentTime.ToString(StringResources.IF(), System.Globalization.CultureInfo.InvariantCulture), 0);
 			// A non-empty hgc message takes precedence over the structure summary; the colour is 2
 			// for that message, 3 when only an owner summary exists and 1 when both are empty.
-			string owner=TradeEngine.SummarizeStructures(o); add(StringResources.tO(), auto.hgc.Length>0?auto.hgc:(owner.Length>0?StringResources.aSk()+owner:StringResources.aSK()), auto.hgc.Length>0?2:(owner.Length>0?3:1));
+			string owner=TradeEngine.SummarizeStructures(o); add(StringResources.tO(), auto.InfoNote.Length>0?auto.InfoNote:(owner.Length>0?StringResources.aSk()+owner:StringResources.aSK()), auto.InfoNote.Length>0?2:(owner.Length>0?3:1));
 			// Colour 1 when hfh returns nothing for the current time, otherwise 2.
-			add(StringResources.nt(), nq + StringResources.aSL() + auto.hfh.a(), auto.hfh.B(o.CurrentTime) == null ? 1 : 2);
+			add(StringResources.nt(), nq + StringResources.aSL() + auto.TimeWindow.DescribeSchedule(), auto.TimeWindow.GetNotTradingMessage(o.CurrentTime) == null ? 1 : 2);
 			add(StringResources.Iz(), Direccion == MpDireccion.Any ? StringResources.aSm() : (Direccion == MpDireccion.SoloLargos ? StringResources.aSM() : StringResources.aSl()), 0);
 			if (ForwardTest2 != null)
 			{
@@ -109,18 +109,18 @@ namespace NinjaTrader.NinjaScript.Strategies
 			add(StringResources.tX(), (o.Floor > 0.15 ? StringResources.ask() : o.Floor < -0.15 ? StringResources.asK() : StringResources.asj()), (o.Floor > 0.15 || o.Floor < -0.15) ? 1 : 0);
 			// The number format takes its culture from a resource-named culture rather than the
 			// invariant culture used by the other rows, so separators follow that culture.
-			add(StringResources.ns(), auto.hfp.B(o.CurrentTime) + StringResources.asL() + auto.hfp.egt.ToString(StringResources.BX(), System.Globalization.CultureInfo.GetCultureInfo(StringResources.Iy())) + StringResources.asl(), auto.hfp.a(o.CurrentTime) ? 3 : 0);
-			add(StringResources.asM(), auto.heb == MpVolMode.StrategyFilter ? StringResources.asn() + (auto.hec.Count > 0 ? StringResources.asO() + auto.hec.Count + StringResources.aso() : StringResources.B()) : (auto.heb == MpVolMode.External ? StringResources.asN() : StringResources.asm()), 0);
+			add(StringResources.ns(), auto.VolatilityFilter.GetStatus(o.CurrentTime) + StringResources.asL() + auto.VolatilityFilter.CurrentRatio.ToString(StringResources.BX(), System.Globalization.CultureInfo.GetCultureInfo(StringResources.Iy())) + StringResources.asl(), auto.VolatilityFilter.IsBlocked(o.CurrentTime) ? 3 : 0);
+			add(StringResources.asM(), auto.VolatilityMode == MpVolMode.StrategyFilter ? StringResources.asn() + (auto.StrategyFilterSetups.Count > 0 ? StringResources.asO() + auto.StrategyFilterSetups.Count + StringResources.aso() : StringResources.B()) : (auto.VolatilityMode == MpVolMode.External ? StringResources.asN() : StringResources.asm()), 0);
 			// The event lookup runs on UTC, converted from exchange time; the event time shown is
 			// converted back to exchange time.
-			EconomicEvent ev = auto.hfo != null ? auto.hfo.a(ToUtcFromEt(o.CurrentTime)) : null;
+			EconomicEvent ev = auto.NewsFilter != null ? auto.NewsFilter.NextEvent(ToUtcFromEt(o.CurrentTime)) : null;
 			string newsTxt;
 			if (FiltroNoticias != MpNewsModo.Desactivado) newsTxt = (ev == null ? StringResources.asP() : ev.Title + StringResources.Bs() + EtOf(ev.EventTime).ToString(StringResources.aQs(), System.Globalization.CultureInfo.InvariantCulture)) + (FiltroNoticias == MpNewsModo.SoloGrandes ? StringResources.asp() : StringResources.B());
 			else newsTxt = StringResources.asQ();
 			add(StringResources.tM(), newsTxt, FiltroNoticias == MpNewsModo.Desactivado ? 3 : 0);
 			foreach (MpSetupKind k in new MpSetupKind[] { MpSetupKind.ORMNew, MpSetupKind.Apertura5 })
 			{
-				SetupDescriptor sd = auto.hdc.eok[k];
+				SetupDescriptor sd = auto.SetupBook.setupsByKind[k];
 				// Setups whose description equals the sentinel string are skipped. Confirmed or
 				// executing gives colour 4, preparing 2, invalidated 3, anything else 0.
 				if (sd.Description != StringResources.MM()) add(k == MpSetupKind.ORMNew ? StringResources.asR() : StringResources.asq(), sd.Description + (sd.Caption.Length > 0 ? StringResources.MO() + sd.Caption : StringResources.B()), sd.Phase == MpSetupPhase.Confirmado || sd.Phase == MpSetupPhase.Ejecutando ? 4 : (sd.Phase == MpSetupPhase.Preparando ? 2 : (sd.Phase == MpSetupPhase.Invalidado ? 3 : 0)));
@@ -145,38 +145,38 @@ namespace NinjaTrader.NinjaScript.Strategies
 			if (c23.Length > 0) add(StringResources.asV(), c23, cCol);
 			if (ChartLevelState != null) add(StringResources.aNv(), (portfolio.E ? StringResources.B() : StringResources.asv()) + ChartLevelState.a() + (lastO5.Length > 0 ? StringResources.asA() + lastO5 : StringResources.B()), ChartLevelState.e >= 3 ? 4 : (ChartLevelState.e >= 1 ? 2 : 0));
 			if (lastSel.Length > 0) add(StringResources.nx(), lastSel, 0);
-			add(StringResources.asW(), auto.hes, auto.hes == StringResources.kp() ? 0 : 2);
-			add(StringResources.asw(), auto.het, auto.het == StringResources.kp() ? 0 : 2);
-			add(StringResources.asX(), auto.heu.Length > 0 ? auto.heu : StringResources.asx(), auto.heu.Length > 0 ? 4 : 0);
-			if (auto.hew.Count > 0) add(StringResources.asY(), string.Join(StringResources.a(), auto.hew.ToArray()), 0);
-			if (auto.hev.Length > 0) add(StringResources.aCG(), auto.hev, 0);
-			SetupDescriptor hd = auto.hdc.A();
-			add(StringResources.asy(), auto.hgq + (hd != null && hd.Rank != 0 ? (hd.Rank > 0 ? StringResources.pc() : StringResources.pC()) : StringResources.B()), 0);
+			add(StringResources.asW(), auto.SummaryText, auto.SummaryText == StringResources.kp() ? 0 : 2);
+			add(StringResources.asw(), auto.SummaryLongText, auto.SummaryLongText == StringResources.kp() ? 0 : 2);
+			add(StringResources.asX(), auto.LastSignalKey.Length > 0 ? auto.LastSignalKey : StringResources.asx(), auto.LastSignalKey.Length > 0 ? 4 : 0);
+			if (auto.TopReasons.Count > 0) add(StringResources.asY(), string.Join(StringResources.a(), auto.TopReasons.ToArray()), 0);
+			if (auto.OverlapText.Length > 0) add(StringResources.aCG(), auto.OverlapText, 0);
+			SetupDescriptor hd = auto.SetupBook.GetBestState();
+			add(StringResources.asy(), auto.ActiveSetupName + (hd != null && hd.Rank != 0 ? (hd.Rank > 0 ? StringResources.pc() : StringResources.pC()) : StringResources.B()), 0);
 			// Colour 4 or 2 is picked by exact comparison of hgr against resource strings, so any
 			// change to those strings changes the colour.
-			add(StringResources.aIW(), auto.hgr + (hd != null && hd.Description.Length > 0 && hd.Kind != MpSetupKind.ORMNew && hd.Kind != MpSetupKind.Apertura5 ? StringResources.a() + hd.Description : StringResources.B()), auto.hgr == StringResources.ls() || auto.hgr == StringResources.lT() ? 4 : (auto.hgr == StringResources.lS() ? 2 : 0));
+			add(StringResources.aIW(), auto.ActiveSetupPhase + (hd != null && hd.Description.Length > 0 && hd.Kind != MpSetupKind.ORMNew && hd.Kind != MpSetupKind.Apertura5 ? StringResources.a() + hd.Description : StringResources.B()), auto.ActiveSetupPhase == StringResources.ls() || auto.ActiveSetupPhase == StringResources.lT() ? 4 : (auto.ActiveSetupPhase == StringResources.lS() ? 2 : 0));
 			// A prefix match on hgo takes priority and gives colour 3 before the exact-match cases
 			// are checked.
-			add(StringResources.asZ(), auto.hgo, auto.hgo.StartsWith(StringResources.Oe()) ? 3 : (auto.hgo == StringResources.oe() || auto.hgo == StringResources.Oj() ? 2 : (auto.hgo == StringResources.oc() ? 4 : 0)));
+			add(StringResources.asZ(), auto.ReasonText, auto.ReasonText.StartsWith(StringResources.Oe()) ? 3 : (auto.ReasonText == StringResources.oe() || auto.ReasonText == StringResources.Oj() ? 2 : (auto.ReasonText == StringResources.oc() ? 4 : 0)));
 			// The first block is included only when hfq.eic is set; a zero or negative ehu shows
 			// the asz text instead of a number in both places.
-			add(StringResources.tI(), string.Concat(new object[] { auto.hfq.eic ? string.Concat(new object[] { auto.hfq.C(o.CurrentTime), StringResources.dL(), auto.hfq.ehu > 0 ? auto.hfq.ehu.ToString(System.Globalization.CultureInfo.InvariantCulture) : StringResources.asz(), StringResources.aDC(), nq.ToLowerInvariant(), StringResources.aTA(), auto.hfq.A(o.CurrentTime), StringResources.bi(), auto.hfq.ehv, StringResources.aTa() }) : StringResources.B(), auto.hfq.eif, StringResources.dL(), auto.hfq.ehu > 0 ? auto.hfq.ehu.ToString(System.Globalization.CultureInfo.InvariantCulture) : StringResources.asz(), StringResources.aTB(), auto.hfq.C(o.CurrentTime), StringResources.aDC(), nq.ToLowerInvariant() }), 0);
+			add(StringResources.tI(), string.Concat(new object[] { auto.SetupCooldown.TrackPerSession ? string.Concat(new object[] { auto.SetupCooldown.GetTradeCount(o.CurrentTime), StringResources.dL(), auto.SetupCooldown.MaxTrades > 0 ? auto.SetupCooldown.MaxTrades.ToString(System.Globalization.CultureInfo.InvariantCulture) : StringResources.asz(), StringResources.aDC(), nq.ToLowerInvariant(), StringResources.aTA(), auto.SetupCooldown.GetLossCount(o.CurrentTime), StringResources.bi(), auto.SetupCooldown.MaxConsecutiveLosses, StringResources.aTa() }) : StringResources.B(), auto.SetupCooldown.TradeCount, StringResources.dL(), auto.SetupCooldown.MaxTrades > 0 ? auto.SetupCooldown.MaxTrades.ToString(System.Globalization.CultureInfo.InvariantCulture) : StringResources.asz(), StringResources.aTB(), auto.SetupCooldown.GetTradeCount(o.CurrentTime), StringResources.aDC(), nq.ToLowerInvariant() }), 0);
 			string diaTxt=SuiteDayText(o.CurrentTime); if(diaTxt.Length>0) add(StringResources.aTb(), diaTxt, SuiteDayColor(o.CurrentTime));
 			// The maximum concurrent positions is clamped to at least 1 for display, so a setting
 			// of 0 or less shows as 1.
-			add(StringResources.aTC(), auto.hfr.Count + StringResources.dL() + Math.Max(1, MaxSimultaneas), 0);
-			if (OneShotE3A) add(StringResources.aTc(), auto.hdc.eno.fde.Length > 0 ? auto.hdc.eno.fde : StringResources.aTD(), 0);
+			add(StringResources.aTC(), auto.OpenTrades.Count + StringResources.dL() + Math.Max(1, MaxSimultaneas), 0);
+			if (OneShotE3A) add(StringResources.aTc(), auto.SetupBook.OsScanner.LegThreeStatus.Length > 0 ? auto.SetupBook.OsScanner.LegThreeStatus : StringResources.aTD(), 0);
 			// The counter given by the divisor is capped at 3 and defaults to 3 when it is 0 or
 			// below; both divisors are floored at 1e-9 so a zero point value cannot divide by
 			// zero. For example, RiesgoUsd = 600 with a point value of 20 gives 30.
-			if (auto.hdj == MpContratosModo.NqOMnq)
-				add(StringResources.aTd(), StringResources.aTE() + (RiesgoUsd / Math.Max(1e-9, PointValue())).ToString(StringResources.LL(), System.Globalization.CultureInfo.InvariantCulture) + StringResources.aTe() + (auto.hhg>0?Math.Min(3,auto.hhg):3) + StringResources.aTF() + (RiesgoUsd / Math.Max(1e-9, auto.hdm * (auto.hhg>0?Math.Min(3,auto.hhg):3))).ToString(StringResources.LL(), System.Globalization.CultureInfo.InvariantCulture) + StringResources.Hf() + (auto.hhg>0 ? StringResources.aTG() : StringResources.aTf()) + (auto.hdl ? StringResources.B() : StringResources.aTg()) + (auto.heg.Length > 0 ? StringResources.aOX() + auto.heg : StringResources.B()), auto.hdl ? 0 : 3);
-			if (auto.hfr.Count > 0)
+			if (auto.ContractsMode == MpContratosModo.NqOMnq)
+				add(StringResources.aTd(), StringResources.aTE() + (RiesgoUsd / Math.Max(1e-9, PointValue())).ToString(StringResources.LL(), System.Globalization.CultureInfo.InvariantCulture) + StringResources.aTe() + (auto.MaxContractsNq>0?Math.Min(3,auto.MaxContractsNq):3) + StringResources.aTF() + (RiesgoUsd / Math.Max(1e-9, auto.AlternatePointValue * (auto.MaxContractsNq>0?Math.Min(3,auto.MaxContractsNq):3))).ToString(StringResources.LL(), System.Globalization.CultureInfo.InvariantCulture) + StringResources.Hf() + (auto.MaxContractsNq>0 ? StringResources.aTG() : StringResources.aTf()) + (auto.AllowScaling ? StringResources.B() : StringResources.aTg()) + (auto.SizingDetail.Length > 0 ? StringResources.aOX() + auto.SizingDetail : StringResources.B()), auto.AllowScaling ? 0 : 3);
+			if (auto.OpenTrades.Count > 0)
 			{
-				TradePosition t = auto.hfr[0];
+				TradePosition t = auto.OpenTrades[0];
 				// When several setups match the entry tag, the last one enumerated wins; td stays
 				// null when none match, and the tag itself is shown instead.
-				SetupDescriptor td = null; foreach (SetupDescriptor e in auto.hdc.eok.Values) if (SetupDescriptor.KindToText(e.Kind)==t.EntryTag) td=e;
+				SetupDescriptor td = null; foreach (SetupDescriptor e in auto.SetupBook.setupsByKind.Values) if (SetupDescriptor.KindToText(e.Kind)==t.EntryTag) td=e;
 				add(StringResources.tF(), string.Concat(new object[] { t.Side>0 ? StringResources.bD() : StringResources.bc(), StringResources.ara(), t.Quantity, t.IsAutoManaged ? StringResources.aTH() : StringResources.Bs() + ChartRoot(), t.OpeningTag.Length > 0 ? StringResources.a() + t.OpeningTag : StringResources.B(), StringResources.dF(), FormatPrice(t.EntryPrice), StringResources.a(), t.EntryTag }), 4);
 				add(StringResources.aTh(), FormatPrice(t.StopPrice) + StringResources.aTI() + TradePosition.PhaseLabel(t.Phase) + (t.Journal.Count > 0 ? StringResources.asA() + t.Journal[t.Journal.Count-1] : StringResources.B()), t.Phase==MpTradePhase.Inicial?2:1);
 				// Keeps the row and the trade so the profit text can be refreshed between full
@@ -191,11 +191,11 @@ namespace NinjaTrader.NinjaScript.Strategies
 			}
 			// Shown when scaling is on, or when the first trade already has more than one fill
 			// even with scaling off.
-			if (Escalado || (auto.hfr.Count > 0 && auto.hfr[0].Fills.Count > 1))
+			if (Escalado || (auto.OpenTrades.Count > 0 && auto.OpenTrades[0].Fills.Count > 1))
 			{
-				TradePosition t = auto.hfr.Count > 0 ? auto.hfr[0] : null;
+				TradePosition t = auto.OpenTrades.Count > 0 ? auto.OpenTrades[0] : null;
 				string esc = t==null ? StringResources.aTN() + MaxTramos + StringResources.aTn()
-					: string.Concat(new object[] { Math.Max(1,t.Fills.Count), StringResources.bi(), MaxTramos, StringResources.aTm(), t.Quantity, StringResources.PK(), FormatPrice(t.EntryPrice), StringResources.MQ(), FormatPrice(t.StopPrice), StringResources.aqg(), t.FloatingPnl(t.AverageRange>0?t.AverageRange:PointValue()).ToString(StringResources.BR(), System.Globalization.CultureInfo.InvariantCulture), StringResources.Ls(), auto.hfe.Length > 0 ? StringResources.a() + auto.hfe : StringResources.B() });
+					: string.Concat(new object[] { Math.Max(1,t.Fills.Count), StringResources.bi(), MaxTramos, StringResources.aTm(), t.Quantity, StringResources.PK(), FormatPrice(t.EntryPrice), StringResources.MQ(), FormatPrice(t.StopPrice), StringResources.aqg(), t.FloatingPnl(t.AverageRange>0?t.AverageRange:PointValue()).ToString(StringResources.BR(), System.Globalization.CultureInfo.InvariantCulture), StringResources.Ls(), auto.SizingNote.Length > 0 ? StringResources.a() + auto.SizingNote : StringResources.B() });
 				add(StringResources.aTO(), esc, t != null && t.Fills.Count > 1 ? 4 : 0);
 			}
 			if (foreignText != null) add(StringResources.aTo(), foreignText, 3);
@@ -204,23 +204,23 @@ namespace NinjaTrader.NinjaScript.Strategies
 			add(StringResources.aTR(), lastChain.Length > 0 ? lastChain : StringResources.aTr(), lastChain.Contains(StringResources.zD()) ? 4 : (lastChain.Contains(StringResources.aEp()) ? 3 : 0));
 			if (!collapsed && DetallesPanel)
 			{
-				add(StringResources.aTS(), auto.hgp.Length>0 ? auto.hgp : StringResources.aTs(), auto.hgp.Length>0?2:1);
-				add(StringResources.aTT(), auto.hgm, 0);
+				add(StringResources.aTS(), auto.LastBlockReason.Length>0 ? auto.LastBlockReason : StringResources.aTs(), auto.LastBlockReason.Length>0?2:1);
+				add(StringResources.aTT(), auto.LastBlockLine, 0);
 				foreach (MpSetupKind s in System.Enum.GetValues(typeof(MpSetupKind)))
 				{
-					if (s==MpSetupKind.ORMNew) continue; SetupDescriptor fg = auto.hdc.eok[s];
+					if (s==MpSetupKind.ORMNew) continue; SetupDescriptor fg = auto.SetupBook.setupsByKind[s];
 					if (fg.Description!=StringResources.MM()) add(StringResources.aTt()+ShortName(s), SetupDescriptor.PhaseToText(fg.Phase)+(fg.Description.Length>0?StringResources.a()+fg.Description:StringResources.B()), fg.Phase==MpSetupPhase.Preparando?2:(fg.Phase==MpSetupPhase.Confirmado?4:0));
 				}
 			}
 			rows = rs.ToArray();
-			panelHead = auto.hfu == MpAutoEstado.EnOperacion
+			panelHead = auto.AutoState == MpAutoEstado.EnOperacion
 				? (auto.Trade.Phase==MpTradePhase.Trailing ? StringResources.aTV() : (auto.Trade.Phase==MpTradePhase.ProfitLock ? StringResources.aTu() : (auto.Trade.Phase==MpTradePhase.Protegida ? StringResources.aTU() : (auto.Trade.Side>0 ? StringResources.Sl() : StringResources.SL()))))
-				: (auto.hfu == MpAutoEstado.PendienteEntrada ? StringResources.aTv()
-				: (auto.hfu == MpAutoEstado.PendienteConfirmacion ? StringResources.aTW() : ((auto.hfu == MpAutoEstado.Bloqueado)?StringResources.aTw():((auto.hfu == MpAutoEstado.Detenido)?StringResources.aTX():((auto.hfu == MpAutoEstado.SinLicencia)?StringResources.adF():StringResources.aTx())))));
+				: (auto.AutoState == MpAutoEstado.PendienteEntrada ? StringResources.aTv()
+				: (auto.AutoState == MpAutoEstado.PendienteConfirmacion ? StringResources.aTW() : ((auto.AutoState == MpAutoEstado.Bloqueado)?StringResources.aTw():((auto.AutoState == MpAutoEstado.Detenido)?StringResources.aTX():((auto.AutoState == MpAutoEstado.SinLicencia)?StringResources.adF():StringResources.aTx())))));
 			// The colour code is the trade side while in a trade, -8 when blocked, -9 when stopped
 			// or unlicensed, and 0 otherwise.
-			panelColor = auto.hfu == MpAutoEstado.EnOperacion ? auto.Trade.Side : (auto.hfu == MpAutoEstado.Bloqueado ? -8 : ((auto.hfu == MpAutoEstado.Detenido || auto.hfu == MpAutoEstado.SinLicencia)?-9:0));
-			panelResult = auto.hgn; panelMotive = auto.hfv;
+			panelColor = auto.AutoState == MpAutoEstado.EnOperacion ? auto.Trade.Side : (auto.AutoState == MpAutoEstado.Bloqueado ? -8 : ((auto.AutoState == MpAutoEstado.Detenido || auto.AutoState == MpAutoEstado.SinLicencia)?-9:0));
+			panelResult = auto.DecisionText; panelMotive = auto.StatusText;
 			// Skinning runs before the overrides below, so the recovery and foreign-position
 			// headlines set afterwards are not overwritten by it.
 			SkinAutoStatus();
@@ -231,7 +231,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			if (rb != null && recT == null && live.Count == 0 && (recState != VelneFenLib.Auto.ScRecState.NONE || recCritical != null)) { panelHead = recState == VelneFenLib.Auto.ScRecState.EXTERNAL_OR_UNKNOWN ? StringResources.aTy() : StringResources.aTY(); panelColor = -8; panelResult = rb; }
 			// Runs last, so a foreign position with no trades and no live orders beats the
 			// recovery headline.
-			if (foreignText != null && auto.hfr.Count == 0 && live.Count == 0) { panelHead = StringResources.aTy(); panelColor = -8; panelResult = StringResources.aTZ();
+			if (foreignText != null && auto.OpenTrades.Count == 0 && live.Count == 0) { panelHead = StringResources.aTy(); panelColor = -8; panelResult = StringResources.aTZ();
 				panelMotive = foreignText; }
 			// Status, risk persistence and chart refresh happen only in realtime; the refresh is
 			// wrapped in a try block so a failure there cannot abort publishing below.
@@ -247,7 +247,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 		/// </summary>
 		private void DrawLevels(SessionContext o)
 		{
-			TradePosition t = auto.hfr.Count > 0 ? auto.hfr[0] : null;
+			TradePosition t = auto.OpenTrades.Count > 0 ? auto.OpenTrades[0] : null;
 			if (t != null)
 			{
 				Draw.HorizontalLine(this, StringResources.uV(), t.StopPrice, System.Windows.Media.Brushes.OrangeRed);

@@ -191,7 +191,7 @@ namespace NinjaTrader.NinjaScript.Strategies
         private string CtxActivos()
         {
             var l = new List<string>();
-            foreach (var id in ContextCodes.ModuleIds)
+            foreach (var id in ContextCodes.KnownCodes)
             {
                 var c = CtxCapaOf(id);
                 if (c != Auto.ScCtxCapa.OFF) l.Add(id + "=" + c);
@@ -241,7 +241,7 @@ namespace NinjaTrader.NinjaScript.Strategies
         {
             // Bars with no context or a non-positive close are ignored entirely, so none of the
             // feeds below advance on them.
-            if (o == null || o.CurrentBar.Close <= 0) return;
+            if (o == null || o.CurrentBar.Quaternary <= 0) return;
             anaLast = o;
             IsSimAccount();
             var bt = DateTime.UtcNow;
@@ -253,7 +253,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     // The delta check runs only in realtime; during history the context is
                     // processed without it.
                     ctx.IsDeltaCheckEnabled = State == State.Realtime;
-                    ctx.Process(o.CurrentTime, tl, o.CurrentBar.Open, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close, o.CurrentBar.Volume);
+                    ctx.Process(o.CurrentTime, tl, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary, o.CurrentBar.Quinary);
                     SkinDelta(o.CurrentTime, ctx.Cvd.BarDelta, ctx.Cvd.BarVol, ctx.Cvd.CloseRef); // display-only candle skin
                     ctxNow = ctx.BuildRecord(o.CurrentTime, 1, "E1", "", GetInstrumentName(), CtxModo, bt);
                     // The bar record built here is marked final, not provisional.
@@ -263,7 +263,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             catch (Exception e) { C23Fail("ctx_decide", e); }
             Ctx2OnNq(o, tl);
             // RPC clock: close time + close price
-            try { rpcPx = o.CurrentBar.Close; Cand23RpcBlock(o.CurrentTime); }
+            try { rpcPx = o.CurrentBar.Quaternary; Cand23RpcBlock(o.CurrentTime); }
             catch (Exception e) { C23Fail("rpc_tick", e); }
             // gate config refresh + release of deferred setups
             try
@@ -277,11 +277,11 @@ namespace NinjaTrader.NinjaScript.Strategies
                     // Pending entries are resolved against this bar's high, low and close before
                     // the gate's reference time and range are moved to this bar, so the release is
                     // judged on the bar that just closed.
-                    foreach (var sg in ctxGate.ResolvePending(o.CurrentTime, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close))
+                    foreach (var sg in ctxGate.ResolvePending(o.CurrentTime, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary))
                         auto.PendingSignals.Add(sg);
                     ctxGate.CurrentTime = o.CurrentTime;
-                    ctxGate.InitialUpper = o.CurrentBar.High;
-                    ctxGate.InitialLower = o.CurrentBar.Low;
+                    ctxGate.InitialUpper = o.CurrentBar.Secondary;
+                    ctxGate.InitialLower = o.CurrentBar.Tertiary;
                 }
             }
             catch (Exception e) { C23Fail("ctx_gate", e); }
@@ -290,9 +290,9 @@ namespace NinjaTrader.NinjaScript.Strategies
             {
                 if (OsvFeed != null)
                 {
-                    foreach (var hy in osvTheo.Resolve(o.CurrentTime, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close))
+                    foreach (var hy in osvTheo.Resolve(o.CurrentTime, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary))
                         C23Write("Log", "OsvTeorica", OsvSession.FormatCsvRow(o.CurrentTime, hy.Position.Variant, "TEORICA", hy.Position.Direction, hy.Position, hy.ExitReason + (double.IsNaN(hy.RMultiple) ? "" : "@" + hy.RMultiple.ToString("0.0#", CultureInfo.InvariantCulture)), "THEO", "", GetAccountName(), GetInstrumentName()));
-                    var closed = OsvFeed.ProcessBar(o.CurrentTime, o.CurrentBar.Open, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close);
+                    var closed = OsvFeed.ProcessBar(o.CurrentTime, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary);
                     // OPERADO log lines that carry a trade are skipped because the closed-event
                     // loop below writes its own OPERADO row for each of them.
                     foreach (var q in OsvFeed.Logs)
@@ -314,7 +314,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                         string oman, otxt = "";
                         if (!onKind)
                             oman = ev.Kind == Auto.MpOsvKind.E3_BASE ? "E3 gate (never sent)" : "v" + ev.Variant + " " + (ev.Kind == Auto.MpOsvKind.E1 ? osvE1Setup : osvE2Setup) + " (pair bootstrap)";
-                        else if (C23Filtered(ev.Variant) && !SignalEngine.Filtered(octx))
+                        else if (C23Filtered(ev.Variant) && !SignalEngine.IsActionable(octx))
                         { oman = "ctx FILTRADA"; otxt = octx != null ? octx.IsRelativeSet() : ""; }
                         else { oman = C23Filtered(ev.Variant) ? "ctx DEFERIDA (warranty)" : "ENVIADA"; var sv = OsvSession.ToOrder(ev); auto.PendingSignals.Add(sv); c23Pending[sv.Headline] = ev.Variant; }
                         if (octx != null) octx.Decision = oman;
@@ -330,7 +330,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             {
                 if (P5VwapFeed != null)
                 {
-                    P5VwapFeed.Update(o.CurrentTime, o.CurrentBar.Open, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close, o.Ceiling, o.Poc, o.IsActive);
+                    P5VwapFeed.Update(o.CurrentTime, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary, o.Ceiling, o.Poc, o.IsActive);
                     // This per-level evaluation runs only outside ORIGINAL mode; in ORIGINAL mode
                     // P5 is handled by the setup book enabled during setup.
                     if (P5Modo != Auto.MpP5Modo.ORIGINAL && o.Levels != null)
@@ -352,7 +352,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                                     pman = "NEVER SENT [" + pj.Decision + "]";
                                 else if (!P5Opera)
                                     pman = "OBSERVE ONLY";
-                                else if (C23Filtered(pm) && !SignalEngine.Filtered(kctx))
+                                else if (C23Filtered(pm) && !SignalEngine.IsActionable(kctx))
                                 { pman = "ctx FILTRADA [" + pm + "]"; ptxt = kctx != null ? kctx.IsRelativeSet() : ""; }
                                 else
                                 {
