@@ -699,21 +699,21 @@ using System; using System.Collections.Generic; using System.ComponentModel; usi
 
             if (AnaIn(AnaEstEn, id))
             {
-                if (snap.Context == null || snap.Context.dyf == 0)
+                if (snap.Context == null || snap.Context.State == 0)
                     nd = true;
-                else if (snap.Context.dyg != d)
-                    fails.Add(snap.Context.dyg == 0 ? StringResources.aZg() : StringResources.aZG());
+                else if (snap.Context.Direction != d)
+                    fails.Add(snap.Context.Direction == 0 ? StringResources.aZg() : StringResources.aZG());
             }
 
             if (AnaIn(AnaTrenEn, id))
             {
-                if (snap.Sessions == null || snap.Sessions.duz == 0)
+                if (snap.Sessions == null || snap.Sessions.TrainState == 0)
                 {
                     nd = true;
                 }
                 else
                 {
-                    int trend = snap.Sessions.a != 0 ? snap.Sessions.a : snap.Sessions.dva;
+                    int trend = snap.Sessions.Level != 0 ? snap.Sessions.Level : snap.Sessions.Sequence;
                     if (trend != d)
                         fails.Add(trend == 0 ? StringResources.aZh() : StringResources.aZH());
                 }
@@ -739,7 +739,7 @@ using System; using System.Collections.Generic; using System.ComponentModel; usi
             {
                 if (snap.Structure == null)
                     nd = true;
-                else if (snap.Structure.dlk >= 2 && snap.Structure.dll == d)
+                else if (snap.Structure.DistanceBand >= 2 && snap.Structure.DistanceSign == d)
                     fails.Add(StringResources.aZi());
             }
 
@@ -747,7 +747,7 @@ using System; using System.Collections.Generic; using System.ComponentModel; usi
             {
                 if (snap.Journal == null)
                     nd = true;
-                else if (snap.Journal.dsj == -d)
+                else if (snap.Journal.TrendDirection == -d)
                     fails.Add(StringResources.aZJ());
             }
 

@@ -794,7 +794,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 catch { }
                 try
                 {
-                    auto.SetupCooldown.RecordResult(NowEt(), pnl, false, rec.SubmittedAt);
+                    auto.SetupCooldown.RecordTradeAt(NowEt(), pnl, false, rec.SubmittedAt);
                     SaveRisk();
                 }
                 catch { }

@@ -407,7 +407,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                             return;
                         ccBeatTraceUtc = now;
                         ScanSession snapshot = CommandTracker.GetSnapshot(info.Id);
-                        string reportText = snapshot != null && snapshot.Report != null && snapshot.Report.fjl == true
+                        string reportText = snapshot != null && snapshot.Report != null && snapshot.Report.IsApproved == true
                             ? StringResources.aDe()
                             : StringResources.acG();
                         // With no snapshot, a fixed text is used. A cancelled snapshot appends its

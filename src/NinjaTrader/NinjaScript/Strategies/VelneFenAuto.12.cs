@@ -30,8 +30,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                     new IndicatorSnapshot {
                         Minimum = o.IsActive ? o.Poc : double.NaN, Maximum = o.IsClosing ? o.Ask : double.NaN,
                         Average = o.Mid, Deviation = o.Last, Median = o.Spread,
-                        BarCount = o.Context != null ? o.Context.dyg : 0,
-                        Label = o.Context != null ? o.Context.dyf.ToString() : StringResources.B() });
+                        BarCount = o.Context != null ? o.Context.Direction : 0,
+                        Label = o.Context != null ? o.Context.State.ToString() : StringResources.B() });
             }
             catch (Exception ex) { MieFail(ex); }
         }
@@ -285,7 +285,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 bool newsGate = false; EconomicEvent zn; DateTime when;
                 // Only a nonzero result from the news filter counts as inside a news window.
                 // Without a filter the gate stays false.
-                if (auto.NewsFilter != null) newsGate = auto.NewsFilter.A(nowUtc, out zn, out when) != 0;
+                if (auto.NewsFilter != null) newsGate = auto.NewsFilter.FindActiveWindow(nowUtc, out zn, out when) != 0;
                 // Delta is passed only in realtime. On historical bars it is NaN, so order-flow
                 // logic sees "no real data" rather than a zero flow.
                 radio.Process(ev.EntryDate, ev.ExitPrice, ev.StopPrice, ev.TargetPrice, ev.EntryPrice, ev.PositionSize,

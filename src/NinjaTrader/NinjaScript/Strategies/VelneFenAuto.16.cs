@@ -210,7 +210,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                             // dropping the whole summary.
                             try
                             {
-                                SetupDescriptor desc = auto.SetupBook.Descriptors[kind];
+                                SetupDescriptor desc = auto.SetupBook.setupsByKind[kind];
                                 if (desc == null || desc.Description == StringResources.MM() || desc.Rank == 0) continue;
                                 if (desc.Phase != MpSetupPhase.Preparando && desc.Phase != MpSetupPhase.Confirmado) continue;
                                 if (desc.Rank > 0) buys++; else sells++;

@@ -53,7 +53,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             {
                 var o = new RadView();
                 var g = r.Finish();
-                o.Time = g.Time; o.Regime = g.Regime;
+                o.Time = g.Time; o.Regime = g.Label;
                 // ATR is NaN unless BidValue is positive, so every ATR distance below prints
                 // nothing instead of dividing by zero or a negative value.
                 double atr = g.BidValue > 0 ? g.BidValue : double.NaN, px = g.Mid;
@@ -95,15 +95,15 @@ namespace NinjaTrader.NinjaScript.Strategies
                     o.Lines.Add(new RadView.LevelLine
                     {
                         Tag = StringResources.ZoneTagPrefix() + dz.zoneRank + StringResources.ZoneTagSeparator() + dz.Zone.Id,
-                        Price = dz.Zone.Mid, Lo = dz.Zone.Low, Hi = dz.Zone.High, Side = 0, Zone = true,
+                        Price = dz.Zone.Mid, Lo = dz.Zone.Bottom, Hi = dz.Zone.Top, Side = 0, Zone = true,
                         Red = isB ? 0.20f : 0.90f, Green = isB ? 0.80f : 0.30f, Blue = isB ? 0.45f : 0.30f,
-                        LocalTime = toLocal(dz.Zone.Start),
+                        LocalTime = toLocal(dz.Zone.Time),
                         Dim = !dz.isFlagged,
                         Text = StringResources.ZoneTextPrefix() + dz.zoneRank + StringResources.ZoneTextSeparator() + dz.sideLabel + (dbg ? StringResources.ConfidenceLabel() + dz.confidence.ToString(StringResources.ScoreFormat(), Invariant) + (dz.isFlagged ? StringResources.DefaultText() : StringResources.Separator() + dz.stateLabel) : StringResources.DefaultText())
                     });
                 }
                 var cur = g.Config; var zu = g.Primary; var zd = g.Secondary;
-                o.Block.Add(StringResources.RegimeLabel() + g.Regime + StringResources.Delimiter() + g.Open.ToString(StringResources.ScoreFormat(), Invariant) + (dbg ? StringResources.DebugOpen() + g.Code + StringResources.OpenValueLabel() + g.OpenValue.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.HighLabel() + g.High.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.HighValueLabel() + g.HighValue.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.DebugClose() : StringResources.DefaultText()));
+                o.Block.Add(StringResources.RegimeLabel() + g.Label + StringResources.Delimiter() + g.Open.ToString(StringResources.ScoreFormat(), Invariant) + (dbg ? StringResources.DebugOpen() + g.Code + StringResources.OpenValueLabel() + g.OpenValue.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.HighLabel() + g.High.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.HighValueLabel() + g.HighValue.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.DebugClose() : StringResources.DefaultText()));
                 o.Block.Add(StringResources.SourceLabel() + g.Source + StringResources.TargetLabel() + g.Target + StringResources.StatusLabel() + g.Status + StringResources.OwnerLabel() + g.Owner + StringResources.GroupLabel() + g.Group);
                 // Distances are made positive on both sides: upper is level minus mid, lower is
                 // mid minus level, each divided by ATR.

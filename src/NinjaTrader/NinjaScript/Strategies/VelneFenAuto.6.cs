@@ -132,7 +132,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             // close one by one.
             if (!did)
             {
-                auto.SetupCooldown.CloseAllTrades(NowEt(), 0, true);
+                auto.SetupCooldown.RecordTrade(NowEt(), 0, true);
             }
             Log(StringResources.AutoTituloAuto(), StringResources.AutoLabPanelCerrado());
         }

@@ -319,7 +319,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     Pnl = ftRealPnl, Points = (price - ftRealFill) * ftRealT.TradeCount };
                 if (ftRealT.Portfolio != null)
                 {
-                    foreach (string s in ftRealT.Portfolio.Log)
+                    foreach (string s in ftRealT.Portfolio.Journal)
                     {
                         // A log line is read as a five-character time prefix followed by a price
                         // after the arrow. When the line has no arrow, the price is left empty.
@@ -448,12 +448,12 @@ namespace NinjaTrader.NinjaScript.Strategies
                 if (auto.LastBlockLine.Length > 0) sb.AppendLine(StringResources.aVf() + auto.LastBlockLine);
                 sb.AppendLine(StringResources.aVG() + RiesgoUsd.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.aVg() + MaxContratos
                     + StringResources.aVH() + PerdidaMaxDia.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.aVh() + MaxOperacionesDia
-                    + StringResources.aTA() + MaxPerdidasSeguidas + StringResources.aVI() + auto.RealWinLimitUsd + StringResources.aVi() + auto.TimeWindow.ToText() + StringResources.aVJ()
+                    + StringResources.aTA() + MaxPerdidasSeguidas + StringResources.aVI() + auto.RealWinLimitUsd + StringResources.aVi() + auto.TimeWindow.DescribeSchedule() + StringResources.aVJ()
                     + FiltroNoticias + StringResources.aVj() + (auto.AllowWithOpenCount ? StringResources.aVK() : StringResources.dQ()));
                 sb.AppendLine(StringResources.aVk());
                 foreach (var r in rows) sb.AppendLine(r.L + StringResources.LP() + r.V);
                 sb.AppendLine(StringResources.aVL());
-                foreach (SetupDescriptor p in auto.SetupBook.Setups.Values)
+                foreach (SetupDescriptor p in auto.SetupBook.setupsByKind.Values)
                 {
                     // Setups with the excluded description, and setups with phase 0 and no
                     // description, are left out of the snapshot.

@@ -51,12 +51,12 @@ namespace NinjaTrader.NinjaScript.Strategies
 				cols[3] = EscapeCsv(text);
 				cols[4] = EscapeCsv(auto.ActiveSetupName);
 				cols[5] = EscapeCsv(auto.ActiveSetupPhase);
-				cols[6] = EscapeCsv(auto.SetupBook.setupsByKind[MpSetupKind.Apertura].emh);
+				cols[6] = EscapeCsv(auto.SetupBook.setupsByKind[MpSetupKind.Apertura].Description);
 				cols[7] = EscapeCsv(snap != null ? snap.Label : StringResources.B());
 				// The Poc column is filled only for an active context, otherwise left empty.
 				cols[8] = snap != null && snap.IsActive ? snap.Poc.ToString(StringResources.Bq(), CultureInfo.InvariantCulture) : StringResources.B();
 				cols[9] = EscapeCsv(snap != null ? snap.Comment : StringResources.B());
-				cols[10] = EscapeCsv(snap != null && snap.Context != null ? snap.Context.dyo : StringResources.B());
+				cols[10] = EscapeCsv(snap != null && snap.Context != null ? snap.Context.Summary : StringResources.B());
 				cols[11] = EscapeCsv(auto.LastBlockReason);
 				cols[12] = EscapeCsv(auto.DecisionText);
 				cols[13] = EscapeCsv(auto.LastBlockLine);
@@ -179,26 +179,26 @@ namespace NinjaTrader.NinjaScript.Strategies
 			try
 			{
 				// The tape is written live, or during history only when history recording is on.
-				izeRec.gxu = State == State.Realtime || RegistrarHistorico; // tape vivo
+				izeRec.LogEnabled = State == State.Realtime || RegistrarHistorico; // tape vivo
 				izeRec.ProcessBar(b.Timestamp, b.Primary, b.Secondary, b.Tertiary, b.Quaternary, b.Quinary);
 				// clones + RECHAZO inyectados al portfolio SOLO si el rol IZE opera
-				if (izeRec.gyh && portfolio.d)
+				if (izeRec.UseExtendedReason && portfolio.IncludeOptionFour)
 				{
 					List<KeyValuePair<ZoneRecord, string>> rja = new List<KeyValuePair<ZoneRecord, string>>();
-					foreach (ZoneRecord cl in SetupAnalysis.PickTopResults(izeRec.gyg, rja))
+					foreach (ZoneRecord cl in SetupAnalysis.PickTopResults(izeRec.ValidatedSignals, rja))
 						izePend.Add(new KeyValuePair<DateTime, TradeSetup>(cl.Time, SetupAnalysis.ToSetupRecord(cl)));
 					foreach (KeyValuePair<ZoneRecord, string> rj in rja)
 					{
 						if (State == State.Realtime)
 							Log(StringResources.aNV(), rj.Key.PositionId + StringResources.Bs() + (rj.Key.Direction > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.a() + rj.Value);
 						AutoWrite(StringResources.abu(), StringResources.aqh(), AutoTrader.BuildExecutionRow(rj.Key.Time, StringResources.UN(), StringResources.aoQ(), rj.Key.Direction, 0,
-							StringResources.aVQ(), StringResources.B(), StringResources.B(), rj.Key.gtk, rj.Key.gtl, rj.Key.gtn, double.NaN, double.NaN, double.NaN, 0, StringResources.B(), true, false, rj.Value, false, StringResources.B(), StringResources.B(), StringResources.B(), double.NaN, double.NaN, double.NaN, StringResources.B(), double.NaN, double.NaN));
+							StringResources.aVQ(), StringResources.B(), StringResources.B(), rj.Key.EntryPrice, rj.Key.StopPrice, rj.Key.TargetPrice, double.NaN, double.NaN, double.NaN, 0, StringResources.B(), true, false, rj.Value, false, StringResources.B(), StringResources.B(), StringResources.B(), double.NaN, double.NaN, double.NaN, StringResources.B(), double.NaN, double.NaN));
 					}
 				}
 				// Picked results are cleared every bar whether or not they were used.
-				izeRec.gyg.Clear();
+				izeRec.ValidatedSignals.Clear();
 				// With both queues empty there is nothing to write, so the method returns early.
-				if (izeRec.gxy.Count == 0 && izeRec.gxz.Count == 0) return;
+				if (izeRec.SignalLog.Count == 0 && izeRec.TradeLog.Count == 0) return;
 				if (State == State.Realtime || RegistrarHistorico)
 				{
 					string dir = Path.Combine(Globals.UserDataDir, StringResources.afg(), StringResources.sz(), StringResources.afH(), StringResources.aVq());
@@ -207,13 +207,13 @@ namespace NinjaTrader.NinjaScript.Strategies
 					// Every character other than a letter, a digit, '-' or '_' becomes '_' so the
 					// account and instrument names make a valid file name.
 					for (int ki = 0; ki < rawKey.Length; ki++) { char kc = rawKey[ki]; key.Append((char.IsLetterOrDigit(kc) || kc == '-' || kc == '_') ? kc : '_'); }
-					foreach (string l in izeRec.gxy) Utf8FileHelper.AppendLine(Path.Combine(dir, StringResources.aVR() + key + StringResources.aVC()), StringResources.aVr(), l + StringResources.Bp() + (State == State.Historical ? StringResources.Wz() : StringResources.dQ()));
-					foreach (string m in izeRec.gxz) Utf8FileHelper.AppendLine(Path.Combine(dir, StringResources.aVS() + key + StringResources.aVC()), StringResources.aVs(), m + StringResources.Bp() + (State == State.Historical ? StringResources.Wz() : StringResources.dQ()));
+					foreach (string l in izeRec.SignalLog) Utf8FileHelper.AppendLine(Path.Combine(dir, StringResources.aVR() + key + StringResources.aVC()), StringResources.aVr(), l + StringResources.Bp() + (State == State.Historical ? StringResources.Wz() : StringResources.dQ()));
+					foreach (string m in izeRec.TradeLog) Utf8FileHelper.AppendLine(Path.Combine(dir, StringResources.aVS() + key + StringResources.aVC()), StringResources.aVs(), m + StringResources.Bp() + (State == State.Historical ? StringResources.Wz() : StringResources.dQ()));
 				}
 				// Both queues are cleared whether or not they were written to disk, so rows
 				// produced while history is not being recorded are dropped rather than held for
 				// later; without this clear the queues grow on every bar.
-				izeRec.gxy.Clear(); izeRec.gxz.Clear(); // siempre vaciar, si no la cola crece sin limite
+				izeRec.SignalLog.Clear(); izeRec.TradeLog.Clear(); // siempre vaciar, si no la cola crece sin limite
 			}
 			catch (Exception er)
 			{
@@ -221,7 +221,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 				{
 					// On failure the queues are cleared too, so one bad bar cannot keep resending
 					// the same rows on every later bar.
-					izeRec.gxy.Clear(); izeRec.gxz.Clear(); // al fallar tambien limpiar
+					izeRec.SignalLog.Clear(); izeRec.TradeLog.Clear(); // al fallar tambien limpiar
 					if (State == State.Realtime) Print(StringResources.aVT() + er.Message + StringResources.aVt());
 				}
 				catch { }
@@ -269,7 +269,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 				// this check.
 				try { if (CurrentBars[1] < BarsArray[1].Count - 3) return; } catch { }
 			}
-			try { VisualLayer.ShowMultiples = auto.AllowScaling; VisualLayer.Footer = izeRec != null ? (lastIzeRoute.Length > 0 ? lastIzeRoute : izeRec.ZoneMaxAgeBars) : StringResources.B(); visFrame = VisualLayer.BuildReport(o.CurrentTime, o, auto.SetupBook, auto, ChartLevelState, levels, izeRec != null ? izeRec.gxq : null); }
+			try { VisualLayer.ShowMultiples = auto.AllowScaling; VisualLayer.Footer = izeRec != null ? (lastIzeRoute.Length > 0 ? lastIzeRoute : izeRec.LastLine) : StringResources.B(); visFrame = VisualLayer.BuildReport(o.CurrentTime, o, auto.SetupBook, auto, ChartLevelState, levels, izeRec != null ? izeRec.Strategy : null); }
 			catch (Exception er) { visFrame = null; if (stepErrors < 5) Print(StringResources.aVu() + er.Message + StringResources.aVV()); }
 		}
 
@@ -311,7 +311,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			foreach (int ti in new int[] { 1, 4, 12, 15 })
 			{
 				if (ti > 15) break;
-				StatusReport p = o.Calendar.evk[ti];
+				StatusReport p = o.Calendar.Slots[ti];
 				if (p == null || p.Footer == StringResources.MM()) continue;
 				// Weights: Confirmado 4, Preparando 3, Preaviso with a side 2, Invalidado 1,
 				// anything else 0.

@@ -362,17 +362,17 @@ namespace NinjaTrader.NinjaScript.Strategies
 					Patron5, Patron6, Patron7, Patron8, Setup10,
 					SetupV2, SetupV3, SetupV4, SetupV5, SetupV6, SetupV7 };
 				// SetupV4Tf accepts only 3; any other value becomes 5.
-				brain.OutcomeModel.euv.ezg = fwT ? 5 : (SetupV4Tf == 3 ? 3 : 5);
+				brain.OutcomeModel.Channel.AggregateMinutes = fwT ? 5 : (SetupV4Tf == 3 ? 3 : 5);
 				// All outcome-model slots are switched on regardless of user toggles; per-setup
 				// gating happens later through map.slotEnabled.
 				for (int pi = 1; pi <= 15; pi++)
-					brain.OutcomeModel.eus[pi] = true;
-				brain.OutcomeModel.evn = fwT ? new TimeSpan(15, 30, 0) : ParseTime(Setup10Hasta, new TimeSpan(15, 30, 0));
-				brain.OutcomeModel.eva = fwT ? new TimeSpan(12, 0, 0) : ParseTime(PatronesNyHasta, new TimeSpan(12, 0, 0));
+					brain.OutcomeModel.SlotEnabled[pi] = true;
+				brain.OutcomeModel.ExtendedSessionStart = fwT ? new TimeSpan(15, 30, 0) : ParseTime(Setup10Hasta, new TimeSpan(15, 30, 0));
+				brain.OutcomeModel.MiddayCutoff = fwT ? new TimeSpan(12, 0, 0) : ParseTime(PatronesNyHasta, new TimeSpan(12, 0, 0));
 				if (ForwardTest)
 				{
 					foreach (int slot in new int[] { 1, 9, 10, 11, 12, 13, 14 })
-						brain.OutcomeModel.eus[slot] = true;
+						brain.OutcomeModel.SlotEnabled[slot] = true;
 					ForwardTest2 = PositionManager.CreateDefault(tickArea);
 					ForwardTestSchedule = new MarketSchedule {
 						Mode = MpHorario.PorSesiones,

@@ -51,7 +51,7 @@ namespace NinjaTrader.NinjaScript.Strategies {
                 ContextV2.SourceCode = Instrument != null ? Instrument.FullName : StringResources.Ce();
                 ContextV2.SourceRegion = ctx2EsName;
                 ContextV2.InstanceId = GetInstrumentName();
-                ContextV2.PrimarySample.Name = string.Concat(ctx2EsName, StringResources.aZt());
+                ContextV2.PrimarySample.StatusText = string.Concat(ctx2EsName, StringResources.aZt());
                 // One-time settings migration; Ctx2Migracion is stamped with the marker
                 // afterwards, so this block runs once per saved configuration.
                 if (Ctx2Migracion != StringResources.BBj()) {

@@ -62,7 +62,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			if (ForwardTest2 != null)
 			{
 				add(StringResources.aSN(), StringResources.aSn() + (FtRealPossible(sim) ? StringResources.aSo() + FtAlcTxt() + StringResources.aSP() : ForwardOrdenesSim ? StringResources.aSO() + FtRealWhyNot(sim) : StringResources.B()), 4);
-				add(StringResources.aSp(), ForwardTest2.gmp.Length > 0 ? ForwardTest2.gmp : StringResources.aSQ(), 0);
+				add(StringResources.aSp(), ForwardTest2.LastStatus.Length > 0 ? ForwardTest2.LastStatus : StringResources.aSQ(), 0);
 				string run = TemplateName();
 				bool foreign = run.ToUpperInvariant().Contains(StringResources.alk());
 				// A template name whose upper-cased form contains the marker string is treated as
@@ -71,8 +71,8 @@ namespace NinjaTrader.NinjaScript.Strategies
 				// options are on.
 				add(StringResources.aSq(), (foreign ? StringResources.aSU() + run + StringResources.aSu() : StringResources.aSR() + (ftDiffs.Count > 0 ? StringResources.a() + ftDiffs.Count + StringResources.aSr() : StringResources.B()) + (ForwardOrdenesSim ? StringResources.aSS() + FtSimDayPnlNow().ToString(StringResources.aqN(), System.Globalization.CultureInfo.InvariantCulture) + StringResources.aSs() + FtPerdidaMaxDiaSim.ToString(StringResources.BR(), System.Globalization.CultureInfo.InvariantCulture) + StringResources.Ls() : StringResources.B()) + (FtPruebaMnq ? (ftForcedDone ? StringResources.aSt() : StringResources.aST()) : StringResources.B())), foreign ? 3 : 1);
 				add(StringResources.aSV(), FtSesText(), 0);
-				add(StringResources.aSv(), ForwardTest2.A(), 0);
-				add(StringResources.aSW(), ForwardTest2.gmz.A(), 0);
+				add(StringResources.aSv(), ForwardTest2.BuildSummary(), 0);
+				add(StringResources.aSW(), ForwardTest2.Scanner.Describe(), 0);
 				if (ftRealT != null && ftRealLeft > 0)
 				{
 					// Instrument 1 uses the strategy point value; any other instrument uses a
@@ -82,28 +82,28 @@ namespace NinjaTrader.NinjaScript.Strategies
 					double pv = ftRealBip == 1 ? PointValue() : 2d;
 					// Reads the latest close of the series the forward-test trade runs on, so the
 					// unrealised figure tracks that instrument and not the primary series.
-					double last = Closes[ftRealBip][0], un = (last - ftRealFill) * ftRealT.glc * ftRealQty * pv;
-					add(StringResources.aSw(), StringResources.aSX() + ftRealT.gld + StringResources.Bs() + (ftRealT.glc > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.a() + ftRealQty + StringResources.Bs() + (ftRealBip == 1 ? StringResources.CF() : StringResources.PY()) + StringResources.su() + FormatPrice(ftRealFill) + StringResources.MQ() + FormatPrice(ftRealT.glk) + StringResources.a() + un.ToString(StringResources.aqN(), System.Globalization.CultureInfo.InvariantCulture) + StringResources.@or() + ftRealT.b, un >= 0 ? 1 : 3);
+					double last = Closes[ftRealBip][0], un = (last - ftRealFill) * ftRealT.TradeCount * ftRealQty * pv;
+					add(StringResources.aSw(), StringResources.aSX() + ftRealT.Symbol + StringResources.Bs() + (ftRealT.TradeCount > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.a() + ftRealQty + StringResources.Bs() + (ftRealBip == 1 ? StringResources.CF() : StringResources.PY()) + StringResources.su() + FormatPrice(ftRealFill) + StringResources.MQ() + FormatPrice(ftRealT.NetProfit) + StringResources.a() + un.ToString(StringResources.aqN(), System.Globalization.CultureInfo.InvariantCulture) + StringResources.@or() + ftRealT.Description, un >= 0 ? 1 : 3);
 				}
-				else add(StringResources.aSw(), ftRealT != null ? StringResources.aSY() + ftRealT.gld + StringResources.aN() : StringResources.aSx(), 0);
+				else add(StringResources.aSw(), ftRealT != null ? StringResources.aSY() + ftRealT.Symbol + StringResources.aN() : StringResources.aSx(), 0);
 				// The idle text is shown only when there is no real trade, the forward test is
 				// idle and its queue is empty; otherwise the current phase is shown, or a
 				// placeholder when no phase is set.
-				add(StringResources.aSy(), ftRealT == null && ForwardTest2.Idle && ForwardTest2.gmn.Count == 0 ? StringResources.aSz() + (ftPhase.Length > 0 ? StringResources.asA() + ftPhase : StringResources.B()) : (ftPhase.Length > 0 ? ftPhase : StringResources.aSZ()), 0);
-				add(StringResources.asa(), string.Concat(new object[] { ForwardTest2.gmq, StringResources.asB(), ForwardTest2.gmn.Count, StringResources.asb(), ForwardTest2.gmr, StringResources.asC(), ftRealT != null ? StringResources.asc() + ftRealT.c + StringResources.aN() : StringResources.B() }), 0);
-				add(StringResources.asD(), ForwardTest2.B(), 0);
-				add(StringResources.asd(), StringResources.asE() + ForwardTest2.b(), 0);
+				add(StringResources.aSy(), ftRealT == null && ForwardTest2.Idle && ForwardTest2.OpenTrades.Count == 0 ? StringResources.aSz() + (ftPhase.Length > 0 ? StringResources.asA() + ftPhase : StringResources.B()) : (ftPhase.Length > 0 ? ftPhase : StringResources.aSZ()), 0);
+				add(StringResources.asa(), string.Concat(new object[] { ForwardTest2.TotalTradesOpened, StringResources.asB(), ForwardTest2.OpenTrades.Count, StringResources.asb(), ForwardTest2.ProtectedStopCount, StringResources.asC(), ftRealT != null ? StringResources.asc() + ftRealT.Exchange + StringResources.aN() : StringResources.B() }), 0);
+				add(StringResources.asD(), ForwardTest2.DescribeSetups(), 0);
+				add(StringResources.asd(), StringResources.asE() + ForwardTest2.SetupNames(), 0);
 				bool any = false;
 				// Adds one row for each eligible tracker; the placeholder row further down is
 				// added only when none qualifies, so the panel always has this label at least
 				// once.
-				foreach (ReturnTracker r in ForwardTest2.gmm) if (r.Apto) { any = true; add(StringResources.ase(), ForwardTest2.A(r), 4); }
+				foreach (ReturnTracker r in ForwardTest2.Setups) if (r.Apto) { any = true; add(StringResources.ase(), ForwardTest2.SetupReport(r), 4); }
 				if (!any) add(StringResources.ase(), StringResources.asF(), 0);
 			}
 			add(StringResources.cW(), o.IsActive ? FormatPrice(o.Poc) + StringResources.asG() + (o.Note.Contains(StringResources.asg()) ? StringResources.ash() : StringResources.asH()) : StringResources.asf(), o.IsActive ? 1 : 2);
 			add(StringResources.hv(), o.IsClosing ? FormatPrice(o.Ask) + (o.IsPaused ? StringResources.asG() : StringResources.KX()) + (o.Comment.Length > 0 ? StringResources.a() + o.Comment.ToLowerInvariant() : StringResources.B()) : StringResources.asf(), o.IsClosing ? 1 : 2);
 			add(StringResources.mN(), (!double.IsNaN(o.Mid) ? FormatPrice(o.Mid) + StringResources.dr() + FormatPrice(o.Last) + StringResources.asG() : StringResources.asf()), double.IsNaN(o.Mid) ? 0 : 1);
-			add(StringResources.asI(), (o.Context != null ? (o.Context.dyg > 0 ? StringResources.asJ() : o.Context.dyg < 0 ? StringResources.asi() : StringResources.B()) + o.Context.dyo : StringResources.It()), o.Context == null || o.Context.dyg == 0 ? 0 : 1);
+			add(StringResources.asI(), (o.Context != null ? (o.Context.Direction > 0 ? StringResources.asJ() : o.Context.Direction < 0 ? StringResources.asi() : StringResources.B()) + o.Context.Summary : StringResources.It()), o.Context == null || o.Context.Direction == 0 ? 0 : 1);
 			// Values within ±0.15 are treated as neutral and get colour 0; only values beyond that
 			// band are highlighted.
 			add(StringResources.tX(), (o.Floor > 0.15 ? StringResources.ask() : o.Floor < -0.15 ? StringResources.asK() : StringResources.asj()), (o.Floor > 0.15 || o.Floor < -0.15) ? 1 : 0);
@@ -128,7 +128,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			StatusReport kept = KeptPattern(o);
 			string sel = kept == null ? StringResources.asr() : kept.Body + (kept.Side > 0 ? StringResources.PL() : kept.Side < 0 ? StringResources.Pk() : StringResources.B()) + StringResources.hE() + kept.Footer + (kept.Suffix.Length > 0 ? StringResources.MO() + kept.Suffix : StringResources.B());
 			add(StringResources.UD(), sel, kept == null ? 0 : (kept.SetupPhase == MpSetupPhase.Confirmado ? 4 : (kept.SetupPhase == MpSetupPhase.Preparando ? 2 : (kept.SetupPhase == MpSetupPhase.Invalidado ? 3 : 0))));
-			add(StringResources.asS(), portfolio.A() + StringResources.ass(), 0);
+			add(StringResources.asS(), portfolio.Summarize() + StringResources.ass(), 0);
 			if (acctBlocked) add(StringResources.asT(), StringResources.aQM(), 3);
 			string lr1Row; int lr1Col;
 			if (Lr1PanelRow(out lr1Row, out lr1Col)) add(StringResources.aNW(), lr1Row, lr1Col);
@@ -143,7 +143,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			if (c23.Length > 0) add(StringResources.asu(), c23, cCol);
 			c23 = Cand23RpcRow(out cCol);
 			if (c23.Length > 0) add(StringResources.asV(), c23, cCol);
-			if (ChartLevelState != null) add(StringResources.aNv(), (portfolio.E ? StringResources.B() : StringResources.asv()) + ChartLevelState.a() + (lastO5.Length > 0 ? StringResources.asA() + lastO5 : StringResources.B()), ChartLevelState.e >= 3 ? 4 : (ChartLevelState.e >= 1 ? 2 : 0));
+			if (ChartLevelState != null) add(StringResources.aNv(), (portfolio.IncludeOptionFive ? StringResources.B() : StringResources.asv()) + ChartLevelState.BuildStatus() + (lastO5.Length > 0 ? StringResources.asA() + lastO5 : StringResources.B()), ChartLevelState.State >= 3 ? 4 : (ChartLevelState.State >= 1 ? 2 : 0));
 			if (lastSel.Length > 0) add(StringResources.nx(), lastSel, 0);
 			add(StringResources.asW(), auto.SummaryText, auto.SummaryText == StringResources.kp() ? 0 : 2);
 			add(StringResources.asw(), auto.SummaryLongText, auto.SummaryLongText == StringResources.kp() ? 0 : 2);
@@ -200,7 +200,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			}
 			if (foreignText != null) add(StringResources.aTo(), foreignText, 3);
 			string recTxt = RecPanelText(out int recCol); if (recTxt != null) add(StringResources.IS(), recTxt, recCol);
-			if (izeRec != null) add(StringResources.aNV(), (izeRec.gyh ? StringResources.aTp() : StringResources.aTP()) + StringResources.aTQ() + (lastIzeRoute.Length > 0 ? StringResources.aOX() + lastIzeRoute : izeRec.E.Length > 0 ? StringResources.a() + izeRec.E : StringResources.aTq()) + StringResources.a() + izeRec.A(), izeRec.gyh ? 4 : 0);
+			if (izeRec != null) add(StringResources.aNV(), (izeRec.UseExtendedReason ? StringResources.aTp() : StringResources.aTP()) + StringResources.aTQ() + (lastIzeRoute.Length > 0 ? StringResources.aOX() + lastIzeRoute : izeRec.LastLine.Length > 0 ? StringResources.a() + izeRec.LastLine : StringResources.aTq()) + StringResources.a() + izeRec.GetSummary(), izeRec.UseExtendedReason ? 4 : 0);
 			add(StringResources.aTR(), lastChain.Length > 0 ? lastChain : StringResources.aTr(), lastChain.Contains(StringResources.zD()) ? 4 : (lastChain.Contains(StringResources.aEp()) ? 3 : 0));
 			if (!collapsed && DetallesPanel)
 			{
@@ -256,11 +256,11 @@ namespace NinjaTrader.NinjaScript.Strategies
 					else RemoveDrawObject(StringResources.uW());
 			}
 			else { RemoveDrawObject(StringResources.uV()); RemoveDrawObject(StringResources.uv()); RemoveDrawObject(StringResources.uW()); }
-			if (o.Signal != null && o.Signal.Active && !double.IsNaN(o.Signal.ebu)) { Draw.HorizontalLine(this, StringResources.aTz(), o.Signal.ebu, System.Windows.Media.Brushes.DeepSkyBlue); Draw.HorizontalLine(this, StringResources.atA(), o.Signal.a, System.Windows.Media.Brushes.DeepSkyBlue); }
+			if (o.Signal != null && o.Signal.Active && !double.IsNaN(o.Signal.HighPrice)) { Draw.HorizontalLine(this, StringResources.aTz(), o.Signal.HighPrice, System.Windows.Media.Brushes.DeepSkyBlue); Draw.HorizontalLine(this, StringResources.atA(), o.Signal.LowPrice, System.Windows.Media.Brushes.DeepSkyBlue); }
 			else { RemoveDrawObject(StringResources.aTz()); RemoveDrawObject(StringResources.atA()); }
 			// The previous signal is drawn only when it is active, flagged by ebv and its B level
 			// is a number.
-			if (o.PreviousSignal != null && o.PreviousSignal.Active && o.PreviousSignal.ebv && !double.IsNaN(o.PreviousSignal.B)) { Draw.HorizontalLine(this, StringResources.ata(), o.PreviousSignal.B, System.Windows.Media.Brushes.SlateBlue); Draw.HorizontalLine(this, StringResources.atB(), o.PreviousSignal.b, System.Windows.Media.Brushes.SlateBlue); }
+			if (o.PreviousSignal != null && o.PreviousSignal.Active && o.PreviousSignal.IsClosed && !double.IsNaN(o.PreviousSignal.HighPrice)) { Draw.HorizontalLine(this, StringResources.ata(), o.PreviousSignal.HighPrice, System.Windows.Media.Brushes.SlateBlue); Draw.HorizontalLine(this, StringResources.atB(), o.PreviousSignal.LowPrice, System.Windows.Media.Brushes.SlateBlue); }
 			else { RemoveDrawObject(StringResources.ata()); RemoveDrawObject(StringResources.atB()); }
 			if (State == State.Realtime)
 			{

@@ -78,7 +78,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 ctx = new SignalEngine { DeltaThreshold = Math.Max(0.0, CtxUmbralDn5Pct) / 100.0,
                     DeltaTimeoutSeconds = Math.Max(1, CtxMaxFeedSeg) };
                 ctx.Levels.StatusText = seriesName != null && seriesName.Length > 1 ? (seriesName[1] ?? "") : "";
-                ctx.Cvd.SeriesKey = (Instrument != null ? Instrument.FullName : "") + "_" +
+                ctx.Cvd.StatusText = (Instrument != null ? Instrument.FullName : "") + "_" +
                     (ChartRoot() == "NQ" ? "" : "CH");
                 ctxGate = new SignalEngine2 {
                     CapaResolver = CtxCapaOf,
@@ -100,7 +100,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     Print("OSV: " + OsvEjecutor + ": la variante EDUCATIVA nacida de video no ejecuta en el motor general (ruta futura via ATM/OrderFlowBot, fuera de alcance)");
                 // ORIGINAL mode with P5Opera turns on slot 5 of the setup book as enabled,
                 // operated and recorded in one step.
-                if (P5Modo == Auto.MpP5Modo.ORIGINAL && P5Opera) { auto.SetupBook.Enabled[5] = auto.SetupBook.Operated[5] = auto.SetupBook.Recorded[5] = true; }
+                if (P5Modo == Auto.MpP5Modo.ORIGINAL && P5Opera) { auto.SetupBook.slotEnabled[5] = auto.SetupBook.Operated[5] = auto.SetupBook.Recorded[5] = true; }
                 var prevExit = auto.ExitGuard;
                 // Exit hooks are chained: the previously installed guard is asked first and its
                 // non-null answer wins; the P5 VWAP alert is consulted only when that guard
@@ -115,10 +115,10 @@ namespace NinjaTrader.NinjaScript.Strategies
                     catch (Exception e) { C23Fail("p5_exit", e); } return null; };
                 if (VisualLayer != null)
                 {
-                    var prevVis = VisualLayer.OnVisual;
+                    var prevVis = VisualLayer.ReportCallback;
                     // The earlier visual handler runs before this one, so installing this hook
                     // keeps whatever was already wired.
-                    VisualLayer.OnVisual = (f, te) => { if (prevVis != null) prevVis(f, te); Cand23Visual(f, te); };
+                    VisualLayer.ReportCallback = (f, te) => { if (prevVis != null) prevVis(f, te); Cand23Visual(f, te); };
                 }
                 Print(string.Format(CultureInfo.InvariantCulture,
                     "Raldaren {0}: CANDIDATES v2.3 — OSV {1}/{2} · P5 {3}{4} · CTX {5}/{6}/{7} · {8}{9}",
@@ -221,7 +221,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             }
             catch (Exception ex) { C23Fail("rpc_timer", ex); }
             // tick feed into the context
-            try { if (ctx != null && CtxModo != Auto.ScCtxModo.OFF) ctx.Cvd.OnTick(e.Time, e.Price, e.Volume, e.Bid, e.Ask, DateTime.UtcNow); }
+            try { if (ctx != null && CtxModo != Auto.ScCtxModo.OFF) ctx.Cvd.AccumulateDelta(e.Time, e.Price, e.Volume, e.Bid, e.Ask, DateTime.UtcNow); }
             catch (Exception ex) { C23Fail("ctx_tick", ex); }
             Ctx2NqTick(e);
         }
@@ -254,7 +254,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     // processed without it.
                     ctx.IsDeltaCheckEnabled = State == State.Realtime;
                     ctx.Process(o.CurrentTime, tl, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary, o.CurrentBar.Quinary);
-                    SkinDelta(o.CurrentTime, ctx.Cvd.BarDelta, ctx.Cvd.BarVol, ctx.Cvd.CloseRef); // display-only candle skin
+                    SkinDelta(o.CurrentTime, ctx.Cvd.HasDeltaData, ctx.Cvd.BarDelta, o.CurrentBar.Quaternary); // display-only candle skin
                     ctxNow = ctx.BuildRecord(o.CurrentTime, 1, "E1", "", GetInstrumentName(), CtxModo, bt);
                     // The bar record built here is marked final, not provisional.
                     ctxNow.Provisional = false;
