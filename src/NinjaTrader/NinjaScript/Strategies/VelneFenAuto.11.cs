@@ -308,9 +308,9 @@ namespace NinjaTrader.NinjaScript.Strategies
                 RecTr(StringResources.avE(), string.Concat(new object[]
                 {
                     StringResources.ave(), ccInfo.ShortId,
-                    StringResources.avF(), ccInfo.Name,
-                    StringResources.avf(), LicenseAliases.AliasGroup(FamilyCatalog.ResolveKnownFamily(ccInfo.Name)),
-                    StringResources.avG(), ccInfo.Region,
+                    StringResources.avF(), ccInfo.Account,
+                    StringResources.avf(), LicenseAliases.AliasGroup(FamilyCatalog.ResolveKnownFamily(ccInfo.Product)),
+                    StringResources.avG(), ccInfo.Product,
                     StringResources.avg(), State
                 }));
                 // The heartbeat starts only after ccInfo is set, because the timer does nothing
@@ -370,8 +370,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                     RecTr(StringResources.avI(), string.Concat(new object[]
                     {
                         StringResources.ave(), info.ShortId,
-                        StringResources.avF(), info.Name,
-                        StringResources.avG(), info.Region,
+                        StringResources.avF(), info.Account,
+                        StringResources.avG(), info.Product,
                         StringResources.avg(), State
                     }));
                 }
@@ -422,8 +422,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                         RecTr(StringResources.BcF(), string.Concat(new object[]
                         {
                             StringResources.ave(), info.ShortId,
-                            StringResources.avF(), info.Name,
-                            StringResources.avG(), info.Region,
+                            StringResources.avF(), info.Account,
+                            StringResources.avG(), info.Product,
                             StringResources.avg(), State,
                             StringResources.Bcf(), reportText,
                             StringResources.BcG(), sessionText
@@ -543,7 +543,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 ScanIdentity info = ccInfo;
                 if (info == null)
                     return MainInst == null ? StringResources.B() : MainInst.FullName;
-                return info.Name;
+                return info.Product;
             }
         }
 
