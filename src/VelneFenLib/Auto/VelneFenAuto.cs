@@ -17,6 +17,7 @@ using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.DrawingTools;
 using Resources;
 using Runtime;
+using LevelInfo = Runtime.LevelInfo;
 
 #region Instrumentos
 namespace VelneFenLib.Auto
@@ -793,7 +794,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 catch { }
                 try
                 {
-                    auto.SetupCooldown.RecordResult(NowEt(), pnl, false, rec.SubmittedAt);
+                    auto.SetupCooldown.RecordTradeAt(NowEt(), pnl, false, rec.SubmittedAt);
                     SaveRisk();
                 }
                 catch { }

@@ -113,7 +113,7 @@ namespace VelneFen.Tests.Licensing
             SuiteLicence.Register("user@example.test", "KEY-1");
             LicenseService.UseThreadPool = false;
             LicenseService.Reset();
-            string forged = "{" + JsonReader.QuoteString(LicenseTests.Res("Z")) + ":" + JsonReader.QuoteString("{}") + "," + JsonReader.QuoteString(LicenseTests.Res("z")) + ":" + JsonReader.QuoteString("AAAA") + "}";
+            string forged = "{\"" + LicenseTests.Res("Z") + "\":\"{}\",\"" + LicenseTests.Res("z") + "\":\"AAAA\"}";
             LicenseService.HttpOverride = (path, body) => forged;
             LicenseService.Refresh(true);
             bool checking;
@@ -128,6 +128,52 @@ namespace VelneFen.Tests.Licensing
             LicenseService.HttpOverride = (path, body) => { throw new System.Net.WebException("offline"); };
             LicenseService.Refresh(false);
             Assert.True(LicenseService.GetCachedInfo(out checking).IsDirty);
+        }
+
+        [Fact]
+        public void PublishWakesRegisteredModulesOnlyWhenTheLicenceChanges()
+        {
+            object owner = new object();
+            int wakes = 0;
+            ScanIdentity session = CommandTracker.Register(owner, ScSuiteModule.NQ, "", "NQ MR26", "1 Minute", "", null, o => wakes++);
+            try
+            {
+                SuiteLicence.Validator = (id, key) => new LicenseRecord { State = ScLicenseState.Checking };
+                SuiteLicence.Publish();
+                int first = wakes;
+                SuiteLicence.Publish();
+                Assert.Equal(first, wakes);
+                SuiteLicence.Register("user@example.test", "KEY-1");
+                SuiteLicence.Publish();
+                Assert.Equal(first + 1, wakes);
+            }
+            finally
+            {
+                CommandTracker.Unregister(session.Id);
+            }
+        }
+
+        [Fact]
+        public void ActivationAndCheckoutReportTheServerRefusal()
+        {
+            SuiteLicence.Validator = (id, key) => new LicenseRecord { State = ScLicenseState.Checking };
+            SuiteLicence.Register("user@example.test", "KEY-1");
+            LicenseService.UseThreadPool = false;
+            LicenseService.Reset();
+            string refusal = "{\"" + LicenseTests.Res("Xa") + "\":\"" + LicenseTests.Res("CBk") + "\"}";
+            LicenseService.HttpOverride = (path, body) => refusal;
+            string text;
+            int level;
+            LicenseService.ActivateAsync();
+            LicenseService.GetStatus(out text, out level);
+            Assert.Equal(LicenseTests.Res("CBN"), text);
+            Assert.Equal(3, level);
+            LicenseService.StartPurchase();
+            LicenseService.GetStatus(out text, out level);
+            Assert.Equal(LicenseTests.Res("CBQ"), text);
+            Assert.Equal(3, level);
+            Assert.False(LicenseService.IsSafeLink(LicenseTests.Res("XM") + "x y"));
+            Assert.False(LicenseService.IsSafeLink("file:///x"));
         }
     }
 }

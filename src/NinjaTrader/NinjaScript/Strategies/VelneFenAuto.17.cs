@@ -53,7 +53,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             {
                 var o = new RadView();
                 var g = r.Finish();
-                o.Time = g.Time; o.Regime = g.Regime;
+                o.Time = g.Time; o.Regime = g.Label;
                 // ATR is NaN unless BidValue is positive, so every ATR distance below prints
                 // nothing instead of dividing by zero or a negative value.
                 double atr = g.BidValue > 0 ? g.BidValue : double.NaN, px = g.Mid;
@@ -95,15 +95,15 @@ namespace NinjaTrader.NinjaScript.Strategies
                     o.Lines.Add(new RadView.LevelLine
                     {
                         Tag = StringResources.ZoneTagPrefix() + dz.zoneRank + StringResources.ZoneTagSeparator() + dz.Zone.Id,
-                        Price = dz.Zone.Mid, Lo = dz.Zone.Low, Hi = dz.Zone.High, Side = 0, Zone = true,
+                        Price = dz.Zone.Mid, Lo = dz.Zone.Bottom, Hi = dz.Zone.Top, Side = 0, Zone = true,
                         Red = isB ? 0.20f : 0.90f, Green = isB ? 0.80f : 0.30f, Blue = isB ? 0.45f : 0.30f,
-                        LocalTime = toLocal(dz.Zone.Start),
+                        LocalTime = toLocal(dz.Zone.Time),
                         Dim = !dz.isFlagged,
                         Text = StringResources.ZoneTextPrefix() + dz.zoneRank + StringResources.ZoneTextSeparator() + dz.sideLabel + (dbg ? StringResources.ConfidenceLabel() + dz.confidence.ToString(StringResources.ScoreFormat(), Invariant) + (dz.isFlagged ? StringResources.DefaultText() : StringResources.Separator() + dz.stateLabel) : StringResources.DefaultText())
                     });
                 }
                 var cur = g.Config; var zu = g.Primary; var zd = g.Secondary;
-                o.Block.Add(StringResources.RegimeLabel() + g.Regime + StringResources.Delimiter() + g.Open.ToString(StringResources.ScoreFormat(), Invariant) + (dbg ? StringResources.DebugOpen() + g.Code + StringResources.OpenValueLabel() + g.OpenValue.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.HighLabel() + g.High.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.HighValueLabel() + g.HighValue.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.DebugClose() : StringResources.DefaultText()));
+                o.Block.Add(StringResources.RegimeLabel() + g.Label + StringResources.Delimiter() + g.Open.ToString(StringResources.ScoreFormat(), Invariant) + (dbg ? StringResources.DebugOpen() + g.Code + StringResources.OpenValueLabel() + g.OpenValue.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.HighLabel() + g.High.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.HighValueLabel() + g.HighValue.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.DebugClose() : StringResources.DefaultText()));
                 o.Block.Add(StringResources.SourceLabel() + g.Source + StringResources.TargetLabel() + g.Target + StringResources.StatusLabel() + g.Status + StringResources.OwnerLabel() + g.Owner + StringResources.GroupLabel() + g.Group);
                 // Distances are made positive on both sides: upper is level minus mid, lower is
                 // mid minus level, each divided by ATR.
@@ -117,8 +117,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                     {
                         // Candidates without a gate result are skipped, but they still count
                         // toward the 6 or 2 taken.
-                        if (t.Gate != null)
-                            o.Block.Add(StringResources.CandidateLabel() + t.Label + StringResources.Delimiter() + (t.Setup.Rank > 0 ? StringResources.LongText() : StringResources.ShortText()) + StringResources.ScoreLabel() + t.Gate.Score.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.Delimiter() + t.Gate.Summary + StringResources.Separator() + (t.Gate.PassesAll ? StringResources.PassText() : StringResources.FailLabel() + t.Gate.Reason) + (dbg ? StringResources.Separator() + t.Note : StringResources.DefaultText()));
+                        if (t.Score != null)
+                            o.Block.Add(StringResources.CandidateLabel() + t.DisplayName + StringResources.Delimiter() + (t.Setup.Rank > 0 ? StringResources.LongText() : StringResources.ShortText()) + StringResources.ScoreLabel() + t.Score.Score.ToString(StringResources.ScoreFormat(), Invariant) + StringResources.Delimiter() + t.Score.Grade + StringResources.Separator() + (t.Score.PassesAll ? StringResources.PassText() : StringResources.FailLabel() + t.Score.Reasons) + (dbg ? StringResources.Separator() + t.Reason : StringResources.DefaultText()));
                     }
                 }
                 if (s7 != null)
@@ -141,51 +141,3 @@ namespace NinjaTrader.NinjaScript.Strategies
     }
 }
 
-
-namespace App.Trading.Zones
-{
-    public sealed class ScanSettings
-    {
-        public string Name = StringResources.DefaultText();
-        public Boolean Enabled = true;
-        public Boolean IsLocked = false;
-        /// <summary>
-        /// Shallow copy: value fields are copied, and the strings are shared, which is harmless
-        /// because strings are immutable.
-        /// </summary>
-        public ScanSettings Clone() { return (ScanSettings)MemberwiseClone(); }
-        public string Caption = StringResources.DefaultCaption();
-        public Double Multiplier = 1.0;
-        public Int32 Depth = 10;
-        public Double Threshold = 1000.0;
-        public Boolean ShowTop = true, ShowBottom = true,
-             ShowLeft = true, ShowLeftEdge = true,
-             ShowRight = true, ShowRightEdge = true,
-             ShowMarkers = true, ShowMarkerEdges = true,
-             Flag = false;
-    }
-    public sealed class SettingsList
-    {
-        public string Source = StringResources.DefaultText();
-        public List<ScanSettings> Items = new List<ScanSettings>();
-        public bool Dirty = false, Loaded = false;
-        /// <summary>
-        /// Matches by name ignoring case and returns the first match, so later entries with a
-        /// duplicate name are never found; returns null when there is no match.
-        /// </summary>
-        public ScanSettings FindByName(String name) { foreach (var h in Items) if (String.Equals(h.Name, name, StringComparison.OrdinalIgnoreCase)) return h; return null; }
-        public bool Active = true;
-    }
-    public sealed class LevelInfo
-    {
-        public string TagText = StringResources.DefaultText(), BodyText = StringResources.DefaultBodyText(), SourceName = StringResources.DefaultText(), Detail = StringResources.DefaultText(); public int Level; public double Low, High; public bool IsEdge;
-        /// <summary>
-        /// Min and Max start as NaN, meaning they have not been set.
-        /// </summary>
-        public string Mark = StringResources.DefaultText(), Note = StringResources.DefaultText(), Footer = StringResources.DefaultText(), Hint = StringResources.DefaultText(); public bool Visible = true; public double Min = double.NaN, Max = double.NaN; public double Weight;
-    }
-    /// <summary>
-    /// Start and End start as NaN, meaning they have not been set.
-    /// </summary>
-    public sealed class LevelGroup { public string Heading = StringResources.DefaultText(), Summary = StringResources.DefaultText(), Origin = StringResources.DefaultText(), Remark = StringResources.DefaultText(), Status = StringResources.DefaultText(), Extra = StringResources.DefaultText(); public bool IsOpen; public double Start = double.NaN, End = double.NaN; public int Rank, Count; public List<LevelInfo> Entries = new List<LevelInfo>(); public List<string> Notes = new List<string>(); }
-}
