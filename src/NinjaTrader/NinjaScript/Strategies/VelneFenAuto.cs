@@ -17,6 +17,7 @@ using Trading3;
 using App.Protection;
 using App.Trading.Zones;
 using Resources;
+using StrategySettings = Licensing.StrategySettings;
 #endregion
 
 namespace NinjaTrader.NinjaScript.Strategies
@@ -361,17 +362,17 @@ namespace NinjaTrader.NinjaScript.Strategies
 					Patron5, Patron6, Patron7, Patron8, Setup10,
 					SetupV2, SetupV3, SetupV4, SetupV5, SetupV6, SetupV7 };
 				// SetupV4Tf accepts only 3; any other value becomes 5.
-				brain.OutcomeModel.euv.ezg = fwT ? 5 : (SetupV4Tf == 3 ? 3 : 5);
+				brain.OutcomeModel.Channel.AggregateMinutes = fwT ? 5 : (SetupV4Tf == 3 ? 3 : 5);
 				// All outcome-model slots are switched on regardless of user toggles; per-setup
 				// gating happens later through map.slotEnabled.
 				for (int pi = 1; pi <= 15; pi++)
-					brain.OutcomeModel.eus[pi] = true;
-				brain.OutcomeModel.evn = fwT ? new TimeSpan(15, 30, 0) : ParseTime(Setup10Hasta, new TimeSpan(15, 30, 0));
-				brain.OutcomeModel.eva = fwT ? new TimeSpan(12, 0, 0) : ParseTime(PatronesNyHasta, new TimeSpan(12, 0, 0));
+					brain.OutcomeModel.SlotEnabled[pi] = true;
+				brain.OutcomeModel.ExtendedSessionStart = fwT ? new TimeSpan(15, 30, 0) : ParseTime(Setup10Hasta, new TimeSpan(15, 30, 0));
+				brain.OutcomeModel.MiddayCutoff = fwT ? new TimeSpan(12, 0, 0) : ParseTime(PatronesNyHasta, new TimeSpan(12, 0, 0));
 				if (ForwardTest)
 				{
 					foreach (int slot in new int[] { 1, 9, 10, 11, 12, 13, 14 })
-						brain.OutcomeModel.eus[slot] = true;
+						brain.OutcomeModel.SlotEnabled[slot] = true;
 					ForwardTest2 = PositionManager.CreateDefault(tickArea);
 					ForwardTestSchedule = new MarketSchedule {
 						Mode = MpHorario.PorSesiones,
@@ -417,15 +418,15 @@ namespace NinjaTrader.NinjaScript.Strategies
 					AutoMode = Modo, AllowReentry = NuevaEstructuraTrasNoticia,
 					TimeZone		= etTimeZone
 				};
-			auto.SetupCooldown.ehz = PerdidaMaxDia;
-			auto.SetupCooldown.ehu = MaxOperacionesDia;
-			auto.SetupCooldown.ehv = MaxPerdidasSeguidas;
-			auto.SetupCooldown.eia = BloqueoReaperturaMin;
-			auto.SetupCooldown.eic = LimitesPorSesion;
-			auto.SetupCooldown.ehw = MaxOperacionesSesion;
-			auto.SetupCooldown.ehx = MaxLargosDia;
-			auto.SetupCooldown.ehy = MaxCortosDia;
-			auto.SetupCooldown.eib = NuevaEntradaTrasCerrar;
+			auto.SetupCooldown.MaxDailyLoss = PerdidaMaxDia;
+			auto.SetupCooldown.MaxTrades = MaxOperacionesDia;
+			auto.SetupCooldown.MaxConsecutiveLosses = MaxPerdidasSeguidas;
+			auto.SetupCooldown.LockoutMinutes = BloqueoReaperturaMin;
+			auto.SetupCooldown.TrackPerSession = LimitesPorSesion;
+			auto.SetupCooldown.MaxTradesPerKey = MaxOperacionesSesion;
+			auto.SetupCooldown.MaxWins = MaxLargosDia;
+			auto.SetupCooldown.MaxLosses = MaxCortosDia;
+			auto.SetupCooldown.AllowRepeatSymbol = NuevaEntradaTrasCerrar;
 			auto.TradePrototype.ProtectFixedR = BeR;
 			auto.TradePrototype.MaxLossR = TrailInicioR;
 			auto.TradePrototype.UsePartialExit = Parcial;
@@ -469,12 +470,12 @@ namespace NinjaTrader.NinjaScript.Strategies
 				auto.Direction = Direccion;
 				// The minimum score is clamped to 0..100, so inputs outside that range still yield
 				// a usable threshold.
-				auto.heq 				= Math.Max(0, Math.Min(100, ScoreMinimo));
+				auto.MinimumScore 				= Math.Max(0, Math.Min(100, ScoreMinimo));
 				auto.AutoOn					= AutoOnAlCargar();
 				// In forward test with sim orders, arming follows the startup automation state.
 				if (ForwardTest2 != null && ForwardOrdenesSim) ftArmed = auto.AutoOn;
 				auto.VolatilityMode = ModoVolatilidad;
-				auto.VolatilityFilter.egy = ModoVolatilidad == MpVolMode.StrategyFilter;
+				auto.VolatilityFilter.Enabled = ModoVolatilidad == MpVolMode.StrategyFilter;
 				auto.StrategyFilterSetups.Clear();
 				// Tokens may be split by comma, semicolon or space and are matched
 				// case-insensitively against the fourth '-' field of each setup's stamp. Unknown
@@ -484,7 +485,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 						if (TradeEngine.FormatSetupStamp(DateTime.MinValue, k, 1).Split('-')[3].Equals(t.Trim(), StringComparison.OrdinalIgnoreCase))
 							auto.StrategyFilterSetups.Add(k);
 				auto.VolatilityFilter.Mult = MultiplicadorVolatilidad;
-				auto.VolatilityFilter.egx = BloqueoVolatilidadMin;
+				auto.VolatilityFilter.BlockMinutes = BloqueoVolatilidadMin;
 				SetupEvaluator map = auto.SetupBook;
 				map.useAperturaSignal		= SetupApertura; map.useApertura5 = SetupApertura5;
 				for (int pi = 1; pi <= 15; pi++) map.slotEnabled[pi] = p[pi];
@@ -510,7 +511,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 				auto.AllowAveraging = Escalado;
 				auto.MaxSameSideOrders = MaxTramos;
 				map.IncludeDetails		 = MotorExigirCasillas;
-				auto.hex	= ConfluenciaAperturaBloquea;
+				auto.UseOpeningFilter	= ConfluenciaAperturaBloquea;
 				auto.UseBracketOrders			= EntradaMercado;
 				// Minimum-size and open-count relaxations apply only on a sim account, even when
 				// the inputs are on.
@@ -593,11 +594,11 @@ namespace NinjaTrader.NinjaScript.Strategies
 				// them.
 				global::Licensing.LicenseManager.ProductVersion = @"PRODUCT_HASH_PLACEHOLDER";
 				SuiteRoot();
-				global::Licensing.LicenseManager.css = SuiteStorage.SuiteDir;
+				global::Licensing.LicenseManager.CacheDirectory = SuiteStorage.SuiteDir;
 				ResolveLicense();
 				LicenseInfo		= global::Licensing2.LicenseManager.GetStatusWithKey(out licId);
 				FetchCalendar(true);
-				Print(@"VelneFen Auto 3.0.0.35 - " + LicenseInfo.cry
+				Print(@"VelneFen Auto 3.0.0.35 - " + LicenseInfo.Licensee
 						+ (licSrc != StringResources.Bm() && licSrc != StringResources.Bn() ? @" - licencia " + SuiteStorage.DescribeSessionSource(licSrc, licId) + @" " : @"")
 						+ (vaultMsg.Length > 0 ? @" - " + vaultMsg : @"")
 						+ @" - cuenta " + (Account != null ? Account.Name : @"<sin cuenta aun>")
