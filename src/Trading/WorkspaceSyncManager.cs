@@ -6,7 +6,7 @@ namespace Trading
 {
     /// <summary>
     /// Serialises the suite's workspace saves: RequestSave marks a save as pending, FlushPendingSave
-    /// and TrySave carry it out, QueueAction runs work off the caller's thread, and Shutdown ends
+    /// and TrySave carry it out, QueueAction defers work to later, and Shutdown ends
     /// live sync. StatusText holds the reason of the last save and Copies counts the saves made.
     /// </summary>
     public static class WorkspaceSyncManager
@@ -56,10 +56,16 @@ namespace Trading
             }
         }
 
+        /// <summary>
+        /// Runs the action later on the caller's synchronization context (the UI thread when
+        /// called from it), or on the thread pool when there is none.
+        /// </summary>
         public static void QueueAction(Action action)
         {
             if (action == null) { throw new ArgumentNullException("action"); }
-            ThreadPool.QueueUserWorkItem(state => { try { action(); } catch { } });
+            SynchronizationContext context = SynchronizationContext.Current;
+            if (context != null) { context.Post(state => { try { action(); } catch { } }, null); }
+            else { ThreadPool.QueueUserWorkItem(state => { try { action(); } catch { } }); }
         }
 
         public static void Shutdown()
