@@ -91,6 +91,12 @@ namespace NinjaTrader.NinjaScript.Strategies
             Lr1After(o, cmds, virt);
             Ctx2After(o, cmds, virt);
             RadFlush(virt);
+            // This cycle's candidate decisions go to the decision ledger and its signal rows to
+            // the market reporter; both queues are emptied like the step log.
+            if (!virt) foreach (string row in auto.ExtendedLog) AutoWrite("decision-ledger.csv", AutoTrader.ExecutionLogHeader, row);
+            auto.ExtendedLog.Clear();
+            foreach (string row in auto.TradeLog) MieRoute(row);
+            auto.TradeLog.Clear();
             DrainShadow();
             BuildVisual(o);
             DrawLevels(o);
