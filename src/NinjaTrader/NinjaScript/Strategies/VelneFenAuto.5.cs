@@ -20,7 +20,6 @@ using App.Guard;
 using SharpDX;
 using SharpDX.Direct2D1;
 using SharpDX.DirectWrite;
-using DWFactory = NinjaTrader.Core.Globals.DirectWriteFactory;
 
 #endregion
 
@@ -203,7 +202,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 {
                     var x = new SolidColorBrush(RenderTarget, new Color4(rr, g, b, a)); alloc.Add(x); return x;
                 };
-                var fmt = new TextFormat(DWFactory, "Consolas", SharpDX.DirectWrite.FontWeight.Bold, SharpDX.DirectWrite.FontStyle.Normal, 10.5f * k);
+                var fmt = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", SharpDX.DirectWrite.FontWeight.Bold, SharpDX.DirectWrite.FontStyle.Normal, 10.5f * k);
                 alloc.Add(fmt); fmt.TextAlignment = SharpDX.DirectWrite.TextAlignment.Center; fmt.ParagraphAlignment = ParagraphAlignment.Center;
                 var amber = mk(1f, 0.8f, 0.15f, 1f);
                 var dot = mk(0.05f, 0.06f, 0.08f, 0.85f);
@@ -274,9 +273,9 @@ namespace NinjaTrader.NinjaScript.Strategies
             {
                 RenderTarget.FillRoundedRectangle(new RoundedRectangle { Rect = cardRect, RadiusX = 8f * s, RadiusY = 8f * s }, br(0.06f, 0.07f, 0.09f, 0.96f));
                 RenderTarget.DrawRoundedRectangle(new RoundedRectangle { Rect = cardRect, RadiusX = 8f * s, RadiusY = 8f * s }, br(1f, 0.8f, 0.15f, 1f), 1f);
-                var hdr = new TextFormat(DWFactory, "Consolas", SharpDX.DirectWrite.FontWeight.Bold, SharpDX.DirectWrite.FontStyle.Normal, 11f * s); alloc.Add(hdr);
-                var lab = new TextFormat(DWFactory, "Consolas", SharpDX.DirectWrite.FontWeight.Normal, SharpDX.DirectWrite.FontStyle.Normal, 9.5f * s); alloc.Add(lab); lab.WordWrapping = WordWrapping.NoWrap;
-                var val = new TextFormat(DWFactory, "Consolas", SharpDX.DirectWrite.FontWeight.Bold, SharpDX.DirectWrite.FontStyle.Normal, 9.5f * s); alloc.Add(val); val.WordWrapping = WordWrapping.NoWrap;
+                var hdr = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", SharpDX.DirectWrite.FontWeight.Bold, SharpDX.DirectWrite.FontStyle.Normal, 11f * s); alloc.Add(hdr);
+                var lab = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", SharpDX.DirectWrite.FontWeight.Normal, SharpDX.DirectWrite.FontStyle.Normal, 9.5f * s); alloc.Add(lab); lab.WordWrapping = WordWrapping.NoWrap;
+                var val = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Consolas", SharpDX.DirectWrite.FontWeight.Bold, SharpDX.DirectWrite.FontStyle.Normal, 9.5f * s); alloc.Add(val); val.WordWrapping = WordWrapping.NoWrap;
                 var pnlBr = c.Pnl >= 0 ? br(0.35f, 0.85f, 0.5f, 1f) : br(0.97f, 0.42f, 0.42f, 1f);
                 RenderTarget.DrawText("P&L  " + c.Pnl.ToString("0.00", CultureInfo.InvariantCulture) + "$",
                     hdr, new RectangleF(x0 + pad, y0 + pad - 2f * s, W - 2 * pad, 18f * s), pnlBr, DrawTextOptions.Clip);
