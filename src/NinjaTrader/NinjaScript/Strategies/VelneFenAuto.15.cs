@@ -167,7 +167,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 usTheo.OpenTrades.RemoveAll(delegate (Trade t) { return t.Signal.Instrument.Code == d.Code; });
                 usTheo.ClosedTrades.AddRange(th.ClosedTrades);
                 usTheo.OpenTrades.AddRange(th.OpenTrades);
-                UsSessionEngine.Calendar.Tick = UsSessionEngine.Tick;
+                UsSessionEngine.Calendar.Smoothing = UsSessionEngine.Tick;
                 usDirty = true;
             }
             catch (Exception e) { UsFail("reproducir el setup " + d.Code, e); }
