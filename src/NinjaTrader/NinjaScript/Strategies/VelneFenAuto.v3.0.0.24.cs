@@ -294,7 +294,7 @@ namespace NinjaTrader.NinjaScript.Strategies {
         private void Ctx2Disconnected() {
             try {
                 if (ContextV2 != null) {
-                    ContextV2.ProfileState.MarkUnavailable(StringResources.BBU());
+                    ContextV2.ProfileState.Reset(StringResources.BBU());
                 }
             } catch {
             }
