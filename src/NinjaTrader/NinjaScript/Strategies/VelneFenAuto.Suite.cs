@@ -306,21 +306,49 @@ namespace NinjaTrader.NinjaScript.Strategies
         }
 
         // ---- CANDIDATES v2.3: controlador de riesgo de la cuenta (RPC) ----
-        private bool RpcOn() { return RpcActivo && suiteAcct != null; }
-        private string RpcKey() { return suiteAcct + "|" + RecFam(); }
+        private bool RpcOn() { return (RpcActivo || RpcFuente == Auto.ScRpcFuente.GUARDIAN) && suiteAcct != null; }
 
         /// <summary>
-        /// A standing RPC decision on this account blocks new entries. Checked on each bar close
-        /// and, at most once a second, on ticks.
+        /// Reports this instance's limits and open exposure to the account's risk controller (as
+        /// the MCE Pro does) and returns its block text, or null while entries are allowed. Runs on
+        /// each bar close and, at most once a second, on ticks.
         /// </summary>
         private string Cand23RpcBlock(DateTime nowEt)
         {
-            if (!RpcOn()) return null;
-            rpcGuardUtc = DateTime.UtcNow;
-            global::Indicators.Settlement d = global::Indicators.CacheManager.GetDecision(RpcKey());
-            rpcGuardTxt = d != null ? d.Reference : "";
-            rpcAtUtc = rpcGuardUtc;
-            return d != null ? "RPC: " + d.Reference : null;
+            if (!RpcOn() || State != State.Realtime) { rpcGuardTxt = ""; return null; }
+            try
+            {
+                global::Trading2.PositionSizing c = new global::Trading2.PositionSizing
+                {
+                    HasData = true, Target = RpcCapital, Stop = RpcDdMax, DrawdownMode = RpcDdModo, DrawdownCalc = RpcDdCalculo,
+                    MaxLoss = RpcPerdidaSesion, MaxGain = RpcRiesgoOperacion, Slippage = RpcRiesgoConjunto,
+                    MinQuantity = RpcMaxNq, MaxQuantity = RpcMaxMnq, Capital = RpcMargen, UseCapital = RpcReinicioSesion
+                };
+                string rlk = null; bool rex = false;
+                // The GUARDIAN source may replace the limits and bring its own block reason.
+                if (RpcFuente == Auto.ScRpcFuente.GUARDIAN)
+                    try { string motivo; global::Indicators.GuardianBridge.ApplyGuardianSettings(c, suiteAcct, out rex, out rlk, out motivo); } catch { }
+                // Open risk in USD and open quantities, NQ and MNQ apart.
+                double risk = 0; int cn = 0, cm = 0;
+                foreach (TradePosition t in auto.OpenTrades)
+                {
+                    risk += Math.Max(0, t.RiskPerUnit) * t.Quantity * (t.AverageRange > 0 ? t.AverageRange : PointValue());
+                    if (t.IsAutoManaged) cm += t.Quantity; else cn += t.Quantity;
+                }
+                DateTime rnw = DateTime.UtcNow;
+                global::Indicators.CacheManager.StoragePath = Path.Combine(NinjaTrader.Core.Globals.UserDataDir, StringResources.afg(), StringResources.sz(), StringResources.ayv());
+                global::Indicators.CacheManager.RecordCall(suiteAcct, suiteInst, c, risk, cn, cm, rnw);
+                double cash = double.NaN;
+                try { cash = Account.Get(AccountItem.CashValue, Currency.UsDollar); } catch { }
+                string session = global::Licensing.ProductInfo.RollToNextDayAfterCutoff(nowEt).ToString(StringResources.LB(), CultureInfo.InvariantCulture);
+                global::Indicators.Holding h = global::Indicators.CacheManager.EvaluateQuote(suiteAcct, cash, session, rnw, true);
+                rpcGuardUtc = rpcAtUtc = rnw;
+                rpcSrcNote = h.Notes;
+                // A reason from the guardian wins over the controller's own.
+                rpcGuardTxt = rlk ?? h.Label;
+                return rpcGuardTxt.Length > 0 ? "RPC: " + rpcGuardTxt : null;
+            }
+            catch (Exception e) { C23Fail("rpc", e); return null; }
         }
 
         /// <summary>
@@ -328,12 +356,11 @@ namespace NinjaTrader.NinjaScript.Strategies
         /// </summary>
         private string Cand23RpcReserve(TradeCommand c)
         {
-            if (!RpcOn() || c == null) return null;
+            if (!RpcOn() || c == null || State != State.Realtime) return null;
             double risk = Math.Abs(c.StopLevel - c.MovedStop) * c.Lots * (c.IsCancel && mnqPositionIndex > 0 ? PvOf(BarsArray[mnqPositionIndex].Instrument) : PointValue());
             string why;
-            if (global::Indicators.CacheManager.TryAddReservation(RpcKey(), suiteInst, c.Tag, risk, DateTime.UtcNow, out why)) return null;
-            rpcSrcNote = why;
-            return why;
+            if (global::Indicators.CacheManager.TryAddReservation(suiteAcct, suiteInst, c.Tag, risk, DateTime.UtcNow, out why)) return null;
+            return "RPC: " + why;
         }
 
         private string Cand23RpcRow(out int color)
@@ -341,7 +368,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             color = 0;
             if (!RpcOn()) return "";
             if (rpcGuardTxt.Length > 0) { color = 3; return rpcGuardTxt; }
-            string lead = global::Indicators.CacheManager.GetStatus(RpcKey());
+            string lead = global::Indicators.CacheManager.GetStatus(suiteAcct);
             return "RPC " + RpcDdModo + " " + RpcDdMax.ToString("0", CultureInfo.InvariantCulture) + (lead.Length > 0 ? " · " + lead : "") + (rpcSrcNote.Length > 0 ? " · " + rpcSrcNote : "");
         }
 
