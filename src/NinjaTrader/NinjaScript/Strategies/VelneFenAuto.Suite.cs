@@ -87,28 +87,33 @@ namespace NinjaTrader.NinjaScript.Strategies
             SuiteStorage.DefaultDirectory = Path.Combine(NinjaTrader.Core.Globals.UserDataDir, StringResources.afg());
         }
 
-        private string SuiteLockKey() { return ScSuiteModule.Auto + "|" + suiteAcct + "|" + RecFam(); }
+        /// <summary>
+        /// Key of the single instance per account and instrument, the same the MCE Pro takes (NQ
+        /// and MNQ share it).
+        /// </summary>
+        private string SuiteLockKey() { return Overlays.KeyRegistry.BuildKey(suiteAcct, ChartRoot()); }
 
         /// <summary>
-        /// Takes the account for this instance. Only one Auto per account and instrument family
-        /// holds the lock; the others keep running but are blocked from sending entries.
+        /// Takes the account for this instance. Only one instance per account and instrument holds
+        /// the lock; the others keep running but send no entries and run no recovery.
         /// </summary>
         private void SuiteAccountSetup()
         {
             suiteAcct = null; suiteInstBlock = null; suiteLockHeld = false;
             if (Account == null || IsBacktestAccount()) return;
             suiteAcct = Account.Name;
-            suiteLockHeld = ModuleListCache.TryClaim(SuiteLockKey(), this);
+            string other;
+            suiteLockHeld = Overlays.KeyRegistry.TryRegister(SuiteLockKey(), suiteInst, out other);
             if (!suiteLockHeld)
             {
-                suiteInstBlock = "otra instancia de VelneFen Auto ya opera " + RecFam() + " en la cuenta " + suiteAcct;
-                Print("VelneFen Auto - " + suiteInstBlock);
+                suiteInstBlock = StringResources.InstanceBlockedPrefix() + Overlays.SymbolRules.Normalize(suiteAcct) + StringResources.InstanceBlockedSuffix();
+                Print(suiteInstBlock);
             }
         }
 
         private void SuiteAccountRelease()
         {
-            try { if (suiteLockHeld) ModuleListCache.Release(SuiteLockKey(), this); } catch { }
+            try { if (suiteLockHeld) Overlays.KeyRegistry.Unregister(SuiteLockKey(), suiteInst); } catch { }
             suiteLockHeld = false;
             suiteAcct = null;
         }
