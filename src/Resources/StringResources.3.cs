@@ -2,7 +2,7 @@ namespace Resources
 {
     internal partial class StringResources
     {
-        // The accessors that the suite calls and the first commit lacked: slots 0 to 9810, below the given runs (11980 to 12383).
+        // The accessors that the suite calls and the first commit lacked: slots 0 to 9817, below the given runs (11980 to 12383).
         // Their offsets and lengths in the hidden data are unknown: 0.
         public static string A() { return Cache[0] ?? oaa(0, 0, 0); }
         public static string a() { return Cache[1] ?? oaa(1, 0, 0); }
@@ -9815,5 +9815,12 @@ namespace Resources
         public static string Zz() { return Cache[9808] ?? oaa(9808, 0, 0); }
         public static string zZ() { return Cache[9809] ?? oaa(9809, 0, 0); }
         public static string zz() { return Cache[9810] ?? oaa(9810, 0, 0); }
+        public static string Cbj() { return Cache[9811] ?? oaa(9811, 0, 0); }
+        public static string Cbq() { return Cache[9812] ?? oaa(9812, 0, 0); }
+        public static string CbR() { return Cache[9813] ?? oaa(9813, 0, 0); }
+        public static string bqP() { return Cache[9814] ?? oaa(9814, 0, 0); }
+        public static string bqp() { return Cache[9815] ?? oaa(9815, 0, 0); }
+        public static string bqQ() { return Cache[9816] ?? oaa(9816, 0, 0); }
+        public static string bqq() { return Cache[9817] ?? oaa(9817, 0, 0); }
     }
 }

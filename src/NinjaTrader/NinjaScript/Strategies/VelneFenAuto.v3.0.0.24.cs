@@ -105,7 +105,7 @@ namespace NinjaTrader.NinjaScript.Strategies {
                             gate.CurrentTime = lastCtx2Te;
                             return gate.EvaluateSignal(sg);
                         } catch (Exception ex) {
-                            Ctx2Fail(StringResources.azN(), ex);
+                            Ctx2Fail(StringResources.Cbj(), ex);
                             return true;
                         }
                     };
