@@ -43,6 +43,15 @@ namespace NinjaTrader.Data
 			Times.Add(time); Opens.Add(open); Highs.Add(high); Lows.Add(low); Closes.Add(close); Volumes.Add(volume); SessionStarts.Add(firstOfSession);
 		}
 
+		internal readonly List<KeyValuePair<DateTime, DateTime>> Sessions = new List<KeyValuePair<DateTime, DateTime>>();
+
+		/// <summary>Hands one trading session (begin, end) to the series; the stand-in has no trading-hours templates.</summary>
+		public void AddSession(DateTime begin, DateTime end)
+		{
+			Sessions.Add(new KeyValuePair<DateTime, DateTime>(begin, end));
+			Sessions.Sort((a, b) => a.Key.CompareTo(b.Key));
+		}
+
 		public DateTime GetTime(int index) { return Times[index]; }
 		public double GetOpen(int index) { return Opens[index]; }
 		public double GetHigh(int index) { return Highs[index]; }
@@ -110,8 +119,37 @@ namespace NinjaTrader.Data
 		}
 	}
 
+	/// <summary>Walks the trading sessions of a bars series (those handed to it through Bars.AddSession).</summary>
 	public class SessionIterator
 	{
-		public SessionIterator(Bars bars) { }
+		private readonly Bars bars;
+
+		public SessionIterator(Bars bars) { this.bars = bars; }
+
+		public DateTime ActualSessionBegin { get; private set; }
+		public DateTime ActualSessionEnd { get; private set; }
+
+		/// <summary>Moves to the first session handed to the bars that ends after the time (or at it, with includesEndTimeStamp).</summary>
+		public bool GetNextSession(DateTime time, bool includesEndTimeStamp)
+		{
+			foreach (KeyValuePair<DateTime, DateTime> s in bars.Sessions)
+			{
+				if (s.Value > time || (includesEndTimeStamp && s.Value == time))
+				{
+					ActualSessionBegin = s.Key;
+					ActualSessionEnd = s.Value;
+					return true;
+				}
+			}
+			return false;
+		}
+
+		/// <summary>Whether the time falls in a session handed to the bars.</summary>
+		public bool IsInSession(DateTime time, bool includesEndTimeStamp, bool isExchangeTimeZone)
+		{
+			foreach (KeyValuePair<DateTime, DateTime> s in bars.Sessions)
+				if (time >= s.Key && (time < s.Value || (includesEndTimeStamp && time == s.Value))) return true;
+			return false;
+		}
 	}
 }
