@@ -150,6 +150,7 @@ namespace VelneFen.Tests.Licensing
             finally
             {
                 CommandTracker.Unregister(session.Id);
+                GC.KeepAlive(owner);
             }
         }
 
