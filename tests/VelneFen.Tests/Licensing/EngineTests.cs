@@ -61,6 +61,31 @@ namespace VelneFen.Tests.Licensing
             Assert.Equal(VelneFenLib.Legacy.ScZoneState.Invalidada, Assert.Single(detector.All).State);
         }
 
+        [Fact]
+        public void ZonePipelineStandsAsideWithoutADirection()
+        {
+            var engine = new TrendSignalEngine(new StrategySettings());
+            var trend = new TrendDetector(new SignalParameters { SlopeThreshold = 0.25, ConfirmBarCount = 3 });
+            var zones = new ZoneDetector(new DetectorOptions { ZoneWidthFactor = 0.25, ConfirmBars = 3 });
+            var exec = new ZoneSignalEngine(new ZoneThresholds { TickSize = 0.25, PivotRadius = 2 });
+            var closed = new List<SnapshotRecord>();
+            var rows = new List<ReportRow>();
+            PositionState position = null;
+            for (int i = 0; i < 20; i++)
+            {
+                DateTime t = Day.AddHours(10).AddMinutes(i);
+                List<SignalState> states = null;
+                for (int slot = 0; slot < 4; slot++) states = engine.ProcessTick(slot, Sample(t, 100), closed);
+                SlopeRecord bar = Record(i, 100, 100.5, 99.5, 100, 100);
+                EngineState state = trend.Evaluate(bar);
+                position = exec.Evaluate(Assert.Single(states), state, zones.Detect(bar), rows);
+                Assert.Equal(0, state.Rank);
+            }
+            Assert.Equal(VelneFenLib.Legacy.McExec.NoOperar, position.Executor);
+            Assert.Equal(0, position.EntryBar);
+            Assert.False(position.IsActive);
+        }
+
         static SlopeWindow Window(int i, double mid)
         {
             return new SlopeWindow { Index = i, StartStamp = Day.AddHours(10).AddMinutes(i), EndStamp = Day.AddHours(10).AddMinutes(i + 1),
