@@ -20,6 +20,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using SD = global::SharpDX.Direct2D1;
 using DW = global::SharpDX.DirectWrite;
+using Bar = Indicators.Bar;
+using SignalRecord = Trading2.SignalRecord;
+using TradeSetup = Trading3.TradeSetup;
 
 namespace NinjaTrader.NinjaScript.Strategies
 {
@@ -207,7 +210,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                             // dropping the whole summary.
                             try
                             {
-                                SetupDescriptor desc = auto.SetupBook.Descriptors[kind];
+                                SetupDescriptor desc = auto.SetupBook.setupsByKind[kind];
                                 if (desc == null || desc.Description == StringResources.MM() || desc.Rank == 0) continue;
                                 if (desc.Phase != MpSetupPhase.Preparando && desc.Phase != MpSetupPhase.Confirmado) continue;
                                 if (desc.Rank > 0) buys++; else sells++;
@@ -442,11 +445,6 @@ namespace NinjaTrader.NinjaScript.Strategies
                     Points = double.Parse(p[15], IC)
                 };
             }
-        }
-
-        public sealed partial class RadView
-        {
-            public DateTime Time;
         }
     }
 }
