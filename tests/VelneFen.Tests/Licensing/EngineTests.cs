@@ -92,6 +92,30 @@ namespace VelneFen.Tests.Licensing
                 Primary = mid, Secondary = mid + 0.5, Tertiary = mid - 0.5, Quaternary = mid, Quinary = 100 };
         }
 
+        static SlopeWindow Bar(int i, double open, double high, double low, double close, double volume)
+        {
+            return new SlopeWindow { Index = i, StartStamp = Day.AddHours(10).AddMinutes(i), Primary = open, Secondary = high, Tertiary = low, Quaternary = close, Quinary = volume };
+        }
+
+        [Fact]
+        public void ZoneAnalyzerReportsTheNearestZoneWithItsNamedLevels()
+        {
+            var analyzer = new ZoneAnalyzer(new StrategySettings2 { EntryRatio = 0.25, LowScore = 55, HighScore = 70, MaxOppositeSignals = 2, MaxAgeBars = 240 });
+            for (int i = 0; i < 12; i++) analyzer.Analyze(Bar(i, 100, 100.5, 99.5, 100.25, 100));
+            analyzer.levelLabels = new Dictionary<string, double> { { "VWAP", 98 } };
+            ZoneSet set = analyzer.Analyze(Bar(12, 100, 100.3, 97.3, 100.2, 300));
+            ZoneRecord zone = Assert.Single(set.Zones);
+            Assert.Same(zone, set.Previous);
+            Assert.Null(set.Latest);
+            Assert.Equal(ScZoneType.Rechazo, zone.Kind);
+            Assert.Equal(97.3, zone.High);
+            Assert.Equal(100, zone.Low);
+            Assert.Contains("VWAP", zone.Notes);
+            Assert.Equal(ScZoneState.Fresca, zone.State);
+            set = analyzer.Analyze(Bar(13, 96.5, 97, 96.3, 96.4, 100));
+            Assert.Empty(set.Zones);
+        }
+
         [Fact]
         public void MarketStateEngineFollowsRisingSwingsAndWaitsForWarmUp()
         {
