@@ -168,6 +168,32 @@ namespace VelneFen.Tests.Licensing
             Assert.False(range.IsTradingWindow(Day.Add(range.CutoffTime)));
         }
 
+        [Fact]
+        public void SessionWindowAcrossMidnightWatchesItsLevelsOnlyWhenComplete()
+        {
+            var asia = new SessionWindow("Asia", new TimeSpan(22, 0, 0), new TimeSpan(2, 0, 0), 0.25);
+            var late = new SessionWindow("Asia", new TimeSpan(22, 0, 0), new TimeSpan(2, 0, 0), 0.25);
+            var messages = new List<string>();
+            var lateMessages = new List<string>();
+            DateTime start = Day.AddHours(22);
+            for (int m = 0; m < 240; m++)
+            {
+                double mid = 100 + (m % 10) * 0.1;
+                asia.Update(m, start.AddMinutes(m), start.AddMinutes(m), mid + 0.5, mid - 0.5, mid, messages);
+                if (m >= 60) late.Update(m, start.AddMinutes(m), start.AddMinutes(m), mid + 0.5, mid - 0.5, mid, lateMessages);
+            }
+            Assert.Equal(Day, asia.SessionDate);
+            Assert.Empty(messages);
+            DateTime close = start.AddMinutes(240);
+            asia.Update(240, close, close, 99.6, 97, 97.2, messages);
+            late.Update(240, close, close, 99.6, 97, 97.2, lateMessages);
+            Assert.True(asia.JustEnded);
+            Assert.False(asia.IsIncomplete);
+            Assert.Equal(asia.DownBreakDetector.Message, Assert.Single(messages));
+            Assert.True(late.IsIncomplete);
+            Assert.Empty(lateMessages);
+        }
+
         static BarAnalysis Ready(int bias, double score)
         {
             return new BarAnalysis { IsReady = true, Bias = bias, Score = score };
