@@ -262,7 +262,7 @@ namespace AccountsView
         {
             List<ReportSection> sections = new List<ReportSection>();
             if (report == null) return sections;
-            foreach (ReportSection section in clientKeyFilter != null ? Licensing2.ModuleCatalog.GetPanelsForModule(report, clientKeyFilter) : new List<ReportSection>(report.Sections))
+            foreach (ReportSection section in clientKeyFilter != null ? ModuleCatalog.GetPanelsForModule(report, clientKeyFilter) : new List<ReportSection>(report.Sections))
             {
                 if (!section.Name.StartsWith(Strings.HiddenSectionPrefix(), StringComparison.Ordinal)) sections.Add(section);
             }
@@ -488,13 +488,13 @@ namespace AccountsView
         }
 
         /// <summary>
-        /// Limits are shown only for target kind 0 with a non-empty limits value in the report. The
+        /// Limits are shown only for Auto sessions with a non-empty limits value in the report. The
         /// latest scan is used when there is one, otherwise a scan is built on demand. The first
         /// setting whose code matches the account (case-insensitive) and whose Mode is set wins.
         /// </summary>
         private static LimitResult FindLimits(ScanSession session)
         {
-            if (session == null || session.Target.Kind != 0 || session.Report == null || session.Report.LookupValue(Strings.LimitsKey()).Length == 0) return null;
+            if (session == null || session.Target.Module != ScSuiteModule.Auto || session.Report == null || session.Report.LookupValue(Strings.ack()).Length == 0) return null;
             AnalysisResult analysis = ScanMonitor.Latest ?? ScanMonitor.BuildScanResult(Strings.LimitsScanKey());
             if (analysis != null)
             {
@@ -1010,7 +1010,7 @@ namespace AccountsView
             CachedElementFactory.AddChild(titles, elements.CreateTextBlock((clientKeyFilter != null ? clientKeyFilter.ToUpperInvariant() : SuiteLabels.ModuleName(Module)) + Strings.Separator() + product, 4, compact ? 14 : 16, true));
             CachedElementFactory.AddChild(titles, elements.CreateSubtleText(string.Concat(
                 session.Target.Account.Length > 0 ? session.Target.Account + Strings.Separator() : Strings.Empty(),
-                session.Target.Name,
+                session.Target.Variant,
                 Strings.StringAt6060(),
                 session.Target.ShortId,
                 report != null && !report.IsArchived ? Strings.InactiveSuffix() : Strings.Empty()), 11));
@@ -1198,7 +1198,7 @@ namespace AccountsView
             {
                 bool collapsed = IsSectionCollapsed(section.Name, compact);
                 string sectionName = section.Name;
-                string linkedView = clientKeyFilter == null ? Licensing2.ModuleCatalog.FindGroupForKey(section.Name) : null;
+                string linkedView = clientKeyFilter == null ? ModuleCatalog.FindGroupForKey(section.Name) : null;
                 Border sectionCard = elements.Rebuilding ? new Border { Background = ScSuiteWindowBase.CardBrush, CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 4, 8, 6), Margin = new Thickness(0, 6, 8, 0), VerticalAlignment = VerticalAlignment.Top } : null;
                 StackPanel sectionPanel = elements.Rebuilding ? new StackPanel() : null;
                 if (sectionCard != null) sectionCard.Child = sectionPanel;
@@ -1415,13 +1415,13 @@ namespace AccountsView
         }
 
         /// <summary>
-        /// Sessions are sorted by cleaned product name (case-insensitive), then by target order.
+        /// Sessions are sorted by cleaned product name (case-insensitive), then by registration time.
         /// This keeps card positions stable across renders, which the cached tree relies on.
         /// </summary>
         private static int CompareSessions(ScanSession left, ScanSession right)
         {
             int result = string.Compare(SuiteGroups.CleanName(left.Target.Product), SuiteGroups.CleanName(right.Target.Product), StringComparison.OrdinalIgnoreCase);
-            if (result == 0) return left.Target.Order.CompareTo(right.Target.Order);
+            if (result == 0) return left.Target.Timestamp.CompareTo(right.Target.Timestamp);
             return result;
         }
 

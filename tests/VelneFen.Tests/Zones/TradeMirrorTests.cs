@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using App.Trading.Zones;
 using NinjaTrader.Cbi;
 using VelneFenLib.Auto;
@@ -13,11 +12,7 @@ namespace VelneFen.Tests.Zones
     [Collection("KeyRegistry")]
     public class TradeMirrorTests : IDisposable
     {
-        private static string Res(string name)
-        {
-            return (string)typeof(TradeMirror).Assembly.GetType("Resources.StringResources")
-                .GetMethod(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, null);
-        }
+        private static string Res(string name) { return Hidden.Text(name); }
 
         private readonly string dir = Path.Combine(Path.GetTempPath(), "mirror-" + Guid.NewGuid().ToString("N"));
         private readonly List<Account> accounts = new List<Account>();
@@ -89,6 +84,26 @@ namespace VelneFen.Tests.Zones
 
             MasterFill(master, OrderAction.Buy, 2, 20000, "e1");   // the same execution again
             Assert.Single(Copies(follower));
+        }
+
+        [Fact]
+        public void MasterStopIsCopiedAtTheSameDistanceFromTheFollowersFill()
+        {
+            Account master = NewAccount("M"), follower = NewAccount("F1");
+            TradeMirror mirror = NewMirror(master, Follower(follower, 1.5, 10));
+            Assert.Null(mirror.Adopt(ScAdopt.Adopt, false));
+            MasterFill(master, OrderAction.Buy, 2, 20000, "e1");
+            Order entry = Assert.Single(Copies(follower));
+            follower.AddExecution(new Execution { Order = entry, Instrument = nq, ExecutionId = "f1", Price = 20000.5, Quantity = 3, MarketPosition = MarketPosition.Long });
+
+            var stop = new Order { Account = master, Instrument = nq, OrderAction = OrderAction.Sell, OrderType = OrderType.StopMarket, Quantity = 2, StopPrice = 19990, Name = "Stop1", OrderId = "S1" };
+            master.Orders.Add(stop);
+            master.SetState(stop, OrderState.Working);
+
+            Order copy = Assert.Single(Copies(follower), o => o.OrderType == OrderType.StopMarket);
+            Assert.Equal(OrderAction.Sell, copy.OrderAction);
+            Assert.Equal(3, copy.Quantity);
+            Assert.Equal(19990.5, copy.StopPrice);
         }
 
         [Fact]

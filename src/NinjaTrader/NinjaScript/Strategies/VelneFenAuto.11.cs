@@ -20,6 +20,7 @@ using Licensing2;
 using Analysis;
 using Resources;
 using ValidationResult = App.Protection.ValidationResult;
+using LicenseManager = Licensing2.LicenseManager;
 
 namespace NinjaTrader.NinjaScript.Strategies
 {
@@ -307,9 +308,9 @@ namespace NinjaTrader.NinjaScript.Strategies
                 RecTr(StringResources.avE(), string.Concat(new object[]
                 {
                     StringResources.ave(), ccInfo.ShortId,
-                    StringResources.avF(), ccInfo.Name,
-                    StringResources.avf(), LicenseAliases.AliasGroup(FamilyCatalog.ResolveKnownFamily(ccInfo.Name)),
-                    StringResources.avG(), ccInfo.Region,
+                    StringResources.avF(), ccInfo.Account,
+                    StringResources.avf(), LicenseAliases.AliasGroup(FamilyCatalog.ResolveKnownFamily(ccInfo.Product)),
+                    StringResources.avG(), ccInfo.Product,
                     StringResources.avg(), State
                 }));
                 // The heartbeat starts only after ccInfo is set, because the timer does nothing
@@ -369,8 +370,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                     RecTr(StringResources.avI(), string.Concat(new object[]
                     {
                         StringResources.ave(), info.ShortId,
-                        StringResources.avF(), info.Name,
-                        StringResources.avG(), info.Region,
+                        StringResources.avF(), info.Account,
+                        StringResources.avG(), info.Product,
                         StringResources.avg(), State
                     }));
                 }
@@ -406,7 +407,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                             return;
                         ccBeatTraceUtc = now;
                         ScanSession snapshot = CommandTracker.GetSnapshot(info.Id);
-                        string reportText = snapshot != null && snapshot.Report != null && snapshot.Report.fjl == true
+                        string reportText = snapshot != null && snapshot.Report != null && snapshot.Report.IsApproved == true
                             ? StringResources.aDe()
                             : StringResources.acG();
                         // With no snapshot, a fixed text is used. A cancelled snapshot appends its
@@ -421,8 +422,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                         RecTr(StringResources.BcF(), string.Concat(new object[]
                         {
                             StringResources.ave(), info.ShortId,
-                            StringResources.avF(), info.Name,
-                            StringResources.avG(), info.Region,
+                            StringResources.avF(), info.Account,
+                            StringResources.avG(), info.Product,
                             StringResources.avg(), State,
                             StringResources.Bcf(), reportText,
                             StringResources.BcG(), sessionText
@@ -542,7 +543,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 ScanIdentity info = ccInfo;
                 if (info == null)
                     return MainInst == null ? StringResources.B() : MainInst.FullName;
-                return info.Name;
+                return info.Product;
             }
         }
 
