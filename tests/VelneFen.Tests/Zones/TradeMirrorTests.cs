@@ -107,6 +107,29 @@ namespace VelneFen.Tests.Zones
         }
 
         [Fact]
+        public void SettingsAndSeenExecutionsSurviveARestart()
+        {
+            Account master = NewAccount("M"), follower = NewAccount("F1");
+            TradeMirror first = NewMirror(master, Follower(follower, 1.5, 10));
+            Assert.Null(first.SaveSettings());
+            Assert.Null(first.Adopt(ScAdopt.Adopt, false));
+            MasterFill(master, OrderAction.Buy, 2, 20000, "e1");
+            first.Stop("restart");
+            Assert.False(first.Active);
+
+            var second = new TradeMirror { DataFolder = dir, IsEnabledProvider = () => true, ConfirmProvider = () => false, PreflightCheck = () => null };
+            second.LoadState();
+            Assert.Equal(master.Name, second.Settings.Source);
+            ScanSettings item = Assert.Single(second.Settings.Items);
+            Assert.Equal(1.5, item.Multiplier);
+            Assert.True(second.HasSeenEvent(Res("BDl") + master.Name + "|e1"));
+
+            Assert.Null(second.Adopt(ScAdopt.Adopt, false));
+            MasterFill(master, OrderAction.Buy, 2, 20000, "e1");
+            Assert.Single(Copies(follower));   // only the copy made before the restart
+        }
+
+        [Fact]
         public void ScaledSizeIsTruncatedAndCappedPerFollower()
         {
             Account master = NewAccount("M"), half = NewAccount("F1"), capped = NewAccount("F2");
