@@ -128,6 +128,29 @@ namespace VelneFen.Tests.Zones
             Assert.DoesNotContain(events, e => !double.IsNaN(e.EntryPrice));
         }
 
+        [Fact]
+        public void EntryStagesAreTracedInOrderAndTooLittleRoomRejectsTheEntry()
+        {
+            var sim = new TradeSimulator("NQ");
+            sim.Strategy.TrackingEnabled = true;
+            Feed(sim, ZoneToEntry());
+            var stages = sim.Strategy.Signals.ConvertAll(t => t.Stage);
+            var expected = new[] { MpIzeStage.INSTITUTIONAL_ZONE, MpIzeStage.FIRST_TOUCH, MpIzeStage.LOCAL_SWEEP_1M, MpIzeStage.MSS_1M,
+                MpIzeStage.CONFIRMATION, MpIzeStage.ANTI_CHASE, MpIzeStage.ROOM_TO_TARGET, MpIzeStage.RISK_OK, MpIzeStage.IZ_ENTRY };
+            int at = -1;
+            foreach (var stage in expected) { at = stages.IndexOf(stage, at + 1); Assert.True(at >= 0, stage.ToString()); }
+            Assert.Equal(MpIzeReject.NONE, sim.Strategy.Signals[at].Reject);
+
+            var strict = new TradeSimulator("NQ");
+            strict.Strategy.TrackingEnabled = true;
+            strict.Strategy.Options.Multiplier = 5;     // room to the 20100 target is about 2.7 R
+            Feed(strict, ZoneToEntry());
+            TraceRecord last = strict.Strategy.Signals[strict.Strategy.Signals.Count - 1];
+            Assert.Equal(MpIzeStage.ROOM_TO_TARGET, last.Stage);
+            Assert.Equal(MpIzeReject.ROOM_TO_TARGET_TOO_SMALL, last.Reject);
+            Assert.Empty(strict.ValidatedSignals);
+        }
+
         private static TouchState Level(int bar, double price, int taken)
         {
             return new TouchState { BarIndex = bar, Phase = -1, Elapsed = price, LastIndex = taken };
