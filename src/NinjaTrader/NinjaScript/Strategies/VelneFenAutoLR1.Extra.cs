@@ -15,6 +15,7 @@ using App.Protection;
 using App.Trading.Zones;
 using Trading3;
 using Resources;
+using DetectorSettings = App.Guard.DetectorSettings;
 #endregion
 
 // Codigo de NinjaTrader 8 (C#)
@@ -292,12 +293,12 @@ namespace NinjaTrader.NinjaScript.Strategies
 		/// </summary>
 		private void Lr1Bar(SessionContext o, DateTime tl)
 		{
-			if (Lr1Engine2 == null || o == null || o.CurrentBar.Close <= 0) return;
+			if (Lr1Engine2 == null || o == null || o.CurrentBar.Quaternary <= 0) return;
 			// AllowScaling is copied again on every bar because the auto trader can change it
 			// after setup. Without this copy the engine would keep the value it had at
 			// construction.
 			Lr1Engine2.AllowScaling = auto.AllowScaling;
-			Trading3.TradeSetup setup = Lr1Engine2.ProcessBar(o.CurrentTime, o.CurrentBar.Open, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close, o.CurrentBar.Volume, o, levels);
+			Trading3.TradeSetup setup = Lr1Engine2.ProcessBar(o.CurrentTime, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary, o.CurrentBar.Quinary, o, levels);
 			// solo en OPERA la señal entra al selector
 			if (setup != null && !Lr1Engine2.IsHalted) auto.PendingSignals.Add(setup);
 		}
@@ -323,7 +324,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 				if (ev.Source == null || ev.Title == StringResources.Lr1SilentTitleA() || ev.Title == StringResources.Lr1SilentTitleB()) continue;
 				App.Guard.TradeSetup s = ev.Source;
 				AutoWrite(StringResources.AutoCsvKind(), StringResources.AutoCsvEvent(),
-					AutoTrader.BuildCsvRow(ev.Time, StringResources.Lr1RowSource(), StringResources.Lr1ModelName(), s.Direction, 0, ev.Title, s.ExecutionNote,
+					AutoTrader.BuildExecutionRow(ev.Time, StringResources.Lr1RowSource(), StringResources.Lr1ModelName(), s.Direction, 0, ev.Title, s.ExecutionNote,
 						s.OrderKey.Length > 0 ? s.OrderKey : s.Title, s.SignalClose, s.StopPrice, s.ExternalForecast, s.RiskRatio, double.NaN, s.ExpectedRatio,
 						s.RiskCode, s.RiskTier, s.Order != null || s.InRiskBand, s.WasExecuted,
 						ev.Symbol.Length > 0 ? ev.Symbol + StringResources.Separator() + ev.Message : ev.Message,

@@ -11,6 +11,8 @@ using Licensing;
 using Trading2;
 using Trading3;
 using Auto = VelneFenLib.Auto;
+using SignalEngine = Trading2.SignalEngine;
+using SignalRecord = Trading2.SignalRecord;
 
 namespace NinjaTrader.NinjaScript.Strategies
 {
@@ -76,7 +78,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 ctx = new SignalEngine { DeltaThreshold = Math.Max(0.0, CtxUmbralDn5Pct) / 100.0,
                     DeltaTimeoutSeconds = Math.Max(1, CtxMaxFeedSeg) };
                 ctx.Levels.StatusText = seriesName != null && seriesName.Length > 1 ? (seriesName[1] ?? "") : "";
-                ctx.Cvd.SeriesKey = (Instrument != null ? Instrument.FullName : "") + "_" +
+                ctx.Cvd.StatusText = (Instrument != null ? Instrument.FullName : "") + "_" +
                     (ChartRoot() == "NQ" ? "" : "CH");
                 ctxGate = new SignalEngine2 {
                     CapaResolver = CtxCapaOf,
@@ -98,7 +100,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     Print("OSV: " + OsvEjecutor + ": la variante EDUCATIVA nacida de video no ejecuta en el motor general (ruta futura via ATM/OrderFlowBot, fuera de alcance)");
                 // ORIGINAL mode with P5Opera turns on slot 5 of the setup book as enabled,
                 // operated and recorded in one step.
-                if (P5Modo == Auto.MpP5Modo.ORIGINAL && P5Opera) { auto.SetupBook.Enabled[5] = auto.SetupBook.Operated[5] = auto.SetupBook.Recorded[5] = true; }
+                if (P5Modo == Auto.MpP5Modo.ORIGINAL && P5Opera) { auto.SetupBook.slotEnabled[5] = auto.SetupBook.Operated[5] = auto.SetupBook.Recorded[5] = true; }
                 var prevExit = auto.ExitGuard;
                 // Exit hooks are chained: the previously installed guard is asked first and its
                 // non-null answer wins; the P5 VWAP alert is consulted only when that guard
@@ -113,10 +115,10 @@ namespace NinjaTrader.NinjaScript.Strategies
                     catch (Exception e) { C23Fail("p5_exit", e); } return null; };
                 if (VisualLayer != null)
                 {
-                    var prevVis = VisualLayer.OnVisual;
+                    var prevVis = VisualLayer.ReportCallback;
                     // The earlier visual handler runs before this one, so installing this hook
                     // keeps whatever was already wired.
-                    VisualLayer.OnVisual = (f, te) => { if (prevVis != null) prevVis(f, te); Cand23Visual(f, te); };
+                    VisualLayer.ReportCallback = (f, te) => { if (prevVis != null) prevVis(f, te); Cand23Visual(f, te); };
                 }
                 Print(string.Format(CultureInfo.InvariantCulture,
                     "Raldaren {0}: CANDIDATES v2.3 — OSV {1}/{2} · P5 {3}{4} · CTX {5}/{6}/{7} · {8}{9}",
@@ -189,7 +191,7 @@ namespace NinjaTrader.NinjaScript.Strategies
         private string CtxActivos()
         {
             var l = new List<string>();
-            foreach (var id in ContextCodes.ModuleIds)
+            foreach (var id in ContextCodes.KnownCodes)
             {
                 var c = CtxCapaOf(id);
                 if (c != Auto.ScCtxCapa.OFF) l.Add(id + "=" + c);
@@ -219,7 +221,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             }
             catch (Exception ex) { C23Fail("rpc_timer", ex); }
             // tick feed into the context
-            try { if (ctx != null && CtxModo != Auto.ScCtxModo.OFF) ctx.Cvd.OnTick(e.Time, e.Price, e.Volume, e.Bid, e.Ask, DateTime.UtcNow); }
+            try { if (ctx != null && CtxModo != Auto.ScCtxModo.OFF) ctx.Cvd.AccumulateDelta(e.Time, e.Price, e.Volume, e.Bid, e.Ask, DateTime.UtcNow); }
             catch (Exception ex) { C23Fail("ctx_tick", ex); }
             Ctx2NqTick(e);
         }
@@ -239,7 +241,7 @@ namespace NinjaTrader.NinjaScript.Strategies
         {
             // Bars with no context or a non-positive close are ignored entirely, so none of the
             // feeds below advance on them.
-            if (o == null || o.CurrentBar.Close <= 0) return;
+            if (o == null || o.CurrentBar.Quaternary <= 0) return;
             anaLast = o;
             IsSimAccount();
             var bt = DateTime.UtcNow;
@@ -251,8 +253,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                     // The delta check runs only in realtime; during history the context is
                     // processed without it.
                     ctx.IsDeltaCheckEnabled = State == State.Realtime;
-                    ctx.Process(o.CurrentTime, tl, o.CurrentBar.Open, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close, o.CurrentBar.Volume);
-                    SkinDelta(o.CurrentTime, ctx.Cvd.BarDelta, ctx.Cvd.BarVol, ctx.Cvd.CloseRef); // display-only candle skin
+                    ctx.Process(o.CurrentTime, tl, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary, o.CurrentBar.Quinary);
+                    SkinDelta(o.CurrentTime, ctx.Cvd.HasDeltaData, ctx.Cvd.BarDelta, o.CurrentBar.Quaternary); // display-only candle skin
                     ctxNow = ctx.BuildRecord(o.CurrentTime, 1, "E1", "", GetInstrumentName(), CtxModo, bt);
                     // The bar record built here is marked final, not provisional.
                     ctxNow.Provisional = false;
@@ -261,7 +263,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             catch (Exception e) { C23Fail("ctx_decide", e); }
             Ctx2OnNq(o, tl);
             // RPC clock: close time + close price
-            try { rpcPx = o.CurrentBar.Close; Cand23RpcBlock(o.CurrentTime); }
+            try { rpcPx = o.CurrentBar.Quaternary; Cand23RpcBlock(o.CurrentTime); }
             catch (Exception e) { C23Fail("rpc_tick", e); }
             // gate config refresh + release of deferred setups
             try
@@ -275,11 +277,11 @@ namespace NinjaTrader.NinjaScript.Strategies
                     // Pending entries are resolved against this bar's high, low and close before
                     // the gate's reference time and range are moved to this bar, so the release is
                     // judged on the bar that just closed.
-                    foreach (var sg in ctxGate.ResolvePending(o.CurrentTime, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close))
+                    foreach (var sg in ctxGate.ResolvePending(o.CurrentTime, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary))
                         auto.PendingSignals.Add(sg);
                     ctxGate.CurrentTime = o.CurrentTime;
-                    ctxGate.InitialUpper = o.CurrentBar.High;
-                    ctxGate.InitialLower = o.CurrentBar.Low;
+                    ctxGate.InitialUpper = o.CurrentBar.Secondary;
+                    ctxGate.InitialLower = o.CurrentBar.Tertiary;
                 }
             }
             catch (Exception e) { C23Fail("ctx_gate", e); }
@@ -288,9 +290,9 @@ namespace NinjaTrader.NinjaScript.Strategies
             {
                 if (OsvFeed != null)
                 {
-                    foreach (var hy in osvTheo.Resolve(o.CurrentTime, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close))
+                    foreach (var hy in osvTheo.Resolve(o.CurrentTime, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary))
                         C23Write("Log", "OsvTeorica", OsvSession.FormatCsvRow(o.CurrentTime, hy.Position.Variant, "TEORICA", hy.Position.Direction, hy.Position, hy.ExitReason + (double.IsNaN(hy.RMultiple) ? "" : "@" + hy.RMultiple.ToString("0.0#", CultureInfo.InvariantCulture)), "THEO", "", GetAccountName(), GetInstrumentName()));
-                    var closed = OsvFeed.ProcessBar(o.CurrentTime, o.CurrentBar.Open, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close);
+                    var closed = OsvFeed.ProcessBar(o.CurrentTime, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary);
                     // OPERADO log lines that carry a trade are skipped because the closed-event
                     // loop below writes its own OPERADO row for each of them.
                     foreach (var q in OsvFeed.Logs)
@@ -312,7 +314,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                         string oman, otxt = "";
                         if (!onKind)
                             oman = ev.Kind == Auto.MpOsvKind.E3_BASE ? "E3 gate (never sent)" : "v" + ev.Variant + " " + (ev.Kind == Auto.MpOsvKind.E1 ? osvE1Setup : osvE2Setup) + " (pair bootstrap)";
-                        else if (C23Filtered(ev.Variant) && !SignalEngine.Filtered(octx))
+                        else if (C23Filtered(ev.Variant) && !SignalEngine.IsActionable(octx))
                         { oman = "ctx FILTRADA"; otxt = octx != null ? octx.IsRelativeSet() : ""; }
                         else { oman = C23Filtered(ev.Variant) ? "ctx DEFERIDA (warranty)" : "ENVIADA"; var sv = OsvSession.ToOrder(ev); auto.PendingSignals.Add(sv); c23Pending[sv.Headline] = ev.Variant; }
                         if (octx != null) octx.Decision = oman;
@@ -328,7 +330,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             {
                 if (P5VwapFeed != null)
                 {
-                    P5VwapFeed.Update(o.CurrentTime, o.CurrentBar.Open, o.CurrentBar.High, o.CurrentBar.Low, o.CurrentBar.Close, o.Ceiling, o.Poc, o.IsActive);
+                    P5VwapFeed.Update(o.CurrentTime, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary, o.CurrentBar.Quaternary, o.Ceiling, o.Poc, o.IsActive);
                     // This per-level evaluation runs only outside ORIGINAL mode; in ORIGINAL mode
                     // P5 is handled by the setup book enabled during setup.
                     if (P5Modo != Auto.MpP5Modo.ORIGINAL && o.Levels != null)
@@ -350,7 +352,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                                     pman = "NEVER SENT [" + pj.Decision + "]";
                                 else if (!P5Opera)
                                     pman = "OBSERVE ONLY";
-                                else if (C23Filtered(pm) && !SignalEngine.Filtered(kctx))
+                                else if (C23Filtered(pm) && !SignalEngine.IsActionable(kctx))
                                 { pman = "ctx FILTRADA [" + pm + "]"; ptxt = kctx != null ? kctx.IsRelativeSet() : ""; }
                                 else
                                 {
