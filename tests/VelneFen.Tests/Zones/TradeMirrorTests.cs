@@ -81,6 +81,9 @@ namespace VelneFen.Tests.Zones
             Assert.Equal(3, copy.Quantity);
             Assert.Same(nq, copy.Instrument);
             Assert.True(mirror.HasSeenEvent(Res("BDl") + master.Name + "|e1"));
+            string audit = Path.Combine(dir, Res("Bcq") + DateTime.Now.ToString(Res("aVn"), System.Globalization.CultureInfo.InvariantCulture) + Res("aVC"));
+            Assert.True(Utf8FileHelper.HasBom(audit));
+            Assert.Contains(File.ReadAllLines(audit), line => line.Contains(follower.Name) && line.Contains(copy.Name));
 
             MasterFill(master, OrderAction.Buy, 2, 20000, "e1");   // the same execution again
             Assert.Single(Copies(follower));
