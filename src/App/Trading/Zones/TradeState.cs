@@ -481,7 +481,7 @@ namespace App.Trading.Zones
 
             public ContractInfo(ZoneRecord signal) {
                 Name = signal.Zone != null ? signal.Zone.Tag : Resources.StringResources.B();
-                Description = signal.Zone != null ? signal.Zone.Marker : Resources.StringResources.B();
+                Description = signal.Zone != null ? signal.Zone.Hint : Resources.StringResources.B();
             }
         }
     }
