@@ -45,7 +45,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			if (LicenseReporter.GetLicenseKind(LicenseInfo) == ScLicenseKind.Expired) add(StringResources.XO(), LicenseReporter.DescribeLicenseNow(LicenseInfo) + StringResources.aSD(), 3);
 			// Takes the version for the update check from the licence only while it is valid, and
 			// prints it a single time per run through the updPrinted latch.
-			if (LicenseManager.IsLicenseValid(LicenseInfo)) { updVersion = LicenseInfo.LatestVersion; string ntfTxt = LicenseManager.GetRegisteredOwner(LicenseInfo.LatestVersion); add(StringResources.aSd(), StringResources.aSE() + LicenseInfo.LatestVersion + StringResources.aSe() + (ntfTxt.Length > 0 ? StringResources.a() + ntfTxt : StringResources.B()), 4); if (!updPrinted) { updPrinted = true; Print(StringResources.aSF() + LicenseInfo.LatestVersion + StringResources.aSf()); } }
+			if (LicenseManager.IsLicenseValid(LicenseInfo)) { updVersion = LicenseInfo.Edition; string ntfTxt = LicenseManager.GetRegisteredOwner(LicenseInfo.Edition); add(StringResources.aSd(), StringResources.aSE() + LicenseInfo.Edition + StringResources.aSe() + (ntfTxt.Length > 0 ? StringResources.a() + ntfTxt : StringResources.B()), 4); if (!updPrinted) { updPrinted = true; Print(StringResources.aSF() + LicenseInfo.Edition + StringResources.aSf()); } }
 			else { updVersion = StringResources.B(); if (licensed) add(StringResources.aSd(), StringResources.xM(), 1); }
 			if (updMsg.Length > 0) add(StringResources.aSG(), updMsg, 2);
 			// The colour follows AutoShown rather than the text, so the text and the colour can
