@@ -61,10 +61,59 @@ namespace VelneFen.Tests.Licensing
             Assert.Equal(VelneFenLib.Legacy.ScZoneState.Invalidada, Assert.Single(detector.All).State);
         }
 
+        [Fact]
+        public void ZonePipelineStandsAsideWithoutADirection()
+        {
+            var engine = new TrendSignalEngine(new StrategySettings());
+            var trend = new TrendDetector(new SignalParameters { SlopeThreshold = 0.25, ConfirmBarCount = 3 });
+            var zones = new ZoneDetector(new DetectorOptions { ZoneWidthFactor = 0.25, ConfirmBars = 3 });
+            var exec = new ZoneSignalEngine(new ZoneThresholds { TickSize = 0.25, PivotRadius = 2 });
+            var closed = new List<SnapshotRecord>();
+            var rows = new List<ReportRow>();
+            PositionState position = null;
+            for (int i = 0; i < 20; i++)
+            {
+                DateTime t = Day.AddHours(10).AddMinutes(i);
+                List<SignalState> states = null;
+                for (int slot = 0; slot < 4; slot++) states = engine.ProcessTick(slot, Sample(t, 100), closed);
+                SlopeRecord bar = Record(i, 100, 100.5, 99.5, 100, 100);
+                EngineState state = trend.Evaluate(bar);
+                position = exec.Evaluate(Assert.Single(states), state, zones.Detect(bar), rows);
+                Assert.Equal(0, state.Rank);
+            }
+            Assert.Equal(VelneFenLib.Legacy.McExec.NoOperar, position.Executor);
+            Assert.Equal(0, position.EntryBar);
+            Assert.False(position.IsActive);
+        }
+
         static SlopeWindow Window(int i, double mid)
         {
             return new SlopeWindow { Index = i, StartStamp = Day.AddHours(10).AddMinutes(i), EndStamp = Day.AddHours(10).AddMinutes(i + 1),
                 Primary = mid, Secondary = mid + 0.5, Tertiary = mid - 0.5, Quaternary = mid, Quinary = 100 };
+        }
+
+        static SlopeWindow Bar(int i, double open, double high, double low, double close, double volume)
+        {
+            return new SlopeWindow { Index = i, StartStamp = Day.AddHours(10).AddMinutes(i), Primary = open, Secondary = high, Tertiary = low, Quaternary = close, Quinary = volume };
+        }
+
+        [Fact]
+        public void ZoneAnalyzerReportsTheNearestZoneWithItsNamedLevels()
+        {
+            var analyzer = new ZoneAnalyzer(new StrategySettings2 { EntryRatio = 0.25, LowScore = 55, HighScore = 70, MaxOppositeSignals = 2, MaxAgeBars = 240 });
+            for (int i = 0; i < 12; i++) analyzer.Analyze(Bar(i, 100, 100.5, 99.5, 100.25, 100));
+            analyzer.levelLabels = new Dictionary<string, double> { { "VWAP", 98 } };
+            ZoneSet set = analyzer.Analyze(Bar(12, 100, 100.3, 97.3, 100.2, 300));
+            ZoneRecord zone = Assert.Single(set.Zones);
+            Assert.Same(zone, set.Previous);
+            Assert.Null(set.Latest);
+            Assert.Equal(ScZoneType.Rechazo, zone.Kind);
+            Assert.Equal(97.3, zone.High);
+            Assert.Equal(100, zone.Low);
+            Assert.Contains("VWAP", zone.Notes);
+            Assert.Equal(ScZoneState.Fresca, zone.State);
+            set = analyzer.Analyze(Bar(13, 96.5, 97, 96.3, 96.4, 100));
+            Assert.Empty(set.Zones);
         }
 
         [Fact]
@@ -117,6 +166,32 @@ namespace VelneFen.Tests.Licensing
             Assert.Equal(ScLevelEvent.Rotura, range.LongLeg.CurrentEvent);
             // After the cutoff nothing is evaluated.
             Assert.False(range.IsTradingWindow(Day.Add(range.CutoffTime)));
+        }
+
+        [Fact]
+        public void SessionWindowAcrossMidnightWatchesItsLevelsOnlyWhenComplete()
+        {
+            var asia = new SessionWindow("Asia", new TimeSpan(22, 0, 0), new TimeSpan(2, 0, 0), 0.25);
+            var late = new SessionWindow("Asia", new TimeSpan(22, 0, 0), new TimeSpan(2, 0, 0), 0.25);
+            var messages = new List<string>();
+            var lateMessages = new List<string>();
+            DateTime start = Day.AddHours(22);
+            for (int m = 0; m < 240; m++)
+            {
+                double mid = 100 + (m % 10) * 0.1;
+                asia.Update(m, start.AddMinutes(m), start.AddMinutes(m), mid + 0.5, mid - 0.5, mid, messages);
+                if (m >= 60) late.Update(m, start.AddMinutes(m), start.AddMinutes(m), mid + 0.5, mid - 0.5, mid, lateMessages);
+            }
+            Assert.Equal(Day, asia.SessionDate);
+            Assert.Empty(messages);
+            DateTime close = start.AddMinutes(240);
+            asia.Update(240, close, close, 99.6, 97, 97.2, messages);
+            late.Update(240, close, close, 99.6, 97, 97.2, lateMessages);
+            Assert.True(asia.JustEnded);
+            Assert.False(asia.IsIncomplete);
+            Assert.Equal(asia.DownBreakDetector.Message, Assert.Single(messages));
+            Assert.True(late.IsIncomplete);
+            Assert.Empty(lateMessages);
         }
 
         static BarAnalysis Ready(int bias, double score)
