@@ -87,28 +87,33 @@ namespace NinjaTrader.NinjaScript.Strategies
             SuiteStorage.DefaultDirectory = Path.Combine(NinjaTrader.Core.Globals.UserDataDir, StringResources.afg());
         }
 
-        private string SuiteLockKey() { return ScSuiteModule.Auto + "|" + suiteAcct + "|" + RecFam(); }
+        /// <summary>
+        /// Key of the single instance per account and instrument, the same the MCE Pro takes (NQ
+        /// and MNQ share it).
+        /// </summary>
+        private string SuiteLockKey() { return Overlays.KeyRegistry.BuildKey(suiteAcct, ChartRoot()); }
 
         /// <summary>
-        /// Takes the account for this instance. Only one Auto per account and instrument family
-        /// holds the lock; the others keep running but are blocked from sending entries.
+        /// Takes the account for this instance. Only one instance per account and instrument holds
+        /// the lock; the others keep running but send no entries and run no recovery.
         /// </summary>
         private void SuiteAccountSetup()
         {
             suiteAcct = null; suiteInstBlock = null; suiteLockHeld = false;
             if (Account == null || IsBacktestAccount()) return;
             suiteAcct = Account.Name;
-            suiteLockHeld = ModuleListCache.TryClaim(SuiteLockKey(), this);
+            string other;
+            suiteLockHeld = Overlays.KeyRegistry.TryRegister(SuiteLockKey(), suiteInst, out other);
             if (!suiteLockHeld)
             {
-                suiteInstBlock = "otra instancia de VelneFen Auto ya opera " + RecFam() + " en la cuenta " + suiteAcct;
-                Print("VelneFen Auto - " + suiteInstBlock);
+                suiteInstBlock = StringResources.InstanceBlockedPrefix() + Overlays.SymbolRules.Normalize(suiteAcct) + StringResources.InstanceBlockedSuffix();
+                Print(suiteInstBlock);
             }
         }
 
         private void SuiteAccountRelease()
         {
-            try { if (suiteLockHeld) ModuleListCache.Release(SuiteLockKey(), this); } catch { }
+            try { if (suiteLockHeld) Overlays.KeyRegistry.Unregister(SuiteLockKey(), suiteInst); } catch { }
             suiteLockHeld = false;
             suiteAcct = null;
         }
@@ -306,21 +311,49 @@ namespace NinjaTrader.NinjaScript.Strategies
         }
 
         // ---- CANDIDATES v2.3: controlador de riesgo de la cuenta (RPC) ----
-        private bool RpcOn() { return RpcActivo && suiteAcct != null; }
-        private string RpcKey() { return suiteAcct + "|" + RecFam(); }
+        private bool RpcOn() { return (RpcActivo || RpcFuente == Auto.ScRpcFuente.GUARDIAN) && suiteAcct != null; }
 
         /// <summary>
-        /// A standing RPC decision on this account blocks new entries. Checked on each bar close
-        /// and, at most once a second, on ticks.
+        /// Reports this instance's limits and open exposure to the account's risk controller (as
+        /// the MCE Pro does) and returns its block text, or null while entries are allowed. Runs on
+        /// each bar close and, at most once a second, on ticks.
         /// </summary>
         private string Cand23RpcBlock(DateTime nowEt)
         {
-            if (!RpcOn()) return null;
-            rpcGuardUtc = DateTime.UtcNow;
-            global::Indicators.Settlement d = global::Indicators.CacheManager.GetDecision(RpcKey());
-            rpcGuardTxt = d != null ? d.Reference : "";
-            rpcAtUtc = rpcGuardUtc;
-            return d != null ? "RPC: " + d.Reference : null;
+            if (!RpcOn() || State != State.Realtime) { rpcGuardTxt = ""; return null; }
+            try
+            {
+                global::Trading2.PositionSizing c = new global::Trading2.PositionSizing
+                {
+                    HasData = true, Target = RpcCapital, Stop = RpcDdMax, DrawdownMode = RpcDdModo, DrawdownCalc = RpcDdCalculo,
+                    MaxLoss = RpcPerdidaSesion, MaxGain = RpcRiesgoOperacion, Slippage = RpcRiesgoConjunto,
+                    MinQuantity = RpcMaxNq, MaxQuantity = RpcMaxMnq, Capital = RpcMargen, UseCapital = RpcReinicioSesion
+                };
+                string rlk = null; bool rex = false;
+                // The GUARDIAN source may replace the limits and bring its own block reason.
+                if (RpcFuente == Auto.ScRpcFuente.GUARDIAN)
+                    try { string motivo; global::Indicators.GuardianBridge.ApplyGuardianSettings(c, suiteAcct, out rex, out rlk, out motivo); } catch { }
+                // Open risk in USD and open quantities, NQ and MNQ apart.
+                double risk = 0; int cn = 0, cm = 0;
+                foreach (TradePosition t in auto.OpenTrades)
+                {
+                    risk += Math.Max(0, t.RiskPerUnit) * t.Quantity * (t.AverageRange > 0 ? t.AverageRange : PointValue());
+                    if (t.IsAutoManaged) cm += t.Quantity; else cn += t.Quantity;
+                }
+                DateTime rnw = DateTime.UtcNow;
+                global::Indicators.CacheManager.StoragePath = Path.Combine(NinjaTrader.Core.Globals.UserDataDir, StringResources.afg(), StringResources.sz(), StringResources.ayv());
+                global::Indicators.CacheManager.RecordCall(suiteAcct, suiteInst, c, risk, cn, cm, rnw);
+                double cash = double.NaN;
+                try { cash = Account.Get(AccountItem.CashValue, Currency.UsDollar); } catch { }
+                string session = global::Licensing.ProductInfo.RollToNextDayAfterCutoff(nowEt).ToString(StringResources.LB(), CultureInfo.InvariantCulture);
+                global::Indicators.Holding h = global::Indicators.CacheManager.EvaluateQuote(suiteAcct, cash, session, rnw, true);
+                rpcGuardUtc = rpcAtUtc = rnw;
+                rpcSrcNote = h.Notes;
+                // A reason from the guardian wins over the controller's own.
+                rpcGuardTxt = rlk ?? h.Label;
+                return rpcGuardTxt.Length > 0 ? "RPC: " + rpcGuardTxt : null;
+            }
+            catch (Exception e) { C23Fail("rpc", e); return null; }
         }
 
         /// <summary>
@@ -328,12 +361,11 @@ namespace NinjaTrader.NinjaScript.Strategies
         /// </summary>
         private string Cand23RpcReserve(TradeCommand c)
         {
-            if (!RpcOn() || c == null) return null;
+            if (!RpcOn() || c == null || State != State.Realtime) return null;
             double risk = Math.Abs(c.StopLevel - c.MovedStop) * c.Lots * (c.IsCancel && mnqPositionIndex > 0 ? PvOf(BarsArray[mnqPositionIndex].Instrument) : PointValue());
             string why;
-            if (global::Indicators.CacheManager.TryAddReservation(RpcKey(), suiteInst, c.Tag, risk, DateTime.UtcNow, out why)) return null;
-            rpcSrcNote = why;
-            return why;
+            if (global::Indicators.CacheManager.TryAddReservation(suiteAcct, suiteInst, c.Tag, risk, DateTime.UtcNow, out why)) return null;
+            return "RPC: " + why;
         }
 
         private string Cand23RpcRow(out int color)
@@ -341,7 +373,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             color = 0;
             if (!RpcOn()) return "";
             if (rpcGuardTxt.Length > 0) { color = 3; return rpcGuardTxt; }
-            string lead = global::Indicators.CacheManager.GetStatus(RpcKey());
+            string lead = global::Indicators.CacheManager.GetStatus(suiteAcct);
             return "RPC " + RpcDdModo + " " + RpcDdMax.ToString("0", CultureInfo.InvariantCulture) + (lead.Length > 0 ? " · " + lead : "") + (rpcSrcNote.Length > 0 ? " · " + rpcSrcNote : "");
         }
 
