@@ -106,7 +106,7 @@ namespace App.Settings {
             // A layout read failure keeps the default filter rather than stopping the window from
             // opening.
             try {
-                string layoutFilter = ScSuiteUi.Layout.MainFilter;
+                string layoutFilter = ScSuiteUi.Layout.LayoutName;
                 if (!string.IsNullOrEmpty(layoutFilter)) mainFilter = layoutFilter;
             } catch { }
 

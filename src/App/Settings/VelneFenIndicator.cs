@@ -152,7 +152,7 @@ namespace App.Settings
                 // the whole layout instead of just raising the detached change.
                 if (!VelneFenLib.Auto.ScSuiteUi.isLayoutSuspended || j)
                 {
-                    if (VelneFenLib.Auto.ScSuiteUi.isLayoutSuspended) { VelneFenLib.Auto.ScSuiteUi.Layout.A(Target); VelneFenLib.Auto.ScSuiteUi.SaveLayout(); }
+                    if (VelneFenLib.Auto.ScSuiteUi.isLayoutSuspended) { VelneFenLib.Auto.ScSuiteUi.Layout.AddOrUpdatePanel(Target); VelneFenLib.Auto.ScSuiteUi.SaveLayout(); }
                     else VelneFenLib.Auto.ScSuiteUi.DetachedChanged(Target);
                 }
             }
