@@ -13,9 +13,8 @@ namespace VelneFen.Tests.Runtime
 
         public FundedLimitsTests()
         {
-            NinjaTrader.Core.Globals.UserDataDir = dir;
-            // As the strategy's SuiteFundedDir does before each check.
-            FundedSourceCache.SetStoreRoot(FundedSourceCache.BuildFilePath(NinjaTrader.Core.Globals.UserDataDir));
+            // As the strategy's SuiteFundedDir does before each check (with the user-data folder).
+            FundedSourceCache.SetStoreRoot(FundedSourceCache.BuildFilePath(dir));
         }
 
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
