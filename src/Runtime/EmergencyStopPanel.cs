@@ -406,7 +406,7 @@ namespace Runtime
 			UpdateChip(statusChip, statusChipText,
 				result.ItemCount > 0 && result.ValidItemCount == result.ItemCount ? StringResources.B() : StringResources.BNL() + result.SummaryText.ToUpperInvariant(),
 				result.StatusCode);
-			UpdateChip(countChip, countChipText, AlertSummary.FormatCount(result.ItemCount), 0);
+			UpdateChip(countChip, countChipText, Overlays.ValueFormatter.FormatCount(result.ItemCount), 0);
 			UpdateChip(notesChip, notesChipText, result.Notes.Length > 0 ? StringResources.BNl() + result.Notes : StringResources.B(), 2);
 			// The licence chip appears only while the licence is blocked. Its tooltip is still
 			// refreshed every time, so it is ready when the chip reappears.

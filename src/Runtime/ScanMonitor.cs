@@ -588,7 +588,7 @@ namespace Runtime
                     AccountSnapshotter.ReadEngineState(state, hook != null ? null : names, out levels, out messages);
                     if (hook != null)
                     {
-                        messages = TradeMirror.GetMessages();
+                        messages = MarketDataCache.Engine.GetRecentLog();
                     }
                     stats.CallCount += stats.Now - mark;
                     mark = stats.Now;
@@ -817,7 +817,7 @@ namespace Runtime
             if (Inline)
             {
                 levels = mirror.GetSnapshot();
-                messages = TradeMirror.GetMessages();
+                messages = mirror.GetRecentLog();
                 return true;
             }
             StatusRecord record = _snapshot;
