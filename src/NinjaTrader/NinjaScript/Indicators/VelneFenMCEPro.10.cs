@@ -651,10 +651,5 @@ namespace NinjaTrader.NinjaScript.Indicators
             get { return Serialize.BrushToString(PanelBajistaColor); }
             set { PanelBajistaColor = Serialize.StringToBrush(value); }
         }
-        /// <summary>
-        /// volatile makes every read of this field fetch the latest value written by any thread,
-        /// instead of a copy held by one thread.
-        /// </summary>
-        private volatile string provisional;
     }
 }

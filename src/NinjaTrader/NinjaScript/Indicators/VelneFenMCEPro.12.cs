@@ -106,7 +106,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             ConfigOptions ai;
             lock (model.SyncRoot) {
                 nativeRunning = core.Position != null;
-                tournamentCount = core.Orders.ListEntries(null).Count;
+                tournamentCount = core.Orders.GetLive(null).Count;
                 // A gate starting with the licence prefix is routed to GateText. SideText is
                 // suppressed for that case, for the instance block and for the neutral gate, so
                 // the same reason is not shown twice.
@@ -117,7 +117,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     SideText = licenseSim || gate == instanceBlock || gate == StringResources.NeutralGate() ? null : gate,
                     StopText = core.BlockReason == StringResources.NoBlockReason() ? null : core.BlockReason, LogEvents = Controller.SendStatus != null,
                     AutoClose = Controller.PendingSignal != null && Controller.PendingSignal.IsArmed, HeaderText = Controller.PendingSignal != null ? Controller.PendingSignal.Title : StringResources.Empty(), Title = Controller.PendingSignal != null ? Controller.PendingSignal.Detail : StringResources.Empty() };
-                if (mceSource != null) v.SourceText = EntryEngine.GetModeLabel(Controller.AutoTrade.Mode, Controller.AutoTrade.Sources) + (mceSource.LastNote.Length > 0 ? StringResources.SourceSeparator() + mceSource.LastNote : StringResources.Empty());
+                if (mceSource != null) v.SourceText = EntryEngine.GetModeLabel(Controller.AutoTrade.TradeMode, Controller.AutoTrade.Entries) + (mceSource.LastNote.Length > 0 ? StringResources.SourceSeparator() + mceSource.LastNote : StringResources.Empty());
             }
             // The account advice suffix is computed only when events are being logged, an instance
             // block exists, or no account is selected.
@@ -134,7 +134,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (!liveSeen) { qty = 0; avg = double.NaN; }
                 // An unknown symbol falls back to the default contract spec, so point value and
                 // tick size are never null in the request.
-                ContractSpec spec = core.Orders.SpecFor(symbol) ?? core.Orders.DefaultSpec;
+                ContractSpec spec = core.Orders.ResolveLeg(symbol) ?? core.Orders.PrimaryLeg;
                 OverlayRequest req = new OverlayRequest { AccountLabel = label, Symbol = symbol, Alias = Controller.ResolveAlias(symbol),
                     HasLiveData = liveSeen, LiveQuantity = qty, LiveAverage = avg,
                     ModelQuantity = open != null ? open.Sign * open.QuantityFor(symbol) : 0,

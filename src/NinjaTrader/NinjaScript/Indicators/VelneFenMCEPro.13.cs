@@ -12,19 +12,19 @@ namespace NinjaTrader.NinjaScript.Indicators
         private bool WouldSend(string cmd, out string what)
         {
             what = Resources.StringResources.B();
-            lock (model.lnu)
+            lock (model.SyncRoot)
             {
                 if (cmd == Resources.StringResources.bAk() || cmd == Resources.StringResources.bAf())
                 {
-                    Overlays.OrderRequest od = model.loi;
+                    Overlays.OrderRequest od = model.CurrentPlan;
                     // The confirm command applies only while an entry or a scale-in is pending.
-                    if (cmd == Resources.StringResources.bAf() && !Controller.mhp.HasPendingEntry
-                        && !Controller.mhp.HasPendingScaleIn) return false;
+                    if (cmd == Resources.StringResources.bAf() && !Controller.AutoTrade.HasPendingEntry
+                        && !Controller.AutoTrade.HasPendingScaleIn) return false;
                     // A pending scale-in takes precedence over any order request for the confirm
                     // command.
-                    if (Controller.mhp.HasPendingScaleIn && cmd == Resources.StringResources.bAf())
+                    if (Controller.AutoTrade.HasPendingScaleIn && cmd == Resources.StringResources.bAf())
                     {
-                        Trading.ScaleState sc = model.lof;
+                        Trading.ScaleState sc = model.ScaleOrder;
                         what = Resources.StringResources.bgy() + (sc != null
                             ? Resources.StringResources.Bue() + sc.Quantity + Resources.StringResources.Bs() + sc.OrderSymbol : Resources.StringResources.B());
                         return true;
@@ -32,19 +32,19 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (od == null) return false;
                     // When the request's label has no matching spec, the default spec supplies the
                     // tick size.
-                    Trading.ContractSpec k2 = core.lko.A(od.Label) ?? core.lko.lfm;
+                    Trading.ContractSpec k2 = core.Orders.ResolveLeg(od.Label) ?? core.Orders.PrimaryLeg;
                     what = (od.Priority > 0 ? Resources.StringResources.BwX() : Resources.StringResources.Bww())
                         + Overlays.ValueFormatter.OrderTypeLabel(od.OrderType) + Resources.StringResources.Bs() + od.Quantity + Resources.StringResources.Bs()
                         + Controller.A(od.Label) + Resources.StringResources.BEp()
                         + Trading.NumberFormat.FormatToTick(od.LimitPrice, k2.TickSize) + Resources.StringResources.MQ() + Trading.NumberFormat.FormatToTick(od.StopPrice, k2.TickSize);
                     return true;
                 }
-                Trading.ScaleState p = model.lof;
-                if (Controller.mhp.HasPendingScaleIn) { what = Resources.StringResources.bgy(); return true; }
+                Trading.ScaleState p = model.ScaleOrder;
+                if (Controller.AutoTrade.HasPendingScaleIn) { what = Resources.StringResources.bgy(); return true; }
                 // No preview is shown for a locked scale state or when the price is NaN.
-                if (p == null || p.Locked || double.IsNaN(model.lnz)) return false;
+                if (p == null || p.Locked || double.IsNaN(model.ScaleInPrice)) return false;
                 what = Resources.StringResources.bgZ() + p.Quantity + Resources.StringResources.Bs() + p.OrderSymbol
-                    + Resources.StringResources.BEp() + Trading.NumberFormat.FormatToTick(model.lnz, core.lkt != null ? core.lkt.lcx : 0.25);
+                    + Resources.StringResources.BEp() + Trading.NumberFormat.FormatToTick(model.ScaleInPrice, core.Position != null ? core.Position.TickSize : 0.25);
                 return true;
             }
         }
@@ -53,12 +53,12 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// Entry, or null when there is no pending order to check.</summary>
         private string PlanSideBlock()
         {
-            lock (model.lnu)
+            lock (model.SyncRoot)
             {
-                Overlays.OrderRequest od = model.loi;
+                Overlays.OrderRequest od = model.CurrentPlan;
                 // Market orders and pending entries have no plan direction to check.
-                if (od == null || od.OrderType == VelneFenLib.MCEPro.MpOrderType.Market || Controller.mhp.HasPendingEntry) return null;
-                Trading.ContractSpec k2 = core.lko.A(od.Label) ?? core.lko.lfm;
+                if (od == null || od.OrderType == VelneFenLib.MCEPro.MpOrderType.Market || Controller.AutoTrade.HasPendingEntry) return null;
+                Trading.ContractSpec k2 = core.Orders.ResolveLeg(od.Label) ?? core.Orders.PrimaryLeg;
                 return Trading2.OrderAlerts.BuildOrderAlert(od.Priority, od.OrderType, od.LimitPrice, Controller.mhu, Controller.mhv, Controller.mhw,
                     k2.TickSize);
             }
@@ -70,7 +70,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             B9BeforeBox(arg);
             // When the command is rejected, neither the pre-box state is restored nor are
             // preferences saved.
-            if (!prefs.mqb.ApplyCommand(arg)) return;
+            if (!prefs.Boxes.ApplyCommand(arg)) return;
             B9AfterBox();
             SavePrefs();   // box geometry + state are preferences
             Print(Resources.StringResources.bgz() + arg.Replace(Resources.StringResources.LA(), Resources.StringResources.Ee()));
@@ -90,7 +90,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     : t == Resources.StringResources.bAu() ? (porQueVisible
                         ? VelneFenLib.MCEPro.MpBoxState.Abierto
                         : VelneFenLib.MCEPro.MpBoxState.Cerrado)
-                    : prefs.mqb.GetState(t);
+                    : prefs.Boxes.GetState(t);
                 v.mgm.Add(t);
                 v.mgn.Add(Trading2.BoxStateStore.StateLabel(s));
             }
@@ -111,10 +111,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (realConfirm.C.Length > 0 && !realConfirm.A(now))
             {
                 realConfirm.A();
-                lock (model.lnu)
+                lock (model.SyncRoot)
                 {
-                    Controller.mic = Resources.StringResources.bHA();
-                    Controller.mie = VelneFenLib.MCEPro.MpOverlayColor.NearLimit;
+                    Controller.StatusMessage = Resources.StringResources.bHA();
+                    Controller.StatusColor = VelneFenLib.MCEPro.MpOverlayColor.NearLimit;
                     AuditReal(Resources.StringResources.bHa(), Resources.StringResources.B());
                 }
                 v.r = Resources.StringResources.bHA();
@@ -128,9 +128,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                 v.am = realConfirm.b + Resources.StringResources.bHC() + realConfirm.a(now) + Resources.StringResources.bHc();
                 v.an = Resources.StringResources.bHD() + Overlays.SymbolRules.Normalize(acctName);
             }
-            lock (model.lnu)
+            lock (model.SyncRoot)
             {
-                Overlays.OrderRequest od = model.loi;
+                Overlays.OrderRequest od = model.CurrentPlan;
                 v.aO = Trading2.OrderAlerts.OrderKindLabel(od != null ? Trading2.OrderAlerts.ToOrderKind(od.OrderType) : orderKind);
             }
             string pc = PlanSideBlock();
@@ -293,7 +293,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private float B7RightEdge(float s)
         {
             float xr = ChartPanel.X + ChartPanel.W;
-            if (layers.mnd && MostrarHeatmap && view != null)   // heatmap reserves the right strip
+            if (layers.Flag1 && MostrarHeatmap && view != null)   // heatmap reserves the right strip
                 xr -= Math.Max(s * 60f, ChartPanel.W * PerfilAncho / 100f) + 6f * s;
             return xr;
         }
@@ -302,7 +302,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             // Reset regardless of visibility.
             T_FvgDrawn = 0; T_ZonesDrawn = 0;
-            if (RenderTarget == null || ChartPanel == null || fvgBook == null || !layers.mnd) return;
+            if (RenderTarget == null || ChartPanel == null || fvgBook == null || !layers.Flag1) return;
             if (!lastLicensed || !Activar) return;
             if (!(FvgVisible && VisOn(Resources.StringResources.Vm())) && !(ZonasVisibles && VisOn(Resources.StringResources.uM()))) return;
             // The antialias mode is saved here and restored in finally, so switching to Aliased
@@ -473,7 +473,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // previous list does not see it emptied mid-use.
             b7Hits = new System.Collections.Generic.List<B7Hit>();
             b7Rects.Clear();
-            if (RenderTarget == null || ChartPanel == null || fvgBook == null || !layers.mnd) return;
+            if (RenderTarget == null || ChartPanel == null || fvgBook == null || !layers.Flag1) return;
             try
             {
                 float s = Math.Max(0.85f, uiScale);
@@ -503,7 +503,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (IzeFvgVisible) boxes.Add(Resources.StringResources.bAU());
                 foreach (string boxId in boxes)
                 {
-                    var bst = prefs.mqb.GetState(boxId);
+                    var bst = prefs.Boxes.GetState(boxId);
                     if (bst == VelneFenLib.MCEPro.MpBoxState.Cerrado) continue;
                     System.Collections.Generic.List<B7Row> rows;
                     lock (b7Lock) rows = boxId == Resources.StringResources.asS() ? CarteraRows() : IzeRows();

@@ -17,6 +17,10 @@ using NinjaTrader.Gui.SuperDom;
 using NinjaTrader.Gui.Tools;
 using NinjaTrader.NinjaScript;
 using NinjaTrader.NinjaScript.DrawingTools;
+using Position2 = global::Trading.Position2;
+using SignalEngine = global::Trading2.SignalEngine;
+using SignalRecord = global::Trading2.SignalRecord;
+using TradeSetup = global::Trading3.TradeSetup;
 using SharpDX.Direct2D1;
 using NinjaTrader.Core;
 using SharpDX.DirectWrite;
@@ -52,11 +56,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 if (Controller != null)
                 {
-                    // Reads core.lkt under model.lnu so the position is not read while the model
+                    // Reads core.Position under model.SyncRoot so the position is not read while the model
                     // is changing it.
-                    lock (model.lnu)
+                    lock (model.SyncRoot)
                     {
-                        Position2 position = core != null ? core.lkt : null;
+                        Position2 position = core != null ? core.Position : null;
                         posText = position != null && position.IsOpen
                             ? (position.Sign > 0 ? StringResources.awu() : StringResources.awU()) + position.QtyText
                             : StringResources.avS();
@@ -451,7 +455,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     p5.Update(ev.EntryDate, tz.Primary, tz.Secondary, tz.Tertiary, tz.Quaternary, vwapNq.dwq ? vwapNq.D : double.NaN,
                         vwapNq.dwq ? vwapNq.d : double.NaN, vwapNq.dwq);
                 if (patterns != null && MostrarPatrones)
-                    foreach (TradeSetup x in patterns.evp)
+                    foreach (TradeSetup x in patterns.Alerts)
                     {
                         string key = SetupDescriptor.KindToText(x.SetupKind);
                         // For P5, ORIGINAL mode keeps the base setup and records no evaluation.
@@ -548,8 +552,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 {
                     // When disabled, the block is cleared only if this guard set it, so a block
                     // from another source is left in place.
-                    if (m23RpcBlock != null && core != null && core.lkw == m23RpcBlock)
-                        core.lkw = null;
+                    if (m23RpcBlock != null && core != null && core.BlockReason == m23RpcBlock)
+                        core.BlockReason = null;
                     m23RpcBlock = null;
                     rpc = null;
                     return;
@@ -585,8 +589,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                     dpn = snp.Shortfall;
                 // Open lot quantities are split into cm (symbols with the PY prefix) and cn (all
                 // others).
-                if (core.lkt != null)
-                    foreach (PositionLot pp in core.lkt.Lots)
+                if (core.Position != null)
+                    foreach (PositionLot pp in core.Position.Lots)
                         if (pp.Quantity > 0)
                         {
                             if ((pp.Symbol ?? StringResources.B()).StartsWith(StringResources.PY(), StringComparison.OrdinalIgnoreCase))
@@ -618,7 +622,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // further by rpc.D when that is not NaN. For example, limits of 500 and 1000 with
                 // D = 300 give 300.
                 double dl = Math.Min(RiesgoMaxOperacionUSD, PerdidaMaxDiariaUSD);
-                core.lkn.ldy = double.IsNaN(rpc.D) ? dl : Math.Min(dl, rpc.D);
+                core.Exposure.Capital = double.IsNaN(rpc.D) ? dl : Math.Min(dl, rpc.D);
                 // A reason from the guardian takes precedence over the reason from the evaluation.
                 string mot = rlk != null
                     ? StringResources.BAW() + rlk
@@ -627,11 +631,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 {
                     // Another component's block is never overwritten. This guard only replaces an
                     // empty block or its own.
-                    if (core.lkw == null || core.lkw == m23RpcBlock)
-                        core.lkw = mot;
+                    if (core.BlockReason == null || core.BlockReason == m23RpcBlock)
+                        core.BlockReason = mot;
                 }
-                else if (m23RpcBlock != null && core.lkw == m23RpcBlock)
-                    core.lkw = null;
+                else if (m23RpcBlock != null && core.BlockReason == m23RpcBlock)
+                    core.BlockReason = null;
                 // Remembers this guard's own block text so later runs can tell it apart from other
                 // blocks.
                 m23RpcBlock = mot;

@@ -16,6 +16,8 @@ using NinjaTrader.NinjaScript.DrawingTools;
 using VelneFenLib;
 using VelneFenLib.Auto;
 using Analysis;
+using AccountClassifier = global::Analysis.AccountClassifier;
+using SessionRow = global::Indicators.SessionRow;
 using App.Protection;
 using App.Trading.Zones;
 using Indicators;

@@ -1,6 +1,9 @@
 namespace NinjaTrader.NinjaScript.Indicators
 {
     using global::Licensing;
+    using SignalRecord = global::Trading2.SignalRecord;
+    using SignalReport = global::Trading3.SignalReport;
+    using TradeRecord = global::Trading3.TradeRecord;
     using global::Trading3;
     using global::Licensing2;
     using global::App.Protection;
@@ -529,20 +532,20 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private void RunLocked(Action a)
         {
-            lock (model.lnu)
+            lock (model.SyncRoot)
             {
-                adapter.b();
-                core.A(StringResources.commandSource(), a);
-                adapter.b();
+                adapter.DispatchEvents();
+                core.RunWithReason(StringResources.commandSource(), a);
+                adapter.DispatchEvents();
             }
         }
 
         private void SetControlReason(ChangeRecord req, string why)
         {
             if (why == null) return;
-            lock (model.lnu)
+            lock (model.SyncRoot)
             {
-                Controller.mic = ValueFormatter.CanonicalName(why);
+                Controller.StatusMessage = ValueFormatter.CanonicalName(why);
             }
         }
 
@@ -558,9 +561,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private bool GetControlFlag()
         {
-            lock (model.lnu)
+            lock (model.SyncRoot)
             {
-                return Controller.mih;
+                return Controller.EntryArmed;
             }
         }
 

@@ -12,6 +12,7 @@ using NinjaTrader.NinjaScript.DrawingTools;
 using Licensing;
 using Resources;
 using VelneFenLib;
+using SignalReport = global::Trading3.SignalReport;
 using Trading3;
 using Legacy = VelneFenLib.Legacy;
 

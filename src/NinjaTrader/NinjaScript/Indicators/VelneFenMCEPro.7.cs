@@ -30,8 +30,6 @@ namespace NinjaTrader.NinjaScript.Indicators
 {
 	public partial class VelneFenMCEPro : Indicator
 	{
-private volatile string provisional;
-
 #region Panel
 private float LayoutPanel(Trading3.SignalReport v, List<SolidColorBrush> B, List<DX1.TextFormat> F, float s, float W, float x0, float y0, bool draw,
     SolidColorBrush bg, SolidColorBrush card, SolidColorBrush white, SolidColorBrush muted, SolidColorBrush dark,

@@ -170,7 +170,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 {
                     LicenseManager.ProductVersion = StringResources.ProductVersionText();
                     SuiteRoot();
-                    LicenseManager.SuiteDirectory = SuiteStorage.SuiteDir;
+                    LicenseManager.CacheDirectory = SuiteStorage.SuiteDir;
                     ResolveLicense();
                     SuiteLicStatus();
                 }
@@ -241,7 +241,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         CheckForeign();
                     }
                     Print("[MCE] Motor listo en " + SymbolRules.Normalize(acctName) + ". Modo " +
-                        Controller.AutoTrade.Mode.ToString().ToUpperInvariant() + " - " +
+                        Controller.AutoTrade.TradeMode.ToString().ToUpperInvariant() + " - " +
                         (Controller.CanSend ? "enviar permitido." : "enviar bloqueado: " + Controller.SendWhyText));
                 }
             }
@@ -296,7 +296,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             bool positioned = false; int inflight = 0;
             // Pending adapter events are dispatched first, so the position and working-order
             // counts checked for refusal are current rather than stale.
-            if (core != null) lock (model.SyncRoot) { adapter.DispatchEvents(); positioned = core.Position != null; inflight = core.Orders.GetWorking(null).Count; }
+            if (core != null) lock (model.SyncRoot) { adapter.DispatchEvents(); positioned = core.Position != null; inflight = core.Orders.GetLive(null).Count; }
             string refusal = SymbolFilter.BuildAccessMessage(acctName, target, positioned, inflight, authorized);
             if (refusal != null)
             {
@@ -327,15 +327,15 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 // Any armed plan, scale-in state or pending signal belongs to the account being
                 // left, so it is dropped before the switch and never carries over.
-                if (Controller.AutoTrade.PendingSignal != null) Controller.AutoTrade.Cancel("Cambio de cuenta");
+                if (Controller.AutoTrade.PendingOpp != null) Controller.AutoTrade.CancelPending("Cambio de cuenta");
                 model.ClearPlan();   // drop any armed order: it belonged to the account we left
                 model.ResetScaleIn();
                 Controller.EntryArmed = false;
                 preBe = Controller.Settings;
-                preBeOn = Controller.ScaleSettings.BreakEvenEnabled; preBeTicks = Controller.ScaleSettings.BreakEvenTicks;
-                preTrailOn = Controller.ScaleSettings.TrailingEnabled;
-                preTrigger = Controller.ScaleSettings.TrailingTrigger; preStep = Controller.ScaleSettings.TrailingStep;
-                preMode = Controller.AutoTrade.Mode;
+                preBeOn = Controller.ScaleSettings.UseFixedTarget; preBeTicks = Controller.ScaleSettings.FixedTargetTicks;
+                preTrailOn = Controller.ScaleSettings.UseLadderTarget;
+                preTrigger = Controller.ScaleSettings.LadderStepTicks; preStep = Controller.ScaleSettings.LadderSizeTicks;
+                preMode = Controller.AutoTrade.TradeMode;
             }
             string fromName = acctName;
 
@@ -349,10 +349,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (preBe != null && Controller != null) lock (model.SyncRoot)
             {
                 Controller.SelectCandidate(preBe.Note);
-                Controller.Settings.Threshold = preBe.Threshold; Controller.Settings.Lower = preBe.Lower; Controller.Settings.Upper = preBe.Upper; Controller.Settings.ShowBanner = preBe.ShowBanner;
-                Controller.Settings.Label = preBe.Label; Controller.Settings.Enabled = preBe.Enabled;
-                Controller.ScaleSettings.BreakEvenEnabled = preBeOn; Controller.ScaleSettings.BreakEvenTicks = preBeTicks;
-                Controller.ScaleSettings.TrailingEnabled = preTrailOn; Controller.ScaleSettings.TrailingTrigger = preTrigger; Controller.ScaleSettings.TrailingStep = preStep;
+                Controller.Settings.Threshold = preBe.Threshold; Controller.Settings.SecondLevel = preBe.SecondLevel; Controller.Settings.ThirdLevel = preBe.ThirdLevel; Controller.Settings.ShowBanner = preBe.ShowBanner;
+                Controller.Settings.BannerLines = preBe.BannerLines; Controller.Settings.Enabled = preBe.Enabled;
+                Controller.ScaleSettings.UseFixedTarget = preBeOn; Controller.ScaleSettings.FixedTargetTicks = preBeTicks;
+                Controller.ScaleSettings.UseLadderTarget = preTrailOn; Controller.ScaleSettings.LadderStepTicks = preTrigger; Controller.ScaleSettings.LadderSizeTicks = preStep;
             }
             // The overlay is re-attached only once the chart can host it, in Historical or
             // Realtime; earlier states attach it in OnStateChange.
@@ -368,7 +368,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 Controller.TradingEnabled = ConnectionOk(acct, true);
                 // Auto mode never survives a switch; it comes back as Assisted, so the new account
                 // needs a manual step before automatic sending resumes. Other modes are kept.
-                Controller.AutoTrade.SetMode(preMode == NT.MpTradeMode.Auto ? NT.MpTradeMode.Assisted : preMode, "Cambio de cuenta");  // Auto -> Asistido
+                Controller.AutoTrade.SetTradeMode(preMode == NT.MpTradeMode.Auto ? NT.MpTradeMode.Assisted : preMode, "Cambio de cuenta");  // Auto -> Asistido
                 Reconcile("Cambio de cuenta");
                 CheckForeign();
                 adapter.IsLive = instanceBlock == null;

@@ -11,6 +11,8 @@ using VelneFenLib.MCEPro;
 using Licensing;
 using App.Protection;
 using Trading;
+using SetupDetector = global::App.Protection.SetupDetector;
+using SignalEngine = global::App.Protection.SignalEngine;
 using Trading2;
 using Trading3;
 using Overlays;
@@ -302,7 +304,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 foreach (int ev in new[] { 1, 4, 12, 15 })
                     if (patterns.FailedSlots.Contains(ev)) return StringResources.bgO() + SetupDetector.SlotNames[ev] + StringResources.aN();
             var c = Controller;
-            if (c != null && c.RiskGuard.mda && !c.RiskGuard.mcy) return StringResources.bgo();
+            if (c != null && c.RiskGuard.LimitReached && !c.RiskGuard.mcy) return StringResources.bgo();
             return StringResources.B();
         }
         #endregion
@@ -378,7 +380,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (cmd.StartsWith(StringResources.bgQ(), StringComparison.Ordinal))
             {
                 orderKind = OrderAlerts.ParseOrderKind(cmd.Substring(6));
-                lock (model.lnu)
+                lock (model.SyncRoot)
                 {
                     Controller.StatusMessage = StringResources.bgq() + OrderAlerts.OrderKindLabel(orderKind) + (orderKind == 0 ? StringResources.B() : StringResources.bgR());
                     Controller.StatusColor = VelneFenLib.MCEPro.MpOverlayColor.Muted;
@@ -399,7 +401,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // message reports whether something was actually cancelled.
                 bool hadPend = realConfirm.ExpectedCode.Length > 0;
                 realConfirm.Reset();
-                lock (model.lnu)
+                lock (model.SyncRoot)
                 {
                     Controller.StatusMessage = hadPend ? StringResources.bgS() : StringResources.bgr();
                     Controller.StatusColor = VelneFenLib.MCEPro.MpOverlayColor.Muted;
@@ -418,7 +420,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                                              DateTime.UtcNow, out string realCmd, out string realSource);
                 if (cmdActual != null)   // confirmación no válida
                 {
-                    lock (model.lnu)
+                    lock (model.SyncRoot)
                     {
                         Controller.StatusMessage = StringResources.Bxi() + cmdActual;
                         Controller.StatusColor = VelneFenLib.MCEPro.MpOverlayColor.Blocked;
@@ -427,7 +429,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     Repaint(true);
                     return true;
                 }
-                lock (model.lnu)
+                lock (model.SyncRoot)
                 {
                     AuditReal(StringResources.bgU(), realCmd);
                 }
@@ -445,7 +447,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 string pb = PlanSideBlock();
                 if (pb != null)
                 {
-                    lock (model.lnu)
+                    lock (model.SyncRoot)
                     {
                         Controller.StatusMessage = StringResources.Bxi() + pb;
                         Controller.StatusColor = VelneFenLib.MCEPro.MpOverlayColor.Blocked;
@@ -464,7 +466,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // confirmed, cancelled or expires.
             if (realConfirm.IsWithinWindow(ud))
             {
-                lock (model.lnu)
+                lock (model.SyncRoot)
                 {
                     Controller.StatusMessage = StringResources.bgV();
                     Controller.StatusColor = VelneFenLib.MCEPro.MpOverlayColor.NearLimit;
@@ -476,7 +478,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // order, so no confirmation window opens for a no-op.
             if (!WouldSend(cmd, out string cmdlabel)) return false;
             realConfirm.Issue(cmd, source, acctName, cls, cmdlabel, ud);
-            lock (model.lnu)
+            lock (model.SyncRoot)
             {
                 Controller.StatusMessage = StringResources.ByS() + AccountClassifier.ClassCode(cls) + StringResources.Bs() + SymbolRules.Normalize(acctName) + StringResources.bgv() + realConfirm.WindowSeconds.ToString(StringResources.BR(), System.Globalization.CultureInfo.InvariantCulture) + StringResources.bgW();
                 Controller.StatusColor = VelneFenLib.MCEPro.MpOverlayColor.Blocked;
@@ -498,7 +500,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 string pb = PlanSideBlock();
                 if (pb != null)
                 {
-                    lock (model.lnu)
+                    lock (model.SyncRoot)
                     {
                         Controller.StatusMessage = StringResources.Bxi() + pb;
                         Controller.StatusColor = VelneFenLib.MCEPro.MpOverlayColor.Blocked;
@@ -507,13 +509,13 @@ namespace NinjaTrader.NinjaScript.Indicators
                     return;
                 }
             }
-            // The lock order is opLock, then model.lnu. Any other path that takes both locks must
+            // The lock order is opLock, then model.SyncRoot. Any other path that takes both locks must
             // follow the same order, or the two can deadlock.
             lock (opLock)
             {
-                lock (model.lnu)
+                lock (model.SyncRoot)
                 {
-                    adapter.b();
+                    adapter.DispatchEvents();
                     Controller.DefaultSource = source;
                     // Only this method raises b7RealGate, and only around one RunCommand call. The
                     // finally block lowers it even if the command throws, so B7PreSubmit lets an
@@ -526,7 +528,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         b7RealGate = false;
                         Controller.DefaultSource = StringResources.baV();
                     }
-                    adapter.b();
+                    adapter.DispatchEvents();
                 }
             }
             Repaint(true);
@@ -538,21 +540,21 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 // Audit writes never throw, so a logging failure cannot block or alter an order
                 // command.
-                Dictionary<string, string> rec = core.lkr.A(evt, DateTime.UtcNow);
+                Dictionary<string, string> rec = core.Journal.CreateEntry(evt, DateTime.UtcNow);
                 rec[StringResources.aau()] = StringResources.Ng();
                 rec[StringResources.BVc()] = detail ?? StringResources.B();
                 rec[StringResources.aai()] = StringResources.baV();
                 if (evt == StringResources.bbf()) rec[StringResources.aav()] = StringResources.bgY();
-                core.lkr.A(rec);
+                core.Journal.Record(rec);
             }
             catch { }
         }
 
         private bool AddWouldSend()
         {
-            lock (model.lnu)
+            lock (model.SyncRoot)
             {
-                return Controller.AutoTrade.HasPendingScaleIn || (model.lof != null && !model.lof.Locked && !double.IsNaN(model.lnz));
+                return Controller.AutoTrade.HasPendingScaleIn || (model.ScaleOrder != null && !model.ScaleOrder.Locked && !double.IsNaN(model.ScaleInPrice));
             }
         }
         #endregion

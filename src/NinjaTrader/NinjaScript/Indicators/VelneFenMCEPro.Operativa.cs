@@ -13,6 +13,8 @@ using VelneFenLib.MCEPro;
 using AccountBridge;
 using Overlays;
 using Trading;
+using LicenseManager = global::Licensing2.LicenseManager;
+using OrderRecord = global::Trading.OrderRecord;
 using Trading2;
 using Trading3;
 using Licensing;
@@ -61,10 +63,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             core = new PositionManager(adapter);
             core.SessionId = PositionManager.MakeId(StringResources.SessionTag());
             // Substring(0, 4) requires lockOwner to have at least four characters.
-            core.Ledger.Owner = lockOwner.Substring(0, 4);
+            core.Ledger.sessionTag = lockOwner.Substring(0, 4);
             // Per-trade risk can never exceed the daily loss limit. For example, a trade risk of
             // 500 with a daily limit of 300 gives 300.
-            core.Exposure.MaxTradeRisk = Math.Min(RiesgoMaxOperacionUSD, PerdidaMaxDiariaUSD);
+            core.Exposure.Capital = Math.Min(RiesgoMaxOperacionUSD, PerdidaMaxDiariaUSD);
             core.Orders.MinimumUnits = 3;
             if (mainInstr == null || mainInstr.MasterInstrument == null || mainInstr.MasterInstrument.Name != mainName) mainInstr = MainInstr();
             adapter.RegisterInstrument(mainName, mainInstr);
@@ -74,22 +76,22 @@ namespace NinjaTrader.NinjaScript.Indicators
             string cq = SymbolAliases.GetPrimary(mainName), mq = SymbolAliases.GetSecondary(mainName);
             // A spec uses the main instrument when its alias is the main name. Otherwise it uses
             // the other series instrument, which may still be null.
-            core.Orders.PrimarySpec = SpecOf(cq, cq == mainName ? mainInstr : otherInstr);
-            core.Orders.SecondarySpec = SpecOf(mq, mq == mainName ? mainInstr : otherInstr);
+            core.Orders.PrimaryLeg = SpecOf(cq, cq == mainName ? mainInstr : otherInstr);
+            core.Orders.HedgeLeg = SpecOf(mq, mq == mainName ? mainInstr : otherInstr);
             // Availability depends on the RegisterInstrument calls above, so those calls must come
             // first.
-            core.Orders.SecondaryAvailable = adapter.HasInstrument(core.Orders.SecondarySpec.Symbol);
-            core.Orders.PrimaryAvailable = adapter.HasInstrument(core.Orders.PrimarySpec.Symbol);
+            core.Orders.SecondaryAvailable = adapter.HasInstrument(core.Orders.HedgeLeg.Symbol);
+            core.Orders.PrimaryAvailable = adapter.HasInstrument(core.Orders.PrimaryLeg.Symbol);
             model = new OrderLine(core) { StopNote = acctName.Length > 0 ? StringResources.AccountPrefix() + SymbolRules.Normalize(acctName) : StringResources.EmptyText() };
             var cs = new AlertSettings
             {
                 Note = mainName,
                 Threshold = Math.Max(1, CantidadInicial),
-                MaxContracts = Math.Max(1, MaxContratos),
-                StopTicks = Math.Max(1, StopTicks),
-                TargetTicks = Math.Max(1, TargetTicks),
+                FirstLevel = Math.Max(1, MaxContratos),
+                SecondLevel = Math.Max(1, StopTicks),
+                ThirdLevel = Math.Max(1, TargetTicks),
                 ShowBanner = TargetActivo,
-                OffsetTicks = Math.Max(0, OffsetTicks),
+                BannerLines = Math.Max(0, OffsetTicks),
                 ShowAlert = ConfirmarAntesDeEnviar,
                 Enabled = PasarAMicrosAuto
             };
@@ -106,40 +108,40 @@ namespace NinjaTrader.NinjaScript.Indicators
             Controller.Aliases[mainName] = mainInstr != null ? mainInstr.FullName : mainName;
             if (siblingEs) Controller.Aliases[sibName] = otherInstr.FullName;
             var fp = new CostModel();
-            fp.Margins[core.Orders.PrimarySpec.Symbol] = CosteNQ; fp.Margins[core.Orders.SecondarySpec.Symbol] = CosteMNQ;
+            fp.Margins[core.Orders.PrimaryLeg.Symbol] = CosteNQ; fp.Margins[core.Orders.HedgeLeg.Symbol] = CosteMNQ;
             core.Exposure.Costs = fp;
-            Controller.RiskGuard.DailyLossLimit = PerdidaMaxDiariaUSD;
-            Controller.RiskGuard.MaxTradeRisk = RiesgoMaxOperacionUSD;
-            Controller.RiskGuard.FlattenOnBreach = true;
-            Controller.RiskGuard.AutoScale = false;
-            Controller.ScaleSettings.BreakEvenEnabled = BreakEven;
-            Controller.ScaleSettings.BreakEvenTicks = BreakEvenTicks;
-            Controller.ScaleSettings.BreakEvenOffset = 1;
-            Controller.ScaleSettings.TrailEnabled = Trailing;
-            Controller.ScaleSettings.TrailTriggerTicks = TrailingActivarTicks;
-            Controller.ScaleSettings.TrailStepTicks = TrailingPasoTicks;
+            Controller.RiskGuard.MaxDailyLoss = PerdidaMaxDiariaUSD;
+            Controller.RiskGuard.MaxPositionLoss = RiesgoMaxOperacionUSD;
+            Controller.RiskGuard.AllowManualEntry = true;
+            Controller.RiskGuard.Blocking = false;
+            Controller.ScaleSettings.UseFixedTarget = BreakEven;
+            Controller.ScaleSettings.FixedTargetTicks = BreakEvenTicks;
+            Controller.ScaleSettings.FixedTargetSteps = 1;
+            Controller.ScaleSettings.UseLadderTarget = Trailing;
+            Controller.ScaleSettings.LadderStepTicks = TrailingActivarTicks;
+            Controller.ScaleSettings.LadderSizeTicks = TrailingPasoTicks;
             Controller.AutoTrade.AutoArm = false;
             // A configured Auto mode starts as Assisted, so automatic trading needs an explicit
             // switch after load.
-            Controller.AutoTrade.SetMode(ModoInicial == MpTradeMode.Auto ? MpTradeMode.Assisted : ModoInicial, StringResources.InitialModeReason());
-            Controller.AutoTrade.ModeText.Set(StringResources.EmptyText()); Controller.AutoTrade.ReasonText.Set(StringResources.EmptyText());
+            Controller.AutoTrade.SetTradeMode(ModoInicial == MpTradeMode.Auto ? MpTradeMode.Assisted : ModoInicial, StringResources.InitialModeReason());
+            Controller.AutoTrade.StatusText = StringResources.EmptyText(); Controller.AutoTrade.LastReason = StringResources.EmptyText();
             Controller.AutoTrade.Generation = 0;
-            Controller.AutoTrade.SourceMode = MpIzeMode.LAB;
+            Controller.AutoTrade.ScalingMode = MpIzeMode.LAB;
             Controller.AutoTrade.AccountPrefixed = SymbolRules.IsPrefixed(acctName);
             Controller.AutoTrade.Replay = false;
             // UTC → hora de Nueva York.
-            Controller.AutoTrade.ToExchangeTime = utc => TimeZoneHelper.ConvertToZone(utc, newYorkTimeZone);
+            Controller.AutoTrade.EtConverter = utc => TimeZoneHelper.ConvertToZone(utc, newYorkTimeZone);
             if (FuenteMCEPRO)
             {
                 mceSource = new EntryEngine { ExpiryMinutes = Math.Max(1, MceProCaducidadMin) };
-                Controller.AutoTrade.AddSource(mceSource);
+                Controller.AutoTrade.AddEntry(mceSource);
             }
             else mceSource = null;
             foreach (Type t in sourceTypes)
             {
                 // Each source is created in isolation, so one failing constructor is logged and
                 // the others still load.
-                try { var src = (IBarFeed)Activator.CreateInstance(t); Controller.AutoTrade.AddSource(src); Print(StringResources.SourceLoadedPrefix() + src.SourceId + StringResources.SourceIdSeparator() + t.Name + StringResources.CloseText()); }
+                try { var src = (IBarFeed)Activator.CreateInstance(t); Controller.AutoTrade.AddEntry(src); Print(StringResources.SourceLoadedPrefix() + src.SourceId + StringResources.SourceIdSeparator() + t.Name + StringResources.CloseText()); }
                 catch (Exception ex) { Print(StringResources.SourceFailedPrefix() + t.Name + StringResources.StatusSeparator() + ex.Message); }
             }
             try { if (acct != null && acct.Connection != null && acct.Connection.Options != null) Controller.SymbolDisplay = acct.Connection.Options.Name; } catch { }
@@ -149,7 +151,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             string aacct = acctName;
             // The account name is captured in a local, so journal rows keep the name as it was at
             // setup.
-            core.Journal.RowWritten = row => { lock (ioLock) auditBuf.Add(StateKeys.BuildKey(aacct, row)); };
+            core.Journal.LineWriter = row => { lock (ioLock) auditBuf.Add(StateKeys.BuildKey(aacct, row)); };
             core.Changed += () => dirty = true;
             overlay = new OverlayRenderer(model) { UiScale = (float)EscalaUI, ShowGroups = MostrarResumen, LabelsOnLeft = MarcaSobreEje, OnError = m => Print(StringResources.LogPrefix() + m) };
             // A non-positive minimum ratio falls back to 1.5.
@@ -266,7 +268,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             DateTime ts = ToEt(Times[bip][o]);
             double op = Opens[bip][o], hi = Highs[bip][o], lo = Lows[bip][o],
                    cl = Closes[bip][o], vo = Volumes[bip][o];
-            lock (opLock) lock (model.SyncRoot) Controller.AutoTrade.AddBar(ts, op, hi, lo, cl, vo);
+            lock (opLock) lock (model.SyncRoot) Controller.AutoTrade.TickEntries(ts, op, hi, lo, cl, vo);
         }
 
         private void OnMceProDecision(SignalState ev, ExecutionInfo x, SlopeWindow tz)
@@ -327,12 +329,12 @@ namespace NinjaTrader.NinjaScript.Indicators
         private string SiblingAuto(ChangeSummary v)
         {
             try { foreach (ScanSession s in CommandTracker.GetSnapshots(ScSuiteModule.Auto))
-                    if (s != null && s.Target != null && global::Analysis.AccountClassifier.SameAccount(s.Target.AccountName, acctName) && global::Analysis.FamilyCatalog.ResolveKnownFamily(s.Target.InstrumentName) == StringResources.DefaultInstrument())
+                    if (s != null && s.Target != null && global::Analysis.AccountClassifier.SameAccount(s.Target.Account, acctName) && global::Analysis.FamilyCatalog.ResolveKnownFamily(s.Target.Product) == StringResources.DefaultInstrument())
                     {
-                        bool allowed = s.Report != null && s.Report.AutoAllowed;
+                        bool allowed = s.Report != null && s.Report.IsApproved == true;
                         // A forced summary always returns the first matching sibling. Otherwise
                         // the sibling must report that Auto is allowed.
-                        if (v.Forced || allowed) return StringResources.SiblingAutoPrefix() + s.Target.ShortId;
+                        if (v.HasWarning || allowed) return StringResources.SiblingAutoPrefix() + s.Target.ShortId;
                     }
             } catch { } return StringResources.EmptyText();
         }
@@ -351,14 +353,14 @@ namespace NinjaTrader.NinjaScript.Indicators
             string prev = Controller.SendStatus;
             var v = ChangeSummaryBuilder.Build(pos, perm, ids, pairNames);
             // The sibling Auto note is looked up only when the summary is tripped.
-            if (v.Tripped) v.AutoNote = SiblingAuto(v);
+            if (v.HasChanges) v.Note = SiblingAuto(v);
             Controller.ApplySignal(v);
             // Message refresh and logging happen only when the send status changes, not on every
             // tick.
             if (Controller.SendStatus != prev)
             {
                 adapter.ExposureMessage = Controller.BlockReason ?? (Controller.SendStatus != null ? StringResources.MirrorTrippedMessage() : null);
-                Print(StringResources.LogPrefix() + (Controller.SendStatus != null ? StringResources.ForeignDetectedPrefix() + SymbolRules.Normalize(acctName) + (Controller.PendingSignal != null ? StringResources.ListSeparator() + Controller.PendingSignal.Summary : StringResources.EmptyText()) + StringResources.ListSeparator() + AccountAdvice() : StringResources.AccountPrefix() + SymbolRules.Normalize(acctName) + StringResources.ForeignClearedSuffix()));
+                Print(StringResources.LogPrefix() + (Controller.SendStatus != null ? StringResources.ForeignDetectedPrefix() + SymbolRules.Normalize(acctName) + (Controller.PendingSignal != null ? StringResources.ListSeparator() + Controller.PendingSignal.Title : StringResources.EmptyText()) + StringResources.ListSeparator() + AccountAdvice() : StringResources.AccountPrefix() + SymbolRules.Normalize(acctName) + StringResources.ForeignClearedSuffix()));
             }
         }
 
@@ -425,7 +427,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 List<string> b7w = TradeStateSerializer.ApplyLines(j, Controller);
                 // State restored from the journal never resumes in Auto. It drops to Assisted
                 // until the user switches again.
-                if (Controller.AutoTrade.Mode == MpTradeMode.Auto) Controller.AutoTrade.SetMode(MpTradeMode.Assisted, StringResources.TakeoverModeReason());
+                if (Controller.AutoTrade.TradeMode == MpTradeMode.Auto) Controller.AutoTrade.SetTradeMode(MpTradeMode.Assisted, StringResources.TakeoverModeReason());
                 if (b7w.Count > 0) Print(StringResources.TakeoverWarningPrefix() + SymbolRules.Normalize(acctName) + StringResources.AccountSuffix() + string.Join(StringResources.ListSeparator(), b7w.ToArray()));
             }
             bool coreJournal = HasCoreJournal(j);
@@ -489,7 +491,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // tick path.
             if (BarsInProgress != 0 && BarsInProgress == esBarIndex) { Mce2EsTick(e); return; }
             Ana_OnMarketData(e);
-            if (ccInfo != null) CommandTracker.MarkResponded(ccInfo.CommandId);
+            if (ccInfo != null) CommandTracker.MarkResponded(ccInfo.Id);
             if (BarsInProgress != 0 || core == null) return;
             if (e.MarketDataType == MarketDataType.Last) lastPx = e.Price;
             else if (e.MarketDataType == MarketDataType.Bid) lastBid = e.Price;

@@ -29,8 +29,15 @@ namespace NinjaTrader.NinjaScript.Indicators
     using global::AccountBridge;
     using global::Indicators;
     using global::Analytics;
-    using global::J;
     using global::Resources;
+    using SignalRecord = global::Trading2.SignalRecord;
+    using SignalReport = global::Trading3.SignalReport;
+    using TradeRecord = global::Trading3.TradeRecord;
+    using TradeTracker = global::Trading3.TradeTracker;
+    using VolumeProfile2 = global::Trading3.VolumeProfile2;
+    using SetupDetector = global::App.Protection.SetupDetector;
+    using TradeSetup = global::Trading3.TradeSetup;
+    using LicenseManager = global::Licensing.LicenseManager;
 
     public partial class VelneFenMCEPro : Indicator
     {
@@ -714,7 +721,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // read, so the check uses this product and suite folder.
                 LicenseManager.ProductVersion = StringResources.UR();
                 SuiteRoot();
-                LicenseManager.css = SuiteStorage.SuiteDir;
+                LicenseManager.CacheDirectory = SuiteStorage.SuiteDir;
                 license = SuiteLicStatus();
                 Print(StringResources.bdT() + license.Licensee + StringResources.aQp()
                     + string.Join(StringResources.Bt(), seriesName) + MissingText());

@@ -18,6 +18,7 @@ using NinjaTrader.NinjaScript.DrawingTools;
 using VelneFenLib;
 using App.Protection;
 using Licensing;
+using SignalRecord = global::Licensing.SignalRecord;
 using Licensing2;
 using Trading2;
 
@@ -197,7 +198,7 @@ private LicenseRecord SuiteLicStatus() {
 
                 // ProductVersion and SuiteDir are set around ResolveLicense because ResolveLicense
                 // sets SuiteStorage.DefaultDirectory, which the status query then relies on.
-                Licensing.LicenseManager.ProductVersion = Res.UR(); ResolveLicense(); Licensing.LicenseManager.SuiteDir = SuiteStorage.SuiteDir; lic = SuiteLicStatus();
+                Licensing.LicenseManager.ProductVersion = Res.UR(); ResolveLicense(); Licensing.LicenseManager.CacheDirectory = SuiteStorage.SuiteDir; lic = SuiteLicStatus();
                 Print(Res.bOH() + lic.Licensee + (licSrc != Res.Bm() && licSrc != Res.Bn() ? Res.aqw() + SuiteStorage.DescribeSessionSource(licSrc, licId) : Res.B()) + (vaultMsg.Length > 0 ? Res.a() + vaultMsg : Res.B()));
 
                 // The suite is registered at DataLoaded so ccInfo exists before the first bar
@@ -1268,7 +1269,7 @@ private LicenseRecord SuiteLicStatus() {
             return ck;
         }
         private string SuiteVisInstrument {
-            get { var inf = ccInfo; if (inf != null) return inf.Name; return base.Instrument != null ? base.Instrument.FullName : Res.B(); }
+            get { var inf = ccInfo; if (inf != null) return inf.Product; return base.Instrument != null ? base.Instrument.FullName : Res.B(); }
         }
         private string CcLicense() { return Licensing2.LicenseManager.Describe(lic, licId); }
         private void SuiteCcRegister() {
