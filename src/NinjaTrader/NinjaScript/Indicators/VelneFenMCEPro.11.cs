@@ -351,28 +351,28 @@ namespace NinjaTrader.NinjaScript.Indicators
             };
             overlay.StyleByKind[MCE.MpLineKind.Entry] = new PreviewLayout
             {
-                On = EntradaLineaVisible, W = (float)EntradaLineaGrosor, Dash = ColorUtil.DashToCode(EntradaLineaEstilo.ToString()), Txt = EntradaLineaTextoPct / 100f
+                Enabled = EntradaLineaVisible, BaseWidth = (float)EntradaLineaGrosor, Columns = ColorUtil.DashToCode(EntradaLineaEstilo.ToString()), ZoomFactor = EntradaLineaTextoPct / 100f
             };
             overlay.StyleByKind[MCE.MpLineKind.Stop] = new PreviewLayout
             {
-                On = StopLineaVisible, W = (float)StopLineaGrosor, Dash = ColorUtil.DashToCode(StopLineaEstilo.ToString()), Txt = StopLineaTextoPct / 100f
+                Enabled = StopLineaVisible, BaseWidth = (float)StopLineaGrosor, Columns = ColorUtil.DashToCode(StopLineaEstilo.ToString()), ZoomFactor = StopLineaTextoPct / 100f
             };
             overlay.StyleByKind[MCE.MpLineKind.Target] = new PreviewLayout
             {
-                On = TargetLineaVisible, W = (float)TargetLineaGrosor, Dash = ColorUtil.DashToCode(TargetLineaEstilo.ToString()), Txt = TargetLineaTextoPct / 100f
+                Enabled = TargetLineaVisible, BaseWidth = (float)TargetLineaGrosor, Columns = ColorUtil.DashToCode(TargetLineaEstilo.ToString()), ZoomFactor = TargetLineaTextoPct / 100f
             };
             overlay.StyleByKind[MCE.MpLineKind.ScaleIn] = new PreviewLayout
             {
-                On = PromediarLineaVisible, W = (float)PromediarLineaGrosor, Dash = ColorUtil.DashToCode(PromediarLineaEstilo.ToString()), Txt = PromediarLineaTextoPct / 100f,
-                PrevOn = PromediarPreviewVisible, PrevW = (float)PromediarPreviewGrosor, PrevDash = ColorUtil.DashToCode(PromediarPreviewEstilo.ToString())
+                Enabled = PromediarLineaVisible, BaseWidth = (float)PromediarLineaGrosor, Columns = ColorUtil.DashToCode(PromediarLineaEstilo.ToString()), ZoomFactor = PromediarLineaTextoPct / 100f,
+                AutoSize = PromediarPreviewVisible, WidthOverride = (float)PromediarPreviewGrosor, Spacing = ColorUtil.DashToCode(PromediarPreviewEstilo.ToString())
             };
             overlay.StyleByKind[MCE.MpLineKind.BreakEven] = new PreviewLayout
             {
-                On = BeLineaVisible, W = (float)BeLineaGrosor, Dash = ColorUtil.DashToCode(BeLineaEstilo.ToString()), Txt = BeLineaTextoPct / 100f
+                Enabled = BeLineaVisible, BaseWidth = (float)BeLineaGrosor, Columns = ColorUtil.DashToCode(BeLineaEstilo.ToString()), ZoomFactor = BeLineaTextoPct / 100f
             };
             overlay.StyleByKind[MCE.MpLineKind.Avg] = new PreviewLayout
             {
-                On = PrecioMedioLineaVisible, W = (float)PrecioMedioLineaGrosor, Dash = ColorUtil.DashToCode(PrecioMedioLineaEstilo.ToString()), Txt = PrecioMedioLineaTextoPct / 100f
+                Enabled = PrecioMedioLineaVisible, BaseWidth = (float)PrecioMedioLineaGrosor, Columns = ColorUtil.DashToCode(PrecioMedioLineaEstilo.ToString()), ZoomFactor = PrecioMedioLineaTextoPct / 100f
             };
             overlay.PreviewAlphaScale = PildorasTextoPct / 100f;
             overlay.GroupScale = ResumenTextoPct / 100f;

@@ -116,7 +116,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     GateText = licenseSim ? gate : null, FooterText = licInfo.LicenseKey ?? StringResources.Empty(), TrailText = instanceBlock,
                     SideText = licenseSim || gate == instanceBlock || gate == StringResources.NeutralGate() ? null : gate,
                     StopText = core.BlockReason == StringResources.NoBlockReason() ? null : core.BlockReason, LogEvents = Controller.SendStatus != null,
-                    AutoClose = Controller.PendingSignal != null && Controller.PendingSignal.IsArmed, HeaderText = Controller.PendingSignal != null ? Controller.PendingSignal.Title : StringResources.Empty(), Title = Controller.PendingSignal != null ? Controller.PendingSignal.Detail : StringResources.Empty() };
+                    AutoClose = Controller.PendingSignal != null && Controller.PendingSignal.HasWarning, HeaderText = Controller.PendingSignal != null ? Controller.PendingSignal.Title : StringResources.Empty(), Title = Controller.PendingSignal != null ? Controller.PendingSignal.Details : StringResources.Empty() };
                 if (mceSource != null) v.SourceText = EntryEngine.GetModeLabel(Controller.AutoTrade.TradeMode, Controller.AutoTrade.Entries) + (mceSource.LastNote.Length > 0 ? StringResources.SourceSeparator() + mceSource.LastNote : StringResources.Empty());
             }
             // The account advice suffix is computed only when events are being logged, an instance
@@ -127,7 +127,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (v.AppendAccount) { v.HeaderLine += StringResources.AccountPrefix() + label; v.DetailLine = RestrictionMessages.NormalizeText(v.DetailLine) + StringResources.AccountJoiner() + label + StringResources.Separator() + v.DetailSuffix; }
             lock (model.SyncRoot) {
                 model.StopNote = acctName.Length > 0 ? StringResources.StopNotePrefix() + label + StringResources.Separator() + Controller.SymbolLabel : StringResources.Empty();
-                Position2 open = core.Position; string symbol = open != null ? Controller.ResolveInstrument() : Controller.Settings.Symbol;
+                Position2 open = core.Position; string symbol = open != null ? Controller.ResolveInstrument() : Controller.Settings.Note;
                 // GetNetPosition's outputs are reset when no live position is seen, so stale out
                 // values never reach the overlay as live data.
                 int qty = 0; double avg = double.NaN; bool liveSeen = acct != null && adapter.GetNetPosition(symbol, out qty, out avg);
@@ -135,14 +135,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // An unknown symbol falls back to the default contract spec, so point value and
                 // tick size are never null in the request.
                 ContractSpec spec = core.Orders.ResolveLeg(symbol) ?? core.Orders.PrimaryLeg;
-                OverlayRequest req = new OverlayRequest { AccountLabel = label, Symbol = symbol, Alias = Controller.ResolveAlias(symbol),
-                    HasLiveData = liveSeen, LiveQuantity = qty, LiveAverage = avg,
-                    ModelQuantity = open != null ? open.Sign * open.QuantityFor(symbol) : 0,
-                    ModelAverage = open != null ? open.SyntheticAvg : double.NaN,
-                    ModelFlat = open != null && open.TotalQty == 0,
-                    ModelLastPrice = open != null ? open.LastPrice : double.NaN,
-                    ModelStopPrice = open != null ? open.StopPrice : double.NaN,
-                    LastPrice = Controller.LastPrice, PointValue = spec.PointValue, TickSize = spec.TickSize, Exposure = core.Exposure };
+                OverlayRequest req = new OverlayRequest { Status = label, Symbol = symbol, DisplayName = Controller.ResolveAlias(symbol),
+                    IsActive = liveSeen, Quantity = qty, EntryPrice = avg,
+                    PlannedQuantity = open != null ? open.Sign * open.QuantityFor(symbol) : 0,
+                    PlannedPrice = open != null ? open.SyntheticAvg : double.NaN,
+                    IsPlanned = open != null && open.TotalQty == 0,
+                    StopPrice = open != null ? open.LastPrice : double.NaN,
+                    TargetPrice = open != null ? open.StopPrice : double.NaN,
+                    LastPrice = Controller.LastPrice, PointValue = spec.PointValue, TickSize = spec.TickSize, Calculator = core.Exposure };
                 OverlayBuilder.Fill(v, req);
             }
             B9AccountFigures(v);

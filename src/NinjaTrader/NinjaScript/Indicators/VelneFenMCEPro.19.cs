@@ -264,7 +264,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 string[] st3p = null;
                 try
                 {
-                    if (suitePanelMode == SuitePanelMode.Default)
+                    if (suitePanelMode == default(VelneFenLib.ScPanelMode))
                     {
                         st3p = StripTexts();
                         // The header grows when the second strip line has text. At uiScale 1 this

@@ -59,7 +59,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				Box(dx, dy, pw, h, 10f * s, bg);
 				// The stored rectangle is the drawn box; it is only updated when the box is drawn.
 				detRect = new RectangleF(dx, dy, pw, h);
-				Txt(LecturaMpSpanish.DetallesTitle(), dx + 12f * s, dy + 6f * s, pw, 15f * s, tSmall, muted);
+				Txt(Resources.StringResources.Ym(), dx + 12f * s, dy + 6f * s, pw, 15f * s, tSmall, muted);
 				float ty = dy + 24f * s;
 				foreach (string line in a.Notes)
 				{
@@ -72,7 +72,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 			// 2) MAPA DE FUTUROS — tarjetas a la izquierda, escenario a su derecha (sin tapar)
 			mapRect = new RectangleF(0, 0, 0, 0);   // por defecto, click-through
 			// mapRect stays empty when the map is not drawn, so clicks pass through to the chart.
-			if (!MapaFuturos || !capaAnalisis || !B9MapOpen() || !VisOn(LecturaMpSpanish.MapaFuturosTitle())) return;
+			if (!MapaFuturos || !capaAnalisis || !B9MapOpen() || !VisOn(Resources.StringResources.vn())) return;
 			// Background alpha grows with the panel opacity: 0 % gives 0.55 and 100 % gives 0.95.
 			bg = BrK(B, MapaFondoColor, 0.07f, 0.08f, 0.1f, 0.55f + 0.4f * PanelOpacidad / 100f);
 			white = BrK(B, MapaTextoColor, 0.95f, 0.96f, 0.97f, 1f);
@@ -125,7 +125,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				Txt("ESCENARIO " + (a.Pattern > 0 ? "▲ LONG" : (a.Pattern < 0 ? "▼ SHORT" : "ESPERAR")), ex + 10 * s, sy + 5 * s, ew - 10 * s, 16 * s, tStrip, esCol);
 				// The whole strip, cards plus scenario, is one hit area that toggles the map's
 				// visibility.
-				Hit(left, sy, mesW, sh, VisEsOff(LecturaMpSpanish.MapaFuturosTitle()));
+				Hit(left, sy, mesW, sh, VisEsOff(Resources.StringResources.vn()));
 			}
 		}
 
@@ -315,7 +315,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 		{
 			// Tries the session's own zone id first, then the Windows id, then the machine's local
 			// zone as a last resort, so a missing zone never throws.
-			try { return TimeZoneInfo.FindSystemTimeZoneById(NySession.TimeZoneId); } catch { }
+			try { return TimeZoneInfo.FindSystemTimeZoneById(Resources.StringResources.PrimaryTimeZoneId()); } catch { }
 			try { return TimeZoneInfo.FindSystemTimeZoneById("US Eastern Standard Time"); } catch { }
 			return TimeZoneInfo.Local;
 		}
