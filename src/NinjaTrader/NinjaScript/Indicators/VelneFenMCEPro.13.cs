@@ -94,7 +94,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 v.mgm.Add(t);
                 v.mgn.Add(Trading2.BoxStateStore.StateLabel(s));
             }
-            if (panel != null && panel.lwi.Length > 0) v.aP = panel.lwi;
+            if (panel != null && panel.TicketText.Length > 0) v.aP = panel.TicketText;
             if (core == null) return;
             foreach (Trading2.AccountRow aco in AccountDirectory())
             {

@@ -77,13 +77,13 @@ namespace NinjaTrader.NinjaScript.Indicators
             license = SuiteLicStatus();
             // Drawing and alerts are enabled only when the license is valid and lists this
             // product. The engine still runs every bar regardless.
-            bool Llicensed = license.State == ScLicenseState.Valid && license.AllowedProducts.Contains("VelneFenMCEPro");
+            bool Llicensed = license.State == ScLicenseState.Valid && license.Features.Contains("VelneFenMCEPro");
             bool on = Activar && Llicensed;
             lastLicensed = Llicensed;
             if (LicenseManager.IsLicenseValid(license))
             {
                 // The update notice is printed once per distinct version, not on every bar.
-                if (updVersion != license.LatestVersion) { updVersion = license.LatestVersion; Print("[Suite] Actualización disponible → v" + license.LatestVersion + "."); }
+                if (updVersion != license.Edition) { updVersion = license.Edition; Print("[Suite] Actualización disponible → v" + license.Edition + "."); }
             }
             else updVersion = "";
             foreach (SignalState ev in events)

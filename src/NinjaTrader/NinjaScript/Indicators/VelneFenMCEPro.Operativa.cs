@@ -209,11 +209,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 PreferFloating = PanelModo == MpPanelModo.Ventana,
                 WindowCaption = StringResources.PanelCaptionPrefix() + (mainInstr != null ? mainInstr.FullName : StringResources.DefaultInstrument()) + (BarsPeriod != null ? StringResources.ListSeparator() + SuiteLabels.FormatOrderLabel(BarsPeriod.Value, BarsPeriod.BarsPeriodType.ToString()) : StringResources.EmptyText()),
                 LayoutFilePath = Path.Combine(e, StringResources.LayoutFilePrefix() + OverlayPlacement.BuildKey(mainInstr != null ? mainInstr.FullName : StringResources.DefaultInstrument(), BarsPeriod != null ? BarsPeriod.ToString() : StringResources.EmptyText()) + StringResources.FileExtension()),
-                PanelWidth = LayoutMath.ClampWidth(double.IsNaN(prefs.DockedPanelWidth) ? PanelAcopladoAncho : prefs.DockedPanelWidth, 0),
+                PanelWidth = LayoutMath.ClampWidth(double.IsNaN(prefs.Threshold) ? PanelAcopladoAncho : prefs.Threshold, 0),
                 WidthChanged = w =>
                 {
                     // Each width change is saved right away.
-                    prefs.DockedPanelWidth = w;
+                    prefs.Threshold = w;
                     SavePrefs();
                 },
                 IsCompact = true,
