@@ -38,6 +38,7 @@ namespace NinjaTrader.NinjaScript.Indicators
     using SetupDetector = global::App.Protection.SetupDetector;
     using TradeSetup = global::Trading3.TradeSetup;
     using LicenseManager = global::Licensing.LicenseManager;
+    using EntryEngine = global::Trading.EntryEngine;
 
     public partial class VelneFenMCEPro : Indicator
     {

@@ -824,7 +824,7 @@ private LicenseRecord SuiteLicStatus() {
                     VolumeLabel=openRange.IsArmed?openRange.RangeHigh.ToString(Res.Bq(),inv)+Res.bi()+openRange.RangeLow.ToString(Res.Bq(),inv):Res.B(),
                     BiasLabel=trendLines.ActiveTrendLine==null?Res.B():(trendLines.ActiveTrendLine.Direction>0?Res.bQx():Res.bQX())+(trendLines.ActiveTrendLine.Phase==0?Res.BwR():(trendLines.ActiveTrendLine.Phase==1?Res.bQY():Res.bpY())),
                     ConfirmationLabel=zoneInfo!=null&&zoneInfo.ActiveZone!=null?zoneInfo.ActiveZone.TypeDescription():Res.B(),
-                    Volume=b.LowPrice, RiskAmount=b.ClosePrice, HasRisk=b.IsLong, BarCount=ev.SwingIndex, TargetReached=base.State==State.Historical };
+                    PlannedRisk=b.LowPrice, RiskAmount=b.ClosePrice, HasRisk=b.IsLong, BarCount=ev.SwingIndex, TargetReached=base.State==State.Historical };
                 eventLog.Track(rec);
             }
         }
