@@ -105,7 +105,7 @@ namespace NinjaTrader.NinjaScript.Strategies {
                             gate.CurrentTime = lastCtx2Te;
                             return gate.EvaluateSignal(sg);
                         } catch (Exception ex) {
-                            Ctx2Fail(StringResources.azN(), ex);
+                            Ctx2Fail(StringResources.Cbj(), ex);
                             return true;
                         }
                     };
@@ -294,7 +294,7 @@ namespace NinjaTrader.NinjaScript.Strategies {
         private void Ctx2Disconnected() {
             try {
                 if (ContextV2 != null) {
-                    ContextV2.ProfileState.MarkUnavailable(StringResources.BBU());
+                    ContextV2.ProfileState.Reset(StringResources.BBU());
                 }
             } catch {
             }
