@@ -113,6 +113,10 @@ namespace App.Protection
         private int currentBucket = -1;
 
         public readonly List<string> Errors = new List<string>();
+        /// <summary>
+        /// Names of the slots confirmed since the caller last cleared the list.
+        /// </summary>
+        public readonly List<string> JustConfirmed = new List<string>();
         private DateTime fibDay = DateTime.MinValue;
         #endregion
 
@@ -1159,6 +1163,7 @@ namespace App.Protection
             setup.Headline = StringResources.nB() + slot + StringResources.Ba() + side + StringResources.Ba() + bar.StartStamp.Ticks;
             setup.Detail = report.Body + StringResources.Bs() + (side > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.LP() + detail;
             Alerts.Add(setup);
+            JustConfirmed.Add(SlotNames[slot]);
         }
 
         /// <summary>

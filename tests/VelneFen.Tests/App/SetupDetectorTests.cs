@@ -43,6 +43,7 @@ namespace VelneFen.Tests.App
             Assert.Equal(1, setup.Rank);
             Assert.Equal(103.5, setup.Entry);
             Assert.Equal(MpSetupPhase.Confirmado, detector.Slots[2].SetupPhase);
+            Assert.Contains(SetupDetector.SlotNames[2], detector.JustConfirmed);
             // A confirmation lasts one bar.
             Bar(detector, new DateTime(2026, 3, 10, 9, 48, 0), 103.5, 104, 103, 103.8);
             Assert.NotEqual(MpSetupPhase.Confirmado, detector.Slots[2].SetupPhase);
