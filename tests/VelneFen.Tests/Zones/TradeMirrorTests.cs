@@ -81,6 +81,9 @@ namespace VelneFen.Tests.Zones
             Assert.Equal(3, copy.Quantity);
             Assert.Same(nq, copy.Instrument);
             Assert.True(mirror.HasSeenEvent(Res("BDl") + master.Name + "|e1"));
+            string audit = Path.Combine(dir, Res("Bcq") + DateTime.Now.ToString(Res("aVn"), System.Globalization.CultureInfo.InvariantCulture) + Res("aVC"));
+            Assert.True(Utf8FileHelper.HasBom(audit));
+            Assert.Contains(File.ReadAllLines(audit), line => line.Contains(follower.Name) && line.Contains(copy.Name));
 
             MasterFill(master, OrderAction.Buy, 2, 20000, "e1");   // the same execution again
             Assert.Single(Copies(follower));
@@ -104,6 +107,29 @@ namespace VelneFen.Tests.Zones
             Assert.Equal(OrderAction.Sell, copy.OrderAction);
             Assert.Equal(3, copy.Quantity);
             Assert.Equal(19990.5, copy.StopPrice);
+        }
+
+        [Fact]
+        public void SettingsAndSeenExecutionsSurviveARestart()
+        {
+            Account master = NewAccount("M"), follower = NewAccount("F1");
+            TradeMirror first = NewMirror(master, Follower(follower, 1.5, 10));
+            Assert.Null(first.SaveSettings());
+            Assert.Null(first.Adopt(ScAdopt.Adopt, false));
+            MasterFill(master, OrderAction.Buy, 2, 20000, "e1");
+            first.Stop("restart");
+            Assert.False(first.Active);
+
+            var second = new TradeMirror { DataFolder = dir, IsEnabledProvider = () => true, ConfirmProvider = () => false, PreflightCheck = () => null };
+            second.LoadState();
+            Assert.Equal(master.Name, second.Settings.Source);
+            ScanSettings item = Assert.Single(second.Settings.Items);
+            Assert.Equal(1.5, item.Multiplier);
+            Assert.True(second.HasSeenEvent(Res("BDl") + master.Name + "|e1"));
+
+            Assert.Null(second.Adopt(ScAdopt.Adopt, false));
+            MasterFill(master, OrderAction.Buy, 2, 20000, "e1");
+            Assert.Single(Copies(follower));   // only the copy made before the restart
         }
 
         [Fact]
