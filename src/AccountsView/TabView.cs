@@ -258,11 +258,26 @@ namespace AccountsView
         /// Sections whose names start with the hidden prefix are dropped in both cases. A null
         /// report yields an empty list, not null.
         /// </summary>
+        /// <summary>
+        /// The view a section opens in its own window: a section named like a module view (the
+        /// key ScSuiteWindowBase turns into a TabView for that section), otherwise none.
+        /// </summary>
+        private static string FindGroupForKey(string sectionName)
+        {
+            return SuiteGuard.ParseModule(sectionName).HasValue ? sectionName : null;
+        }
+
+        /// <summary>The sections a view opened for one section key shows.</summary>
+        private static List<ReportSection> GetPanelsForModule(ScanReport report, string key)
+        {
+            return report.Sections.FindAll(section => FindGroupForKey(section.Name) == key);
+        }
+
         private List<ReportSection> VisibleSections(ScanReport report)
         {
             List<ReportSection> sections = new List<ReportSection>();
             if (report == null) return sections;
-            foreach (ReportSection section in clientKeyFilter != null ? ModuleCatalog.GetPanelsForModule(report, clientKeyFilter) : new List<ReportSection>(report.Sections))
+            foreach (ReportSection section in clientKeyFilter != null ? GetPanelsForModule(report, clientKeyFilter) : new List<ReportSection>(report.Sections))
             {
                 if (!section.Name.StartsWith(Strings.HiddenSectionPrefix(), StringComparison.Ordinal)) sections.Add(section);
             }
@@ -1198,7 +1213,7 @@ namespace AccountsView
             {
                 bool collapsed = IsSectionCollapsed(section.Name, compact);
                 string sectionName = section.Name;
-                string linkedView = clientKeyFilter == null ? ModuleCatalog.FindGroupForKey(section.Name) : null;
+                string linkedView = clientKeyFilter == null ? FindGroupForKey(section.Name) : null;
                 Border sectionCard = elements.Rebuilding ? new Border { Background = ScSuiteWindowBase.CardBrush, CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 4, 8, 6), Margin = new Thickness(0, 6, 8, 0), VerticalAlignment = VerticalAlignment.Top } : null;
                 StackPanel sectionPanel = elements.Rebuilding ? new StackPanel() : null;
                 if (sectionCard != null) sectionCard.Child = sectionPanel;
