@@ -1,6 +1,9 @@
 namespace NinjaTrader.NinjaScript.Indicators
 {
     using global::Licensing;
+    using SignalRecord = global::Trading2.SignalRecord;
+    using SignalReport = global::Trading3.SignalReport;
+    using TradeRecord = global::Trading3.TradeRecord;
     using global::Trading3;
     using global::Licensing2;
     using global::App.Protection;
@@ -261,7 +264,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 string[] st3p = null;
                 try
                 {
-                    if (suitePanelMode == SuitePanelMode.Default)
+                    if (suitePanelMode == default(VelneFenLib.ScPanelMode))
                     {
                         st3p = StripTexts();
                         // The header grows when the second strip line has text. At uiScale 1 this
@@ -529,20 +532,20 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private void RunLocked(Action a)
         {
-            lock (model.lnu)
+            lock (model.SyncRoot)
             {
-                adapter.b();
-                core.A(StringResources.commandSource(), a);
-                adapter.b();
+                adapter.DispatchEvents();
+                core.RunWithReason(StringResources.commandSource(), a);
+                adapter.DispatchEvents();
             }
         }
 
         private void SetControlReason(ChangeRecord req, string why)
         {
             if (why == null) return;
-            lock (model.lnu)
+            lock (model.SyncRoot)
             {
-                Controller.mic = ValueFormatter.CanonicalName(why);
+                Controller.StatusMessage = ValueFormatter.CanonicalName(why);
             }
         }
 
@@ -558,9 +561,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private bool GetControlFlag()
         {
-            lock (model.lnu)
+            lock (model.SyncRoot)
             {
-                return Controller.mih;
+                return Controller.EntryArmed;
             }
         }
 
