@@ -83,6 +83,24 @@ namespace Overlays
             });
         }
 
+        /// <summary>The chart's toolbar button brings the panel back, floating where it was last placed.</summary>
+        public void ShowFloatingWindow()
+        {
+            PreferFloating = true;
+            Grid h = Host;
+            if (h == null) return;
+            h.Dispatcher.InvokeAsync(() =>
+            {
+                try
+                {
+                    for (int i = h.Children.Count - 1; i >= 0; i--) if (h.Children[i] is Thumb) h.Children.RemoveAt(i);
+                    h.Visibility = Visibility.Visible;
+                    Float();
+                }
+                catch (Exception ex) { Report(ex); }
+            });
+        }
+
         /// <summary>Writes the floating placement to SettingsPath.</summary>
         public void SaveSettings()
         {

@@ -39,7 +39,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             if (overlay != null && layers.Flag0)
             {
-                overlay.ShowGroups = MostrarResumen && prefs.Boxes.IsOn(StringResources.Tz())
+                overlay.ShowGroups = MostrarResumen && prefs.Boxes.IsNotClosed(StringResources.Tz())
                     && suitePanelMode != VelneFenLib.ScPanelMode.Ninguno;
                 // The panel bounds are cleared before AvoidZones and Render, so each frame starts
                 // without last frame's panel rect.

@@ -35,7 +35,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     Trading.ContractSpec k2 = core.Orders.ResolveLeg(od.Label) ?? core.Orders.PrimaryLeg;
                     what = (od.Priority > 0 ? Resources.StringResources.BwX() : Resources.StringResources.Bww())
                         + Overlays.ValueFormatter.OrderTypeLabel(od.OrderType) + Resources.StringResources.Bs() + od.Quantity + Resources.StringResources.Bs()
-                        + Controller.A(od.Label) + Resources.StringResources.BEp()
+                        + Controller.ResolveAlias(od.Label) + Resources.StringResources.BEp()
                         + Trading.NumberFormat.FormatToTick(od.LimitPrice, k2.TickSize) + Resources.StringResources.MQ() + Trading.NumberFormat.FormatToTick(od.StopPrice, k2.TickSize);
                     return true;
                 }
@@ -59,7 +59,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // Market orders and pending entries have no plan direction to check.
                 if (od == null || od.OrderType == VelneFenLib.MCEPro.MpOrderType.Market || Controller.AutoTrade.HasPendingEntry) return null;
                 Trading.ContractSpec k2 = core.Orders.ResolveLeg(od.Label) ?? core.Orders.PrimaryLeg;
-                return Trading2.OrderAlerts.BuildOrderAlert(od.Priority, od.OrderType, od.LimitPrice, Controller.mhu, Controller.mhv, Controller.mhw,
+                return Trading2.OrderAlerts.BuildOrderAlert(od.Priority, od.OrderType, od.LimitPrice, Controller.LongLimit, Controller.ShortLimit, Controller.LastPrice,
                     k2.TickSize);
             }
         }
@@ -108,9 +108,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             v.al = acct != null ? Trading2.AccountClassifier.ClassCode(tf) : Resources.StringResources.B();
             DateTime now = DateTime.UtcNow;
             // Expiry observed at render time.
-            if (realConfirm.C.Length > 0 && !realConfirm.A(now))
+            if (realConfirm.ExpectedCode.Length > 0 && !realConfirm.IsWithinWindow(now))
             {
-                realConfirm.A();
+                realConfirm.Reset();
                 lock (model.SyncRoot)
                 {
                     Controller.StatusMessage = Resources.StringResources.bHA();
@@ -120,12 +120,12 @@ namespace NinjaTrader.NinjaScript.Indicators
                 v.r = Resources.StringResources.bHA();
             }
             // A confirmation is shown only for the account it was issued for.
-            if (realConfirm.A(now) && realConfirm.B == acctName)
+            if (realConfirm.IsWithinWindow(now) && realConfirm.ExpectedAccount == acctName)
             {
                 v.mgl = true;
-                v.aN = realConfirm.C;
-                v.aM = Resources.StringResources.bHB() + Trading2.AccountClassifier.ClassCode(realConfirm.mpk) + Resources.StringResources.Bs() + Overlays.SymbolRules.Normalize(acctName) + Resources.StringResources.bHb();
-                v.am = realConfirm.b + Resources.StringResources.bHC() + realConfirm.a(now) + Resources.StringResources.bHc();
+                v.aN = realConfirm.ExpectedCode;
+                v.aM = Resources.StringResources.bHB() + Trading2.AccountClassifier.ClassCode(realConfirm.issuedClass) + Resources.StringResources.Bs() + Overlays.SymbolRules.Normalize(acctName) + Resources.StringResources.bHb();
+                v.am = realConfirm.ExpectedTag + Resources.StringResources.bHC() + realConfirm.SecondsRemaining(now) + Resources.StringResources.bHc();
                 v.an = Resources.StringResources.bHD() + Overlays.SymbolRules.Normalize(acctName);
             }
             lock (model.SyncRoot)
@@ -546,7 +546,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private System.Collections.Generic.List<B7Row> CarteraRows()
         {
             var L = new System.Collections.Generic.List<B7Row>();
-            foreach (var x in cartera.fid)
+            foreach (var x in cartera.Carts)
             {
                 string st = App.Protection.CartDescriptor.DescribeCartState(x.CurrentState) + (x.Direction != 0 && (x.CurrentState == VelneFenLib.MpCartState.Confirmada || x.CurrentState == VelneFenLib.MpCartState.Formandose || x.CurrentState == VelneFenLib.MpCartState.Finalizada)
                     ? Resources.StringResources.a() + x.DirName : Resources.StringResources.B());

@@ -328,7 +328,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         private string Mce23Activos()
         {
             List<string> x = new List<string>();
-            foreach (string id in ContextCodes.nav)
+            foreach (string id in ContextCodes.KnownCodes)
             {
                 VelneFenLib.Auto.ScCtxCapa c = Mce23CapaOf(id);
                 if (c != VelneFenLib.Auto.ScCtxCapa.NINGUNA && !x.Contains(id + StringResources.azk() + c))
@@ -401,7 +401,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 // Only trade prints (Last) feed the CVD.
                 if (context != null && e.MarketDataType == MarketDataType.Last)
-                    context.Cvd.A(e.Time, e.Price, e.Volume, e.Bid, e.Ask, DateTime.UtcNow);
+                    context.Cvd.AccumulateDelta(e.Time, e.Price, e.Volume, e.Bid, e.Ask, DateTime.UtcNow);
             }
             catch (Exception ex) { Mce23Fail(StringResources.bJK(), ex); }
         }
@@ -411,7 +411,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             try
             {
                 if (context != null)
-                    context.Levels.A(b.Timestamp, b.Primary, b.Secondary, b.Tertiary, b.Quaternary, b.Quinary);
+                    context.Levels.Update(b.Timestamp, b.Primary, b.Secondary, b.Tertiary, b.Quaternary, b.Quinary);
             }
             catch (Exception ex) { Mce23Fail(StringResources.Cf(), ex); }
         }
@@ -431,7 +431,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     // The delta check is only active in realtime, and historical bars skip it.
                     context.IsDeltaCheckEnabled = State == State.Realtime;
                     context.Process(ev.EntryDate, tl, tz.Primary, tz.Secondary, tz.Tertiary, tz.Quaternary, tz.Quinary);
-                    SkinDelta(ev.EntryDate, context.Cvd.mzn, context.Cvd.C, context.Cvd.c);
+                    SkinDelta(ev.EntryDate, context.Cvd.HasDeltaData, context.Cvd.BarDelta, context.Cvd.CurrentVolume);
                     now = context.BuildRecord(ev.EntryDate, 1, StringResources.azM(), StringResources.B(), StringResources.B(),
                         VelneFenLib.Auto.ScCtxModo.DISPLAY_AND_RECORD, utc);
                 }
@@ -452,8 +452,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                     foreach (OsvPosition f in o)
                         gate.EvaluateSignal(OsvSession.ToOrder(f));
                 if (p5 != null)
-                    p5.Update(ev.EntryDate, tz.Primary, tz.Secondary, tz.Tertiary, tz.Quaternary, vwapNq.dwq ? vwapNq.D : double.NaN,
-                        vwapNq.dwq ? vwapNq.d : double.NaN, vwapNq.dwq);
+                    p5.Update(ev.EntryDate, tz.Primary, tz.Secondary, tz.Tertiary, tz.Quaternary, vwapNq.IsValid ? vwapNq.Vwap : double.NaN,
+                        vwapNq.IsValid ? vwapNq.VwapStdDev : double.NaN, vwapNq.IsValid);
                 if (patterns != null && MostrarPatrones)
                     foreach (TradeSetup x in patterns.Alerts)
                     {
@@ -619,14 +619,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                 }
                 rpc = CacheManager.EvaluateQuote(acctName, cb, eqt, rnw, true);
                 // The per-trade stop limit is the smaller of the two user limits, tightened
-                // further by rpc.D when that is not NaN. For example, limits of 500 and 1000 with
+                // further by rpc.High when that is not NaN. For example, limits of 500 and 1000 with
                 // D = 300 give 300.
                 double dl = Math.Min(RiesgoMaxOperacionUSD, PerdidaMaxDiariaUSD);
-                core.Exposure.Capital = double.IsNaN(rpc.D) ? dl : Math.Min(dl, rpc.D);
+                core.Exposure.Capital = double.IsNaN(rpc.High) ? dl : Math.Min(dl, rpc.High);
                 // A reason from the guardian takes precedence over the reason from the evaluation.
                 string mot = rlk != null
                     ? StringResources.BAW() + rlk
-                    : (rpc.ncy.Length > 0 ? StringResources.BAW() + rpc.ncy : null);
+                    : (rpc.Label.Length > 0 ? StringResources.BAW() + rpc.Label : null);
                 if (mot != null)
                 {
                     // Another component's block is never overwritten. This guard only replaces an

@@ -287,13 +287,13 @@ namespace NinjaTrader.NinjaScript.Indicators
 					Func<double, string> dMce = v => double.IsNaN(v) ? StringResources.It() : v.ToString(StringResources.BR(), inv) + StringResources.Ls();
 					b.AddLine(MarkupText.MarkPrefixed(StringResources.aWB() + (RpcFuenteMce == ScRpcFuente.GUARDIAN ? StringResources.BaO() : string.Empty)), rM == null
 						? StringResources.bKI()
-						: StringResources.Baa() + dMce(rM.Ask) + StringResources.gx() + dMce(rM.Venue.B) + StringResources.BaB() + dMce(rM.Bid)
-							+ StringResources.afc() + dMce(rM.ExitPrice) + StringResources.Bt() + rM.Venue.nci + StringResources.Bs() + rM.Venue.ncj + StringResources.Bab() + dMce(rM.Price)
+						: StringResources.Baa() + dMce(rM.Ask) + StringResources.gx() + dMce(rM.Venue.MaxLoss) + StringResources.BaB() + dMce(rM.Bid)
+							+ StringResources.afc() + dMce(rM.ExitPrice) + StringResources.Bt() + rM.Venue.DrawdownMode + StringResources.Bs() + rM.Venue.DrawdownCalc + StringResources.Bab() + dMce(rM.Price)
 							+ StringResources.aM() + rM.OpenQuantity + StringResources.BAz() + rM.ClosedQuantity + StringResources.BaC() + rM.Ordinal + StringResources.Bac() + rM.Describe()
 							+ StringResources.bKh()
 							+ (rM.Comment.Length > 0 ? rM.Comment : StringResources.aID())
-							+ (rM.Settlement == null ? string.Empty : StringResources.Bae() + rM.Settlement.A)
-							+ (rM.Summary == null || !rM.Summary.Unknown ? string.Empty : StringResources.BaF() + string.Join(StringResources.Baf(), rM.Summary.nds.ToArray()))
+							+ (rM.Settlement == null ? string.Empty : StringResources.Bae() + rM.Settlement.Reference)
+							+ (rM.Summary == null || !rM.Summary.Unknown ? string.Empty : StringResources.BaF() + string.Join(StringResources.Baf(), rM.Summary.Messages.ToArray()))
 							+ (m23GuardTxt.Length > 0 ? StringResources.BaG() + m23GuardTxt : string.Empty)
 							+ (rM.Notes.Length > 0 ? StringResources.BaF() + rM.Notes : string.Empty),
 					rM == null ? 0 : rM.Label.Length > 0 ? 3 : rM.Notes.Length > 0 ? 2 : 1);
@@ -303,7 +303,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					string actMce = Mce23Activos();
 					b.AddLine(MarkupText.MarkPrefixed(StringResources.asu()),
 						(actMce.Length > 0 ? StringResources.StringAt6076() + actMce + StringResources.aps() : StringResources.bKi()) + StringResources.Baj() + gate.MinWaitBars + StringResources.bKJ() + gate.PendingEntries.Count + StringResources.a() + gate.Summary() + StringResources.BPd());
-					foreach (string s in ContextCodes.nav)
+					foreach (string s in ContextCodes.KnownCodes)
 					{
 						LogRow ev;
 						// Codes without a logged event are skipped, so only setups the gate has

@@ -487,7 +487,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // When the tick gauge has no time yet, local time is used instead.
             DateTime at = liquidityEngine.TickGauge.ngz != DateTime.MinValue ? liquidityEngine.TickGauge.ngz : DateTime.Now;
             ProfileSnapshot exec = liquidityEngine.TickGauge.a(at);
-            List<DepthEvent> depth = liquidityEngine.ProfileState.A(DateTime.Now, liquidityEngine.Options.PriceLevel, liquidityEngine.Options.StaleLimit);
+            List<DepthEvent> depth = liquidityEngine.ProfileState.Snapshot(DateTime.Now, liquidityEngine.Options.PriceLevel, liquidityEngine.Options.StaleLimit);
             // The zone levels are copied into a new list, so later changes to the snapshot don't
             // alter what is drawn.
             List<ZoneSignal> zones = liquidityEngine.LastSnapshot != null

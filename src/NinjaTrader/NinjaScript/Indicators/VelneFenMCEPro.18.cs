@@ -74,7 +74,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (ShowRestingLiquidity)
                     resumen += (resumen.Length > 0 ? StringResources.bkK() : StringResources.B())
                                + (dp.Count > 0
-                                  ? StringResources.bkL() + liquidityEngine.ProfileState.LevelCount + StringResources.bkl()
+                                  ? StringResources.bkL() + liquidityEngine.ProfileState.Count + StringResources.bkl()
                                   : StringResources.bkk());
                 B7Fill(x0 - 2f * f, y0 - 1f * f, ancho + 2f * f, 13f * f, 3f * f, GetSolidBrush(0.08f, 0.09f, 0.11f, 0.75f));
                 B7Text(resumen, x0, y0, ancho, 13f * f, fTiny, GetSolidBrush(gris, 0.9f));
@@ -213,7 +213,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 m2SendUtc = DateTime.UtcNow;
                 m2SendNote = (side > 0 ? StringResources.wP() : StringResources.wo()) + StringResources.bkr() + id + StringResources.bkS()
                     + s.DecisionText
-                    + (s.ReasonCodes.Count > 0 ? StringResources.aM() + s.ReasonText() + StringResources.aN() : StringResources.B())
+                    + (s.ReasonCodes.Count > 0 ? StringResources.aM() + s.TopReasons() + StringResources.aN() : StringResources.B())
                     + (pol.Filters ? StringResources.a() + pol.Describe() : StringResources.bks()) + StringResources.bkT();
                 // The note is printed only when the decision is not ENTRAR and the entry is not
                 // automatic. The rule only informs here and does not block the command.
@@ -284,7 +284,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // When the policy filters and the data is missing, the filter's reason replaces
                 // the source warnings and forces the warning row on.
                 if (curP != null && pol.Filters && curP.Decision == ScCtx2Dec.ESPERAR_DATOS)
-                { showWarn = true; cWarn = curP.ReasonText(); }
+                { showWarn = true; cWarn = curP.TopReasons(); }
 
                 // Construcción (orden fijo)
                 b.AddSection(StringResources.bkv());
@@ -332,8 +332,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 ViewOptions row = mr;
                 if (curP != null && pol.Filters && curP.Decision != ScCtx2Dec.ENTRAR)
                 {
-                    row.Lines.Add(StringResources.bLD() + curP.ReasonText());
-                    if (curP.Decision == ScCtx2Dec.DESCARTAR) { row.showFilters = true; row.EmptyText = curP.ReasonText(); }
+                    row.Lines.Add(StringResources.bLD() + curP.TopReasons());
+                    if (curP.Decision == ScCtx2Dec.DESCARTAR) { row.showFilters = true; row.EmptyText = curP.TopReasons(); }
                 }
                 // The last manual-send note is shown for 5 minutes after it is recorded.
                 if (m2SendNote.Length > 0 && (DateTime.UtcNow - m2SendUtc).TotalMinutes < 5)

@@ -326,7 +326,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (ZonasVisibles && VisOn(StringResources.zonesKey()))
             {
                 char grade = ZonasNotaMinima == MpZonaNota.A ? 'A' : ZonasNotaMinima == MpZonaNota.B ? 'B' : 'C';
-                foreach (OrderBlock zone in fvgBook.A(grade, Math.Max(1, ZonasMax)))
+                foreach (OrderBlock zone in fvgBook.SelectZones(grade, Math.Max(1, ZonasMax)))
                 {
                     // A zone is kept if its sequence is at least the chart's minute count or at
                     // least 15.
@@ -344,7 +344,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 foreach (int tf in new int[] { 1, 5, 15 })
                 {
                     if (!TfOn(tf)) continue;
-                    foreach (FairValueGap gap in fvgBook.A(tf, FvgSoloRelevantes, FvgRelevantesAtr, Math.Max(1, FvgMaxPorTf)))
+                    foreach (FairValueGap gap in fvgBook.SelectGaps(tf, FvgSoloRelevantes, FvgRelevantesAtr, Math.Max(1, FvgMaxPorTf)))
                     {
                         if (gap.Extending)
                         {

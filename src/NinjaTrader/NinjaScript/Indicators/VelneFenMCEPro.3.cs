@@ -387,7 +387,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				// Band example: with an EMA of 100, ATR 2, multipliers 1.5 and 2.5 and a positive
 				// sign, the band spans 103 to 105. The label goes on the outer edge on the side of
 				// the extension.
-				double ema5 = tf3.Ema.a(ev.EntryPrice);
+				double ema5 = tf3.Ema.Preview(ev.EntryPrice);
 				double atr5 = tf3.Atr.Value;
 				double dist = osc.DistanceSign;
 				double warm = ema5 + dist * ExtensionAtr * atr5;
@@ -436,12 +436,12 @@ namespace NinjaTrader.NinjaScript.Indicators
 			HashSet<string> keep = new HashSet<string>();
 			if (MostrarZonas && zoneInfo != null)
 			{
-				foreach (ZoneRecord z in zoneInfo.A)
+				foreach (ZoneRecord z in zoneInfo.Zones)
 				{
 					// For these two kinds only the most relevant zone is drawn. When two zones tie
 					// on relevance, both are kept.
 					if ((z.Kind == ScZoneType.SolicitudAlcista || z.Kind == ScZoneType.ObBajista)
-						&& zoneInfo.A.Exists(o2 => !object.ReferenceEquals(o2, z) && o2.Kind == z.Kind
+						&& zoneInfo.Zones.Exists(o2 => !object.ReferenceEquals(o2, z) && o2.Kind == z.Kind
 							&& o2.Relevance > z.Relevance)) continue;
 					string t = StringResources.Vs() + z.Index; keep.Add(t); keep.Add(t + StringResources.aLC());
 					Brush c = ZoneBrush(z);
@@ -455,7 +455,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						string st = z.State == ScZoneState.Fresca ? StringResources.BNL()
 							: (z.State == ScZoneState.Testeada ? StringResources.beI() : StringResources.beh());
 						// Sentence-cases the type name; this assumes the name is not empty.
-						string zk = SignalEngine.ZoneTypeName(z); zk = zk.Substring(0, 1) + zk.Substring(1).ToLowerInvariant();
+						string zk = z.TypeDescription(); zk = zk.Substring(0, 1) + zk.Substring(1).ToLowerInvariant();
 						DText(t + StringResources.aLC(), false, st + zk, z.CreatedAt,
 							z.Direction > 0 ? z.High : z.Low, z.Direction > 0 ? -8 : 8, c, Fnt(8),
 							TextAlignment.Left, Brushes.Transparent, Brushes.Transparent, 0);

@@ -157,14 +157,14 @@ private float LayoutPanel(Trading3.SignalReport v, List<SolidColorBrush> B, List
         if (v.Subject.Length > 0) L(Res.NW(), v.Subject, v.Train != null && v.Train.dva > 0 ? green : v.Train != null && v.Train.dva < 0 ? red : yellow, Res.bFz());
 if (v.Structure != null && v.Structure.dyo.Length > 0)
 {
-    SolidColorBrush structBrush = v.Structure.dyf == VelneFenLib.MpStructState.Tendencia
-            || v.Structure.dyf == VelneFenLib.MpStructState.CambioConfirmado
-        ? dirCol(v.Structure.dyg)
-        : (v.Structure.dyf == VelneFenLib.MpStructState.PrimeraRuptura
-            || v.Structure.dyf == VelneFenLib.MpStructState.RupturaEnFormacion
+    SolidColorBrush structBrush = v.Structure.State == VelneFenLib.MpStructState.Tendencia
+            || v.Structure.State == VelneFenLib.MpStructState.CambioConfirmado
+        ? dirCol(v.Structure.Direction)
+        : (v.Structure.State == VelneFenLib.MpStructState.PrimeraRuptura
+            || v.Structure.State == VelneFenLib.MpStructState.RupturaEnFormacion
                 ? orange
-                : ((v.Structure.dyf == VelneFenLib.MpStructState.SinEstructura
-                    || v.Structure.dyf == VelneFenLib.MpStructState.RupturaFalsa)
+                : ((v.Structure.State == VelneFenLib.MpStructState.SinEstructura
+                    || v.Structure.State == VelneFenLib.MpStructState.RupturaFalsa)
                         ? white
                         : yellow));
 

@@ -179,7 +179,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             catch { prefs = new PanelSettings(); }
             // With ReabrirCuadros set, the stored box state is reset and written back right away,
             // so the reopen survives the next load.
-            if (ReabrirCuadros) { prefs.Boxes.A(); SavePrefs(); }
+            if (ReabrirCuadros) { prefs.Boxes.PruneDefaults(); SavePrefs(); }
         }
 
         private void SavePrefs()
@@ -196,7 +196,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             catch { /* persistencia no crítica */ }
         }
 
-        private bool B7ContextOpen() { return prefs.Boxes.c(StringResources.BBC()); }
+        private bool B7ContextOpen() { return prefs.Boxes.IsOpen(StringResources.BBC()); }
         #endregion
 
         #region B7 · alimentación y comandos de vigilancia
@@ -250,7 +250,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     dd.Notes = CarteraBlock();
                     cartera.UpdateCarts(dd);
                     FeatureVector lv = new FeatureVector { PriceHigh = tz.Quaternary };
-                    if (vwapNq != null && vwapNq.dwq) lv.PriceLow = vwapNq.D;
+                    if (vwapNq != null && vwapNq.IsValid) lv.PriceLow = vwapNq.Vwap;
                     if (poc != null && poc.eak) { lv.Atr = poc.eaj; if (!double.IsNaN(poc.e)) { lv.Vwap = poc.e; lv.Spread = poc.F; } }
                     cartera.CollectFills(lv);
                     // Fills are collected before the gap detector processes the bar, so both see
@@ -304,7 +304,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 foreach (int ev in new[] { 1, 4, 12, 15 })
                     if (patterns.FailedSlots.Contains(ev)) return StringResources.bgO() + SetupDetector.SlotNames[ev] + StringResources.aN();
             var c = Controller;
-            if (c != null && c.RiskGuard.LimitReached && !c.RiskGuard.mcy) return StringResources.bgo();
+            if (c != null && c.RiskGuard.LimitReached && !c.RiskGuard.Blocking) return StringResources.bgo();
             return StringResources.B();
         }
         #endregion

@@ -67,7 +67,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // Per-trade risk can never exceed the daily loss limit. For example, a trade risk of
             // 500 with a daily limit of 300 gives 300.
             core.Exposure.Capital = Math.Min(RiesgoMaxOperacionUSD, PerdidaMaxDiariaUSD);
-            core.Orders.MinimumUnits = 3;
+            core.Orders.HedgeRatio = 3;
             if (mainInstr == null || mainInstr.MasterInstrument == null || mainInstr.MasterInstrument.Name != mainName) mainInstr = MainInstr();
             adapter.RegisterInstrument(mainName, mainInstr);
             // The second series is optional. Any failure leaves otherInstr unchanged and
@@ -80,8 +80,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             core.Orders.HedgeLeg = SpecOf(mq, mq == mainName ? mainInstr : otherInstr);
             // Availability depends on the RegisterInstrument calls above, so those calls must come
             // first.
-            core.Orders.SecondaryAvailable = adapter.HasInstrument(core.Orders.HedgeLeg.Symbol);
-            core.Orders.PrimaryAvailable = adapter.HasInstrument(core.Orders.PrimaryLeg.Symbol);
+            core.Orders.HedgeEnabled = adapter.HasInstrument(core.Orders.HedgeLeg.Symbol);
+            core.Orders.PrimaryEnabled = adapter.HasInstrument(core.Orders.PrimaryLeg.Symbol);
             model = new OrderLine(core) { StopNote = acctName.Length > 0 ? StringResources.AccountPrefix() + SymbolRules.Normalize(acctName) : StringResources.EmptyText() };
             var cs = new AlertSettings
             {
