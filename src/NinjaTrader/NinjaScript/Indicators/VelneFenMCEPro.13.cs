@@ -359,7 +359,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             xa = Math.Max(xa, x0); xb = Math.Min(xb, xr); if (xb - xa < 3) xb = xa + 3;
             float[] c = z.Direction > 0 ? Rgb4(ZonaLongColor, 0.25f, 0.55f, 1f, 1f) : Rgb4(ZonaShortColor, 0.85f, 0.35f, 0.95f, 1f);
             float op = (z.Grade == 'A' ? ZonaAOpacidad : z.Grade == 'B' ? ZonaBOpacidad : ZonaCOpacidad) / 100f;
-            float gr = (z.Grade == 'A' ? ZonaAGrosor : z.Grade == 'B' ? ZonaBGrosor : ZonaCGrosor) * s;
+            float gr = (float)(z.Grade == 'A' ? ZonaAGrosor : z.Grade == 'B' ? ZonaBGrosor : ZonaCGrosor) * s;
             // Mitigated zones are drawn at half the opacity and 70% of the border width of their
             // grade.
             if (z.State == VelneFenLib.MpZoneState.Mitigada) { op *= 0.5f; gr *= 0.7f; }

@@ -485,8 +485,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 return;
             m2PrepUtc = now;
             // When the tick gauge has no time yet, local time is used instead.
-            DateTime at = liquidityEngine.TickGauge.ngz != DateTime.MinValue ? liquidityEngine.TickGauge.ngz : DateTime.Now;
-            ProfileSnapshot exec = liquidityEngine.TickGauge.a(at);
+            DateTime at = liquidityEngine.TickGauge.LastTime != DateTime.MinValue ? liquidityEngine.TickGauge.LastTime : DateTime.Now;
+            ProfileSnapshot exec = liquidityEngine.TickGauge.Snapshot(at);
             List<DepthEvent> depth = liquidityEngine.ProfileState.Snapshot(DateTime.Now, liquidityEngine.Options.PriceLevel, liquidityEngine.Options.StaleLimit);
             // The zone levels are copied into a new list, so later changes to the snapshot don't
             // alter what is drawn.

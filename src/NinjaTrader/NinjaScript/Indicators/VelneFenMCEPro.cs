@@ -538,21 +538,21 @@ namespace NinjaTrader.NinjaScript.Indicators
                     MinBodyRatio = tick,
                     MinConfirmBars = Math.Max(2, confirmBars),
                     ZoneWidthLimit = 20d,
-                    del = AtrPeriodo
+                    AtrPeriod = AtrPeriodo
                 }, 20, AtrPeriodo, RsiPeriodo, 30);
                 tf3 = new MarketStateEngine(3, new AnalyzerSettings
                 {
                     MinBodyRatio = tick,
                     MinConfirmBars = confirmBars,
                     ZoneWidthLimit = 30d,
-                    del = AtrPeriodo
+                    AtrPeriod = AtrPeriodo
                 }, 20, AtrPeriodo, RsiPeriodo, 25);
                 tf15 = new MarketStateEngine(15, new AnalyzerSettings
                 {
                     MinBodyRatio = tick,
                     MinConfirmBars = confirmBars,
                     ZoneWidthLimit = 60d,
-                    del = AtrPeriodo
+                    AtrPeriod = AtrPeriodo
                 }, 20, AtrPeriodo, RsiPeriodo, 22);
                 agg3 = new TimeframeAggregator(3);
                 agg15 = new TimeframeAggregator(15);

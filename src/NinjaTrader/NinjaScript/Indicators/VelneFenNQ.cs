@@ -155,7 +155,7 @@ private LicenseRecord SuiteLicStatus() {
                     PullbackWindow = PVwapPlano, TrendWindow = PChop, ContextWindow = PFalloRuptura, OpenRangeBars = PConflicto, ExitBars = PVolumenBajo, SignalWindow = BarrasResultado };
 
                 engine = new VwapBreakoutEngine(cfg);
-                engine.Instrument = Instrument != null ? Instrument.FullName : Res.CF();
+                engine.SymbolName = Instrument != null ? Instrument.FullName : Res.CF();
                 // The Eastern zone converts bar times to New York time for the session anchor and
                 // the New York window. The separate sessTz below is used only for the Asia and
                 // Europe ranges.
@@ -208,7 +208,7 @@ private LicenseRecord SuiteLicStatus() {
             else if (base.State == State.Terminated){RemoveToolbarButton(); updVersion = Res.B();SetUpdateButton();SuiteCcToolbar(false);SuiteCcUnregister();
                 // On termination, finished and pending records are drained so their CSV rows are
                 // written before the indicator goes away.
-                if (engine != null){engine.Finish(finished);if (eventLog!=null) eventLog.DrainAll(eventFinished); WriteCsv();}}
+                if (engine != null){engine.FlushPending(finished);if (eventLog!=null) eventLog.DrainAll(eventFinished); WriteCsv();}}
         }
         /// <summary>
         /// This runs on the market-data thread, while OnBarUpdate runs on the bar thread, so every
@@ -302,8 +302,8 @@ private LicenseRecord SuiteLicStatus() {
             o.IsProtected = VentanaHoraNY ? InWindowNy(o.Timestamp.AddMinutes(-periodMinutes), o.Timestamp) : InWindow(tStart,t);
             // The engine is told whether it is replaying history so it can tell those signals
             // apart from live ones.
-            engine.InAlertWindow = base.State == State.Historical;
-            ScanState dec = engine.OnBarClose(o, finished);
+            engine.ExportFlag = base.State == State.Historical;
+            ScanState dec = engine.Process(o, finished);
             // The bar handed to the structure engines repeats the same field reuse as the
             // snapshot. Quinary is the volume and Senary is the delta. IsActive requires an
             // anchored session and an available VWAP.
@@ -814,7 +814,7 @@ private LicenseRecord SuiteLicStatus() {
             var inv=CultureInfo.InvariantCulture; foreach(var h in collected){
                 bool anticip=h.Key.StartsWith(Res.bQs())||h.Key.StartsWith(Res.bQT())||h.Key.StartsWith(Res.bQt())||h.Key.StartsWith(Res.bQU())||h.Key.StartsWith(Res.bQu());
                 var rec=new SignalRecord{
-                    EntryTime=b.Timestamp, Symbol=engine.Instrument, Timeframe=h.Key,
+                    EntryTime=b.Timestamp, Symbol=engine.SymbolName, Timeframe=h.Key,
                     SignalName=anticip?Res.bQW():(h.Key.Contains(Res.bBR())?Res.bQv():Res.bQV()),
                     Side=h.Value, OpposingSide=tg.BarIndex==0?0:(anticip?tg.BarIndex:0), IsTracked=anticip&&tg.BarIndex!=0,
                     EntryPrice=b.HighPrice, TrendStatus=TrendEngine.Describe(info15), PhaseLabel=TrendEngine.Describe(info3), AlignmentLabel=TrendEngine.Describe(tg),
