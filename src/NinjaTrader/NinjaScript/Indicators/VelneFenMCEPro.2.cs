@@ -28,7 +28,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             if (bip == 0)                       // instrumento mercado
             {
-                if (MostrarVwapNq && lastLicensed && Activar && vwapNq != null && vwapNq.Valid)
+                if (MostrarVwapNq && lastLicensed && Activar && vwapNq != null && vwapNq.IsValid)
                     Values[0][0] = vwapNq.Vwap;        // overlay en el gráfico propio
                 return;
             }
@@ -67,11 +67,11 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (m == 0) { nqLocalByEt[b.Timestamp] = tLocal; if (nqLocalByEt.Count > 6000) nqLocalByEt.Clear(); }
             if (m == 1) Mce23EsBar(b);
 
-            engine.Replay = (State == State.Historical);
+            engine.OutputFlag = (State == State.Historical);
             lgExec.ExtendedLogging = (State == State.Historical);
             // The mark flags are handed to the engine and then emptied, so each one is consumed by
             // exactly one bar.
-            List<SignalState> events = engine.OnBar(m, b, finishedMc);
+            List<SignalState> events = engine.ProcessTick(m, b, finishedMc);
             finishedMc.Clear();
 
             license = SuiteLicStatus();
@@ -107,14 +107,14 @@ namespace NinjaTrader.NinjaScript.Indicators
                 Primary = ev.ExitPrice, Secondary = ev.StopPrice, Tertiary = ev.TargetPrice,
                 Quaternary = ev.EntryPrice, Quinary = ev.PositionSize
             };
-            vwapNq.Update(cur, ev.EntryDate);
-            mf.IsTrendActive = vwapNq.Valid; mf.SmoothedMean = vwapNq.Vwap; mf.StdDev = vwapNq.SessionVolume;
+            vwapNq.AddBar(cur, ev.EntryDate);
+            mf.IsTrendActive = vwapNq.IsValid; mf.SmoothedMean = vwapNq.Vwap; mf.StdDev = vwapNq.VwapStdDev;
             // The tick unit is the snapshot ATR when positive. Otherwise it is the stop-to-target
             // distance, floored at TickSize, so the divisions below never use zero or a negative
             // value.
             double tickPx = mf.Atr > 0 ? mf.Atr : Math.Max(TickSize, ev.StopPrice - ev.TargetPrice);
-            mf.SlopeChange = vwapNq.Valid ? vwapNq.PriceMinusVwapInTicks(tickPx) : 0;
-            if (vwapNq.Valid)
+            mf.SlopeChange = vwapNq.IsValid ? vwapNq.PriceMinusVwapInTicks(tickPx) : 0;
+            if (vwapNq.IsValid)
             {
                 mf.DeviationFromMean = (ev.EntryPrice - mf.SmoothedMean) / tickPx;
                 // A band of a quarter unit around VWAP counts as side 0. For example, +0.3 gives
@@ -126,26 +126,26 @@ namespace NinjaTrader.NinjaScript.Indicators
                                 mf.SlopeChange <= -0.1 ? ScSlope.Down : ScSlope.Flat;
             cur.IsActive = mf.IsTrendActive; cur.Weight = mf.SmoothedMean; cur.Slope = slopeSide;
 
-            tf1.OnPrimaryBar(cur);
+            tf1.Analyze(cur);
             bool anyHigher = false;
-            foreach (SlopeWindow c3 in agg3.OnPrimaryBar(cur, ev.EntryDate))
+            foreach (SlopeWindow c3 in agg3.Aggregate(cur, ev.EntryDate))
             {
-                tf3.OnPrimaryBar(c3);
-                if (DetectorRango) rangeInfo = range.OnBar(c3, tf3.Analysis);
+                tf3.Analyze(c3);
+                if (DetectorRango) rangeInfo = range.Update(c3, tf3.LastAnalysis);
                 anyHigher = true;
             }
-            foreach (SlopeWindow c15 in agg15.OnPrimaryBar(cur, ev.EntryDate)) tf15.OnPrimaryBar(c15);
+            foreach (SlopeWindow c15 in agg15.Aggregate(cur, ev.EntryDate)) tf15.Analyze(c15);
             // When no 3-minute bar completed, the range detector still advances on the 1-minute
             // bar, using the current 3-minute ATR.
-            if (DetectorRango && !anyHigher) rangeInfo = range.OnBar(cur, tf3.Atr.Value);
-            structInfo = struct3.OnBar(cur, ev.EntryDate, tf3.Atr.Value);
+            if (DetectorRango && !anyHigher) rangeInfo = range.Update(cur, tf3.Atr.Value);
+            structInfo = struct3.Process(cur, ev.EntryDate, tf3.Atr.Value);
             if (!DetectorRango) rangeInfo = null;
 
             // Trenes en vivo sobre swings de M3
             var sw3 = tf3.TrendEngine.Swings;
             // Trains are refreshed from two minutes before the last 3-minute swing, so the swing
             // bar itself is re-read.
-            if (sw3.Count > 0) train.Refresh(sw3[sw3.Count - 1].Time.AddMinutes(-2));
+            if (sw3.Count > 0) train.UpdateTrainStart(sw3[sw3.Count - 1].Time.AddMinutes(-2));
 
             double flowDelta = 0; bool hasFlow = false; double[] bv;
             lock (flowLock)
@@ -155,23 +155,23 @@ namespace NinjaTrader.NinjaScript.Indicators
             // The flow sign counts only when the delta is at least 20% of bar volume. For example,
             // a delta of 250 on 1,000 gives +1, and 150 gives 0.
             int fsign = hasFlow && cur.Quinary > 0 && Math.Abs(flowDelta / cur.Quinary) >= 0.2 ? Math.Sign(flowDelta) : 0;
-            trainInfo = train.Refresh(cur, tf1.Atr.Value, mf.VolumeRatio, fsign);
+            trainInfo = train.UpdateCore(cur, tf1.Atr.Value, mf.VolumeRatio, fsign);
 
-            vwapWatch.Update(cur, mf.SmoothedMean, mf.IsTrendActive, tf3.Atr.Value, mf.SlopeChange, pressure.Value);
+            vwapWatch.TrackPressure(cur, mf.SmoothedMean, mf.IsTrendActive, tf3.Atr.Value, mf.SlopeChange, pressure.Value);
             vprofile.Update(cur, ev.EntryDate, new TimeSpan(9, 30, 0));
-            poc.Update(cur, ev.EntryDate);
-            if (poc2 != null) poc2.Update(cur, ev.EntryDate);
-            openRefs.Update(cur, ev.EntryDate);
-            openInfo = MostrarApertura ? opening.Evaluate(cur, ev.EntryDate, tf1.Atr.Value) : null;
-            open2Info = MostrarApertura ? opening2.Evaluate(cur, ev.EntryDate, tf1.Atr.Value) : null;
-            oscInfo = osc.Evaluate(tf3, tf1, cur.Quaternary, cur.Secondary, cur.Tertiary, anyHigher);
+            poc.ProcessBar(cur, ev.EntryDate);
+            if (poc2 != null) poc2.ProcessBar(cur, ev.EntryDate);
+            openRefs.ProcessBar(cur, ev.EntryDate);
+            openInfo = MostrarApertura ? opening.Update(cur, ev.EntryDate, tf1.Atr.Value) : null;
+            open2Info = MostrarApertura ? opening2.Update(cur, ev.EntryDate, tf1.Atr.Value) : null;
+            oscInfo = osc.EvaluateMomentum(tf3, tf1, cur.Quaternary, cur.Secondary, cur.Tertiary, anyHigher);
 
             Dictionary<string, double> levels = new Dictionary<string, double>();
             if (mf.IsTrendActive) levels["VWAP"] = mf.SmoothedMean;
             if (rangeInfo != null && (rangeInfo.InRange || rangeInfo.Broken))
             { levels["RangoSup"] = rangeInfo.High; levels["RangoInf"] = rangeInfo.Low; }
-            zoneEngine.Extra = levels;
-            zoneInfo = zoneEngine.Evaluate(cur);
+            zoneEngine.levelLabels = levels;
+            zoneInfo = zoneEngine.Analyze(cur);
             if (MostrarPatrones)
             {
                 PriceBar pctx = new PriceBar();
@@ -195,15 +195,15 @@ namespace NinjaTrader.NinjaScript.Indicators
                     patterns.JustConfirmed.Clear();
                 }
             }
-            bool pocValid = poc.Valid && !double.IsNaN(poc.POC);
+            bool pocValid = poc.hasPoc && !double.IsNaN(poc.PocPrice);
             // A train in break, retest or confirmed retest takes priority. Otherwise a confirmed
             // structure change gives the sign. Otherwise it is 0.
             int trainSign = trainInfo != null && trainInfo.Direction != 0
-                && (trainInfo.State == MpTrainState.Ruptura || trainInfo.State == MpTrainState.Retesteo
-                    || trainInfo.State == MpTrainState.RetestConfirmado) ? trainInfo.Direction
+                && (trainInfo.TrainState == MpTrainState.Ruptura || trainInfo.TrainState == MpTrainState.Retesteo
+                    || trainInfo.TrainState == MpTrainState.RetestConfirmado) ? trainInfo.Direction
                 : structInfo != null && structInfo.State == MpStructState.CambioConfirmado ? structInfo.Direction : 0;
-            pocWatch.Update(cur, poc.ETS, poc.Valid, mf.SmoothedMean, mf.IsTrendActive,
-                tf3.Atr.Value, poc.NearestVolMove(30), trainSign, pressure.Value);
+            pocWatch.Update(cur, poc.PocPrice, poc.hasPoc, mf.SmoothedMean, mf.IsTrendActive,
+                tf3.Atr.Value, poc.GetPocShift(30), trainSign, pressure.Value);
 
             int missing = MissingCount();
             // Confidence drops 0.2 per missing layer and is floored at 0.4. For example, 1 missing
@@ -211,8 +211,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             double mpConf = missing == 0 ? 1.0 : missing == 1 ? 0.8 : missing == 2 ? 0.6 : 0.4;
 
             mtfInfo = ConfluenceEvaluator.Evaluate(
-                LecturaMultitemporal ? tf15.Analysis : new BarAnalysis { BarId = 15 },
-                LecturaMultitemporal ? tf3.Analysis : tf3.Analysis,
+                LecturaMultitemporal ? tf15.LastAnalysis : new BarAnalysis { BarId = 15 },
+                LecturaMultitemporal ? tf3.LastAnalysis : tf3.LastAnalysis,
                 tf1.Analysis,
                 LecturaMultitemporal ? Peso15 : 0,
                 Peso3, Peso1, mpConf);
@@ -220,7 +220,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             // The previous bar falls back to the current one on the first call, so consumers never
             // see an empty previous bar.
             PocketState mctx = new PocketState {
-                Execution = ev, Current = cur, PreviousBar = hasPrev ? prevBar : cur,
+                Execution = ev, CurrentBar = cur, PreviousBar = hasPrev ? prevBar : cur,
                 EntryTime = ev.EntryDate, Range = mtfInfo, Breakout = oscInfo, Snapshot = rangeInfo,
                 Quote = zoneInfo, StopLoss = tf1.Atr.Value, TakeProfit = tf3.Atr.Value,
                 OpenPrice = tf3.Ema.Update(cur.Quaternary),
@@ -231,17 +231,17 @@ namespace NinjaTrader.NinjaScript.Indicators
                 IsOpen = vwapWatch.Role,
                 Note = vwapWatch.PocRole,
                 BarsHeld = vwapWatch.PocSlope,
-                MaxPrice = pocValid ? poc.POC : double.NaN,
-                MinPrice = pocValid ? poc.SecondaryPoc : double.NaN,
+                MaxPrice = pocValid ? poc.PocPrice : double.NaN,
+                MinPrice = pocValid ? poc.SecondaryPrice : double.NaN,
                 LastSignalBar = poc.PocBullet,
                 HasStop = vwapWatch.PocState,
                 Attempts = vwapWatch.Distance,
                 EventText = vwapWatch.PocTrigger,
                 Context = structInfo,
-                AverageVolume = poc.ETS, IsFilled = poc.Valid,
+                AverageVolume = poc.PocPrice, IsFilled = poc.hasPoc,
                 IsClosed = pocWatch.Closed, IsReversed = pocWatch.Reversed,
                 PocInfo = pocWatch.Info, HeaderText = pocWatch.Case,
-                TimeText = poc.Describe(CultureInfo.InvariantCulture),
+                TimeText = poc.FormatPoc(CultureInfo.InvariantCulture),
                 PocState = pocWatch.State, Revision = pocWatch.Distance,
                 IsPaused = pocWatch.Paused,
                 Score = pressure.Value, IsLong = pressure.SlopeDir,
@@ -313,8 +313,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 mev.Note = trainInfo != null ? trainInfo.Description + (trainInfo.Note.Length > 0 ? " — " + trainInfo.Note + "" : "") : "";
                 mev.Headline = execInfo.Risk + " · V " + execInfo.ValidationPct + "%";
                 mev.Footnote = execInfo.Memory;
-                mev.Remark = structInfo != null ? structInfo.Label : "";
-                mev.Annotation = poc.Describe(CultureInfo.InvariantCulture) + (pocWatch.Info.Length > 0 ? " · " + pocWatch.Info : "");
+                mev.Remark = structInfo != null ? structInfo.Summary : "";
+                mev.Annotation = poc.FormatPoc(CultureInfo.InvariantCulture) + (pocWatch.Info.Length > 0 ? " · " + pocWatch.Info : "");
 
                 // When a provisional train in the same direction preceded a prepare or confirm
                 // state, the record gets the minutes since the preview began. The preview is then
@@ -339,12 +339,12 @@ namespace NinjaTrader.NinjaScript.Indicators
             SignalReport lin = SignalReport.Create(ev, execInfo, mtfInfo, oscInfo,
                 rangeInfo, zoneInfo, lgInfo, TickSize, pointValue, Contratos,
                 false, ChartTfText(), MissingText(), tf1, tf3, tf15);
-            lin.Train = trainInfo != null ? trainInfo.Status() : null;
+            lin.Train = trainInfo != null ? trainInfo.Copy() : null;
             lin.Price = mctx.MaxPrice;
             lin.PriceAlt = mctx.MinPrice;
             lin.Offset = poc.PocBullet;
-            lin.Level1 = pocValid ? poc.UpperLevel : double.NaN;
-            lin.Level2 = pocValid ? poc.LowerLevel : double.NaN;
+            lin.Level1 = pocValid ? poc.ValueAreaHigh : double.NaN;
+            lin.Level2 = pocValid ? poc.ValueAreaLow : double.NaN;
             lin.FlagCode = poc.Flag;
             lin.Spread = poc.Spread;
             lin.Metric1 = pocWatch.PreviousPrice;
@@ -355,40 +355,40 @@ namespace NinjaTrader.NinjaScript.Indicators
             lin.Metric2 = poc.RangeHigh;
             lin.Metric3 = poc.RangeLow;
             lin.IsAlert = poc.Alert;
-            lin.Preface = poc.Format(CultureInfo.InvariantCulture);
+            lin.Preface = poc.FormatRange(CultureInfo.InvariantCulture);
             lin.Metric4 = cur.Quaternary;
-            lin.Metric5 = poc2 != null && poc2.Valid ? poc2.ETS : double.NaN;
+            lin.Metric5 = poc2 != null && poc2.hasPoc ? poc2.PocPrice : double.NaN;
             lin.Lede = poc2 == null ? "" : (int)PerfilAmbito == 0 ? StringResources.ChartProfileMain() : StringResources.ChartProfilePartial();
             lin.Checklist = new List<string>(execInfo.PathWarnings);
-            lin.OpenTrade = openInfo != null && openInfo.Active ? openInfo.ToReport() : null;
+            lin.OpenTrade = openInfo != null && openInfo.Active ? openInfo.Clone() : null;
             lin.Outcome = openRefs.Describe(CultureInfo.InvariantCulture);
             lin.Score = mf.SmoothedMean;
             lin.HasNote = mf.IsTrendActive;
             lin.Refresh();
             SetupView(lin, cur.Quaternary, mf.VolumeRatio);
-            lin.Levels = poc.Gate(cur.Quaternary, 480);
+            lin.Levels = poc.GetPriceLevelsNear(cur.Quaternary, 480);
             lin.IsReady = poc.Ready;
-            lin.Structure = structInfo != null ? structInfo.ToReport() : null;
-            lin.Coefficient = poc.ETS;
-            lin.HasPoc = poc.Valid;
+            lin.Structure = structInfo != null ? structInfo.Clone() : null;
+            lin.Coefficient = poc.PocPrice;
+            lin.HasPoc = poc.hasPoc;
             lin.IsUp = poc.IsUp;
-            lin.Verdict = poc.Describe(CultureInfo.InvariantCulture);
+            lin.Verdict = poc.FormatPoc(CultureInfo.InvariantCulture);
             lin.Alert = pocWatch.Info;
             lin.Remarks = pocWatch.Case;
             lin.Gauge = pressure.Value;
             lin.Kind = pressure.PressureZone;
             lin.IsPending = pressure.SlopeDir;
-            lin.Legend = vwapNq.Valid ? vwapNq.VwapText : "";
+            lin.Legend = vwapNq.IsValid ? vwapNq.Description : "";
             lin.IsMarked = vwapWatch.PocState;
             lin.Alias = vwapWatch.PocTrigger;
             if (lin.OpenTrade != null)
             {
                 // Notes use Insert(0), so the line inserted last shows first. The final order is
                 // pressure, VWAP, profile, then opening.
-                lin.Notes.Insert(0, "Apertura 13:30 · " + lin.OpenTrade.High.ToString("0.##", CultureInfo.InvariantCulture) + " / " + lin.OpenTrade.Low.ToString("0.##", CultureInfo.InvariantCulture) + (lin.OpenTrade.Confirmed ? " · rec " + lin.OpenTrade.MidRecovered.ToString("0.##", CultureInfo.InvariantCulture) + " / " + lin.OpenTrade.BestClose.ToString("0.##", CultureInfo.InvariantCulture) : "") + " · " + lin.OpenTrade.Phase + " · " + lin.Outcome);
+                lin.Notes.Insert(0, "Apertura 13:30 · " + lin.OpenTrade.HighPrice.ToString("0.##", CultureInfo.InvariantCulture) + " / " + lin.OpenTrade.LowPrice.ToString("0.##", CultureInfo.InvariantCulture) + (lin.OpenTrade.Confirmed ? " · rec " + lin.OpenTrade.MidRecovered.ToString("0.##", CultureInfo.InvariantCulture) + " / " + lin.OpenTrade.BestClose.ToString("0.##", CultureInfo.InvariantCulture) : "") + " · " + lin.OpenTrade.Phase + " · " + lin.Outcome);
             }
-            lin.Notes.Insert(0, "Perfil NQ" + ((int)PerfilAmbito == 0 ? "BMPO" : "Parcial") + " · " + poc.Describe(CultureInfo.InvariantCulture) + " vía " + poc.Method);
-            if (vwapNq.Valid) lin.Notes.Insert(0, "Vwap " + (vwapNq.SignalSessionOk ? "07-22" : vwapNq.SignalManual ? "Manual" : "18-22") + " vía " + vwapNq.VwapText);
+            lin.Notes.Insert(0, "Perfil NQ" + ((int)PerfilAmbito == 0 ? "BMPO" : "Parcial") + " · " + poc.FormatPoc(CultureInfo.InvariantCulture) + " vía " + poc.Method);
+            if (vwapNq.IsValid) lin.Notes.Insert(0, "Vwap " + (vwapNq.SignalSessionOk ? "07-22" : vwapNq.SignalManual ? "Manual" : "18-22") + " vía " + vwapNq.Description);
             lin.Notes.Insert(0, vprofile.EntryAllowed ? "Presión: " + vprofile.POC.ToString("0.##", CultureInfo.InvariantCulture) + " - " + pressure.PressureZone : "Presión " + pressure.PressureZone);
             // This goes in at index 1 so the pressure zone sits right under the pressure line.
             if (pressure.Zone.Length > 0) lin.Notes.Insert(1, pressure.Zone);
@@ -449,10 +449,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             // Profiles receive ET time, while the flow map is keyed by the tick's own time to
             // match bar stamps.
             vprofile.Update(et, e.Price, (double)e.Volume, dir);
-            if (vwapNq != null) vwapNq.Update(et, e.Price, (double)e.Volume);
-            if (poc != null) poc.Update(et, e.Price, (double)e.Volume, dir);
-            if (poc2 != null) poc2.Update(et, e.Price, (double)e.Volume, dir);
-            if (openRefs != null) openRefs.Update(et, e.Price, (double)e.Volume, dir);
+            if (vwapNq != null) vwapNq.AddTick(et, e.Price, (double)e.Volume);
+            if (poc != null) poc.AddTrade(et, e.Price, (double)e.Volume, dir);
+            if (poc2 != null) poc2.AddTrade(et, e.Price, (double)e.Volume, dir);
+            if (openRefs != null) openRefs.AddTrade(et, e.Price, (double)e.Volume, dir);
         }
 
         // --------------------------------------------------------------- preview
