@@ -275,16 +275,16 @@ namespace NinjaTrader.NinjaScript.Indicators
 
             int lgConfirmed = lgInfo.ConfirmedSignal && lgInfo.State == Legacy.McExec.LongConfirmado ? 1
                             : lgInfo.ConfirmedSignal && lgInfo.State == Legacy.McExec.ShortConfirmado ? -1 : 0;
-            log.Evaluate(cur, ev.EntryDate, execInfo.State, execInfo.Direction, lgConfirmed, finished);
+            log.Evaluate(cur, ev.EntryDate, execInfo.Mode, execInfo.Direction, lgConfirmed, finished);
 
             // Diagnostics are stopped only while executing in a state other than NoOperar.
-            bool suppressStop = execInfo.IsExecuting && execInfo.State != MpExec.NoOperar;
+            bool suppressStop = execInfo.IsSent && execInfo.Mode != MpExec.NoOperar;
 
             // Silencio de diagnóstico: solo se emite info cuando hay operativa que contar.
             // Mientras no hay acumulación real (NoOperar y sin rango lateral activo) el
             // motor queda mudo pero calcula internamente en cada barra.
             if (suppressStop || (execInfo.Phrase.Length > 0 && execInfo.Phrase != execInfo.Plan
-                                 && !execInfo.IsExecuting)
+                                 && !execInfo.IsSent)
                 || (rangeInfo != null && rangeInfo.Phrase.Length > 0))
             {
                 TradeRecord mev = new TradeRecord();
@@ -293,12 +293,12 @@ namespace NinjaTrader.NinjaScript.Indicators
                 mev.Description = execInfo.Plan;
                 mev.Sector = execInfo.Phrase.Length > 0 ? execInfo.Phrase
                            : (rangeInfo != null ? rangeInfo.Phrase : "");
-                mev.Industry = execInfo.Score + (execInfo.Reason.Length > 0 ? " · " + execInfo.Reason : "");
+                mev.Industry = execInfo.Score + (execInfo.ReasonCode.Length > 0 ? " · " + execInfo.ReasonCode : "");
                 mev.Direction = execInfo.Direction;
                 mev.EntryPrice = cur.Quaternary;
-                mev.IsSignalled = execInfo.State == MpExec.PosibleCambio || execInfo.State == MpExec.PrepararLong
-                       || execInfo.State == MpExec.PrepararShort
-                       || execInfo.State == MpExec.EsperarReaccion;
+                mev.IsSignalled = execInfo.Mode == MpExec.PosibleCambio || execInfo.Mode == MpExec.PrepararLong
+                       || execInfo.Mode == MpExec.PrepararShort
+                       || execInfo.Mode == MpExec.EsperarReaccion;
                 mev.Country = "MTF " + mtfInfo.Long15 + "/" + mtfInfo.Long3 + "/" + mtfInfo.Long1 + " · " + mtfInfo.Alignment;
                 mev.Currency = rangeInfo != null ? rangeInfo.Label + (rangeInfo.Phrase.Length > 0 ? " — " + rangeInfo.Phrase + "" : "") : "";
                 mev.Broker = "OSC " + oscInfo.Value.ToString("+0.0;-0.0", CultureInfo.InvariantCulture) + " · " + oscInfo.AccLabel;
@@ -320,8 +320,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // state, the record gets the minutes since the preview began. The preview is then
                 // reset so it is counted once.
                 if (previewSinceEt != DateTime.MinValue && previewDir != 0 && previewDir == execInfo.Direction
-                    && (execInfo.State == MpExec.PrepararLong || execInfo.State == MpExec.PrepararShort
-                        || execInfo.State == MpExec.LongConfirmado || execInfo.State == MpExec.ShortConfirmado))
+                    && (execInfo.Mode == MpExec.PrepararLong || execInfo.Mode == MpExec.PrepararShort
+                        || execInfo.Mode == MpExec.LongConfirmado || execInfo.Mode == MpExec.ShortConfirmado))
                 {
                     mev.Score = Math.Max(0, (ev.EntryDate - previewSinceEt).TotalMinutes);
                     previewSinceEt = DateTime.MinValue; previewDir = 0;
@@ -359,7 +359,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             lin.Metric4 = cur.Quaternary;
             lin.Metric5 = poc2 != null && poc2.hasPoc ? poc2.PocPrice : double.NaN;
             lin.Lede = poc2 == null ? "" : (int)PerfilAmbito == 0 ? StringResources.ChartProfileMain() : StringResources.ChartProfilePartial();
-            lin.Checklist = new List<string>(execInfo.PathWarnings);
+            lin.Checklist = new List<string>(execInfo.Warnings);
             lin.OpenTrade = openInfo != null && openInfo.Active ? openInfo.Clone() : null;
             lin.Outcome = openRefs.Describe(CultureInfo.InvariantCulture);
             lin.Score = mf.SmoothedMean;
