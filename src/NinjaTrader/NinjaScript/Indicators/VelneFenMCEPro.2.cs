@@ -213,7 +213,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             mtfInfo = ConfluenceEvaluator.Evaluate(
                 LecturaMultitemporal ? tf15.LastAnalysis : new BarAnalysis { BarId = 15 },
                 LecturaMultitemporal ? tf3.LastAnalysis : tf3.LastAnalysis,
-                tf1.Analysis,
+                tf1.LastAnalysis,
                 LecturaMultitemporal ? Peso15 : 0,
                 Peso3, Peso1, mpConf);
 
@@ -268,14 +268,14 @@ namespace NinjaTrader.NinjaScript.Indicators
             cin.Slope = slopeSide == ScSlope.Down ? Legacy.ScSlope.Down :
                         slopeSide == ScSlope.Up ? Legacy.ScSlope.Up : Legacy.ScSlope.Flat;
             EngineState trend = lgTrend.Evaluate(cin);
-            ZoneSet2 zones = lgZones.Evaluate(cin);
+            ZoneSet2 zones = lgZones.Detect(cin);
             lgInfo = lgExec.Evaluate(ev, trend, zones, lgFinished);
             // Like finishedMc, the legacy finished list is consumed by one evaluation.
             lgFinished.Clear();
 
-            int lgConfirmed = lgInfo.ConfirmedSignal && lgInfo.State == Legacy.McExec.LongConfirmado ? 1
-                            : lgInfo.ConfirmedSignal && lgInfo.State == Legacy.McExec.ShortConfirmado ? -1 : 0;
-            log.Evaluate(cur, ev.EntryDate, execInfo.Mode, execInfo.Direction, lgConfirmed, finished);
+            int lgConfirmed = lgInfo.ConfirmedSignal && lgInfo.Executor == Legacy.McExec.LongConfirmado ? 1
+                            : lgInfo.ConfirmedSignal && lgInfo.Executor == Legacy.McExec.ShortConfirmado ? -1 : 0;
+            log.Update(cur, ev.EntryDate, execInfo.Mode, execInfo.Direction, lgConfirmed, finished);
 
             // Diagnostics are stopped only while executing in a state other than NoOperar.
             bool suppressStop = execInfo.IsSent && execInfo.Mode != MpExec.NoOperar;
@@ -308,7 +308,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 mev.Zone = execInfo.Zone != null ? execInfo.Zone.ToRecord() : null;
                 mev.Multiplier = pointValue;
                 mev.Quantity = Contratos;
-                mev.Comment = ZoneSignalEngine.StateText(lgInfo.State);
+                mev.Comment = ZoneSignalEngine.StateText(lgInfo.Executor);
                 mev.IsLive = State == State.Historical;
                 mev.Note = trainInfo != null ? trainInfo.Description + (trainInfo.Note.Length > 0 ? " — " + trainInfo.Note + "" : "") : "";
                 mev.Headline = execInfo.Risk + " · V " + execInfo.ValidationPct + "%";
@@ -333,7 +333,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     mev.Sector = "Plan MCE Pro v3.0.54 lateral — " + rangeInfo.Phrase;
                     mev.Direction = rangeInfo.Direction; mev.IsSignalled = rangeInfo.State == MpRangeState.PosibleRuptura;
                 }
-                log.Evaluate(mev);
+                log.AddTrade(mev);
             }
 
             SignalReport lin = SignalReport.Create(ev, execInfo, mtfInfo, oscInfo,
@@ -460,9 +460,9 @@ namespace NinjaTrader.NinjaScript.Indicators
         {
             // The provisional read runs on forming-bar ticks and does not touch the engine.
             if (train == null || tf1 == null || !AvisoProvisional) return;
-            int pr = train.Refresh(Opens[bip][0], Highs[bip][0], Lows[bip][0], Closes[bip][0], tf1.Atr.Value);
+            int pr = train.CheckRetest(Opens[bip][0], Highs[bip][0], Lows[bip][0], Closes[bip][0], tf1.Atr.Value);
             if (MostrarTren)
-                try { provTrain = train.Refresh(Times[bip][0], Opens[bip][0], Highs[bip][0], Lows[bip][0], Closes[bip][0], tf1.Atr.Value); }
+                try { provTrain = train.Preview(Times[bip][0], Opens[bip][0], Highs[bip][0], Lows[bip][0], Closes[bip][0], tf1.Atr.Value); }
                 catch { provTrain = null; }
             string now = "";
             if (pr != 0 && MostrarTrenLogica)
