@@ -158,7 +158,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             trainInfo = train.UpdateCore(cur, tf1.Atr.Value, mf.VolumeRatio, fsign);
 
             vwapWatch.TrackPressure(cur, mf.SmoothedMean, mf.IsTrendActive, tf3.Atr.Value, mf.SlopeChange, pressure.Value);
-            vprofile.Update(cur, ev.EntryDate, new TimeSpan(9, 30, 0));
+            vprofile.AddBar(cur, ev.EntryDate, new TimeSpan(9, 30, 0));
             poc.ProcessBar(cur, ev.EntryDate);
             if (poc2 != null) poc2.ProcessBar(cur, ev.EntryDate);
             openRefs.ProcessBar(cur, ev.EntryDate);
@@ -448,7 +448,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             DateTime et = ToEt(bt);
             // Profiles receive ET time, while the flow map is keyed by the tick's own time to
             // match bar stamps.
-            vprofile.Update(et, e.Price, (double)e.Volume, dir);
+            vprofile.AddTrade(et, e.Price, (double)e.Volume, dir);
             if (vwapNq != null) vwapNq.AddTick(et, e.Price, (double)e.Volume);
             if (poc != null) poc.AddTrade(et, e.Price, (double)e.Volume, dir);
             if (poc2 != null) poc2.AddTrade(et, e.Price, (double)e.Volume, dir);
