@@ -133,7 +133,9 @@ namespace VelneFenLib.MCEPro
 
     public enum MpLicCode
     {
-        Validating
+        Validating,
+        Valid,
+        Invalid
     }
 
     public enum MpLineKind

@@ -113,13 +113,13 @@ namespace NinjaTrader.NinjaScript.Indicators
             // distance, floored at TickSize, so the divisions below never use zero or a negative
             // value.
             double tickPx = mf.Atr > 0 ? mf.Atr : Math.Max(TickSize, ev.StopPrice - ev.TargetPrice);
-            mf.SlopeChange = vwapNq.IsValid ? vwapNq.PriceMinusVwapInTicks(tickPx) : 0;
+            mf.SlopeChange = vwapNq.IsValid ? vwapNq.GetSlope(tickPx) : 0;
             if (vwapNq.IsValid)
             {
                 mf.DeviationFromMean = (ev.EntryPrice - mf.SmoothedMean) / tickPx;
                 // A band of a quarter unit around VWAP counts as side 0. For example, +0.3 gives
                 // 1, and -0.2 gives 0.
-                mf.VwapSide = mf.DeviationFromMean >= 0.25 ? 1 : mf.DeviationFromMean <= -0.25 ? -1 : 0;
+                mf.MeanState = mf.DeviationFromMean >= 0.25 ? 1 : mf.DeviationFromMean <= -0.25 ? -1 : 0;
             }
             // Slope within ±0.1 unit is treated as flat.
             ScSlope slopeSide = mf.SlopeChange >= 0.1 ? ScSlope.Up :
@@ -177,11 +177,11 @@ namespace NinjaTrader.NinjaScript.Indicators
                 PriceBar pctx = new PriceBar();
                 pctx.Timestamp = ev.EntryDate; pctx.Bar = cur;
                 pctx.Level = mf.SmoothedMean; pctx.HasData = mf.IsTrendActive;
-                pctx.Price = openRefs.M3.Valid ? openRefs.M3.Value : double.NaN;
-                pctx.IsValid = openRefs.M3.Valid;
+                pctx.Price = openRefs.Tertiary.IsValid ? openRefs.Tertiary.Vwap : double.NaN;
+                pctx.IsValid = openRefs.Tertiary.IsValid;
                 pctx.High = tf1.Atr.Value; pctx.Low = pressure.Value;
-                pctx.IsConfirmed = pressure.SlopeDir; pctx.Sequence = oscInfo.Slope;
-                pctx.Direction = oscInfo.Acc; pctx.Phase = zoneInfo;
+                pctx.IsConfirmed = pressure.IsAligned; pctx.Sequence = oscInfo.DistanceBand;
+                pctx.Direction = oscInfo.DistanceSign; pctx.Phase = zoneInfo;
                 // Structure in first break or break-forming gives no direction. Only settled
                 // states pass their direction to the patterns.
                 pctx.Index = structInfo == null ? 0 : (structInfo.State == MpStructState.PrimeraRuptura
@@ -198,9 +198,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             bool pocValid = poc.hasPoc && !double.IsNaN(poc.PocPrice);
             // A train in break, retest or confirmed retest takes priority. Otherwise a confirmed
             // structure change gives the sign. Otherwise it is 0.
-            int trainSign = trainInfo != null && trainInfo.Direction != 0
+            int trainSign = trainInfo != null && trainInfo.Level != 0
                 && (trainInfo.TrainState == MpTrainState.Ruptura || trainInfo.TrainState == MpTrainState.Retesteo
-                    || trainInfo.TrainState == MpTrainState.RetestConfirmado) ? trainInfo.Direction
+                    || trainInfo.TrainState == MpTrainState.RetestConfirmado) ? trainInfo.Level
                 : structInfo != null && structInfo.State == MpStructState.CambioConfirmado ? structInfo.Direction : 0;
             pocWatch.Update(cur, poc.PocPrice, poc.hasPoc, mf.SmoothedMean, mf.IsTrendActive,
                 tf3.Atr.Value, poc.GetPocShift(30), trainSign, pressure.Value);
@@ -226,27 +226,27 @@ namespace NinjaTrader.NinjaScript.Indicators
                 OpenPrice = tf3.Ema.Update(cur.Quaternary),
                 Signals = tf3.TrendEngine.Swings,
                 PendingSignals = tf15.TrendEngine.Swings,
-                PositionSize = mpConf, MissingLayers = missing,
+                PositionSize = mpConf, ZoneCount = missing,
                 Flow = MostrarTrenLogica ? trainInfo : null,
-                IsOpen = vwapWatch.Role,
-                Note = vwapWatch.PocRole,
-                BarsHeld = vwapWatch.PocSlope,
+                IsOpen = vwapWatch.IsTouchingZone,
+                Note = vwapWatch.StatusText,
+                BarsHeld = vwapWatch.ExitSide,
                 MaxPrice = pocValid ? poc.PocPrice : double.NaN,
                 MinPrice = pocValid ? poc.SecondaryPrice : double.NaN,
-                LastSignalBar = poc.PocBullet,
-                HasStop = vwapWatch.PocState,
-                Attempts = vwapWatch.Distance,
-                EventText = vwapWatch.PocTrigger,
+                LastSignalBar = poc.BalanceState,
+                HasStop = vwapWatch.IsChoppy,
+                Attempts = vwapWatch.EntrySide,
+                EventText = vwapWatch.StrengthText,
                 Context = structInfo,
                 AverageVolume = poc.PocPrice, IsFilled = poc.hasPoc,
-                IsClosed = pocWatch.Closed, IsReversed = pocWatch.Reversed,
-                PocInfo = pocWatch.Info, HeaderText = pocWatch.Case,
+                IsClosed = pocWatch.IsInZone, IsReversed = pocWatch.HasMajority,
+                TitleText = pocWatch.Headline, HeaderText = pocWatch.Summary,
                 TimeText = poc.FormatPoc(CultureInfo.InvariantCulture),
-                PocState = pocWatch.State, Revision = pocWatch.Distance,
-                IsPaused = pocWatch.Paused,
-                Score = pressure.Value, IsLong = pressure.SlopeDir,
-                PressureZone = pressure.PressureZone,
-                FooterText = pressure.Zone
+                PocState = pocWatch.State, Revision = pocWatch.Direction,
+                IsPaused = pocWatch.HasMomentum,
+                Score = pressure.Value, IsLong = pressure.IsAligned,
+                BodyText = pressure.TrendText,
+                FooterText = pressure.SignalText
             };
 
             {
@@ -273,9 +273,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             // Like finishedMc, the legacy finished list is consumed by one evaluation.
             lgFinished.Clear();
 
-            int lgConfirmed = lgInfo.ConfirmedSignal && lgInfo.Executor == Legacy.McExec.LongConfirmado ? 1
-                            : lgInfo.ConfirmedSignal && lgInfo.Executor == Legacy.McExec.ShortConfirmado ? -1 : 0;
-            log.Update(cur, ev.EntryDate, execInfo.Mode, execInfo.Direction, lgConfirmed, finished);
+            int lgConfirmed = lgInfo.IsActive && lgInfo.Executor == Legacy.McExec.LongConfirmado ? 1
+                            : lgInfo.IsActive && lgInfo.Executor == Legacy.McExec.ShortConfirmado ? -1 : 0;
+            log.Update(cur, ev.EntryDate, execInfo.Mode, execInfo.FillCount, lgConfirmed, finished);
 
             // Diagnostics are stopped only while executing in a state other than NoOperar.
             bool suppressStop = execInfo.IsSent && execInfo.Mode != MpExec.NoOperar;
@@ -283,43 +283,43 @@ namespace NinjaTrader.NinjaScript.Indicators
             // Silencio de diagnóstico: solo se emite info cuando hay operativa que contar.
             // Mientras no hay acumulación real (NoOperar y sin rango lateral activo) el
             // motor queda mudo pero calcula internamente en cada barra.
-            if (suppressStop || (execInfo.Phrase.Length > 0 && execInfo.Phrase != execInfo.Plan
+            if (suppressStop || (execInfo.Exchange.Length > 0 && execInfo.Exchange != execInfo.Account
                                  && !execInfo.IsSent)
-                || (rangeInfo != null && rangeInfo.Phrase.Length > 0))
+                || (rangeInfo != null && rangeInfo.Reason.Length > 0))
             {
                 TradeRecord mev = new TradeRecord();
                 mev.OpenTime = ev.EntryDate;
                 mev.Symbol = seriesName[0] ?? "";
-                mev.Description = execInfo.Plan;
-                mev.Sector = execInfo.Phrase.Length > 0 ? execInfo.Phrase
-                           : (rangeInfo != null ? rangeInfo.Phrase : "");
-                mev.Industry = execInfo.Score + (execInfo.ReasonCode.Length > 0 ? " · " + execInfo.ReasonCode : "");
-                mev.Direction = execInfo.Direction;
+                mev.Description = execInfo.Account;
+                mev.Sector = execInfo.Exchange.Length > 0 ? execInfo.Exchange
+                           : (rangeInfo != null ? rangeInfo.Reason : "");
+                mev.Industry = execInfo.LabelText + (execInfo.ReasonCode.Length > 0 ? " · " + execInfo.ReasonCode : "");
+                mev.Direction = execInfo.FillCount;
                 mev.EntryPrice = cur.Quaternary;
                 mev.IsSignalled = execInfo.Mode == MpExec.PosibleCambio || execInfo.Mode == MpExec.PrepararLong
                        || execInfo.Mode == MpExec.PrepararShort
                        || execInfo.Mode == MpExec.EsperarReaccion;
-                mev.Country = "MTF " + mtfInfo.Long15 + "/" + mtfInfo.Long3 + "/" + mtfInfo.Long1 + " · " + mtfInfo.Alignment;
-                mev.Currency = rangeInfo != null ? rangeInfo.Label + (rangeInfo.Phrase.Length > 0 ? " — " + rangeInfo.Phrase + "" : "") : "";
-                mev.Broker = "OSC " + oscInfo.Value.ToString("+0.0;-0.0", CultureInfo.InvariantCulture) + " · " + oscInfo.AccLabel;
-                mev.Account = oscInfo.Label + " · V " + oscInfo.Ratio.ToString(StringResources.RatioFormat(), CultureInfo.InvariantCulture) + StringResources.RatioSuffix();
-                mev.Source = execInfo.Context;
-                mev.Reference = execInfo.Trigger;
-                mev.Zone = execInfo.Zone != null ? execInfo.Zone.ToRecord() : null;
+                mev.Country = "MTF " + mtfInfo.PrimaryLabel + "/" + mtfInfo.SecondaryLabel + "/" + mtfInfo.TertiaryLabel + " · " + mtfInfo.Summary;
+                mev.Currency = rangeInfo != null ? rangeInfo.Headline + (rangeInfo.Reason.Length > 0 ? " — " + rangeInfo.Reason + "" : "") : "";
+                mev.Broker = "OSC " + oscInfo.NormalizedScore.ToString("+0.0;-0.0", CultureInfo.InvariantCulture) + " · " + oscInfo.RsiDescription;
+                mev.Account = oscInfo.EmaDescription + " · V " + oscInfo.EmaDistance.ToString(StringResources.RatioFormat(), CultureInfo.InvariantCulture) + StringResources.RatioSuffix();
+                mev.Source = execInfo.StatusMessage;
+                mev.Reference = execInfo.Reference;
+                mev.Zone = execInfo.Projection != null ? execInfo.Projection.Clone() : null;
                 mev.Multiplier = pointValue;
                 mev.Quantity = Contratos;
                 mev.Comment = ZoneSignalEngine.StateText(lgInfo.Executor);
                 mev.IsLive = State == State.Historical;
-                mev.Note = trainInfo != null ? trainInfo.Description + (trainInfo.Note.Length > 0 ? " — " + trainInfo.Note + "" : "") : "";
-                mev.Headline = execInfo.Risk + " · V " + execInfo.ValidationPct + "%";
-                mev.Footnote = execInfo.Memory;
+                mev.Note = trainInfo != null ? trainInfo.Label + (trainInfo.Remark.Length > 0 ? " — " + trainInfo.Remark + "" : "") : "";
+                mev.Headline = execInfo.Broker + " · V " + execInfo.Counter + "%";
+                mev.Footnote = execInfo.GroupName;
                 mev.Remark = structInfo != null ? structInfo.Summary : "";
-                mev.Annotation = poc.FormatPoc(CultureInfo.InvariantCulture) + (pocWatch.Info.Length > 0 ? " · " + pocWatch.Info : "");
+                mev.Annotation = poc.FormatPoc(CultureInfo.InvariantCulture) + (pocWatch.Headline.Length > 0 ? " · " + pocWatch.Headline : "");
 
                 // When a provisional train in the same direction preceded a prepare or confirm
                 // state, the record gets the minutes since the preview began. The preview is then
                 // reset so it is counted once.
-                if (previewSinceEt != DateTime.MinValue && previewDir != 0 && previewDir == execInfo.Direction
+                if (previewSinceEt != DateTime.MinValue && previewDir != 0 && previewDir == execInfo.FillCount
                     && (execInfo.Mode == MpExec.PrepararLong || execInfo.Mode == MpExec.PrepararShort
                         || execInfo.Mode == MpExec.LongConfirmado || execInfo.Mode == MpExec.ShortConfirmado))
                 {
@@ -328,9 +328,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                 }
                 // A range phrase overrides the record only when nothing is executing and the
                 // decision gave no phrase of its own.
-                if (rangeInfo != null && rangeInfo.Phrase.Length > 0 && !suppressStop && execInfo.Phrase.Length == 0)
+                if (rangeInfo != null && rangeInfo.Reason.Length > 0 && !suppressStop && execInfo.Exchange.Length == 0)
                 {
-                    mev.Sector = "Plan MCE Pro v3.0.54 lateral — " + rangeInfo.Phrase;
+                    mev.Sector = "Plan MCE Pro v3.0.54 lateral — " + rangeInfo.Reason;
                     mev.Direction = rangeInfo.Direction; mev.IsSignalled = rangeInfo.State == MpRangeState.PosibleRuptura;
                 }
                 log.AddTrade(mev);
@@ -342,19 +342,19 @@ namespace NinjaTrader.NinjaScript.Indicators
             lin.Train = trainInfo != null ? trainInfo.Copy() : null;
             lin.Price = mctx.MaxPrice;
             lin.PriceAlt = mctx.MinPrice;
-            lin.Offset = poc.PocBullet;
+            lin.Offset = poc.BalanceState;
             lin.Level1 = pocValid ? poc.ValueAreaHigh : double.NaN;
             lin.Level2 = pocValid ? poc.ValueAreaLow : double.NaN;
-            lin.FlagCode = poc.Flag;
-            lin.Spread = poc.Spread;
-            lin.Metric1 = pocWatch.PreviousPrice;
-            lin.Subtitle = pocWatch.Registered;
-            lin.Heading = pocWatch.DayShift;
+            lin.FlagCode = poc.SecondaryBalance;
+            lin.Spread = poc.ReferencePrice;
+            lin.Metric1 = pocWatch.Distance;
+            lin.Subtitle = pocWatch.DetailText;
+            lin.Heading = pocWatch.StatusText;
             lin.PocState = pocWatch.State;
             lin.Epilogue = (int)PerfilAmbito == 0 ? "Principal BMPO" : "Parcial intradía";
-            lin.Metric2 = poc.RangeHigh;
-            lin.Metric3 = poc.RangeLow;
-            lin.IsAlert = poc.Alert;
+            lin.Metric2 = poc.ExpandedHigh;
+            lin.Metric3 = poc.ExpandedLow;
+            lin.IsAlert = poc.HasValueArea;
             lin.Preface = poc.FormatRange(CultureInfo.InvariantCulture);
             lin.Metric4 = cur.Quaternary;
             lin.Metric5 = poc2 != null && poc2.hasPoc ? poc2.PocPrice : double.NaN;
@@ -367,31 +367,31 @@ namespace NinjaTrader.NinjaScript.Indicators
             lin.Refresh();
             SetupView(lin, cur.Quaternary, mf.VolumeRatio);
             lin.Levels = poc.GetPriceLevelsNear(cur.Quaternary, 480);
-            lin.IsReady = poc.Ready;
+            lin.IsReady = poc.WasCarried;
             lin.Structure = structInfo != null ? structInfo.Clone() : null;
             lin.Coefficient = poc.PocPrice;
             lin.HasPoc = poc.hasPoc;
-            lin.IsUp = poc.IsUp;
+            lin.IsUp = poc.IsConfirmed;
             lin.Verdict = poc.FormatPoc(CultureInfo.InvariantCulture);
-            lin.Alert = pocWatch.Info;
-            lin.Remarks = pocWatch.Case;
+            lin.Alert = pocWatch.Headline;
+            lin.Remarks = pocWatch.Summary;
             lin.Gauge = pressure.Value;
-            lin.Kind = pressure.PressureZone;
-            lin.IsPending = pressure.SlopeDir;
+            lin.Kind = pressure.TrendText;
+            lin.IsPending = pressure.IsAligned;
             lin.Legend = vwapNq.IsValid ? vwapNq.Description : "";
-            lin.IsMarked = vwapWatch.PocState;
-            lin.Alias = vwapWatch.PocTrigger;
+            lin.IsMarked = vwapWatch.IsChoppy;
+            lin.Alias = vwapWatch.StrengthText;
             if (lin.OpenTrade != null)
             {
                 // Notes use Insert(0), so the line inserted last shows first. The final order is
                 // pressure, VWAP, profile, then opening.
-                lin.Notes.Insert(0, "Apertura 13:30 · " + lin.OpenTrade.HighPrice.ToString("0.##", CultureInfo.InvariantCulture) + " / " + lin.OpenTrade.LowPrice.ToString("0.##", CultureInfo.InvariantCulture) + (lin.OpenTrade.Confirmed ? " · rec " + lin.OpenTrade.MidRecovered.ToString("0.##", CultureInfo.InvariantCulture) + " / " + lin.OpenTrade.BestClose.ToString("0.##", CultureInfo.InvariantCulture) : "") + " · " + lin.OpenTrade.Phase + " · " + lin.Outcome);
+                lin.Notes.Insert(0, "Apertura 13:30 · " + lin.OpenTrade.HighPrice.ToString("0.##", CultureInfo.InvariantCulture) + " / " + lin.OpenTrade.LowPrice.ToString("0.##", CultureInfo.InvariantCulture) + (lin.OpenTrade.IsClosed ? " · rec " + lin.OpenTrade.PeakPrice.ToString("0.##", CultureInfo.InvariantCulture) + " / " + lin.OpenTrade.TroughPrice.ToString("0.##", CultureInfo.InvariantCulture) : "") + " · " + lin.OpenTrade.TitleText + " · " + lin.Outcome);
             }
             lin.Notes.Insert(0, "Perfil NQ" + ((int)PerfilAmbito == 0 ? "BMPO" : "Parcial") + " · " + poc.FormatPoc(CultureInfo.InvariantCulture) + " vía " + poc.Method);
-            if (vwapNq.IsValid) lin.Notes.Insert(0, "Vwap " + (vwapNq.SignalSessionOk ? "07-22" : vwapNq.SignalManual ? "Manual" : "18-22") + " vía " + vwapNq.Description);
-            lin.Notes.Insert(0, vprofile.EntryAllowed ? "Presión: " + vprofile.POC.ToString("0.##", CultureInfo.InvariantCulture) + " - " + pressure.PressureZone : "Presión " + pressure.PressureZone);
+            if (vwapNq.IsValid) lin.Notes.Insert(0, "Vwap " + (vwapNq.UsesSubSessions ? "07-22" : !vwapNq.IsAfterHours ? "Manual" : "18-22") + " vía " + vwapNq.Description);
+            lin.Notes.Insert(0, vprofile.Ready ? "Presión: " + vprofile.PointOfControl.ToString("0.##", CultureInfo.InvariantCulture) + " - " + pressure.TrendText : "Presión " + pressure.TrendText);
             // This goes in at index 1 so the pressure zone sits right under the pressure line.
-            if (pressure.Zone.Length > 0) lin.Notes.Insert(1, pressure.Zone);
+            if (pressure.SignalText.Length > 0) lin.Notes.Insert(1, pressure.SignalText);
             view = lin;
 
             // Annotations and alerts run only when active and licensed. Everything above is
