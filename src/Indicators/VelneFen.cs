@@ -339,6 +339,9 @@ namespace Indicators
 
     public void Reset() { lock (sync) { events.Clear(); buckets.Clear(); neutralVolume = 0; totalVolume = 0; LastTime = DateTime.MinValue; } }
 
+    /// Alto de un bucket en precio: TickSize por TicksPerBucket (al menos 1).
+    public double Step { get { return TickSize * Math.Max(1, TicksPerBucket); } }
+
     /// <summary>
     /// The 1e-9 nudge keeps a price that sits exactly on a bucket edge from falling into the bucket
     /// below through float error. Example: tick 0.25 with 4 ticks gives 1.0-point buckets, so

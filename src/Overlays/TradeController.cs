@@ -20,6 +20,11 @@ namespace Overlays
 
 		public MpTradeMode TradeMode;
 		public bool autoTradeEnabled;
+		/// <summary>Set by the host at start-up: automatic arming, generation counter, prefixed account and replay connection.</summary>
+		public bool AutoArm;
+		public int Generation;
+		public bool AccountPrefixed;
+		public bool Replay;
 
 		public MpIzeMode ScalingMode;
 		public readonly RuleSet EntryValidator;

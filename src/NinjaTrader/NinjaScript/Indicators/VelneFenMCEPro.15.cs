@@ -360,8 +360,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 };
                 if (context != null)
                 {
-                    context.Levels.myt = seriesName[1] ?? StringResources.B();
-                    context.Cvd.mze = (Instrument != null ? Instrument.FullName : StringResources.Ce()) + StringResources.aZt() + (
+                    context.Levels.StatusText = seriesName[1] ?? StringResources.B();
+                    context.Cvd.StatusText = (Instrument != null ? Instrument.FullName : StringResources.Ce()) + StringResources.aZt() + (
                         Instrument != null && Instrument.MasterInstrument.Name == StringResources.CF()
                             ? StringResources.B()
                             : StringResources.aZU());

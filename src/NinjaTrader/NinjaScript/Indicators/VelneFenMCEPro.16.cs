@@ -264,7 +264,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				{
 					var basB = m23P5Base;
 					var ultB = m23P5Last;
-					b.AddLine(MarkupText.MarkPrefixed(StringResources.bKe()), P5ModoMce.ToString() + StringResources.bKF() + (double.IsNaN(p5.Aggregator.c) ? StringResources.It() : p5.Aggregator.c.ToString(StringResources.Bq(), inv)) + StringResources.BAn() + (double.IsNaN(p5.Aggregator.C) ? StringResources.It() : p5.Aggregator.C.ToString(StringResources.Bq(), inv)));
+					b.AddLine(MarkupText.MarkPrefixed(StringResources.bKe()), P5ModoMce.ToString() + StringResources.bKF() + (double.IsNaN(p5.Aggregator.LastClose) ? StringResources.It() : p5.Aggregator.LastClose.ToString(StringResources.Bq(), inv)) + StringResources.BAn() + (double.IsNaN(p5.Aggregator.Ema9) ? StringResources.It() : p5.Aggregator.Ema9.ToString(StringResources.Bq(), inv)));
 					if (basB != null)
 					{
 						b.AddLine(MarkupText.MarkPrefixed(StringResources.bKf()), (basB.Rank > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.su() + basB.Entry.ToString(StringResources.Bq(), inv) + StringResources.bKG() + basB.Risk.ToString(StringResources.Bq(), inv) + StringResources.bKg() + basB.Detail);
@@ -440,7 +440,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						x.Summary(),
 						x.State == ScSrcState.OK ? 1 : x.State == ScSrcState.PARCIAL ? 2 : x.State == ScSrcState.NO_CONFIGURADO ? 0 : 3);
 				b.AddLine(MarkupText.MarkPrefixed(StringResources.tb()),
-					string.Concat(StringResources.Bbh(), CtxPlantillaMce, StringResources.Bbi(), liquidityEngine.Options.a(), m2MatrixErr.Length > 0 ? StringResources.BaF() + m2MatrixErr : string.Empty),
+					string.Concat(StringResources.Bbh(), CtxPlantillaMce, StringResources.Bbi(), liquidityEngine.Options.Describe(), m2MatrixErr.Length > 0 ? StringResources.BaF() + m2MatrixErr : string.Empty),
 					0);
 				if (m2Err.Length > 0) b.AddLine(StringResources.Up(), m2Err, 3);
 			}

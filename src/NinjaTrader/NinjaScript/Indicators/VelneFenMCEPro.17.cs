@@ -259,7 +259,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 liquidityEngine.SourceCode = Instrument != null ? Instrument.FullName : StringResources.Ce();
                 liquidityEngine.SourceRegion = m2EsName;
                 liquidityEngine.InstanceId = StringResources.bkH();
-                liquidityEngine.PrimarySample.mze = m2EsName + StringResources.aZt();
+                liquidityEngine.PrimarySample.StatusText = m2EsName + StringResources.aZt();
                 m2Matrix = PolicyPresets.ParsePolicies(CtxMatrizMce, out m2MatrixErr);
                 if (gate != null)
                 {

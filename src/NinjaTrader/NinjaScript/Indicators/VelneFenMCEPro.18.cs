@@ -67,7 +67,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 string resumen = StringResources.B();
                 if (ShowExecutedZones)
                     resumen = ex == null ? StringResources.bkj()
-                        : StringResources.bki() + liquidityEngine.Options.Lookback + StringResources.bkJ() + liquidityEngine.Options.Grouping + StringResources.df()
+                        : StringResources.bki() + liquidityEngine.Options.SlowWindow + StringResources.bkJ() + liquidityEngine.Options.FastWindow + StringResources.df()
                           + (ex.HasProfile ? StringResources.B() : StringResources.a() + ex.Status);
                 // dp is read without a null check here and below, so m2Depth must always hold a
                 // list, even an empty one, whenever this map is drawn.

@@ -281,7 +281,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					bool isEntry = x.ErrorText == StringResources.Fy() || x.ErrorText == StringResources.FZ();
 					// A zero order count falls back to the sign of the projection; with no
 					// projection the mark counts as short.
-					bool isLong = x.OrderCount > 0 || (x.OrderCount == 0 && x.Projection != null && x.Projection.dng > 0);
+					bool isLong = x.OrderCount > 0 || (x.OrderCount == 0 && x.Projection != null && x.Projection.Index > 0);
 					Brush mc = isEntry ? (isLong ? ColorComprar : ColorVender)
 						: (x.ErrorText == StringResources.HV() ? ColorNeutro
 						: (x.ErrorText == StringResources.Ht() || x.ErrorText.StartsWith(StringResources.Ht()) ? AvisoColor

@@ -154,8 +154,8 @@ private float LayoutPanel(Trading3.SignalReport v, List<SolidColorBrush> B, List
         var sc = v.Window == 1 ? green : v.Window == -1 ? red : v.Window == 2 ? blue : v.Window == 3 ? yellow
                : v.Window == 4 ? orange : v.Window == 5 ? purple : white;
         L(Res.mN(), v.Footer, sc, Res.bFZ());
-        if (v.Subject.Length > 0) L(Res.NW(), v.Subject, v.Train != null && v.Train.dva > 0 ? green : v.Train != null && v.Train.dva < 0 ? red : yellow, Res.bFz());
-if (v.Structure != null && v.Structure.dyo.Length > 0)
+        if (v.Subject.Length > 0) L(Res.NW(), v.Subject, v.Train != null && v.Train.Level > 0 ? green : v.Train != null && v.Train.Level < 0 ? red : yellow, Res.bFz());
+if (v.Structure != null && v.Structure.Summary.Length > 0)
 {
     SolidColorBrush structBrush = v.Structure.State == VelneFenLib.MpStructState.Tendencia
             || v.Structure.State == VelneFenLib.MpStructState.CambioConfirmado
@@ -169,7 +169,7 @@ if (v.Structure != null && v.Structure.dyo.Length > 0)
                         : yellow));
 
     L(Res.bfA(),
-      v.Structure.dyo + Res.hE() + v.Structure.dyp,
+      v.Structure.Summary + Res.hE() + v.Structure.Detail,
       structBrush,
       Res.bfa());
 }
@@ -349,7 +349,7 @@ if (v.Structure != null && v.Structure.dyo.Length > 0)
         Txt(Res.Ua(), x0 + pad, y, iw * 0.35f, 15f * s, fLbl, muted);
         Txt(v.RiskNote,
             x0 + pad + iw * 0.35f, y, iw * 0.65f, 18f * s, fRow,
-            v.dst == 0 ? white : v.dst == 1 ? orange : red);
+            v.DistanceBand == 0 ? white : v.DistanceBand == 1 ? orange : red);
         y += 20f * s;
 
         Txt(Res.Dp(), x0 + pad, y, iw / 2f, 15f * s, fLbl, blue);

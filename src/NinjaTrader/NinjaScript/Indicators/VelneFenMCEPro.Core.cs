@@ -236,7 +236,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         // made under the model lock so the panel sees a consistent state.
                         adapter.IsLive = instanceBlock == null;
                         Controller.IsActive = true;
-                        Controller.AutoTrade.Started = true;
+                        Controller.AutoTrade.ValidationEnabled = true;
                         Reconcile("arranque");
                         CheckForeign();
                     }
@@ -362,7 +362,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (State == State.Realtime && core != null) lock (model.SyncRoot)
             {
                 Controller.IsActive = true;
-                Controller.AutoTrade.Started = true;
+                Controller.AutoTrade.ValidationEnabled = true;
                 // With no connection object on the account, trading is treated as enabled
                 // (fallback true); a known connection must be Connected.
                 Controller.TradingEnabled = ConnectionOk(acct, true);

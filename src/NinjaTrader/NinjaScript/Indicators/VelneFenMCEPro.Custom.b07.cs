@@ -154,7 +154,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             cartera = new CartScheduler();
             izeInfo = new ZoneReporter { Tick = tk };
             // The session count is clamped to 1–3.
-            izeInfo.Engine.r = Math.Max(1, Math.Min(3, IzeMaxSesiones));
+            izeInfo.Engine.MaxRetests = Math.Max(1, Math.Min(3, IzeMaxSesiones));
             b7Os = new SignalEngine { MinGap = tk, EnableFirstLeg = true, EnableSecondLeg = false, EnableThirdLeg = false };
             b7R2 = new TrailingTracker { Spacing = tk };
             r2Mirror.Clear();
@@ -251,7 +251,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     cartera.UpdateCarts(dd);
                     FeatureVector lv = new FeatureVector { PriceHigh = tz.Quaternary };
                     if (vwapNq != null && vwapNq.IsValid) lv.PriceLow = vwapNq.Vwap;
-                    if (poc != null && poc.eak) { lv.Atr = poc.eaj; if (!double.IsNaN(poc.e)) { lv.Vwap = poc.e; lv.Spread = poc.F; } }
+                    if (poc != null && poc.hasPoc) { lv.Atr = poc.PocPrice; if (!double.IsNaN(poc.ValueAreaLow)) { lv.Vwap = poc.ValueAreaLow; lv.Spread = poc.ValueAreaHigh; } }
                     cartera.CollectFills(lv);
                     // Fills are collected before the gap detector processes the bar, so both see
                     // the same feature vector.
