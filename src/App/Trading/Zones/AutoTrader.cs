@@ -74,7 +74,7 @@ namespace App.Trading.Zones
 		public int RankCorrections;
 		public int PartialFillCount;
 		public int TrailStepCount;
-		private double LastRiskUsd;
+		public double LastRiskUsd;
 
 		public bool SetupApertura { get { return SetupBook.useAperturaSignal; } set { SetupBook.useAperturaSignal = value; } }
 		public bool SetupMotor { get { return SetupBook.MotorEnabled; } set { SetupBook.MotorEnabled = value; } }

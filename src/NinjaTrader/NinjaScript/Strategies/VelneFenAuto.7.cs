@@ -448,7 +448,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 if (auto.LastBlockLine.Length > 0) sb.AppendLine(StringResources.aVf() + auto.LastBlockLine);
                 sb.AppendLine(StringResources.aVG() + RiesgoUsd.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.aVg() + MaxContratos
                     + StringResources.aVH() + PerdidaMaxDia.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.aVh() + MaxOperacionesDia
-                    + StringResources.aTA() + MaxPerdidasSeguidas + StringResources.aVI() + auto.RealWinLimitUsd + StringResources.aVi() + auto.TimeWindow.DescribeSchedule() + StringResources.aVJ()
+                    + StringResources.aTA() + MaxPerdidasSeguidas + StringResources.aVI() + auto.LastRiskUsd + StringResources.aVi() + auto.TimeWindow.DescribeSchedule() + StringResources.aVJ()
                     + FiltroNoticias + StringResources.aVj() + (auto.AllowWithOpenCount ? StringResources.aVK() : StringResources.dQ()));
                 sb.AppendLine(StringResources.aVk());
                 foreach (var r in rows) sb.AppendLine(r.L + StringResources.LP() + r.V);

@@ -98,9 +98,8 @@ namespace NinjaTrader.NinjaScript.Strategies
                 AnaSetup();
                 if (OsvFamilia == Auto.MpOsvFamilia.VIDEO && OsvEjecutor != Auto.MpOsvEjecutor.Ninguno)
                     Print("OSV: " + OsvEjecutor + ": la variante EDUCATIVA nacida de video no ejecuta en el motor general (ruta futura via ATM/OrderFlowBot, fuera de alcance)");
-                // ORIGINAL mode with P5Opera turns on slot 5 of the setup book as enabled,
-                // operated and recorded in one step.
-                if (P5Modo == Auto.MpP5Modo.ORIGINAL && P5Opera) { auto.SetupBook.slotEnabled[5] = auto.SetupBook.Operated[5] = auto.SetupBook.Recorded[5] = true; }
+                // ORIGINAL mode with P5Opera turns on slot 5 of the setup book with its reactions in both directions.
+                if (P5Modo == Auto.MpP5Modo.ORIGINAL && P5Opera) { auto.SetupBook.slotEnabled[5] = auto.SetupBook.ReactionAllowedUp[5] = auto.SetupBook.ReactionAllowedDown[5] = true; }
                 var prevExit = auto.ExitGuard;
                 // Exit hooks are chained: the previously installed guard is asked first and its
                 // non-null answer wins; the P5 VWAP alert is consulted only when that guard
