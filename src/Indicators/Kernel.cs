@@ -31,6 +31,8 @@ namespace Indicators
         public DateTime LastReportTime = DateTime.MinValue;
         public bool IsLive;
         public SessionRow LastSnapshot;
+        /// <summary>Notice the host hands to the context engine (for example a lost connection), with when it came.</summary>
+        public readonly FeedNotice Bridge = new FeedNotice();
         private bool secondaryReady;
         private DateTime secondaryBarTime = DateTime.MinValue;
         private string secondaryIssue = Resources.StringResources.B();
@@ -354,6 +356,18 @@ namespace Indicators
             }
             source.Timestamp = cvd.LastProcessed;
             source.Error = ((this.Options.Session == VelneFenLib.Auto.ScCtx2Session.RTH_0930) ? Resources.StringResources.buK() : Resources.StringResources.buj());
+        }
+    }
+
+    public sealed class FeedNotice
+    {
+        public string Text = Resources.StringResources.B();
+        public DateTime ShownUtc = DateTime.MinValue;
+
+        public void Show(string text)
+        {
+            this.Text = text ?? Resources.StringResources.B();
+            this.ShownUtc = DateTime.UtcNow;
         }
     }
 

@@ -96,6 +96,60 @@ namespace Licensing2
 				return this.hiddenIds;
 			}
 		}
+
+		/// <summary>
+		/// Accounts the order panel may offer: the suite's account list (class order, then name)
+		/// without the blocked account and without those the licence restricts.
+		/// </summary>
+		public static List<string> SortSymbols(List<string> all, bool allowReal, bool liveFeature)
+		{
+			var entries = new List<Trading2.AccountEntry>();
+			if (all != null) foreach (string name in all) entries.Add(new Trading2.AccountEntry { AccountId = name });
+			var result = new List<string>();
+			foreach (Trading2.AccountRow row in Trading2.AccountListBuilder.BuildAccountList(entries, allowReal, liveFeature, null, null, null))
+				if (row.AccountClass != VelneFenLib.MCEPro.MpAcctClass.Bloqueada && row.IsRestricted) result.Add(row.AccountId);
+			return result;
+		}
+
+		/// <summary>
+		/// The account to start with: the saved one, else the configured one, when the list holds
+		/// it; else the first simulation account, else the first; empty with no account.
+		/// </summary>
+		public static string PickPreferred(List<string> accounts, string saved, string configured)
+		{
+			if (accounts == null || accounts.Count == 0) return string.Empty;
+			if (!string.IsNullOrEmpty(saved) && accounts.Contains(saved)) return saved;
+			if (!string.IsNullOrEmpty(configured) && accounts.Contains(configured)) return configured;
+			foreach (string name in accounts) if (Overlays.SymbolRules.IsPrefixed(name)) return name;
+			return accounts[0];
+		}
+
+		/// <summary>
+		/// Null when the switch to target is allowed; else the reason. Fail-closed: the target must
+		/// be authorized, and the current account must hold no position and no working order.
+		/// </summary>
+		public static string BuildAccessMessage(string current, string target, bool positioned, int working, List<string> authorized)
+		{
+			if (string.IsNullOrEmpty(target) || authorized == null || !authorized.Contains(target))
+				return "Cuenta '" + Overlays.SymbolRules.Normalize(target) + "' no autorizada.";
+			if (positioned) return "La cuenta " + Overlays.SymbolRules.Normalize(current) + " tiene posición abierta: ciérrala antes de cambiar de cuenta.";
+			if (working > 0) return "La cuenta " + Overlays.SymbolRules.Normalize(current) + " tiene " + working + " orden(es) vivas: cancélalas antes de cambiar de cuenta.";
+			return null;
+		}
+
+		/// <summary>Display name of the account's class; empty with no account.</summary>
+		public static string ClassLabel(string account)
+		{
+			if (string.IsNullOrEmpty(account)) return string.Empty;
+			return Trading2.AccountClassifier.ClassDisplayName(Trading2.AccountClassifier.Classify(account, true, null, null));
+		}
+
+		/// <summary>Short state of the account for the panel header; null when it is flat with no working order.</summary>
+		public static string BuildStatusTag(string account, bool positioned, int working)
+		{
+			if (string.IsNullOrEmpty(account) || (!positioned && working <= 0)) return null;
+			return (positioned ? "en posición" : "plana") + (working > 0 ? " · " + working + " orden(es) vivas" : string.Empty);
+		}
 	}
 
 	public static class UserSettings

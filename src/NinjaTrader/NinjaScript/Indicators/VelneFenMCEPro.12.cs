@@ -14,6 +14,7 @@ using Overlays;
 using Resources;
 using Trading;
 using Trading2;
+using SymbolFilter = Licensing2.SymbolFilter;
 
 namespace NinjaTrader.NinjaScript.Indicators
 {

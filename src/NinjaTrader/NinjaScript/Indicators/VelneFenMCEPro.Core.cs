@@ -18,6 +18,7 @@ using App.Protection;
 using LicenseManager = global::Licensing.LicenseManager;
 using StringResources = global::Resources.StringResources;
 using NT = VelneFenLib.MCEPro;
+using SymbolFilter = Licensing2.SymbolFilter;
 #endregion
 
 namespace NinjaTrader.NinjaScript.Indicators
