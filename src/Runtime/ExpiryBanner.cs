@@ -3,16 +3,16 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using AccountBridge;
 using App.Guard;
+using Resources;
 using Trading;
 
 namespace Runtime
 {
     /// <summary>
-    /// The green banner of the header strip that tells an update is on its way (available,
-    /// downloading, ready, installing); a click opens the update view. Its brushes are the
-    /// suite's green button colours.
+    /// The green banner of the header strip: the licence's trial or expiry notice and the update
+    /// on its way, as the update manager words them; a click opens the update view. Its brushes
+    /// are the suite's green button colours.
     /// </summary>
     internal sealed class ExpiryBanner
     {
@@ -37,16 +37,18 @@ namespace Runtime
             RootBorder.MouseLeftButtonUp += delegate { RootBorder.Background = BackgroundGreenHover; if (onClick != null) onClick(); };
         }
 
-        /// <summary>Shows the banner while the update manager has an update to offer; compact hides it.</summary>
+        /// <summary>
+        /// Shows the update manager's banner text (the licence's trial or expiry notice, or the
+        /// update on its way) while there is one to show; compact hides it.
+        /// </summary>
         internal void UpdateFromLicense(bool compact)
         {
             UpdateManager up = UpdateManager.Instance;
-            bool visible = !compact && up != null && up.BannerVisible;
+            string caption = up != null ? up.BannerText : StringResources.B();
+            bool visible = !compact && caption.Length > 0 && (up.BannerVisible || ExpiryCalculator.GetStatusText().Length > 0);
             Visibility v = visible ? Visibility.Visible : Visibility.Collapsed;
             if (RootBorder.Visibility != v) RootBorder.Visibility = v;
-            if (!visible) return;
-            string caption = UpdateStatusView.PhaseText(up.Phase);
-            if (text.Text != caption) text.Text = caption;
+            if (visible && text.Text != caption) text.Text = caption;
         }
     }
 }
