@@ -8,8 +8,9 @@ namespace Runtime
 {
     /// <summary>
     /// One launch the launcher window queued: the request, the plan it was made under and how far
-    /// it got. A Focus plan is carried out at once; the other plans wait until a chart that runs
-    /// the requested module for the requested instrument shows up among the hosts.
+    /// it got. A Focus plan is carried out at once; the other plans open a new chart and wait
+    /// until a chart that runs the requested module for the requested instrument shows up among
+    /// the hosts.
     /// </summary>
     internal sealed class LaunchJob
     {
@@ -40,6 +41,11 @@ namespace Runtime
                 job.StatusMessage = plan.Title;
                 return job;
             }
+            // Every other plan asks for a new chart: the platform's own New > Chart item opens it
+            // (UiInvoker.Target is the menu the add-on found). When that fails the job still waits,
+            // for a chart the user opens by hand.
+            string error = UiInvoker.ActivateMatchingItem();
+            if (error != null) job.StatusMessage = plan.Message + StringResources.a() + error;
             lock (Sync) pending.Add(job);
             MatchJobs(groups);
             return job;
