@@ -322,7 +322,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             // the fifth is added only when it is not empty.
             return r[0] + StringResources.azk() + r[1] + (r[3] == StringResources.BcI() ? StringResources.Bci() + r[2] + StringResources.bV() + r[1] + StringResources.aps() : StringResources.B()) + (r[4].Length > 0 ? StringResources.aM() + r[4] + StringResources.aN() : StringResources.B());
         }
-        private double[] ReadBrainValues() { return ChartValueReader.ReadValues(brain); }
+        private double[] ReadBrainValues() { return ChartValueReader.ReadLevels(brain); }
         private void DrawLr1Levels(TradeLog f, DateTime te)
         {
             PullbackVisualizer.AddPullbackVisuals(f, te, Lr1Engine2, VisLR1, Lr1VisMaxNiveles, VisualLayer);
