@@ -446,7 +446,8 @@ namespace NinjaTrader.NinjaScript.Indicators {
         }
         /// <summary>
         /// Click order matters. The B7 handler gets the first chance, then the update notice,
-        /// minimize, reset, and finally a drag start on the header. Only the first match is
+        /// minimize, reset, the details header (expands or collapses the details), and finally a drag
+        /// start on the header. Only the first match is
         /// handled.
         /// </summary>
         private void OnPanelDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
@@ -494,6 +495,11 @@ namespace NinjaTrader.NinjaScript.Indicators {
                     SavePanelPos();
                     e.Handled = true;
                     base.ForceRefresh();
+                    return;
+                }
+                if (In(detHeadRect, px, py)) {
+                    OnDetallesClick(null, null);
+                    e.Handled = true;
                     return;
                 }
                 if (In(headRect, px, py)) {
