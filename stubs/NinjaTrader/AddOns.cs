@@ -20,5 +20,11 @@ namespace NinjaTrader.NinjaScript
 			State = state;
 			OnStateChange();
 		}
+
+		/// <summary>Hands the add-on a window the host created and calls OnWindowCreated.</summary>
+		public void WindowCreated(Window window) { OnWindowCreated(window); }
+
+		/// <summary>Tells the add-on a window of the host is gone and calls OnWindowDestroyed.</summary>
+		public void WindowDestroyed(Window window) { OnWindowDestroyed(window); }
 	}
 }
