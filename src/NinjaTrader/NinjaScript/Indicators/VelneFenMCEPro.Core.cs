@@ -18,6 +18,7 @@ using App.Protection;
 using LicenseManager = global::Licensing.LicenseManager;
 using StringResources = global::Resources.StringResources;
 using NT = VelneFenLib.MCEPro;
+using SymbolFilter = Licensing2.SymbolFilter;
 #endregion
 
 namespace NinjaTrader.NinjaScript.Indicators
@@ -236,7 +237,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                         // made under the model lock so the panel sees a consistent state.
                         adapter.IsLive = instanceBlock == null;
                         Controller.IsActive = true;
-                        Controller.AutoTrade.Started = true;
+                        Controller.AutoTrade.ValidationEnabled = true;
                         Reconcile("arranque");
                         CheckForeign();
                     }
@@ -362,7 +363,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (State == State.Realtime && core != null) lock (model.SyncRoot)
             {
                 Controller.IsActive = true;
-                Controller.AutoTrade.Started = true;
+                Controller.AutoTrade.ValidationEnabled = true;
                 // With no connection object on the account, trading is treated as enabled
                 // (fallback true); a known connection must be Connected.
                 Controller.TradingEnabled = ConnectionOk(acct, true);
