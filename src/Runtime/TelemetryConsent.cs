@@ -43,16 +43,16 @@ namespace Runtime
         }
 
         /// <summary>Stores the choice in the background, then calls done (also after a failed write).</summary>
-        internal static void SetOptOut(bool on, Action done)
+        internal static void SetOptOut(bool optOut, Action done)
         {
-            lock (Sync) optOut = on ? 1 : 0;
+            lock (Sync) TelemetryConsent.optOut = optOut ? 1 : 0;
             ThreadPool.QueueUserWorkItem(delegate
             {
                 try
                 {
                     string path = FilePath;
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    File.WriteAllText(path, on ? "1" : "0");
+                    File.WriteAllText(path, optOut ? "1" : "0");
                 }
                 catch { }
                 if (done != null) done();
