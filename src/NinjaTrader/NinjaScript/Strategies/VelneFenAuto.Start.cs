@@ -79,6 +79,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             InjectIze(o);
             UsrBar(o);
             Lr1Bar(o, tl);
+            O5Bar(o);
             Cand23Bar(o, tl);
 
             string block = SuiteBlock(o.CurrentTime) ?? RecBlock();
@@ -89,6 +90,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 
             UsrAfter(cmds, virt);
             Lr1After(o, cmds, virt);
+            O5After(cmds);
             Ctx2After(o, cmds, virt);
             RadFlush(virt);
             // This cycle's candidate decisions go to the decision ledger and its signal rows to
@@ -102,6 +104,31 @@ namespace NinjaTrader.NinjaScript.Strategies
             DrawLevels(o);
             if (rt || CurrentBars[1] >= BarsArray[1].Count - 3)
                 UpdatePanel(o, IsSimAccount());
+        }
+
+        /// <summary>
+        /// The opening-5 rebreak engine sees each NQ bar with the 1-minute ATR and whether its own
+        /// trade is open; a setup it arms joins the selector's queue, and its log feeds the panel.
+        /// </summary>
+        private void O5Bar(SessionContext o)
+        {
+            if (ChartLevelState == null || o == null || o.CurrentBar.Quaternary <= 0) return;
+            Trading3.TradeSetup s = ChartLevelState.EvaluateBar(o.CurrentTime, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary,
+                o.CurrentBar.Quaternary, o.Spread, auto.OpenTrades.Exists(IsTradeOfKind), levels);
+            foreach (SessionRecord r in ChartLevelState.LogEntries) lastO5 = r.Note;
+            if (s != null) auto.PendingSignals.Add(s);
+        }
+
+        /// <summary>
+        /// Tells the engine whether its armed setup left as an entry this cycle, matched by the
+        /// setup headline the command carries; otherwise the block reason is its rejection note.
+        /// </summary>
+        private void O5After(List<TradeCommand> cmds)
+        {
+            if (ChartLevelState == null || ChartLevelState.State != 3 || ChartLevelState.ActiveSetupKey.Length == 0) return;
+            string key = ChartLevelState.ActiveSetupKey;
+            bool sent = cmds.Exists(c => IsEnterCommand(c) && c.Reason == key);
+            ChartLevelState.ApplyConfirmation(key, sent, auto.LastBlockReason);
         }
 
         protected override void OnMarketData(MarketDataEventArgs e)

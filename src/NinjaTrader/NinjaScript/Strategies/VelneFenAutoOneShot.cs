@@ -220,7 +220,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			// The colour code is the trade side while in a trade, -8 when blocked, -9 when stopped
 			// or unlicensed, and 0 otherwise.
 			panelColor = auto.AutoState == MpAutoEstado.EnOperacion ? auto.Trade.Side : (auto.AutoState == MpAutoEstado.Bloqueado ? -8 : ((auto.AutoState == MpAutoEstado.Detenido || auto.AutoState == MpAutoEstado.SinLicencia)?-9:0));
-			panelResult = auto.DecisionText; panelMotive = auto.ReasonText;
+			panelResult = auto.DecisionText; panelMotive = auto.StatusText;
 			// Skinning runs before the overrides below, so the recovery and foreign-position
 			// headlines set afterwards are not overwritten by it.
 			SkinAutoStatus();
