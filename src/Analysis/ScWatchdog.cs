@@ -201,12 +201,12 @@ namespace Analysis
 					foreach (string id in commandIds)
 					{
 						ScCommandStatus? status = getStatus(id);
-						if (status.HasValue && status.Value == ScCommandStatus.Pending) pending++;
+						if (status.HasValue && status.Value == ScCommandStatus.Queued) pending++;
 					}
 				}
 				TimeSpan elapsedSpan = now - lastActivation;
 				double elapsed = elapsedSpan.TotalSeconds;
-				// The status stays visible while any tracked command is still Pending, or for
+				// The status stays visible while any tracked command is still Queued, or for
 				// QuietSeconds (5 s) after the last activation. After that it returns null.
 				if (pending == 0 && elapsed >= 5.0) return null;
 				return (pending > 0 ? pending + StringResources.aDr() : StringResources.B()) + StringResources.aDS() + Math.Max(0, (int)elapsed) + StringResources.Tu();
@@ -301,14 +301,14 @@ namespace Analysis
 						case ScCloseStepKind.AutoStop:
 						case ScCloseStepKind.MceProClose:
 							CommandEntry entry = sendCommand != null ? sendCommand(step.target, step.Kind == ScCloseStepKind.AutoStop ? ScSuiteCommandKind.StopAutomation : ScSuiteCommandKind.CloseAll) : null;
-							// Both Pending and Executed count as success. Only Pending ids are
+							// Both Queued and Executed count as success. Only Queued ids are
 							// recorded so their progress can be followed later. A Duplicate status
 							// counts as skipped and anything else, including null, as failed.
-							bool accepted = entry != null && (entry.Status == ScCommandStatus.Pending || entry.Status == ScCommandStatus.Executed);
+							bool accepted = entry != null && (entry.Status == ScCommandStatus.Queued || entry.Status == ScCommandStatus.Executed);
 							if (accepted)
 							{
 								result.succeeded++;
-								if (entry.Status == ScCommandStatus.Pending) result.orderIds.Add(entry.Id);
+								if (entry.Status == ScCommandStatus.Queued) result.orderIds.Add(entry.Id);
 							}
 							else if (entry != null && entry.Status == ScCommandStatus.Duplicate) result.skipped++;
 							else result.failed++;

@@ -399,13 +399,11 @@ namespace VelneFenLib
 
     public enum ScCommandStatus
     {
-        Pending,
         Queued,
         Executed,
         Rejected,
         Expired,
-        Duplicate,
-        Ok
+        Duplicate
     }
 
     /// <summary>

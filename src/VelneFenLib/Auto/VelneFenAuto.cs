@@ -443,6 +443,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             try
             {
                 RecordStore.StorageDirectory = RecDirPath();
+                LossTracker.StorageDirectory = RecDirPath();
                 if (string.IsNullOrEmpty(DiagnosticLog.LogDirectory))
                     DiagnosticLog.LogDirectory = Path.Combine(NinjaTrader.Core.Globals.UserDataDir, StringResources.afg(), StringResources.sz(), StringResources.uI());
             }

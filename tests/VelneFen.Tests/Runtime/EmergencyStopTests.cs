@@ -36,7 +36,7 @@ namespace VelneFen.Tests.Runtime
             {
                 calls.Add(id + ":" + kind);
                 if (id == "mce") throw new InvalidOperationException("disconnected");
-                return new CommandEntry("cmd1", id, kind, ScCommandStatus.Pending, "queued", DateTime.UtcNow);
+                return new CommandEntry("cmd1", id, kind, ScCommandStatus.Queued, "queued", DateTime.UtcNow);
             }, () => calls.Add("flatten"));
 
             Assert.Equal(new[] { "flatten", "auto1:" + ScSuiteCommandKind.StopAutomation, "mce:" + ScSuiteCommandKind.CloseAll }, calls.ToArray());
@@ -49,7 +49,7 @@ namespace VelneFen.Tests.Runtime
             // While the stop command is pending, a second emergency close is refused.
             DateTime now = DateTime.UtcNow;
             ActivationTracker.RecordActivation(now, result.orderIds);
-            Assert.NotNull(ActivationTracker.BuildStatusMessage(now.AddSeconds(30), id => ScCommandStatus.Pending));
+            Assert.NotNull(ActivationTracker.BuildStatusMessage(now.AddSeconds(30), id => ScCommandStatus.Queued));
             Assert.Null(ActivationTracker.BuildStatusMessage(now.AddSeconds(30), id => ScCommandStatus.Executed));
             ActivationTracker.Reset();
         }
