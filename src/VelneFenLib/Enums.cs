@@ -108,10 +108,11 @@ namespace VelneFenLib
 
     public enum MpDireccion
     {
-        SoloCortos,
-        SoloLargos,
+        // Zero, the value of a filter nobody set, lets both sides through; Any is the same value.
         Ambos,
-        Any
+        SoloLargos,
+        SoloCortos,
+        Any = Ambos
     }
 
     public enum MpExec
