@@ -270,7 +270,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			RecOnOrder(order, orderState, stopPrice, limitPrice);
 			bool isE = order.Name != null && order.Name.StartsWith("E_", StringComparison.Ordinal);
 			if (isE) entryOrders[order.Name] = order;
-			if (orderState == OrderState.Rejected && order.Name == "CuckooStop" && !string.IsNullOrEmpty(order.FromEntrySignal))
+			if (orderState == OrderState.Rejected && order.Name == Resources.StringResources.arF() && !string.IsNullOrEmpty(order.FromEntrySignal))
 			{
 				string sig = order.FromEntrySignal;
 				// The counter is read before it is incremented. The first rejection therefore sees
@@ -429,12 +429,12 @@ namespace NinjaTrader.NinjaScript.Strategies
 			if (ecom > 0) gg.CommissionKnown = true;
 			// The first exit reason wins. A manual close always overrides, and partial exits never
 			// set the reason.
-			if (order.Name == "CuckooStop" && gg.Exit.Length == 0)
+			if (order.Name == Resources.StringResources.arF() && gg.Exit.Length == 0)
 				{ TradePosition tm3 = auto.OpenTrades.Find(x => x.DefaultNote == from);
 				  gg.Exit = tm3 != null && tm3.Phase == VelneFenLib.MpTradePhase.Trailing ? "Trailing_SL"
 					: tm3 != null && tm3.Phase == VelneFenLib.MpTradePhase.ProfitLock ? "EnProfitLock_SL_cubierto"
 					: tm3 != null && tm3.Phase == VelneFenLib.MpTradePhase.Protegida ? "SL_Protegida" : "SL"; }
-			else if (order.Name == "MPTarget" && gg.Exit.Length == 0)
+			else if (order.Name == Resources.StringResources.arS() && gg.Exit.Length == 0)
 				gg.Exit = "MPTarget";
 			else if (order.Name.StartsWith("ManualClose_", StringComparison.Ordinal))
 				{ gg.Exit = "ManualClose"; gg.Manual = true; }
