@@ -79,7 +79,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             InjectIze(o);
             UsrBar(o);
             Lr1Bar(o, tl);
-            O5Bar(o);
+            Trading3.TradeSetup o5 = O5Bar(o);
             Cand23Bar(o, tl);
 
             string block = SuiteBlock(o.CurrentTime) ?? RecBlock();
@@ -90,7 +90,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 
             UsrAfter(cmds, virt);
             Lr1After(o, cmds, virt);
-            O5After(cmds);
+            O5After(o5, cmds);
             Ctx2After(o, cmds, virt);
             RadFlush(virt);
             // This cycle's candidate decisions go to the decision ledger and its signal rows to
@@ -110,25 +110,25 @@ namespace NinjaTrader.NinjaScript.Strategies
         /// The opening-5 rebreak engine sees each NQ bar with the 1-minute ATR and whether its own
         /// trade is open; a setup it arms joins the selector's queue, and its log feeds the panel.
         /// </summary>
-        private void O5Bar(SessionContext o)
+        private Trading3.TradeSetup O5Bar(SessionContext o)
         {
-            if (ChartLevelState == null || o == null || o.CurrentBar.Quaternary <= 0) return;
+            if (ChartLevelState == null || o == null || o.CurrentBar.Quaternary <= 0) return null;
             Trading3.TradeSetup s = ChartLevelState.EvaluateBar(o.CurrentTime, o.CurrentBar.Primary, o.CurrentBar.Secondary, o.CurrentBar.Tertiary,
                 o.CurrentBar.Quaternary, o.Spread, auto.OpenTrades.Exists(IsTradeOfKind), levels);
             foreach (SessionRecord r in ChartLevelState.LogEntries) lastO5 = r.Note;
             if (s != null) auto.PendingSignals.Add(s);
+            return s;
         }
 
         /// <summary>
-        /// Tells the engine whether its armed setup left as an entry this cycle, matched by the
-        /// setup headline the command carries; otherwise the block reason is its rejection note.
+        /// On the bar its setup was armed, tells the engine whether the setup left as an entry,
+        /// matched by the headline the command carries; otherwise the block reason is its note.
         /// </summary>
-        private void O5After(List<TradeCommand> cmds)
+        private void O5After(Trading3.TradeSetup s, List<TradeCommand> cmds)
         {
-            if (ChartLevelState == null || ChartLevelState.State != 3 || ChartLevelState.ActiveSetupKey.Length == 0) return;
-            string key = ChartLevelState.ActiveSetupKey;
-            bool sent = cmds.Exists(c => IsEnterCommand(c) && c.Reason == key);
-            ChartLevelState.ApplyConfirmation(key, sent, auto.LastBlockReason);
+            if (s == null || ChartLevelState == null) return;
+            bool sent = cmds.Exists(c => IsEnterCommand(c) && c.Reason == s.Headline);
+            ChartLevelState.ApplyConfirmation(s.Headline, sent, auto.LastBlockReason);
         }
 
         protected override void OnMarketData(MarketDataEventArgs e)
