@@ -123,7 +123,7 @@ namespace Runtime
             foreach (var cb in new[] { symbolCombo, accountCombo, ageCombo, categoryCombo, sideCombo })
             { cb.Margin = new Thickness(0,0,8,4); cb.SelectionChanged += OnFilterSelectionChanged; filterBar.Children.Add(cb); }
             var sortLabel = new TextBlock { Text = StringResources.BOX(), FontSize = 11, FontWeight = FontWeights.SemiBold };
-            var sa = new SelectableChip(sortLabel, SelectableChip.CompactStyle, () => RunSafely(() => { filter.IsActive = !filter.IsActive; sortLabel.Text = filter.IsActive ? StringResources.BPn() : StringResources.BOX(); Refresh(true); }), StringResources.BOx()).AddLabels(new[] { sortLabel });
+            var sa = new SelectableChip(sortLabel, SelectableChip.CompactStyle, () => RunSafely(() => { filter.ExcludeZero = !filter.ExcludeZero; sortLabel.Text = filter.ExcludeZero ? StringResources.BPn() : StringResources.BOX(); Refresh(true); }), StringResources.BOx()).AddLabels(new[] { sortLabel });
             sa.Frame.Margin = new Thickness(6,0,0,4); filterBar.Children.Add(sa.Frame);
             DockPanel.SetDock(filterBar, Dock.Top); root.Children.Add(filterBar);
 
@@ -183,7 +183,7 @@ namespace Runtime
             // entry to 0, which is passed through as the no-limit setting.
             filter.MaxAgeDays = ageCombo.SelectedIndex == 1 ? 1 : ageCombo.SelectedIndex == 2 ? 7 : ageCombo.SelectedIndex == 3 ? 30 : 0;
             filter.CategoryFilter = categoryCombo.SelectedIndex > 0 ? (string)categoryCombo.SelectedItem : StringResources.B();
-            filter.SideFilter = sideCombo.SelectedIndex == 1 ? StringResources.bD() : sideCombo.SelectedIndex == 2 ? StringResources.bc() : StringResources.B();
+            filter.DirectionFilter = sideCombo.SelectedIndex == 1 ? StringResources.bD() : sideCombo.SelectedIndex == 2 ? StringResources.bc() : StringResources.B();
             Refresh(true);
         }
 
@@ -263,7 +263,7 @@ namespace Runtime
         internal void Refresh(bool force)
         {
             var rows = LogEntryCache.Last; long seq = LogEntryCache.Seq; bool busy = LogEntryCache.Busy;
-            string key = selectedTab + StringResources.p() + filter.MaxAgeDays + filter.SymbolFilter + StringResources.p() + filter.AccountFilter + filter.CategoryFilter + filter.SideFilter + filter.IsActive + StringResources.p() + seq + StringResources.p() + busy;
+            string key = selectedTab + StringResources.p() + filter.MaxAgeDays + filter.SymbolFilter + StringResources.p() + filter.AccountFilter + filter.CategoryFilter + filter.DirectionFilter + filter.ExcludeZero + StringResources.p() + seq + StringResources.p() + busy;
             // The key folds every filter value, the tab, the cache sequence and the busy flag
             // together, so a timer tick redraws only when one of them changed; forced calls always
             // redraw.
@@ -278,24 +278,24 @@ namespace Runtime
             if (rows == null) { rowsPanel.Children.Add(new TextBlock { Text = StringResources.BoB(), Foreground = ScSuiteWindowBase.SecondaryTextBrush, Margin = new Thickness(14,10,0,0) }); countText.Text = StringResources.B(); return; }
 
             string keepS = filter.SymbolFilter, keepA = filter.AccountFilter;
-            // The symbol list is built from both the Account and Destination fields of each
-            // record, and the account list from Strategy, so these combos offer whatever those
+            // The symbol list is built from both the RecordAccount and Target fields of each
+            // record, and the account list from RecordVenue, so these combos offer whatever those
             // fields hold.
-            SyncComboItems(symbolCombo, symbolCache, (from o in rows select o.Account).Concat(from o in rows select o.Destination), StringResources.BOt(), ref keepS);
-            SyncComboItems(accountCombo, accountCache, from o in rows select o.Strategy, StringResources.aae(), ref keepA);
+            SyncComboItems(symbolCombo, symbolCache, (from o in rows select o.RecordAccount).Concat(from o in rows select o.Target), StringResources.BOt(), ref keepS);
+            SyncComboItems(accountCombo, accountCache, from o in rows select o.RecordVenue, StringResources.aae(), ref keepA);
 
             var now0 = DateTime.Now;
             IEnumerable<TradeRecord> filtered = rows.Where(qq => filter.Matches(qq, now0));
-            // IsActive flips the order: off shows newest first, on shows oldest first; the sort
+            // ExcludeZero flips the order: off shows newest first, on shows oldest first; the sort
             // chip label follows the same flag.
-            filtered = !filter.IsActive ? filtered.OrderByDescending(qq => qq.Timestamp) : filtered.OrderBy(qq => qq.Timestamp);
+            filtered = !filter.ExcludeZero ? filtered.OrderByDescending(qq => qq.RecordDate) : filtered.OrderBy(qq => qq.RecordDate);
             var hdr = new[] { StringResources.Bob(), StringResources.BoC(), StringResources.Boc(), StringResources.BoD(), StringResources.tD(), StringResources.Bod(), StringResources.BoE(), StringResources.tu(), StringResources.Boe(), StringResources.BoF(), StringResources.Uj(), StringResources.ta() };
             var wid = new double[] { 1.1, 1.1, 1.1, 1.1, .9, .6, .45, .8, .8, .45, 1, 3 };
             Func<TradeRecord, KeyValuePair<string[], int[]>> toRow = qq => Row(
-                new[] { FormatTime(qq.Timestamp), qq.Symbol, qq.Account.Length > 0 ? qq.Account : StringResources.It(), qq.Target, qq.Strategy, qq.Side,
-                        qq.Quantity != 0 ? Math.Abs(qq.Quantity).ToString(CultureInfo.InvariantCulture) : StringResources.B(),
-                        qq.Comment, qq.Notes, qq.Reason, qq.Category, qq.Details },
-                new[] { 0, 0, 4, 0, 0, qq.Quantity > 0 ? 1 : qq.Quantity < 0 ? 3 : 0, 0, 0, 5, 5, StatusRank(qq.Category), 5 }
+                new[] { FormatTime(qq.RecordDate), qq.RecordSymbol, qq.RecordAccount.Length > 0 ? qq.RecordAccount : StringResources.It(), qq.Target, qq.RecordVenue, qq.RecordCategory,
+                        qq.RecordCount != 0 ? Math.Abs(qq.RecordCount).ToString(CultureInfo.InvariantCulture) : StringResources.B(),
+                        qq.Comment, qq.RecordNote, qq.Reason, qq.Category, qq.Details },
+                new[] { 0, 0, 4, 0, 0, qq.RecordCount > 0 ? 1 : qq.RecordCount < 0 ? 3 : 0, 0, 0, 5, 5, StatusRank(qq.Category), 5 }
             );
 
             switch (selectedTab)

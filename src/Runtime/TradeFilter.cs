@@ -16,6 +16,7 @@ namespace Runtime
         public string ProfitFilter = StringResources.B();
         public string AccountFilter = StringResources.B();
         public string SearchText = StringResources.B();
+        public string CategoryFilter = StringResources.B();
 
         public bool IsWithinDays(DateTime time, DateTime anchor)
         {
@@ -74,6 +75,7 @@ namespace Runtime
                 if (!matched) return false;
             }
             if (AccountFilter.Length != 0 && row.RecordVenue != AccountFilter) return false;
+            if (CategoryFilter.Length != 0 && row.Category != CategoryFilter) return false;
             string separator = StringResources.Bs();
             return MatchesSearch(row.RecordSymbol + separator + row.RecordAccount + separator + row.RecordGroup + separator + row.RecordDirection);
         }

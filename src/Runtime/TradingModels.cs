@@ -44,6 +44,11 @@ namespace Runtime
         public string RecordGroup = StringResources.B();
         public string RecordDirection = StringResources.B();
         public string RecordVenue = StringResources.B();
+        public string Target = StringResources.B();
+        public string Comment = StringResources.B();
+        public string Reason = StringResources.B();
+        public string Category = StringResources.B();
+        public string Details = StringResources.B();
     }
 
     /// <summary>
