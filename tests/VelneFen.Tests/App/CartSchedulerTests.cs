@@ -1,8 +1,8 @@
+using Resources;
 using System;
 using App.Protection;
 using VelneFenLib;
 using Xunit;
-using static VelneFen.Tests.App.MarketAnalyticsTests;
 using SignalEngine = App.Protection.SignalEngine;
 using TradeSetup = App.Protection.TradeSetup;
 
@@ -21,7 +21,7 @@ namespace VelneFen.Tests.App
             var plan = new TradeSetup { StartTime = open.AddMinutes(2) };
             plan.Signals.AddRange(engine.Process(open.AddMinutes(2), 101.5, 102.8, 101, 102.5));
             cartera.UpdateCarts(plan);
-            CartDescriptor card = cartera.FindCart(Res("Nz"));
+            CartDescriptor card = cartera.FindCart(StringResources.Nz());
             Assert.Equal(MpCartState.Confirmada, card.CurrentState);
             Assert.Equal(1, card.Direction);
 

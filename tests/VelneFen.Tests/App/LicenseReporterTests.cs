@@ -1,10 +1,10 @@
+using Resources;
 using System;
 using System.Linq;
 using App.Protection;
 using Licensing;
 using VelneFenLib;
 using Xunit;
-using static VelneFen.Tests.App.MarketAnalyticsTests;
 
 namespace VelneFen.Tests.App
 {
@@ -14,9 +14,9 @@ namespace VelneFen.Tests.App
         public void RecordsAreReportedAsFullTrialExpiredOrNone()
         {
             var full = new LicenseRecord { State = ScLicenseState.Valid, IsActive = true };
-            full.Features.Add(Res("TE"));
+            full.Features.Add(StringResources.TE());
             var trial = new LicenseRecord { State = ScLicenseState.Valid };
-            var expired = new LicenseRecord { State = ScLicenseState.Invalid, Key = Res("al") };
+            var expired = new LicenseRecord { State = ScLicenseState.Invalid, Key = StringResources.al() };
             var refused = new LicenseRecord { State = ScLicenseState.Invalid, Key = "x" };
 
             Assert.Equal(ScLicenseKind.Full, LicenseReporter.GetLicenseKind(full));
@@ -36,7 +36,7 @@ namespace VelneFen.Tests.App
             Assert.Equal(0, LicenseReporter.DaysRemaining(new LicenseRecord { IsActive = true, LastCheckedOn = now.AddDays(-1) }, now));
             Assert.Equal(-1, LicenseReporter.DaysRemaining(new LicenseRecord { IsActive = false, LastCheckedOn = now.AddDays(5) }, now));
 
-            Assert.Equal(Res("TJ"), LicenseReporter.GetRestrictionNotice(true, false, false));
+            Assert.Equal(StringResources.TJ(), LicenseReporter.GetRestrictionNotice(true, false, false));
             Assert.Null(LicenseReporter.GetRestrictionNotice(true, true, false));
             Assert.Null(LicenseReporter.GetRestrictionNotice(false, false, false));
         }

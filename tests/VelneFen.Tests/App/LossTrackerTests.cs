@@ -1,7 +1,7 @@
+using Resources;
 using System;
 using App.Guard;
 using Xunit;
-using static VelneFen.Tests.App.MarketAnalyticsTests;
 
 namespace VelneFen.Tests.App
 {
@@ -26,7 +26,7 @@ namespace VelneFen.Tests.App
             Assert.Equal(2, LossTracker.GetStats("Sim-A", morning).TradeCount);
             LossTracker.RecordTrade("Sim-A", morning.AddHours(2), "t3", -100, double.NaN);
             string block = LossTracker.CheckLimit("Sim-A", morning.AddHours(3), 500);
-            Assert.StartsWith(Res("DailyLossLimitPrefix"), block);
+            Assert.StartsWith(StringResources.DailyLossLimitPrefix(), block);
 
             Assert.Null(LossTracker.CheckLimit("Sim-B", morning, 500));              // other account
             Assert.Null(LossTracker.CheckLimit("Sim-A", morning, 0));                // limit off

@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using App.Guard;
 using Xunit;
@@ -6,12 +7,6 @@ namespace VelneFen.Tests.App
 {
     public class MarketAnalyticsTests
     {
-        // The hidden-text accessors are internal: read the accessor itself by name.
-        internal static string Res(string accessor)
-        {
-            return (string)typeof(OpeningRangeAnalyzer).Assembly.GetType("Resources.StringResources").GetMethod(accessor).Invoke(null, null);
-        }
-
         // Three days of one-minute bars drifting in one direction, fed the way the strategy feeds
         // its analyzer (no market reporter of its own, no external indicator values).
         internal static Snapshot Feed(OpeningRangeAnalyzer radio, int direction, bool standAside)
@@ -34,14 +29,14 @@ namespace VelneFen.Tests.App
         {
             Snapshot up = Feed(new OpeningRangeAnalyzer(null) { MinZoneWidth = 0.25 }, 1, false);
             Assert.True(up.IsUpdated);
-            Assert.Equal(Res("LongDecision"), up.Label);
-            Assert.Equal(Res("ScoredCode"), up.Code);
+            Assert.Equal(StringResources.LongDecision(), up.Label);
+            Assert.Equal(StringResources.ScoredCode(), up.Code);
             Assert.True(up.OpenValue > up.High);
 
-            Assert.Equal(Res("ShortDecision"), Feed(new OpeningRangeAnalyzer(null) { MinZoneWidth = 0.25 }, -1, false).Label);
+            Assert.Equal(StringResources.ShortDecision(), Feed(new OpeningRangeAnalyzer(null) { MinZoneWidth = 0.25 }, -1, false).Label);
 
             Snapshot gated = Feed(new OpeningRangeAnalyzer(null) { MinZoneWidth = 0.25 }, 1, true);
-            Assert.Equal(Res("StandAsideDecision"), gated.Label);
+            Assert.Equal(StringResources.StandAsideDecision(), gated.Label);
             Assert.Equal(100d, gated.Open);
         }
 
@@ -51,8 +46,8 @@ namespace VelneFen.Tests.App
             var radio = new OpeningRangeAnalyzer(null) { MinZoneWidth = 0.25 };
             Snapshot first = radio.Process(new DateTime(2026, 3, 2, 9, 31, 0), 100, 101, 99, 100.5, 10, null, double.NaN, false);
             Assert.False(first.IsUpdated);
-            Assert.Equal(Res("StandAsideDecision"), first.Label);
-            Assert.Equal(Res("StringAt6177"), first.Code);
+            Assert.Equal(StringResources.StandAsideDecision(), first.Label);
+            Assert.Equal(StringResources.StringAt6177(), first.Code);
         }
     }
 }

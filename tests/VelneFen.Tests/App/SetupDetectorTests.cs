@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using App.Protection;
@@ -5,7 +6,6 @@ using Licensing;
 using Trading3;
 using VelneFenLib;
 using Xunit;
-using static VelneFen.Tests.App.MarketAnalyticsTests;
 using SetupDetector = App.Protection.SetupDetector;
 
 namespace VelneFen.Tests.App
@@ -54,7 +54,7 @@ namespace VelneFen.Tests.App
         {
             SetupDetector detector = Opened(d => d.SlotEnabled[2] = false);
             Assert.Equal(MpSetupPhase.NoDetectado, detector.Slots[2].SetupPhase);
-            Assert.Equal(Res("MM"), detector.Slots[2].Footer);
+            Assert.Equal(StringResources.MM(), detector.Slots[2].Footer);
             Bar(detector, new DateTime(2026, 3, 10, 9, 46, 0), 101.5, 104.5, 101.5, 104);
             Assert.DoesNotContain(Bar(detector, new DateTime(2026, 3, 10, 9, 47, 0), 104, 104.2, 102.5, 103.5), a => a.StopLoss == 102 && a.Entry == 103.5);
             Assert.Empty(detector.Errors);

@@ -1,9 +1,9 @@
+using Resources;
 using System;
 using System.Linq;
 using App.Guard;
 using VelneFenLib.Auto;
 using Xunit;
-using static VelneFen.Tests.App.MarketAnalyticsTests;
 
 namespace VelneFen.Tests.App
 {
@@ -59,13 +59,13 @@ namespace VelneFen.Tests.App
                 engine.ProcessBar(Wednesday.AddHours(10).AddMinutes(k), level - 0.2, level - 0.1, level - 0.4, level - 0.3, 100, null, null);
             TradeSetup setup = PriorDayLowSetup(engine);
             Assert.Equal(MpLr1State.INVALIDATED, setup.State);
-            Assert.Equal(Res("Bjc"), setup.LastEvent);
+            Assert.Equal(StringResources.Bjc(), setup.LastEvent);
 
             engine = Warmed();
             engine.ProcessBar(Wednesday.AddHours(10).AddMinutes(1), 103, 103.5, level - 4, level - 3, 300, null, null);
             setup = PriorDayLowSetup(engine);
             Assert.Equal(MpLr1State.INVALIDATED, setup.State);
-            Assert.Equal(Res("BjF"), setup.LastEvent);
+            Assert.Equal(StringResources.BjF(), setup.LastEvent);
         }
     }
 }

@@ -1,3 +1,4 @@
+using Resources;
 using App.Guard;
 using Xunit;
 using static VelneFen.Tests.App.MarketAnalyticsTests;
@@ -12,10 +13,10 @@ namespace VelneFen.Tests.App
             // AutoTrader evaluates each candidate against its market model (the analyzer).
             var radio = new OpeningRangeAnalyzer(null) { MinZoneWidth = 0.25 };
             Feed(radio, 1, false);
-            SignalScore score = SignalEvaluator.Evaluate(radio, new SignalInput { Side = 1, RawTrend = Res("StringAt6263") + " A" }, new ScoreSettings(), false);
+            SignalScore score = SignalEvaluator.Evaluate(radio, new SignalInput { Side = 1, RawTrend = StringResources.StringAt6263() + " A" }, new ScoreSettings(), false);
 
-            Assert.Equal(Res("LongDecision"), score.Instrument);
-            Assert.Equal(Res("StringAt6264"), score.Category);
+            Assert.Equal(StringResources.LongDecision(), score.Instrument);
+            Assert.Equal(StringResources.StringAt6264(), score.Category);
             Assert.InRange(score.Score, 0d, 100d);
             Assert.Equal(SignalEvaluator.Headers.Length, SignalEvaluator.BuildRow(radio, new SignalInput { Side = 1 }, score).Length);
         }
@@ -34,12 +35,12 @@ namespace VelneFen.Tests.App
         [Fact]
         public void PeakTargetsFollowTheKindTiers()
         {
-            Assert.True(double.IsNaN(PeakCalculator.PeakScore(Res("StringAt4340"), 5)));
-            Assert.True(double.IsNaN(PeakCalculator.PeakScore(Res("StringAt6374"), 0.9)));
-            Assert.Equal(0.5, PeakCalculator.PeakScore(Res("StringAt6374"), 1.8));
-            Assert.Equal(1.5, PeakCalculator.PeakScore(Res("StringAt6374"), 3, 0.5));
-            Assert.Equal(0.5, PeakCalculator.PeakScore(Res("StringAt6375"), 2.4, 0.5));
-            Assert.Equal(2.4, PeakCalculator.PeakScore(Res("StringAt6376"), 4), 6);
+            Assert.True(double.IsNaN(PeakCalculator.PeakScore(StringResources.StringAt4340(), 5)));
+            Assert.True(double.IsNaN(PeakCalculator.PeakScore(StringResources.StringAt6374(), 0.9)));
+            Assert.Equal(0.5, PeakCalculator.PeakScore(StringResources.StringAt6374(), 1.8));
+            Assert.Equal(1.5, PeakCalculator.PeakScore(StringResources.StringAt6374(), 3, 0.5));
+            Assert.Equal(0.5, PeakCalculator.PeakScore(StringResources.StringAt6375(), 2.4, 0.5));
+            Assert.Equal(2.4, PeakCalculator.PeakScore(StringResources.StringAt6376(), 4), 6);
         }
     }
 }

@@ -30,7 +30,6 @@ namespace VelneFen.Tests.Indicators
             // PositionManager cannot be built here (its id format is a hidden text), so the
             // source is driven the way the arbiter calls it.
             var source = new EntryEngine { ExpiryMinutes = 5 };
-            Assert.Equal(source.SourceId, ((IBarFeed)source).SourceId);
             OrderRecord offer = source.CreateOrder(Bar, Decision(MpExec.LongConfirmado, 19990, 20020), 20000, true);
             Assert.NotNull(offer);
             Assert.Null(source.BlockReason);

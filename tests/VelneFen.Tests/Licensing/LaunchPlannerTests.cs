@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using Analysis;
@@ -16,9 +17,9 @@ namespace VelneFen.Tests.Licensing
             return report;
         }
 
-        static SourceEntry Module(string accessor, string account, string key)
+        static SourceEntry Module(string code, string account, string key)
         {
-            return new SourceEntry { Code = LicenseTests.Res(accessor) + "1", Kind = account, Note = key };
+            return new SourceEntry { Code = code + "1", Kind = account, Note = key };
         }
 
         // Two saved setups: an NQ chart on one contract, an Auto chart bound to variant X on
@@ -27,8 +28,8 @@ namespace VelneFen.Tests.Licensing
         {
             return ChartNames.BuildCharts(new[]
             {
-                Setup("setup-1", "NQ MR26", "1 Minute", Module("YB", "", "nq-key")),
-                Setup("setup-2", "NQ JN26", "5 Minute", Module("YC", "X", "auto-key"))
+                Setup("setup-1", "NQ MR26", "1 Minute", Module(StringResources.YB(), "", "nq-key")),
+                Setup("setup-2", "NQ JN26", "5 Minute", Module(StringResources.YC(), "X", "auto-key"))
             }, null);
         }
 

@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.IO;
 using Licensing;
@@ -9,12 +10,6 @@ namespace VelneFen.Tests.Licensing
     [Collection("SuiteLicence")]
     public class LicenseTests
     {
-        // The hidden-text accessors are internal; the tests call them, never spell their texts.
-        internal static string Res(string accessor)
-        {
-            return (string)typeof(LicenseManager).Assembly.GetType("Resources.StringResources").GetMethod(accessor, Type.EmptyTypes).Invoke(null, null);
-        }
-
         [Fact]
         public void WithoutAnAnswerTheCheckEndsOfflineAndNothingPasses()
         {
@@ -36,10 +31,10 @@ namespace VelneFen.Tests.Licensing
         [Fact]
         public void UnsignedAnswerIsRefused()
         {
-            string forged = "{\"" + Res("Z") + "\":\"{}\",\"" + Res("z") + "\":\"AAAA\"}";
-            Assert.Equal("{}", JsonReader.GetStringValue((System.Collections.Generic.Dictionary<string, object>)JsonReader.Parse(forged), Res("Z")));
+            string forged = "{\"" + StringResources.Z() + "\":\"{}\",\"" + StringResources.z() + "\":\"AAAA\"}";
+            Assert.Equal("{}", JsonReader.GetStringValue((System.Collections.Generic.Dictionary<string, object>)JsonReader.Parse(forged), StringResources.Z()));
             Assert.False(LicenseManager.VerifySignature("{}", "AAAA"));
-            Assert.Equal(Res("aA"), Assert.ThrowsAny<Exception>(() => LicenseManager.ParseLicenseResponse(forged, "VFTEST", false, null)).Message);
+            Assert.Equal(StringResources.aA(), Assert.ThrowsAny<Exception>(() => LicenseManager.ParseLicenseResponse(forged, "VFTEST", false, null)).Message);
         }
 
         [Fact]
@@ -50,7 +45,7 @@ namespace VelneFen.Tests.Licensing
             record.Features.Add("x");
             LicenseRecord expired = LicenseManager.CheckExpiration(record, now);
             Assert.Equal(ScLicenseState.Invalid, expired.State);
-            Assert.Equal(Res("al"), expired.Key);
+            Assert.Equal(StringResources.al(), expired.Key);
             Assert.Empty(expired.Features);
             // Exactly at the deadline, or with no deadline, the record stands.
             Assert.Null(LicenseManager.CheckExpiration(record, record.LastCheckedOn));
@@ -87,10 +82,10 @@ namespace VelneFen.Tests.Licensing
             try
             {
                 LicenseStore.Validator = new XorTransform { Available = false };
-                Assert.Equal(Res("BK"), LicenseStore.SaveLicense(dir, "MCE", "Owner", "KEY-12345"));
+                Assert.Equal(StringResources.BK(), LicenseStore.SaveLicense(dir, "MCE", "Owner", "KEY-12345"));
                 LicenseStore.Validator = new XorTransform { Available = true };
-                Assert.Equal(Res("Bj"), LicenseStore.SaveLicense(dir, "MCE", "  ", "KEY-12345"));
-                Assert.Equal(Res("Bk"), LicenseStore.SaveLicense(dir, "MCE", "Owner", "KEY\n1"));
+                Assert.Equal(StringResources.Bj(), LicenseStore.SaveLicense(dir, "MCE", "  ", "KEY-12345"));
+                Assert.Equal(StringResources.Bk(), LicenseStore.SaveLicense(dir, "MCE", "Owner", "KEY\n1"));
                 Assert.False(LicenseStore.LicenseExists(dir, "MCE"));
                 string owner, key;
                 Assert.False(LicenseStore.TryLoadLicense(dir, "MCE", out owner, out key));

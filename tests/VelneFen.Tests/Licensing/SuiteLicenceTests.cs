@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.IO;
 using App.Protection;
@@ -35,7 +36,7 @@ namespace VelneFen.Tests.Licensing
             try { Directory.Delete(dir, true); } catch { }
         }
 
-        static LicenseRecord Refused() { return new LicenseRecord { State = ScLicenseState.Invalid, Key = LicenseTests.Res("ak") }; }
+        static LicenseRecord Refused() { return new LicenseRecord { State = ScLicenseState.Invalid, Key = StringResources.ak() }; }
 
         [Fact]
         public void ARefusedKeyIsSetAsideAndNotAskedAgain()
@@ -88,7 +89,7 @@ namespace VelneFen.Tests.Licensing
             SuiteLicence.Register("user@example.test", "KEY-1");
             Assert.Equal(ScLicenseState.Valid, SuiteLicence.GetStatus().State);
             Assert.False(SuiteLicence.IsValidResult(SuiteLicence.GetStatus()));
-            answer.Features.Add(LicenseTests.Res("xB"));
+            answer.Features.Add(StringResources.xB());
             Assert.True(SuiteLicence.IsValidResult(SuiteLicence.GetStatus()));
         }
 
@@ -113,7 +114,7 @@ namespace VelneFen.Tests.Licensing
             SuiteLicence.Register("user@example.test", "KEY-1");
             LicenseService.UseThreadPool = false;
             LicenseService.Reset();
-            string forged = "{\"" + LicenseTests.Res("Z") + "\":\"{}\",\"" + LicenseTests.Res("z") + "\":\"AAAA\"}";
+            string forged = "{\"" + StringResources.Z() + "\":\"{}\",\"" + StringResources.z() + "\":\"AAAA\"}";
             LicenseService.HttpOverride = (path, body) => forged;
             LicenseService.Refresh(true);
             bool checking;
@@ -161,19 +162,19 @@ namespace VelneFen.Tests.Licensing
             SuiteLicence.Register("user@example.test", "KEY-1");
             LicenseService.UseThreadPool = false;
             LicenseService.Reset();
-            string refusal = "{\"" + LicenseTests.Res("Xa") + "\":\"" + LicenseTests.Res("CBk") + "\"}";
+            string refusal = "{\"" + StringResources.Xa() + "\":\"" + StringResources.CBk() + "\"}";
             LicenseService.HttpOverride = (path, body) => refusal;
             string text;
             int level;
             LicenseService.ActivateAsync();
             LicenseService.GetStatus(out text, out level);
-            Assert.Equal(LicenseTests.Res("CBN"), text);
+            Assert.Equal(StringResources.CBN(), text);
             Assert.Equal(3, level);
             LicenseService.StartPurchase();
             LicenseService.GetStatus(out text, out level);
-            Assert.Equal(LicenseTests.Res("CBQ"), text);
+            Assert.Equal(StringResources.CBQ(), text);
             Assert.Equal(3, level);
-            Assert.False(LicenseService.IsSafeLink(LicenseTests.Res("XM") + "x y"));
+            Assert.False(LicenseService.IsSafeLink(StringResources.XM() + "x y"));
             Assert.False(LicenseService.IsSafeLink("file:///x"));
         }
     }

@@ -1,5 +1,5 @@
+using Resources;
 using System;
-using System.Reflection;
 using Indicators;
 using VelneFenLib.Auto;
 using Xunit;
@@ -9,11 +9,6 @@ namespace VelneFen.Tests.Overlays
     public class ContextMonitorTests
     {
         static readonly DateTime Cutoff = new DateTime(2026, 1, 5, 10, 0, 0);
-
-        static string S(string accessor)
-        {
-            return (string)typeof(ResultCache).Assembly.GetType("Resources.StringResources").GetMethod(accessor, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-        }
 
         [Fact]
         public void MonitorWithoutFeedsMakesEsPoliciesWaitForData()
@@ -40,7 +35,7 @@ namespace VelneFen.Tests.Overlays
         public void AnAutomaticDecisionIsNotOverwrittenByAnOlderManualOne()
         {
             DecisionRecord auto = new DecisionRecord { CutoffNy = Cutoff };
-            ResultCache.Store("ES-ctx", S("TL"), auto, "");
+            ResultCache.Store("ES-ctx", StringResources.TL(), auto, "");
             string label, detail;
             ResultCache.Store("ES-ctx", "manual", new DecisionRecord { CutoffNy = Cutoff.AddMinutes(-5) }, "");
             Assert.Same(auto, ResultCache.Lookup("ES-ctx", out label, out detail));
@@ -52,11 +47,11 @@ namespace VelneFen.Tests.Overlays
         [Fact]
         public void OneOwnerClaimsASignalUntilItReleasesIt()
         {
-            string source = S("Nz"), existing;
+            string source = StringResources.Nz(), existing;
             Assert.True(RequestDeduplicator.TryClaim("acct-dedup", Cutoff, source, "chart-A", out existing));
             Assert.True(RequestDeduplicator.TryClaim("acct-dedup", Cutoff, source, "chart-A", out existing));
             Assert.False(RequestDeduplicator.TryClaim("acct-dedup", Cutoff, source, "chart-B", out existing));
-            Assert.NotEqual("", existing);
+            Assert.Equal(source + StringResources.wv() + "chart-A", existing);
             RequestDeduplicator.Release("acct-dedup", Cutoff, source, "chart-B");
             Assert.False(RequestDeduplicator.TryClaim("acct-dedup", Cutoff, source, "chart-B", out existing));
             RequestDeduplicator.Release("acct-dedup", Cutoff, source, "chart-A");

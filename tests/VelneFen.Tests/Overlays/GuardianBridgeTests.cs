@@ -1,5 +1,5 @@
+using Resources;
 using System;
-using System.Reflection;
 using Indicators;
 using Trading2;
 using Xunit;
@@ -20,11 +20,6 @@ namespace VelneFen.Tests.Overlays
             GuardianBridge.ResetCache();
         }
 
-        static string S(string accessor)
-        {
-            return (string)typeof(GuardianBridge).Assembly.GetType("Resources.StringResources").GetMethod(accessor, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-        }
-
         [Fact]
         public void WithoutTheGuardianAddOnNothingIsApplied()
         {
@@ -33,7 +28,7 @@ namespace VelneFen.Tests.Overlays
             Assert.False(GuardianBridge.Present);
             Assert.Null(GuardianBridge.GetGuardianStatus("Sim101"));
             Assert.False(GuardianBridge.ApplyGuardianSettings(sizing, "Sim101", out active, out warning, out why));
-            Assert.Equal(S("bVG"), why);
+            Assert.Equal(StringResources.bVG(), why);
             Assert.False(active);
             Assert.Equal(700, sizing.MaxLoss);
             Assert.Equal(0, sizing.Stop);
@@ -43,11 +38,11 @@ namespace VelneFen.Tests.Overlays
         public void DisarmedProfileLeavesTheSizingAlone()
         {
             GuardianBridge.DirectInvoker = (method, args) =>
-                method == S("buS") ? "{}" : null;
+                method == StringResources.buS() ? "{}" : null;
             PositionSizing sizing = new PositionSizing { MaxLoss = 700 };
             bool active; string warning, why;
             Assert.False(GuardianBridge.ApplyGuardianSettings(sizing, "Apex-2", out active, out warning, out why));
-            Assert.Equal(S("bVH"), why);
+            Assert.Equal(StringResources.bVH(), why);
             Assert.Equal(700, sizing.MaxLoss);
         }
     }

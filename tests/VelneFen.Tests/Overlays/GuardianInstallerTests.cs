@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.IO;
 using System.Reflection;
@@ -15,8 +16,8 @@ namespace VelneFen.Tests.Overlays
 
         public GuardianInstallerTests()
         {
-            dir = Path.Combine(userData, S("bVL"), S("bVl"));
-            dest = Path.Combine(dir, S("bVM"));
+            dir = Path.Combine(userData, StringResources.bVL(), StringResources.bVl());
+            dest = Path.Combine(dir, StringResources.bVM());
         }
 
         public void Dispose()
@@ -24,17 +25,11 @@ namespace VelneFen.Tests.Overlays
             try { Directory.Delete(userData, true); } catch { }
         }
 
-        // The suite's hidden-text accessors, called by name (the suite keeps them internal).
-        static string S(string accessor)
-        {
-            return (string)typeof(GuardianInstaller).Assembly.GetType("Resources.StringResources").GetMethod(accessor, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-        }
-
         // The same digest text the installer compares against.
         static string Sha(byte[] bytes)
         {
             using (SHA256 sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(bytes)).Replace(S("Ba"), S("B")).ToLowerInvariant();
+                return BitConverter.ToString(sha.ComputeHash(bytes)).Replace(StringResources.Ba(), StringResources.B()).ToLowerInvariant();
         }
 
         // A real assembly, so the installer can read the version of what it replaced.
@@ -53,11 +48,11 @@ namespace VelneFen.Tests.Overlays
             Directory.CreateDirectory(dir);
 
             GuardianInstaller.InstallGuardianAssembly(userData, bytes, Sha(bytes), version);
-            Assert.Equal(S("bVU"), GuardianInstaller.InstallStatus);
+            Assert.Equal(StringResources.bVU(), GuardianInstaller.InstallStatus);
             Assert.Equal(bytes, File.ReadAllBytes(dest));
 
             GuardianInstaller.InstallGuardianAssembly(userData, bytes, Sha(bytes), version);
-            Assert.Equal(S("bVp"), GuardianInstaller.InstallStatus);
+            Assert.Equal(StringResources.bVp(), GuardianInstaller.InstallStatus);
         }
 
         [Fact]
@@ -69,8 +64,8 @@ namespace VelneFen.Tests.Overlays
             File.WriteAllBytes(dest, bytes);
 
             GuardianInstaller.InstallGuardianAssembly(userData, bytes, Sha(bytes), new Version(version.Major + 1, 0));
-            Assert.Equal(S("bVU"), GuardianInstaller.InstallStatus);
-            string backups = Path.Combine(userData, S("afg"), S("sz"), S("Bsb"), S("bVS"));
+            Assert.Equal(StringResources.bVU(), GuardianInstaller.InstallStatus);
+            string backups = Path.Combine(userData, StringResources.afg(), StringResources.sz(), StringResources.Bsb(), StringResources.bVS());
             Assert.Single(Directory.GetFiles(backups));
             Assert.True(File.Exists(dest));
         }
@@ -80,22 +75,22 @@ namespace VelneFen.Tests.Overlays
         {
             byte[] bytes = { 1, 2, 3 };
             string result = GuardianInstaller.InstallGuardianAssembly(userData, bytes, Sha(bytes), new Version(1, 0));
-            Assert.Equal(S("yC"), GuardianInstaller.InstallStatus);
-            Assert.Equal(S("bVo") + dir, result);
+            Assert.Equal(StringResources.yC(), GuardianInstaller.InstallStatus);
+            Assert.Equal(StringResources.bVo() + dir, result);
 
             Directory.CreateDirectory(dir);
             result = GuardianInstaller.InstallGuardianAssembly(userData, bytes, Sha(new byte[] { 9 }), new Version(1, 0));
-            Assert.Equal(S("bVP"), result);
-            Assert.Equal(S("yC"), GuardianInstaller.InstallStatus);
+            Assert.Equal(StringResources.bVP(), result);
+            Assert.Equal(StringResources.yC(), GuardianInstaller.InstallStatus);
             Assert.Empty(Directory.GetFiles(dir));
             GuardianInstaller.InstallGuardianAssembly(userData, new byte[0], Sha(new byte[0]), new Version(1, 0));
-            Assert.Equal(S("yC"), GuardianInstaller.InstallStatus);
+            Assert.Equal(StringResources.yC(), GuardianInstaller.InstallStatus);
 
-            string pending = Path.Combine(dir, S("bVm"), S("bVN"));
+            string pending = Path.Combine(dir, StringResources.bVm(), StringResources.bVN());
             Directory.CreateDirectory(Path.GetDirectoryName(pending));
             File.WriteAllBytes(pending, new byte[5000]);
             GuardianInstaller.InstallGuardianAssembly(userData, bytes, Sha(bytes), new Version(1, 0));
-            Assert.Equal(S("bVn"), GuardianInstaller.InstallStatus);
+            Assert.Equal(StringResources.bVn(), GuardianInstaller.InstallStatus);
             Assert.False(File.Exists(dest));
         }
     }

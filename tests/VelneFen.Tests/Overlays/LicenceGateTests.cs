@@ -1,4 +1,4 @@
-using System.Reflection;
+using Resources;
 using Overlays;
 using Xunit;
 
@@ -6,24 +6,19 @@ namespace VelneFen.Tests.Overlays
 {
     public class LicenceGateTests
     {
-        static string S(string accessor)
-        {
-            return (string)typeof(ProductAliases).Assembly.GetType("Resources.StringResources").GetMethod(accessor, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-        }
-
         [Fact]
         public void TheOverlayGateRefusesUnknownProductsOtherBoardsInvalidLicencesAndMissingAddOns()
         {
             bool licensed, live;
-            string product = S("BXk"), canonical = ProductAliases.Canonicalize(product);
-            string[] addOns = { S("xB"), S("TE") };
+            string product = StringResources.BXk(), canonical = ProductAliases.Canonicalize(product);
+            string[] addOns = { StringResources.xB(), StringResources.TE() };
 
-            Assert.Equal(S("BXl") + "other", ProductAliases.EvaluateRequest("other", canonical, true, addOns, out licensed, out live));
-            Assert.StartsWith(S("BXM"), ProductAliases.EvaluateRequest(product, "another-board", true, addOns, out licensed, out live));
-            Assert.Equal(S("BXN"), ProductAliases.EvaluateRequest(product, canonical, false, addOns, out licensed, out live));
+            Assert.Equal(StringResources.BXl() + "other", ProductAliases.EvaluateRequest("other", canonical, true, addOns, out licensed, out live));
+            Assert.StartsWith(StringResources.BXM(), ProductAliases.EvaluateRequest(product, "another-board", true, addOns, out licensed, out live));
+            Assert.Equal(StringResources.BXN(), ProductAliases.EvaluateRequest(product, canonical, false, addOns, out licensed, out live));
             Assert.False(licensed);
             Assert.False(live);
-            Assert.Equal(S("BXn"), ProductAliases.EvaluateRequest(S("BXL"), canonical, true, new[] { S("TE") }, out licensed, out live));
+            Assert.Equal(StringResources.BXn(), ProductAliases.EvaluateRequest(StringResources.BXL(), canonical, true, new[] { StringResources.TE() }, out licensed, out live));
             Assert.False(licensed);
             Assert.False(live);
         }

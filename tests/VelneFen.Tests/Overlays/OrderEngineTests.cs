@@ -1,7 +1,7 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using AccountBridge;
 using Overlays;
 using NinjaTrader.Cbi;
@@ -36,7 +36,7 @@ namespace VelneFen.Tests.Overlays
 
         static string Tagged(string id)
         {
-            return (string)typeof(AccountGateway).Assembly.GetType("Resources.StringResources").GetMethod("acJ", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null) + id;
+            return StringResources.acJ() + id;
         }
 
         static Order2 Request(string id, MpOrderRole role, MpSide side, MpOrderType type, double price)

@@ -1,5 +1,5 @@
+using Resources;
 using System;
-using System.Reflection;
 using Overlays;
 using OrderBook = Trading.OrderBook;
 using Trading;
@@ -17,11 +17,6 @@ namespace VelneFen.Tests.Overlays
         public ScaleInRulesTests()
         {
             scaleIns = new ScaleManager(new PositionMath(), book);
-        }
-
-        static string S(string accessor)
-        {
-            return (string)typeof(ScaleManager).Assembly.GetType("Resources.StringResources").GetMethod(accessor, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         }
 
         // Request and profile name the position's instrument (an unset one is not empty here).
@@ -44,28 +39,28 @@ namespace VelneFen.Tests.Overlays
             closing.Status = MpPositionStatus.Closing;
             ScaleState state = Plan(closing, new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "a", TargetPrice = 20010 });
             Assert.Equal(MpScaleState.Blocked, state.State);
-            Assert.Equal(S("PositionClosedCode"), state.BlockReason);
+            Assert.Equal(StringResources.PositionClosedCode(), state.BlockReason);
 
-            Assert.Equal(S("DirectionCode"), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "b", RequestedQty = -1, TargetPrice = 19990 }).BlockReason);
-            Assert.Equal(S("MismatchCode"), Plan(LongOne(), new ScaleRequest { Symbol = "ES", Mode = MpTradeMode.Manual, Account = "c", TargetPrice = 20010 }).BlockReason);
+            Assert.Equal(StringResources.DirectionCode(), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "b", RequestedQty = -1, TargetPrice = 19990 }).BlockReason);
+            Assert.Equal(StringResources.MismatchCode(), Plan(LongOne(), new ScaleRequest { Symbol = "ES", Mode = MpTradeMode.Manual, Account = "c", TargetPrice = 20010 }).BlockReason);
 
             // Auto needs an enabled profile with an auto-approved sizer; assisted needs an approved
             // and confirmed signal.
-            Assert.Equal(S("BlockedCode"), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Auto, Account = "d", Venue = "unknown", TargetPrice = 20010 }).BlockReason);
-            Assert.Equal(S("ApprovalCode"), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Assisted, Account = "e", Profile = new RiskProfile { Account = "MNQ", Approved = false }, TargetPrice = 20010 }).BlockReason);
+            Assert.Equal(StringResources.BlockedCode(), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Auto, Account = "d", Venue = "unknown", TargetPrice = 20010 }).BlockReason);
+            Assert.Equal(StringResources.ApprovalCode(), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Assisted, Account = "e", Profile = new RiskProfile { Account = "MNQ", Approved = false }, TargetPrice = 20010 }).BlockReason);
             ScaleState expired = Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Assisted, Account = "f", Profile = new RiskProfile { Account = "MNQ", Approved = true, Expiry = Now }, TargetPrice = 20010, Timestamp = Now.AddMinutes(1) });
-            Assert.Equal(S("ExpiredText"), expired.BlockDetail);
+            Assert.Equal(StringResources.ExpiredText(), expired.BlockDetail);
         }
 
         [Fact]
         public void ScaleInTargetAndLimitMustLieBeyondTheLastPrice()
         {
-            Assert.Equal(S("TargetWrongSideText"), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "a", TargetPrice = 19995 }).BlockDetail);
-            Assert.Equal(S("PriceWrongSideText"), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "b", TargetPrice = 20010 }, 19999).BlockDetail);
-            Assert.Equal(S("NoTargetText"), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "c" }).BlockDetail);
+            Assert.Equal(StringResources.TargetWrongSideText(), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "a", TargetPrice = 19995 }).BlockDetail);
+            Assert.Equal(StringResources.PriceWrongSideText(), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "b", TargetPrice = 20010 }, 19999).BlockDetail);
+            Assert.Equal(StringResources.NoTargetText(), Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "c" }).BlockDetail);
             Position2 noPrice = LongOne();
             noPrice.LastPrice = double.NaN;
-            Assert.Equal(S("NoLastPriceText"), Plan(noPrice, new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "d", TargetPrice = 20010 }).BlockDetail);
+            Assert.Equal(StringResources.NoLastPriceText(), Plan(noPrice, new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "d", TargetPrice = 20010 }).BlockDetail);
         }
 
         [Fact]
@@ -75,7 +70,7 @@ namespace VelneFen.Tests.Overlays
             filled.State = MpScaleState.Filled;
             Assert.Equal(1, scaleIns.CountLive("s1"));
             ScaleState limited = Plan(LongOne(), new ScaleRequest { Symbol = "MNQ", Mode = MpTradeMode.Manual, Account = "b", Profile = new RiskProfile { Account = "MNQ", Approved = true, MaxOrders = 1 }, TargetPrice = 20010 });
-            Assert.Equal(S("LimitReachedCode"), limited.BlockReason);
+            Assert.Equal(StringResources.LimitReachedCode(), limited.BlockReason);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using Analytics;
@@ -44,7 +45,7 @@ namespace VelneFen.Tests.Overlays
         {
             TradeBook book = new TradeBook { Tick = 0.25 };
             SignalGenerator generator = book.Upsert(new SetupProfile { Code = "", Label = " ", IntervalMinutes = 7 });
-            Assert.NotEqual("", generator.HaltReason);
+            Assert.NotEqual(StringResources.B(), generator.HaltReason);
             for (int i = 0; i < 20; i++)
                 Assert.Empty(book.GetMatchingSignals(Open.AddMinutes(i), 100, 101, 99, 100, 10));
             Assert.Equal(0, generator.EmittedCount);
@@ -58,7 +59,7 @@ namespace VelneFen.Tests.Overlays
             Assert.Equal(2, ranges.Count);
             Assert.Equal(new TimeSpan(22, 0, 0), ranges[1].Key);
             Assert.Null(SetupProfile.ParseTimeRanges("9-11", out error));
-            Assert.NotEqual("", error);
+            Assert.NotEqual(StringResources.B(), error);
             Assert.Null(SetupProfile.ParseTimeRanges("", out error));
         }
 

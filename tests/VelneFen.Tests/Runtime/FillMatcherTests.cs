@@ -1,7 +1,7 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using Runtime;
-using VelneFen.Tests.Trading;
 using Xunit;
 
 namespace VelneFen.Tests.Runtime
@@ -25,7 +25,7 @@ namespace VelneFen.Tests.Runtime
             Assert.Equal(302.0 / 3, closed.AverageCost, 6);
             Assert.Equal(((105 - 100) * 2 + (105 - 102)) * 2, closed.Profit);
             Assert.Equal(T0, closed.OpenDate);
-            Assert.Equal(Res.S("bD"), closed.Direction);
+            Assert.Equal(StringResources.bD(), closed.Direction);
             Assert.Equal(T0, book.FirstTradeDate);
             Assert.Equal(T0.AddMinutes(2), book.LastTradeDate);
         }
@@ -46,7 +46,7 @@ namespace VelneFen.Tests.Runtime
             TradeLot rest = reversed.Trades[2];
             Assert.Equal(2, rest.Quantity);
             Assert.True(rest.IsNewPosition);
-            Assert.Equal(Res.S("bc"), rest.Direction);
+            Assert.Equal(StringResources.bc(), rest.Direction);
         }
     }
 }

@@ -1,7 +1,7 @@
+using Resources;
 using System;
 using System.IO;
 using Analysis;
-using VelneFen.Tests.Trading;
 using VelneFenLib;
 using Xunit;
 
@@ -33,7 +33,7 @@ namespace VelneFen.Tests.Runtime
             LimitResult second = FundedSourceCache.EvaluateForTag("Sim101", rule, 49900, 49900, -100, DateTime.UtcNow, et.AddHours(1), "MNQ");
             Assert.True(second.DrawdownBreached);
             Assert.True(second.IsBlocked);
-            Assert.Equal(Res.S("afd"), second.Messages);
+            Assert.Equal(StringResources.afd(), second.Messages);
             Assert.Equal(52000, FundedSourceCache.FindRecord("Sim101").PeakBalance);
             Assert.Equal(ScFundedSource.None, second.FundedSource);
         }
@@ -47,7 +47,7 @@ namespace VelneFen.Tests.Runtime
             Assert.True(day.DayTargetReached);
             Assert.False(day.EvaluationTargetReached);
             Assert.True(day.FundingMissing);
-            Assert.Equal(Res.S("afe"), day.Messages);
+            Assert.Equal(StringResources.afe(), day.Messages);
             Assert.True(LimitEvaluator.Evaluate(rule, null, 53000, 53000, 0, DateTime.Today).EvaluationTargetReached);
 
             string failure;

@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -5,7 +6,6 @@ using App.Guard;
 using Runtime;
 using VelneFenLib.Auto;
 using Xunit;
-using Res = VelneFen.Tests.Trading.Res;
 
 namespace VelneFen.Tests.Runtime
 {
@@ -40,7 +40,7 @@ namespace VelneFen.Tests.Runtime
             var order = new TradeOrder { Symbol = "MNQ 03-26", Account = "Sim101", Ticket = 5, RetryCount = 1 };
             Assert.False(RecordStore.Save(order, out error));
             Assert.Equal(5, order.Ticket);
-            Assert.NotEmpty(error);
+            Assert.NotEqual(StringResources.B(), error);
             Assert.Equal("not a record", File.ReadAllText(live));
         }
 
@@ -61,7 +61,7 @@ namespace VelneFen.Tests.Runtime
             Assert.Equal(ScRecState.OWNED_PARTIAL_OR_AMBIGUOUS, PositionReconciler.ReconcilePosition(flat, true, "rec", null, null, null, active, 0.25, true).RecordState);
 
             // An open long of 1 whose stop is its own (same id), opposite in size and armed matches exactly.
-            var open = new TradeOrder { Status = Res.S("axK"), Side = "L", RetryCount = 1, ParentId = 7 };
+            var open = new TradeOrder { Status = StringResources.axK(), Side = "L", RetryCount = 1, ParentId = 7 };
             var stop = new PullbackLeg { Id = 7, IsTriggered = true, Footnote = "set1", Description = "L", Count = -1, IsArmed = true, Low = 21000 };
             PullbackReport exact = PositionReconciler.ReconcilePosition(open, true, "rec", null, new List<PullbackLeg> { stop }, null, active, 0.25, false);
             Assert.Equal(ScRecState.OWNED_EXACT_MATCH, exact.RecordState);

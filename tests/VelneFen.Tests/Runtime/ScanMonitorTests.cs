@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using Analysis;
@@ -5,7 +6,6 @@ using App.Protection;
 using Licensing2;
 using VelneFenLib;
 using Xunit;
-using Res = VelneFen.Tests.Trading.Res;
 
 namespace VelneFen.Tests.Runtime
 {
@@ -20,7 +20,7 @@ namespace VelneFen.Tests.Runtime
             state.Products.AddRange(positions);
             // The Auto strategy's heartbeat carries its funded rules under the limits key.
             var report = new ScanReportBuilder("s1", ScSuiteModule.Auto);
-            report.values[Res.S("ack")] = new DrawdownRule { AccountDrawdown = 1000, Mode = ScDrawdownMode.Trailing }.ToSettingsText();
+            report.values[StringResources.ack()] = new DrawdownRule { AccountDrawdown = 1000, Mode = ScDrawdownMode.Trailing }.ToSettingsText();
             state.Offers.Add(new ScanSession { Target = new ScanIdentity("s1", ScSuiteModule.Auto, "Sim101", "MNQ 03-26", "", "", DateTime.UtcNow), Report = report.Build() });
             // As Scan preloads the funding records of the accounts with rules (none stored here).
             state.ZonesByKey = new Dictionary<string, FundingState>();
@@ -32,7 +32,7 @@ namespace VelneFen.Tests.Runtime
         [Fact]
         public void ReportCarriesTheAccountTotalAndFundedLimitsAndANewPositionSoundsEntry()
         {
-            AnalysisResult before = ReportBuilder.BuildAnalysis(State(), Res.S("Yd"));
+            AnalysisResult before = ReportBuilder.BuildAnalysis(State(), StringResources.Yd());
             TradeSettings account = Assert.Single(before.Items);
             Assert.Equal("Sim101", account.Code);
             Assert.Equal(-110, before.Total);
@@ -42,7 +42,7 @@ namespace VelneFen.Tests.Runtime
             Assert.Equal(47900, account.Mode.DrawdownLevel);
             Assert.True(account.Mode.FundingMissing);
 
-            AnalysisResult after = ReportBuilder.BuildAnalysis(State(new ProductRecord { Title = "MNQ 03-26", Description = "Sim101", Priority = 1, MinValue = 21000, MaxValue = 35 }), Res.S("Yd"));
+            AnalysisResult after = ReportBuilder.BuildAnalysis(State(new ProductRecord { Title = "MNQ 03-26", Description = "Sim101", Priority = 1, MinValue = 21000, MaxValue = 35 }), StringResources.Yd());
             Assert.Single(after.Rows);
             var sounds = new SoundSettings { Enabled = true, EntrySound = true };
             Assert.Equal(new[] { ScSoundEvent.Entry }, SoundEventPlanner.DetectSoundEvents(before, after, sounds).ToArray());

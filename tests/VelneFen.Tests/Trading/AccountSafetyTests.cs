@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using Trading2;
@@ -13,7 +14,7 @@ namespace VelneFen.Tests.Trading
         [Fact]
         public void TheAccountListClassifiesAccountsAndATrialLicenceLeavesOnlySimAccountsUsable()
         {
-            string sim = Res.S("aCj") + "101", real = "APEX-REAL", blocked = "X" + Res.S("aCL");
+            string sim = StringResources.aCj() + "101", real = "APEX-REAL", blocked = "X" + StringResources.aCL();
             var entries = new[]
             {
                 new AccountEntry { AccountId = real }, new AccountEntry { AccountId = sim },
@@ -40,8 +41,8 @@ namespace VelneFen.Tests.Trading
             var challenge = new ConfirmationChallenge();
             string code = challenge.Issue("BUY", "2", "APEX-REAL", MpAcctClass.Real, "tag", Issued);
             string first, second;
-            Assert.Equal(Res.S("bmx"), challenge.Verify(code, "APEX-REAL", Issued.AddSeconds(0.2), out first, out second));
-            Assert.Equal(Res.S("bmW"), challenge.Verify(code + "9", "APEX-REAL", Issued.AddSeconds(1), out first, out second));
+            Assert.Equal(StringResources.bmx(), challenge.Verify(code, "APEX-REAL", Issued.AddSeconds(0.2), out first, out second));
+            Assert.Equal(StringResources.bmW(), challenge.Verify(code + "9", "APEX-REAL", Issued.AddSeconds(1), out first, out second));
             // Too early and a wrong code keep the request, so the right answer still passes.
             Assert.Null(challenge.Verify(code, "APEX-REAL", Issued.AddSeconds(5), out first, out second));
             Assert.Equal("BUY", first);
@@ -51,12 +52,12 @@ namespace VelneFen.Tests.Trading
             string late = challenge.Issue("SELL", "1", "APEX-REAL", MpAcctClass.Real, "tag", Issued);
             Assert.NotEqual(code, late);
             Assert.Equal(2, challenge.SecondsRemaining(Issued.AddSeconds(3)));
-            Assert.StartsWith(Res.S("bmw"), challenge.Verify(late, "APEX-REAL", Issued.AddSeconds(5.1), out first, out second));
+            Assert.StartsWith(StringResources.bmw(), challenge.Verify(late, "APEX-REAL", Issued.AddSeconds(5.1), out first, out second));
             Assert.False(challenge.IsWithinWindow(Issued.AddSeconds(1)));
 
             string other = challenge.Issue("SELL", "1", "APEX-REAL", MpAcctClass.Real, "tag", Issued);
-            Assert.Equal(Res.S("bmY"), challenge.Verify(other, "SIM101", Issued.AddSeconds(1), out first, out second));
-            Assert.Equal(Res.S("bmW"), challenge.Verify(other, "APEX-REAL", Issued.AddSeconds(1), out first, out second));
+            Assert.Equal(StringResources.bmY(), challenge.Verify(other, "SIM101", Issued.AddSeconds(1), out first, out second));
+            Assert.Equal(StringResources.bmW(), challenge.Verify(other, "APEX-REAL", Issued.AddSeconds(1), out first, out second));
         }
     }
 }

@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using Trading2;
 using Trading3;
@@ -11,8 +12,8 @@ namespace VelneFen.Tests.Trading
     {
         private static SignalRecord Flow(string es, string cvd) { return new SignalRecord { IsRelative = es, CvdRelative = cvd }; }
 
-        private static string Favourable => Res.S("StringAt6100");
-        private static string Against => Res.S("StringAt6099");
+        private static string Favourable => StringResources.StringAt6100();
+        private static string Against => StringResources.StringAt6099();
 
         private static SignalEngine2 Gate(SignalRecord flow)
         {
@@ -24,15 +25,15 @@ namespace VelneFen.Tests.Trading
         [Fact]
         public void TheEsAndCvdReadingsDecideWhetherASignalEntersWaitsOrIsDropped()
         {
-            SignalEngine2 enter = Gate(Flow(Favourable, Res.S("bJz")));
+            SignalEngine2 enter = Gate(Flow(Favourable, StringResources.bJz()));
             Assert.True(enter.EvaluateSignal(Setup()));
             Assert.Equal(1, enter.EnterCount);
 
-            SignalEngine2 drop = Gate(Flow(Favourable, Res.S("bY")));
+            SignalEngine2 drop = Gate(Flow(Favourable, StringResources.bY()));
             Assert.False(drop.EvaluateSignal(Setup()));
             Assert.Equal(1, drop.DiscardCount);
 
-            SignalEngine2 wait = Gate(Flow(Favourable, Res.S("bjA")));
+            SignalEngine2 wait = Gate(Flow(Favourable, StringResources.bjA()));
             Assert.False(wait.EvaluateSignal(Setup()));
             Assert.Single(wait.PendingEntries);
         }
@@ -41,11 +42,11 @@ namespace VelneFen.Tests.Trading
         public void DecisionRulesPutAnAgainstReadingFirstAndNeedBothReadings()
         {
             string reason;
-            Assert.Equal(ScCtxDec.DESCARTAR, DecisionRules.ResolveDecision(ScCtxCapa.ES_CVD, Flow(Against, Res.S("bjA")), out reason));
+            Assert.Equal(ScCtxDec.DESCARTAR, DecisionRules.ResolveDecision(ScCtxCapa.ES_CVD, Flow(Against, StringResources.bjA()), out reason));
             Assert.Equal(ScCtxDec.SIN_DATOS, DecisionRules.ResolveDecision(ScCtxCapa.ES_CVD, Flow(Favourable, "?"), out reason));
             Assert.Equal(ScCtxDec.SIN_DATOS, DecisionRules.ResolveDecision(ScCtxCapa.CVD, null, out reason));
             Assert.Equal(ScCtxDec.ENTRAR, DecisionRules.ResolveDecision(ScCtxCapa.NINGUNO, null, out reason));
-            Assert.Equal(ScCtxDec.ESPERAR, DecisionRules.ResolveDecision(ScCtxCapa.GENERICA, Flow(Res.S("bSi"), Res.S("bJz")), out reason));
+            Assert.Equal(ScCtxDec.ESPERAR, DecisionRules.ResolveDecision(ScCtxCapa.GENERICA, Flow(StringResources.bSi(), StringResources.bJz()), out reason));
             Assert.Equal(ScCtxDec.ENTRAR, DecisionRules.ResolveDecision(ScCtxCapa.ES, Flow(Favourable, null), out reason));
 
             // Missing flow data is counted and, under the enter-without-data policy, passes.

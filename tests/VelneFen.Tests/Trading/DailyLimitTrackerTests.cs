@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using Trading3;
 using Xunit;
@@ -22,7 +23,7 @@ namespace VelneFen.Tests.Trading
             Trade(ledger, Day, 1, 10);
             Assert.Null(ledger.GetBlockReason(Day.AddMinutes(10)));
             Trade(ledger, Day.AddMinutes(10), -1, 10);
-            Assert.StartsWith(Res.S("Le"), ledger.GetBlockReason(Day.AddMinutes(20)));
+            Assert.StartsWith(StringResources.Le(), ledger.GetBlockReason(Day.AddMinutes(20)));
             // 18:00 starts the next trading day.
             Assert.Null(ledger.GetBlockReason(Day.Date.AddHours(18)));
             Assert.Equal(0, ledger.TradeCount);
@@ -35,9 +36,9 @@ namespace VelneFen.Tests.Trading
             Trade(ledger, Day, 1, -100);
             Assert.Null(ledger.GetBlockReason(Day.AddMinutes(10)));
             Trade(ledger, Day.AddMinutes(10), 1, -100);
-            Assert.StartsWith(Res.S("LD"), ledger.GetBlockReason(Day.AddMinutes(20)));
+            Assert.StartsWith(StringResources.LD(), ledger.GetBlockReason(Day.AddMinutes(20)));
             Trade(ledger, Day.AddMinutes(20), 1, -50);
-            Assert.StartsWith(Res.S("Lb"), ledger.GetBlockReason(Day.AddMinutes(30)));
+            Assert.StartsWith(StringResources.Lb(), ledger.GetBlockReason(Day.AddMinutes(30)));
 
             // A win clears the streak of the session.
             var streak = new DailyLimitTracker { MaxTrades = 10, MaxConsecutiveLosses = 2 };
@@ -53,10 +54,10 @@ namespace VelneFen.Tests.Trading
             var ledger = new DailyLimitTracker { MaxTrades = 10, MaxConsecutiveLosses = 0, LockoutMinutes = 30, MaxWins = 1, MaxLosses = 2 };
             Trade(ledger, Day, 1, -20, true);
             DateTime exit = Day.AddMinutes(5);
-            Assert.Equal(Res.S("LI"), ledger.EvaluateBlock(exit.AddMinutes(29), -1));
+            Assert.Equal(StringResources.LI(), ledger.EvaluateBlock(exit.AddMinutes(29), -1));
             Assert.Null(ledger.EvaluateBlock(exit.AddMinutes(30), -1));
             // One long taken: a second long is refused, a short is not.
-            Assert.StartsWith(Res.S("Lg"), ledger.EvaluateBlock(exit.AddMinutes(30), 1));
+            Assert.StartsWith(StringResources.Lg(), ledger.EvaluateBlock(exit.AddMinutes(30), 1));
             Assert.Null(ledger.GetBlockReason(exit.AddMinutes(30)));
         }
     }

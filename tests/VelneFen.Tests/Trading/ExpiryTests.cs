@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.IO;
 using App.Protection;
@@ -37,10 +38,10 @@ namespace VelneFen.Tests.Trading
         public void AnExpiredLicenceBlocksWithItsDescriptionAndNoLicenceIsNotReportedAsExpired()
         {
             Assert.Null(ExpiryCalculator.GetExpiredMessage());
-            Assert.Equal(Res.S("B"), ExpiryCalculator.GetStatusText());
+            Assert.Equal(StringResources.B(), ExpiryCalculator.GetStatusText());
 
             // The licence service answers with the record it gives a licence past its deadline.
-            SuiteLicence.Validator = (id, key) => new LicenseRecord { State = ScLicenseState.Invalid, Key = Res.S("al"), IsActive = true, LastCheckedOn = new DateTime(2026, 1, 1) };
+            SuiteLicence.Validator = (id, key) => new LicenseRecord { State = ScLicenseState.Invalid, Key = StringResources.al(), IsActive = true, LastCheckedOn = new DateTime(2026, 1, 1) };
             SuiteLicence.Register("user@example.test", "KEY-1");
             LicenseRecord status = SuiteLicence.GetStatus();
             Assert.Equal(ScLicenseKind.Expired, LicenseReporter.GetLicenseKind(status));

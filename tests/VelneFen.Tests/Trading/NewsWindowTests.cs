@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using Trading3;
 using VelneFenLib;
@@ -33,11 +34,11 @@ namespace VelneFen.Tests.Trading
             TradeEngine engine = Engine(Calendar());
             bool hold;
             Assert.Null(Block(engine, Release.AddMinutes(-16), out hold));
-            Assert.Equal(Res.S("Pq") + "CPI" + Res.S("aN"), Block(engine, Release.AddMinutes(-15), out hold));
+            Assert.Equal(StringResources.Pq() + "CPI" + StringResources.aN(), Block(engine, Release.AddMinutes(-15), out hold));
             Assert.False(hold);
-            Assert.Equal(Res.S("PR") + "CPI" + Res.S("aN"), Block(engine, Release.AddMinutes(29), out hold));
+            Assert.Equal(StringResources.PR() + "CPI" + StringResources.aN(), Block(engine, Release.AddMinutes(29), out hold));
             // After the window a new swing must confirm first; none exists here.
-            Assert.Equal(Res.S("Pr"), Block(engine, Release.AddMinutes(30), out hold));
+            Assert.Equal(StringResources.Pr(), Block(engine, Release.AddMinutes(30), out hold));
 
             TradeEngine noRecheck = Engine(Calendar());
             noRecheck.RequireNewsRecheck = false;
@@ -49,11 +50,11 @@ namespace VelneFen.Tests.Trading
         public void StaleOrMissingCalendarHoldsEntriesAndTheHighImpactFilterSkipsMinorEvents()
         {
             bool hold;
-            Assert.Equal(Res.S("PQ"), Block(Engine(null), Release, out hold));
+            Assert.Equal(StringResources.PQ(), Block(Engine(null), Release, out hold));
             Assert.True(hold);
             EventCalendar stale = Calendar();
             stale.LastUpdated = Release.AddMinutes(-1);
-            Assert.Equal(Res.S("PQ"), Block(Engine(stale), Release, out hold));
+            Assert.Equal(StringResources.PQ(), Block(Engine(stale), Release, out hold));
 
             TradeEngine majorOnly = Engine(Calendar());
             majorOnly.NewsMode = MpNewsModo.SoloGrandes;

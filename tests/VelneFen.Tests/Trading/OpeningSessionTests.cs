@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using Trading2;
@@ -45,14 +46,14 @@ namespace VelneFen.Tests.Trading
         {
             OsvSession late = OpenSession();
             Assert.Empty(Bar(late, 3, 100, 101, 99, 100));
-            Assert.StartsWith(Res.S("bqT"), late.HaltReason);
+            Assert.StartsWith(StringResources.bqT(), late.HaltReason);
             Assert.Empty(Bar(late, 4, 100, 105, 99, 104));
             Assert.Empty(late.Trades);
 
             OsvSession repeated = OpenSession();
             Bar(repeated, 1, 100, 100.5, 99.5, 100);
             Assert.Empty(Bar(repeated, 1, 100, 100.5, 99.5, 100));
-            Assert.StartsWith(Res.S("bqs"), repeated.HaltReason);
+            Assert.StartsWith(StringResources.bqs(), repeated.HaltReason);
         }
 
         [Fact]
@@ -61,7 +62,7 @@ namespace VelneFen.Tests.Trading
             var tracker = new PositionTracker();
             tracker.Add(new OsvPosition { Direction = -1, EntryTime = Day.AddHours(10), EntryPrice = 100, StopPrice = 101, Risk = 1, RewardRatio = 2, TargetPrice = 98 });
             var exit = Assert.Single(tracker.Resolve(Day.AddHours(10).AddMinutes(1), 101.5, 97.5, 99));
-            Assert.Equal(Res.S("bRq"), exit.ExitReason);
+            Assert.Equal(StringResources.bRq(), exit.ExitReason);
             Assert.True(double.IsNaN(exit.RMultiple));
         }
     }

@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.IO;
 using Runtime;
@@ -26,25 +27,25 @@ namespace VelneFen.Tests.Trading
         [Fact]
         public void AcceptsAPackageWhoseSizeHashEntriesAndModuleVersionMatch()
         {
-            string path = Package(Tuple.Create(Res.S("BSX"), Module("2.1.0")), Tuple.Create(Res.S("Bsa"), new byte[] { 1 }));
+            string path = Package(Tuple.Create(StringResources.BSX(), Module("2.1.0")), Tuple.Create(StringResources.Bsa(), new byte[] { 1 }));
             string assembly;
             Assert.Null(PackageVerifier.VerifyPackage(path, NoteFor(path, "2.1.0"), Path.Combine(dir, "stage"), out assembly));
-            Assert.Equal(Path.Combine(dir, "stage", Res.S("BSX")), assembly);
+            Assert.Equal(Path.Combine(dir, "stage", StringResources.BSX()), assembly);
             Assert.True(File.Exists(assembly));
         }
 
         [Fact]
         public void RejectsWrongSizeOrHashBeforeOpeningTheArchive()
         {
-            string path = Package(Tuple.Create(Res.S("BSX"), Module("2.1.0")));
+            string path = Package(Tuple.Create(StringResources.BSX(), Module("2.1.0")));
             string assembly;
             ChangeNote size = NoteFor(path, "2.1.0"); size.SortKey += 1;
-            Assert.StartsWith(Res.S("BSt"), PackageVerifier.VerifyPackage(path, size, dir, out assembly));
+            Assert.StartsWith(StringResources.BSt(), PackageVerifier.VerifyPackage(path, size, dir, out assembly));
             ChangeNote noSize = NoteFor(path, "2.1.0"); noSize.SortKey = 0;
-            Assert.StartsWith(Res.S("BSt"), PackageVerifier.VerifyPackage(path, noSize, dir, out assembly));
+            Assert.StartsWith(StringResources.BSt(), PackageVerifier.VerifyPackage(path, noSize, dir, out assembly));
             ChangeNote hash = NoteFor(path, "2.1.0"); hash.Category = PackageVerifier.ComputeBytesHash(new byte[] { 9 });
-            Assert.Equal(Res.S("BSu"), PackageVerifier.VerifyPackage(path, hash, dir, out assembly));
-            Assert.Equal(Res.S("BSs"), PackageVerifier.VerifyPackage(path, new ChangeNote { Version = "x" }, dir, out assembly));
+            Assert.Equal(StringResources.BSu(), PackageVerifier.VerifyPackage(path, hash, dir, out assembly));
+            Assert.Equal(StringResources.BSs(), PackageVerifier.VerifyPackage(path, new ChangeNote { Version = "x" }, dir, out assembly));
             Assert.Null(assembly);
         }
 
@@ -53,25 +54,25 @@ namespace VelneFen.Tests.Trading
         {
             byte[] module = Module("2.1.0");
             string assembly;
-            string foreign = Package(Tuple.Create(Res.S("BSX"), module), Tuple.Create("../evil.dll", new byte[] { 1 }));
-            Assert.Equal(Res.S("BSW") + "../evil.dll", PackageVerifier.VerifyPackage(foreign, NoteFor(foreign, "2.1.0"), dir, out assembly));
-            string twice = Package(Tuple.Create(Res.S("BSX"), module), Tuple.Create(Res.S("BSX"), module));
-            Assert.Equal(Res.S("BSw") + Res.S("BSX"), PackageVerifier.VerifyPackage(twice, NoteFor(twice, "2.1.0"), dir, out assembly));
-            string folder = Package(Tuple.Create(Res.S("BSX") + Res.S("bi"), new byte[0]));
-            Assert.Equal(Res.S("BSv"), PackageVerifier.VerifyPackage(folder, NoteFor(folder, "2.1.0"), dir, out assembly));
-            string small = Package(Tuple.Create(Res.S("BSX"), new byte[100]));
-            Assert.Equal(Res.S("BSx"), PackageVerifier.VerifyPackage(small, NoteFor(small, "2.1.0"), dir, out assembly));
+            string foreign = Package(Tuple.Create(StringResources.BSX(), module), Tuple.Create("../evil.dll", new byte[] { 1 }));
+            Assert.Equal(StringResources.BSW() + "../evil.dll", PackageVerifier.VerifyPackage(foreign, NoteFor(foreign, "2.1.0"), dir, out assembly));
+            string twice = Package(Tuple.Create(StringResources.BSX(), module), Tuple.Create(StringResources.BSX(), module));
+            Assert.Equal(StringResources.BSw() + StringResources.BSX(), PackageVerifier.VerifyPackage(twice, NoteFor(twice, "2.1.0"), dir, out assembly));
+            string folder = Package(Tuple.Create(StringResources.BSX() + StringResources.bi(), new byte[0]));
+            Assert.Equal(StringResources.BSv(), PackageVerifier.VerifyPackage(folder, NoteFor(folder, "2.1.0"), dir, out assembly));
+            string small = Package(Tuple.Create(StringResources.BSX(), new byte[100]));
+            Assert.Equal(StringResources.BSx(), PackageVerifier.VerifyPackage(small, NoteFor(small, "2.1.0"), dir, out assembly));
             Assert.Null(assembly);
         }
 
         [Fact]
         public void RejectsAModuleOfAnotherVersionOrName()
         {
-            string path = Package(Tuple.Create(Res.S("BSX"), Module("2.1.0")));
+            string path = Package(Tuple.Create(StringResources.BSX(), Module("2.1.0")));
             string assembly;
-            Assert.StartsWith(Res.S("BSZ"), PackageVerifier.VerifyPackage(path, NoteFor(path, "2.1.1"), Path.Combine(dir, "a"), out assembly));
-            string other = Package(Tuple.Create(Res.S("BSX"), File.ReadAllBytes(typeof(PackageVerifier).Assembly.Location)));
-            Assert.StartsWith(Res.S("BSy"), PackageVerifier.VerifyPackage(other, NoteFor(other, "2.1.0"), Path.Combine(dir, "b"), out assembly));
+            Assert.StartsWith(StringResources.BSZ(), PackageVerifier.VerifyPackage(path, NoteFor(path, "2.1.1"), Path.Combine(dir, "a"), out assembly));
+            string other = Package(Tuple.Create(StringResources.BSX(), File.ReadAllBytes(typeof(PackageVerifier).Assembly.Location)));
+            Assert.StartsWith(StringResources.BSy(), PackageVerifier.VerifyPackage(other, NoteFor(other, "2.1.0"), Path.Combine(dir, "b"), out assembly));
             Assert.Null(assembly);
         }
     }

@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -13,7 +14,7 @@ namespace VelneFen.Tests.Trading
         // The module is a real assembly carrying the name the verifier expects.
         public static byte[] Module(string dir, string version)
         {
-            string name = Res.S("U");
+            string name = StringResources.U();
             var asmName = new AssemblyName(name) { Version = VersionParser.ToSystemVersion(version) };
             string outDir = Path.Combine(dir, "emit" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(outDir);

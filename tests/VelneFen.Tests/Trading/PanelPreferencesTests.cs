@@ -1,3 +1,4 @@
+using Resources;
 using Trading2;
 using VelneFenLib.MCEPro;
 using Xunit;
@@ -11,9 +12,9 @@ namespace VelneFen.Tests.Trading
         {
             var boxes = new BoxStateStore();
             string summary = BoxStateStore.KnownBoxes[0], map = BoxStateStore.KnownBoxes[6];
-            Assert.True(boxes.ApplyCommand(summary + ":" + Res.S("BMt")));
-            Assert.True(boxes.ApplyCommand(map + ":" + Res.S("bNh")));
-            Assert.False(boxes.ApplyCommand("OTHER:" + Res.S("BMt")));
+            Assert.True(boxes.ApplyCommand(summary + ":" + StringResources.BMt()));
+            Assert.True(boxes.ApplyCommand(map + ":" + StringResources.bNh()));
+            Assert.False(boxes.ApplyCommand("OTHER:" + StringResources.BMt()));
             Assert.False(boxes.ApplyCommand(summary + ":?"));
             Assert.Equal(2, boxes.changeCount);
 

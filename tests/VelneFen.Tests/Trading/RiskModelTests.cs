@@ -1,3 +1,4 @@
+using Resources;
 using Trading;
 using Xunit;
 
@@ -58,7 +59,7 @@ namespace VelneFen.Tests.Trading
             book.HedgeEnabled = false;
             RiskLimits disabled = book.Evaluate(100, 96, 79);
             Assert.False(disabled.IsEnabled);
-            Assert.Equal(Res.S("HedgeDisabledText"), disabled.Account);
+            Assert.Equal(StringResources.HedgeDisabledText(), disabled.Account);
             Assert.False(book.Evaluate(100, 100, 500).IsEnabled);
         }
     }

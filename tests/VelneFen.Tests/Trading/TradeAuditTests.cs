@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using Licensing;
@@ -26,11 +27,11 @@ namespace VelneFen.Tests.Trading
             Bar(tracker, 0, 101, 99, 100, closed);
             Assert.Equal(0, trade.BarsElapsed);
             Bar(tracker, 1, 104.5, 99.5, 104, closed);
-            Assert.Equal(Res.S("IH"), trade.Outcome);
+            Assert.Equal(StringResources.IH(), trade.Outcome);
             Assert.Equal(1, trade.OutcomeBar);
             // A later stop touch does not change the outcome already recorded.
             Bar(tracker, 2, 101, 97, 98, closed);
-            Assert.Equal(Res.S("IH"), trade.Outcome);
+            Assert.Equal(StringResources.IH(), trade.Outcome);
             Assert.True(trade.CrossedZoneStart);
             for (int m = 3; m <= 5; m++) Bar(tracker, m, 101, 100, 101, closed);
             Assert.Equal(1, trade.Move5Bars, 6);
@@ -48,7 +49,7 @@ namespace VelneFen.Tests.Trading
             var trade = new TradeRecord { OpenTime = Open, Direction = -1, EntryPrice = 100, Zone = new ProjectionData { IsLocked = true, HighPrice = 102, LowPrice = 96 } };
             tracker.AddTrade(trade);
             Bar(tracker, 1, 102.5, 95.5, 99, closed);
-            Assert.Equal(Res.S("IG"), trade.Outcome);
+            Assert.Equal(StringResources.IG(), trade.Outcome);
         }
     }
 }

@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.IO;
 using Runtime;
@@ -36,7 +37,7 @@ namespace VelneFen.Tests.Trading
         {
             public string Busy = "busy";
             public bool Terminated;
-            public string Mode { get { return Res.S("BsH"); } }
+            public string Mode { get { return StringResources.BsH(); } }
             public string CustomDir { get { return null; } }
             public string NtExe { get { return null; } }
             public int NtPid { get { return 0; } }
@@ -52,9 +53,9 @@ namespace VelneFen.Tests.Trading
         // (the size as text: the reader's number characters are a hidden text here).
         private static string Manifest(string version, long size, string hash)
         {
-            string note = "{" + Q(Res.S("aq")) + ":" + Q(version) + "," + Q(Res.S("BSq")) + ":" + Q(hash) + "," + Q(Res.S("BSr")) + ":" + Q(size.ToString()) + "}";
-            string payload = "{" + Q(Res.S("aa")) + ":" + Q(Res.S("aq")) + "," + Q(Res.S("aG")) + ":" + Q(Res.S("U")) + "," + Q(Res.S("aQ")) + ":" + note + "}";
-            return "{" + Q(Res.S("Z")) + ":" + Q(payload) + "}";
+            string note = "{" + Q(StringResources.aq()) + ":" + Q(version) + "," + Q(StringResources.BSq()) + ":" + Q(hash) + "," + Q(StringResources.BSr()) + ":" + Q(size.ToString()) + "}";
+            string payload = "{" + Q(StringResources.aa()) + ":" + Q(StringResources.aq()) + "," + Q(StringResources.aG()) + ":" + Q(StringResources.U()) + "," + Q(StringResources.aQ()) + ":" + note + "}";
+            return "{" + Q(StringResources.Z()) + ":" + Q(payload) + "}";
         }
 
         private UpdateManager Manager(Server server, IHostProcess host)
@@ -64,7 +65,7 @@ namespace VelneFen.Tests.Trading
 
         private Server ServerFor(string version, bool corrupt)
         {
-            string zip = Packages.Zip(dir, Tuple.Create(Res.S("BSX"), Packages.Module(dir, version)));
+            string zip = Packages.Zip(dir, Tuple.Create(StringResources.BSX(), Packages.Module(dir, version)));
             string hash = corrupt ? PackageVerifier.ComputeBytesHash(new byte[] { 1 }) : PackageVerifier.ComputeFileHash(zip);
             return new Server { Package = zip, Manifest = Manifest(version, new FileInfo(zip).Length, hash) };
         }

@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using Licensing;
 using Trading3;
@@ -30,7 +31,7 @@ namespace VelneFen.Tests.Trading
             t = t.AddMinutes(1);
             engine.EvaluateSignals(Bar(t, 5), t, false, true, true);
             Assert.Equal(5, engine.Volatility.CurrentRatio, 6);
-            Assert.Equal(Res.S("OW") + engine.Volatility.BlockReason + Res.S("aN"), engine.ResolveEntryBlock(Bar(t.AddMinutes(14), 1), t.AddMinutes(14), true, 1, out hold));
+            Assert.Equal(StringResources.OW() + engine.Volatility.BlockReason + StringResources.aN(), engine.ResolveEntryBlock(Bar(t.AddMinutes(14), 1), t.AddMinutes(14), true, 1, out hold));
             Assert.Null(engine.ResolveEntryBlock(Bar(t.AddMinutes(15), 1), t.AddMinutes(15), true, 1, out hold));
         }
     }

@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using Trading2;
@@ -29,7 +30,7 @@ namespace VelneFen.Tests.Trading
             Assert.True(state.IsVwapAbove);
 
             ScanState outside = engine.Process(Bar(2, 103, 101, 102, 30, false), rows);
-            Assert.Contains(Res.S("bNw"), outside.Lows);
+            Assert.Contains(StringResources.bNw(), outside.Lows);
             Assert.False(outside.HasBreakout);
             // The next filled bar starts a new session: its own typical price is the VWAP.
             Assert.Equal(105, engine.Process(Bar(3, 106, 104, 105, 5), rows).LowWater, 6);

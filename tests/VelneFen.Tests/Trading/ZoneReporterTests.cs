@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using Trading2;
 using Xunit;
@@ -13,7 +14,7 @@ namespace VelneFen.Tests.Trading
             DateTime t = new DateTime(2026, 3, 10, 9, 31, 0);
             reporter.Update(t, 100, 100.5, 99.5, 100, 100);
             Assert.False(reporter.Report.HasZone);
-            Assert.Equal(Res.S("bNL"), reporter.Report.FooterText);
+            Assert.Equal(StringResources.bNL(), reporter.Report.FooterText);
             // A quiet range of one-minute bars, long enough for the fifteen-minute ATR.
             for (int i = 1; i < 16 * 15; i++)
             {

@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -123,7 +124,7 @@ namespace VelneFen.Tests.Zones
         {
             int first = AutoTrader.SetupRank(new TradeSetup { SetupKind = MpSetupKind.P9 });
             int second = AutoTrader.SetupRank(new TradeSetup { SetupKind = MpSetupKind.P10 });
-            int variant = AutoTrader.SetupRank(new TradeSetup { SetupKind = MpSetupKind.P10, Timeframe = Hidden.Text("lH") });
+            int variant = AutoTrader.SetupRank(new TradeSetup { SetupKind = MpSetupKind.P10, Timeframe = StringResources.lH() });
             int unlisted = AutoTrader.SetupRank(new TradeSetup { SetupKind = MpSetupKind.ORMNew });
             Assert.Equal(10, first);
             Assert.Equal(20, second);

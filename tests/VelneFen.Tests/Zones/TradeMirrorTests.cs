@@ -1,3 +1,4 @@
+using Resources;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,19 +13,17 @@ namespace VelneFen.Tests.Zones
     [Collection("KeyRegistry")]
     public class TradeMirrorTests : IDisposable
     {
-        private static string Res(string name) { return Hidden.Text(name); }
-
         private readonly string dir = Path.Combine(Path.GetTempPath(), "mirror-" + Guid.NewGuid().ToString("N"));
         private readonly List<Account> accounts = new List<Account>();
         private readonly Instrument nq = new Instrument
         {
-            FullName = Res("CF") + " 03-27",
-            MasterInstrument = new MasterInstrument { Name = Res("CF"), TickSize = 0.25, PointValue = 20 },
+            FullName = StringResources.CF() + " 03-27",
+            MasterInstrument = new MasterInstrument { Name = StringResources.CF(), TickSize = 0.25, PointValue = 20 },
         };
 
         private Account NewAccount(string suffix)
         {
-            var account = new Account(Res("aCj") + suffix);
+            var account = new Account(StringResources.aCj() + suffix);
             accounts.Add(account);
             lock (Account.All) Account.All.Add(account);
             return account;
@@ -80,8 +79,8 @@ namespace VelneFen.Tests.Zones
             Assert.Equal(OrderType.Market, copy.OrderType);
             Assert.Equal(3, copy.Quantity);
             Assert.Same(nq, copy.Instrument);
-            Assert.True(mirror.HasSeenEvent(Res("BDl") + master.Name + "|e1"));
-            string audit = Path.Combine(dir, Res("Bcq") + DateTime.Now.ToString(Res("aVn"), System.Globalization.CultureInfo.InvariantCulture) + Res("aVC"));
+            Assert.True(mirror.HasSeenEvent(StringResources.BDl() + master.Name + "|e1"));
+            string audit = Path.Combine(dir, StringResources.Bcq() + DateTime.Now.ToString(StringResources.aVn(), System.Globalization.CultureInfo.InvariantCulture) + StringResources.aVC());
             Assert.True(Utf8FileHelper.HasBom(audit));
             Assert.Contains(File.ReadAllLines(audit), line => line.Contains(follower.Name) && line.Contains(copy.Name));
 
@@ -125,7 +124,7 @@ namespace VelneFen.Tests.Zones
             Assert.Equal(master.Name, second.Settings.Source);
             ScanSettings item = Assert.Single(second.Settings.Items);
             Assert.Equal(1.5, item.Multiplier);
-            Assert.True(second.HasSeenEvent(Res("BDl") + master.Name + "|e1"));
+            Assert.True(second.HasSeenEvent(StringResources.BDl() + master.Name + "|e1"));
 
             Assert.Null(second.Adopt(ScAdopt.Adopt, false));
             MasterFill(master, OrderAction.Buy, 2, 20000, "e1");
@@ -171,7 +170,7 @@ namespace VelneFen.Tests.Zones
             Assert.NotSame(copy, flat);
             Assert.Equal(OrderAction.Sell, flat.OrderAction);
             Assert.Equal(2, flat.Quantity);
-            Assert.True(File.Exists(Path.Combine(dir, Res("Bcn"))));
+            Assert.True(File.Exists(Path.Combine(dir, StringResources.Bcn())));
         }
 
         [Fact]
@@ -181,7 +180,7 @@ namespace VelneFen.Tests.Zones
             TradeMirror mirror = NewMirror(master, Follower(follower, 1, 10));
 
             mirror.IsEnabledProvider = () => false;
-            Assert.Equal(Res("BcS"), mirror.Adopt(ScAdopt.Adopt, false));
+            Assert.Equal(StringResources.BcS(), mirror.Adopt(ScAdopt.Adopt, false));
 
             mirror.IsEnabledProvider = () => true;
             mirror.PreflightCheck = () => "other copier";
@@ -189,7 +188,7 @@ namespace VelneFen.Tests.Zones
 
             mirror.PreflightCheck = () => null;
             KeyRegistry.Increment(follower.Name);
-            Assert.StartsWith(Res("BcV"), mirror.Adopt(ScAdopt.Adopt, false));
+            Assert.StartsWith(StringResources.BcV(), mirror.Adopt(ScAdopt.Adopt, false));
             Assert.False(mirror.Active);
 
             MasterFill(master, OrderAction.Buy, 1, 20000, "e1");
