@@ -509,7 +509,7 @@ namespace AccountsView
         /// </summary>
         private static LimitResult FindLimits(ScanSession session)
         {
-            if (session == null || session.Target.Module != ScSuiteModule.Auto || session.Report == null || session.Report.LookupValue(Strings.ack()).Length == 0) return null;
+            if (session == null || session.Target.Module != ScSuiteModule.Auto || session.Report == null || session.Report.LookupValue(Strings.LimitsKey()).Length == 0) return null;
             AnalysisResult analysis = ScanMonitor.Latest ?? ScanMonitor.BuildScanResult(Strings.LimitsScanKey());
             if (analysis != null)
             {

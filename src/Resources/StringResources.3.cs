@@ -9822,5 +9822,7 @@ namespace Resources
         public static string bqp() { return Cache[9815] ?? oaa(9815, 0, 0); }
         public static string bqQ() { return Cache[9816] ?? oaa(9816, 0, 0); }
         public static string bqq() { return Cache[9817] ?? oaa(9817, 0, 0); }
+        public static string AutoFtBtnDetener() { return Cache[9818] ?? oaa(9818, 0, 0); }
+        public static string AutoFtBtnIniciar() { return Cache[9819] ?? oaa(9819, 0, 0); }
     }
 }

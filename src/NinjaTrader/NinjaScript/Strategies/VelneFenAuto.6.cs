@@ -226,7 +226,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     {
                         // The lambda reads ftArmed when the dispatcher runs it, not when it is
                         // queued. So the label shows whatever state is current at that moment.
-                        ChartControl.Dispatcher.InvokeAsync(() => (object)(b0.Content = ftArmed ? "⏹ AMON" : "▶ AMOFF"));
+                        ChartControl.Dispatcher.InvokeAsync(() => (object)(b0.Content = ftArmed ? StringResources.AutoFtBtnDetener() : StringResources.AutoFtBtnIniciar()));
                     }
                 }
                 catch
@@ -258,7 +258,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                 {
                     // As with the label in forward-test mode, auto.AutoOn is read when the
                     // dispatcher runs this lambda.
-                    ChartControl.Dispatcher.InvokeAsync(() => (object)(b.Content = auto.AutoOn ? "⏹ AMON" : "▶ AMOFF"));
+                    ChartControl.Dispatcher.InvokeAsync(() => (object)(b.Content = auto.AutoOn ? StringResources.AutoFtBtnDetener() : StringResources.AutoFtBtnIniciar()));
                 }
             }
             catch
