@@ -2,7 +2,7 @@ namespace Resources
 {
     internal partial class StringResources
     {
-        // The accessors that the suite calls and the first commit lacked: slots 0 to 9817, below the given runs (11980 to 12383).
+        // The accessors that the suite calls and the first commit lacked: slots 0 to 9819, below the given runs (11980 to 12383).
         // Their offsets and lengths in the hidden data are unknown: 0.
         public static string A() { return Cache[0] ?? oaa(0, 0, 0); }
         public static string a() { return Cache[1] ?? oaa(1, 0, 0); }
