@@ -2,7 +2,7 @@ namespace Resources
 {
     internal partial class StringResources
     {
-        // The accessors that the suite calls and the first commit lacked: slots 0 to 9817, below the given runs (11980 to 12383).
+        // The accessors that the suite calls and the first commit lacked: slots 0 to 9819, below the given runs (11980 to 12383).
         // Their offsets and lengths in the hidden data are unknown: 0.
         public static string A() { return Cache[0] ?? oaa(0, 0, 0); }
         public static string a() { return Cache[1] ?? oaa(1, 0, 0); }
@@ -9822,5 +9822,7 @@ namespace Resources
         public static string bqp() { return Cache[9815] ?? oaa(9815, 0, 0); }
         public static string bqQ() { return Cache[9816] ?? oaa(9816, 0, 0); }
         public static string bqq() { return Cache[9817] ?? oaa(9817, 0, 0); }
+        public static string AutoFtBtnDetener() { return Cache[9818] ?? oaa(9818, 0, 0); }
+        public static string AutoFtBtnIniciar() { return Cache[9819] ?? oaa(9819, 0, 0); }
     }
 }
