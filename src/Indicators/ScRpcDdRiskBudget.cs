@@ -422,9 +422,9 @@ namespace Indicators
             if (sizing.Stop <= 0.0) return double.NaN;
 
             double target = sizing.Target > 0.0 ? sizing.Target : double.NaN;
-            // The ceiling is the peak equity under INTRADIA, otherwise the stored
+            // The ceiling is the peak equity under MOVIL_SEGUN_BENEFICIO, otherwise the stored
             // SecondValue. It is raised to the target when one is set.
-            double ceiling = sizing.DrawdownCalc == ScRpcDdCalculo.INTRADIA ? settings.FirstValue : settings.SecondValue;
+            double ceiling = sizing.DrawdownCalc == MODO_DD.MOVIL_SEGUN_BENEFICIO ? settings.FirstValue : settings.SecondValue;
             if (!double.IsNaN(target)) ceiling = double.IsNaN(ceiling) ? target : System.Math.Max(ceiling, target);
 
             if (sizing.DrawdownMode == VelneFenLib.Auto.ScRpcDdModo.FIJO) return !double.IsNaN(target) ? target - sizing.Stop : double.NaN;

@@ -28,7 +28,6 @@ namespace Licensing
         public Dictionary<string, double> levelLabels = new Dictionary<string, double>();
 
         public ZoneAnalyzer(StrategySettings2 settings) { _settings = settings; }
-        public List<ZoneRecord> All { get { return _zones; } }
 
         // Field use on ZoneRecord: Low is the upper edge and High the lower edge, as the
         // indicators draw them; Tests holds the bar the zone was made or merged on, Retests the

@@ -37,51 +37,43 @@ namespace Trading
     /// </summary>
     public static class ExpiryTimer
     {
-        private static readonly object sync = new object();
-        private static Timer timer;
+        private static readonly RepeatingTick tick = new RepeatingTick(TimeSpan.FromSeconds(5), () => UpdateManager.Instance.RunCheckIfDue(DateTime.UtcNow));
 
-        public static void Start()
-        {
-            lock (sync)
-            {
-                if (timer != null) { return; }
-                timer = new Timer(Tick, null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
-            }
-        }
+        public static void Start() { tick.Start(); }
 
-        public static void Stop()
-        {
-            lock (sync)
-            {
-                if (timer == null) { return; }
-                timer.Dispose();
-                timer = null;
-            }
-        }
-
-        private static void Tick(object state)
-        {
-            try { UpdateManager.Instance.RunCheckIfDue(DateTime.UtcNow); }
-            catch { }
-        }
+        public static void Stop() { tick.Stop(); }
     }
 
     /// <summary>Refreshes the chart buttons' captions once a second while the add-on runs.</summary>
     public static class ChartRefreshTimer
     {
-        private static readonly object sync = new object();
-        private static Timer timer;
+        private static readonly RepeatingTick tick = new RepeatingTick(TimeSpan.FromSeconds(1), () => Analytics.ChartButtons.RefreshButtons());
 
-        public static void Start()
+        public static void Start() { tick.Start(); }
+
+        public static void Stop() { tick.Stop(); }
+    }
+
+    /// <summary>A thread-pool timer that runs an action every period between Start and Stop; a failing run is ignored.</summary>
+    internal sealed class RepeatingTick
+    {
+        private readonly object sync = new object();
+        private readonly TimeSpan period;
+        private readonly Action action;
+        private Timer timer;
+
+        public RepeatingTick(TimeSpan period, Action action) { this.period = period; this.action = action; }
+
+        public void Start()
         {
             lock (sync)
             {
                 if (timer != null) { return; }
-                timer = new Timer(Tick, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+                timer = new Timer(_ => { try { action(); } catch { } }, null, period, period);
             }
         }
 
-        public static void Stop()
+        public void Stop()
         {
             lock (sync)
             {
@@ -89,12 +81,6 @@ namespace Trading
                 timer.Dispose();
                 timer = null;
             }
-        }
-
-        private static void Tick(object state)
-        {
-            try { Analytics.ChartButtons.RefreshButtons(); }
-            catch { }
         }
     }
 }
