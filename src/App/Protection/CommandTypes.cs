@@ -106,6 +106,7 @@ public sealed class ScanReportBuilder {
     public string Tag = "";
     public string Destination = "";
     public bool IsArchived;
+    public bool? IsApproved;
     public readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.Ordinal);
 
     public ScanReportBuilder(string sessionId, ScSuiteModule module) { this.sessionId = sessionId ?? ""; this.module = module; }
@@ -122,7 +123,7 @@ public sealed class ScanReportBuilder {
     public ScanReport Build() {
         var report = new ScanReport {
             Title = sessionId, Module = module, Owner = Owner ?? "", Location = Location ?? "", Region = Region ?? "", Level = Level,
-            Notes = Notes ?? "", Category = Category ?? "", Tag = Tag ?? "", Destination = Destination ?? "", IsArchived = IsArchived
+            Notes = Notes ?? "", Category = Category ?? "", Tag = Tag ?? "", Destination = Destination ?? "", IsArchived = IsArchived, IsApproved = IsApproved
         };
         foreach (ReportSection section in sections) report.Sections.Add(new ReportSection(section.Name, section.Lines));
         foreach (KeyValuePair<string, string> pair in values) report.Values[pair.Key] = pair.Value;

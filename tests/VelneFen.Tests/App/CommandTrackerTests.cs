@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using Analysis;
 using App.Protection;
+using Resources;
 using VelneFenLib;
 using Xunit;
 
@@ -94,6 +96,22 @@ namespace VelneFen.Tests.App
             now = now.AddMilliseconds(200);
             Assert.Equal("two", CommandTracker.GetSnapshot(session.Id).Report.Region);
             Assert.False(CommandTracker.ApplyHeartbeat(new ScanReportBuilder("unknown", ScSuiteModule.Auto).Build()));
+        }
+
+        // The Auto heartbeat carries the automation flag; the scan's per-account count of running Autos follows it.
+        [Fact]
+        public void AutoHeartbeatsApprovalDrivesTheAccountsRunningAutoCount()
+        {
+            ScanIdentity session = RegisterAuto();
+            foreach (bool on in new[] { true, false })
+            {
+                now = now.AddSeconds(1);
+                CommandTracker.ApplyHeartbeat(new ScanReportBuilder(session.Id, ScSuiteModule.Auto) { Location = session.Variant, IsApproved = on }.Build());
+                var state = new CatalogState();
+                state.Markets.Add(new MarketSnapshot { Symbol = "Sim101" });
+                state.Offers.AddRange(CommandTracker.GetSnapshots(null));
+                Assert.Equal(on ? 1 : 0, Assert.Single(ReportBuilder.BuildAnalysis(state, StringResources.Yd()).Items).StartHour);
+            }
         }
     }
 }

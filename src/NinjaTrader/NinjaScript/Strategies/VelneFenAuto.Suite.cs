@@ -136,6 +136,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     Owner = MainInst != null ? MainInst.FullName : StringResources.B(),
                     Location = inf.Variant,
                     IsArchived = State == State.Realtime,
+                    IsApproved = AutoShown(),
                     Region = panelHead ?? StringResources.B(),
                     Level = CcColor(panelColor),
                     Notes = panelMotive ?? StringResources.B(),
