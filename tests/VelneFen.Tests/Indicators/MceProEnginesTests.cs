@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Analysis;
+using App.Protection;
 using NinjaTrader.Cbi;
 using Overlays;
 using Trading;
@@ -90,6 +92,26 @@ namespace VelneFen.Tests.Indicators
             Assert.Equal(OrderType.Market, close.OrderType);
             Assert.Equal(2, close.Quantity);
             global::Indicators.CacheManager.ClearKey(key);
+        }
+
+        [Fact]
+        public void TheEmergencyStopSendsCloseAllToAChartRegisteredAsTheIndicatorRegisters()
+        {
+            // As SuiteCcRegister registers (CloseAll allowed) and the settings window plans and
+            // submits; the wake-up drains it into SuiteCcExec, whose order panel close cannot run
+            // here (the position engine formats its ids with a hidden text).
+            object chart = new object();
+            int wakes = 0;
+            ScanIdentity session = CommandTracker.Register(chart, ScSuiteModule.MCEPro, "Sim101", "MNQ 03-26", "1 Min", "", new[] { ScSuiteCommandKind.CloseAll }, o => wakes++);
+            try
+            {
+                List<CloseStep> steps = EmergencyCloser.BuildCloseSteps(CommandTracker.GetSnapshots(null), false);
+                Assert.Equal(ScCloseStepKind.MceProClose, steps.Single(s => s.target == session.Id).Kind);
+                EmergencyCloser.ExecuteCloseSteps(steps, (id, kind) => CommandTracker.Submit(id, kind, null, "settings"), null);
+                Assert.Equal(1, wakes);
+                Assert.Equal(1, CommandTracker.PendingCount(session.Id));
+            }
+            finally { CommandTracker.Unregister(session.Id); GC.KeepAlive(chart); }
         }
 
         [Fact]

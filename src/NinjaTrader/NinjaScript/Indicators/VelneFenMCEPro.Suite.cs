@@ -27,11 +27,14 @@ namespace NinjaTrader.NinjaScript.Indicators
         [Browsable(false)]
         public string SuiteChartKey { get; set; }
 
+        private static readonly ScSuiteCommandKind[] CcCommands = { ScSuiteCommandKind.CloseAll };
+
         public string SuiteInstanceId { get { ScanIdentity inf = ccInfo; return inf == null ? null : inf.Id; } }
 
         /// <summary>
-        /// Registers this chart with the Control Center once. The indicator accepts no remote
-        /// commands: its orders go out only by an explicit action on the panel.
+        /// Registers this chart with the Control Center once. The only remote command it accepts
+        /// is the emergency stop's CloseAll, which closes its position; its other orders go out
+        /// only by an explicit action on the panel.
         /// </summary>
         private void SuiteCcRegister()
         {
@@ -39,7 +42,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 if (ccInfo != null) return;
                 string tf = BarsPeriod != null ? SuiteLabels.FormatOrderLabel(BarsPeriod.Value, BarsPeriod.BarsPeriodType.ToString()) : StringResources.B();
-                ccInfo = CommandTracker.Register(this, ScSuiteModule.MCEPro, acctName ?? StringResources.B(), Instrument != null ? Instrument.FullName : StringResources.B(), tf, StringResources.B(), null,
+                ccInfo = CommandTracker.Register(this, ScSuiteModule.MCEPro, acctName ?? StringResources.B(), Instrument != null ? Instrument.FullName : StringResources.B(), tf, StringResources.B(), CcCommands,
                     o => { var m = o as VelneFenMCEPro; if (m != null) m.SuiteCcWake(); });
                 ccLastAcct = acctName ?? StringResources.B();
                 SuiteVisApply(true);
@@ -83,9 +86,22 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 ScanIdentity inf = ccInfo;
                 if (inf == null || CommandTracker.PendingCount(inf.Id) == 0) return;
-                if (CommandTracker.ProcessPending(inf.Id, c => ValidationResult.Failure(StringResources.avo())) > 0) SuiteCcView();
+                if (CommandTracker.ProcessPending(inf.Id, SuiteCcExec) > 0) SuiteCcView();
             }
             catch { }
+        }
+
+        /// <summary>
+        /// CloseAll runs the order panel's close-all under the model lock, as a panel command
+        /// does. The emergency stop was confirmed in the settings window, so the panel's two-step
+        /// confirmation is armed and confirmed at once. Any other command is refused.
+        /// </summary>
+        private ValidationResult SuiteCcExec(CommandRecord c)
+        {
+            if (c.Kind != ScSuiteCommandKind.CloseAll || Controller == null) return ValidationResult.Failure(StringResources.avo());
+            bool closed;
+            lock (model.SyncRoot) { adapter.DispatchEvents(); closed = Controller.CloseAllPositions() || Controller.CloseAllPositions(); adapter.DispatchEvents(); }
+            return closed ? ValidationResult.Success(Controller.StatusMessage) : ValidationResult.Failure(Controller.StatusMessage);
         }
 
         /// <summary>
