@@ -72,6 +72,7 @@ namespace AccountBridge
             });
             stackPanel3.Children.Add(accountCombo);
             stackPanel3.Children.Add(UiHelpers.CreateButton(StringResources.CIX(), new Action(OnReloadClick), StringResources.CIx(), false));
+            stackPanel3.Children.Add(UiHelpers.CreateButton(Loc.Accounts_OrderMonitor, () => host.RunSafely(() => OrderMonitorWindow.Open(Acct)), null, false));
             body.Children.Add(stackPanel3);
             body.Children.Add(statsPanel.Container);
             profileNote = new TextBlock

@@ -27,5 +27,20 @@ namespace App.Guard
         internal const string PanelsCommon_PilotNotep = "Vista no disponible";
         internal const string PanelsCommon_NotepadHint = "Ningún panel del suite atiende esta clave.";
         internal const string ValuesSL_All = "Todos";
+        internal const string Copier_Master = "Cuenta maestra";
+        internal const string Copier_Enabled = "Activa";
+        internal const string Copier_Multiplier = "Multiplicador";
+        internal const string Copier_Depth = "Máx. contratos";
+        internal const string Copier_Threshold = "Pérdida diaria máx.";
+        internal const string Copier_AddFollower = "Añadir seguidora";
+        internal const string Copier_Remove = "Quitar";
+        internal const string Copier_Start = "Encender";
+        internal const string Copier_Stop = "Apagar";
+        internal const string Copier_Flatten = "Cerrar posiciones y parar";
+        internal const string Copier_FlattenQuestion = "¿Cerrar las posiciones de la cuenta maestra y de sus seguidoras y parar las copias?";
+        internal const string Copier_Resync = "Resincronizar";
+        internal const string Copier_Journal = "Diario";
+        internal const string Copier_AdoptQuestion = "\n\nSí: las seguidoras adoptan la posición abierta. No: se espera a que la maestra cierre.";
+        internal const string Accounts_OrderMonitor = "Órdenes";
     }
 }

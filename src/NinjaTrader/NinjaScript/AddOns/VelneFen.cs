@@ -77,6 +77,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				}
 				catch { }
 				try { ScanMonitor.Start(); } catch { }
+				try { MarketDataCache.StartTimer(); } catch { }
 				try { GuardianInstaller.StartInstallInBackground(MarketDataCache.StatusListener); } catch { }
 				try { ExpiryTimer.Start(); } catch { }
 				try { ChartRefreshTimer.Start(); } catch { }
