@@ -36,7 +36,7 @@ namespace Trading
             int dir = decision == null ? 0 : decision.Mode == MpExec.LongConfirmado ? 1 : decision.Mode == MpExec.ShortConfirmado ? -1 : 0;
             if (dir == 0 || !decision.IsSent) { BlockReason = decision == null ? StringResources.B() : decision.Mode.ToString(); return null; }
             Trading3.ProjectionData p = decision.Projection;
-            double stop = p != null ? p.StopPrice : double.NaN;
+            double stop = p != null ? p.HighPrice : double.NaN;
             if (double.IsNaN(price) || double.IsNaN(stop) || stop == 0 || (stop - price) * dir >= 0) { BlockReason = decision.Mode.ToString(); return null; }
             var rec = new OrderRecord
             {
@@ -45,7 +45,7 @@ namespace Trading
                 Tag = null,
                 BidPrice = price,
                 AskPrice = stop,
-                LastPrice = p.TargetPrice,
+                LastPrice = p.LowPrice,
                 Description = decision.Account + " " + time.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
                 Timestamp = time,
                 ExpiresAt = time.AddMinutes(Math.Max(1, ExpiryMinutes))

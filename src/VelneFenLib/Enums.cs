@@ -8,12 +8,12 @@ namespace VelneFenLib
 
     public enum McConfirm
     {
-        SinDatos,
+        NoAplica,
         Confirma,
         Neutral,
         Contradice,
         ContradiceFuerte,
-        NoAplica
+        SinDatos
     }
 
     public enum McDecision

@@ -19,7 +19,7 @@ namespace VelneFen.Tests.Indicators
 
         static ExecutionInfo Decision(MpExec mode, double stop, double target)
         {
-            return new ExecutionInfo { Mode = mode, IsSent = true, Account = "ENTRAR", Projection = new ProjectionData { StopPrice = stop, TargetPrice = target } };
+            return new ExecutionInfo { Mode = mode, IsSent = true, Account = "ENTRAR", Projection = new ProjectionData { HighPrice = stop, LowPrice = target } };
         }
 
         [Fact]

@@ -37,7 +37,9 @@ namespace VelneFen.Tests.Trading
             Assert.Equal(102, second.Ceiling);
             Assert.Equal(103, second.CurrentBar.Secondary);
             Assert.NotNull(second.Trend);
-            Assert.Equal(102, second.Trend.NetPnl);
+            // Two bars give the timeframes no direction yet: the decision watches, with no entry.
+            Assert.Equal(VelneFenLib.MpExec.Vigilar, second.Trend.Mode);
+            Assert.True(double.IsNaN(second.Trend.NetPnl));
         }
 
         [Fact]
