@@ -345,7 +345,7 @@ namespace AccountBridge
                             // An accepted or working state that follows a deliberate change
                             // completes that change. It is reported as Changed, or as Rejected
                             // when the error says the change failed, and the mark is cleared.
-                            if (intentional) { working.EventKind = changeRejected ? MCEPro.MpChangeEvent.Rejected : MCEPro.MpChangeEvent.Changed; lock (pendingChanges) { pendingChanges.Remove(order.Name); } }
+                            if (intentional && evt.OrderState != OrderState.ChangeSubmitted) { working.EventKind = changeRejected ? MCEPro.MpChangeEvent.Rejected : MCEPro.MpChangeEvent.Changed; lock (pendingChanges) { pendingChanges.Remove(order.Name); } }
                             Enqueue(working);
                         }
                         return;

@@ -89,6 +89,21 @@ namespace VelneFen.Tests.Overlays
         }
 
         [Fact]
+        public void AChangeRefusedAfterChangeSubmittedReachesTheEngineAsRejected()
+        {
+            Order2 stop = Request("move", MpOrderRole.Stop, MpSide.Sell, MpOrderType.StopMarket, 19990);
+            gateway.GetReasonText(stop);
+            Order placed = account.Orders.Single();
+            account.SetState(placed, OrderState.Working);
+            // Change raises ChangeSubmitted; the broker then refuses the change and the order works on.
+            Assert.True(gateway.CanScaleIn(stop, 2, double.NaN, 19995));
+            account.SetState(placed, OrderState.Working, ErrorCode.UnableToChangeOrder, "too close");
+            gateway.DispatchEvents();
+            Assert.Equal(MpChangeEvent.None, sink.Changes[1].EventKind);
+            Assert.Equal(MpChangeEvent.Rejected, sink.Changes.Last().EventKind);
+        }
+
+        [Fact]
         public void GatewayRefusesOrdersItMustNotSend()
         {
             gateway.ExposureMessage = "foreign position";
