@@ -317,11 +317,15 @@ namespace AccountBridge
             // clears statusText, so any status that must survive the reload has to be set again
             // afterwards.
             LoadAccount(true);
-            // Set again after the reload because LoadAccount cleared the message written for this
-            // result a few lines above.
+            // Set again after the reload because LoadAccount cleared the message written for these
+            // results a few lines above.
             if (m == StringResources.Bwl())
             {
                 SetStatus(StringResources.CjH(), 2);
+            }
+            else
+            {
+                SetStatus(StringResources.CjG() + k + StringResources.F(), 1);
             }
         }
 
