@@ -1157,8 +1157,10 @@ namespace AccountsView
             {
                 ReportLine bias = FindLine(report, Strings.LineKeyBias());
                 ReportLine trend = FindLine(report, Strings.LineKeyTrend());
+                ReportLine level = FindLine(report, Strings.LineKeyLevel());
                 stats.Add(elements.CreateLabeledValue(Strings.LineKeyBias(), bias != null ? bias.Value : Strings.NoValue(), DataFreshness.AdjustInterval(bias != null ? bias.Order : 5, fresh), statSize - 3));
                 stats.Add(elements.CreateLabeledValue(Strings.LineKeyTrend(), trend != null ? trend.Value : Strings.NoValue(), DataFreshness.AdjustInterval(trend != null ? trend.Order : 5, fresh), statSize - 3));
+                stats.Add(elements.CreateLabeledValue(Strings.LineKeyLevel(), level != null ? level.Value : Strings.NoValue(), DataFreshness.AdjustInterval(level != null ? level.Order : 5, fresh), statSize - 3));
             }
             if (elements.Rebuilding && clientKeyFilter == null && stats.Count > 0)
                 panel.Children.Add(UiFactory.CreateWrapGrid(stats, compact ? 2 : Math.Min(stats.Count, Math.Max(2, sectionColumns * 2))));
