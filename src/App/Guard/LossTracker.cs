@@ -203,6 +203,15 @@ namespace App.Guard
 				// leaves the previous file in place. Errors are swallowed, and the in-memory
 				// totals are kept either way.
 				Directory.CreateDirectory(StorageDirectory);
+				if (File.Exists(path))
+				{
+					string firstLine = File.ReadAllText(path).Split('\n')[0];
+					DateTime fileDay;
+					if (firstLine.StartsWith(StringResources.DateHeader(), StringComparison.Ordinal)
+						&& DateTime.TryParseExact(firstLine.Substring(4).Trim(), StringResources.DateFormat(), Culture, DateTimeStyles.None, out fileDay)
+						&& fileDay > stats.Day)
+						return;
+				}
 				var builder = new StringBuilder();
 				builder.Append(StringResources.DateHeader()).Append(stats.Day.ToString(StringResources.DateFormat(), Culture)).Append('\n');
 				foreach (string record in GetRecords(stats))
@@ -258,7 +267,7 @@ namespace App.Guard
 					double realized = double.Parse(parts[2], Culture);
 					double commission = parts[3] == StringResources.NaNToken() ? double.NaN : double.Parse(parts[3], Culture);
 					// A duplicate id in the file is counted once, the same as in Apply.
-					if (!stats.SeenIds.Add(parts[1]))
+					if (parts[1].Length > 0 && !stats.SeenIds.Add(parts[1]))
 						continue;
 					bool hasFee = !double.IsNaN(commission) && commission > 0d;
 					stats.TradeCount++;
