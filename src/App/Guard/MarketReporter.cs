@@ -509,7 +509,7 @@ namespace App.Guard
         /// </summary>
         private static bool IsDirectionalNote(string note, int side)
         {
-            bool up = note.Contains(StringResources.StringAt6093()) || note.StartsWith(StringResources.sI()) && note.EndsWith(StringResources.StringAt6094());
+            bool up = note.Contains(StringResources.StringAt6093()) && !note.StartsWith(StringResources.sI()) || note.StartsWith(StringResources.sI()) && note.EndsWith(StringResources.StringAt6094());
             bool down = note.Contains(StringResources.StringAt6094()) && !note.StartsWith(StringResources.sI()) || note.StartsWith(StringResources.sI()) && note.EndsWith(StringResources.StringAt6093());
             return side <= 0 ? down && !up : up && !down;
         }
