@@ -193,7 +193,7 @@ namespace App.Guard
                     }
                     else if (zone.BounceCount >= 3 && inside)
                     {
-                        zone.Stage = 2; zone.Reference = direction > 0 ? Math.Min(last.Low, zone.Extreme) : Math.Max(last.High, zone.Anchor); zone.Depth = 0; zone.Anchor = direction > 0 ? zone.Extreme : zone.Anchor;
+                        zone.Stage = 2; zone.Reference = direction > 0 ? Math.Min(last.Low, zone.Extreme) : Math.Max(Math.Max(last.High, zone.Anchor), zone.Extreme); zone.Depth = 0; zone.Anchor = direction > 0 ? zone.Extreme : zone.Anchor;
                     }
                     zone.Extreme = direction > 0 ? Math.Min(zone.Extreme, last.Low) : Math.Max(zone.Extreme, last.High);
                     // Stage 1 falls through into stage 2 on the same bar once it advances.
@@ -211,6 +211,7 @@ namespace App.Guard
                 }
                 else if (zone.Stage == 3)
                 {
+                    double priorReference = zone.Reference;
                     zone.Reference = direction > 0 ? Math.Min(zone.Reference, last.Low) : Math.Max(zone.Reference, last.High);
                     Signal signal = bars.LastSignal;
                     bool fresh = signal != null && signal.Id != zone.ConfirmBarStamp && signal.Direction == direction;
@@ -228,7 +229,7 @@ namespace App.Guard
                         zone.Stage = 4; zone.Confirmation = confirmation; zone.WaitBars = 0; zone.RetraceCount = 0;
                         AddLog(barTime.ToString(StringResources.IF(), Invariant) + StringResources.BJY() + confirmation.Bottom.ToString(StringResources.Bq(), Invariant) + StringResources.dr() + confirmation.Top.ToString(StringResources.Bq(), Invariant) + StringResources.BJy() + signal.Label + StringResources.BJZ());
                     }
-                    else if (direction > 0 ? last.Low < zone.Reference - 0.25 * unit : last.High > zone.Reference + 0.25 * unit)
+                    else if (direction > 0 ? last.Low < priorReference - 0.25 * unit : last.High > priorReference + 0.25 * unit)
                     {
                         zone.Stage = 1; zone.BounceCount++;
                     }
