@@ -361,7 +361,7 @@ namespace App.Guard
             }
             // The 18:00–09:30 high and low only become levels after 09:30, and only when the
             // session began at the open. Otherwise the range would be partial.
-            if (timeOfDay > new TimeSpan(9, 30, 0) && !double.IsNaN(regularHoursHigh) && sessionStartedAtOpen)
+            if (timeOfDay > new TimeSpan(9, 30, 0) && timeOfDay <= new TimeSpan(18, 0, 0) && !double.IsNaN(regularHoursHigh) && sessionStartedAtOpen)
             {
                 AddLevel(StringResources.StringAt6088(), StringResources.Bkm(), 'A', 1, 2, regularHoursHigh, overnightEndTime);
                 AddLevel(StringResources.StringAt6089(), StringResources.Bkm(), 'A', -1, 2, regularHoursLow, overnightEndTime);

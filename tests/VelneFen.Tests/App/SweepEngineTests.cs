@@ -67,5 +67,14 @@ namespace VelneFen.Tests.App
             Assert.Equal(MpLr1State.INVALIDATED, setup.State);
             Assert.Equal(StringResources.BjF(), setup.LastEvent);
         }
+
+        [Fact]
+        public void TheNewNightsFirstBarsAfterSixDoNotBecomeOvernightLevels()
+        {
+            SweepEngine engine = Warmed();
+            for (DateTime t = Wednesday.AddHours(10).AddMinutes(1); t <= Wednesday.AddHours(18).AddMinutes(10); t = t.AddMinutes(1))
+                engine.ProcessBar(t, 120, 121, 119, 120, 100, null, null);
+            Assert.DoesNotContain(engine.LevelsByKey.Values, l => l.Strategy == StringResources.StringAt6088() && l.EntryTime > Wednesday.AddHours(18));
+        }
     }
 }
