@@ -303,6 +303,9 @@ public static class CommandTracker {
                 // A session whose owner is gone is dropped on first use instead of waiting for
                 // PruneDeadEntries.
                 Entries.Remove(sessionId);
+                while (entry.Commands.Count > 0)
+                    RecordResult(entry.Commands.Dequeue(), ScCommandStatus.Rejected,
+                                  "Dono do bridge coletado", now);
                 return RecordResult(new CommandRecord(id, sessionId, kind, now, detail), ScCommandStatus.Rejected,
                                   "Dono do bridge já foi coletado", now);
             }
