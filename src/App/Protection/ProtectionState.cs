@@ -26,6 +26,7 @@ namespace App.Protection
         private static bool ofCaja = true;  // caja visible (persistente)
         private static bool cvdTexto = true;   // CVD visible (persistente)
         private static long epoch = 0;      // contador de cambios (no es persistente)
+        private static long saveEpoch = 0;  // contador de guardados globales (no es persistente)
 
         public static bool WriteEnabled = true;
 
@@ -167,17 +168,18 @@ namespace App.Protection
         // guarda y avisa.
         private static void SaveAndNotify()
         {
-            // The epoch is bumped before the snapshot, and the worker compares against the value
-            // read after it, so any change that lands in between makes this write skip in favour
-            // of the newer one.
+            // The epoch and the save counter are bumped before the snapshot, and the worker compares
+            // against the save counter read after it, so any global save that lands in between makes
+            // this write skip in favour of the newer one.
             System.Threading.Interlocked.Increment(ref epoch);
+            System.Threading.Interlocked.Increment(ref saveEpoch);
             string content;
             lock (stateLock) { content = Resources.StringResources.WU() + (hidden ? Resources.StringResources.WV() : Resources.StringResources.Wu()) + Resources.StringResources.Wv() + (dedup ? Resources.StringResources.Ww() : Resources.StringResources.WW()) + Resources.StringResources.WX() + (fuerza ? Resources.StringResources.Wu() : Resources.StringResources.WV()) + Resources.StringResources.Wx() + (limpio ? Resources.StringResources.Wy() : Resources.StringResources.WY()) + Resources.StringResources.WZ() + (custom ? Resources.StringResources.Wz() : Resources.StringResources.dQ()) + Resources.StringResources.wA() + (ofCaja ? Resources.StringResources.Wu() : Resources.StringResources.WV()) + Resources.StringResources.wa() + (cvdTexto ? Resources.StringResources.Wu() : Resources.StringResources.WV()) + Resources.StringResources.BL(); }
-            long savedEpoch = Epoch;
-            // The write runs only if no later change bumped the epoch before the worker starts, so
-            // a burst of changes writes just the last snapshot; content was captured under the
-            // lock so the worker never reads live fields.
-            if (WriteEnabled) { ThreadPool.QueueUserWorkItem(delegate(object x) { try { if (Epoch != savedEpoch) { return; } string path = GetSettingsPath(); if (path.Length == 0) { return; } Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, content, System.Text.Encoding.UTF8); } catch { } }); }
+            long savedEpoch = System.Threading.Interlocked.Read(ref saveEpoch);
+            // The write runs only if no later global save bumped the save counter before the worker
+            // starts, so a burst of changes writes just the last snapshot; content was captured under
+            // the lock so the worker never reads live fields.
+            if (WriteEnabled) { ThreadPool.QueueUserWorkItem(delegate(object x) { try { if (System.Threading.Interlocked.Read(ref saveEpoch) != savedEpoch) { return; } string path = GetSettingsPath(); if (path.Length == 0) { return; } Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, content, System.Text.Encoding.UTF8); } catch { } }); }
             try { global::Licensing2.ModuleListCache.TouchAll(); } catch { }
             // The handler is copied to a local so an unsubscribe between the check and the call
             // does not cause a null call; handler errors are swallowed.
