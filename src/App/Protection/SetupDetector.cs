@@ -212,9 +212,11 @@ namespace App.Protection
                 overnightHigh = bar.Secondary;
                 overnightLow = bar.Tertiary;
                 overnightBreakout.Reset();
+                preMarketHigh = preMarketLow = double.NaN;
             }
             else if (timeOfDay >= new TimeSpan(20, 0, 0) || timeOfDay < new TimeSpan(3, 0, 0))
             {
+                preMarketHigh = preMarketLow = double.NaN;
                 // If no 20:00 bar has been seen yet, the overnight range stays NaN rather than
                 // starting from a partial bar.
                 if (!double.IsNaN(overnightHigh))

@@ -59,5 +59,19 @@ namespace VelneFen.Tests.App
             Assert.DoesNotContain(Bar(detector, new DateTime(2026, 3, 10, 9, 47, 0), 104, 104.2, 102.5, 103.5), a => a.StopLoss == 102 && a.Entry == 103.5);
             Assert.Empty(detector.Errors);
         }
+
+        // Day two has overnight bars but no 3:00 bar: its pre-market range starts afresh at 110-112, not from day one's 100-102.
+        [Fact]
+        public void PreMarketRangeStartsAfreshWhenTheThreeOClockBarIsMissing()
+        {
+            var detector = new SetupDetector();
+            Bar(detector, new DateTime(2026, 3, 10, 3, 1, 0), 101, 102, 100, 101);
+            Bar(detector, new DateTime(2026, 3, 10, 20, 1, 0), 105, 106, 104, 105);
+            Bar(detector, new DateTime(2026, 3, 11, 1, 1, 0), 105, 106, 104, 105);
+            Bar(detector, new DateTime(2026, 3, 11, 3, 6, 0), 111, 112, 110, 111);
+            Bar(detector, new DateTime(2026, 3, 11, 9, 31, 0), 110.2, 110.8, 109.5, 110.5);   // dips below 110 and closes back above
+            Assert.Equal(MpSetupPhase.Confirmado, detector.Slots[3].SetupPhase);
+            Assert.Equal(110, detector.Slots[3].Ratio);
+        }
     }
 }
