@@ -131,5 +131,14 @@ namespace VelneFen.Tests.Zones
             Assert.Equal(21, variant);
             Assert.Equal(320, unlisted);
         }
+
+        [Fact]
+        public void DryRunEntryKeepsTheTradeLogWrittenBeforeIt()
+        {
+            AutoTrader auto = NewTrader();
+            auto.TradeLog.Add("earlier");
+            Assert.NotNull(auto.TryBuildEntry(Bar(Ten, 20001), Signal(1, 20001, 19991, 20031, "A")));
+            Assert.Equal(new[] { "earlier" }, auto.TradeLog);
+        }
     }
 }

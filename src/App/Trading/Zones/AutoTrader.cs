@@ -2766,9 +2766,11 @@ namespace App.Trading.Zones
 
 		public TradeCommand TryBuildEntry(SessionContext context, TradeSetup setup)
 		{
+			List<string> savedLog = new List<string>(TradeLog);
 			TradeCommand order = this.BuildEntryOrder(context, setup);
 			// This is a dry run: the trade log lines written while building are discarded.
 			TradeLog.Clear();
+			TradeLog.AddRange(savedLog);
 			return order;
 		}
 
