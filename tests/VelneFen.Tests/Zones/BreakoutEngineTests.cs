@@ -73,5 +73,27 @@ namespace VelneFen.Tests.Zones
             Assert.Equal(1, engine.StopCount);
             Assert.Equal(0, engine.State);
         }
+
+        [Fact]
+        public void NoSetupIsArmedOnceAnOverriddenCutoffIsReached()
+        {
+            engine.SessionCutoffOverride = Day.AddHours(9).AddMinutes(38);
+            UpToPullback();
+            Assert.Null(Bar(9, 38, 20011, 20014, 20010.75, 20013.5));
+            Assert.Equal(9, engine.State);
+        }
+
+        [Fact]
+        public void OpenTradeIsStillManagedPastTheSessionEnd()
+        {
+            engine.SessionEndTime = new TimeSpan(9, 40, 0);
+            engine.MaxHoldMinutes = 0;
+            UpToPullback();
+            Assert.NotNull(Bar(9, 38, 20011, 20014, 20010.75, 20013.5));
+            Assert.Null(Bar(9, 39, 20013.5, 20015, 20012, 20014, true));
+            Assert.Null(Bar(9, 40, 20014, 20014, 20008, 20009, true));
+            Assert.True(engine.SignalRaised);
+            Assert.Equal(1, engine.StopCount);
+        }
     }
 }

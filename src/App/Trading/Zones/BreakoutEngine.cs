@@ -111,7 +111,7 @@ namespace App.Trading.Zones
         private System.DateTime GetSessionCutoff(System.DateTime time)
         {
             System.DateTime cutoff = time.Date.Add(SessionEndTime);
-            if (SessionCutoffOverride != System.DateTime.MinValue && SessionCutoffOverride > time && SessionCutoffOverride < cutoff)
+            if (SessionCutoffOverride != System.DateTime.MinValue && SessionCutoffOverride < cutoff)
             {
                 cutoff = SessionCutoffOverride;
             }
@@ -226,8 +226,8 @@ namespace App.Trading.Zones
                 return null;
             }
 
-            // An override only takes effect if it lies after this bar and before the normal
-            // session end, so it can shorten the day but never lengthen it.
+            // An override only takes effect if it lies before the normal session end, so it can
+            // shorten the day but never lengthen it.
             System.DateTime cutoff = GetSessionCutoff(time);
             if (time >= cutoff)
             {
@@ -238,9 +238,9 @@ namespace App.Trading.Zones
                     State = 9;
                     StatusText = StringResources.aMk();
                     AddLog(time, StringResources.aMk(), StringResources.aMm(), double.NaN);
+                    RememberBar(high, low, close);
+                    return null;
                 }
-                RememberBar(high, low, close);
-                return null;
             }
 
             double tick = TickSize;
@@ -263,6 +263,7 @@ namespace App.Trading.Zones
                 {
                     AddLog(time, StringResources.aMk(), StringResources.aMn(), double.NaN);
                     ResetTrade();
+                    if (time >= cutoff) State = 9;
                 }
                 else
                 {
