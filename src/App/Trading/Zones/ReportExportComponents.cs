@@ -182,7 +182,7 @@ namespace App.Trading.Zones
 					format(Commission),
 					format(Slippage),
 					Currency,
-					Comment,
+					Comment.Replace(StringResources.Bp(), StringResources.BS()),
 					format(LastValue),
 					format(BestValue),
 					format(WorstValue),
