@@ -194,5 +194,31 @@ namespace VelneFen.Tests.Zones
             MasterFill(master, OrderAction.Buy, 1, 20000, "e1");
             Assert.Empty(Copies(follower));
         }
+
+        [Fact]
+        public void HeldFollowerPastItsLossLimitWithAStopTooCloseKeepsItsSize()
+        {
+            Account master = NewAccount("M"), follower = NewAccount("F1");
+            ScanSettings config = Follower(follower, 1, 10);
+            config.Threshold = 100;
+            TradeMirror mirror = NewMirror(master, config);
+            mirror.Settings.Active = false;
+            double last = 20000;
+            mirror.PriceProvider = i => new[] { last, last + 0.25, last };
+            Assert.Null(mirror.Adopt(ScAdopt.Adopt, false));
+            MasterFill(master, OrderAction.Buy, 2, 20000, "e1");
+            Order copy = Assert.Single(Copies(follower));
+            follower.AddExecution(new Execution { Order = copy, Instrument = nq, ExecutionId = "f1", Price = 20000, Quantity = 2, MarketPosition = MarketPosition.Long });
+            var stop = new Order { Account = master, Instrument = nq, OrderAction = OrderAction.Sell, OrderType = OrderType.StopMarket, Quantity = 2, StopPrice = 19996.75, Name = "Stop1", OrderId = "S1" };
+            master.Orders.Add(stop);
+            master.SetState(stop, OrderState.Working);
+            int sent = Copies(follower).Count;
+
+            last = 19997;   // -120: past the limit, and the stop now sits within two ticks of the bid
+            mirror.RefreshAsync();
+
+            Assert.Equal(sent, Copies(follower).Count);
+            Assert.True(mirror.Active);
+        }
     }
 }

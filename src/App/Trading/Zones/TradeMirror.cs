@@ -1941,10 +1941,12 @@ namespace App.Trading.Zones
                     string tooClose = CheckStopDistance(state, planned.StopPrice);
                     if (tooClose != null)
                     {
-                        // A stop too close to the market locks the quantity and re-syncs this
-                        // instrument instead of sending the stop.
+                        // A stop too close to the market locks the quantity instead of sending the
+                        // stop, and re-syncs this instrument when the lock changes its target.
                         LockQuantity(follower, state, tooClose);
-                        SyncInstrument(follower, state);
+                        string lockNote;
+                        if (ComputeTarget(follower, state, out lockNote) != state.NetQuantity)
+                            SyncInstrument(follower, state);
                         return;
                     }
                 }
