@@ -87,7 +87,7 @@ namespace Indicators
 
             // A bar counts as regular hours when it starts at or after 09:30 and ends at or before
             // 16:00.
-            bool isLive = mid >= _sessionStart && time <= _sessionEnd;
+            bool isLive = mid >= _sessionStart && time <= _sessionEnd && mid < time;
             // Overnight runs from the bar starting at 18:00 through the bar ending at 09:30. Its
             // extremes go to Lowest and Slope.
             bool isEvent = mid >= _prevEnd || time <= _sessionStart;
@@ -113,7 +113,7 @@ namespace Indicators
                 pre.Stochastic = double.IsNaN(pre.Stochastic) ? bar.Low : Math.Min(pre.Stochastic, bar.Low);
             }
             // Pre-open extremes for 03:00-09:30 go to Cci and Volatility.
-            if (mid >= _prevStart && time <= _sessionStart)
+            if (mid >= _prevStart && time <= _sessionStart && mid < time)
             {
                 pre.Cci = double.IsNaN(pre.Cci) ? bar.High : Math.Max(pre.Cci, bar.High);
                 pre.Volatility = double.IsNaN(pre.Volatility) ? bar.Low : Math.Min(pre.Volatility, bar.Low);
@@ -193,7 +193,7 @@ namespace Indicators
                 {
                     Bar b = pre.History[i];
                     TimeSpan mid = b.Time.AddMinutes(-1).TimeOfDay;
-                    if (mid < _sessionStart || b.Time.TimeOfDay > _sessionEnd) continue;
+                    if (mid < _sessionStart || b.Time.TimeOfDay > _sessionEnd || mid > b.Time.TimeOfDay) continue;
                     hi = double.IsNaN(hi) ? b.High : Math.Max(hi, b.High);
                     lo = double.IsNaN(lo) ? b.Low : Math.Min(lo, b.Low);
                 }

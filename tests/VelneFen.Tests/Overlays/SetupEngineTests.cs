@@ -41,6 +41,16 @@ namespace VelneFen.Tests.Overlays
         }
 
         [Fact]
+        public void TheBarEndingAtMidnightIsNotARegularHoursBar()
+        {
+            // The midnight bar covers 23:59-24:00 and opens the same session day as 09:31.
+            TradeBook book = new TradeBook { Tick = 0.25 };
+            book.GetMatchingSignals(new DateTime(2026, 1, 6), 50, 51, 49, 50.5, 10);
+            book.GetMatchingSignals(Open.AddDays(1), 100, 101, 99, 100.5, 10);
+            Assert.Equal(100, book.Calendar.CurrentBucket.Highest);
+        }
+
+        [Fact]
         public void AnInvalidProfileHaltsItsGeneratorAndEmitsNothing()
         {
             TradeBook book = new TradeBook { Tick = 0.25 };
