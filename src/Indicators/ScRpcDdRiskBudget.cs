@@ -556,7 +556,7 @@ namespace Indicators
                 else if (snapshot != null && snapshot.Unknown) holding.Label = "RiskBudget: D desconocido en " + string.Join(",", snapshot.Messages.ToArray()) + " no se toca hasta leer PnL";
                 else if (!double.IsNaN(holding.Bid) && holding.Bid <= System.Math.Max(0.0, sizing.Capital)) holding.Label = "RiskBudget: quote no separa hoja maestra de riesgo real";
                 else if (!double.IsNaN(holding.Low) && holding.Low <= System.Math.Max(0.0, sizing.Capital)) holding.Label = "RiskBudget: suelo maximo B agotado, holgura " + holding.Ask.ToString("0.00", Formatting.Culture);
-                else if (holding.LotSize <= 0 && holding.TickCount <= 0) holding.Label = "RiskBudget: limites maximos diarios agotados";
+                else if ((sizing.MinQuantity > 0 || sizing.MaxQuantity > 0) && (sizing.MinQuantity <= 0 || holding.LotSize <= 0) && (sizing.MaxQuantity <= 0 || holding.TickCount <= 0)) holding.Label = "RiskBudget: limites maximos diarios agotados";
                 else if (!double.IsNaN(holding.High) && holding.High <= 0.0) holding.Label = "RiskBudget: presupuesto diario agotado " + holding.Price.ToString("0.00", Formatting.Culture);
                 if (changed) { if (persist) SaveSettings(key, settings); }
             }

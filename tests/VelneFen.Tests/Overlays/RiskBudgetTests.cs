@@ -72,6 +72,15 @@ namespace VelneFen.Tests.Overlays
         }
 
         [Fact]
+        public void AGroupWithoutQuantityLimitsIsNotReportedAsExhausted()
+        {
+            string key = NewGroup(new PositionSizing { HasData = true, MaxLoss = 1000, Capital = 200 }, 10000);
+            CacheManager.ProcessQuote(key, "lead", new Portfolio { Equity = 10000 }, "S1", Now, false);
+            Assert.Equal(Resources.StringResources.B(), CacheManager.EvaluateQuote(key, 10000, "S1", Now, false).Label);
+            CacheManager.ClearKey(key);
+        }
+
+        [Fact]
         public void ReservationsAreRefusedPastTheBudgetOrWithoutAFreshReconciliation()
         {
             string key = NewGroup(new PositionSizing { HasData = true, MaxLoss = 1000, Slippage = 300, Capital = 200 }, 10000);
