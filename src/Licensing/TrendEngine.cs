@@ -210,6 +210,9 @@ public sealed class TrendEngine
 					_phase = continuationSwing || extremeBroken ? ScTrendPhase.Activa : ScTrendPhase.Debilitandose;
 					this.MarkAnchor(result, bar.Index, StringResources.Eb());
 					_counterSwingPrice = double.NaN;
+					_breakPending = false;
+					_retested = false;
+					_closesBeyond = 0;
 					message = StringResources.EC();
 				} else if (!_breakPending) {
 					if (anchorBroken) {
