@@ -32,17 +32,16 @@ namespace Licensing2
             // Only the first word after the symbol counts, so any trailing text after the contract
             // is ignored.
             if (af > 0) ae = ae.Substring(0, af);
-            // The month lookup runs only on a 5-character contract: a 3-character month prefix
+            // The month lookup runs only on a 4-character contract: a 2-character month prefix
             // followed by a 2-digit year.
-            if (ae.Length == 5)
+            if (ae.Length == 4)
             {
-                // The table holds 2-letter codes but the prefix taken here has 3 letters, so this
-                // lookup returns -1 unless a table entry is three characters long.
-                int ag = Array.IndexOf(MonthCodes, ae.Substring(0, 3));
+                // The table holds 2-letter codes, matched against the 2-letter prefix taken here.
+                int ag = Array.IndexOf(MonthCodes, ae.Substring(0, 2));
                 int ah;
                 // On a match the index becomes a 1-based month, so index 2 with year 25 gives
                 // "0325".
-                if (ag >= 0 && int.TryParse(ae.Substring(3), NumberStyles.Integer, CultureInfo.InvariantCulture, out ah))
+                if (ag >= 0 && int.TryParse(ae.Substring(2), NumberStyles.Integer, CultureInfo.InvariantCulture, out ah))
                     ae = (ag + 1).ToString("D2", CultureInfo.InvariantCulture) + "" + ah.ToString("D2", CultureInfo.InvariantCulture);
             }
             return ad + "" + ae;
