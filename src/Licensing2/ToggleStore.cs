@@ -81,6 +81,7 @@ lock ( Sync ) {
 public static void SetToggle( string family, string id, bool enabled) {
 string key = FamilyKey( family );
 ToggleSet updated;
+Load( family );
 lock ( Sync ) {
  ToggleSet current;
  if ( ! sets.TryGetValue( key, out current ) ) current = ToggleSet.Empty;

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using App.Protection;
 using Licensing2;
 using Xunit;
 
@@ -37,6 +40,33 @@ namespace VelneFen.Tests.Licensing
                 ToggleStore.SaveHandler = null;
                 ToggleStore.PersistToDisk = true;
                 ToggleStore.ClearAll();
+            }
+        }
+
+        [Fact]
+        public void TogglingAFamilyNotYetLoadedKeepsTheIdsItsFileHoldsOff()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "vf-toggle-" + Guid.NewGuid().ToString("N"));
+            string savedDir = SuiteStorage.DefaultDirectory;
+            var saved = new List<string>();
+            ToggleStore.ClearAll();
+            try
+            {
+                SuiteStorage.DefaultDirectory = dir;
+                string path = ToggleStore.GetFilePath("NQ");
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, AddOnCatalog.Catalog[1].Id + "\n");
+                ToggleStore.SaveHandler = (file, content) => saved.Add(content);
+                ToggleStore.SetToggle("NQ", AddOnCatalog.Catalog[2].Id, false);
+                Assert.False(ToggleStore.Get("NQ").IsEnabled(AddOnCatalog.Catalog[1].Id));
+                Assert.Contains(AddOnCatalog.Catalog[1].Id, saved[saved.Count - 1]);
+            }
+            finally
+            {
+                ToggleStore.SaveHandler = null;
+                ToggleStore.ClearAll();
+                SuiteStorage.DefaultDirectory = savedDir;
+                try { Directory.Delete(dir, true); } catch { }
             }
         }
 
