@@ -160,6 +160,10 @@ namespace Licensing2
 
 		private static bool loaded;
 
+		private static long writeSeq;
+
+		private static long writtenSeq;
+
 		public static readonly string[] ValidValues = new string[]
 		{
 			StringResources.wr(),
@@ -220,6 +224,7 @@ namespace Licensing2
 					stringBuilder.Append(keyValuePair.Key).Append('=').Append(keyValuePair.Value).Append('\n');
 				}
 				writer.Contents = stringBuilder.ToString();
+				writer.Seq = ++UserSettings.writeSeq;
 			}
 			finally
 			{
@@ -333,6 +338,8 @@ namespace Licensing2
 		{
 			public string Contents;
 
+			public long Seq;
+
 			public void WriteFile(object state)
 			{
 				try
@@ -350,7 +357,12 @@ namespace Licensing2
 						Monitor.Enter(lockObject = UserSettings.syncRoot, ref flag);
 						// The lock makes file writes one at a time with respect to each other and
 						// to map updates.
+						if (this.Seq <= UserSettings.writtenSeq)
+						{
+							return;
+						}
 						File.WriteAllText(path, this.Contents, Encoding.UTF8);
+						UserSettings.writtenSeq = this.Seq;
 					}
 					finally
 					{
