@@ -113,8 +113,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 					float seg = 6f * s;
 					for (int k = 0; k < 8; k++)
 						Box(tx + 58 * s + k * (seg + 1.5f * s), sy + 9 * s, seg, 8 * s, 1f * s, k < n ? col : track);
-					// "ES" always shows its own symbol, regardless of direction.
-					string arrow = f.UseTrailing ? "?" : (f.Name == "ES" ? "▲" : f.MaxBars > 0 ? "↑" : f.MaxBars < 0 ? "↓" : "•");
+					// "ES" uses its own symbols for each direction.
+					string arrow = f.UseTrailing ? "?" : (f.Name == "ES" ? (f.MaxBars > 0 ? "▲" : f.MaxBars < 0 ? "▼" : "•") : f.MaxBars > 0 ? "↑" : f.MaxBars < 0 ? "↓" : "•");
 					Txt(arrow, tx + sw - 18 * s, sy + 4 * s, 14 * s, 16 * s, tStrip, f.MaxBars > 0 ? green : (f.MaxBars < 0 ? red : muted));
 				}
 				// escenario: LONG, SHORT o ESPERAR
@@ -262,8 +262,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 					Directory.CreateDirectory(baseDir);
 					foreach (TradeRecord s in finished)
 					{
-						// Live records are skipped when RegistrarHistorico is off; the check reads
-						// as written, on IsLive.
+						// Historical records are skipped when RegistrarHistorico is off; IsLive is
+						// set on records made in State.Historical (VelneFenMCEPro.2).
 						if (s.IsLive && !RegistrarHistorico)
 							continue;
 
