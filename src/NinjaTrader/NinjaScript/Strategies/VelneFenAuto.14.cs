@@ -226,10 +226,10 @@ namespace NinjaTrader.NinjaScript.Strategies
                 // DateTime.MinValue means the instrument has no expiry. In that case, and when no
                 // instrument is loaded, no contract can be derived and an empty name is returned.
                 if (Instrument == null || Instrument.Expiry == DateTime.MinValue) return "";
-                // The expiry is formatted as two-digit month then two-digit year with no
-                // separator, so month 06 of year ..27 gives "ES 0627". InvariantCulture keeps the
+                // The expiry is formatted as two-digit month then two-digit year with a dash
+                // between them, so month 06 of year ..27 gives "ES 06-27". InvariantCulture keeps the
                 // digits independent of the machine's locale.
-                return "ES " + Instrument.Expiry.ToString("MMyy", System.Globalization.CultureInfo.InvariantCulture);
+                return "ES " + Instrument.Expiry.ToString("MM-yy", System.Globalization.CultureInfo.InvariantCulture);
             }
             catch { return ""; }
         }
