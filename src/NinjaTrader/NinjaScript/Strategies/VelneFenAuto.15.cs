@@ -410,7 +410,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                         lastTrades.Add(new Dictionary<string, object> {
                             { "entrada_et", t.EntryTime.ToString("yyyy-MM-dd HH:mm:ss", inv) }, { "direccion", t.Direction > 0 ? "long" : "short" },
                             { "entrada", Math.Round(t.FillPrice, 2) }, { "stop", Math.Round(t.EntryPrice, 2) },
-                            { "objetivo", double.IsNaN(t.TargetPrice) ? (object)null : Math.Round(t.TargetPrice, 2) }, { "salida_et", Math.Round(t.ExitPrice, 2) },
+                            { "objetivo", double.IsNaN(t.TargetPrice) ? (object)null : Math.Round(t.TargetPrice, 2) }, { "salida_et", t.ClosedAt.ToString("yyyy-MM-dd HH:mm:ss", inv) },
                             { "resultado_r", Math.Round(t.ResultR, 2) },
                             { "salida_evento", t.Status }, { "resultado_ticks", Math.Round(t.MaxFavorableR, 2) }, { "resultado_importe", Math.Round(t.MaxAdverseR, 2) } });
                     }
