@@ -205,7 +205,8 @@ namespace NinjaTrader.NinjaScript.Strategies
 				case VelneFenLib.MpCmdKind.CancelEntry:
 				{
 					if (entryOrders.TryGetValue(c.Tag, out Order o) && o != null
-						&& (o.OrderState == OrderState.Working || o.OrderState == OrderState.Accepted))
+						&& (o.OrderState == OrderState.Working || o.OrderState == OrderState.Accepted
+							|| o.OrderState == OrderState.Submitted || o.OrderState == OrderState.PartFilled))
 						CancelOrder(o);
 					Log("CancelEntry", c.Message);
 					break;
