@@ -254,7 +254,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             rows.Add(new KeyValuePair<string, string>("TRAILING", c.Trail));
             rows.Add(new KeyValuePair<string, string>("P&L", c.Points.ToString("0.00", ic) + " pts · "
                 + (tick > 0 ? (c.Points / tick).ToString("0", ic) + "t · " : "") + c.Pnl.ToString("0.00", ic) + "$"));
-            rows.Add(new KeyValuePair<string, string>("Cierre", c.Exit.Length > 0 ? c.Exit : "—"));
+            rows.Add(new KeyValuePair<string, string>("Cierre", !string.IsNullOrEmpty(c.Exit) ? c.Exit : "—"));
 
             float W = 300f * s, rowH = 15f * s, pad = 8f * s;
             // The height is two paddings plus the header plus one row per entry. At scale 1 with
