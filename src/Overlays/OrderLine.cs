@@ -203,7 +203,9 @@ namespace Overlays
             else if (kind == MpLineKind.Entry)
             {
                 Order2 entry = Context.GetMovableEntry();
-                DragOrigin = entry != null ? entry.LastFillPrice : double.NaN;
+                DragOrigin = entry != null
+                    ? (!double.IsNaN(entry.LastFillPrice) ? entry.LastFillPrice : !double.IsNaN(entry.LimitPrice) ? entry.LimitPrice : entry.StopPrice)
+                    : double.NaN;
             }
             else
             {
@@ -902,11 +904,11 @@ namespace Overlays
             if (p == null) { return Context.Snapshot; }
             if (IsDragging && DragKind == MpLineKind.Stop) { return Context.Exposure.EvaluateWithStop(p, DragPrice); }
             if (IsDragging && DragKind == MpLineKind.Target) { return Context.Exposure.EvaluateWithPrice(p, DragPrice); }
-            if (IsDragging && DragKind == MpLineKind.ScaleIn && ScaleOrder != null && ScaleOrder.Preview != null) { return ScaleOrder.Preview.ExitOutcome; }
+            if (IsDragging && DragKind == MpLineKind.ScaleIn && ScaleOrder != null && ScaleOrder.Preview != null && ScaleOrder.Preview.ExitOutcome != null) { return ScaleOrder.Preview.ExitOutcome; }
             if (IsDragging && DragKind == MpLineKind.PendingAdd)
             {
                 ExitScenario exit = GetScaleDetailAt(DragPrice);
-                if (exit != null) { return exit.ExitOutcome; }
+                if (exit != null && exit.ExitOutcome != null) { return exit.ExitOutcome; }
             }
             return Context.Snapshot;
         }
@@ -1569,7 +1571,7 @@ namespace Overlays
                         working += order.Remaining;
                         // When there are several entry orders, the price and symbol come from the
                         // last one enumerated, while the remaining quantities are summed.
-                        price = order.LastFillPrice;
+                        price = !double.IsNaN(order.LastFillPrice) ? order.LastFillPrice : !double.IsNaN(order.LimitPrice) ? order.LimitPrice : order.StopPrice;
                         symbol = order.Instrument;
                     }
                 }
