@@ -153,7 +153,7 @@ namespace Overlays
             TradeProfile profile = ProfileFor(mode, profileName);
             if (mode == MpTradeMode.Auto)
             {
-                if (!profile.Enabled || !profile.Sizer.ApprovedForAuto)
+                if (!profile.Enabled || profile.Sizer == null || !profile.Sizer.ApprovedForAuto)
                 {
                     return MpScaleState.Disabled;
                 }
