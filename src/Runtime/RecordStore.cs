@@ -329,7 +329,11 @@ namespace Runtime
                     // re-serialize to the exact bytes just written, so a field the parser drops or
                     // a value that does not survive text conversion fails the save before the live
                     // file is touched.
-                    if (verified == null || Serialize(verified) != payload) throw new IOException(StringResources.Bmw() + verifyError + StringResources.aN());
+                    if (verified == null || Serialize(verified) != payload)
+                    {
+                        try { File.Delete(tmp); } catch { }
+                        throw new IOException(StringResources.Bmw() + verifyError + StringResources.aN());
+                    }
                     string liveError;
                     // File.Replace is only attempted over a live file that itself parses;
                     // otherwise the old live content would become the backup and the only other
