@@ -317,6 +317,12 @@ namespace Trading
 
             // The order is recorded before the broker call, so rejected and failed submits still
             // show in the book.
+            if (existing != null && existing != order)
+            {
+                Orders[Orders.IndexOf(existing)] = order;
+                ordersById[order.ClientOrderId] = order;
+            }
+
             Add(order);
             if (broker == null)
             {

@@ -104,6 +104,17 @@ namespace VelneFen.Tests.Overlays
         }
 
         [Fact]
+        public void ASubmittedOrderReplacesAStoredUnsentOrderWithTheSameId()
+        {
+            var book = new global::Trading.OrderBook { broker = gateway };
+            book.Add(Request("entry", MpOrderRole.Entry, MpSide.Buy, MpOrderType.Limit, 20000));
+            Order2 entry = Request("entry", MpOrderRole.Entry, MpSide.Buy, MpOrderType.Limit, 20000);
+            Assert.Same(entry, book.Submit(entry));
+            Assert.Same(entry, book.FindById(entry.ClientOrderId));
+            Assert.Same(entry, book.Orders.Single());
+        }
+
+        [Fact]
         public void GatewayRefusesOrdersItMustNotSend()
         {
             gateway.ExposureMessage = "foreign position";
