@@ -181,8 +181,8 @@ public sealed class ContractSpec
 
   public double ValueForTicks(int ticks)
   {
-    // Returns half of ticks times PointValue and does not use TickSize.
-    return ticks * PointValue / 2;
+    // Returns ticks times TickSize times PointValue.
+    return ticks * TickSize * PointValue;
   }
 }
 }

@@ -29,6 +29,13 @@ namespace VelneFen.Tests.Trading
         }
 
         [Fact]
+        public void OneTickIsWorthTickSizeTimesPointValue()
+        {
+            Assert.Equal(5, ContractSpec.CreateStandard().ValueForTicks(1), 6);
+            Assert.Equal(0.5, ContractSpec.CreateMini().ValueForTicks(1), 6);
+        }
+
+        [Fact]
         public void AConfiguredMarginReplacesTheCommissionAndAnEmptyScenarioIsInvalid()
         {
             var math = new PositionMath { Capital = 500, Costs = CostModel.CreateWithMargins(10, 1) };
