@@ -48,7 +48,7 @@ namespace Trading
                 InstitutionalZoneId, OpportunityId,
                 Direction > 0 ? StringResources.bD() : StringResources.bc(), TouchBucket,
                 ((int)Stage).ToString(CultureInfo.InvariantCulture),
-                Stage.ToString(), Passed ? StringResources.NH() : StringResources.Ng(), Gate, Evaluated,
+                Stage.ToString(), Gate, Passed ? StringResources.NH() : StringResources.Ng(), Evaluated,
                 RejectReason == MpIzeReject.NONE ? StringResources.B() : RejectReason.ToString(),
                 RejectText.Replace(';', ','), Values.Replace(';', ',')
             });
