@@ -58,8 +58,8 @@ namespace Trading2
                 merged.MaxQuantity = Math.Min(merged.MaxQuantity, item.MaxQuantity);
                 // MOVIL always wins. MOVIL_HASTA_CAPITAL replaces only PARADA.
                 if (item.DrawdownMode == ScRpcDdModo.MOVIL || (item.DrawdownMode == ScRpcDdModo.MOVIL_HASTA_CAPITAL && merged.DrawdownMode == ScRpcDdModo.PARADA)) merged.DrawdownMode = item.DrawdownMode;
-                // Any input using FIN_DIA sets the merged calculation to INTRADIA.
-                if (item.DrawdownCalc == ScRpcDdCalculo.FIN_DIA) merged.DrawdownCalc = ScRpcDdCalculo.INTRADIA;
+                // Any input using INTRADIA sets the merged calculation to INTRADIA.
+                if (item.DrawdownCalc == ScRpcDdCalculo.INTRADIA) merged.DrawdownCalc = ScRpcDdCalculo.INTRADIA;
             }
             return merged;
         }

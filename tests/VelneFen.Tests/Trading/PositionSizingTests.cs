@@ -22,5 +22,13 @@ namespace VelneFen.Tests.Trading
             Assert.Equal(2000, a.MaxLoss);
             Assert.Null(PositionSizing.Merge(new[] { new PositionSizing() }));
         }
+
+        [Fact]
+        public void MergingEndOfDayAccountsKeepsEndOfDayCalculation()
+        {
+            var a = new PositionSizing { HasData = true, DrawdownCalc = ScRpcDdCalculo.FIN_DIA };
+            var b = new PositionSizing { HasData = true, DrawdownCalc = ScRpcDdCalculo.FIN_DIA };
+            Assert.Equal(ScRpcDdCalculo.FIN_DIA, PositionSizing.Merge(new[] { a, b }).DrawdownCalc);
+        }
     }
 }
