@@ -158,6 +158,7 @@ namespace Trading3
         public void UpdateState(DateTime time, double price, double volume, int ticks)
         {
             sessionVwap.AddTick(time, price, volume);
+            volumeProfile.Scope = ProfileScope;
             volumeProfile.AddTrade(time, price, volume, ticks);
             openingSession.AddTrade(time, price, volume, ticks);
         }
@@ -226,6 +227,7 @@ namespace Trading3
             int deltaDirection = hasDelta && window.Quinary > 0 && Math.Abs(delta / window.Quinary) >= 0.2 ? Math.Sign(delta) : 0;
             TrainInfo train = trainDetector.UpdateCore(window, oneMinuteEngine.Atr.Value, snapshot.VolumeRatio, deltaDirection);
             pressureTracker.TrackPressure(window, snapshot.SmoothedMean, snapshot.IsTrendActive, threeMinuteEngine.Atr.Value, snapshot.SlopeChange, trendMeter.Value);
+            volumeProfile.Scope = ProfileScope;
             volumeProfile.ProcessBar(window, state.EntryDate);
             openingSession.ProcessBar(window, state.EntryDate);
 
