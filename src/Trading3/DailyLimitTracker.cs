@@ -156,6 +156,8 @@ namespace Trading3
                         int existingTrades;
                         tradesByKey.TryGetValue(fields[0], out existingTrades);
                         tradesByKey[fields[0]] = Math.Max(existingTrades, trades);
+                        if (trades > 0)
+                            tradedKeys.Add(fields[0]);
 
                         int existingLosses;
                         lossesByKey.TryGetValue(fields[0], out existingLosses);
