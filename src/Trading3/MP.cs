@@ -243,10 +243,10 @@ namespace Trading3
 
         /// <summary>
         /// Rounds a time up to the next three-minute boundary, where a time already on a boundary
-        /// is its own end. The one-minute shift makes 10:03:00 end at 10:03, while 10:03:30 ends at
+        /// is its own end. The one-tick shift makes 10:03:00 end at 10:03, while 10:03:30 ends at
         /// 10:06.
         /// </summary>
-        private static DateTime BarEnd(DateTime time) { DateTime shifted = time.AddMinutes(-1), minute = new DateTime(shifted.Year, shifted.Month, shifted.Day, shifted.Hour, shifted.Minute, 0); int offset = (int)minute.TimeOfDay.TotalMinutes % 3; return minute.AddMinutes(3 - offset); }
+        private static DateTime BarEnd(DateTime time) { DateTime shifted = time.AddTicks(-1), minute = new DateTime(shifted.Year, shifted.Month, shifted.Day, shifted.Hour, shifted.Minute, 0); int offset = (int)minute.TimeOfDay.TotalMinutes % 3; return minute.AddMinutes(3 - offset); }
 
         public MarketStructure Process(SlopeWindow bar, DateTime time, double range)
         {

@@ -50,5 +50,18 @@ namespace VelneFen.Tests.Trading
             engine.UpdateState(Day.AddHours(9).AddMinutes(30).AddSeconds(40), 104, 3, 1);
             Assert.Equal(103, Close(engine, 1, 104, 100, 104, 4).Poc, 6);
         }
+
+        [Fact]
+        public void AnUpdatePartWayIntoAMinuteOpensAThreeMinuteBar()
+        {
+            var tracker = new MarketStructureTracker();
+            var bar = new SlopeWindow { Primary = 100, Secondary = 101, Tertiary = 99, Quaternary = 100 };
+            tracker.Process(bar, Day.AddHours(10).AddMinutes(3), double.NaN);
+            Assert.Equal(1, tracker.Bars3);
+            tracker.Process(bar, Day.AddHours(10).AddMinutes(3).AddSeconds(30), double.NaN);
+            Assert.Equal(1, tracker.Bars3);
+            tracker.Process(bar, Day.AddHours(10).AddMinutes(4), double.NaN);
+            Assert.Equal(1, tracker.Bars3);
+        }
     }
 }
