@@ -112,7 +112,7 @@ namespace Trading3
                     double favorable = direction >= 0 ? bar.Secondary - outcome.EntryPrice : outcome.EntryPrice - bar.Tertiary;
                     double adverse = direction >= 0 ? outcome.EntryPrice - bar.Tertiary : bar.Secondary - outcome.EntryPrice;
                     if (direction != 0)
-                    { outcome.MaxAdverse = Math.Max(outcome.MaxAdverse, favorable); outcome.MaxFavorable = Math.Max(outcome.MaxFavorable, adverse); }
+                    { outcome.MaxAdverse = Math.Max(outcome.MaxAdverse, adverse); outcome.MaxFavorable = Math.Max(outcome.MaxFavorable, favorable); }
 
                     // The move is signed by direction, so a positive value means in the trade's
                     // favour. For example, a short at 100 with the bar at 103 gives -3. With

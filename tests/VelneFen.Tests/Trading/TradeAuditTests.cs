@@ -51,5 +51,17 @@ namespace VelneFen.Tests.Trading
             Bar(tracker, 1, 102.5, 95.5, 99, closed);
             Assert.Equal(StringResources.IG(), trade.Outcome);
         }
+
+        [Fact]
+        public void ExcursionsGoToTheirOwnColumns()
+        {
+            var tracker = new TradeTracker();
+            var closed = new List<TradeRecord>();
+            var trade = new TradeRecord { OpenTime = Open, Direction = 1, EntryPrice = 100 };
+            tracker.AddTrade(trade);
+            Bar(tracker, 1, 104, 99, 102, closed);
+            Assert.Equal(4, trade.MaxFavorable, 6);
+            Assert.Equal(1, trade.MaxAdverse, 6);
+        }
     }
 }
