@@ -416,7 +416,7 @@ namespace Trading2
         public double Cvd = double.NaN, DeltaCandle = double.NaN, Delta5 = double.NaN, Dn5 = double.NaN;
         public string NqRanges = StringResources.EmptyText(), State = StringResources.NoSignalState(), Reasons = StringResources.EmptyText(), Decision = StringResources.EmptyText(), IsRelative = StringResources.UnsetMark(), CvdRelative = StringResources.UnsetMark();
 
-        public string IsActive()
+        public string ToCsvRow()
         {
             CultureInfo ci = Formatting.Culture;
             string separator = StringResources.CsvSeparator();

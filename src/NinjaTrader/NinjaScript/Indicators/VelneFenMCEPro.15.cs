@@ -534,7 +534,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 foreach (char ch in nm)
                     sb.Append(char.IsLetterOrDigit(ch) || ch == '-' || ch == '_' ? ch : '_');
                 string f = System.IO.Path.Combine(dir2, StringResources.bJM() + sb + StringResources.aVC());
-                Utf8FileHelper.AppendLine(f, StringResources.BAg(), s.IsActive());
+                Utf8FileHelper.AppendLine(f, StringResources.BAg(), s.ToCsvRow());
             }
             catch { }
         }
