@@ -428,7 +428,7 @@ namespace Trading2
                 + (double.IsNaN(Delta5) ? StringResources.EmptyText() : Delta5.ToString(StringResources.NumberFormat(), ci)) + separator + Formatting.FormatVolume(Dn5) + separator + CvdState + separator + Formatting.Sanitize(CvdReason) + separator + Formatting.Sanitize(Divergence) + separator + Formatting.Sanitize(KnownDivergence) + separator + Formatting.Sanitize(Execution) + separator + Formatting.Sanitize(Session) + separator + CalculatedAtUtc.ToString(StringResources.UtcTimestampFormat(), ci) + separator + (Provisional ? StringResources.ProvisionalFlag() : StringResources.NumberFormat()) + separator + Version + separator + IsRelative + separator + CvdRelative;
         }
 
-        public string IsRelativeSet()
+        public string SummaryText()
         {
             return State + (Direction != 0 ? StringResources.ListSeparator() + (Direction > 0 ? StringResources.LongText() : StringResources.ShortText()) : StringResources.EmptyText()) + StringResources.StateSeparator() + IsRelative + StringResources.CvdSeparator() + CvdRelative + StringResources.ListSeparator() + Reasons;
         }

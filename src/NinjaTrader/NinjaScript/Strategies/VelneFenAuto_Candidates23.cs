@@ -314,7 +314,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                         if (!onKind)
                             oman = ev.Kind == Auto.MpOsvKind.E3_BASE ? "E3 gate (never sent)" : "v" + ev.Variant + " " + (ev.Kind == Auto.MpOsvKind.E1 ? osvE1Setup : osvE2Setup) + " (pair bootstrap)";
                         else if (C23Filtered(ev.Variant) && !SignalEngine.IsActionable(octx))
-                        { oman = "ctx FILTRADA"; otxt = octx != null ? octx.IsRelativeSet() : ""; }
+                        { oman = "ctx FILTRADA"; otxt = octx != null ? octx.SummaryText() : ""; }
                         else { oman = C23Filtered(ev.Variant) ? "ctx DEFERIDA (warranty)" : "ENVIADA"; var sv = OsvSession.ToOrder(ev); auto.PendingSignals.Add(sv); c23Pending[sv.Headline] = ev.Variant; }
                         if (octx != null) octx.Decision = oman;
                         C23Write("Log", "OsvTeorica", OsvSession.FormatCsvRow(o.CurrentTime, ev.Variant, "OPERADO", ev.Direction, ev, octx != null ? "ctx " + octx.State : "", oman, otxt, GetAccountName(), GetInstrumentName()));
@@ -352,7 +352,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                                 else if (!P5Opera)
                                     pman = "OBSERVE ONLY";
                                 else if (C23Filtered(pm) && !SignalEngine.IsActionable(kctx))
-                                { pman = "ctx FILTRADA [" + pm + "]"; ptxt = kctx != null ? kctx.IsRelativeSet() : ""; }
+                                { pman = "ctx FILTRADA [" + pm + "]"; ptxt = kctx != null ? kctx.SummaryText() : ""; }
                                 else
                                 {
                                     pman = "SENT [" + pm + "]";
