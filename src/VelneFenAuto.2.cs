@@ -79,7 +79,7 @@ add(Res.tY(),cx.CvdState+(cx.CvdReason.Length>0?Res.a()+cx.CvdReason:Res.B()));
 // The divergence row is added only when the divergence text is not empty, so the number of rows
 // changes from bar to bar.
 if(cx.Divergence.Length>0){add(Res.BBd(),cx.Divergence+Res.BBE()+cx.KnownDivergence+Res.aN());}
-add(Res.BBe(),cx.IsCvdConfirmed()+(cx.State==Res.BBa()?Res.BBf():cx.State==Res.BBB()?Res.BBF():Res.B()));
+add(Res.BBe(),cx.DetailText()+(cx.State==Res.BBa()?Res.BBf():cx.State==Res.BBB()?Res.BBF():Res.B()));
 // Lists the active context setups only in FILTER mode, with a placeholder when none are active;
 // other modes show a single fixed label.
 add(Res.aTJ(),CtxModo==ScCtxModo.FILTER?Res.BBg()+(CtxActivos().Length>0?CtxActivos():Res.azA()):Res.BBG());

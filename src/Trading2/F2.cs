@@ -433,7 +433,7 @@ namespace Trading2
             return State + (Direction != 0 ? StringResources.ListSeparator() + (Direction > 0 ? StringResources.LongText() : StringResources.ShortText()) : StringResources.EmptyText()) + StringResources.StateSeparator() + IsRelative + StringResources.CvdSeparator() + CvdRelative + StringResources.ListSeparator() + Reasons;
         }
 
-        public string IsCvdConfirmed()
+        public string DetailText()
         {
             if (State == StringResources.NoSignalState()) return StringResources.NoSignalPrefix() + (Reasons.Length > 0 ? Reasons : StringResources.NoReasons()) + StringResources.NoSignalSuffix();
             return State + StringResources.StateSeparator() + IsRelative.Replace(StringResources.RelativeFind(), StringResources.RelativeReplace()) + (References.Length > 0 ? StringResources.DetailOpen() + References + StringResources.DetailClose() : StringResources.EmptyText()) + StringResources.CvdSeparator() + CvdRelative + (CvdReason.Length > 0 ? StringResources.DetailOpen() + CvdReason + StringResources.DetailClose() : StringResources.EmptyText()) + (Divergence.Length > 0 ? StringResources.DivergencePrefix() + Divergence : StringResources.EmptyText());

@@ -61,7 +61,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				SignalRecord contN = now, contL = last;
 				string txt = StringResources.bJr()
 					+ (contN == null ? StringResources.bJS() : StringResources.BAr() + contN.StateFlag + StringResources.BAS() + contN.CvdState + (contN.CvdReason.Length > 0 ? StringResources.aM() + contN.CvdReason + StringResources.aN() : StringResources.B()) + StringResources.a() + contN.CvdAnchor)
-					+ (contL == null ? StringResources.B() : StringResources.BL() + contL.SignalTime.ToString(StringResources.IF(), inv) + StringResources.Bs() + contL.Setup + StringResources.Bs() + (contL.Direction > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.LP() + contL.IsCvdConfirmed())
+					+ (contL == null ? StringResources.B() : StringResources.BL() + contL.SignalTime.ToString(StringResources.IF(), inv) + StringResources.Bs() + contL.Setup + StringResources.Bs() + (contL.Direction > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.LP() + contL.DetailText())
 					+ (m23DecTxt.Length > 0 ? StringResources.bJs() + m23DecTxt : StringResources.B())
 					+ (gate != null && gate.PendingEntries.Count > 0 ? StringResources.bJT() + gate.PendingEntries.Count : StringResources.B());
 				// Colour follows the last signal's state: one state value gives green, another
@@ -254,7 +254,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 				}
 				if (contL != null)
 				{
-					b.AddLine(MarkupText.MarkPrefixed(StringResources.bKd()), contL.SignalTime.ToString(StringResources.IF(), inv) + StringResources.aqk() + contL.Setup + StringResources.a() + (contL.Direction > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.Ee() + contL.IsCvdConfirmed() + StringResources.bKE(), SignalScore.ScoreOf(contL.State));
+					b.AddLine(MarkupText.MarkPrefixed(StringResources.bKd()), contL.SignalTime.ToString(StringResources.IF(), inv) + StringResources.aqk() + contL.Setup + StringResources.a() + (contL.Direction > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.Ee() + contL.DetailText() + StringResources.bKE(), SignalScore.ScoreOf(contL.State));
 				}
 				if (contL != null && contL.Divergence.Length > 0)
 				{
