@@ -42,7 +42,7 @@ namespace App.Guard
         public double Proximity  = double.NaN;
 
         /// <summary>True when any gate set to ACTIVE has failed.</summary>
-        public bool IsAllowed(ScoreSettings settings)
+        public bool IsBlocked(ScoreSettings settings)
         {
             return (settings.StructureMode == RadMode.ACTIVE && !StructureOk)
                 || (settings.VolumeMode == RadMode.ACTIVE && !TrendOk)
@@ -52,7 +52,7 @@ namespace App.Guard
         }
 
         /// <summary>
-        /// Unlike IsAllowed, this ignores the modes and requires all six flags, SpreadOk included.
+        /// Unlike IsBlocked, this ignores the modes and requires all six flags, SpreadOk included.
         /// </summary>
         public bool PassesAll
         {

@@ -2106,7 +2106,7 @@ namespace App.Trading.Zones
 						// A candidate flagged by the instrument rules is demoted to blocked.
 						// Strict instrument groups also demote any candidate that does not pass
 						// every check.
-						if (candidate.Score.IsAllowed(this.InstrumentSpec) || (strict && !SignalRanker.IsFullyPassing(candidate.Score)))
+						if (candidate.Score.IsBlocked(this.InstrumentSpec) || (strict && !SignalRanker.IsFullyPassing(candidate.Score)))
 						{
 							candidate.State = StringResources.aEq();
 							candidate.Reason = StringResources.api() + candidate.Score.Reasons;
