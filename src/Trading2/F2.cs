@@ -255,7 +255,7 @@ namespace Trading2
         private readonly Dictionary<DateTime, double[]> buckets = new Dictionary<DateTime, double[]>();
         public DateTime LastUpdate = DateTime.MinValue;
         public double SessionDelta = double.NaN, OvernightDelta = double.NaN;
-        public bool OpeningDeltaValid = true, OvernightDeltaValid = true;
+        public bool OpeningDeltaIncomplete = true, OvernightDeltaValid = true;
         private DateTime rthDate = DateTime.MinValue, sessionDate = DateTime.MinValue;
         public double BarDelta = double.NaN;
         public double CurrentVolume;
@@ -354,11 +354,11 @@ namespace Trading2
                 // Session delta restarts on each new regular day. Its anchor flag is false only
                 // when the first regular bar seen starts exactly at 9:30. Pivots reset, so swings
                 // never span days.
-                if (day != rthDate) { rthDate = day; SessionDelta = 0.0; OpeningDeltaValid = timeOfDay != new TimeSpan(9, 30, 0); Swings.Reset(); }
+                if (day != rthDate) { rthDate = day; SessionDelta = 0.0; OpeningDeltaIncomplete = timeOfDay != new TimeSpan(9, 30, 0); Swings.Reset(); }
                 // A regular minute without delta leaves SessionDelta short, so the flag is set
                 // true. BuildRecord then labels the anchor accordingly, and swing pivots store NaN
                 // instead of the delta.
-                if (HasDeltaData) SessionDelta += BarDelta; else OpeningDeltaValid = true;
+                if (HasDeltaData) SessionDelta += BarDelta; else OpeningDeltaIncomplete = true;
             }
             DateTime session = timeOfDay >= new TimeSpan(18, 0, 0) ? barTime.AddMinutes(-1).Date.AddDays(1.0) : barTime.AddMinutes(-1).Date;
             // The global delta rolls at 18:00, like the VWAP. Its flag is false only if the first
@@ -374,7 +374,7 @@ namespace Trading2
             if (recent.Count > 6) { recent.RemoveAt(0); recentTimes.RemoveAt(0); }
             // Only regular-session bars feed the delta swings. The note carries the RTH date,
             // which the divergence check uses to keep pivots from different days apart.
-            if (regular) Swings.AddBar(barTime, high, low, OpeningDeltaValid ? double.NaN : SessionDelta, StringResources.SwingNotePrefix() + rthDate.ToString(StringResources.DateFormat(), Formatting.Culture));
+            if (regular) Swings.AddBar(barTime, high, low, OpeningDeltaIncomplete ? double.NaN : SessionDelta, StringResources.SwingNotePrefix() + rthDate.ToString(StringResources.DateFormat(), Formatting.Culture));
         }
 
         public double GetDeltaRatio(out double deltaSum, out double startClose, out double endClose)
@@ -583,7 +583,7 @@ namespace Trading2
             // 9 marks CVD as not evaluated, as with structure above.
             int cvdSignal = 9;
             bool cvdDivergent = false;
-            record.CvdAnchor = (regular ? StringResources.RthLabel() : StringResources.SessionLabel()) + ((regular ? Cvd.OpeningDeltaValid : Cvd.OvernightDeltaValid) ? StringResources.AnchorIncomplete() : StringResources.AnchorComplete());
+            record.CvdAnchor = (regular ? StringResources.RthLabel() : StringResources.SessionLabel()) + ((regular ? Cvd.OpeningDeltaIncomplete : Cvd.OvernightDeltaValid) ? StringResources.AnchorIncomplete() : StringResources.AnchorComplete());
             record.Cvd = regular ? Cvd.SessionDelta : Cvd.OvernightDelta;
             record.DeltaCandle = Cvd.BarDelta;
             double ratio = Cvd.GetDeltaRatio(out double deltaSum, out double startClose, out double endClose);
