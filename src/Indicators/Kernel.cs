@@ -329,7 +329,7 @@ namespace Indicators
 
         private void EvaluateFlowSource(DataSource source, double value, string note, Trading2.CvdAccumulator cvd, bool regular, DateTime now, DateTime lastReceived)
         {
-            bool flag = ((this.Options.Session == VelneFenLib.Auto.ScCtx2Session.RTH_0930) ? cvd.OpeningDeltaIncomplete : cvd.OvernightDeltaValid);
+            bool flag = ((this.Options.Session == VelneFenLib.Auto.ScCtx2Session.RTH_0930) ? cvd.OpeningDeltaIncomplete : cvd.OvernightDeltaIncomplete);
             if (cvd.LastUpdate == DateTime.MinValue && !this.IsLive && double.IsNaN(value))
             {
                 source.State = VelneFenLib.Auto.ScSrcState.NO_DISPONIBLE;

@@ -255,7 +255,7 @@ namespace Trading2
         private readonly Dictionary<DateTime, double[]> buckets = new Dictionary<DateTime, double[]>();
         public DateTime LastUpdate = DateTime.MinValue;
         public double SessionDelta = double.NaN, OvernightDelta = double.NaN;
-        public bool OpeningDeltaIncomplete = true, OvernightDeltaValid = true;
+        public bool OpeningDeltaIncomplete = true, OvernightDeltaIncomplete = true;
         private DateTime rthDate = DateTime.MinValue, sessionDate = DateTime.MinValue;
         public double BarDelta = double.NaN;
         public double CurrentVolume;
@@ -363,8 +363,8 @@ namespace Trading2
             DateTime session = timeOfDay >= new TimeSpan(18, 0, 0) ? barTime.AddMinutes(-1).Date.AddDays(1.0) : barTime.AddMinutes(-1).Date;
             // The global delta rolls at 18:00, like the VWAP. Its flag is false only if the first
             // bar seen starts at exactly 18:00.
-            if (session != sessionDate) { sessionDate = session; OvernightDelta = 0.0; OvernightDeltaValid = timeOfDay != new TimeSpan(18, 0, 0); }
-            if (HasDeltaData) OvernightDelta += BarDelta; else OvernightDeltaValid = true;
+            if (session != sessionDate) { sessionDate = session; OvernightDelta = 0.0; OvernightDeltaIncomplete = timeOfDay != new TimeSpan(18, 0, 0); }
+            if (HasDeltaData) OvernightDelta += BarDelta; else OvernightDeltaIncomplete = true;
             // Entries: [delta, directional volume, close, 1 if delta usable]. A minute without
             // data is stored as zeros, and the flag at [3] excludes it later.
             recent.Add(new[] { HasDeltaData ? BarDelta : 0.0, HasDeltaData && bucket != null ? bucket[1] : 0.0, close, HasDeltaData ? 1 : 0 });
@@ -583,7 +583,7 @@ namespace Trading2
             // 9 marks CVD as not evaluated, as with structure above.
             int cvdSignal = 9;
             bool cvdDivergent = false;
-            record.CvdAnchor = (regular ? StringResources.RthLabel() : StringResources.SessionLabel()) + ((regular ? Cvd.OpeningDeltaIncomplete : Cvd.OvernightDeltaValid) ? StringResources.AnchorIncomplete() : StringResources.AnchorComplete());
+            record.CvdAnchor = (regular ? StringResources.RthLabel() : StringResources.SessionLabel()) + ((regular ? Cvd.OpeningDeltaIncomplete : Cvd.OvernightDeltaIncomplete) ? StringResources.AnchorIncomplete() : StringResources.AnchorComplete());
             record.Cvd = regular ? Cvd.SessionDelta : Cvd.OvernightDelta;
             record.DeltaCandle = Cvd.BarDelta;
             double ratio = Cvd.GetDeltaRatio(out double deltaSum, out double startClose, out double endClose);
