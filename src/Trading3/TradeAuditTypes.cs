@@ -23,7 +23,7 @@ namespace Trading3
         public bool IsSignalled;
         public int OutcomeBar = -1;
         public string Label = Resources.StringResources.B();
-        public bool IsLive;
+        public bool IsHistorical;
         public ProjectionData Zone;
         public double Multiplier = 20;
         public int Quantity = 1;
@@ -61,7 +61,7 @@ namespace Trading3
                 bb == null || !bb.IsLocked || double.IsNaN(bb.ClosePrice) ? Resources.StringResources.B() : FormatNumber(bb.TargetPrice * Multiplier * Quantity), Outcome, OutcomeBar.ToString(tt),
                 TouchedZoneEdge ? Resources.StringResources.Br() : Resources.StringResources.BR(), TouchedZoneMid ? Resources.StringResources.Br() : Resources.StringResources.BR(), CrossedZoneStart ? Resources.StringResources.Br() : Resources.StringResources.BR(),
                 FormatNumber(MaxAdverse), FormatNumber(MaxFavorable), FormatNumber(Move5Bars), FormatNumber(Move15Bars), FormatNumber(Move30Bars), Label, LabelBar.ToString(tt), Escape(Comment), CloseTime == DateTime.MinValue ? Resources.StringResources.B() : CloseTime.ToString(Resources.StringResources.IF(), tt), pp, Escape(Note), Escape(Headline), Escape(Footnote), double.IsNaN(Score) ? Resources.StringResources.B() : Score.ToString(Resources.StringResources.BR(), tt),
-                IsLive ? Resources.StringResources.Br() : Resources.StringResources.BR(), Escape(Remark), Escape(Annotation)
+                IsHistorical ? Resources.StringResources.Br() : Resources.StringResources.BR(), Escape(Remark), Escape(Annotation)
             });
         }
 

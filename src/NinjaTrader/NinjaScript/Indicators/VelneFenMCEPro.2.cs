@@ -309,7 +309,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 mev.Multiplier = pointValue;
                 mev.Quantity = Contratos;
                 mev.Comment = ZoneSignalEngine.StateText(lgInfo.Executor);
-                mev.IsLive = State == State.Historical;
+                mev.IsHistorical = State == State.Historical;
                 mev.Note = trainInfo != null ? trainInfo.Label + (trainInfo.Remark.Length > 0 ? " — " + trainInfo.Remark + "" : "") : "";
                 mev.Headline = execInfo.Broker + " · V " + execInfo.Counter + "%";
                 mev.Footnote = execInfo.GroupName;

@@ -262,9 +262,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 					Directory.CreateDirectory(baseDir);
 					foreach (TradeRecord s in finished)
 					{
-						// Historical records are skipped when RegistrarHistorico is off; IsLive is
+						// Historical records are skipped when RegistrarHistorico is off; IsHistorical is
 						// set on records made in State.Historical (VelneFenMCEPro.2).
-						if (s.IsLive && !RegistrarHistorico)
+						if (s.IsHistorical && !RegistrarHistorico)
 							continue;
 
 						// The first series name sets the file name; spaces become underscores and
