@@ -1051,9 +1051,9 @@ namespace Overlays
                         item.Line7 = order.ClientOrderId;
                         item.Footer = StringResources.Bwl();
                         item.MutedColor = MpOverlayColor.Entry;
-                        // IsHidden is set to the editability flag here. It is set the same way on
+                        // IsEditable is set to the editability flag here. It is set the same way on
                         // the stop, target and scale-in markers below.
-                        item.IsHidden = CanEditLine(MpLineKind.Entry);
+                        item.IsEditable = CanEditLine(MpLineKind.Entry);
                         item.IsFaded = dragging;
                         if (ctx.EntryMovePending)
                         {
@@ -1074,7 +1074,7 @@ namespace Overlays
                             moved.Line4 = StringResources.BwM() + ValueFormatter.OrderTypeLabel(order.OrderType) + StringResources.Bwm();
                             moved.Phase = MpPhase.Preview;
                             moved.Color = MpOverlayColor.Entry;
-                            moved.IsHidden = true;
+                            moved.IsEditable = true;
                             moved.Footer = StringResources.Bty();
                             moved.MutedColor = MpOverlayColor.NearLimit;
                             items.Add(moved);
@@ -1154,7 +1154,7 @@ namespace Overlays
                         bool widening;
                         ctx.EvaluateLevel(DragPrice, out hit, out widening);
                         OverlayItem preview = StopMarker(ctx.Exposure.EvaluateWithStop(p, DragPrice), DragPrice, tick, MpPhase.Preview);
-                        preview.IsHidden = true;
+                        preview.IsEditable = true;
                         if (hit)
                         {
                             preview.Line6 = widening && AllowStopWideningWithConfirm ? StringResources.Bwo() : widening ? StringResources.BvK() : StringResources.Bvk();
@@ -1172,7 +1172,7 @@ namespace Overlays
                     else
                     {
                         OverlayItem stop = StopMarker(outcome, p.LastPrice, tick, phase);
-                        stop.IsHidden = CanEditLine(MpLineKind.Stop);
+                        stop.IsEditable = CanEditLine(MpLineKind.Stop);
                         bool confirmed = false;
                         foreach (Order2 order in ctx.Orders.GetLive(p.Strategy))
                         {
@@ -1207,7 +1207,7 @@ namespace Overlays
                         items.Add(current);
                     }
                     OverlayItem preview = TargetMarker(ctx.Exposure.EvaluateWithPrice(p, DragPrice), DragPrice, tick, MpPhase.Preview);
-                    preview.IsHidden = true;
+                    preview.IsEditable = true;
                     double reference = !double.IsNaN(ctx.LastPrice) ? ctx.LastPrice : outcome.AveragePrice;
                     // A target at or beyond the reference price on the wrong side is flagged. The
                     // last price is preferred, with the average price as fallback.
@@ -1221,7 +1221,7 @@ namespace Overlays
                 else if (!double.IsNaN(p.StopPrice))
                 {
                     OverlayItem target = TargetMarker(outcome, p.StopPrice, tick, phase);
-                    target.IsHidden = CanEditLine(MpLineKind.Target);
+                    target.IsEditable = CanEditLine(MpLineKind.Target);
                     items.Add(target);
                 }
             }
@@ -1259,7 +1259,7 @@ namespace Overlays
                     ? StringResources.HK() + state.Quantity + StringResources.Bs() + state.OrderSymbol
                     : StringResources.Bws() + OrderTag;
                 scale.Phase = MpPhase.Preview;
-                scale.IsHidden = CanEditLine(MpLineKind.ScaleIn);
+                scale.IsEditable = CanEditLine(MpLineKind.ScaleIn);
                 scale.Line4 = IsScaleInArmed ? StringResources.BwT() : StringResources.Bty();
                 if (state.Preview != null)
                 {
@@ -1321,7 +1321,7 @@ namespace Overlays
                     + (add.FilledQty > 0 ? StringResources.aM() + add.FilledQty + StringResources.bi() + add.Quantity + StringResources.aN() : StringResources.B());
                 marker.Phase = draggingAdd ? MpPhase.Preview : MpPhase.Pending;
                 marker.Line4 = draggingAdd ? StringResources.Bty() : add.State == MpScaleState.Partial ? StringResources.bQ() : StringResources.Bwl();
-                marker.IsHidden = draggingAdd || CanEditLine(MpLineKind.PendingAdd);
+                marker.IsEditable = draggingAdd || CanEditLine(MpLineKind.PendingAdd);
                 if (exit != null)
                 {
                     marker.Price = exit.ExitShortfall;
@@ -1446,7 +1446,7 @@ namespace Overlays
                 + (StopNote.Length > 0 ? StringResources.a() + StopNote : StringResources.B());
             entry.Phase = MpPhase.Preview;
             entry.Color = MpOverlayColor.Entry;
-            entry.IsHidden = CanEditLine(MpLineKind.Entry);
+            entry.IsEditable = CanEditLine(MpLineKind.Entry);
             entry.Footer = StringResources.Bty();
             entry.MutedColor = MpOverlayColor.NearLimit;
             if (!preview.IsSuppressed)
@@ -1459,13 +1459,13 @@ namespace Overlays
             if (!double.IsNaN(plan.StopPrice))
             {
                 OverlayItem stop = StopMarker(outcome, plan.StopPrice, tick, MpPhase.Preview);
-                stop.IsHidden = CanEditLine(MpLineKind.Stop);
+                stop.IsEditable = CanEditLine(MpLineKind.Stop);
                 items.Add(stop);
             }
             if (!double.IsNaN(plan.TriggerPrice))
             {
                 OverlayItem target = TargetMarker(outcome, plan.TriggerPrice, tick, MpPhase.Preview);
-                target.IsHidden = CanEditLine(MpLineKind.Target);
+                target.IsEditable = CanEditLine(MpLineKind.Target);
                 items.Add(target);
             }
         }

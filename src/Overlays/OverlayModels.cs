@@ -91,7 +91,7 @@ namespace Overlays {
 
       public MpPhase Phase = MpPhase.Real;
 
-      public bool IsHidden;
+      public bool IsEditable;
 
       public bool IsEnabled = true;
 

@@ -483,7 +483,7 @@ namespace Overlays
                         Price = bq.Limit,
                         Y = bp.Value,
                         Bounds = rectangleF7,
-                        Hittable = bq.IsHidden,
+                        Hittable = bq.IsEditable,
                         Text = (bq.Line7 ?? StringResources.B())
                     });
                     // When labels are right-aligned, the buttons sit left of the label. The space
