@@ -96,8 +96,8 @@ namespace NinjaTrader.NinjaScript.Strategies {
                     ctxGate = gate;
                     gate.ContextProvider = Ctx2Snap;
                     gate.ResultCallback = Ctx2OnEval;
-                    // A throwing evaluation returns true, which excludes the candidate; on error
-                    // the signal is held back rather than let through.
+                    // A throwing evaluation returns true, which lets the candidate through; on error
+                    // the signal is let through rather than held back.
                     auto.ExcludeCandidate = (TradeSetup sg) => {
                         try {
                             // The gate clock is set to the last companion bar time before each
