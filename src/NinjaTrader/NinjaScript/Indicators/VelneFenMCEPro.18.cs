@@ -399,9 +399,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                     foreach (ZoneSignal z in s.Levels)
                     {
                         if (!z.Live) continue;
-                        // The distance is 0 when the price lies inside the zone. Example: price
-                        // 101 against zone 100..102 takes the first branch and gives 1. Strict
-                        // ties keep the earlier zone.
+                        // The distance is 0 when the price lies inside the zone (Upper holds the
+                        // low edge, Lower the high edge). Example: against zone 100..102, price 101
+                        // gives 0, and price 103 takes the first branch and gives 1. Strict ties
+                        // keep the earlier zone.
                         double d = lqP > z.Lower ? lqP - z.Lower : (lqP < z.Upper ? z.Upper - lqP : 0);
                         if (d < lqBest) { lqBest = d; lq = z; }
                     }
