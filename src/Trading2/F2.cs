@@ -255,7 +255,7 @@ namespace Trading2
         private readonly Dictionary<DateTime, double[]> buckets = new Dictionary<DateTime, double[]>();
         public DateTime LastUpdate = DateTime.MinValue;
         public double SessionDelta = double.NaN, OvernightDelta = double.NaN;
-        public bool OpeningDeltaValid = true, OvernightDeltaValid = true;
+        public bool OpeningDeltaIncomplete = true, OvernightDeltaIncomplete = true;
         private DateTime rthDate = DateTime.MinValue, sessionDate = DateTime.MinValue;
         public double BarDelta = double.NaN;
         public double CurrentVolume;
@@ -354,17 +354,17 @@ namespace Trading2
                 // Session delta restarts on each new regular day. Its anchor flag is false only
                 // when the first regular bar seen starts exactly at 9:30. Pivots reset, so swings
                 // never span days.
-                if (day != rthDate) { rthDate = day; SessionDelta = 0.0; OpeningDeltaValid = timeOfDay != new TimeSpan(9, 30, 0); Swings.Reset(); }
+                if (day != rthDate) { rthDate = day; SessionDelta = 0.0; OpeningDeltaIncomplete = timeOfDay != new TimeSpan(9, 30, 0); Swings.Reset(); }
                 // A regular minute without delta leaves SessionDelta short, so the flag is set
                 // true. BuildRecord then labels the anchor accordingly, and swing pivots store NaN
                 // instead of the delta.
-                if (HasDeltaData) SessionDelta += BarDelta; else OpeningDeltaValid = true;
+                if (HasDeltaData) SessionDelta += BarDelta; else OpeningDeltaIncomplete = true;
             }
             DateTime session = timeOfDay >= new TimeSpan(18, 0, 0) ? barTime.AddMinutes(-1).Date.AddDays(1.0) : barTime.AddMinutes(-1).Date;
             // The global delta rolls at 18:00, like the VWAP. Its flag is false only if the first
             // bar seen starts at exactly 18:00.
-            if (session != sessionDate) { sessionDate = session; OvernightDelta = 0.0; OvernightDeltaValid = timeOfDay != new TimeSpan(18, 0, 0); }
-            if (HasDeltaData) OvernightDelta += BarDelta; else OvernightDeltaValid = true;
+            if (session != sessionDate) { sessionDate = session; OvernightDelta = 0.0; OvernightDeltaIncomplete = timeOfDay != new TimeSpan(18, 0, 0); }
+            if (HasDeltaData) OvernightDelta += BarDelta; else OvernightDeltaIncomplete = true;
             // Entries: [delta, directional volume, close, 1 if delta usable]. A minute without
             // data is stored as zeros, and the flag at [3] excludes it later.
             recent.Add(new[] { HasDeltaData ? BarDelta : 0.0, HasDeltaData && bucket != null ? bucket[1] : 0.0, close, HasDeltaData ? 1 : 0 });
@@ -374,7 +374,7 @@ namespace Trading2
             if (recent.Count > 6) { recent.RemoveAt(0); recentTimes.RemoveAt(0); }
             // Only regular-session bars feed the delta swings. The note carries the RTH date,
             // which the divergence check uses to keep pivots from different days apart.
-            if (regular) Swings.AddBar(barTime, high, low, OpeningDeltaValid ? double.NaN : SessionDelta, StringResources.SwingNotePrefix() + rthDate.ToString(StringResources.DateFormat(), Formatting.Culture));
+            if (regular) Swings.AddBar(barTime, high, low, OpeningDeltaIncomplete ? double.NaN : SessionDelta, StringResources.SwingNotePrefix() + rthDate.ToString(StringResources.DateFormat(), Formatting.Culture));
         }
 
         public double GetDeltaRatio(out double deltaSum, out double startClose, out double endClose)
@@ -416,7 +416,7 @@ namespace Trading2
         public double Cvd = double.NaN, DeltaCandle = double.NaN, Delta5 = double.NaN, Dn5 = double.NaN;
         public string NqRanges = StringResources.EmptyText(), State = StringResources.NoSignalState(), Reasons = StringResources.EmptyText(), Decision = StringResources.EmptyText(), IsRelative = StringResources.UnsetMark(), CvdRelative = StringResources.UnsetMark();
 
-        public string IsActive()
+        public string ToCsvRow()
         {
             CultureInfo ci = Formatting.Culture;
             string separator = StringResources.CsvSeparator();
@@ -428,12 +428,12 @@ namespace Trading2
                 + (double.IsNaN(Delta5) ? StringResources.EmptyText() : Delta5.ToString(StringResources.NumberFormat(), ci)) + separator + Formatting.FormatVolume(Dn5) + separator + CvdState + separator + Formatting.Sanitize(CvdReason) + separator + Formatting.Sanitize(Divergence) + separator + Formatting.Sanitize(KnownDivergence) + separator + Formatting.Sanitize(Execution) + separator + Formatting.Sanitize(Session) + separator + CalculatedAtUtc.ToString(StringResources.UtcTimestampFormat(), ci) + separator + (Provisional ? StringResources.ProvisionalFlag() : StringResources.NumberFormat()) + separator + Version + separator + IsRelative + separator + CvdRelative;
         }
 
-        public string IsRelativeSet()
+        public string SummaryText()
         {
             return State + (Direction != 0 ? StringResources.ListSeparator() + (Direction > 0 ? StringResources.LongText() : StringResources.ShortText()) : StringResources.EmptyText()) + StringResources.StateSeparator() + IsRelative + StringResources.CvdSeparator() + CvdRelative + StringResources.ListSeparator() + Reasons;
         }
 
-        public string IsCvdConfirmed()
+        public string DetailText()
         {
             if (State == StringResources.NoSignalState()) return StringResources.NoSignalPrefix() + (Reasons.Length > 0 ? Reasons : StringResources.NoReasons()) + StringResources.NoSignalSuffix();
             return State + StringResources.StateSeparator() + IsRelative.Replace(StringResources.RelativeFind(), StringResources.RelativeReplace()) + (References.Length > 0 ? StringResources.DetailOpen() + References + StringResources.DetailClose() : StringResources.EmptyText()) + StringResources.CvdSeparator() + CvdRelative + (CvdReason.Length > 0 ? StringResources.DetailOpen() + CvdReason + StringResources.DetailClose() : StringResources.EmptyText()) + (Divergence.Length > 0 ? StringResources.DivergencePrefix() + Divergence : StringResources.EmptyText());
@@ -583,7 +583,7 @@ namespace Trading2
             // 9 marks CVD as not evaluated, as with structure above.
             int cvdSignal = 9;
             bool cvdDivergent = false;
-            record.CvdAnchor = (regular ? StringResources.RthLabel() : StringResources.SessionLabel()) + ((regular ? Cvd.OpeningDeltaValid : Cvd.OvernightDeltaValid) ? StringResources.AnchorIncomplete() : StringResources.AnchorComplete());
+            record.CvdAnchor = (regular ? StringResources.RthLabel() : StringResources.SessionLabel()) + ((regular ? Cvd.OpeningDeltaIncomplete : Cvd.OvernightDeltaIncomplete) ? StringResources.AnchorIncomplete() : StringResources.AnchorComplete());
             record.Cvd = regular ? Cvd.SessionDelta : Cvd.OvernightDelta;
             record.DeltaCandle = Cvd.BarDelta;
             double ratio = Cvd.GetDeltaRatio(out double deltaSum, out double startClose, out double endClose);
