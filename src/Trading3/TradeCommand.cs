@@ -34,7 +34,7 @@ namespace Trading3
         public int Repeat;
         public bool IsFinal;
         /// <summary>True for the hedge instrument's order.</summary>
-        public bool IsCancel;
+        public bool IsHedge;
         public double Tolerance = double.NaN;
         public double TargetPrice;
         public double Offset;

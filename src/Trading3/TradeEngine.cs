@@ -1016,9 +1016,9 @@ namespace Trading3
             if (!addOn)
             {
                 // For routed commands these fields carry sizing data: TargetPrice is the committed
-                // risk, Offset the risk limit, IsCancel the hedge flag and Alias the sizing mode.
+                // risk, Offset the risk limit, IsHedge the hedge flag and Alias the sizing mode.
                 // Plain commands leave them at their defaults.
-                LogEvaluation(context, selected, command.StopLevel, command.MovedStop, command.IsCancel ? HedgeTag : PrimaryTag, command.Lots, command.TargetPrice, command.Offset, command.Alias.Length > 0 ? command.Alias : StringResources.om(), true, false, StringResources.B(), command.Summary);
+                LogEvaluation(context, selected, command.StopLevel, command.MovedStop, command.IsHedge ? HedgeTag : PrimaryTag, command.Lots, command.TargetPrice, command.Offset, command.Alias.Length > 0 ? command.Alias : StringResources.om(), true, false, StringResources.B(), command.Summary);
             }
             // In confirmation mode the command is only parked. Nothing is returned to send and the
             // ledger is not noted until TakeConfirmedEntry runs.
@@ -1170,7 +1170,7 @@ namespace Trading3
                 routed.IsFinal = OrdersEnabled;
                 routed.Tolerance = setup.Score;
                 routed.Label = string.Join(StringResources.CE(), setup.Notes.ToArray());
-                routed.IsCancel = useHedge;
+                routed.IsHedge = useHedge;
                 routed.Alias = sizingMode;
                 routed.TargetPrice = committedRisk;
                 routed.Offset = riskLimit;
@@ -1391,11 +1391,11 @@ namespace Trading3
                 trade.TrailStopRatio = 0.25;
                 trade.UseBreakevenLock = true;
             }
-            trade.IsAutoManaged = command.IsCancel;
+            trade.IsAutoManaged = command.IsHedge;
             trade.OpeningTag = command.Summary;
             trade.LastUpdate = barTime;
             // The point value for P&L is the hedge factor for hedge trades, otherwise PointValue.
-            trade.AverageRange = command.IsCancel ? HedgeRiskFactor : PointValue;
+            trade.AverageRange = command.IsHedge ? HedgeRiskFactor : PointValue;
             trade.Start(command.Index, quantity, price, command.MovedStop, fillTime, command.Detail, command.Reason);
             trade.FirstFillTag = command.Remark;
             return trade;

@@ -780,7 +780,7 @@ namespace App.Guard
                 setup.ApplyRiskResult(time, true, StringResources.B(),
                     string.Concat(new object[]
                     {
-                        StringResources.BLA(), command.IsCancel ? StringResources.PY() : StringResources.CF(),
+                        StringResources.BLA(), command.IsHedge ? StringResources.PY() : StringResources.CF(),
                         StringResources.ara(), command.Lots, StringResources.BLa(),
                         trader != null ? trader.ChoiceReason : StringResources.B(), StringResources.aN()
                     }),

@@ -938,7 +938,7 @@ namespace App.Guard
 
             if (command != null)
             {
-                this.RiskTier = command.IsCancel ? Resources.StringResources.PY() : Resources.StringResources.CF();
+                this.RiskTier = command.IsHedge ? Resources.StringResources.PY() : Resources.StringResources.CF();
                 this.RiskCode = command.Lots;
                 // A target price of zero or below keeps the earlier ExpectedRatio.
                 this.ExpectedRatio = command.TargetPrice > 0 ? command.TargetPrice : this.ExpectedRatio;

@@ -1257,7 +1257,7 @@ namespace App.Trading.Zones
 			}
 			if (!scaleIn)
 			{
-				this.LogSignal(context, chosen, order.StopLevel, order.MovedStop, order.IsCancel ? this.LongLabel : this.ShortLabel, order.Lots, order.TargetPrice, order.Offset, (order.Alias.Length > 0) ? order.Alias : StringResources.om(), true, false, StringResources.B(), order.Summary);
+				this.LogSignal(context, chosen, order.StopLevel, order.MovedStop, order.IsHedge ? this.LongLabel : this.ShortLabel, order.Lots, order.TargetPrice, order.Offset, (order.Alias.Length > 0) ? order.Alias : StringResources.om(), true, false, StringResources.B(), order.Summary);
 			}
 			// In confirmation mode the order is parked and nothing is sent until TakePendingOrder
 			// moves it to the pending entry.
@@ -1493,7 +1493,7 @@ namespace App.Trading.Zones
 			double entry = command.StopLevel;
 			// Risk is floored at one tick, so the reward and runner ratios never divide by zero.
 			double risk = Math.Max(TickSize, Math.Abs(command.StopLevel - command.MovedStop));
-			double pointValue = command.IsCancel ? AlternatePointValue : PointValue;
+			double pointValue = command.IsHedge ? AlternatePointValue : PointValue;
 			string levelName = StringResources.B();
 			double level = (this.StopProvider != null) ? this.StopProvider.FindNearestLevel(side, entry, TickSize, out levelName) : double.NaN;
 			double limit = command.LimitPrice;
@@ -1683,7 +1683,7 @@ namespace App.Trading.Zones
 		{
 			TradeCommand command = candidate.Command;
 			TradeSetup setup = candidate.Setup;
-			this.ExtendedLog.Add(BuildExecutionRow(context.CurrentTime, candidate.DisplayName, setup.Timeframe, setup.Rank, GetSignalIndex(setup), state, (executed && command != null) ? command.Summary : (suppressed ? candidate.OpportunityKey : StringResources.B()), candidate.TradeLabel, (command != null) ? command.StopLevel : setup.Entry, (command != null) ? command.MovedStop : setup.Risk, candidate.TargetPrice, candidate.RewardRatio, candidate.PotentialProfit, candidate.RiskUsd, (command != null) ? command.Lots : 0, (command != null) ? (command.IsCancel ? this.LongLabel : this.ShortLabel) : StringResources.B(), true, executed, blockedReason, suppressed, executedBy, this.ChoiceReason, this.LastDecisionLine, double.NaN, double.NaN, double.NaN, StringResources.B(), double.NaN, double.NaN));
+			this.ExtendedLog.Add(BuildExecutionRow(context.CurrentTime, candidate.DisplayName, setup.Timeframe, setup.Rank, GetSignalIndex(setup), state, (executed && command != null) ? command.Summary : (suppressed ? candidate.OpportunityKey : StringResources.B()), candidate.TradeLabel, (command != null) ? command.StopLevel : setup.Entry, (command != null) ? command.MovedStop : setup.Risk, candidate.TargetPrice, candidate.RewardRatio, candidate.PotentialProfit, candidate.RiskUsd, (command != null) ? command.Lots : 0, (command != null) ? (command.IsHedge ? this.LongLabel : this.ShortLabel) : StringResources.B(), true, executed, blockedReason, suppressed, executedBy, this.ChoiceReason, this.LastDecisionLine, double.NaN, double.NaN, double.NaN, StringResources.B(), double.NaN, double.NaN));
 			if (this.ExtendedLog.Count > 2000)
 			{
 				this.ExtendedLog.RemoveAt(0);
@@ -1888,7 +1888,7 @@ namespace App.Trading.Zones
 					this.LogBlock(context, GetCategory(candidate.Setup), candidate.Setup.Rank, StringResources.aPY());
 					this.RawStop = candidate.RawStop;
 					this.EffectiveStop = candidate.EffectiveStop;
-					this.LogSignal(context, candidate.Setup, candidate.Command.StopLevel, candidate.Command.MovedStop, candidate.Command.IsCancel ? this.LongLabel : this.ShortLabel, 0, candidate.Command.TargetPrice, candidate.Command.Offset, StringResources.B(), false, false, StringResources.aPy() + string.Join(StringResources.OL(), ready.Select(c => DescribeSource(c.Setup) + ((c.Setup.Rank > 0) ? StringResources.apt() : StringResources.apT())).ToArray()) + StringResources.aN(), null);
+					this.LogSignal(context, candidate.Setup, candidate.Command.StopLevel, candidate.Command.MovedStop, candidate.Command.IsHedge ? this.LongLabel : this.ShortLabel, 0, candidate.Command.TargetPrice, candidate.Command.Offset, StringResources.B(), false, false, StringResources.aPy() + string.Join(StringResources.OL(), ready.Select(c => DescribeSource(c.Setup) + ((c.Setup.Rank > 0) ? StringResources.apt() : StringResources.apT())).ToArray()) + StringResources.aN(), null);
 					this.LogCandidate(context, candidate, StringResources.aPT(), false, StringResources.aPT(), false, StringResources.B());
 				}
 				this.ReasonLines.Add(ready.Count + StringResources.aPZ());
@@ -1969,13 +1969,13 @@ namespace App.Trading.Zones
 				this.TrackExcursion(context, other.Setup, StringResources.OQ() + winner.DisplayName + StringResources.apc() + other.Rank + StringResources.a() + this.ChoiceReason + StringResources.aN());
 				this.RawStop = other.RawStop;
 				this.EffectiveStop = other.EffectiveStop;
-				this.LogSignal(context, other.Setup, other.Command.StopLevel, other.Command.MovedStop, other.Command.IsCancel ? this.LongLabel : this.ShortLabel, 0, other.Command.TargetPrice, other.Command.Offset, StringResources.OZ(), false, true, StringResources.apD() + DescribeSource(chosenSetup) + StringResources.a() + this.ChoiceReason + StringResources.aN(), chosenOrder.Summary);
+				this.LogSignal(context, other.Setup, other.Command.StopLevel, other.Command.MovedStop, other.Command.IsHedge ? this.LongLabel : this.ShortLabel, 0, other.Command.TargetPrice, other.Command.Offset, StringResources.OZ(), false, true, StringResources.apD() + DescribeSource(chosenSetup) + StringResources.a() + this.ChoiceReason + StringResources.aN(), chosenOrder.Summary);
 				this.LogCandidate(context, other, StringResources.amq(), false, StringResources.oA(), true, this.OpportunityLabel(chosenOrder.Summary));
 				this.ReasonLines.Add(other.DisplayName + StringResources.Bs() + ((other.Setup.Rank > 0) ? StringResources.bD() : StringResources.bc()) + StringResources.apd() + other.Rank + StringResources.aN());
 			}
 			this.RawStop = winner.RawStop;
 			this.EffectiveStop = winner.EffectiveStop;
-			this.LogSignal(context, chosenSetup, chosenOrder.StopLevel, chosenOrder.MovedStop, chosenOrder.IsCancel ? this.LongLabel : this.ShortLabel, chosenOrder.Lots, chosenOrder.TargetPrice, chosenOrder.Offset, (chosenOrder.Alias.Length > 0) ? chosenOrder.Alias : StringResources.om(), true, false, StringResources.B(), chosenOrder.Summary);
+			this.LogSignal(context, chosenSetup, chosenOrder.StopLevel, chosenOrder.MovedStop, chosenOrder.IsHedge ? this.LongLabel : this.ShortLabel, chosenOrder.Lots, chosenOrder.TargetPrice, chosenOrder.Offset, (chosenOrder.Alias.Length > 0) ? chosenOrder.Alias : StringResources.om(), true, false, StringResources.B(), chosenOrder.Summary);
 			this.LogCandidate(context, winner, StringResources.apE(), true, StringResources.B(), false, this.OpportunityLabel(chosenOrder.Summary));
 			this.LogScoreRows(context, candidates, winner, chosenOrder.Summary);
 			// In this trade mode, orders without an R target and not of the rebreak code drop
@@ -2476,7 +2476,7 @@ namespace App.Trading.Zones
 				}
 				this.SizingDetail = ((this.SizingDetail.Length > 0) ? (this.SizingDetail + StringResources.a()) : StringResources.B()) + (useMicro ? (StringResources.oZ() + this.ShortLabel + StringResources.PA() + quantity + StringResources.Bs() + LongLabel + ((microCount > 0) ? (StringResources.apR() + maxMicros + StringResources.apr()) : StringResources.B()) + StringResources.Pa()) : (StringResources.oZ() + this.ShortLabel + StringResources.oz()));
 				// In this routing path several order fields carry sizing data rather than their
-				// literal meaning. IsCancel marks micro routing, TargetPrice holds the risk in
+				// literal meaning. IsHedge marks micro routing, TargetPrice holds the risk in
 				// USD, Offset holds the risk limit, Ratio holds the raw stop, and Score holds the
 				// setup's R target. CreateTrade and the logs read them back this way.
 				return new TradeCommand
@@ -2497,7 +2497,7 @@ namespace App.Trading.Zones
 					IsFinal = this.UseBracketOrders,
 					Tolerance = setup.Score,
 					Label = string.Join(StringResources.CE(), setup.Notes.ToArray()),
-					IsCancel = useMicro,
+					IsHedge = useMicro,
 					Alias = routing,
 					TargetPrice = this.LastRiskUsd,
 					Offset = riskLimit,
@@ -2744,10 +2744,10 @@ namespace App.Trading.Zones
 				trade.TrailStopRatio = 0.25;
 				trade.UseBreakevenLock = true;
 			}
-			trade.IsAutoManaged = command.IsCancel;
+			trade.IsAutoManaged = command.IsHedge;
 			trade.OpeningTag = command.Summary;
 			trade.LastUpdate = time;
-			trade.AverageRange = (command.IsCancel ? this.AlternatePointValue : this.PointValue);
+			trade.AverageRange = (command.IsHedge ? this.AlternatePointValue : this.PointValue);
 			trade.Start(command.Index, quantity, price, command.MovedStop, brokerTime, command.Detail, command.Reason);
 			trade.FirstFillTag = command.Remark;
 			this.AssignManagementProfile(trade, command);

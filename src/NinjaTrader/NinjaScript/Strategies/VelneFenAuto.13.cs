@@ -93,7 +93,7 @@ namespace NinjaTrader.NinjaScript.Strategies
   if(auto.OpenTrades.Count>0 || live.Count>0 || recT!=null){ return; }  // nunca pisar un folio en vuelo
   TradeCommand c=new TradeCommand{
    Kind=MpCmdKind.Enter,Index=j.RetryCount,Lots=v.Attempts,MovedStop=j.Ceiling,LimitPrice=double.IsNaN(j.Average)?double.NaN:j.Average,
-   Detail=j.Note,Reason=j.Label,Remark=j.Tag,IsCancel=j.IsSimulated,Summary=j.Source,
+   Detail=j.Note,Reason=j.Label,Remark=j.Tag,IsHedge=j.IsSimulated,Summary=j.Source,
    Ratio=j.Floor,Score=j.Volume,Notes=j.Exchange,Suffix=j.Region,
   };
   TradePosition st=auto.CreateTrade(c,"recover-slot",j.EntryPrice,v.Attempts,j.UpdatedAt,j.SubmittedAt);
@@ -334,7 +334,7 @@ namespace NinjaTrader.NinjaScript.Strategies
   if(!RecApplies()||State!=State.Realtime||!string.IsNullOrEmpty(c.Source)) return;
   try{
    Instrument ii=null;try{ii=BarsArray[bip].Instrument;}catch{}
-   TradeOrder j=new TradeOrder{Status=VelneFenLibApp.VelneFenLibApp.GHH,Symbol=suiteAcct,Account=RecFam(),Side=ii!=null?ii.FullName:"",OrderType=ii!=null?ii.Expiry.ToString(VelneFenLibApp.VelneFenLibApp.HKB,InvariantCulture):"",TimeInForce=c.Tag,RetryCount=c.Index,Priority=c.Lots,Generation=0,Note=c.Detail,Exchange=c.Notes,Region=c.Suffix.Length>0?c.Suffix:VelneFenLibApp.VelneFenLibApp.BW,Tag=c.Remark,Label=c.Reason,Source=c.Summary,OpenedAt=last!=null?last.CurrentTime:NowEt(),Ceiling=c.MovedStop,Floor=c.Ratio,Volume=c.Score,IsSimulated=c.IsCancel,Trigger=c.MovedStop,Average=c.LimitPrice,Reason=VelneFenLibApp.VelneFenLibApp.GWA,Detail=suiteInst,Tolerance=RecStratId(),Venue="running"};
+   TradeOrder j=new TradeOrder{Status=VelneFenLibApp.VelneFenLibApp.GHH,Symbol=suiteAcct,Account=RecFam(),Side=ii!=null?ii.FullName:"",OrderType=ii!=null?ii.Expiry.ToString(VelneFenLibApp.VelneFenLibApp.HKB,InvariantCulture):"",TimeInForce=c.Tag,RetryCount=c.Index,Priority=c.Lots,Generation=0,Note=c.Detail,Exchange=c.Notes,Region=c.Suffix.Length>0?c.Suffix:VelneFenLibApp.VelneFenLibApp.BW,Tag=c.Remark,Label=c.Reason,Source=c.Summary,OpenedAt=last!=null?last.CurrentTime:NowEt(),Ceiling=c.MovedStop,Floor=c.Ratio,Volume=c.Score,IsSimulated=c.IsHedge,Trigger=c.MovedStop,Average=c.LimitPrice,Reason=VelneFenLibApp.VelneFenLibApp.GWA,Detail=suiteInst,Tolerance=RecStratId(),Venue="running"};
    RecordStore.StorageDirectory=RecDirPath();
    // The ticket is carried over from the stored record, so a new entry keeps the same one.
    bool aaa;string ssd;TradeOrder scan=RecordStore.Load(suiteAcct,RecFam(),out aaa,out ssd); if(scan!=null) j.Ticket=scan.Ticket;

@@ -244,7 +244,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     TradeCommand c = cmds.Find(delegate (TradeCommand x) { return x.Kind == VelneFenLib.MpCmdKind.Enter && x.Reason == kv.Key; });
                     var eval = auto.CandidateBuffer.Find(delegate (AutoTrader.SetupCandidate x) { return x.Setup != null && x.Setup.Headline == kv.Key; });
                     string ln = c != null
-                        ? "VelneFenAuto · " + c.Lots + " " + (c.IsCancel ? auto.LongLabel : auto.ShortLabel) + " " + FormatPrice(c.MovedStop) + (double.IsNaN(c.LimitPrice) ? "" : " / stop " + FormatPrice(c.LimitPrice)) + (virt ? " · en simulación" : "")
+                        ? "VelneFenAuto · " + c.Lots + " " + (c.IsHedge ? auto.LongLabel : auto.ShortLabel) + " " + FormatPrice(c.MovedStop) + (double.IsNaN(c.LimitPrice) ? "" : " / stop " + FormatPrice(c.LimitPrice)) + (virt ? " · en simulación" : "")
                         : "VelneFenAuto · rechazada " + (eval != null ? eval.State + (eval.Detail.Length > 0 ? " · " + eval.Detail : "") : (auto.LastBlockReason.Length > 0 ? auto.LastBlockReason : auto.StatusText));
                     string lastd;
                     usLastDec.TryGetValue(kv.Value, out lastd);

@@ -110,9 +110,9 @@ namespace NinjaTrader.NinjaScript.Strategies
 				case VelneFenLib.MpCmdKind.Enter:
 				{
 					bool parPair = !string.IsNullOrEmpty(c.Source);
-					// Cancel-flagged commands go to the MNQ series when it exists. Everything else
+					// Hedge-flagged commands go to the MNQ series when it exists. Everything else
 					// trades series 1.
-					int instIdx = (c.IsCancel && mnqPositionIndex > 0 ? mnqPositionIndex : 1);
+					int instIdx = (c.IsHedge && mnqPositionIndex > 0 ? mnqPositionIndex : 1);
 					string tag = (parPair ? "[pair " + c.Repeat + "] " : "") + c.Detail + " " + (c.Index > 0 ? "long" : "short") + " qty " + c.Remark;
 					string block = null;
 					if (acctBlocked || (Account != null && AccountGuard.IsBlockedAccount(Account.Name))) block = "ACCOUNT_BLOCKED";
@@ -125,7 +125,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 						// Single-position bot: another instrument already in the market blocks a new entry.
 						else if (ftRealT != null && Positions[ftRealBip].MarketPosition != MarketPosition.Flat)
 							block = "INSTR_POSITION:" + InstName(ftRealBip) + " (" + ftRealT.Symbol + ")";
-						else if (c.IsCancel && mnqPositionIndex <= 0)
+						else if (c.IsHedge && mnqPositionIndex <= 0)
 							block = "MNQ_INSTR_MISSING";
 						else if ((Positions[instIdx].MarketPosition == MarketPosition.Long && c.Index < 0)
 							  || (Positions[instIdx].MarketPosition == MarketPosition.Short && c.Index > 0))

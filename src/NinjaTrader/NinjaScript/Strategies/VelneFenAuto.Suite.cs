@@ -363,7 +363,7 @@ namespace NinjaTrader.NinjaScript.Strategies
         private string Cand23RpcReserve(TradeCommand c)
         {
             if (!RpcOn() || c == null || State != State.Realtime) return null;
-            double risk = Math.Abs(c.StopLevel - c.MovedStop) * c.Lots * (c.IsCancel && mnqPositionIndex > 0 ? PvOf(BarsArray[mnqPositionIndex].Instrument) : PointValue());
+            double risk = Math.Abs(c.StopLevel - c.MovedStop) * c.Lots * (c.IsHedge && mnqPositionIndex > 0 ? PvOf(BarsArray[mnqPositionIndex].Instrument) : PointValue());
             string why;
             if (global::Indicators.CacheManager.TryAddReservation(suiteAcct, suiteInst, c.Tag, risk, DateTime.UtcNow, out why)) return null;
             return "RPC: " + why;

@@ -400,7 +400,7 @@ namespace NinjaTrader.NinjaScript.Strategies {
                     } else if (log != null && log.Decision != StringResources.BaN() && command == null) {
                         status = string.Concat(new object[] { StringResources.BBx(), log.Capability, StringResources.LP(), log.Decision, StringResources.a(), log.Effect, StringResources.aN() });
                     } else if (command != null) {
-                        status = string.Concat(new object[] { StringResources.BAB(), command.Lots, StringResources.Bs(), command.IsCancel ? auto.LongLabel : auto.ShortLabel, virt ? StringResources.BBY() : StringResources.B() });
+                        status = string.Concat(new object[] { StringResources.BAB(), command.Lots, StringResources.Bs(), command.IsHedge ? auto.LongLabel : auto.ShortLabel, virt ? StringResources.BBY() : StringResources.B() });
                     } else {
                         string reason = candidate != null
                             ? candidate.DisplayName + (candidate.Detail.Length > 0 ? StringResources.Bs() + candidate.Detail : StringResources.B())
