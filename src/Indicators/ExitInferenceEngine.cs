@@ -70,7 +70,7 @@ namespace Indicators {
     }
 
     public sealed class ReconciliationResult {
-        public double MatchedPnl, OffsetPnl, TotalCost;
+        public double MatchedRisk, OffsetPnl, TotalCost;
         public int ShortQuantity, LongQuantity, UnmatchedPositions, UnmatchedTrades;
         public bool Unknown {
             // The result is unknown whenever any position or trade is left unmatched.
@@ -146,10 +146,10 @@ namespace Indicators {
                 foreach (var exit in exits) {
                     if (remaining <= 0) break;
                     int filled = Math.Min(remaining, exit.Quantity);
-                    // Only gains count: each loss is clamped to zero before being scaled by filled
-                    // units and PointValue. Example: long reference 100, exit 98, 3 filled,
+                    // Only losses count: an exit on the profit side of the reference adds zero;
+                    // the rest is scaled by filled units and PointValue. Example: long reference 100, exit 98, 3 filled,
                     // PointValue 20 gives (100-98)*1*3*20 = 120.
-                    result.MatchedPnl += Math.Max(0, (referencePrice - exit.Price) * comparer.Direction) * filled * position.PointValue;
+                    result.MatchedRisk += Math.Max(0, (referencePrice - exit.Price) * comparer.Direction) * filled * position.PointValue;
                     remaining -= filled;
                 }
                 // Units left after all exits mark the position as unmatched once, whatever the
@@ -168,7 +168,7 @@ namespace Indicators {
                 bySymbol.TryGetValue(trade.Code, out match);
                 // A trade matched against a position here also accepts the BLd kind, which the
                 // exit matching above does not fill. A BLd trade therefore counts as matched
-                // without adding to MatchedPnl.
+                // without adding to MatchedRisk.
                 bool isMatched = match != null && trade.Side == -System.Math.Sign(match.Quantity) &&
                              (trade.Kind == Resources.StringResources.Pw() || trade.Kind == Resources.StringResources.BLd());
                 if (!isMatched) {
