@@ -1049,7 +1049,7 @@ namespace App.Trading.Zones {
                 record.Instrument = riskTier;
                 record.PositionId = ZoneKey(zone);
                 record.ResultIndex = bar.Rank - zone.ZoneIndex;
-                record.TouchBucket = zone.Count;
+                record.ChaseCount = zone.Count;
                 return;
             }
 
@@ -1126,7 +1126,7 @@ namespace App.Trading.Zones {
             if (waiting) {
                 entryEvent.HasFVG = true;
                 entryEvent.ResultIndex = bar.Rank - zone.ZoneIndex;
-                entryEvent.TouchBucket = zone.Count;
+                entryEvent.ChaseCount = zone.Count;
             }
             // The zone always returns to idle after an entry decision, so a new touch is needed
             // for another entry.

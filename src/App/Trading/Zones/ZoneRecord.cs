@@ -90,7 +90,7 @@ namespace App.Trading.Zones
         public bool HasFVG = false;
 
         public int ResultIndex = -1;
-        public int TouchBucket = 0;
+        public int ChaseCount = 0;
 
         public ZoneSnapshot Zone;
 
