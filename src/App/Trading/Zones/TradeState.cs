@@ -205,7 +205,7 @@ namespace App.Trading.Zones
         /// in HandleSignals.
         /// </summary>
         public static bool IsValidSignal(ZoneRecord signal) {
-            return signal.ZoneAgeSessions == Resources.StringResources.sF() && signal.OpportunityId == Resources.StringResources.akQ();
+            return signal.TouchBucket == Resources.StringResources.sF() && signal.OpportunityId == Resources.StringResources.akQ();
         }
 
         private static string FormatPrice(double value) {
@@ -274,7 +274,7 @@ namespace App.Trading.Zones
                     signal.PositionId,
                     signal.InstitutionalZoneId,
                     signal.Direction > 0 ? Resources.StringResources.bD() : Resources.StringResources.bc(),
-                    signal.ZoneAgeSessions,
+                    signal.TouchBucket,
                     signal.OpportunityId,
                     FormatPrice(signal.EntryPrice),
                     FormatPrice(signal.StopPrice),
@@ -307,7 +307,7 @@ namespace App.Trading.Zones
                 SignalCount = SignalCount + 1;
                 if (!IsValidSignal(signal)) {
                     RejectedCount = RejectedCount + 1;
-                    this.LogSignal(signal, signal.ZoneAgeSessions != Resources.StringResources.sF() ? Resources.StringResources.alO() : Resources.StringResources.aln() + signal.OpportunityId, Resources.StringResources.alo());
+                    this.LogSignal(signal, signal.TouchBucket != Resources.StringResources.sF() ? Resources.StringResources.alO() : Resources.StringResources.aln() + signal.OpportunityId, Resources.StringResources.alo());
                     continue;
                 }
 

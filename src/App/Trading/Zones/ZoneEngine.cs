@@ -468,7 +468,7 @@ namespace App.Trading.Zones {
                     StringResources.ajZ(), ev.IZEventType, StringResources.ajz(), ev.RiskCategory,
                     StringResources.aKA(), ev.LegId);
                 AttachZoneInfo(AddTrace(ev.Time, StringResources.ajV(), ev.Zone.Label, ev.InstitutionalZoneId, ev.PositionId,
-                    ev.Direction, ev.ZoneAgeSessions, scaleIn ? MpIzeStage.IZ_SCALEIN : MpIzeStage.IZ_ENTRY, true,
+                    ev.Direction, ev.TouchBucket, scaleIn ? MpIzeStage.IZ_SCALEIN : MpIzeStage.IZ_ENTRY, true,
                     reject == MpIzeReject.NONE, reject, note, values, false), ev.Zone);
             }
         }
@@ -1224,7 +1224,7 @@ namespace App.Trading.Zones {
             record.Zone = zone.Snapshot();
             bool touched = zone.Phase != 0;
             record.Step = touched ? ReasonLabel(zone.Phase) : StringResources.B();
-            record.ZoneAgeSessions = touched ? SideLabel(zone.Step) : StringResources.B();
+            record.TouchBucket = touched ? SideLabel(zone.Step) : StringResources.B();
             record.IsVolumeConfirmed = touched ? zone.Step == 1 : zone.Age == 0;
             record.TouchCount = touched ? zone.Step - 1 : zone.Age;
             // First touches, or zones with no touches yet, get 10 points added to the zone score.

@@ -57,7 +57,7 @@ namespace App.Trading.Zones
         public string IZEventType = string.Empty;
 
         public string IZBlockedReason = string.Empty;
-        public string ZoneAgeSessions = string.Empty;
+        public string TouchBucket = string.Empty;
 
         public int Direction = 0;
         public int TouchCount;
@@ -162,7 +162,7 @@ namespace App.Trading.Zones
                 Format(zone.FvgRatio), Format(zone.HasStrongFvg),
                 Format(zone.Pressure), Format(zone.SlopeValue), zone.MssCount.ToString(Invariant),
                 Format(IsVolumeConfirmed), zone.Age.ToString(Invariant),
-                ZoneAgeSessions, TouchCount.ToString(Invariant),
+                TouchBucket, TouchCount.ToString(Invariant),
                 Format(zone.ExpiredAt), Format(zone.LastTouchAt), Format(zone.Momentum), zone.Reason, Format(zone.Atr), Format(zone.PDAligned), Format(zone.VolumeRatioValue), Format(zone.VolumeConfirmation), zone.Quality, Format(ZoneScore), zone.Bars.ToString(Invariant),
                 PositionId, LegId, RiskCategory, Instrument, RiskFullUSD, Format(RiskMicroUSD), Format(Entry) });
         }
