@@ -205,7 +205,7 @@ namespace App.Trading.Zones
         /// in HandleSignals.
         /// </summary>
         public static bool IsValidSignal(ZoneRecord signal) {
-            return signal.TouchBucket == Resources.StringResources.sF() && signal.OpportunityId == Resources.StringResources.akQ();
+            return signal.TouchBucket == Resources.StringResources.sF() && signal.TargetType == Resources.StringResources.akQ();
         }
 
         private static string FormatPrice(double value) {
@@ -275,7 +275,7 @@ namespace App.Trading.Zones
                     signal.InstitutionalZoneId,
                     signal.Direction > 0 ? Resources.StringResources.bD() : Resources.StringResources.bc(),
                     signal.TouchBucket,
-                    signal.OpportunityId,
+                    signal.TargetType,
                     FormatPrice(signal.EntryPrice),
                     FormatPrice(signal.StopPrice),
                     FormatPrice(signal.TargetPrice),
@@ -307,7 +307,7 @@ namespace App.Trading.Zones
                 SignalCount = SignalCount + 1;
                 if (!IsValidSignal(signal)) {
                     RejectedCount = RejectedCount + 1;
-                    this.LogSignal(signal, signal.TouchBucket != Resources.StringResources.sF() ? Resources.StringResources.alO() : Resources.StringResources.aln() + signal.OpportunityId, Resources.StringResources.alo());
+                    this.LogSignal(signal, signal.TouchBucket != Resources.StringResources.sF() ? Resources.StringResources.alO() : Resources.StringResources.aln() + signal.TargetType, Resources.StringResources.alo());
                     continue;
                 }
 

@@ -1043,7 +1043,7 @@ namespace App.Trading.Zones {
                 record.StopPrice = stop;
                 record.RiskPoints = risk;
                 record.TargetPrice = target;
-                record.OpportunityId = targetSource;
+                record.TargetType = targetSource;
                 record.RoomToTargetR = roomR;
                 record.ChaseDistanceAtr = extension;
                 record.Instrument = riskTier;
@@ -1100,7 +1100,7 @@ namespace App.Trading.Zones {
             entryEvent.StopPrice = stop;
             entryEvent.RiskPoints = risk;
             entryEvent.TargetPrice = target;
-            entryEvent.OpportunityId = targetSource;
+            entryEvent.TargetType = targetSource;
             entryEvent.RoomToTargetR = roomR;
             entryEvent.ChaseDistanceAtr = extension;
             entryEvent.ZoneFresh = !double.IsNaN(fvgGap);

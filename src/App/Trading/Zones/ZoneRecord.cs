@@ -70,7 +70,7 @@ namespace App.Trading.Zones
         public double StopPrice = double.NaN;
         public double RiskPoints = double.NaN;
         public double TargetPrice = double.NaN;
-        public string OpportunityId = string.Empty;
+        public string TargetType = string.Empty;
         public double RoomToTargetR = double.NaN;
         public double ChaseDistanceAtr = double.NaN;
         public double MssLevel1M = double.NaN;
@@ -145,7 +145,7 @@ namespace App.Trading.Zones
                 Format(ConfirmationTime),
                 Format(EntryPrice), Format(StopPrice), Format(RiskPoints),
                 Format(TargetPrice),
-                OpportunityId,
+                TargetType,
                 Format(RoomToTargetR),
                 Format(ChaseDistanceAtr), Format(HasLiquiditySweep), Format(SweepLevel1M), Format(SweepExt1M), Format(ReactionExt1M), Format(Displacement1MAtr),
                 Format(HasBOS), Format(MssLevel1M), Format(ZoneFresh), Format(MicroFvgSizeAtr1M), Format(Atr1M),
