@@ -13,7 +13,7 @@ namespace VelneFen.Tests.Zones
         {
             return new ZoneRecord
             {
-                PositionId = id, Direction = direction, ZoneScore = score, Time = new DateTime(2026, 3, 2, 10, 0, 0),
+                OpportunityId = id, Direction = direction, ZoneScore = score, Time = new DateTime(2026, 3, 2, 10, 0, 0),
                 EntryPrice = 20010, StopPrice = 19995.5, TargetPrice = 20100, Zone = new ZoneSnapshot(),
             };
         }
@@ -30,8 +30,8 @@ namespace VelneFen.Tests.Zones
 
             List<ZoneRecord> picked = SetupAnalysis.PickTopResults(candidates, why);
 
-            Assert.Equal(new[] { "a", "s" }, picked.ConvertAll(p => p.PositionId));   // grade, score, then id
-            Assert.Equal(new[] { "b", "c" }, why.ConvertAll(w => w.Key.PositionId));
+            Assert.Equal(new[] { "a", "s" }, picked.ConvertAll(p => p.OpportunityId));   // grade, score, then id
+            Assert.Equal(new[] { "b", "c" }, why.ConvertAll(w => w.Key.OpportunityId));
             TradeSetup setup = SetupAnalysis.ToSetupRecord(picked[0]);
             Assert.Equal(MpSetupKind.Motor, setup.SetupKind);
             Assert.Equal(1, setup.Rank);

@@ -219,14 +219,14 @@ namespace App.Trading.Zones
                 if (list.Count != 0)
                 {
                     list.Sort(CompareHero);
-                    // After the sort, index 0 is the best by grade, then score, then PositionId.
+                    // After the sort, index 0 is the best by grade, then score, then OpportunityId.
                     // Every later entry is a loser for this direction.
                     hero.Add(list[0]);
                     for (int i = 1; i < list.Count; i++)
                     {
                         if (why != null)
                         {
-                            why.Add(new KeyValuePair<ZoneRecord, string>(list[i], StringResources.apy() + GradeOf(list[i]) + StringResources.aM() + list[i].ZoneScore.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.aN() + DescribeDetails(list[i]) + StringResources.apZ() + GradeOf(list[0]) + StringResources.aM() + list[0].ZoneScore.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.apz() + list[0].PositionId));
+                            why.Add(new KeyValuePair<ZoneRecord, string>(list[i], StringResources.apy() + GradeOf(list[i]) + StringResources.aM() + list[i].ZoneScore.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.aN() + DescribeDetails(list[i]) + StringResources.apZ() + GradeOf(list[0]) + StringResources.aM() + list[0].ZoneScore.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.apz() + list[0].OpportunityId));
                         }
                     }
                 }
@@ -245,17 +245,17 @@ namespace App.Trading.Zones
             setup.TakeProfit = candidate.TargetPrice;
             setup.StopLoss = candidate.StopPrice;
             setup.IsValid = true;
-            setup.Headline = StringResources.aQA() + candidate.PositionId + StringResources.p() + candidate.Time.ToString(StringResources.mJ(), CultureInfo.InvariantCulture);
+            setup.Headline = StringResources.aQA() + candidate.OpportunityId + StringResources.p() + candidate.Time.ToString(StringResources.mJ(), CultureInfo.InvariantCulture);
             // A positive Direction picks the first label. Zero and negative values both get the
             // second one.
-            setup.Detail = StringResources.aQa() + ((candidate.Direction > 0) ? StringResources.bD() : StringResources.bc()) + StringResources.a() + candidate.PositionId + StringResources.a() + (candidate.Zone != null ? candidate.Zone.Tag : StringResources.B()) + StringResources.aQB() + GradeOf(candidate) + StringResources.aM() + candidate.ZoneScore.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.aN() + DescribeDetails(candidate) + StringResources.MQ() + candidate.StopPrice.ToString(StringResources.Bq(), CultureInfo.InvariantCulture) + StringResources.aQb() + candidate.TargetPrice.ToString(StringResources.Bq(), CultureInfo.InvariantCulture);
+            setup.Detail = StringResources.aQa() + ((candidate.Direction > 0) ? StringResources.bD() : StringResources.bc()) + StringResources.a() + candidate.OpportunityId + StringResources.a() + (candidate.Zone != null ? candidate.Zone.Tag : StringResources.B()) + StringResources.aQB() + GradeOf(candidate) + StringResources.aM() + candidate.ZoneScore.ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.aN() + DescribeDetails(candidate) + StringResources.MQ() + candidate.StopPrice.ToString(StringResources.Bq(), CultureInfo.InvariantCulture) + StringResources.aQb() + candidate.TargetPrice.ToString(StringResources.Bq(), CultureInfo.InvariantCulture);
             return setup;
         }
 
         /// <summary>
         /// Grades compare as characters, so ascending order puts 'A' before 'B' before 'C'. Within
         /// a grade the higher ZoneScore comes first, and equal scores fall back to an ordinal
-        /// PositionId comparison. List.Sort is not stable, so this last key keeps the winner the
+        /// OpportunityId comparison. List.Sort is not stable, so this last key keeps the winner the
         /// same from run to run.
         /// </summary>
         private static int CompareHero(ZoneRecord a, ZoneRecord b)
@@ -268,7 +268,7 @@ namespace App.Trading.Zones
             dirCmp = b.ZoneScore.CompareTo(a.ZoneScore);
             if (dirCmp == 0)
             {
-                return string.CompareOrdinal(a.PositionId, b.PositionId);
+                return string.CompareOrdinal(a.OpportunityId, b.OpportunityId);
             }
             return dirCmp;
         }

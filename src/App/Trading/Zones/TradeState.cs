@@ -271,7 +271,7 @@ namespace App.Trading.Zones
                     Resources.StringResources.alM(),
                     Resources.StringResources.alm(),
                     signal.Type,
-                    signal.PositionId,
+                    signal.OpportunityId,
                     signal.InstitutionalZoneId,
                     signal.Direction > 0 ? Resources.StringResources.bD() : Resources.StringResources.bc(),
                     signal.TouchBucket,
@@ -288,7 +288,7 @@ namespace App.Trading.Zones
                     decision,
                     Utf8FileHelper.NormalizeText(detail),
                 }));
-            LastLine = FormatTime(signal.Time) + Resources.StringResources.Bs() + (signal.Direction > 0 ? Resources.StringResources.bD() : Resources.StringResources.bc()) + Resources.StringResources.Bs() + signal.PositionId + Resources.StringResources.Ee() + decision;
+            LastLine = FormatTime(signal.Time) + Resources.StringResources.Bs() + (signal.Direction > 0 ? Resources.StringResources.bD() : Resources.StringResources.bc()) + Resources.StringResources.Bs() + signal.OpportunityId + Resources.StringResources.Ee() + decision;
         }
 
         private void HandleSignals(List<ZoneRecord> signals, DateTime sessionDate) {
@@ -435,7 +435,7 @@ namespace App.Trading.Zones
                     Symbol,
                     Resources.StringResources.alM(),
                     Resources.StringResources.alm(),
-                    trade.Signal.PositionId,
+                    trade.Signal.OpportunityId,
                     trade.Signal.InstitutionalZoneId,
                     trade.Quantity > 0 ? Resources.StringResources.bD() : Resources.StringResources.bc(),
                     FormatTime(trade.FillTime),
@@ -453,7 +453,7 @@ namespace App.Trading.Zones
                     trade.Signal.Zone != null ? trade.Signal.Zone.Tag : Resources.StringResources.B(),
                 })
             );
-            LastLine = Resources.StringResources.alv() + trade.Signal.PositionId + Resources.StringResources.alW() + reason + Resources.StringResources.Bs() + trade.FinalR.ToString(Resources.StringResources.ahS(), Invariant) + Resources.StringResources.alw();
+            LastLine = Resources.StringResources.alv() + trade.Signal.OpportunityId + Resources.StringResources.alW() + reason + Resources.StringResources.Bs() + trade.FinalR.ToString(Resources.StringResources.ahS(), Invariant) + Resources.StringResources.alw();
         }
 
         /// <summary>

@@ -467,7 +467,7 @@ namespace App.Trading.Zones {
                     StringResources.ajy(), ev.Instrument, StringResources.aaJ(), ev.RiskFullUSD,
                     StringResources.ajZ(), ev.IZEventType, StringResources.ajz(), ev.RiskCategory,
                     StringResources.aKA(), ev.LegId);
-                AttachZoneInfo(AddTrace(ev.Time, StringResources.ajV(), ev.Zone.Label, ev.InstitutionalZoneId, ev.PositionId,
+                AttachZoneInfo(AddTrace(ev.Time, StringResources.ajV(), ev.Zone.Label, ev.InstitutionalZoneId, ev.OpportunityId,
                     ev.Direction, ev.TouchBucket, scaleIn ? MpIzeStage.IZ_SCALEIN : MpIzeStage.IZ_ENTRY, true,
                     reject == MpIzeReject.NONE, reject, note, values, false), ev.Zone);
             }
@@ -1047,7 +1047,7 @@ namespace App.Trading.Zones {
                 record.RoomToTargetR = roomR;
                 record.ChaseDistanceAtr = extension;
                 record.Instrument = riskTier;
-                record.PositionId = ZoneKey(zone);
+                record.OpportunityId = ZoneKey(zone);
                 record.ResultIndex = bar.Rank - zone.ZoneIndex;
                 record.ChaseCount = zone.Count;
                 return;
@@ -1116,11 +1116,11 @@ namespace App.Trading.Zones {
             entryEvent.RiskMicroUSD = risk * RiskTierOne;
             entryEvent.Entry = risk * RiskTierTwo * 3d;
             if (eventType == StringResources.ajw()) {
-                entryEvent.PositionId = PrimaryNote;
+                entryEvent.OpportunityId = PrimaryNote;
                 entryEvent.LegId = SecondaryNote;
                 entryEvent.RiskCategory = StringResources.nc() + (SequenceNumber + 1).ToString(Invariant);
             } else {
-                entryEvent.PositionId = ZoneKey(zone);
+                entryEvent.OpportunityId = ZoneKey(zone);
                 entryEvent.RiskCategory = StringResources.akO();
             }
             if (waiting) {
@@ -1238,7 +1238,7 @@ namespace App.Trading.Zones {
                 record.Displacement1MAtr = zone.FloorPrice;
                 record.HasBOS = zone.Limit >= 0;
                 record.MssLevel1M = zone.PeakPrice;
-                record.PositionId = ZoneKey(zone);
+                record.OpportunityId = ZoneKey(zone);
             }
             events.Add(record);
             return record;

@@ -95,7 +95,7 @@ namespace App.Trading.Zones
         public ZoneSnapshot Zone;
 
         // Risk Metadata
-        public string PositionId = string.Empty;
+        public string OpportunityId = string.Empty;
         public string LegId = string.Empty;
         public string RiskCategory = string.Empty;
         public string Instrument = string.Empty;
@@ -164,7 +164,7 @@ namespace App.Trading.Zones
                 Format(IsVolumeConfirmed), zone.Age.ToString(Invariant),
                 TouchBucket, TouchCount.ToString(Invariant),
                 Format(zone.ExpiredAt), Format(zone.LastTouchAt), Format(zone.Momentum), zone.Reason, Format(zone.Atr), Format(zone.PDAligned), Format(zone.VolumeRatioValue), Format(zone.VolumeConfirmation), zone.Quality, Format(ZoneScore), zone.Bars.ToString(Invariant),
-                PositionId, LegId, RiskCategory, Instrument, RiskFullUSD, Format(RiskMicroUSD), Format(Entry) });
+                OpportunityId, LegId, RiskCategory, Instrument, RiskFullUSD, Format(RiskMicroUSD), Format(Entry) });
         }
     }
 }

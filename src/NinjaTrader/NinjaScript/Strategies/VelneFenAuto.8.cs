@@ -190,7 +190,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 					foreach (KeyValuePair<ZoneRecord, string> rj in rja)
 					{
 						if (State == State.Realtime)
-							Log(StringResources.aNV(), rj.Key.PositionId + StringResources.Bs() + (rj.Key.Direction > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.a() + rj.Value);
+							Log(StringResources.aNV(), rj.Key.OpportunityId + StringResources.Bs() + (rj.Key.Direction > 0 ? StringResources.bD() : StringResources.bc()) + StringResources.a() + rj.Value);
 						AutoWrite(StringResources.abu(), StringResources.aqh(), AutoTrader.BuildExecutionRow(rj.Key.Time, StringResources.UN(), StringResources.aoQ(), rj.Key.Direction, 0,
 							StringResources.aVQ(), StringResources.B(), StringResources.B(), rj.Key.EntryPrice, rj.Key.StopPrice, rj.Key.TargetPrice, double.NaN, double.NaN, double.NaN, 0, StringResources.B(), true, false, rj.Value, false, StringResources.B(), StringResources.B(), StringResources.B(), double.NaN, double.NaN, double.NaN, StringResources.B(), double.NaN, double.NaN));
 					}
