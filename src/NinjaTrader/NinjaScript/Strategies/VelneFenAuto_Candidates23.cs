@@ -339,12 +339,12 @@ namespace NinjaTrader.NinjaScript.Strategies
                                 var kctx = GetOrCreateContext(o.CurrentTime, c.Rank, P5Session.CodeFor(P5Modo), c.Headline, bt);
                                 var pj = P5VwapFeed.Evaluate(c, o.CurrentTime);
                                 var pm = P5Session.CodeFor(P5Modo);
-                                var sends = P5Modo != Auto.MpP5Modo.SOLO_SALIDAS;
+                                var usesEntryFilter = P5Modo != Auto.MpP5Modo.SOLO_SALIDAS;
                                 // In SOLO_SALIDAS mode an order is built even without a trigger
                                 // but is never added to the pending signals by this branch unless
                                 // P5Opera is set; in the other non-ORIGINAL modes an order exists
                                 // only when the evaluation triggered.
-                                var psg = !sends || pj.Triggered ? P5Session.BuildOrder(c, pm, pj.Reason) : null;
+                                var psg = !usesEntryFilter || pj.Triggered ? P5Session.BuildOrder(c, pm, pj.Reason) : null;
                                 string pman;
                                 var ptxt = "";
                                 if (psg == null)
