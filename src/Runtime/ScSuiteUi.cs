@@ -119,8 +119,7 @@ namespace Runtime
                         // instrument with no exchanges keeps the default Description.
                         foreach (Exchange ex in m.Exchanges)
                         {
-                            object exhNm = ex;
-                            en.Description = exhNm.ToString();
+                            en.Description = ex.ToString();
                             break;
                         }
                     }

@@ -71,16 +71,13 @@ namespace Trading
                 // found nothing newer.
                 string text = ((x != null) ? VersionParser.NormalizeVersion(x.Version) : StringResources.B());
                 string text2 = ExpiryCalculator.GetStatusText();
-                ScUpdPhase scUpdPhase;
                 // The expiry status text takes over the banner in every phase except Installing
                 // and Error. Those two always show their own message.
                 if (text2.Length > 0 && this.Phase != ScUpdPhase.Installing && this.Phase != ScUpdPhase.Error)
                 {
                     return StringResources.Bsc() + text2 + text;
                 }
-                scUpdPhase = this.Phase;
-                ScUpdPhase scUpdPhase2 = scUpdPhase;
-                switch (scUpdPhase2)
+                switch (this.Phase)
                 {
                 case ScUpdPhase.Available:
                     return StringResources.BsD() + text;
@@ -1117,11 +1114,10 @@ namespace Trading
         {
             get
             {
-                ScUpdPhase scUpdPhase = this.Phase;
-                ScUpdPhase scUpdPhase2 = scUpdPhase;
+                ScUpdPhase current = this.Phase;
                 // The banner stays hidden in Error unless a target exists. A failed download can
                 // then still offer a retry, while a failed check shows nothing.
-                return scUpdPhase2 == ScUpdPhase.Available || scUpdPhase2 == ScUpdPhase.Downloading || scUpdPhase2 == ScUpdPhase.Verifying || scUpdPhase2 == ScUpdPhase.Ready || scUpdPhase2 == ScUpdPhase.WaitingSafe || scUpdPhase2 == ScUpdPhase.Installing || (scUpdPhase2 == ScUpdPhase.Error && this.Target != null);
+                return current == ScUpdPhase.Available || current == ScUpdPhase.Downloading || current == ScUpdPhase.Verifying || current == ScUpdPhase.Ready || current == ScUpdPhase.WaitingSafe || current == ScUpdPhase.Installing || (current == ScUpdPhase.Error && this.Target != null);
             }
         }
 
