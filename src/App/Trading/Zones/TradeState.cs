@@ -205,7 +205,7 @@ namespace App.Trading.Zones
         /// in HandleSignals.
         /// </summary>
         public static bool IsValidSignal(ZoneRecord signal) {
-            return signal.ZoneAgeSessions == Resources.StringResources.sF() && signal.OpportunityId == Resources.StringResources.akQ();
+            return signal.TouchBucket == Resources.StringResources.sF() && signal.TargetType == Resources.StringResources.akQ();
         }
 
         private static string FormatPrice(double value) {
@@ -271,11 +271,11 @@ namespace App.Trading.Zones
                     Resources.StringResources.alM(),
                     Resources.StringResources.alm(),
                     signal.Type,
-                    signal.PositionId,
+                    signal.OpportunityId,
                     signal.InstitutionalZoneId,
                     signal.Direction > 0 ? Resources.StringResources.bD() : Resources.StringResources.bc(),
-                    signal.ZoneAgeSessions,
-                    signal.OpportunityId,
+                    signal.TouchBucket,
+                    signal.TargetType,
                     FormatPrice(signal.EntryPrice),
                     FormatPrice(signal.StopPrice),
                     FormatPrice(signal.TargetPrice),
@@ -288,7 +288,7 @@ namespace App.Trading.Zones
                     decision,
                     Utf8FileHelper.NormalizeText(detail),
                 }));
-            LastLine = FormatTime(signal.Time) + Resources.StringResources.Bs() + (signal.Direction > 0 ? Resources.StringResources.bD() : Resources.StringResources.bc()) + Resources.StringResources.Bs() + signal.PositionId + Resources.StringResources.Ee() + decision;
+            LastLine = FormatTime(signal.Time) + Resources.StringResources.Bs() + (signal.Direction > 0 ? Resources.StringResources.bD() : Resources.StringResources.bc()) + Resources.StringResources.Bs() + signal.OpportunityId + Resources.StringResources.Ee() + decision;
         }
 
         private void HandleSignals(List<ZoneRecord> signals, DateTime sessionDate) {
@@ -307,7 +307,7 @@ namespace App.Trading.Zones
                 SignalCount = SignalCount + 1;
                 if (!IsValidSignal(signal)) {
                     RejectedCount = RejectedCount + 1;
-                    this.LogSignal(signal, signal.ZoneAgeSessions != Resources.StringResources.sF() ? Resources.StringResources.alO() : Resources.StringResources.aln() + signal.OpportunityId, Resources.StringResources.alo());
+                    this.LogSignal(signal, signal.TouchBucket != Resources.StringResources.sF() ? Resources.StringResources.alO() : Resources.StringResources.aln() + signal.TargetType, Resources.StringResources.alo());
                     continue;
                 }
 
@@ -435,7 +435,7 @@ namespace App.Trading.Zones
                     Symbol,
                     Resources.StringResources.alM(),
                     Resources.StringResources.alm(),
-                    trade.Signal.PositionId,
+                    trade.Signal.OpportunityId,
                     trade.Signal.InstitutionalZoneId,
                     trade.Quantity > 0 ? Resources.StringResources.bD() : Resources.StringResources.bc(),
                     FormatTime(trade.FillTime),
@@ -453,7 +453,7 @@ namespace App.Trading.Zones
                     trade.Signal.Zone != null ? trade.Signal.Zone.Tag : Resources.StringResources.B(),
                 })
             );
-            LastLine = Resources.StringResources.alv() + trade.Signal.PositionId + Resources.StringResources.alW() + reason + Resources.StringResources.Bs() + trade.FinalR.ToString(Resources.StringResources.ahS(), Invariant) + Resources.StringResources.alw();
+            LastLine = Resources.StringResources.alv() + trade.Signal.OpportunityId + Resources.StringResources.alW() + reason + Resources.StringResources.Bs() + trade.FinalR.ToString(Resources.StringResources.ahS(), Invariant) + Resources.StringResources.alw();
         }
 
         /// <summary>

@@ -467,8 +467,8 @@ namespace App.Trading.Zones {
                     StringResources.ajy(), ev.Instrument, StringResources.aaJ(), ev.RiskFullUSD,
                     StringResources.ajZ(), ev.IZEventType, StringResources.ajz(), ev.RiskCategory,
                     StringResources.aKA(), ev.LegId);
-                AttachZoneInfo(AddTrace(ev.Time, StringResources.ajV(), ev.Zone.Label, ev.InstitutionalZoneId, ev.PositionId,
-                    ev.Direction, ev.ZoneAgeSessions, scaleIn ? MpIzeStage.IZ_SCALEIN : MpIzeStage.IZ_ENTRY, true,
+                AttachZoneInfo(AddTrace(ev.Time, StringResources.ajV(), ev.Zone.Label, ev.InstitutionalZoneId, ev.OpportunityId,
+                    ev.Direction, ev.TouchBucket, scaleIn ? MpIzeStage.IZ_SCALEIN : MpIzeStage.IZ_ENTRY, true,
                     reject == MpIzeReject.NONE, reject, note, values, false), ev.Zone);
             }
         }
@@ -1043,13 +1043,13 @@ namespace App.Trading.Zones {
                 record.StopPrice = stop;
                 record.RiskPoints = risk;
                 record.TargetPrice = target;
-                record.OpportunityId = targetSource;
+                record.TargetType = targetSource;
                 record.RoomToTargetR = roomR;
                 record.ChaseDistanceAtr = extension;
                 record.Instrument = riskTier;
-                record.PositionId = ZoneKey(zone);
+                record.OpportunityId = ZoneKey(zone);
                 record.ResultIndex = bar.Rank - zone.ZoneIndex;
-                record.TouchBucket = zone.Count;
+                record.ChaseCount = zone.Count;
                 return;
             }
 
@@ -1100,7 +1100,7 @@ namespace App.Trading.Zones {
             entryEvent.StopPrice = stop;
             entryEvent.RiskPoints = risk;
             entryEvent.TargetPrice = target;
-            entryEvent.OpportunityId = targetSource;
+            entryEvent.TargetType = targetSource;
             entryEvent.RoomToTargetR = roomR;
             entryEvent.ChaseDistanceAtr = extension;
             entryEvent.ZoneFresh = !double.IsNaN(fvgGap);
@@ -1116,17 +1116,17 @@ namespace App.Trading.Zones {
             entryEvent.RiskMicroUSD = risk * RiskTierOne;
             entryEvent.Entry = risk * RiskTierTwo * 3d;
             if (eventType == StringResources.ajw()) {
-                entryEvent.PositionId = PrimaryNote;
+                entryEvent.OpportunityId = PrimaryNote;
                 entryEvent.LegId = SecondaryNote;
                 entryEvent.RiskCategory = StringResources.nc() + (SequenceNumber + 1).ToString(Invariant);
             } else {
-                entryEvent.PositionId = ZoneKey(zone);
+                entryEvent.OpportunityId = ZoneKey(zone);
                 entryEvent.RiskCategory = StringResources.akO();
             }
             if (waiting) {
                 entryEvent.HasFVG = true;
                 entryEvent.ResultIndex = bar.Rank - zone.ZoneIndex;
-                entryEvent.TouchBucket = zone.Count;
+                entryEvent.ChaseCount = zone.Count;
             }
             // The zone always returns to idle after an entry decision, so a new touch is needed
             // for another entry.
@@ -1224,7 +1224,7 @@ namespace App.Trading.Zones {
             record.Zone = zone.Snapshot();
             bool touched = zone.Phase != 0;
             record.Step = touched ? ReasonLabel(zone.Phase) : StringResources.B();
-            record.ZoneAgeSessions = touched ? SideLabel(zone.Step) : StringResources.B();
+            record.TouchBucket = touched ? SideLabel(zone.Step) : StringResources.B();
             record.IsVolumeConfirmed = touched ? zone.Step == 1 : zone.Age == 0;
             record.TouchCount = touched ? zone.Step - 1 : zone.Age;
             // First touches, or zones with no touches yet, get 10 points added to the zone score.
@@ -1238,7 +1238,7 @@ namespace App.Trading.Zones {
                 record.Displacement1MAtr = zone.FloorPrice;
                 record.HasBOS = zone.Limit >= 0;
                 record.MssLevel1M = zone.PeakPrice;
-                record.PositionId = ZoneKey(zone);
+                record.OpportunityId = ZoneKey(zone);
             }
             events.Add(record);
             return record;

@@ -57,7 +57,7 @@ namespace App.Trading.Zones
         public string IZEventType = string.Empty;
 
         public string IZBlockedReason = string.Empty;
-        public string ZoneAgeSessions = string.Empty;
+        public string TouchBucket = string.Empty;
 
         public int Direction = 0;
         public int TouchCount;
@@ -70,7 +70,7 @@ namespace App.Trading.Zones
         public double StopPrice = double.NaN;
         public double RiskPoints = double.NaN;
         public double TargetPrice = double.NaN;
-        public string OpportunityId = string.Empty;
+        public string TargetType = string.Empty;
         public double RoomToTargetR = double.NaN;
         public double ChaseDistanceAtr = double.NaN;
         public double MssLevel1M = double.NaN;
@@ -90,12 +90,12 @@ namespace App.Trading.Zones
         public bool HasFVG = false;
 
         public int ResultIndex = -1;
-        public int TouchBucket = 0;
+        public int ChaseCount = 0;
 
         public ZoneSnapshot Zone;
 
         // Risk Metadata
-        public string PositionId = string.Empty;
+        public string OpportunityId = string.Empty;
         public string LegId = string.Empty;
         public string RiskCategory = string.Empty;
         public string Instrument = string.Empty;
@@ -145,7 +145,7 @@ namespace App.Trading.Zones
                 Format(ConfirmationTime),
                 Format(EntryPrice), Format(StopPrice), Format(RiskPoints),
                 Format(TargetPrice),
-                OpportunityId,
+                TargetType,
                 Format(RoomToTargetR),
                 Format(ChaseDistanceAtr), Format(HasLiquiditySweep), Format(SweepLevel1M), Format(SweepExt1M), Format(ReactionExt1M), Format(Displacement1MAtr),
                 Format(HasBOS), Format(MssLevel1M), Format(ZoneFresh), Format(MicroFvgSizeAtr1M), Format(Atr1M),
@@ -162,9 +162,9 @@ namespace App.Trading.Zones
                 Format(zone.FvgRatio), Format(zone.HasStrongFvg),
                 Format(zone.Pressure), Format(zone.SlopeValue), zone.MssCount.ToString(Invariant),
                 Format(IsVolumeConfirmed), zone.Age.ToString(Invariant),
-                ZoneAgeSessions, TouchCount.ToString(Invariant),
+                TouchBucket, TouchCount.ToString(Invariant),
                 Format(zone.ExpiredAt), Format(zone.LastTouchAt), Format(zone.Momentum), zone.Reason, Format(zone.Atr), Format(zone.PDAligned), Format(zone.VolumeRatioValue), Format(zone.VolumeConfirmation), zone.Quality, Format(ZoneScore), zone.Bars.ToString(Invariant),
-                PositionId, LegId, RiskCategory, Instrument, RiskFullUSD, Format(RiskMicroUSD), Format(Entry) });
+                OpportunityId, LegId, RiskCategory, Instrument, RiskFullUSD, Format(RiskMicroUSD), Format(Entry) });
         }
     }
 }
