@@ -21,156 +21,154 @@ namespace Licensing2
         public static readonly ScSuiteModule[] ModuleOrder = { ScSuiteModule.Auto, ScSuiteModule.MCEPro, ScSuiteModule.NQ };
 
         /// <summary>Normaliza un grupo de instrumento a su forma canonica para agrupar.</summary>
-        public static string NormalizeCode(string aa)
+        public static string NormalizeCode(string code)
         {
-            string ab = (aa ?? "").Trim().ToUpperInvariant();
-            int ac = ab.IndexOf(' ');
-            if (ac < 0) return ab;
-            string ad = ab.Substring(0, ac);
-            string ae = ab.Substring(ac + 1).Trim();
-            int af = ae.IndexOf(' ');
+            string text = (code ?? "").Trim().ToUpperInvariant();
+            int space = text.IndexOf(' ');
+            if (space < 0) return text;
+            string symbol = text.Substring(0, space);
+            string contract = text.Substring(space + 1).Trim();
+            int wordEnd = contract.IndexOf(' ');
             // Only the first word after the symbol counts, so any trailing text after the contract
             // is ignored.
-            if (af > 0) ae = ae.Substring(0, af);
+            if (wordEnd > 0) contract = contract.Substring(0, wordEnd);
             // The month lookup runs only on a 4-character contract: a 2-character month prefix
             // followed by a 2-digit year.
-            if (ae.Length == 4)
+            if (contract.Length == 4)
             {
                 // The table holds 2-letter codes, matched against the 2-letter prefix taken here.
-                int ag = Array.IndexOf(MonthCodes, ae.Substring(0, 2));
-                int ah;
+                int monthIndex = Array.IndexOf(MonthCodes, contract.Substring(0, 2));
+                int year;
                 // On a match the index becomes a 1-based month, so index 2 with year 25 gives
                 // "0325".
-                if (ag >= 0 && int.TryParse(ae.Substring(2), NumberStyles.Integer, CultureInfo.InvariantCulture, out ah))
-                    ae = (ag + 1).ToString("D2", CultureInfo.InvariantCulture) + "" + ah.ToString("D2", CultureInfo.InvariantCulture);
+                if (monthIndex >= 0 && int.TryParse(contract.Substring(2), NumberStyles.Integer, CultureInfo.InvariantCulture, out year))
+                    contract = (monthIndex + 1).ToString("D2", CultureInfo.InvariantCulture) + "" + year.ToString("D2", CultureInfo.InvariantCulture);
             }
-            return ad + "" + ae;
+            return symbol + "" + contract;
         }
 
         /// <summary>True si dos grupos de instrumento son el mismo activo (id canonico igual).</summary>
-        public static bool SameChart(string aa, string ab)
+        public static bool SameChart(string first, string second)
         {
-            string ac = NormalizeCode(aa);
-            string ad = NormalizeCode(ab);
+            string firstId = NormalizeCode(first);
+            string secondId = NormalizeCode(second);
             // The length check stops an empty canonical id from matching another empty one.
-            return ac.Length > 0 && ac == ad;
+            return firstId.Length > 0 && firstId == secondId;
         }
 
         /// <summary>
         /// Forma de comparacion del timeframe: unifica las variantes del nombre del periodo
         /// para que dos etiquetas equivalentes comparen igual.
         /// </summary>
-        public static string NormalizeLabel(string aa)
+        public static string NormalizeLabel(string label)
         {
-            string ab = (aa ?? "").Trim();
-            if (ab.Length == 0) return "";
-            string[] ac = ab.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if (ac.Length < 2) return ab;
+            string text = (label ?? "").Trim();
+            if (text.Length == 0) return "";
+            string[] words = text.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length < 2) return text;
             // The lowered value is kept only for the remapped names; any other word keeps its
             // original case from the split.
-            string ad = ac[1].ToLowerInvariant();
-            if (ad.StartsWith("sept", StringComparison.Ordinal)) ad = "sep";
-            else if (ad.StartsWith("june", StringComparison.Ordinal) || ad.StartsWith("juni", StringComparison.Ordinal)) ad = "jun";
-            else if (ad.StartsWith("march", StringComparison.Ordinal)) ad = "mar";
-            else if (ad.StartsWith("sept", StringComparison.Ordinal)) ad = "sep";
-            else ad = ac[1];
-            return ac[0] + " " + ad;
+            string word = words[1].ToLowerInvariant();
+            if (word.StartsWith("sept", StringComparison.Ordinal)) word = "sep";
+            else if (word.StartsWith("june", StringComparison.Ordinal) || word.StartsWith("juni", StringComparison.Ordinal)) word = "jun";
+            else if (word.StartsWith("march", StringComparison.Ordinal)) word = "mar";
+            else if (word.StartsWith("sept", StringComparison.Ordinal)) word = "sep";
+            else word = words[1];
+            return words[0] + " " + word;
         }
 
         /// <summary>
         /// Fusiona los setups (<see cref="SessionReport"/>) con el inbox (<see cref="ScanSession"/>)
         /// en grupos por instrumento, y etiqueta cada modulo. Tolerante: listas nulas → vacia.
         /// </summary>
-        public static List<AccountGroup> BuildCharts(IEnumerable<SessionReport> aa, IEnumerable<ScanSession> ab)
+        public static List<AccountGroup> BuildCharts(IEnumerable<SessionReport> reports, IEnumerable<ScanSession> sessions)
         {
-            List<AccountGroup> ac = new List<AccountGroup>();
-            List<ScanSession> ad = new List<ScanSession>();
+            List<AccountGroup> groups = new List<AccountGroup>();
+            List<ScanSession> inbox = new List<ScanSession>();
             // Keys of sessions already bound to a setup module. It is shared between the setup
             // pass and the orphan pass so that one session is never shown twice.
-            HashSet<string> ae = new HashSet<string>(StringComparer.Ordinal);
-            if (ab != null)
-                foreach (ScanSession af in ab)
-                    if (af != null && af.Target != null) ad.Add(af);
-            if (aa != null)
+            HashSet<string> claimed = new HashSet<string>(StringComparer.Ordinal);
+            if (sessions != null)
+                foreach (ScanSession session in sessions)
+                    if (session != null && session.Target != null) inbox.Add(session);
+            if (reports != null)
             {
-                foreach (SessionReport ag in aa)
+                foreach (SessionReport report in reports)
                 {
-                    if (ag == null) continue;
-                    AccountGroup ah = new AccountGroup
+                    if (report == null) continue;
+                    AccountGroup group = new AccountGroup
                     {
-                        Id = ag.Title,
-                        Name = ag.Summary ?? "",
-                        DisplayName = ag.Footer ?? "",
-                        Notes = FamilyCatalog.ResolveKnownFamily(ag.Footer),
-                        Subtitle = NormalizeLabel(ag.Footnote),
-                        Created = ag.Generated
+                        Id = report.Title,
+                        Name = report.Summary ?? "",
+                        DisplayName = report.Footer ?? "",
+                        Notes = FamilyCatalog.ResolveKnownFamily(report.Footer),
+                        Subtitle = NormalizeLabel(report.Footnote),
+                        Created = report.Generated
                     };
                     // Rows whose Code does not parse as a module are skipped and do not appear in
                     // the group.
-                    foreach (SourceEntry ai in ag.Rows)
+                    foreach (SourceEntry row in report.Rows)
                     {
-                        ScSuiteModule? aj = SuiteGuard.ParseModule(ai.Code);
-                        if (!aj.HasValue) continue;
-                        ModuleState ak = new ModuleState
+                        ScSuiteModule? module = SuiteGuard.ParseModule(row.Code);
+                        if (!module.HasValue) continue;
+                        ModuleState state = new ModuleState
                         {
-                            Module = aj.Value,
-                            Key = ai.Note ?? "",
-                            Account = ai.Kind ?? "",
-                            Label = ai.Group ?? "",
-                            IsRegistered = aj.Value == ScSuiteModule.Auto ? SuiteGuard.IsKnownSuiteName(ai.Group) : true,
-                            Notes = ai.Label ?? ""
+                            Module = module.Value,
+                            Key = row.Note ?? "",
+                            Account = row.Kind ?? "",
+                            Label = row.Group ?? "",
+                            IsRegistered = module.Value == ScSuiteModule.Auto ? SuiteGuard.IsKnownSuiteName(row.Group) : true,
+                            Notes = row.Label ?? ""
                         };
                         // Must run before the orphan loop below, because it records the keys of
-                        // claimed sessions in ae.
-                        ScanSession al = MatchSession(ad, ak, ai, ae);
-                        if (al != null) ApplySession(ak, al);
-                        ah.Modules.Add(ak);
+                        // claimed sessions.
+                        ScanSession match = MatchSession(inbox, state, row, claimed);
+                        if (match != null) ApplySession(state, match);
+                        group.Modules.Add(state);
                     }
-                    SortModules(ah.Modules);
-                    ac.Add(ah);
+                    SortModules(group.Modules);
+                    groups.Add(group);
                 }
             }
-            foreach (ScanSession ao in ad)
+            foreach (ScanSession session in inbox)
             {
-                ChartIdMatcher au = new ChartIdMatcher();
+                ChartIdMatcher matcher = new ChartIdMatcher();
                 // Skips sessions already attached to a setup module.
-                if (ae.Contains(ao.Target.Id)) continue;   // ya atada a un setup arriba
-                string ap = NormalizeLabel(ao.Target.Variant);
+                if (claimed.Contains(session.Target.Id)) continue;   // ya atada a un setup arriba
+                string period = NormalizeLabel(session.Target.Variant);
                 // The synthetic id joins the canonical instrument and the timeframe with nothing
                 // between them. Setups use their Title as Id, so they are matched here only if a
                 // Title has this same form.
-                au.chartId = "meta:" + NormalizeCode(ao.Target.Product) + "" + ap;
-                AccountGroup aq = ac.Find(au.Matches);
-                if (aq == null)
+                matcher.chartId = "meta:" + NormalizeCode(session.Target.Product) + "" + period;
+                AccountGroup group = groups.Find(matcher.Matches);
+                if (group == null)
                 {
-                    AccountGroup ar = new AccountGroup();
-                    ar.Id = au.chartId;
-                    ar.DisplayName = ao.Target.Product;
-                    ar.Notes = FamilyCatalog.ResolveKnownFamily(ao.Target.Product);
-                    ar.Subtitle = ap;
+                    group = new AccountGroup();
+                    group.Id = matcher.chartId;
+                    group.DisplayName = session.Target.Product;
+                    group.Notes = FamilyCatalog.ResolveKnownFamily(session.Target.Product);
+                    group.Subtitle = period;
                     // Groups built only from the inbox are disabled, so FindMatchingCharts never
                     // offers them as launch targets.
-                    ar.IsEnabled = false;
-                    aq = ar;
-                    ac.Add(aq);
+                    group.IsEnabled = false;
+                    groups.Add(group);
                 }
-                ModuleState at = new ModuleState();
-                at.Module = ao.Target.Module;
-                at.IsRegistered = true;
-                ModuleState @as = at;
-                ApplySession(@as, ao);
-                aq.Modules.Add(@as);
+                ModuleState state = new ModuleState();
+                state.Module = session.Target.Module;
+                state.IsRegistered = true;
+                ApplySession(state, session);
+                group.Modules.Add(state);
                 // The list is sorted again after each add so it stays ordered as orphans
                 // accumulate.
-                SortModules(aq.Modules);
+                SortModules(group.Modules);
             }
-            return ac;
+            return groups;
         }
 
         /// <summary>Ordena modulos por familia y, dentro, por nombre de cuenta.</summary>
-        static void SortModules(List<ModuleState> aa)
+        static void SortModules(List<ModuleState> modules)
         {
-            aa.Sort(CompareModules);
+            modules.Sort(CompareModules);
         }
 
         /// <summary>
@@ -178,18 +176,18 @@ namespace Licensing2
         /// la clave, la cuenta y las notas (si el modulo no tenia valor), la alerta y, si hay
         /// informe, si es de prueba y si caduca.
         /// </summary>
-        static void ApplySession(ModuleState aa, ScanSession ab)
+        static void ApplySession(ModuleState state, ScanSession session)
         {
-            aa.IsActive = true;
-            aa.Key = ab.Target.Id;
-            if (aa.Account.Length == 0) aa.Account = (ab.Target.Account ?? "");
-            aa.HasAlert = ab.IsCancelled;
-            if (aa.Notes.Length == 0) aa.Notes = (ab.Target.Product ?? "");
+            state.IsActive = true;
+            state.Key = session.Target.Id;
+            if (state.Account.Length == 0) state.Account = (session.Target.Account ?? "");
+            state.HasAlert = session.IsCancelled;
+            if (state.Notes.Length == 0) state.Notes = (session.Target.Product ?? "");
             // Without a report, IsTrial and HasExpiry keep their previous values.
-            if (ab.Report != null)
+            if (session.Report != null)
             {
-                aa.IsTrial = ab.Report.IsApproved == true;
-                aa.HasExpiry = ab.Report.IsLocked;
+                state.IsTrial = session.Report.IsApproved == true;
+                state.HasExpiry = session.Report.IsLocked;
             }
         }
 
@@ -199,25 +197,25 @@ namespace Licensing2
         /// same module and instrument; for Auto with an account set, the account must also match,
         /// ignoring case.
         /// </summary>
-        static ScanSession MatchSession(List<ScanSession> aa, ModuleState ab, SourceEntry ac, HashSet<string> ad)
+        static ScanSession MatchSession(List<ScanSession> sessions, ModuleState state, SourceEntry row, HashSet<string> claimed)
         {
-            if (ab.Key.Length > 0)
+            if (state.Key.Length > 0)
             {
-                foreach (ScanSession ae in aa)
-                    if (ae.Target.Id == ab.Key) { ad.Add(ae.Target.Id); return ae; }
+                foreach (ScanSession session in sessions)
+                    if (session.Target.Id == state.Key) { claimed.Add(session.Target.Id); return session; }
                 // A keyed module that finds no session gets none; it does not fall back to fuzzy
                 // matching.
                 return null;
             }
-            foreach (ScanSession af in aa)
+            foreach (ScanSession session in sessions)
             {
-                if (ad.Contains(af.Target.Id)) continue;
-                if (af.Target.Module != ab.Module) continue;
-                if (!SameChart(af.Target.Product, ac.Label)) continue;
-                if (ab.Account.Length > 0 && ab.Module == ScSuiteModule.Auto &&
-                    !string.Equals(af.Target.Account, ab.Account, StringComparison.OrdinalIgnoreCase)) continue;
-                ad.Add(af.Target.Id);
-                return af;
+                if (claimed.Contains(session.Target.Id)) continue;
+                if (session.Target.Module != state.Module) continue;
+                if (!SameChart(session.Target.Product, row.Label)) continue;
+                if (state.Account.Length > 0 && state.Module == ScSuiteModule.Auto &&
+                    !string.Equals(session.Target.Account, state.Account, StringComparison.OrdinalIgnoreCase)) continue;
+                claimed.Add(session.Target.Id);
+                return session;
             }
             return null;
         }
@@ -226,50 +224,50 @@ namespace Licensing2
         /// La lista de familias de instrumento que tienen al menos un modulo, ordenada segun
         /// el catalogo de familias. Va en la cabecera del centro Analisis como selector.
         /// </summary>
-        public static List<string> ChartLabels(IEnumerable<AccountGroup> aa)
+        public static List<string> ChartLabels(IEnumerable<AccountGroup> groups)
         {
-            List<string> ab = new List<string>();
-            if (aa != null)
-                foreach (AccountGroup ac in aa)
-                    if (ac.Modules.Count > 0 && !ab.Contains(ac.Notes)) ab.Add(ac.Notes);
-            ab.Sort(CompareFamilies);
-            return ab;
+            List<string> labels = new List<string>();
+            if (groups != null)
+                foreach (AccountGroup group in groups)
+                    if (group.Modules.Count > 0 && !labels.Contains(group.Notes)) labels.Add(group.Notes);
+            labels.Sort(CompareFamilies);
+            return labels;
         }
 
         /// <summary>
         /// Exact, case-sensitive Id match; the first matching group wins.
         /// </summary>
-        public static AccountGroup FindChartById(IEnumerable<AccountGroup> aa, string ab)
+        public static AccountGroup FindChartById(IEnumerable<AccountGroup> groups, string id)
         {
-            if (aa != null)
-                foreach (AccountGroup ac in aa)
-                    if (ac.Id == ab) return ac;
+            if (groups != null)
+                foreach (AccountGroup group in groups)
+                    if (group.Id == id) return group;
             return null;
         }
 
         /// <summary>El grupo que contiene el modulo con esa clave.</summary>
-        public static AccountGroup FindChartByModuleKey(IEnumerable<AccountGroup> aa, string ab)
+        public static AccountGroup FindChartByModuleKey(IEnumerable<AccountGroup> groups, string key)
         {
-            if (aa != null && !string.IsNullOrEmpty(ab))
-                foreach (AccountGroup ac in aa)
-                    foreach (ModuleState ad in ac.Modules)
-                        if (ad.Key == ab) return ac;
+            if (groups != null && !string.IsNullOrEmpty(key))
+                foreach (AccountGroup group in groups)
+                    foreach (ModuleState state in group.Modules)
+                        if (state.Key == key) return group;
             return null;
         }
 
-        static int CompareModules(ModuleState aa, ModuleState ab)
+        static int CompareModules(ModuleState first, ModuleState second)
         {
-            int ac = Array.IndexOf(ModuleOrder, aa.Module).CompareTo(Array.IndexOf(ModuleOrder, ab.Module));
+            int order = Array.IndexOf(ModuleOrder, first.Module).CompareTo(Array.IndexOf(ModuleOrder, second.Module));
             // Within the same module, rows are ordered by account name, ignoring case.
-            if (ac == 0) return string.Compare(aa.Account, ab.Account, StringComparison.OrdinalIgnoreCase);
-            return ac;
+            if (order == 0) return string.Compare(first.Account, second.Account, StringComparison.OrdinalIgnoreCase);
+            return order;
         }
 
         /// <summary>
         /// A family not in the catalog gets index -1 and sorts first.
         /// </summary>
-        static int CompareFamilies(string aa, string ab)
-            => Array.IndexOf(FamilyCatalog.KnownFamilies, aa).CompareTo(Array.IndexOf(FamilyCatalog.KnownFamilies, ab));
+        static int CompareFamilies(string first, string second)
+            => Array.IndexOf(FamilyCatalog.KnownFamilies, first).CompareTo(Array.IndexOf(FamilyCatalog.KnownFamilies, second));
 
         static readonly string[] MonthCodes = new string[] { "EN", "FB", "MR", "AB", "MY", "JN", "JL", "AG", "ST", "OC", "NV", "DS" };
 
@@ -279,7 +277,7 @@ namespace Licensing2
         sealed class ChartIdMatcher
         {
             public string chartId;
-            public bool Matches(AccountGroup aa) => aa.Id == chartId;
+            public bool Matches(AccountGroup group) => group.Id == chartId;
         }
     }
 }
