@@ -262,8 +262,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 					Directory.CreateDirectory(baseDir);
 					foreach (TradeRecord s in finished)
 					{
-						// Historical records are skipped when RegistrarHistorico is off; IsHistorical is
-						// set on records made in State.Historical (VelneFenMCEPro.2).
+						// Historical records are skipped when RegistrarHistorico is off.
 						if (s.IsHistorical && !RegistrarHistorico)
 							continue;
 
