@@ -62,7 +62,7 @@ namespace App.Trading.Zones
 		public bool LicenseExempt;
 		public bool ApplyNewsGuard2;
 		public Func<TradePosition, SessionContext, string> ExitGuard;
-		public Func<TradeSetup, bool> ExcludeCandidate;
+		public Func<TradeSetup, bool> AcceptCandidate;
 		public int MaxOrderSize;
 		public int RepeatCount;
 		public int ReentryCount;
@@ -793,12 +793,12 @@ namespace App.Trading.Zones
 			PendingSignals.Clear();
 			RecentSignals.Clear();
 			RecentSignals.AddRange(setups);
-			if (ExcludeCandidate != null)
+			if (AcceptCandidate != null)
 			{
 				FilteredCandidates.Clear();
 				foreach (TradeSetup setup in setups)
 				{
-					if (!ExcludeCandidate(setup))
+					if (!AcceptCandidate(setup))
 					{
 						FilteredCandidates.Add(setup);
 					}

@@ -90,7 +90,7 @@ namespace NinjaTrader.NinjaScript.Strategies
                     BarProvider = (t, dir) => ctx.BuildRecord(t, dir, "None", "", GetInstrumentName(), CtxModo, DateTime.UtcNow)
                 };
                 if (CtxModo != Auto.ScCtxModo.OFF)
-                    auto.ExcludeCandidate = sg => { try { return ctxGate.EvaluateSignal(sg); } catch (Exception e) { C23Fail("ctx_gate", e); return true; } };
+                    auto.AcceptCandidate = sg => { try { return ctxGate.EvaluateSignal(sg); } catch (Exception e) { C23Fail("ctx_gate", e); return true; } };
                 // Zero leaves the order size uncapped by this option; when enabled the cap is at
                 // least one contract.
                 auto.MaxOrderSize = MaxContratosEnMnq ? Math.Max(1, MaxContratos) : 0;

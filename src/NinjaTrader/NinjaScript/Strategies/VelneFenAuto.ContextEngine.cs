@@ -98,7 +98,7 @@ namespace NinjaTrader.NinjaScript.Strategies {
                     gate.ResultCallback = Ctx2OnEval;
                     // A throwing evaluation returns true, which lets the candidate through; on error
                     // the signal is let through rather than held back.
-                    auto.ExcludeCandidate = (TradeSetup sg) => {
+                    auto.AcceptCandidate = (TradeSetup sg) => {
                         try {
                             // The gate clock is set to the last companion bar time before each
                             // check so Ctx2Exclude claims against that bar's day.

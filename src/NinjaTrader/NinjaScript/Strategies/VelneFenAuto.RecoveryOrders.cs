@@ -804,13 +804,13 @@ using System; using System.Collections.Generic; using System.ComponentModel; usi
             anaLastTxt = StringResources.B();
             // The existing filter is captured before the early return, so with no analyses it
             // stays in place unchanged.
-            Func<TradeSetup, bool> prev = auto.ExcludeCandidate;
+            Func<TradeSetup, bool> prev = auto.AcceptCandidate;
             if (!AnaAny())
                 return;
             // Chains onto the earlier filter, so both must accept. An exception in the analysis
             // allows the candidate and is recorded through C23Fail, so a faulty analysis never
             // blocks trading.
-            auto.ExcludeCandidate = sg =>
+            auto.AcceptCandidate = sg =>
             {
                 bool ok;
                 try

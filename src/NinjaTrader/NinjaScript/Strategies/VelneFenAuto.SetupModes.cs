@@ -430,10 +430,10 @@ namespace NinjaTrader.NinjaScript.Strategies
 			// The block counter and last text restart from zero each time the gate is installed.
 			modoRegN = 0; modoLastTxt = StringResources.B();
 			if (auto == null) return;
-			Func<TradeSetup, bool> prev = auto.ExcludeCandidate;
+			Func<TradeSetup, bool> prev = auto.AcceptCandidate;
 			// The gate wraps the previous filter instead of replacing it: a setup blocked by its
 			// mode returns false at once, otherwise the earlier filter (if any) decides.
-			auto.ExcludeCandidate = sg => {
+			auto.AcceptCandidate = sg => {
 				string reason = null;
 				// A failure while reading the mode counts as not blocked, so the setup falls
 				// through to the earlier filter.
