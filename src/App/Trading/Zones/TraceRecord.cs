@@ -18,7 +18,7 @@ namespace App.Trading.Zones
         public const string ShortHeader = "Profile;Time;Unit;CandidateId;InstitutionalZoneId;OpportunityId;Direction;TouchBucket;StageNo;Stage;Gate;Result;Evaluated;RejectReason;RejectText;Values";
 
         public DateTime Timestamp;
-        public int TouchCount;
+        public int Direction;
         public MpIzeStage Stage;
         public bool Passed;
         public MpIzeReject Reject;
@@ -27,7 +27,7 @@ namespace App.Trading.Zones
         public string CandidateId = StringResources.B();
         public string InstitutionalZoneId = StringResources.B();
         public string OpportunityId = StringResources.B();
-        public string Direction = StringResources.B();
+        public string TouchBucket = StringResources.B();
         public string Evaluated = StringResources.B();
         public string Values = StringResources.B();
         public string HtfLiquidity = StringResources.B();
@@ -56,8 +56,8 @@ namespace App.Trading.Zones
                 CandidateId,
                 InstitutionalZoneId,
                 OpportunityId,
-                TouchCount > 0 ? StringResources.bD() : StringResources.bc(),
-                Direction,
+                Direction > 0 ? StringResources.bD() : StringResources.bc(),
+                TouchBucket,
                 ((int)Stage).ToString(CultureInfo.InvariantCulture),
                 Stage.ToString(),
                 Passed ? StringResources.NH() : StringResources.Ng(),

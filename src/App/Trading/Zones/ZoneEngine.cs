@@ -401,8 +401,8 @@ namespace App.Trading.Zones {
             record.CandidateId = candidateId;
             record.InstitutionalZoneId = zoneId;
             record.OpportunityId = opportunityId;
-            record.TouchCount = direction;
-            record.Direction = touchLabel;
+            record.Direction = direction;
+            record.TouchBucket = touchLabel;
             record.Stage = stage;
             record.Passed = evaluated;
             record.Evaluated = passed ? StringResources.ajU() : evaluated ? StringResources.ajt() : StringResources.Yy();
