@@ -110,12 +110,12 @@ namespace Indicators
                     continue;
                 // Only zones strictly ahead of entry count. Example: long from 100 with a zone at
                 // 105–107 gives distance 5.
-                double distance = direction > 0 ? zone.Upper - entry : entry - zone.Lower;
+                double distance = direction > 0 ? zone.Bottom - entry : entry - zone.Top;
                 if (distance <= 0)
                     continue;
                 // Zones at or beyond the target do not block. Without a target, every zone ahead
                 // counts.
-                if (!double.IsNaN(target) && (direction > 0 ? zone.Upper >= target : zone.Lower <= target))
+                if (!double.IsNaN(target) && (direction > 0 ? zone.Bottom >= target : zone.Top <= target))
                     continue;
                 if (distance < bestDistance)
                 {
@@ -132,7 +132,7 @@ namespace Indicators
             // With stop 98 in the example above, the risk is 2 and the ratio 2.5. A zero risk or a
             // NaN stop gives NaN, while the description is still filled in.
             ratio = risk > 0 && !double.IsNaN(stop) ? bestDistance / risk : double.NaN;
-            description = nearest.Timeframe + StringResources.Bs() + nearest.Upper.ToString(StringResources.Bq(), TradeReasons.InvariantFormat) + StringResources.dr() + nearest.Lower.ToString(StringResources.Bq(), TradeReasons.InvariantFormat) + StringResources.dF() + bestDistance.ToString(StringResources.Bq(), TradeReasons.InvariantFormat) + StringResources.Hf() + (double.IsNaN(ratio) ? StringResources.B() : StringResources.aM() + ratio.ToString(StringResources.BX(), TradeReasons.InvariantFormat) + StringResources.bUx());
+            description = nearest.Timeframe + StringResources.Bs() + nearest.Bottom.ToString(StringResources.Bq(), TradeReasons.InvariantFormat) + StringResources.dr() + nearest.Top.ToString(StringResources.Bq(), TradeReasons.InvariantFormat) + StringResources.dF() + bestDistance.ToString(StringResources.Bq(), TradeReasons.InvariantFormat) + StringResources.Hf() + (double.IsNaN(ratio) ? StringResources.B() : StringResources.aM() + ratio.ToString(StringResources.BX(), TradeReasons.InvariantFormat) + StringResources.bUx());
         }
         public static DecisionRecord Decide(EntryPolicy policy, SessionRow row, int direction, string signalId, double entry, double stop, double target)
         {

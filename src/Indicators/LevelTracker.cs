@@ -46,18 +46,17 @@ namespace Indicators
 
             foreach (ZoneSignal zone in Zones)
             {
-                // Upper holds the low edge and Lower the high edge. Example with tolerance 0.25: a
-                // zone at 100–102 and a new range 102.2–103 overlap, because 102.2 <= 102.25, so
-                // they merge into 100–103.
-                if (!zone.Live || zone.Timeframe != key || high < zone.Upper - PriceTolerance || low > zone.Lower + PriceTolerance) //Solo fusiona zonas vivas y cercanas del mismo activo. El solape parcial se integra.
+                // Example with tolerance 0.25: a zone at 100–102 and a new range 102.2–103 overlap,
+                // because 102.2 <= 102.25, so they merge into 100–103.
+                if (!zone.Live || zone.Timeframe != key || high < zone.Bottom - PriceTolerance || low > zone.Top + PriceTolerance) //Solo fusiona zonas vivas y cercanas del mismo activo. El solape parcial se integra.
                     continue;
                 // When both edges are identical the box and Version stay unchanged, but strength,
                 // midpoint, expiry and reason are still refreshed.
-                if (Math.Abs(zone.Upper - low) > 1e-9 || Math.Abs(zone.Lower - high) > 1e-9)
+                if (Math.Abs(zone.Bottom - low) > 1e-9 || Math.Abs(zone.Top - high) > 1e-9)
                 {
                     zone.Version++; //Se cuentan combinaciones no idénticas de zonas cercanas.
-                    zone.Upper = Math.Min(zone.Upper, low); //La caja resultante abarca la combinación detectada.
-                    zone.Lower = Math.Max(zone.Lower, high);
+                    zone.Bottom = Math.Min(zone.Bottom, low); //La caja resultante abarca la combinación detectada.
+                    zone.Top = Math.Max(zone.Top, high);
                 }
                 zone.Strength = strength; //Los valores y la caducidad se actualizan con la combinación más reciente.
                 zone.Midpoint = midpoint;
@@ -75,8 +74,8 @@ namespace Indicators
                 Symbol = StringResources.alf() + time.ToString(StringResources.bUB(), TradeReasons.InvariantFormat) + StringResources.Ba() + nextId,
                 Timeframe = key,
                 Sequence = direction,
-                Upper = low,
-                Lower = high,
+                Bottom = low,
+                Top = high,
                 Created = time,
                 Expires = time.AddMinutes(ConfigFor(key).CooldownMinutes),
                 Strength = strength,
@@ -117,12 +116,12 @@ namespace Indicators
                     continue;
 
                 RiskParameters config = ConfigFor(zone.Timeframe);
-                double tolerance = PriceTolerance, margin = config.StopAtr * tolerance, bandLow = zone.Upper - margin, bandHigh = zone.Lower + margin;
+                double tolerance = PriceTolerance, margin = config.StopAtr * tolerance, bandLow = zone.Bottom - margin, bandHigh = zone.Top + margin;
                 // The side is set once, before the first contact: 1 means the close was above the
                 // high edge, -1 below the low edge, and 0 inside, which blocks sweeps, acceptance
                 // and rejection.
                 if (!zone.IsConfirmed && zone.TouchCount == 0)
-                    zone.TouchCount = close > zone.Lower ? 1 : close < zone.Upper ? -1 : 0;
+                    zone.TouchCount = close > zone.Top ? 1 : close < zone.Bottom ? -1 : 0;
                 bool touched = high >= bandLow && low <= bandHigh; //El contacto incluye un margen configurable alrededor de la zona.
                 if (touched)
                 {
@@ -142,12 +141,12 @@ namespace Indicators
                     // A sweep goes against the recorded side. Price that started below must exceed
                     // the high edge by TargetAtr times tolerance, which marks an upward sweep with
                     // BarsAlive 1.
-                    if (high >= zone.Lower + config.TargetAtr * tolerance && zone.TouchCount < 0) //La barrida exige superar el borde contrario por un margen configurable.
+                    if (high >= zone.Top + config.TargetAtr * tolerance && zone.TouchCount < 0) //La barrida exige superar el borde contrario por un margen configurable.
                     {
                         zone.BarsAlive = 1;
                         zone.anchorIndex = 0;
                     }
-                    else if (low <= zone.Upper - config.TargetAtr * tolerance && zone.TouchCount > 0)
+                    else if (low <= zone.Bottom - config.TargetAtr * tolerance && zone.TouchCount > 0)
                     {
                         zone.BarsAlive = -1;
                         zone.anchorIndex = 0;
@@ -158,7 +157,7 @@ namespace Indicators
                 {
                     // Recovery is tested on the sweep bar itself too, so a sweep and a close back
                     // inside on one bar give BARRIDA_RECUPERADA at once.
-                    bool recovered = zone.BarsAlive > 0 ? close <= zone.Lower : close >= zone.Upper;
+                    bool recovered = zone.BarsAlive > 0 ? close <= zone.Top : close >= zone.Bottom;
                     if (recovered)
                     {
                         zone.State = ScZ2State.BARRIDA_RECUPERADA;
@@ -174,7 +173,7 @@ namespace Indicators
 
                 // Acceptance thresholds use TrailAtr times tolerance beyond the edge opposite to
                 // the starting side.
-                bool acceptedAbove = close >= zone.Lower + config.TrailAtr * tolerance, acceptedBelow = close <= zone.Upper - config.TrailAtr * tolerance;
+                bool acceptedAbove = close >= zone.Top + config.TrailAtr * tolerance, acceptedBelow = close <= zone.Bottom - config.TrailAtr * tolerance;
                 if (acceptedAbove && zone.TouchCount < 0 || acceptedBelow && zone.TouchCount > 0) //La aceptación debe ser consecutiva del lado contrario; cualquier otro cierre reinicia el conteo.
                     zone.MaxBars++;
                 else
@@ -193,7 +192,7 @@ namespace Indicators
                 // described above.
                 if (zone.IsConfirmed && zone.lastIndex <= config.MaxTrades && zone.TouchCount != 0)
                 {
-                    bool rejected = zone.TouchCount > 0 ? close >= zone.Lower + config.MaxAtr * tolerance : close <= zone.Upper - config.MaxAtr * tolerance; //El rechazo exige cierre mínimo contrario poco después del contacto.
+                    bool rejected = zone.TouchCount > 0 ? close >= zone.Top + config.MaxAtr * tolerance : close <= zone.Bottom - config.MaxAtr * tolerance; //El rechazo exige cierre mínimo contrario poco después del contacto.
                     if (rejected)
                     {
                         zone.State = ScZ2State.RECHAZO;

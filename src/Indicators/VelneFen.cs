@@ -598,7 +598,7 @@ namespace Indicators
     public DateTime Updated = DateTime.MinValue;
     public string Source = StringResources.B();
     public string Reason = StringResources.B();
-    public double Upper, Lower;
+    public double Bottom, Top;
     public VelneFenLib.Auto.ScZ2State State;
     public double Strength, Midpoint;
     public DateTime Created;
@@ -612,8 +612,8 @@ namespace Indicators
 
     public string Describe()
     {
-      return Symbol + StringResources.Bbo() + Version + StringResources.Bs() + Timeframe + StringResources.Bs() + Upper.ToString(StringResources.Bq(), TradeReasons.InvariantFormat) + StringResources.dr() +
-             Lower.ToString(StringResources.Bq(), TradeReasons.InvariantFormat) + StringResources.Bs() + State;
+      return Symbol + StringResources.Bbo() + Version + StringResources.Bs() + Timeframe + StringResources.Bs() + Bottom.ToString(StringResources.Bq(), TradeReasons.InvariantFormat) + StringResources.dr() +
+             Top.ToString(StringResources.Bq(), TradeReasons.InvariantFormat) + StringResources.Bs() + State;
     }
     /// <summary>
     /// This is a shallow copy; all fields are value types, strings or enums, so the clone does not

@@ -43,8 +43,8 @@ namespace VelneFen.Tests.Overlays
             EntryPolicy policy = PolicyPresets.ParsePolicies("P1=EXIGIR_ES,0,NO,2R", out errors)["P1"];
             Assert.Equal(2.0, policy.MinRatio);
             SessionRow row = Row(1);
-            // Upper holds the zone's low edge: 1 point ahead of a long entry with 2 points of risk.
-            row.Levels.Add(new ZoneSignal { Timeframe = "5m", Upper = 101, Lower = 102 });
+            // The zone's low edge is 1 point ahead of a long entry with 2 points of risk.
+            row.Levels.Add(new ZoneSignal { Timeframe = "5m", Bottom = 101, Top = 102 });
 
             DecisionRecord record = DecisionEngine.Decide(policy, row, 1, "sig", 100, 98, 106);
             Assert.Equal(0.5, record.RAvailable, 6);
@@ -79,8 +79,8 @@ namespace VelneFen.Tests.Overlays
             ZoneSignal first = tracker.Record("5m", 1, 100, 102, T0, 1, 101, "a");
             ZoneSignal merged = tracker.Record("5m", 1, 102.2, 103, T0.AddMinutes(1), 2, 102, "b");
             Assert.Same(first, merged);
-            Assert.Equal(100, merged.Upper);
-            Assert.Equal(103, merged.Lower);
+            Assert.Equal(100, merged.Bottom);
+            Assert.Equal(103, merged.Top);
             Assert.Equal(2, merged.Version);
             Assert.NotSame(first, tracker.Record("15m", 1, 100, 102, T0, 1, 101, "c"));
 

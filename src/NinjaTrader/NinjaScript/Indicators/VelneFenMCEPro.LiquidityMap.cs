@@ -157,9 +157,9 @@ namespace NinjaTrader.NinjaScript.Indicators
                     foreach (ZoneSignal z in zs)
                     {
                         // Only live zones whose Timeframe carries the reference prefix are drawn.
-                        // They are placed at the midpoint of Upper and Lower.
+                        // They are placed at the midpoint of Bottom and Top.
                         if (!z.Timeframe.StartsWith(StringResources.Bbj()) || !z.Live) continue;
-                        float y = cs.GetYByValue((z.Upper + z.Lower) / 2d);
+                        float y = cs.GetYByValue((z.Bottom + z.Top) / 2d);
                         if (y < top + 16f * f || y > bot) continue;
                         B7Line(ChartPanel.X, y, x0 - 4f * f, y, GetSolidBrush(gris, 0.35f), 1f, DashStyleHelper.Solid);
                         B7Text(StringResources.bkM() + Mce2RefName(z.Timeframe), x0 - 190f * f, y - 12f * f, 186f * f,
@@ -399,11 +399,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                     foreach (ZoneSignal z in s.Levels)
                     {
                         if (!z.Live) continue;
-                        // The distance is 0 when the price lies inside the zone (Upper holds the
-                        // low edge, Lower the high edge). Example: against zone 100..102, price 101
-                        // gives 0, and price 103 takes the first branch and gives 1. Strict ties
-                        // keep the earlier zone.
-                        double d = lqP > z.Lower ? lqP - z.Lower : (lqP < z.Upper ? z.Upper - lqP : 0);
+                        // The distance is 0 when the price lies inside the zone. Example: against
+                        // zone 100..102, price 101 gives 0, and price 103 takes the first branch and
+                        // gives 1. Strict ties keep the earlier zone.
+                        double d = lqP > z.Top ? lqP - z.Top : (lqP < z.Bottom ? z.Bottom - lqP : 0);
                         if (d < lqBest) { lqBest = d; lq = z; }
                     }
                 if (lq == null)
@@ -413,7 +412,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     string zn = lq.Timeframe == StringResources.bLw() ? StringResources.bLy()
                         : (lq.Timeframe == StringResources.bLX() ? StringResources.bLY()
                         : (lq.Timeframe.StartsWith(StringResources.Bbj()) ? (StringResources.bLx() + Mce2RefName(lq.Timeframe) + StringResources.aN()) : lq.Timeframe));
-                    b.AddLine(StringResources.mN(), zn + StringResources.a() + lq.Upper.ToString(StringResources.Bq(), ci) + StringResources.dr() + lq.Lower.ToString(StringResources.Bq(), ci), 0);
+                    b.AddLine(StringResources.mN(), zn + StringResources.a() + lq.Bottom.ToString(StringResources.Bq(), ci) + StringResources.dr() + lq.Top.ToString(StringResources.Bq(), ci), 0);
                     b.AddLine(StringResources.bfI(), lqBest <= 0 ? StringResources.blA()
                         : (StringResources.bLZ() + lqBest.ToString(StringResources.Bq(), ci) + StringResources.bLz()), 0);
                     b.AddLine(StringResources.bla(), lq.State.ToString().Replace(StringResources.Bb(), StringResources.Bs()).ToLowerInvariant() + StringResources.a() + lq.Symbol + StringResources.Bbo() + lq.Version + StringResources.blB() + lq.Created.ToString(StringResources.IF(), ci), 0);
