@@ -70,7 +70,7 @@ namespace Indicators {
     }
 
     public sealed class ReconciliationResult {
-        public double MatchedRisk, OffsetPnl, TotalCost;
+        public double MatchedRisk, OffsetRisk, TotalCost;
         public int ShortQuantity, LongQuantity, UnmatchedPositions, UnmatchedTrades;
         public bool Unknown {
             // The result is unknown whenever any position or trade is left unmatched.
@@ -174,10 +174,10 @@ namespace Indicators {
                 if (!isMatched) {
                     double offset;
                     // An unmatched trade whose Reference is in offsets adds that offset to
-                    // OffsetPnl and is not counted as unmatched. A null Reference is looked up as
+                    // OffsetRisk and is not counted as unmatched. A null Reference is looked up as
                     // the B string.
                     if (offsets != null && offsets.TryGetValue(trade.Reference ?? Resources.StringResources.B(), out offset)) {
-                        result.OffsetPnl += offset;
+                        result.OffsetRisk += offset;
                         continue;
                     }
                     result.UnmatchedTrades += 1;

@@ -456,7 +456,7 @@ namespace Indicators
                 // Only unconfirmed reservations count as pending. Confirmed ones already reach the
                 // reconciler through the confirmed-amount map.
                 foreach (LedgerEntry entry in state.Reservations) if (!entry.Confirmed) pending += entry.Amount;
-                double budget = ComputeBudget(key, sizing, snapshot.MatchedRisk + snapshot.OffsetPnl + pending, snapshot.TotalCost);
+                double budget = ComputeBudget(key, sizing, snapshot.MatchedRisk + snapshot.OffsetRisk + pending, snapshot.TotalCost);
                 if (!double.IsNaN(budget) && amount > budget + 1e-06) { reason = "RiskBudget: " + amount.ToString("0.00", Formatting.Culture) + " supera presupuesto " + budget.ToString("0.00", Formatting.Culture); return false; }
                 state.Reservations.Add(new LedgerEntry { Key = account, ItemCode = itemCode ?? "", Amount = amount, ReservedAt = now, Reference = account + "|" + itemCode });
                 return true;
@@ -502,7 +502,7 @@ namespace Indicators
                 ReconciliationResult snapshot = state.Snapshot != null && (now - state.Snapshot.Timestamp).TotalSeconds <= QuoteWindowSeconds ? state.Snapshot : null;
                 double pending = 0.0;
                 foreach (LedgerEntry entry in state.Reservations) if (!entry.Confirmed) pending += entry.Amount;
-                if (snapshot != null) { holding.Price = snapshot.MatchedRisk + snapshot.OffsetPnl + pending; holding.OpenQuantity = snapshot.ShortQuantity; holding.ClosedQuantity = snapshot.LongQuantity; }
+                if (snapshot != null) { holding.Price = snapshot.MatchedRisk + snapshot.OffsetRisk + pending; holding.OpenQuantity = snapshot.ShortQuantity; holding.ClosedQuantity = snapshot.LongQuantity; }
                 else
                 {
                     Dictionary<string, CallRecord> records;
