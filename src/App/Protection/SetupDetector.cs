@@ -861,8 +861,8 @@ namespace App.Protection
                 {
                     driveFinished = true;
                     // The risk is set tolerance beyond the pullback extreme. The value passed as
-                    // the stop level is the drive extreme.
-                    Confirm(4, direction, bar, pullbackExtreme - direction * toleranceDistance, driveExtreme,
+                    // the stop level is the pullback extreme.
+                    Confirm(4, direction, bar, pullbackExtreme - direction * toleranceDistance, pullbackExtreme,
                         StringResources.QP() + (retrace * 100).ToString(StringResources.BR(), CultureInfo.InvariantCulture) + StringResources.Qp());
                     return;
                 }

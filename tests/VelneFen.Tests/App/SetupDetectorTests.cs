@@ -60,6 +60,23 @@ namespace VelneFen.Tests.App
             Assert.Empty(detector.Errors);
         }
 
+        // Drive up 100-112 from 9:30, pull back to 107 (0.42 of the drive), then close above the previous bar's high: stop at the pullback low.
+        [Fact]
+        public void OpeningDriveConfirmsWithTheStopAtThePullbackLow()
+        {
+            var detector = new SetupDetector();
+            DateTime open = new DateTime(2026, 3, 10, 9, 31, 0);
+            Bar(detector, open, 100, 104, 100, 104);
+            Bar(detector, open.AddMinutes(1), 104, 108, 104, 108);
+            Bar(detector, open.AddMinutes(2), 108, 112, 108, 112);
+            Bar(detector, open.AddMinutes(3), 109, 109, 107, 108);
+            Trading3.TradeSetup setup = Bar(detector, open.AddMinutes(4), 108, 110, 108, 109.5).Find(a => a.SetupKind == SetupDetector.ToSetupKind(4));
+            Assert.NotNull(setup);
+            Assert.Equal(1, setup.Rank);
+            Assert.Equal(107, setup.StopLoss);
+            Assert.True(setup.StopLoss < setup.Entry);
+        }
+
         // Day two has overnight bars but no 3:00 bar: its pre-market range starts afresh at 110-112, not from day one's 100-102.
         [Fact]
         public void PreMarketRangeStartsAfreshWhenTheThreeOClockBarIsMissing()
