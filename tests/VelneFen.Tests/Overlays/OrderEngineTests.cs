@@ -155,6 +155,21 @@ namespace VelneFen.Tests.Overlays
         }
 
         [Fact]
+        public void ASavedShortKeepsItsSignUnderALocalMinusSign()
+        {
+            var saved = System.Threading.Thread.CurrentThread.CurrentCulture;
+            var local = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+            local.NumberFormat.NegativeSign = "\u2212";
+            System.Threading.Thread.CurrentThread.CurrentCulture = local;
+            try
+            {
+                string[] fields = PositionCodec.Serialize(new Position2 { Strategy = "S1", Instrument = "I1", Sign = -1 }, null).Split('\n')[0].Split('\t');
+                Assert.Equal("-1", fields[Array.IndexOf(fields, "I1") + 1]);   // the sign follows the instrument
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = saved; }
+        }
+
+        [Fact]
         public void OneChartOwnsAnAccountAndInstrumentPair()
         {
             string key = KeyRegistry.BuildKey("Sim101", "MNQ-reg");
