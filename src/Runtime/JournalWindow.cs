@@ -278,10 +278,10 @@ namespace Runtime
             if (rows == null) { rowsPanel.Children.Add(new TextBlock { Text = StringResources.BoB(), Foreground = ScSuiteWindowBase.SecondaryTextBrush, Margin = new Thickness(14,10,0,0) }); countText.Text = StringResources.B(); return; }
 
             string keepS = filter.SymbolFilter, keepA = filter.AccountFilter;
-            // The symbol list is built from both the RecordAccount and Target fields of each
-            // record, and the account list from RecordVenue, so these combos offer whatever those
-            // fields hold.
-            SyncComboItems(symbolCombo, symbolCache, (from o in rows select o.RecordAccount).Concat(from o in rows select o.Target), StringResources.BOt(), ref keepS);
+            // The symbol list is built from the RecordAccount field (the instrument) that the symbol
+            // filter compares, and the account list from RecordVenue, so these combos offer
+            // whatever those fields hold.
+            SyncComboItems(symbolCombo, symbolCache, from o in rows select o.RecordAccount, StringResources.BOt(), ref keepS);
             SyncComboItems(accountCombo, accountCache, from o in rows select o.RecordVenue, StringResources.aae(), ref keepA);
 
             var now0 = DateTime.Now;

@@ -20,14 +20,15 @@ namespace Runtime
         /// <summary>
         /// One audit line: local time, clock time, kind, master, follower, instrument, signed
         /// quantity, price, master price, slippage, origin, message. The header and short lines
-        /// give null; an unreadable time stays at the minimum value.
+        /// give null; an unreadable time stays at the minimum value. The instrument goes to
+        /// RecordAccount, the field TradeFilter's symbol filter compares, and the master to RecordSymbol.
         /// </summary>
         internal static TradeRecord ParseLine(string line)
         {
             if (string.IsNullOrEmpty(line) || line == StringResources.BcR()) return null;
             string[] f = line.Split(new[] { StringResources.Bp() }, StringSplitOptions.None);
             if (f.Length < 12) return null;
-            var row = new TradeRecord { Category = f[2], RecordAccount = f[3], Target = f[4], RecordSymbol = f[5], Comment = f[7], RecordNote = f[8], Reason = f[9], RecordVenue = f[10], Details = f[11] };
+            var row = new TradeRecord { Category = f[2], RecordSymbol = f[3], Target = f[4], RecordAccount = f[5], Comment = f[7], RecordNote = f[8], Reason = f[9], RecordVenue = f[10], Details = f[11] };
             DateTime.TryParseExact(f[0], StringResources.yf(), CultureInfo.InvariantCulture, DateTimeStyles.None, out row.RecordDate);
             int.TryParse(f[6], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out row.RecordCount);
             // The side is named the way TradeFilter reads it: buy prefix for a positive quantity.
@@ -41,7 +42,7 @@ namespace Runtime
         /// </summary>
         internal static List<TradeLogSummary> ParseTradeRows(List<TradeRecord> rows)
         {
-            return rows.GroupBy(r => r.Target.Length > 0 ? r.Target : r.RecordAccount, StringComparer.OrdinalIgnoreCase).OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase).Select(g =>
+            return rows.GroupBy(r => r.Target.Length > 0 ? r.Target : r.RecordSymbol, StringComparer.OrdinalIgnoreCase).OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase).Select(g =>
             {
                 TradeRecord last = g.OrderBy(r => r.RecordDate).Last();
                 return new TradeLogSummary

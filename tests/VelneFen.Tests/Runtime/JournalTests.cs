@@ -26,7 +26,6 @@ namespace VelneFen.Tests.Runtime
             { DateTime.Now.ToString(StringResources.yf()), "", kind, "Master", follower, "MNQ 03-26", quantity, "", "", "", "", "msg" }));
         }
 
-        // TradeFilter cannot be run here: its unset fields hold the hidden empty text, which the stand-in makes non-empty.
         [Fact]
         public void CacheLoadsTheCopierAuditAndTheParserSumsItPerFollower()
         {
@@ -41,6 +40,9 @@ namespace VelneFen.Tests.Runtime
             var rows = LogEntryCache.Last;
             Assert.Equal(3, rows.Count);
             Assert.Equal(-2, rows[0].RecordCount);
+            // Picking the instrument keeps its rows. Every filter field is set: unset ones hold the hidden empty text, which the stand-in makes non-empty.
+            var bySymbol = new TradeFilter { SymbolFilter = "MNQ 03-26", DirectionFilter = "", ProfitFilter = "", AccountFilter = "", SearchText = "", CategoryFilter = "" };
+            Assert.Equal(3, rows.Count(r => bySymbol.Matches(r, DateTime.Now)));
 
             var summary = TradeLogParser.ParseTradeRows(rows);
             Assert.Equal(new[] { "F1", "Master" }, summary.Select(s => s.Name));
